@@ -26,7 +26,7 @@ public static class AddDevicesStringKeys
 
     // The page the devices screen can hand draft rows to: its title, the two
     // rooms' names, the add-variant buttons, the menus' stops, the table heads,
-    // the two budget fields, and the bottom line [MANUAL-POS §4.10].
+    // the two budget fields, and the bottom line.
     public static readonly ResourceKey HeadingDevices = ResourceKey.For("device.add.heading_devices");
     /// <summary>
     /// The three mode keys name the entry rooms; a new room needs its own key here as well as its
@@ -69,7 +69,7 @@ public static class AddDevicesStringKeys
     public static readonly ResourceKey HintProductVariants = ResourceKey.For("device.add.hint_product_variants");
     public static readonly ResourceKey HintVariantsOnly = ResourceKey.For("device.add.hint_variants_only");
 
-    // The status column's label for each reading [MANUAL-POS §4.2.5; §4.10] and
+    // The status column's label for each reading and
     // the line the page reads back after each — both re-read on a culture change.
     public static readonly ResourceKey StatusReady = ResourceKey.For("device.add.status_ready");
     public static readonly ResourceKey StatusChanged = ResourceKey.For("device.add.status_changed");
@@ -119,7 +119,7 @@ public static class AddDevicesStringKeys
     public static readonly ResourceKey PasteBoxName = ResourceKey.For("device.add.paste_box_name");
 
     // The log's five lines, the two reasons to hold a box anywhere, and the
-    // two refusals [MANUAL-POS §4.10.4, §4.10.5].
+    // two refusals.
     public static readonly ResourceKey LineReady = ResourceKey.For("device.add.line_ready");
     /// <summary>
     /// ReadyPlain and ReadyAgain are variants of LineReady so the log can word the case without the

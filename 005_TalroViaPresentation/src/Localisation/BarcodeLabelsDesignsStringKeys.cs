@@ -1,4 +1,3 @@
-
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
@@ -10,10 +9,10 @@ namespace TalroVia.Presentation.Localisation;
 /// live design, in the name's case-insensitive form, whether somebody just typed it or the saved
 /// one collided with one made elsewhere — spec §2 / §5.3), and a stale open matches the bulk
 /// launch's. “Archive” is a decision, so it asks; a new design and a saved default override are
-/// real decisions too, so they ask as well (spec §4.3 / §5.8).
+/// real decisions too, so they ask as well.
 ///
 /// The picker's own words — “Page size” in the paper wizard, “Layout drawn on the page” for a
-/// sheet's across × down — are PAGE SETUP's (PAGE_SETUP_DESIGN_PLAN.md §0.3), distinct from the
+/// sheet's across × down — are PAGE SETUP's, distinct from the
 /// layout keys below; this file borrows them rather than respelling.
 /// </summary>
 public static class BarcodeLabelsDesignsStringKeys
@@ -86,8 +85,8 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey Millimetres = ResourceKey.For("label.designs.common.mm");
     /// <summary>{0} = width, {1} = height, both in ATC's mm columns — a bare pair.</summary>
     public static readonly ResourceKey SizeMm = ResourceKey.For("label.designs.common.size_mm");
-    /// <summary>{0} = width, {1} = height, both in the CONTRACT's bare columns NO "mm" appears here
-    /// (spec §5.2.2): the "of paper" line says the unit once.</summary>
+    /// <summary>{0} = width, {1} = height, both in the CONTRACT's bare columns NO "mm" appears here:
+    /// the "of paper" line says the unit once.</summary>
     public static readonly ResourceKey SizeBare = ResourceKey.For("label.designs.common.size");
     /// <summary>
     /// The wizard's frame keys start here. StepPaper and StepFormat name its two steps.
@@ -96,7 +95,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey WizardTitle = ResourceKey.For("label.designs.wizard.title");
     public static readonly ResourceKey StepPaper = ResourceKey.For("label.designs.wizard.step_paper");
     public static readonly ResourceKey StepFormat = ResourceKey.For("label.designs.wizard.step_format");
-    /// <summary>{0} = printer's name, {1} = its size — capability state, no identity (spec §5.2.2).</summary>
+    /// <summary>{0} = printer's name, {1} = its size — capability state, no identity.</summary>
     public static readonly ResourceKey StepsName = ResourceKey.For("label.designs.wizard.steps_name");
 
     /// <summary>
@@ -123,7 +122,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey PaperAvery = ResourceKey.For("label.designs.paper.avery");
     /// <summary>{0} = the size — every step below names what was picked.</summary>
     public static readonly ResourceKey PaperSelected = ResourceKey.For("label.designs.paper.selected");
-    /// <summary>{0} = the size — Presentation names the size in the decline (spec §5.6).</summary>
+    /// <summary>{0} = the size — Presentation names the size in the decline.</summary>
     public static readonly ResourceKey PaperArchiveSize = ResourceKey.For("label.designs.paper.archive_size");
     /// <summary>
     /// The paper-archive confirmation has four parts: title, consequence, confirm and keep. This
@@ -138,7 +137,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// and height, while this one takes no documented placeholder.
     /// </summary>
     public static readonly ResourceKey PaperInUse = ResourceKey.For("label.designs.paper.in_use");
-    /// <summary>{0} = width, {1} = height, archived not deleted — Presentation names the size (spec §5.6).</summary>
+    /// <summary>{0} = width, {1} = height, archived not deleted — Presentation names the size.</summary>
     public static readonly ResourceKey PaperArchived = ResourceKey.For("label.designs.paper.archived");
     /// <summary>
     /// The add-paper dialog's field labels start here.
@@ -170,7 +169,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// </summary>
     public static readonly ResourceKey AddBlack = ResourceKey.For("label.designs.add.mark_black");
     public static readonly ResourceKey AddBlackHint = ResourceKey.For("label.designs.add.mark_black_hint");
-    /// <summary>{0} = printer's name — a capability the printer doesn't have (spec §5.4.3).</summary>
+    /// <summary>{0} = printer's name — a capability the printer doesn't have.</summary>
     public static readonly ResourceKey AddBlackNoPrinter = ResourceKey.For("label.designs.add.mark_black_no_printer");
     /// <summary>
     /// This version takes no printer name, so it can be used when no printer is known.
@@ -178,7 +177,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey AddBlackNoSensor = ResourceKey.For("label.designs.add.mark_black_no_sensor");
     /// <summary>{0} = the chosen paper's size — the design fits exactly its paper.</summary>
     public static readonly ResourceKey AddRealSize = ResourceKey.For("label.designs.add.real_size");
-    /// <summary>{0} = design name, {1} = paper name — the finds line (spec §5.4.4).</summary>
+    /// <summary>{0} = design name, {1} = paper name — the finds line.</summary>
     public static readonly ResourceKey AddFits = ResourceKey.For("label.designs.add.fits");
     /// <summary>{0} = the paper's size — names the paper the foot-note claims isn't its.</summary>
     public static readonly ResourceKey AddFootHint = ResourceKey.For("label.designs.add.foot_hint");
@@ -199,9 +198,9 @@ public static class BarcodeLabelsDesignsStringKeys
     /// The formats fit check has only a title and a text line, with no ok/no pair.
     /// </summary>
     public static readonly ResourceKey AddFitFormatsTitle = ResourceKey.For("label.designs.add.fit_formats_title");
-    /// <summary>{0} = which printer, {1} = which of its formats ticked (spec §5.4.7).</summary>
+    /// <summary>{0} = which printer, {1} = which of its formats ticked.</summary>
     public static readonly ResourceKey AddFitFormatsText = ResourceKey.For("label.designs.add.fit_formats_text");
-    /// <summary>{0} = the numbers the wizard had to settle values to (spec §5.4.2).</summary>
+    /// <summary>{0} = the numbers the wizard had to settle values to.</summary>
     public static readonly ResourceKey AddNumbers = ResourceKey.For("label.designs.add.refused_numbers");
     /// <summary>
     /// The range and shape refusals carry no placeholder documentation here.
@@ -213,7 +212,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// key, so the two strings must be kept in agreement by hand.
     /// </summary>
     public static readonly ResourceKey AddNameTaken = ResourceKey.For("label.designs.add.refused_name_taken");
-    /// <summary>{0} = design name, {1} = its size on the first step's line — the echo (spec §5.4.9).</summary>
+    /// <summary>{0} = design name, {1} = its size on the first step's line — the echo.</summary>
     public static readonly ResourceKey AddSaved = ResourceKey.For("label.designs.add.saved");
 
     // ---- step two's own frame --------------------------------------------------------
@@ -221,10 +220,10 @@ public static class BarcodeLabelsDesignsStringKeys
     /// <summary>{0} = design name, one line.</summary>
     public static readonly ResourceKey FormatSub = ResourceKey.For("label.designs.format.sub");
     /// <summary>The sample-note the preview's places say if the plugin's sample is absent
-    /// (Presentation placeholder) — mirrors Products' (RD-1) and Print Jobs' (AF3 F-4) spelling.</summary>
+    /// (Presentation placeholder) — mirrors Products' and Print Jobs' spelling.</summary>
     public static readonly ResourceKey SampleNote = ResourceKey.For("label.designs.common.sample_note");
 
-    // Presentation's sample (spec §5.3.4): not formattable ROWS but plugin-owned fields — the
+    // Presentation's sample: not formattable ROWS but plugin-owned fields — the
     // generic lines filled from Presentation's sample plugin-side, {0}/{1} the size's
     // bare-number columns. The placeholder's own VALUES stay Presentation's delivery;
     // these are the plugin-owned and library-owned ones.
@@ -262,7 +261,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey SampleWarrantyBrand = ResourceKey.For("label.designs.sample.warranty.brand");
     public static readonly ResourceKey SampleWarrantyCategory = ResourceKey.For("label.designs.sample.warranty.category");
     public static readonly ResourceKey SampleWarrantyVariant = ResourceKey.For("label.designs.sample.warranty.variant");
-    /// <summary>The sample's WARRANTY tick — Presentation owns the literal (spec §5.4.3); product
+    /// <summary>The sample's WARRANTY tick — Presentation owns the literal; product
     /// level by design (the component's note), so Presentation's sample sheet, not its catalogue.</summary>
     public static readonly ResourceKey SampleWarrantyMain = ResourceKey.For("label.designs.sample.warranty.main");
     // PRODUCTION track, purpose-not-plugin-level: THIS screen outpaced PRODUCTION-REVIEW 1
@@ -328,7 +327,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey Unsaved = ResourceKey.For("label.designs.editor.unsaved");
     /// <summary>{0} = short size name, the same size's bare columns (Presentation adds "W × H mm": spec O.1).</summary>
     public static readonly ResourceKey EditorFormat = ResourceKey.For("label.designs.editor.format");
-    /// <summary>It stopped under this open (spec §5.7.4) — the same line the bulk launch says.</summary>
+    /// <summary>It stopped under this open — the same line the bulk launch says.</summary>
     public static readonly ResourceKey EditorStale = ResourceKey.For("label.designs.editor.stale");
 
     // Presentation's main tick list (spec §5.6 — its words behind the library's flat keys): one
@@ -411,7 +410,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// </summary>
     public static readonly ResourceKey CustomBarcode = ResourceKey.For("label.designs.custom.barcode");
     public static readonly ResourceKey CustomBarcodeHolds = ResourceKey.For("label.designs.custom.barcode_holds");
-    /// <summary>{0} = the value's given name — the set's own truth (spec §5.3.4), a product's
+    /// <summary>{0} = the value's given name — the set's own truth, a product's
     /// for a barcode, an asset's for its plugin's own item; every value is one formatted line.</summary>
     public static readonly ResourceKey ValueBarcode = ResourceKey.For("label.designs.custom.value_barcode");
     /// <summary>
@@ -439,7 +438,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey CustomQrHeading = ResourceKey.For("label.designs.custom.qr_heading");
     public static readonly ResourceKey CustomQrFormatHint = ResourceKey.For("label.designs.custom.qr_format_hint");
     public static readonly ResourceKey CustomQrFormatNote = ResourceKey.For("label.designs.custom.qr_format_note");
-    /// <summary>Element one of add's paper reel (spec §5.7.2 (i)) — the paper the plugin's default
+    /// <summary>Element one of add's paper reel — the paper the plugin's default
     /// is about ({0} = its Label size name), or the not-listed-size line of the same field.</summary>
     public static readonly ResourceKey CustomSizeFrom = ResourceKey.For("label.designs.custom.size_from");
     /// <summary>
@@ -451,7 +450,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// ({1} and the name's figures are required equal when present).</summary>
     public static readonly ResourceKey CustomSizeFromHint = ResourceKey.For("label.designs.custom.size_from_hint");
     /// <summary>{0} = the bulk launch's own words, verbatim: that "Barcode Labels" is Presentation's
-    /// module name (spec §1). {1} = the size's bare "W × H" figures.</summary>
+    /// module name. {1} = the size's bare "W × H" figures.</summary>
     public static readonly ResourceKey CustomSizeFromArchivedItem = ResourceKey.For("label.designs.custom.size_from_archived_item");
     /// <summary>{0} = the numbers, "W × H" — "fitted to a 40 × 25 mm reel that is no longer listed".</summary>
     public static readonly ResourceKey CustomSizeFromArchived = ResourceKey.For("label.designs.custom.size_from_archived");
@@ -465,7 +464,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// The hint for the code-size line.
     /// </summary>
     public static readonly ResourceKey CustomSizeCodeSizeHint = ResourceKey.For("label.designs.custom.size_code_size_hint");
-    /// <summary>Element two's shape -n (spec §5.7.4 / §5.7.6): the new default's saved name pattern
+    /// <summary>Element two's shape -n: the new default's saved name pattern
     /// — the whole name, or its best before number (major a.7→a.8).</summary>
     public static readonly ResourceKey CustomNameModeFull = ResourceKey.For("label.designs.custom.name_mode_full");
     /// <summary>
@@ -489,7 +488,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey PreviewHeight = ResourceKey.For("label.designs.preview.height");
     public static readonly ResourceKey PreviewDrawing = ResourceKey.For("label.designs.preview.drawing");
 
-    // The picture's own italic notes, the words of the plan's mockups (spec §5.13):
+    // The picture's own italic notes, the words of the plan's mockups:
     public static readonly ResourceKey NoteBarcode = ResourceKey.For("label.designs.notes.barcode");
     /// <summary>
     /// The QR notes come in two kinds: "beside" and "large". They correspond to the ReasonQrBeside
@@ -512,15 +511,15 @@ public static class BarcodeLabelsDesignsStringKeys
     /// <summary>The picked model's line (PAGE_SETUP §4.5, this screen's own borrowing): "Use
     /// bigger sheets for larger printing" — shown where an across × down picker is open.</summary>
     public static readonly ResourceKey NoteUseSku = ResourceKey.For("label.designs.notes.use_sku");
-    /// <summary>Codes and QR only (§5.13): the note's left half — the barcode part fits; "A short name
+    /// <summary>Codes and QR only: the note's left half — the barcode part fits; "A short name
     /// would give the barcode room above it — choose the short-name wording on the Label tab."</summary>
     public static readonly ResourceKey NoteSkuFits = ResourceKey.For("label.designs.notes.sku_fits");
     /// <summary>The note's right half — the barcode and the QR don't fit together (prototype wording).</summary>
     public static readonly ResourceKey NoteSkuNo = ResourceKey.For("label.designs.notes.sku_no");
-    /// <summary>The note's first sentence, one effect only (§5.13) — this plugin's short lines exist.</summary>
+    /// <summary>The note's first sentence, one effect only — this plugin's short lines exist.</summary>
     public static readonly ResourceKey NoteShortName = ResourceKey.For("label.designs.notes.short_name");
     /// <summary>QR placed checks the frame — PREDICTED states the library doesn't yet know are warned
-    /// from PRESENTATION's own knowledge (spec §5.16): the barcode half first…</summary>
+    /// from PRESENTATION's own knowledge: the barcode half first…</summary>
     public static readonly ResourceKey NoteQrNeedsBarcode = ResourceKey.For("label.designs.notes.qr_needs_barcode");
 
     /// <summary>…then the reason the library keeps at Generate's gate has no line to show
@@ -552,7 +551,7 @@ public static class BarcodeLabelsDesignsStringKeys
     // ---- outcomes and refusals (the failure plan, plus one when-list refusal) --------
 
     public static readonly ResourceKey SavedDesign = ResourceKey.For("label.designs.saved.design");
-    /// <summary>The Find design copy line — Presentation names the created copy and the source separately (spec §5.15.1).</summary>
+    /// <summary>The Find design copy line — Presentation names the created copy and the source separately.</summary>
     public static readonly ResourceKey SavedCopy = ResourceKey.For("label.designs.saved.copy");
     /// <summary>
     /// The archived outcome line. Its archive confirmation uses the Archive* keys below.
@@ -621,7 +620,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// The rename dialog has only a title key here.
     /// </summary>
     public static readonly ResourceKey RenameTitle = ResourceKey.For("label.designs.rename.title");
-    // Find design's save-a-copy dialog's own reasons (spec §5.15.1), and the new-design
+    // Find design's save-a-copy dialog's own reasons, and the new-design
     // wizard's generated name shape (spec §5.4.1's Presentation-owned {size} —
     // the size itself is language-neutral ("90 × 60 mm" both).
     public static readonly ResourceKey DuplicateName = ResourceKey.For("label.designs.duplicate.name");
@@ -634,7 +633,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// </summary>
     public static readonly ResourceKey NewNameNumbered = ResourceKey.For("label.designs.new.name_numbered");
 
-    /// <summary>{0} = count, the worded-list if spelling's seed (spec §5.15.6).</summary>
+    /// <summary>{0} = count, the worded-list if spelling's seed.</summary>
     public static readonly ResourceKey CatTitle = ResourceKey.For("label.designs.cat.title");
     /// <summary>
     /// The search field and its clear action.
@@ -647,13 +646,13 @@ public static class BarcodeLabelsDesignsStringKeys
     /// This clears the category search.
     /// </summary>
     public static readonly ResourceKey CatSearchClear = ResourceKey.For("label.designs.cat.search_clear");
-    /// <summary>The worded-list STATUS line (spec §5.15.4): never an explanation of this cell.</summary>
+    /// <summary>The worded-list STATUS line: never an explanation of this cell.</summary>
     public static readonly ResourceKey CatUses = ResourceKey.For("label.designs.cat.uses");
     /// <summary>
     /// The now-uses line is kept apart from CatUses.
     /// </summary>
     public static readonly ResourceKey CatNowUses = ResourceKey.For("label.designs.cat.now_uses");
-    /// <summary>{0} = count, {1} = names — the second button's own words (spec §5.15.6).</summary>
+    /// <summary>{0} = count, {1} = names — the second button's own words.</summary>
     public static readonly ResourceKey CatProducts = ResourceKey.For("label.designs.cat.products");
     /// <summary>
     /// The category dialog's note, ticked line and moves lines follow. Moves has a single form and
@@ -770,7 +769,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey FormatPricetagPurpose = ResourceKey.For("label.format.pricetag.purpose");
 
     // ---- the shipped available-formats list's own rows: the bulk launch's six worked paper sizes
-    // (spec §5.2.3) plus the eleven the barcode-printing plan added, each one {name, use} — the same
+    // plus the eleven the barcode-printing plan added, each one {name, use} — the same
     // "choose or change the paper" screen serves the designs set's launch.
 
     public static readonly ResourceKey Stock25X15Name = ResourceKey.For("label.stock.25x15.name");

@@ -106,7 +106,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey SourcesName = ResourceKey.For("barcode-labels.print.sources-name");
 
     // "Products in Goods received #123: a, b, c" — prose ends with its value. The
-    // whole line, IN its title bar: a count nobody reads off any other screen (ADR 0286).
+    // whole line, IN its title bar: a count nobody reads off any other screen.
     public static readonly ResourceKey GoodsHeading = ResourceKey.For("barcode-labels.print.goods-heading");
 
     /// <summary>Under the count line: each product OPEN — the ticket it is on
@@ -182,7 +182,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey DevicesFilterPlaceholder = ResourceKey.For("barcode-labels.print.devices-filter-placeholder");
 
     /// <summary>The bar's result words — "the devices bar is holding N", never "N
-    /// products" (FT-244-8), whether all are named or only the ticked ones.</summary>
+    /// products", whether all are named or only the ticked ones.</summary>
     public static readonly ResourceKey DevicesAddTicked = ResourceKey.For("barcode-labels.print.devices-add-ticked");
     /// <summary>
     /// The add-all variant; unlike the ticked variant above, it does not depend on any ticks.
@@ -248,9 +248,9 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey DesignOlder = ResourceKey.For("barcode-labels.print.design-older");
     public static readonly ResourceKey DesignNone = ResourceKey.For("barcode-labels.print.design-none");
 
-    /// <summary>The row's LABEL — what the POP-UP would say (FT-295-3): the pop-up title
+    /// <summary>The row's LABEL — what the POP-UP would say: the pop-up title
     /// names the print setting, so its exposed CONTROL says the same words. No colon:
-    /// the pop-up prints none (FT-274).</summary>
+    /// the pop-up prints none.</summary>
     public static readonly ResourceKey PaperLabel = ResourceKey.For("barcode-labels.print.paper-label");
     /// <summary>
     /// The two paper kinds, pre-cut or plain, with the row's accessible name after them.
@@ -261,17 +261,17 @@ public static class BarcodeLabelsPrintStringKeys
 
     /// <summary>The row's LABEL — no colon, as FT-274 reads it: the label names what
     /// the wrapping IS, and the choice that FOLLOWS it is the "Pack per" pop-up,
-    /// opened on purpose rather than escaped from (FT-295-3).</summary>
+    /// opened on purpose rather than escaped from.</summary>
     public static readonly ResourceKey PackLabel = ResourceKey.For("barcode-labels.print.pack-label");
 
     /// <summary>The code: the POP-UP's annotated key, which a remounted window's CONTROL
-    /// stops showing (ADR 0379) — the PRINT'S label-code pop-up uses every key but
+    /// stops showing — the PRINT'S label-code pop-up uses every key but
     /// common.action.include-code-on-label, which is the PUBLIC RECEIPT's include-item-
     /// code.</summary>
     public static readonly ResourceKey PackCode = ResourceKey.For("barcode-labels.print.pack-code");
 
-    /// <summary>The REMAINING option: the pop-up's caption is the row's LABEL (FT-295-3)
-    /// and drops the colon (FT-274), and the row IS the decision (FT-363).</summary>
+    /// <summary>The REMAINING option: the pop-up's caption is the row's LABEL
+    /// and drops the colon, and the row IS the decision.</summary>
     public static readonly ResourceKey PackOption = ResourceKey.For("barcode-labels.print.pack-option");
     /// <summary>
     /// The accessible name of the pack row.
@@ -331,14 +331,14 @@ public static class BarcodeLabelsPrintStringKeys
     /// result's grammar disagrees on purpose: a ream IS sheets, what a cashier reaches for
     /// between prints. Tens to hundreds of pages are normal, which is why the first page
     /// LEADS even single, and why three kept pages name the run before ". . ." rather than
-    /// teaching the pager's dots are pages (ADR 0242-2).</summary>
+    /// teaching the pager's dots are pages.</summary>
     public static readonly ResourceKey SheetsWord = ResourceKey.For("barcode-labels.print.sheets-word");
     /// <summary>
     /// Pages and sheets are separate words on purpose; do not merge them into one plural.
     /// </summary>
     public static readonly ResourceKey PagesWord = ResourceKey.For("barcode-labels.print.pages-word");
 
-    /// <summary>and the manual grid's SINGLE-LABEL CARD answers (ADR 0287): a receipt-roll run
+    /// <summary>and the manual grid's SINGLE-LABEL CARD answers: a receipt-roll run
     /// is ONE long label of many cards, and MANUAL-NEW-SHEET is the user asking to OPEN ANOTHER
     /// sheet — so the per-card shortfall resolution names the cards and the sheets as the piles
     /// they are, never "One A4 page" as if the request were unheard. The wrap's LAST card
@@ -353,12 +353,12 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey SideClick = ResourceKey.For("barcode-labels.print.side-click");
     public static readonly ResourceKey SideFull = ResourceKey.For("barcode-labels.print.side-full");
 
-    /// <summary>The unit noun on the refusal summary's one-per-stop finding row (ADR 0372): one BOLD pile when any label
+    /// <summary>The unit noun on the refusal summary's one-per-stop finding row: one BOLD pile when any label
     /// is oversized, one per FINDING otherwise (the MULTI rule, ADR 0364) — so "one gap for long labels" for one
-    /// runway and "the biggest ones..." for the rest; both nouns are words of FORM (ADR 0372-2).</summary>
+    /// runway and "the biggest ones..." for the rest; both nouns are words of FORM.</summary>
     public static readonly ResourceKey OneLabel = ResourceKey.For("barcode-labels.print.one-label");
 
-    /// <summary>The stock ledger the printing run stamped live (ADR 0256-8): which sheets the
+    /// <summary>The stock ledger the printing run stamped live: which sheets the
     /// posted rows carried, then the per-fill availability — per-fill id NAMES, while the
     /// choosers name sizes over those same rows.</summary>
     public static readonly ResourceKey StockHeading = ResourceKey.For("barcode-labels.print.stock-heading");
@@ -382,7 +382,7 @@ public static class BarcodeLabelsPrintStringKeys
     /// </summary>
     public static readonly ResourceKey PageOf = ResourceKey.For("barcode-labels.print.page-of");
 
-    /// <summary>Never the unpaginated fallback line (ADR 0242-4): every sheet knows its place —
+    /// <summary>Never the unpaginated fallback line: every sheet knows its place —
     /// " .  " separates the two figures, not "Page 3 of 12" / "4 sheets".</summary>
     public static readonly ResourceKey PageLine = ResourceKey.For("barcode-labels.print.page-line");
     /// <summary>
@@ -394,8 +394,8 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey PageNext = ResourceKey.For("barcode-labels.print.page-next");
 
     /// <summary>The page's name — the whole name: "Page 7 . a sheet: 4 per row" held five
-    /// grids and a size letter at once (ADR 0242). Design's caret names its
-    /// pages too (barcode-labels.design.*) — owned per screen (ADR 0242-3).</summary>
+    /// grids and a size letter at once. Design's caret names its
+    /// pages too (barcode-labels.design.*) — owned per screen.</summary>
     public static readonly ResourceKey PageName = ResourceKey.For("barcode-labels.print.page-name");
     /// <summary>
     /// A plain variant of the page name, with a plain count wording beside it.
@@ -409,7 +409,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey OrientationUpright = ResourceKey.For("barcode-labels.print.orientation-upright");
     public static readonly ResourceKey OrientationTurned = ResourceKey.For("barcode-labels.print.orientation-turned");
 
-    /// <summary>ONE line under the sheet (ADR 0242-5): whose sheet, and — when the sheet is NOT
+    /// <summary>ONE line under the sheet: whose sheet, and — when the sheet is NOT
     /// full — its capacity ("6 of 12  -  3 this sheet"): the shortfall asks nothing, the pager
     /// moves unconditionally.</summary>
     public static readonly ResourceKey SheetFoot = ResourceKey.For("barcode-labels.print.sheet-foot");
@@ -450,7 +450,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey HeldFoot = ResourceKey.For("barcode-labels.print.held-foot");
 
     /// <summary>Their "... of N" word: the word shared with every other page
-    /// of every other screen, given the price list's own sense (ADR 0143) —
+    /// of every other screen, given the price list's own sense —
     /// the pager's status word belongs wherever the pager is.</summary>
     public static readonly ResourceKey HeldNav = ResourceKey.For("barcode-labels.print.held-nav");
 
@@ -495,7 +495,7 @@ public static class BarcodeLabelsPrintStringKeys
     /// </summary>
     public static readonly ResourceKey HoldQrTooLarge = ResourceKey.For("barcode-labels.print.hold-qr-too-large");
 
-    /// <summary>A weighed product's hold names a KEY the cashier handles (ADR 0269) — for the
+    /// <summary>A weighed product's hold names a KEY the cashier handles — for the
     /// WEIGHTED layout only (weighed + best-before): the still-empty datum first, then the
     /// weights / display / items row when the layout's arithmetic cannot fit.</summary>
     public static readonly ResourceKey HoldWeighedNoWeight = ResourceKey.For("barcode-labels.print.hold-weighed-no-weight");
@@ -518,7 +518,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey HoldWeighedWeightTooLarge = ResourceKey.For("barcode-labels.print.hold-weighed-weight-too-large");
 
     /// <summary>The two datums a weighed-AND-best-before product asks for — the kg line and the
-    /// packed-on date. Named AFTER the datum (ADR 0269): weighed items are loose, so "sale by
+    /// packed-on date. Named AFTER the datum: weighed items are loose, so "sale by
     /// weight" read false, and the countable seconds hold "Manufacturing date" + the supplier
     /// Pack-date suggestion.</summary>
     public static readonly ResourceKey WeightLabel = ResourceKey.For("barcode-labels.print.weight-label");
@@ -527,7 +527,7 @@ public static class BarcodeLabelsPrintStringKeys
     /// </summary>
     public static readonly ResourceKey WeightName = ResourceKey.For("barcode-labels.print.weight-name");
 
-    /// <summary>Weighed-AND-pre-packaged (ADR 0269) — the date the
+    /// <summary>Weighed-AND-pre-packaged — the date the
     /// shop packed the item at its own back bench.</summary>
     public static readonly ResourceKey BestBeforeLabel = ResourceKey.For("barcode-labels.print.best-before-label");
     /// <summary>
@@ -547,7 +547,7 @@ public static class BarcodeLabelsPrintStringKeys
     /// </summary>
     public static readonly ResourceKey HoldWrongSheet = ResourceKey.For("barcode-labels.print.hold-wrong-sheet");
 
-    /// <summary>The preview page's own words (ADR 0226 §5): a placeholder where a datum
+    /// <summary>The preview page's own words: a placeholder where a datum
     /// is absent or an encode failed (a code is ink by meaning), the six codes by
     /// CanCode's tag, the guaranteed-failure line, the shown-sample mark, and the
     /// preview-cannot-print refusal.</summary>
@@ -590,8 +590,8 @@ public static class BarcodeLabelsPrintStringKeys
     /// never record kinds, and a cashier's machine often has no rows at all.
     /// The FIRST line NAMES the printer the label would reach — "No printer
     /// reported: EPSON LQ-630." beside Checking, so silence about the printer
-    /// never reads as silence about the need (FT-172) — and
-    /// the rest is the outcome, then the remedy (ADR 0077). Not an obstacle:
+    /// never reads as silence about the need — and
+    /// the rest is the outcome, then the remedy. Not an obstacle:
     /// you order a dedicated printer — no page printer to borrow.</summary>
     public static readonly ResourceKey NotReportedLead = ResourceKey.For("barcode-labels.print.not-reported-lead");
     /// <summary>

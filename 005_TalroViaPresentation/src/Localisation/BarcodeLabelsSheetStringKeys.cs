@@ -2,8 +2,8 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Localisation;
 
-/// <summary>The mockup-preview page (ADR 0216): a finished sheet opened out of its file — held
-/// and checked only, never printed (ADR 0054) — with its verdict in beside what actually
+/// <summary>The mockup-preview page: a finished sheet opened out of its file — held
+/// and checked only, never printed — with its verdict in beside what actually
 /// happened. The machine words stay behind as each outcome's tooltip (KEY-21-D), and the
 /// save line names the FILE, so the window title never repeats the wording. Ownership:
 /// per-screen-i18n-standard §2 — the savers are the only writers of this page's words, so
@@ -31,7 +31,7 @@ public static class BarcodeLabelsSheetStringKeys
     public static readonly ResourceKey Saved = ResourceKey.For("barcode-labels.sheet.saved");
     public static readonly ResourceKey SavedText = ResourceKey.For("barcode-labels.sheet.saved-text");
 
-    /// <summary>One budget's preview (ADR 0242-7): the test sheet's run NAMED — "Test sheet: {0}"
+    /// <summary>One budget's preview: the test sheet's run NAMED — "Test sheet: {0}"
     /// — so a cashier who printed the wrong budget can tell the wins apart;
     /// the pager's overall figures close it ("3 pages").</summary>
     public static readonly ResourceKey SavedTestText = ResourceKey.For("barcode-labels.sheet.saved-test-text");

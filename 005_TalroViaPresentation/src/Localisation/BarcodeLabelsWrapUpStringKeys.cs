@@ -14,14 +14,14 @@ public static class BarcodeLabelsWrapUpStringKeys
     /// it decides what to type in those fields AND how a row counts — Algorithm 3 holds the
     /// order, set and quantities, wraps each label as one card and lets the MOST LABELS search decide the
     /// cut:
-    ///   One label           — no rule (ADR 0364): a wrapped label half a metre long is not runway
+    ///   One label           — no rule: a wrapped label half a metre long is not runway
     ///                         leader and not tail, it is the LABEL, and the left field is its
     ///                         length. Few pages, long labels.
     ///   Gap beside a label  — a minimum leader on the metre, then the StockCards rule: prefer
     ///                         the card about twenty labels long, but keep four cards before any
     ///                         longer card. Many pages, short labels.
     ///   Tail after a label  — the tail of a label issued later is run-length quantity
-    ///                         arithmetic, owned by the newest-first philosophy (ADR 0364-10).</summary>
+    ///                         arithmetic, owned by the newest-first philosophy.</summary>
     public static readonly ResourceKey ContinuousRollHint = ResourceKey.For("barcode-labels.hint.continuous_roll");
 
     /// <summary>The note CARD of the paper-kind pick, beneath "Continuous roll": the roll
@@ -58,9 +58,9 @@ public static class BarcodeLabelsWrapUpStringKeys
     public static readonly ResourceKey SearchPrintA4Text = ResourceKey.For("barcode-labels.search.print_a4.text");
     public static readonly ResourceKey SearchPrintA4Synonyms = ResourceKey.For("barcode-labels.search.print_a4.synonyms");
 
-    /// <summary>The mockup sheet's own entry (ADR 0307-11): the label sized on its printer, then the
+    /// <summary>The mockup sheet's own entry: the label sized on its printer, then the
     /// EXACT artwork the A4 path would hold, set in the page it would occupy — or the run's
-    /// first page, when it holds several (ADR 0256 §5). An action, not a destination (its
+    /// first page, when it holds several. An action, not a destination (its
     /// "Preview" verb stays lightly suggestive, a chip pill, never navigable): INV-AF-02 is
     /// the window's first answer to "will this get it out". So its fallbacks use the window's
     /// find vocabulary only — "find the window by the stock it prints it onto" — never the

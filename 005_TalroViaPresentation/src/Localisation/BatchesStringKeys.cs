@@ -1,8 +1,8 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The Products-page batch tracker's resource keys: the page and the dialog behind a batch's trace
-/// (SLY-294). The tracker needs the batch tracking edition, so the surface is its edition's (SLY-61).
+/// The Products-page batch tracker's resource keys: the page and the dialog behind a batch's trace.
+/// The tracker needs the batch tracking edition, so the surface is its edition's.
 /// </summary>
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.BatchTracking)]
 public static class BatchesStringKeys
@@ -109,12 +109,12 @@ public static class BatchesStringKeys
     public static readonly ResourceKey NothingText = ResourceKey.For("batches.nothing.text");
     public static readonly ResourceKey NothingOpenProducts = ResourceKey.For("batches.nothing.open_products");
 
-    // ---- The refusals (SLY-198) ------------------------------------------------
+    // ---- The refusals ------------------------------------------------
     public static readonly ResourceKey NotPermitted = ResourceKey.For("batches.refused.not_permitted");
     public static readonly ResourceKey WriteOffUnavailable = ResourceKey.For("batches.refused.write_off");
     public static readonly ResourceKey TraceUnavailable = ResourceKey.For("batches.refused.trace");
 
-    // ---- The dialog behind a batch's trace (SLY-247) ---------------------------
+    // ---- The dialog behind a batch's trace ---------------------------
     public static readonly ResourceKey TraceBack = ResourceKey.For("batches.trace.back");
     public static readonly ResourceKey TraceTitle = ResourceKey.For("batches.trace.title");
     // The expiry date on its own, in words, above the batch's one-line identity.

@@ -37,8 +37,8 @@ public static class CategoriesPageStringKeys
     public static readonly ResourceKey ShowSubcategories = ResourceKey.For("products.categories.show_subcategories");
     public static readonly ResourceKey HideSubcategories = ResourceKey.For("products.categories.hide_subcategories");
 
-    /// <summary>"Show these in Products" — opens the product list with the category in its filter
-    /// (category-management-screen.md §8.1). Reuses the founder-approved Products→locations
+    /// <summary>"Show these in Products" — opens the product list with the category in its filter.
+    /// Reuses the founder-approved Products→locations
     /// bridge: the category is the carrier.</summary>
     public static readonly ResourceKey OpenCategoryProducts = ResourceKey.For("products.categories.open_category_products");
     /// <summary>

@@ -4,13 +4,12 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The words of the salesperson's* own page — the link on Reports, the summary, the
-/// Entries drill-down — by key [CLAUDE.md "Localisation"; MANUAL-POS §4.13.6]. One word for
+/// Entries drill-down — by key. One word for
 /// one meaning, checked by the localisation tests.
 ///
 /// The page is part of the same surface as setting someone up as a salesperson: the
 /// Salesperson value block, the keypad, the staff page, the chooser. It is read here: the
-/// Reports page links to it by a <see cref="ResourceKey"/> + a parameter value
-/// [CLAUDE.md "Data-driven, parameterised: no hardcoded words"].
+/// Reports page links to it by a <see cref="ResourceKey"/> + a parameter value.
 /// </summary>
 [EditionFeature(Feature.SalespersonCommission)]
 public static class CommissionViewStringKeys
@@ -22,7 +21,7 @@ public static class CommissionViewStringKeys
     public static readonly ResourceKey Title = ResourceKey.For("salesperson.view.title");
 
     /// <summary>
-    /// The way back — the head's, the Stock page's <c>◂ Reports home</c> way (§4.13.4): a
+    /// The way back — the head's, the Stock page's <c>◂ Reports home</c> way: a
     /// back-arrow with the words, not the back word alone, because drilling in put a head between
     /// the body and the page it came from and the body no longer covers the page. "Reports home"
     /// rather than "Reports": this line block's <c>Back</c> key is the selling back ladder's,

@@ -90,7 +90,7 @@ public static class ConfirmationStringKeys
     public static readonly ResourceKey ClearAllHeldOrdersConsequence = ResourceKey.For("confirm.clear-all-held-orders.consequence");
 
     /// <summary>Screen Ï†/Î» — the Sales Records surface leaving with a sale in
-    /// flight (sales-records-and-excesses.md §10.2). The sale waits in Order Recall
+    /// flight. The sale waits in Order Recall
     /// — labelled "Records: …" — so the questions agree with the safety net the
     /// labelling now really provides, in spoken Hindi too.</summary>
     public static readonly ResourceKey CloseWithCartQuestion = ResourceKey.For("confirm.close-with-cart.question");

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The credit list's resource keys (AAA-738): the page that answers who owes the business, who the
+/// The credit list's resource keys: the page that answers who owes the business, who the
 /// business owes and who has gone quiet, and the message dialog behind a reminder. Both belong to
 /// <c>Feature.LimitedCredit</c>, so the surface is theirs.
 /// </summary>
@@ -122,7 +122,7 @@ public static class CreditListStringKeys
     public static readonly ResourceKey PdfRefused = ResourceKey.For("credit.pdf.refused");
     public static readonly ResourceKey PdfUnrepresentable = ResourceKey.For("credit.pdf.unrepresentable");
 
-    // The reminder dialog (SLY-729): the draft message, and the honest statements -- nothing is sent
+    // The reminder dialog: the draft message, and the honest statements -- nothing is sent
     // in this edition, failure is a line on the screen, and the hand-off is always manual.
     public static readonly ResourceKey RemindTitle = ResourceKey.For("credit.remind.title");
     public static readonly ResourceKey RemindLead = ResourceKey.For("credit.remind.lead");

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The customer-facing display family (customer-facing-display.md §2.2). Names
+/// The customer-facing display family. Names
 /// for the lines and paths the checkout screen enumerates — the customer screen's
 /// structural view. The showpiece's arrival is a motion, not a string;
 /// PBIs/customer-display-presentation.md §3.3.
@@ -14,7 +14,7 @@ public static class CustomerDisplayStringKeys
     public static readonly ResourceKey WindowTitle = ResourceKey.For("customer_display.window_title");
 
     /// <summary>The label ahead of the total's discount line — totals only, never
-    /// a line's own Discount column (customer-facing-display.md §2.2).</summary>
+    /// a line's own Discount column.</summary>
     public static readonly ResourceKey Discount = ResourceKey.For("customer_display.totals.discount");
 
     /// <summary>Presentation D4 extension (f-display-mirror-extension, 27 June
@@ -52,7 +52,7 @@ public static class CustomerDisplayStringKeys
     /// "Discount (5%)" / "छूट (5%)" — the column's money rendered beside what it
     /// is a share of (f-display-discount-caption-on-basis; 21 July 2026's
     /// cashier request). The door's existing voice for the same fact:
-    /// "Discount (5%)" at the mode strip (discount-panel.md §3.4).</summary>
+    /// "Discount (5%)" at the mode strip.</summary>
     public static readonly ResourceKey DiscountLine = ResourceKey.For("customer_display.discount_line");
 
     /// <summary>

@@ -110,7 +110,7 @@ public static class CustomerPageStringKeys
     public static readonly ResourceKey CancelRead = ResourceKey.For("customers.page.cancel-read");
 
     // ═══ The drawer — one form for a new customer and for an existing one, the
-    //     Cancel / Save shape of the Payment Method form (custpayments.md §BUILD) ═══
+    //     Cancel / Save shape of the Payment Method form ═══
 
     public static readonly ResourceKey DrawerNewSubtitle = ResourceKey.For("customers.page.drawer.new.subtitle");
     /// <summary>
@@ -259,7 +259,7 @@ public static class CustomerPageStringKeys
     public static readonly ResourceKey FactAvailable = ResourceKey.For("customers.page.fact.available");
 
     /// <summary>"Since March 5 · 41 days" — the oldest unsettled bill and the
-    /// whole days since its due date; no due date, no age (site_custpayments.md §E).</summary>
+    /// whole days since its due date; no due date, no age.</summary>
     public static readonly ResourceKey FactOldestUnpaid = ResourceKey.For("customers.page.fact.oldest-unpaid");
     /// <summary>
     /// Days and DaysOverdue carry the age after the date in FactOldestUnpaid. They are only used

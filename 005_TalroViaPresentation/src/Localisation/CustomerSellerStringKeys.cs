@@ -25,7 +25,7 @@ public static class CustomerSellerStringKeys
     /// <summary>The supplier-side Pay door on the card's account block.</summary>
     public static readonly ResourceKey Pay = ResourceKey.For("customer-seller.pay");
 
-    /// <summary>The doorway's exit — "Make supplier" (site_custpayments.md §E);
+    /// <summary>The doorway's exit — "Make supplier";
     /// the hint names the two supplier documents the conversion licences, in the
     /// product's own words.</summary>
     public static readonly ResourceKey MakeSupplier = ResourceKey.For("customer-seller.make-supplier");

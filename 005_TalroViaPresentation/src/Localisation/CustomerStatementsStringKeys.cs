@@ -93,7 +93,7 @@ public static class CustomerStatementsStringKeys
     /// <summary>The period the figures below it cover, <c>{0}</c> and <c>{1}</c> stamped in words.</summary>
     public static readonly ResourceKey PeriodRange = ResourceKey.For("customer-statements.period.range");
 
-    // ---- the figures' labels — the visitor's wording, never the shop's (§7)
+    // ---- the figures' labels — the visitor's wording, never the shop's
     //      "gave", never "credit"
 
     public static readonly ResourceKey FigureOpeningOwed = ResourceKey.For("customer-statements.figure.opening-owed");

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The catalogue keys of the customer workspace (PDS §16.1).
+/// The catalogue keys of the customer workspace.
 /// </summary>
 /// <remarks>
 /// Explicit constants, not a sentence pulled from a resource bundle at run time: a
@@ -173,7 +173,7 @@ public static class CustomersStringKeys
 
     /// <summary>
     /// A save with nothing changed — one column read, nothing written, nothing audited, and a
-    /// refusal the operator sees rather than a receipt (PDS §5 A16; RB-141). The same words
+    /// refusal the operator sees rather than a receipt. The same words
     /// <c>supplier.refused.no-change</c> and the product counterpart speak.
     /// </summary>
     public static readonly ResourceKey RefusedNoChange = ResourceKey.For("customers.refused.no-change");
@@ -185,7 +185,7 @@ public static class CustomersStringKeys
     public static readonly ResourceKey Archived = ResourceKey.For("customers.archived");
     public static readonly ResourceKey Restored = ResourceKey.For("customers.restored");
 
-    // ----- The ledger (PDS §18.2, §21.2) and the opening balance (PDS §8.1) -----
+    // ----- The ledger and the opening balance -----
     public static readonly ResourceKey NoBalanceYet = ResourceKey.For("customers.disclosure.no-balance");
     /// <summary>
     /// The balance on a customer row, placeholder row included, because a ten-row directory
@@ -206,7 +206,7 @@ public static class CustomersStringKeys
     public static readonly ResourceKey Settled = ResourceKey.For("customers.balance.settled");
     public static readonly ResourceKey ColumnDate = ResourceKey.For("customers.khata.column.date");
     /// <summary>
-    /// The ledger's reference column, renamed (RB-131): a supplier ledger reads
+    /// The ledger's reference column, renamed: a supplier ledger reads
     /// <c>supplier.khata.column.bill</c>; this one kept a name that read as if a bill number were
     /// expected here, which it is not.
     /// </summary>
@@ -288,11 +288,11 @@ public static class CustomersStringKeys
     public static readonly ResourceKey RefusedOpeningSet = ResourceKey.For("customers.refused.opening-set");
     /// <summary>
     /// An amount the form could not read. Distinguished from <see cref="RefusedAmountRequired"/>
-    /// because <c>0</c> and <c>abc</c> are different mistakes (PDS §18.1 step 2).
+    /// because <c>0</c> and <c>abc</c> are different mistakes.
     /// </summary>
     public static readonly ResourceKey RefusedAmountUnreadable = ResourceKey.For("customers.refused.amount-unreadable");
     /// <summary>
-    /// Balance without the right of it (PDS §5 A20): the card withheld and said so,
+    /// Balance without the right of it: the card withheld and said so,
     /// because an unanswered GetBalance is not a debt the customer does not have — and neither
     /// is it <c>0</c>. Not the <c>…balance.unavailable</c> key, which is a list column holding
     /// <c>--</c>; on a credit sale that is a <em>stopped</em> sale, and a register must be able
@@ -300,7 +300,7 @@ public static class CustomersStringKeys
     /// </summary>
     public static readonly ResourceKey BalanceHidden = ResourceKey.For("customers.balance.hidden");
 
-    // ----- Credit terms (PDS §18.2, §21.2) -----
+    // ----- Credit terms -----
     public static readonly ResourceKey CreditHeading = ResourceKey.For("customers.credit.heading");
     public static readonly ResourceKey CreditLimitLabel = ResourceKey.For("customers.credit.limit");
     /// <summary>
@@ -346,7 +346,7 @@ public static class CustomersStringKeys
     public static readonly ResourceKey CreditHeadroom = ResourceKey.For("customers.credit.headroom");
 
     /// <summary>
-    /// Not a second key for the same thing (PDS §19.2.4): this ends a sale,
+    /// Not a second key for the same thing: this ends a sale,
     /// where that headroom line is information. A receipt stands before the sale does,
     /// so the supervisor offers the override and the same words as a wrong password cannot.
     /// </summary>
@@ -379,7 +379,7 @@ public static class CustomersStringKeys
     /// </summary>
     public static readonly ResourceKey RefusedPeriodNegative = ResourceKey.For("customers.refused.period-negative");
 
-    // ----- The counter recommendation (RB-130): counter find-or-create -----
+    // ----- The counter recommendation: counter find-or-create -----
 
     /// <summary>
     /// <c>counter.heading</c>, the optional-attachment block above the cart that prompts
@@ -420,7 +420,7 @@ public static class CustomersStringKeys
 
     /// <summary>
     /// The explicit confirm of the quick-add panel. Its press is the named-customer
-    /// create path (POS-CUST-004), never used as "save the last search text".
+    /// create path, never used as "save the last search text".
     /// </summary>
     public static readonly ResourceKey CounterSave = ResourceKey.For("customers.counter.save");
 
@@ -473,7 +473,7 @@ public static class CustomersStringKeys
     /// </summary>
     public static readonly ResourceKey CounterSelect = ResourceKey.For("customers.counter.select");
 
-    // ----- Receipt history and reversal, statements and receipts (PDS §18.3, §18.5) -----
+    // ----- Receipt history and reversal, statements and receipts -----
     public static readonly ResourceKey PaymentHeading = ResourceKey.For("customers.payment.heading");
     /// <summary>
     /// The method and reference are recorded on the receipt and printed with it.

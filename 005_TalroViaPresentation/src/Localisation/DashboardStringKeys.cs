@@ -3,13 +3,12 @@ using TalroVia.Application.Alerts;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The catalogue keys the dashboard reads, written once and referenced at every use
-/// (PDS §10.2.1).
+/// The catalogue keys the dashboard reads, written once and referenced at every use.
 ///
 /// <para>
 /// A test asserts every constant here resolves in English, so a key that mistypes or is
 /// never written fails the build instead of showing the operator a raw
-/// <c>dashboard.card.cash</c> on a screen they actually mean to read (PDS §10.5.4).
+/// <c>dashboard.card.cash</c> on a screen they actually mean to read.
 /// </para>
 /// </summary>
 public static class DashboardStringKeys
@@ -50,7 +49,7 @@ public static class DashboardStringKeys
     /// </summary>
     public static readonly ResourceKey NothingPermitted = ResourceKey.For("dashboard.nothing-permitted");
 
-    // The filter bar (PDS §10.7.2 F1) and what it did to the answer.
+    // The filter bar and what it did to the answer.
     public static readonly ResourceKey FilterPeriod = ResourceKey.For("dashboard.filter.period");
     /// <summary>
     /// From and to are used with the custom preset; the other presets fill the range themselves.
@@ -84,7 +83,7 @@ public static class DashboardStringKeys
     public static readonly ResourceKey FilterRangeText = ResourceKey.For("dashboard.filter.range");
     public static readonly ResourceKey FilterWholeShop = ResourceKey.For("dashboard.filter.whole-shop");
 
-    // Where a figure came from and how sure it is of it (PDS §10.9.5, §10.8.3).
+    // Where a figure came from and how sure it is of it.
     // Two undertakings, kept apart: <see cref="Provenance"/> is where a figure came from,
     // the <c>freshness.*</c> keys are how sure it is of it.
     public static readonly ResourceKey Provenance = ResourceKey.For("dashboard.provenance");
@@ -101,7 +100,7 @@ public static class DashboardStringKeys
     /// </summary>
     public static readonly ResourceKey ProvenanceDerivedClock = ResourceKey.For("dashboard.provenance.derived-clock");
 
-    // Two notes, worded apart (PDS §5 A18): where the parked bills are, and what a period
+    // Two notes, worded apart: where the parked bills are, and what a period
     // moves without moving the snapshot.
     public static readonly ResourceKey NotePosition = ResourceKey.For("dashboard.note.position");
     public static readonly ResourceKey NotePeriodOnly = ResourceKey.For("dashboard.note.period-only");
@@ -111,11 +110,11 @@ public static class DashboardStringKeys
     /// </summary>
     public static readonly ResourceKey NothingMatched = ResourceKey.For("dashboard.nothing-matched");
 
-    // A period with nothing in it (PDS §10.9.7): a report over no sales reads "no data",
+    // A period with nothing in it: a report over no sales reads "no data",
     // not "sales: 0.00".
     public static readonly ResourceKey NothingHappened = ResourceKey.For("dashboard.nothing-happened");
 
-    // A fold refused rather than given a quiet empty (PDS §10.9.3).
+    // A fold refused rather than given a quiet empty.
     public static readonly ResourceKey StaffPerformanceRefused = ResourceKey.For("dashboard.staff-refused");
 
     /// <summary>
@@ -151,7 +150,7 @@ public static class DashboardStringKeys
     /// </summary>
     public static readonly ResourceKey ArrangeNoUser = ResourceKey.For("dashboard.arrange.no-user");
 
-    // Alerts (PDS §8): a severity is shown in words beside its colour.
+    // Alerts: a severity is shown in words beside its colour.
     public static readonly ResourceKey AlertAcknowledge = ResourceKey.For("dashboard.alerts.acknowledge");
     /// <summary>
     /// An acknowledged alert that got worse says so, so acknowledging once never silences a
@@ -184,7 +183,7 @@ public static class DashboardStringKeys
     public static readonly ResourceKey SeverityWarning = ResourceKey.For("alert.severity.warning");
     public static readonly ResourceKey SeverityInformation = ResourceKey.For("alert.severity.information");
 
-    // The card and widget strings added with the per-alert words (RB-164, PDS §10.9.4).
+    // The card and widget strings added with the per-alert words.
     public static readonly ResourceKey OpenReport = ResourceKey.For("dashboard.card.open");
     /// <summary>
     /// The sales widget has its own key, kept apart from the Sales card key above.

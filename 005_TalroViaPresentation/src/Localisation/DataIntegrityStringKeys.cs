@@ -1,10 +1,10 @@
 namespace TalroVia.Presentation.Localisation;
 
-/// <summary>The status-bar chip's keys (PDS §26.1).</summary>
+/// <summary>The status-bar chip's keys.</summary>
 /// <remarks>
 /// Explicit constants rather than strings pulled from a resource bundle at run time, so a
 /// mistyped key fails the <c>Catalogue</c> test instead of showing English where Urdu was
-/// meant (PDS §16.3).
+/// meant.
 /// </remarks>
 public static class DataIntegrityStringKeys
 {

@@ -6,13 +6,13 @@ namespace TalroVia.Presentation.Localisation;
 /// <summary>
 /// The catalogue keys of the device identifiers screen, written here rather than at the
 /// point of use and gathered in one place so the <c>IntegrityTests</c> catalogue
-/// check names every one of them (PDS §22.1).
+/// check names every one of them.
 /// </summary>
 /// <remarks>
 /// The device detail is the first thing the receipt in a phone shop prints: the SKU is
 /// the shop's own identifier, and a buyer's resale depends on the detail being legible.
 /// The labels are therefore scripted, with the Urdu counterpart prepared before
-/// any copy ships (PDS §22.8.2).
+/// any copy ships.
 /// </remarks>
 public static class DeviceStringKeys
 {

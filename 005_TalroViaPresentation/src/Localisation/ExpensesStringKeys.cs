@@ -19,9 +19,9 @@ namespace TalroVia.Presentation.Localisation;
 /// so a changed wording trips the test where it is declared. A new control adds an
 /// entry here, on the string-keys rule.
 ///
-/// <b>Attributing (§10.13):</b> the interface is Expenses', so the menu row, the
+/// <b>Attributing:</b> the interface is Expenses', so the menu row, the
 /// roster row, the screen and the form are Expenses (N0); the <c>Feature.Expenses</c>
-/// on the class routes the region straight. Per-feature in spirit (§2.22), shared
+/// on the class routes the region straight. Per-feature in spirit, shared
 /// in key space.
 /// </summary>
 [EditionFeature(Feature.Expenses)]

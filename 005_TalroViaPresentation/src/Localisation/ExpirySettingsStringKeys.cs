@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The expiry settings dialog's resource keys (SLY-294): the two rules the batch tracker rests on, in one
+/// The expiry settings dialog's resource keys: the two rules the batch tracker rests on, in one
 /// settings sheet with the save-or-cancel rule the catalogue dialog's own honours. The surface belongs to
 /// the batch tracking edition.
 /// </summary>
@@ -35,7 +35,7 @@ public static class ExpirySettingsStringKeys
     /// Shown when no reasons are listed yet.
     /// </summary>
     public static readonly ResourceKey ReasonsNone = ResourceKey.For("stock.expiry_settings.reasons.none");
-    // The two kinds of refusal the entry can meet before the settings are asked (SLY-291): a bar in a
+    // The two kinds of refusal the entry can meet before the settings are asked: a bar in a
     // reason, and a name already in the list to any letter case.
     public static readonly ResourceKey ReasonsBadCharacter = ResourceKey.For("stock.expiry_settings.reasons.bad_character");
     /// <summary>
@@ -57,7 +57,7 @@ public static class ExpirySettingsStringKeys
     /// </summary>
     public static readonly ResourceKey Saved = ResourceKey.For("stock.expiry_settings.saved");
 
-    // ---- The refusals (SLY-291) ------------------------------------------------
+    // ---- The refusals ------------------------------------------------
     public static readonly ResourceKey RefusedPermission = ResourceKey.For("stock.expiry_settings.refused.permission");
     /// <summary>
     /// Used when the settings are refused because this is not the coordinator.

@@ -139,7 +139,7 @@ public static class FinalisationStringKeys
     public static readonly ResourceKey RefusedDeviceVariantMoved = ResourceKey.For("sales.finalise.refused.device_variant_moved");
 
     /// <summary>
-    /// Shown only when the append succeeded — a missing copy is deliberate (LH-13), refusing
+    /// Shown only when the append succeeded — a missing copy is deliberate, refusing
     /// would be worse than printing. The two cases the cashier can act on get their own words.
     /// </summary>
     public static readonly ResourceKey PrintFailed = ResourceKey.For("sales.finalise.print_failed");

@@ -165,7 +165,7 @@ public sealed class InterfaceLanguage : IInterfaceLanguage, ILocaliser
         new(primary, _english, _policy, MissingStrings);
 
     /// <summary>
-    /// Which languages the language switch (90 §19.5) may offer, in the order the catalogue
+    /// Which languages the language switch may offer, in the order the catalogue
     /// lists them, with each one's name written in that language.
     /// </summary>
     /// <remarks>

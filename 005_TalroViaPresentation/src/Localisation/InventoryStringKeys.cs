@@ -3,7 +3,7 @@ using TalroVia.Application.Inventory;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys named by the inventory screens, and only those (90 §19.3).
+/// The keys named by the inventory screens, and only those.
 /// </summary>
 /// <remarks>
 /// One constant to every string on each screen. The register is in
@@ -11,7 +11,7 @@ namespace TalroVia.Presentation.Localisation;
 /// </remarks>
 public static class InventoryStringKeys
 {
-    // ── Quantity adjustment (90 §4.7c, §4.2a) ────────────────────────────────
+    // ── Quantity adjustment ────────────────────────────────
     //
     // The button on an item card, the sheet it opens, and the outcomes the keeper is told.
 

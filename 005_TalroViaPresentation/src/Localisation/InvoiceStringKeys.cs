@@ -1,8 +1,7 @@
-
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// Every key the received-tax report's bill preview reads (90 §17.1, §18.4, §19).
+/// Every key the received-tax report's bill preview reads.
 /// </summary>
 /// <remarks>
 /// One constant to every string on the screen. The register is in
@@ -31,7 +30,7 @@ public static class InvoiceStringKeys
     public static readonly ResourceKey BillTo = ResourceKey.For("invoice.bill_to");
 
     /// <remarks>
-    /// {method}, the payment-method display (90 §17.1c).
+    /// {method}, the payment-method display.
     /// </remarks>
     public static readonly ResourceKey Payments = ResourceKey.For("invoice.payments");
 
@@ -79,7 +78,7 @@ public static class InvoiceStringKeys
     /// </summary>
     public static readonly ResourceKey PrintAction = ResourceKey.For("invoice.action.print");
 
-    // ── The three outcomes (90 §18.4) ───────────────────────────────────────
+    // ── The three outcomes ───────────────────────────────────────
 
     /// <remarks>
     /// {destination} the device's recorded name.
@@ -92,7 +91,7 @@ public static class InvoiceStringKeys
 
     /// <remarks>
     /// {printer} {reason}, the printer's own name and the driver's word, quoted. Truncated on a
-    /// long reason, never displaced (90 §19.2(g)).
+    /// long reason, never displaced.
     /// </remarks>
     public static readonly ResourceKey Failed = ResourceKey.For("invoice.outcome.failed");
 }

@@ -2,12 +2,12 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// Every catalogue entry the keyboard guide, the editor, and the foundation's own behaviours
-/// draw (90 §19.3, §19.6a). One constant to every string; the register is in
+/// draw. One constant to every string; the register is in
 /// <see cref="StringCatalog"/>.
 /// </summary>
 public static class KeyboardStringKeys
 {
-    // ── What each command does (84 §6.1) ────────────────────────────────────
+    // ── What each command does ────────────────────────────────────
 
     public static readonly ResourceKey CommandPageFind = ResourceKey.For("keyboard.command.page_find");
     /// <summary>
@@ -90,7 +90,7 @@ public static class KeyboardStringKeys
     public static readonly ResourceKey ScopeCounter = ResourceKey.For("keyboard.guide.scope_counter");
     public static readonly ResourceKey ScopePage = ResourceKey.For("keyboard.guide.scope_page");
 
-    // ── The guide (84 §6.2) ─────────────────────────────────────────────────
+    // ── The guide ─────────────────────────────────────────────────
 
     public static readonly ResourceKey All = ResourceKey.For("keyboard.guide.all");
     /// <summary>
@@ -133,7 +133,7 @@ public static class KeyboardStringKeys
     public static readonly ResourceKey KeyPageDown = ResourceKey.For("keyboard.key.page_down");
     public static readonly ResourceKey KeyTab = ResourceKey.For("keyboard.key.tab");
 
-    // ── The in-place editor (84 §6.5) ───────────────────────────────────────
+    // ── The in-place editor ───────────────────────────────────────
 
     public static readonly ResourceKey EditorColumnWhere = ResourceKey.For("keyboard.editor.column_where");
     /// <summary>
@@ -170,7 +170,7 @@ public static class KeyboardStringKeys
     public static readonly ResourceKey PlaceWindow = ResourceKey.For("keyboard.place.window");
     public static readonly ResourceKey PlaceScreen = ResourceKey.For("keyboard.place.screen");
 
-    // ── A screen's own title, as a clash source names it (90 §19.2(c)) ──────
+    // ── A screen's own title, as a clash source names it ──────
     public static readonly ResourceKey ScreenCounts = ResourceKey.For("keyboard.screen.counts");
     /// <summary>
     /// Each screen that can own a clashing key has its own title key, so a clash can name the
@@ -258,7 +258,7 @@ public static class KeyboardStringKeys
     /// </summary>
     public static readonly ResourceKey EditChangedFilter = ResourceKey.For("keyboard.edit.changed");
 
-    // ── The editor's clash panel (84 §6.5 (v)) ────────────────────────────────
+    // ── The editor's clash panel ────────────────────────────────
 
     public static readonly ResourceKey ClashTitle = ResourceKey.For("keyboard.clash.title");
     /// <summary>
@@ -288,7 +288,7 @@ public static class KeyboardStringKeys
     /// </summary>
     public static readonly ResourceKey ClashNoSwap = ResourceKey.For("keyboard.clash.no_swap");
 
-    // ── The leave-prompt (84 §6.6) ──────────────────────────────────────────
+    // ── The leave-prompt ──────────────────────────────────────────
 
     public static readonly ResourceKey LeaveTitle = ResourceKey.For("keyboard.leave.title");
     /// <summary>
@@ -299,7 +299,7 @@ public static class KeyboardStringKeys
     public static readonly ResourceKey LeaveDiscard = ResourceKey.For("keyboard.leave.discard");
     public static readonly ResourceKey LeaveSave = ResourceKey.For("keyboard.leave.save");
 
-    // ── Finding a setting by naming its command (84 §6.5) ───────────────────
+    // ── Finding a setting by naming its command ───────────────────
 
     public static readonly ResourceKey SetupFind = ResourceKey.For("keyboard.setup.find");
     /// <summary>

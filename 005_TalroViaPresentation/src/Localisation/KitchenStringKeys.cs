@@ -1,15 +1,14 @@
-
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// Every key the kitchen chit and the setup's kitchen page read (90 §18.2, §18.4, §19).
+/// Every key the kitchen chit and the setup's kitchen page read.
 /// </summary>
 /// <remarks>
-/// One named constant to every string on these screens (90 §19.3).
+/// One named constant to every string on these screens.
 /// </remarks>
 public static class KitchenStringKeys
 {
-    // ── The chit's own words (90 §18.4) ─────────────────────────────────────
+    // ── The chit's own words ─────────────────────────────────────
 
     /// <remarks>90 §18.4: the ticket's caption.</remarks>
     public static readonly ResourceKey TicketHeading = ResourceKey.For("kitchen.ticket.heading");

@@ -4,7 +4,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// Every catalogue key the label designer's settings ask for, written down once, so a question
-/// draws whichever words the session's interface language has (90 §19.9 (c)).
+/// draws whichever words the session's interface language has.
 /// </summary>
 /// <remarks>
 /// <para><see cref="RunName"/>, the recommended name a run is filled with the moment the sheet
@@ -16,14 +16,14 @@ namespace TalroVia.Presentation.Localisation;
 /// </remarks>
 public static class LabelStringKeys
 {
-    // ── A label's own name, recommended on the sheet that prints it (90 §19.9 (a)) ──
+    // ── A label's own name, recommended on the sheet that prints it ──
 
     /// <remarks>
     /// The sheet opens filled with a name for the run, so nobody has to type one.
     /// </remarks>
     public static readonly ResourceKey RunName = ResourceKey.For("labels.run-name");
 
-    // ── The built-in captions (87 §8.2 (e), 90 §20.8) ───────────────────────
+    // ── The built-in captions ───────────────────────
 
     // A label's wording: each is a separate thing on the sticker, drawn as the words it
     // prints rather than a field's name.
@@ -38,7 +38,7 @@ public static class LabelStringKeys
     public static readonly ResourceKey CaptionSku = ResourceKey.For("label.caption.sku");
 
     /// <remarks>
-    /// The caption above a warranty (90 §20.8).
+    /// The caption above a warranty.
     /// </remarks>
     public static readonly ResourceKey CaptionWarranty = ResourceKey.For("label.caption.warranty");
     /// <summary>
@@ -48,7 +48,7 @@ public static class LabelStringKeys
     public static readonly ResourceKey CaptionBrand = ResourceKey.For("label.caption.brand");
 
     /// <remarks>
-    /// The three words above an offer's two prices and its window (87 §8.3 (a)).
+    /// The three words above an offer's two prices and its window.
     /// </remarks>
     public static readonly ResourceKey CaptionWas = ResourceKey.For("label.promotion.caption.was");
     /// <summary>
@@ -58,12 +58,12 @@ public static class LabelStringKeys
     public static readonly ResourceKey CaptionUntil = ResourceKey.For("label.promotion.caption.until");
 
     /// <remarks>
-    /// What an absent promotion region draws when its absence is allowed (87 §8.3 (e)).
+    /// What an absent promotion region draws when its absence is allowed.
     /// </remarks>
     public static readonly ResourceKey PromotionOff = ResourceKey.For("label.promotion.off");
 
     /// <remarks>
-    /// A weighed product's four weighing words (87 §8.4 (e)). A caption, so one edit changes
+    /// A weighed product's four weighing words. A caption, so one edit changes
     /// every weighed item.
     /// </remarks>
     public static readonly ResourceKey WeighedNet = ResourceKey.For("label.weighed.net");
@@ -76,7 +76,7 @@ public static class LabelStringKeys
     public static readonly ResourceKey WeighedBestBefore = ResourceKey.For("label.weighed.bestbefore");
 
     /// <remarks>
-    /// A warranty's unit, read against the number the product states (87 §8.6 (c)).
+    /// A warranty's unit, read against the number the product states.
     /// </remarks>
     public static readonly ResourceKey WarrantyDays = ResourceKey.For("label.warranty.days");
     /// <summary>

@@ -7,7 +7,7 @@ namespace TalroVia.Presentation.Localisation;
 /// <para>
 /// The value is a plain string rather than an enum so that a language the product has not
 /// met before is not an unknown to be handled, only a catalogue not yet present. "ur" and
-/// "en" are the two that ship (90 §19.2).
+/// "en" are the two that ship.
 /// </para>
 /// <para>
 /// The default of this type names no language; reading its <see cref="Value"/> throws.

@@ -6,7 +6,7 @@ namespace TalroVia.Presentation.Localisation;
 /// <summary>
 /// The keys of the SelriDor-008 funding routine (PU-FIN-04, PU-FIN-05,
 /// BR-FIN-09): the one screen that puts cash INTO a named account or takes
-/// cash OUT of one as an owner draw (ADR 030), and the one refusal for every
+/// cash OUT of one as an owner draw, and the one refusal for every
 /// reason the engine names for one that did not happen.
 /// </summary>
 public static class MoneyFundingStringKeys
@@ -31,7 +31,7 @@ public static class MoneyFundingStringKeys
     public static readonly ResourceKey SubmitOut = ResourceKey.For("money.funding.submit.out");
     public static readonly ResourceKey Cancel = ResourceKey.For("money.funding.cancel");
 
-    // --- Why some money cannot be put in or took out (BR-FIN-09) ---
+    // --- Why some money cannot be put in or took out ---
     public static readonly ResourceKey ReasonAmount = ResourceKey.For("money.funding.reason.amount");
     public static readonly ResourceKey ReasonUnreadable = ResourceKey.For("money.funding.reason.unreadable");
     public static readonly ResourceKey ReasonDay = ResourceKey.For("money.funding.reason.day");

@@ -2,8 +2,8 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The keys of SelriDor-011: the two debts a busy shop cannot see as one
-/// answer today (FUN-FIN-010) and the pay-in and pay-out a householder is
-/// waiting for (FUN-FIN-003, FUN-FIN-004, BR-FIN-05):
+/// answer today and the pay-in and pay-out a householder is
+/// waiting for:
 /// what people owe the shop, what the shop owes, how long each has been
 /// waiting, and that somebody took money from — or gave money to — a
 /// SPECIFIC person, so that the person reading it stops carrying the amount
@@ -69,7 +69,7 @@ public static class MoneyOwedStringKeys
     public static readonly ResourceKey TableCustomersName = ResourceKey.For("money.owed.table.customers");
     public static readonly ResourceKey TableSuppliersName = ResourceKey.For("money.owed.table.suppliers");
 
-    // --- The two panels (PU-FIN-07, BR-FIN-05) ---
+    // --- The two panels ---
     public static readonly ResourceKey Cancel = ResourceKey.For("money.owed.panel.cancel");
     /// <summary>
     /// KeyEscape and KeyEnter label the keys that close or submit a panel; both panels share them

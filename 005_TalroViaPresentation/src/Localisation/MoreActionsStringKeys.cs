@@ -1,18 +1,18 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys the Sales screen's searchable more-actions catalogue uses
-/// (PU-SAL-04): the command strip's own "More actions..." command, the single
-/// "/" key that opens that shortcut-assist (BR-SAL-15), the palette's title,
+/// The keys the Sales screen's searchable more-actions catalogue uses:
+/// the command strip's own "More actions..." command, the single
+/// "/" key that opens that shortcut-assist, the palette's title,
 /// search placeholder and Cancel.
 /// </summary>
 public static class MoreActionsStringKeys
 {
-    // The command strip's "More actions..." command (PU-SAL-04).
+    // The command strip's "More actions..." command.
     public static readonly ResourceKey Command = ResourceKey.For("sales.command.more_actions");
 
     // The shortcut that opens this assist: "/" alone never types into a
-    // field (BR-SAL-15).
+    // field.
     public static readonly ResourceKey KeySlash = ResourceKey.For("sales.key.slash");
 
     // --- The palette's own words ---

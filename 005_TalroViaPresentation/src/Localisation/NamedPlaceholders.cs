@@ -2,7 +2,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// Named <c>{0}</c>/<c>{name}</c> placeholders, validated before any display
-/// string is produced (BR-SAL-10, BR-SAL-20). A string is only ever read
+/// string is produced. A string is only ever read
 /// through this type; Presentation never normalises display punctuation after
 /// runtime substitution.
 /// </summary>

@@ -7,13 +7,13 @@ namespace TalroVia.Presentation.Localisation;
 /// <para>
 /// This screen is seen precisely when every other route to its own words is closed,
 /// so its text sits in the bundled baseline, which ships with the installed release
-/// (LOC-I18N-010) - a language-pack key missing here would leave the whole screen
+/// - a language-pack key missing here would leave the whole screen
 /// blank.
 /// </para>
 /// </summary>
 public static class NewerDataStringKeys
 {
-    // --- The explanation (FUN-FND-007) ---
+    // --- The explanation ---
     public static readonly ResourceKey Title = ResourceKey.For("launch.newer.title");
     /// <summary>
     /// Both body and help have with-note forms, and help also has a without-note form, so the
@@ -23,7 +23,7 @@ public static class NewerDataStringKeys
     public static readonly ResourceKey Safe = ResourceKey.For("launch.newer.safe");
     public static readonly ResourceKey Ways = ResourceKey.For("launch.newer.ways");
 
-    // --- Installing again (FUN-FND-008) ---
+    // --- Installing again ---
     public static readonly ResourceKey InstallAgainTitle = ResourceKey.For("launch.newer.install.again-title");
     /// <summary>
     /// The Again and Newer pairs each have a title and a detail, for the two ways of installing
@@ -35,7 +35,7 @@ public static class NewerDataStringKeys
     public static readonly ResourceKey InstallButton = ResourceKey.For("launch.newer.install.button");
     public static readonly ResourceKey InstallFailed = ResourceKey.For("launch.newer.install.failed");
 
-    // --- Restoring (FUN-FND-009, FUN-FND-010, DEL-IMP-053) ---
+    // --- Restoring ---
     public static readonly ResourceKey RestoreUpdateTitle = ResourceKey.For("launch.newer.restore.update-title");
     public static readonly ResourceKey RestoreUpdateDetail = ResourceKey.For("launch.newer.restore.update-detail");
     public static readonly ResourceKey RestoreBackupTitle = ResourceKey.For("launch.newer.restore.backup-title");
@@ -58,7 +58,7 @@ public static class NewerDataStringKeys
 
     public static readonly ResourceKey Close = ResourceKey.For("launch.newer.close");
 
-    // --- Proceeding without the selected repair (FUN-FND-009) ---
+    // --- Proceeding without the selected repair ---
     public static readonly ResourceKey ConfirmTitle = ResourceKey.For("launch.newer.confirm.title");
     /// <summary>
     /// The confirm keys cover carrying on without the chosen repair, so that step needs its own yes

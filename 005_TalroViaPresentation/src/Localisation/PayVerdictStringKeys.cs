@@ -5,8 +5,8 @@ namespace TalroVia.Presentation.Localisation;
 /// <summary>
 /// The <c>stf.pay.verdict.</c> names under which the Salary page explains a refused save.
 /// There is one per <see cref="PayVerdict"/> constant in Domain, its value equal to the
-/// constant's own text (ADR 0009). Every word lives here in the catalogue, so no English
-/// reaches the screen from Domain (ADR 0025).
+/// constant's own text. Every word lives here in the catalogue, so no English
+/// reaches the screen from Domain.
 /// </summary>
 [EditionFeature(Feature.ShopStaff)]
 public static class PayVerdictStringKeys
@@ -77,7 +77,7 @@ public static class PayVerdictStringKeys
     /// </summary>
     public static readonly ResourceKey NoChange = ResourceKey.For("stf.pay.verdict.no_change");
 
-    // The loans' own reasons (ADR 0166).
+    // The loans' own reasons.
     /// <summary>A part payment the loan's terms do not permit.</summary>
     public static readonly ResourceKey PartNotPermitted = ResourceKey.For("stf.pay.verdict.part_not_permitted");
     /// <summary>A loan key the counter found nothing under.</summary>

@@ -6,7 +6,7 @@ namespace TalroVia.Presentation.Localisation;
 /// <summary>
 /// The <c>stf.pay.share.</c> strings used to share a salary slip: the message and its lines,
 /// the button on the payslip's action strip, the dialog where the number is entered, and the
-/// word each outcome is reported with (§8.5.9, ADR 0055).
+/// word each outcome is reported with.
 /// </summary>
 [EditionFeature(Feature.ShopStaff)]
 public static class PayslipShareStringKeys

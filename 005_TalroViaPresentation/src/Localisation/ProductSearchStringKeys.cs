@@ -30,7 +30,7 @@ public static class ProductSearchStringKeys
     /// <summary>"Title" - a name or title search, substring for substring.</summary>
     public static readonly ResourceKey ModeTitle = ResourceKey.For("component.product_search.mode.title");
 
-    /// <summary>"Name, barcode, SKU, remarks, category or tag" - the Everything hint, deliberately listing three of the six things the search reads (Slice 56 §22.1) so the folk sees why a slow product turns up by what it's called.</summary>
+    /// <summary>"Name, barcode, SKU, remarks, category or tag" - the Everything hint, deliberately listing three of the six things the search reads so the folk sees why a slow product turns up by what it's called.</summary>
     public static readonly ResourceKey HintEverything = ResourceKey.For("component.product_search.hint.everything");
 
     /// <summary>"Barcode - exact code only" - the Barcode hint (reservoir 320; converged to "only" by the Config Slice 7 wording slice).</summary>

@@ -4,7 +4,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The words of the two pages that handle the salesperson mark* and its rate — the general
-/// settings line [MANUAL-POS §4.16], the staff page's editable row [MANUAL-POS §4.12.8], and
+/// settings line, the staff page's editable row, and
 /// the name the keypad carries. One module's wording, in one place.
 /// </summary>
 [EditionFeature(Feature.SalespersonCommission)]

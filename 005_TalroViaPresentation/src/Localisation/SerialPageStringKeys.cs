@@ -4,7 +4,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The labels drawn by the serials page and by the stock-add page where its numbers are made. Every
-/// one is a <c>serials.*</c> string (ADR 0025), so no name, key, or column header is written
+/// one is a <c>serials.*</c> string, so no name, key, or column header is written
 /// into a <c>.axaml</c> file. When an action is refused, the message shown is the one the
 /// service wrote, looked up here by the stable name its <see cref="SerialRefusal"/> carries.
 /// </summary>
@@ -91,7 +91,7 @@ public static class SerialPageStringKeys
     /// </summary>
     public static readonly ResourceKey AddedNotice = ResourceKey.For("serials.added");
 
-    // The unit's own page (ADR 0058).
+    // The unit's own page.
     public static readonly ResourceKey Back = ResourceKey.For("serials.unit.back");
     /// <summary>
     /// Opens the edit form for the details the counter may change.
@@ -215,7 +215,7 @@ public static class SerialPageStringKeys
     /// </summary>
     public static readonly ResourceKey ProductNoResults = ResourceKey.For("serials.field.product-none");
     public static readonly ResourceKey ProductClear = ResourceKey.For("serials.field.product-clear");
-    /// <summary>The product-field hints, split like the Procurement page's own (ADR 0044).</summary>
+    /// <summary>The product-field hints, split like the Procurement page's own.</summary>
     public static readonly ResourceKey ProductHintPrice = ResourceKey.For("serials.field.product-hint-price");
     /// <summary>
     /// The hint used when the chosen product carries no price of its own.
@@ -270,7 +270,7 @@ public static class SerialPageStringKeys
     /// <summary>A pasted serial printed with a character the tag printer cannot print — carries
     /// which one, so the operator sees it here and not only when a label is first printed.</summary>
     public static readonly ResourceKey LineSerialNotPrintable = ResourceKey.For("serials.line.serial-not-printable");
-    /// <summary>A serial counted in characters, too long for one label field (§5.4.5).</summary>
+    /// <summary>A serial counted in characters, too long for one label field.</summary>
     public static readonly ResourceKey LineSerialTooLong = ResourceKey.For("serials.line.serial-too-long");
     /// <summary>
     /// One code appears twice on the same line.
@@ -316,7 +316,7 @@ public static class SerialPageStringKeys
     /// <summary>A line carrying a fact its product's type cannot hold, answered before anything
     /// is posted rather than after.</summary>
     public static readonly ResourceKey LineFactNotForType = ResourceKey.For("serials.line.fact-not-for-type");
-    /// <summary>A price box that copies itself onto every line not yet typed in (§5.6.7).</summary>
+    /// <summary>A price box that copies itself onto every line not yet typed in.</summary>
     public static readonly ResourceKey PriceForAll = ResourceKey.For("serials.add.price-for-all");
     /// <summary>
     /// Applies the shared price to every line that has not been typed in.

@@ -3,7 +3,7 @@ using TalroVia.Application.Settings;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// Resource keys this presentation reads for the settings screens, in one place (CFG-SET-010).
+/// Resource keys this presentation reads for the settings screens, in one place.
 /// <para>The English for each key is in the satellite's <c>en.lang</c>.</para>
 /// </summary>
 public static class SettingsStringKeys
@@ -48,7 +48,7 @@ public static class SettingsStringKeys
     /// </summary>
     public static readonly ResourceKey RefusedOther = ResourceKey.For("settings.business.refused_other");
 
-    // The why, in sentences the operator can read (CFG-PROD-054).
+    // The why, in sentences the operator can read.
     public static readonly ResourceKey BusinessTypeApplied = ResourceKey.For("settings.business-type.applied");
     /// <summary>
     /// The business-type keys use hyphens where the earlier settings keys use underscores, so a
@@ -63,7 +63,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey BusinessTypeListSeparator = ResourceKey.For("settings.business-type.list-separator");
 
     /// <summary>
-    /// The lines in the answer that tell what the business type pick added (CFG-PROD-119).
+    /// The lines in the answer that tell what the business type pick added.
     /// <para>One line for the vocabulary, with a singular and a plural wording, and one
     /// for each catalogue part added.</para>
     /// </summary>
@@ -97,7 +97,7 @@ public static class SettingsStringKeys
         return ResourceKey.For(definition.LabelKey);
     }
 
-    /// <summary>The words the table shows under the label, one line (CFG-PROD-021).</summary>
+    /// <summary>The words the table shows under the label, one line.</summary>
     public static ResourceKey Explanation(SettingDefinition definition)
     {
         // Throws on null for the same reason as the label: the fault shows at the caller, not
@@ -110,7 +110,7 @@ public static class SettingsStringKeys
 
     /// <summary>
     /// The words the operator reads before changing the value — <c>null</c> where
-    /// the setting has none (CFG-PROD-021, CFG-PROD-051).
+    /// the setting has none.
     /// </summary>
     public static ResourceKey? Consequence(SettingDefinition definition)
     {
@@ -124,7 +124,7 @@ public static class SettingsStringKeys
     }
 
     /// <summary>
-    /// A source's name — where a value came from (CFG-SET-005).
+    /// A source's name — where a value came from.
     /// </summary>
     public static ResourceKey Source(SettingSource source) => source switch
     {
@@ -137,7 +137,7 @@ public static class SettingsStringKeys
             "Not one of CFG-SET-005's five sources."),
     };
 
-    // The location register (CFG-PROD-085): lists the branches' locations, adds one,
+    // The location register: lists the branches' locations, adds one,
     // renames it, archives it and restores it.
     public static readonly ResourceKey LocationsTitle = ResourceKey.For("settings.locations.title");
     public static readonly ResourceKey LocationsIntro = ResourceKey.For("settings.locations.intro");
@@ -183,7 +183,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey LocationsNotSaved = ResourceKey.For("settings.locations.not-saved");
     public static readonly ResourceKey LocationsNotAllowed = ResourceKey.For("settings.locations.not-allowed");
 
-    // The seven kinds in the operator's words (CFG-PROD-086).
+    // The seven kinds in the operator's words.
     public static readonly ResourceKey LocationKindShopFloor = ResourceKey.For("settings.locations.kind.shop-floor");
     public static readonly ResourceKey LocationKindStoreroom = ResourceKey.For("settings.locations.kind.storeroom");
     public static readonly ResourceKey LocationKindWarehouse = ResourceKey.For("settings.locations.kind.warehouse");
@@ -235,7 +235,7 @@ public static class SettingsStringKeys
     /// </summary>
     public static readonly ResourceKey ShopBranchCodeTaken = ResourceKey.For("settings.shop.branch-code-taken");
 
-    // The Backup tab (CFG-PROD-112): the destination, the protection line and the
+    // The Backup tab: the destination, the protection line and the
     // run-now button with its result, and the record of recent runs with its Restore
     // opening.
     public static readonly ResourceKey BackupTitle = ResourceKey.For("settings.backup.title");
@@ -274,8 +274,8 @@ public static class SettingsStringKeys
     public static readonly ResourceKey RestoreFailed = ResourceKey.For("settings.restore.failed");
     public static readonly ResourceKey RestoreTrainingArtifact = ResourceKey.For("settings.restore.training-artifact");
 
-    // The Shortcuts tab (CFG-UX-038): every command with its current key, disabling,
-    // restoring one command's key at a time (CFG-UX-036 / CFG-UX-037) and saving the
+    // The Shortcuts tab: every command with its current key, disabling,
+    // restoring one command's key at a time and saving the
     // set in one step.
     public static readonly ResourceKey ShortcutsTitle = ResourceKey.For("settings.shortcuts.title");
     public static readonly ResourceKey ShortcutsIntro = ResourceKey.For("settings.shortcuts.intro");
@@ -293,7 +293,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey ShortcutsNotPermitted = ResourceKey.For("settings.shortcuts.not-permitted");
     public static readonly ResourceKey ShortcutsDisabled = ResourceKey.For("settings.shortcuts.disabled");
 
-    // The Display & formats tab (CFG-PROD-113): writing system, decimals, grouping,
+    // The Display & formats tab: writing system, decimals, grouping,
     // digit script, negative form, dates, clock and the week start.
     public static readonly ResourceKey FormatsTitle = ResourceKey.For("settings.formats.title");
     public static readonly ResourceKey FormatsIntro = ResourceKey.For("settings.formats.intro");
@@ -316,7 +316,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey FormatsWeekHeading = ResourceKey.For("settings.formats.week.heading");
     public static readonly ResourceKey FormatsWeekStart = ResourceKey.For("settings.formats.week-start");
 
-    // Documents (CFG-PROD-113): how a shop's formal documents are written — the amount
+    // Documents: how a shop's formal documents are written — the amount
     // in words choice and the document language.
     public static readonly ResourceKey FormatsDocumentsHeading = ResourceKey.For("settings.formats.documents.heading");
     public static readonly ResourceKey FormatsAmountInWords = ResourceKey.For("settings.formats.amount-in-words");
@@ -335,7 +335,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey FormatsBilingualEnglishPrimary = ResourceKey.For("settings.formats.bilingual.english-primary");
 
     /// <summary>
-    /// The business type choice on the Settings tab (CFG-PROD-057); what a type does
+    /// The business type choice on the Settings tab; what a type does
     /// is read through <see cref="BusinessTypeEffect"/>.
     /// </summary>
     public static readonly ResourceKey BusinessTypeLabel = ResourceKey.For("settings.shop.business-type");
@@ -345,8 +345,8 @@ public static class SettingsStringKeys
     /// </summary>
     public static readonly ResourceKey BusinessTypeHint = ResourceKey.For("settings.shop.business-type-hint");
 
-    // The pending-work list (CFG-PROD-113) and the reasons an item is still waiting
-    // (CFG-SYN-110): the events an unreachable peer kept.
+    // The pending-work list and the reasons an item is still waiting:
+    // the events an unreachable peer kept.
     public static readonly ResourceKey PendingTitle = ResourceKey.For("settings.pending.title");
     public static readonly ResourceKey PendingIntro = ResourceKey.For("settings.pending.intro");
     public static readonly ResourceKey PendingNone = ResourceKey.For("settings.pending.none");
@@ -360,13 +360,13 @@ public static class SettingsStringKeys
     // An item that has not been attempted yet.
     public static readonly ResourceKey PendingReasonNotAttempted = ResourceKey.For("settings.pending.reason.not-attempted");
 
-    // An outbox retry that is due and about to run on its own (CFG-SYN-109).
+    // An outbox retry that is due and about to run on its own.
     public static readonly ResourceKey PendingReasonRetrying = ResourceKey.For("settings.pending.reason.retrying");
 
     // An item set aside by hand.
     public static readonly ResourceKey PendingReasonSetAside = ResourceKey.For("settings.pending.reason.set-aside");
 
-    // The country pick (CFG-PROD-113): its formats, whether the currency changes or is
+    // The country pick: its formats, whether the currency changes or is
     // kept, and the answers the change can get (CFG-PROD-108 through CFG-PROD-115).
     public static readonly ResourceKey CountryChange = ResourceKey.For("settings.country.change");
     /// <summary>

@@ -30,7 +30,7 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey SeenUnit = ResourceKey.For("setup.alerts.seen.unit");
     public static readonly ResourceKey SeenBy = ResourceKey.For("setup.alerts.seen_by");
     public static readonly ResourceKey Synonyms = ResourceKey.For("setup.alerts.synonyms");
-    /// <summary>"This computer" — the local step's name (CFG-PROD-120).</summary>
+    /// <summary>"This computer" — the local step's name.</summary>
     public static readonly ResourceKey ThisComputer = ResourceKey.For("setup.alerts.this_computer");
 
     /// <summary>
@@ -105,7 +105,7 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey AccountBelowZeroHint = ResourceKey.For("setup.alerts.account_below_zero.hint");
 
     /// <summary>
-    /// The count of accounts below zero (CFG-SET-121).
+    /// The count of accounts below zero.
     /// </summary>
     public static readonly ResourceKey CountAccounts = ResourceKey.For("setup.alerts.count.accounts");
     /// <summary>
@@ -114,7 +114,7 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey OpenAccounts = ResourceKey.For("setup.alerts.open.accounts");
 
     /// <summary>
-    /// Returns taken without a receipt (CFG-SET-122).
+    /// Returns taken without a receipt.
     /// </summary>
     public static readonly ResourceKey ReturnsWithoutReceiptLabel = ResourceKey.For("setup.alerts.returns_without_receipt.label");
     /// <summary>
@@ -124,12 +124,12 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey ReturnsWithoutReceiptHint = ResourceKey.For("setup.alerts.returns_without_receipt.hint");
     public static readonly ResourceKey CountReturns = ResourceKey.For("setup.alerts.count.returns");
     /// <summary>
-    /// The action that opens the returns report (CFG-REP-049).
+    /// The action that opens the returns report.
     /// </summary>
     public static readonly ResourceKey OpenReturns = ResourceKey.For("setup.alerts.open.returns");
 
     /// <summary>The two sentence pieces around the early-warning threshold's number, and
-    /// the words its unit names (CFG-SET-61).
+    /// the words its unit names.
     /// <para>Held in fragments because languages differ in whether the number comes before
     /// its noun or after it.</para></summary>
     public static readonly ResourceKey ThresholdAhead = ResourceKey.For("setup.alerts.threshold.ahead");
@@ -155,7 +155,7 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey CountItems = ResourceKey.For("setup.alerts.count.items");
     public static readonly ResourceKey CountConsignments = ResourceKey.For("setup.alerts.count.consignments");
     public static readonly ResourceKey CountCustomers = ResourceKey.For("setup.alerts.count.customers");
-    /// <summary>"Showing {n} of {m}." (CFG-SET-055).</summary>
+    /// <summary>"Showing {n} of {m}."</summary>
     public static readonly ResourceKey CountShowing = ResourceKey.For("setup.alerts.count.showing");
     /// <summary>
     /// CountNone says a section has nothing in it; it is kept apart from Off, which says the switch
@@ -166,7 +166,7 @@ public static class SetupAlertsStringKeys
     /// Recount is the count's own action, kept apart from the count sentences.
     /// </summary>
     public static readonly ResourceKey CountRecount = ResourceKey.For("setup.alerts.count.recount");
-    /// <summary>A switch's state, told apart from a section being empty (CFG-UX-066).</summary>
+    /// <summary>A switch's state, told apart from a section being empty.</summary>
     public static readonly ResourceKey Off = ResourceKey.For("setup.alerts.off");
 
     /// <summary>
@@ -175,19 +175,19 @@ public static class SetupAlertsStringKeys
     /// </summary>
     public static readonly ResourceKey OpenStock = ResourceKey.For("setup.alerts.open.stock");
     public static readonly ResourceKey OpenBills = ResourceKey.For("setup.alerts.open.bills");
-    /// <summary>The action that opens the batch register (CFG-SET-140).</summary>
+    /// <summary>The action that opens the batch register.</summary>
     public static readonly ResourceKey OpenBatches = ResourceKey.For("setup.alerts.open.batches");
     public static readonly ResourceKey OpenCredit = ResourceKey.For("setup.alerts.open.credit");
     public static readonly ResourceKey OpenBackup = ResourceKey.For("setup.alerts.open.backup");
     public static readonly ResourceKey OpenSales = ResourceKey.For("setup.alerts.open.sales");
     public static readonly ResourceKey OpenPending = ResourceKey.For("setup.alerts.open.pending");
-    /// <summary>The action that opens the stock minimums (CFG-SET-61).</summary>
+    /// <summary>The action that opens the stock minimums.</summary>
     public static readonly ResourceKey OpenMinimums = ResourceKey.For("setup.alerts.open.minimums");
     /// <summary>
     /// The dashboard footer line, kept apart from the alerts page's footer lines below.
     /// </summary>
     public static readonly ResourceKey FooterDashboard = ResourceKey.For("setup.alerts.footer.dashboard");
-    // The footer lines of the alerts page (CFG-UX-067).
+    // The footer lines of the alerts page.
     public static readonly ResourceKey FooterAcknowledge = ResourceKey.For("setup.alerts.footer.acknowledge");
     public static readonly ResourceKey FooterRoles = ResourceKey.For("setup.alerts.footer.roles");
     public static readonly ResourceKey FooterRolesLink = ResourceKey.For("setup.alerts.footer.roles_link");
@@ -206,7 +206,7 @@ public static class SetupAlertsStringKeys
     /// The line that says what turning the alert off stops.
     /// </summary>
     public static readonly ResourceKey ConfirmStops = ResourceKey.For("setup.alerts.confirm.stops");
-    /// <summary>Condition lines a dialog adds when one holds (CFG-UX-067).</summary>
+    /// <summary>Condition lines a dialog adds when one holds.</summary>
     public static readonly ResourceKey ConfirmStillNegativeStock = ResourceKey.For("setup.alerts.confirm.still.negative_stock");
     /// <summary>The backup alerts' dialog wording, CFG-SET-064.</summary>
     public static readonly ResourceKey ConfirmTitleStaleBackup = ResourceKey.For("setup.alerts.confirm.title.stale_backup");

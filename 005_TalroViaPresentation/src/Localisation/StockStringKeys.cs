@@ -18,7 +18,7 @@ namespace TalroVia.Presentation.Localisation;
 /// </summary>
 public static class StockStringKeys
 {
-    /// <summary>The expiry-tracking attribute's label (TRACK-BATCH-01, TB-I18N-001).</summary>
+    /// <summary>The expiry-tracking attribute's label.</summary>
     public static readonly ResourceKey TrackingExpiry = ResourceKey.For("stock.tracking.expiry");
 
     /// <summary>The batch-tracking attribute's label.</summary>
@@ -50,7 +50,7 @@ public static class StockStringKeys
     /// "fix errors, try again" loop of Task 1-17).</summary>
     public static readonly ResourceKey PasteAccept = ResourceKey.For("stock.paste.accept");
 
-    /// <summary>The date box's "open the calendar" button label (ADR-007 §7.3).</summary>
+    /// <summary>The date box's "open the calendar" button label.</summary>
     public static readonly ResourceKey DateOpenCalendar = ResourceKey.For("stock.date.open_calendar");
 
     /// <summary>The document editor's close question - the reason, the three

@@ -96,7 +96,7 @@ public static class StoreCreditStringKeys
     public static readonly ResourceKey CompletionUntil = ResourceKey.For("storecredit.completion.until");
     /// <summary>The same notice for a spendable credit without one.</summary>
     public static readonly ResourceKey CompletionNoExpiry = ResourceKey.For("storecredit.completion.no_expiry");
-    /// <summary>The share message for a spendable credit with a dated expiry (§4.4) -
+    /// <summary>The share message for a spendable credit with a dated expiry -
     /// the one the message composer accepts, CRM fact names intact.</summary>
     public static readonly ResourceKey ShareMessageUntil = ResourceKey.For("storecredit.share.message_until");
     /// <summary>The share message for a spendable credit without one.</summary>
@@ -112,14 +112,14 @@ public static class StoreCreditStringKeys
     // FIGMA STUB until Task 2-20 resolves the frames -----------------------
     /// <summary>The titled region's accessibility name - noncontent: this sentence IS
     /// the voucher's accessible contract, the email body, the PDF's content stream,
-    /// and the scan page's primary line (P-0) all carry it.</summary>
+    /// and the scan page's primary line all carry it.</summary>
     public static readonly ResourceKey VoucherCaption = ResourceKey.For("storecredit.voucher.caption");
     /// <summary>The fixed PRODUCT lockup (product name, not doctrine) around the stored
     /// shop name (F-2, PRODUCT-06 born-value standing). Manual lockup, noncontent
     /// (agent directive 7/0).</summary>
     public static readonly ResourceKey VoucherPoweredBy = ResourceKey.For("storecredit.voucher.powered_by");
     /// <summary>The fixed support-contact heading (PRODUCT-06 manual lockup) - above
-    /// the sentence naming where the paper reader (P-0) asks about the credit
+    /// the sentence naming where the paper reader asks about the credit
     /// (Task 1-18 item 2.5, BATCH 330).</summary>
     public static readonly ResourceKey VoucherSupport = ResourceKey.For("storecredit.voucher.support");
 
@@ -176,7 +176,7 @@ public static class StoreCreditStringKeys
 
     /// <summary>A scan of a settled or closed credit's voucher shows the spent state and
     /// refuses the sale (Task 1-18 item 3 amendment, BATCH 330) - the customer got
-    /// their expected reaction (F-6). The holder-named paragraph itself folds the
+    /// their expected reaction. The holder-named paragraph itself folds the
     /// secretion, no separate registry row (agent directive 7/0).</summary>
     public static readonly ResourceKey VoucherScanSpent = ResourceKey.For("storecredit.voucher.scan_spent");
 

@@ -10,7 +10,7 @@ namespace TalroVia.Presentation.Localisation;
 /// One parsed authoring catalogue.
 ///
 /// The catalogues under assets/strings are the human-readable authoring
-/// source (LOC-I18N-014): they carry context, translation status and plural
+/// source: they carry context, translation status and plural
 /// forms in a layout a translator can read. The parsed entries are held by key
 /// with ordinal comparison.
 ///

@@ -5,12 +5,12 @@ namespace TalroVia.Presentation.Localisation;
 /// <summary>
 /// The labels drawn by the sale page's trade-in block and by the assessment modal. There is one
 /// per <c>trade_in.*</c> key in the shipped string patch, following the same rule as any
-/// Presentation stem (ADR 0039).
+/// Presentation stem.
 /// </summary>
 [EditionFeature(Feature.SerialisedStock)]
 public static class TradeInStringKeys
 {
-    // The catch — a scan box above the search, one reply either way (ADR 0007).
+    // The catch — a scan box above the search, one reply either way.
     public static readonly ResourceKey ScanCaption = ResourceKey.For("trade_in.scan.caption");
     /// <summary>
     /// The scan box's placeholder and hint.
@@ -52,7 +52,7 @@ public static class TradeInStringKeys
     public static readonly ResourceKey ColumnWhat = ResourceKey.For("trade_in.modal.what_it_is");
     public static readonly ResourceKey ColumnChecks = ResourceKey.For("trade_in.modal.condition_and_checks");
 
-    // The what-it-is column's product picker (ADR 0043).
+    // The what-it-is column's product picker.
     public static readonly ResourceKey ProductLabel = ResourceKey.For("trade_in.product.label");
     public static readonly ResourceKey ProductPlaceholder = ResourceKey.For("trade_in.product.placeholder");
     /// <summary>Names the column in a screen reader.</summary>
@@ -61,7 +61,7 @@ public static class TradeInStringKeys
     public static readonly ResourceKey ProductChange = ResourceKey.For("trade_in.product.change");
     /// <summary>The create-a-product shortcut.</summary>
     public static readonly ResourceKey ProductCreate = ResourceKey.For("trade_in.product.create");
-    /// <summary>The same intent taken from the hits list (ADR 0043 §8).</summary>
+    /// <summary>The same intent taken from the hits list.</summary>
     public static readonly ResourceKey ProductCreateOnMaster = ResourceKey.For("trade_in.product.create_on_master");
     /// <summary>
     /// Marks products this seller has traded in before.
@@ -77,10 +77,10 @@ public static class TradeInStringKeys
     public static readonly ResourceKey BackToProducts = ResourceKey.For("trade_in.product.back");
     /// <summary>Printed in place of the variant row when the chosen product has no variants.</summary>
     public static readonly ResourceKey VariantsNone = ResourceKey.For("trade_in.product.variants_none");
-    /// <summary>Names the variant column in a screen reader — parallel to <see cref="ProductName"/> (ADR 0069).</summary>
+    /// <summary>Names the variant column in a screen reader — parallel to <see cref="ProductName"/>.</summary>
     public static readonly ResourceKey VariantName = ResourceKey.For("trade_in.product.variant_name");
 
-    // The seller column's customer finder (ADR 0020 §5.7.4.2).
+    // The seller column's customer finder.
     public static readonly ResourceKey SellerLabel = ResourceKey.For("trade_in.seller.label");
     /// <summary>
     /// Changes the chosen seller.
@@ -110,7 +110,7 @@ public static class TradeInStringKeys
     /// </summary>
     public static readonly ResourceKey SellerLine = ResourceKey.For("trade_in.seller.line");
 
-    // The tendered CNIC (ADR 0020 §5.7.6.2).
+    // The tendered CNIC.
     public static readonly ResourceKey CnicOnFile = ResourceKey.For("trade_in.cnic.on_file");
     /// <summary>
     /// The CNIC field. It is filled from the record when one is held, or typed otherwise.
@@ -133,15 +133,15 @@ public static class TradeInStringKeys
     /// The accept caption for a new trade-in; AcceptEdit replaces it on an edit.
     /// </summary>
     public static readonly ResourceKey Accept = ResourceKey.For("trade_in.accept");
-    /// <summary>The modal's headline when it opens to edit rather than to open (ADR 0037 §5.7.8.2).</summary>
+    /// <summary>The modal's headline when it opens to edit rather than to open.</summary>
     public static readonly ResourceKey ModalTitleEdit = ResourceKey.For("trade_in.modal.title_edit");
     /// <summary>The accept button's caption on an edit.</summary>
     public static readonly ResourceKey AcceptEdit = ResourceKey.For("trade_in.accept_edit");
 
-    // Why a decision would not take yet — one string per reason (ADR 0064, ADR 0065).
+    // Why a decision would not take yet — one string per reason.
     public static readonly ResourceKey ReasonProduct = ResourceKey.For("trade_in.reason.product");
     /// <summary>Shown in place of <see cref="ReasonProduct"/> once a product is chosen but a
-    /// variant still has to be picked (ADR 0069).</summary>
+    /// variant still has to be picked.</summary>
     public static readonly ResourceKey ReasonVariant = ResourceKey.For("trade_in.reason.variant");
     /// <summary>
     /// The reasons still holding a decision back; the modal shows one until all are met.
@@ -157,7 +157,7 @@ public static class TradeInStringKeys
     /// Two devices are in play where only one is allowed.
     /// </summary>
     public static readonly ResourceKey ReasonTwoDevices = ResourceKey.For("trade_in.reason.two_devices");
-    /// <summary>When the decision verdict lands with no reason text (ADR 0065).</summary>
+    /// <summary>When the decision verdict lands with no reason text.</summary>
     public static readonly ResourceKey ReasonDecision = ResourceKey.For("trade_in.reason.decision");
     /// <summary>
     /// Shown once nothing holds the decision back.
@@ -182,12 +182,12 @@ public static class TradeInStringKeys
     /// Customer credit is blocking the decision.
     /// </summary>
     public static readonly ResourceKey VerdictCreditBlocks = ResourceKey.For("trade_in.verdict.credit_blocks");
-    /// <summary>A decision step refused for want of approval (ADR 0067).</summary>
+    /// <summary>A decision step refused for want of approval.</summary>
     public static readonly ResourceKey ApprovalRefused = ResourceKey.For("trade_in.verdict.approval_refused");
     /// <summary>The safety-net word for anything without a sentence of its own.</summary>
     public static readonly ResourceKey VerdictFailed = ResourceKey.For("trade_in.verdict.failed");
 
-    // The add-a-customer dialog (ADR 0020 §5.7.4.3).
+    // The add-a-customer dialog.
     public static readonly ResourceKey CustomerTitle = ResourceKey.For("trade_in.customer.title");
     /// <summary>
     /// The dialog's fields. Each required field has its own -required message below.
@@ -211,13 +211,13 @@ public static class TradeInStringKeys
     /// <summary>The safety-net word for an add refused without a word of its own.</summary>
     public static readonly ResourceKey CustomerFailed = ResourceKey.For("trade_in.customer.failed");
 
-    // The new-product dialog (ADR 0043 §8), with its optional brand picker (ADR 0045 §8).
+    // The new-product dialog, with its optional brand picker.
     public static readonly ResourceKey ProductDialogTitle = ResourceKey.For("trade_in.new_product.title");
     /// <summary>
     /// The new product's name; it is required, see ProductDialogNameRequired.
     /// </summary>
     public static readonly ResourceKey ProductDialogName = ResourceKey.For("trade_in.new_product.name");
-    /// <summary>Above the near-matches (ADR 0043 §5).</summary>
+    /// <summary>Above the near-matches.</summary>
     public static readonly ResourceKey DidYouMean = ResourceKey.For("trade_in.new_product.did_you_mean");
     /// <summary>
     /// Uses a suggested near-match instead of creating a duplicate.
@@ -241,7 +241,7 @@ public static class TradeInStringKeys
     /// The brand picker's label; BrandOptional and BrandNone keep a brand from being required.
     /// </summary>
     public static readonly ResourceKey ProductDialogBrand = ResourceKey.For("trade_in.new_product.brand");
-    /// <summary>Hung beside the field's name — the brand stays optional (§4.4).</summary>
+    /// <summary>Hung beside the field's name — the brand stays optional.</summary>
     public static readonly ResourceKey ProductDialogBrandOptional = ResourceKey.For("trade_in.new_product.brand_optional");
     /// <summary>
     /// Placeholder shown in the brand picker.
@@ -251,7 +251,7 @@ public static class TradeInStringKeys
     public static readonly ResourceKey ProductDialogBrandNone = ResourceKey.For("trade_in.new_product.brand_none");
     /// <summary>The safety-net word for a create refused without a word of its own.</summary>
     public static readonly ResourceKey ProductDialogFailed = ResourceKey.For("trade_in.new_product.failed");
-    // Naming from the library (ADR 0063).
+    // Naming from the library.
     /// <summary>Over the library list once a device is picked.</summary>
     public static readonly ResourceKey ProductDialogLibraryNote = ResourceKey.For("trade_in.new_product.library_note");
     /// <summary>Leaves a library pick.</summary>

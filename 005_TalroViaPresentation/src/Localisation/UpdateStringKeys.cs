@@ -7,15 +7,15 @@ namespace TalroVia.Presentation.Localisation;
 /// </summary>
 public static class UpdateStringKeys
 {
-    // The card itself - one fact about the update, never half a phrase each
-    // (LOC-I18N-003), six states it can be in (SH-112), and one short answer to
-    // how current the copy on this device is (SH-125).
+    // The card itself - one fact about the update, never half a phrase each,
+    // six states it can be in, and one short answer to
+    // how current the copy on this device is.
 
     /// <summary>
     /// "Version {Version} installed {Installed}" - the whole of the "how current"
     /// answer: the installed product version and the date it arrived. No trailing
     /// word: everything around it is this string's own, so nothing can be stranded
-    /// on another line (SH-125).
+    /// on another line.
     /// </summary>
     public static readonly ResourceKey Chip = ResourceKey.For("update.chip");
 
@@ -40,7 +40,7 @@ public static class UpdateStringKeys
     /// <summary>"v{Version}" - the version pill on the ready card.</summary>
     public static readonly ResourceKey ReadyBadge = ResourceKey.For("update.ready.badge");
 
-    /// <summary>"What's new" - the plain button into the ready state's what's-new sheet (SH-124).</summary>
+    /// <summary>"What's new" - the plain button into the ready state's what's-new sheet.</summary>
     public static readonly ResourceKey WhatsNew = ResourceKey.For("update.ready.whats_new");
 
     /// <summary>"Remind me tomorrow" - the ready state's secondary action.</summary>
@@ -58,25 +58,25 @@ public static class UpdateStringKeys
     /// <summary>"the latest version · {N} hours ago" - the up-to-date state's line.</summary>
     public static readonly ResourceKey UpToDateSub = ResourceKey.For("update.up_to_date_sub");
 
-    /// <summary>"Updates are off" - the disabled state's headline (SH-112).</summary>
+    /// <summary>"Updates are off" - the disabled state's headline.</summary>
     public static readonly ResourceKey AutoOffTitle = ResourceKey.For("update.auto_off.title");
 
     /// <summary>"Nothing is checked while this is off" - the disabled state's explanation.</summary>
     public static readonly ResourceKey AutoOffSub = ResourceKey.For("update.auto_off.sub");
 
-    /// <summary>"Version {Version} · installed {Time}" - line 1 once an update has been installed (SH-123).</summary>
+    /// <summary>"Version {Version} · installed {Time}" - line 1 once an update has been installed.</summary>
     public static readonly ResourceKey Installed = ResourceKey.For("update.installed");
 
-    /// <summary>"Check automatically" - line 2's caption (SH-123).</summary>
+    /// <summary>"Check automatically" - line 2's caption.</summary>
     public static readonly ResourceKey AutoLabel = ResourceKey.For("update.auto.label");
 
-    /// <summary>The toggle's own subtext (SH-123): when a change takes effect, and that the owner can change it back.</summary>
+    /// <summary>The toggle's own subtext: when a change takes effect, and that the owner can change it back.</summary>
     public static readonly ResourceKey AutoHint = ResourceKey.For("update.auto.hint");
 
     /// <summary>"This setting is changed from the computer, not from here" - the toggle's hover and automation text.</summary>
     public static readonly ResourceKey AutoNotSaved = ResourceKey.For("update.auto.not_saved");
 
-    /// <summary>"every 12 hours" - the caption under "Check for updates" when the automatic check is on (SH-123).</summary>
+    /// <summary>"every 12 hours" - the caption under "Check for updates" when the automatic check is on.</summary>
     public static readonly ResourceKey CheckLabel = ResourceKey.For("update.check.label");
 
     /// <summary>"last checked today at 09:40" - line 3's clause; date and time are filled separately, so the same key answers on a device set to "23.05.2026" or "May 23, 2026".</summary>
@@ -85,7 +85,7 @@ public static class UpdateStringKeys
     /// <summary>"never checked" - line 3's clause before the first real check.</summary>
     public static readonly ResourceKey CheckNever = ResourceKey.For("update.check.never");
 
-    /// <summary>"Ready to install · no Wi‑Fi needed" - the check state's badge once the copy is on the device, selling offline-ness (SH-112).</summary>
+    /// <summary>"Ready to install · no Wi‑Fi needed" - the check state's badge once the copy is on the device, selling offline-ness.</summary>
     public static readonly ResourceKey CashierReady = ResourceKey.For("update.cashier_ready");
 
     /// <summary>"If you can't reach the update server, {Phone}, and this answered over the line." - the label's reach hint.</summary>
@@ -259,7 +259,7 @@ public static class UpdateStringKeys
     /// <summary>"Hide" - dismisses the report; for the failure state it is also re-derived as a plain idle state.</summary>
     public static readonly ResourceKey HideReport = ResourceKey.For("update.report.hide");
 
-    /// <summary>"What's new" - the report's own action to open the same panel the ready state's now has, once this device is running a new enough version (SH-124).</summary>
+    /// <summary>"What's new" - the report's own action to open the same panel the ready state's now has, once this device is running a new enough version.</summary>
     public static readonly ResourceKey ReportWhatsNew = ResourceKey.For("update.report.whats_new");
 
     /// <summary>"Your backup is safe"</summary>
@@ -307,10 +307,10 @@ public static class UpdateStringKeys
     /// <summary>"your data and this version are the same as they were before the check" - the unreachable state's line (PRD line 4).</summary>
     public static readonly ResourceKey LineUncheckedText = ResourceKey.For("update.report.line.unchecked_text");
 
-    /// <summary>"An automatic check found nothing to install" - the not-installed state's line (SH-120).</summary>
+    /// <summary>"An automatic check found nothing to install" - the not-installed state's line.</summary>
     public static readonly ResourceKey LineChecking = ResourceKey.For("update.report.line.checking");
 
-    /// <summary>"The copy your data is kept in was confirmed readable after it was made, and is what Restore in Backups goes back to." - the not-installed state's line (SH-120).</summary>
+    /// <summary>"The copy your data is kept in was confirmed readable after it was made, and is what Restore in Backups goes back to." - the not-installed state's line.</summary>
     public static readonly ResourceKey LineCheckingText = ResourceKey.For("update.report.line.checking_text");
 
     // The end-of-shift banner's own voice for an update the night shift has
@@ -319,9 +319,9 @@ public static class UpdateStringKeys
     /// <summary>"The update did not complete – {Problem}. Nothing will restart while a sale is being rung on the counter."</summary>
     public static readonly ResourceKey NoticeProblem = ResourceKey.For("update.notice.problem");
 
-    /// <summary>"A night task did not complete – the computer could not be reached. Nothing will restart while a sale is being rung on the counter." - the same voice for this report's third and last state (SH-120).</summary>
+    /// <summary>"A night task did not complete – the computer could not be reached. Nothing will restart while a sale is being rung on the counter." - the same voice for this report's third and last state.</summary>
     public static readonly ResourceKey NoticeUnchecked = ResourceKey.For("update.notice.unchecked");
 
-    /// <summary>"A night task did not complete – no update was installed, because some older copy of this device's data has arrived on this computer." - ditto (SH-120).</summary>
+    /// <summary>"A night task did not complete – no update was installed, because some older copy of this device's data has arrived on this computer." - ditto.</summary>
     public static readonly ResourceKey NoticeNotInstalled = ResourceKey.For("update.notice.not_installed");
 }

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The resource keys the warranty rules editor speaks with (LOC-I18N-001, SH-129):
+/// The resource keys the warranty rules editor speaks with:
 /// the cover-term shapes are prose - "For {N} days beyond the store's own" - so they
 /// are keyed under the spoken-count discipline instead of composing a word by
 /// word in the codebehind.
@@ -22,10 +22,10 @@ public static class WarrantyStringKeys
     /// <summary>"The product's own" - the rule summary's cover clause when there is no cover term at all (SH-124, maps to <c>CoverAndLabour.Summary</c>'s <c>"carried"</c> branch).</summary>
     public static readonly ResourceKey CoverCarried = ResourceKey.For("warranty.cover.carried");
 
-    /// <summary>"No variants yet" - the editor's emptiness example over {Noun} (SH-128). {Noun} is the product kind's own plural word ("devices", "products" …) rather than always "variants" (BUG-I18N-008).</summary>
+    /// <summary>"No variants yet" - the editor's emptiness example over {Noun}. {Noun} is the product kind's own plural word ("devices", "products" …) rather than always "variants".</summary>
     public static readonly ResourceKey EditorEmpty = ResourceKey.For("warranty.editor.empty");
 
-    /// <summary>"{How} · {Carried} carries on top. {Empty}." - the editor's opening clause over {Noun} (SH-128).</summary>
+    /// <summary>"{How} · {Carried} carries on top. {Empty}." - the editor's opening clause over {Noun}.</summary>
     public static readonly ResourceKey EditorIntro = ResourceKey.For("warranty.editor.intro");
 
     /// <summary>"A superscript beside the cover"</summary>
@@ -34,31 +34,31 @@ public static class WarrantyStringKeys
     /// <summary>"How much"</summary>
     public static readonly ResourceKey ColumnLength = ResourceKey.For("warranty.editor.column.length");
 
-    /// <summary>"The clock's reading at the sale (S-327)"</summary>
+    /// <summary>"The clock's reading at the sale"</summary>
     public static readonly ResourceKey ColumnStarts = ResourceKey.For("warranty.editor.column.starts");
 
-    /// <summary>"Days, months or years (S-327)"</summary>
+    /// <summary>"Days, months or years"</summary>
     public static readonly ResourceKey ColumnUnit = ResourceKey.For("warranty.editor.column.unit");
 
     /// <summary>"One more cover"</summary>
     public static readonly ResourceKey EditorAdd = ResourceKey.For("warranty.editor.add");
 
-    /// <summary>"Leave it out" - the once-empty row's own remove control (SH-128).</summary>
+    /// <summary>"Leave it out" - the once-empty row's own remove control.</summary>
     public static readonly ResourceKey EditorRemove = ResourceKey.For("warranty.editor.remove");
 
-    /// <summary>The terms box' own caption (SH-128): the wording the whole warranty is held to, the store's own or a carrier's.</summary>
+    /// <summary>The terms box' own caption: the wording the whole warranty is held to, the store's own or a carrier's.</summary>
     public static readonly ResourceKey EditorTerms = ResourceKey.For("warranty.editor.terms");
 
-    /// <summary>"A printed carrier's own terms - the store's wording is not what the warranty card prints when this is set." - the terms box' own hint (SH-129), pluralised and said against its own {Noun} for a group (BUG-I18N-008).</summary>
+    /// <summary>"A printed carrier's own terms - the store's wording is not what the warranty card prints when this is set." - the terms box' own hint, pluralised and said against its own {Noun} for a group.</summary>
     public static readonly ResourceKey EditorTermsHint = ResourceKey.For("warranty.editor.terms_hint");
 
-    /// <summary>"Beside the cover": the small clause the cover choice itself says over {Noun} for a group (BUG-I18N-008), next to <see cref="ColumnCover"/>.</summary>
+    /// <summary>"Beside the cover": the small clause the cover choice itself says over {Noun} for a group, next to <see cref="ColumnCover"/>.</summary>
     public static readonly ResourceKey EditorClosing = ResourceKey.For("warranty.editor.closing");
 
-    /// <summary>"The expiry time" - the hint naming the expiry instant, shown in local time (S-326/S-327).</summary>
+    /// <summary>"The expiry time" - the hint naming the expiry instant, shown in local time.</summary>
     public static readonly ResourceKey EditorExpiryHint = ResourceKey.For("warranty.editor.expiry_hint");
 
-    /// <summary>"There is a problem with one of the lines - they will not save until it is sorted." - the editor's own refusal note (SH-129).</summary>
+    /// <summary>"There is a problem with one of the lines - they will not save until it is sorted." - the editor's own refusal note.</summary>
     public static readonly ResourceKey EditorProblem = ResourceKey.For("warranty.editor.problem");
 
     /// <summary>"days" - the second combo's own entries, spelled as ordinary English nouns rather than a unit <see cref="CultureInfo"/> spells itself.</summary>
@@ -70,13 +70,13 @@ public static class WarrantyStringKeys
     /// <summary>"years"</summary>
     public static readonly ResourceKey UnitYears = ResourceKey.For("warranty.unit.years");
 
-    /// <summary>"from the purchase date on the invoice (S-327)" - the rule whose warranty starts at the sale.</summary>
+    /// <summary>"from the purchase date on the invoice" - the rule whose warranty starts at the sale.</summary>
     public static readonly ResourceKey RuleFromSale = ResourceKey.For("warranty.rule.sale");
 
-    /// <summary>"Starts on" - the conditions grid's own last column's own header (SH-129).</summary>
+    /// <summary>"Starts on" - the conditions grid's own last column's own header.</summary>
     public static readonly ResourceKey RuleFromDate = ResourceKey.For("warranty.rule.date");
 
-    /// <summary>"The device's own condition, used only when a resale is carried legibly - rule #13" - the conditions grid's own "for" column's own header (SH-129).</summary>
+    /// <summary>"The device's own condition, used only when a resale is carried legibly - rule #13" - the conditions grid's own "for" column's own header.</summary>
     public static readonly ResourceKey ColumnFor = ResourceKey.For("warranty.editor.column.for");
 
     /// <summary>"every device's" - the conditions grid's own "for" column's own blank.</summary>
@@ -109,7 +109,7 @@ public static class WarrantyStringKeys
     /// <summary>"New device" - its own three row-kind wordings.</summary>
     public static readonly ResourceKey SummaryNewDevice = ResourceKey.For("warranty.given.device.new");
 
-    /// <summary>"Product" - now "Product" for a non-device entry (SH-128); device_new survives as a fallback key for a caller that still passes it (v2 finding 4).</summary>
+    /// <summary>"Product" - now "Product" for a non-device entry; device_new survives as a fallback key for a caller that still passes it (v2 finding 4).</summary>
     public static readonly ResourceKey SummaryOpenDevice = ResourceKey.For("warranty.given.device.open");
 
     /// <summary>"Used device" - kept so the widget's own fallback still names a used device plainly if a caller ever reaches it (v2 findings 2+3).</summary>
@@ -139,7 +139,7 @@ public static class WarrantyStringKeys
     /// <summary>"and still has" - its own wording joining a store cover's own clause beside a carried warranty ("{Store} and still has {Carried}"; BUG-I18N-016).</summary>
     public static readonly ResourceKey SummaryAlsoStillHas = ResourceKey.For("warranty.given.also_still_has");
 
-    /// <summary>"only still has" - kept distinct from <see cref="SummaryAlsoStillHas"/> for a language that might want the two sentences to read differently (SH-129).</summary>
+    /// <summary>"only still has" - kept distinct from <see cref="SummaryAlsoStillHas"/> for a language that might want the two sentences to read differently.</summary>
     public static readonly ResourceKey SummaryOnlyStillHas = ResourceKey.For("warranty.given.only_still_has");
 
     /// <summary>"Ends" - its own wording naming when the cover ends ("ends on 2027-05-23").</summary>

@@ -2,7 +2,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Navigation;
 
-/// <summary>What a navigation to the labels foundation is asking for (spec §12.36).
+/// <summary>What a navigation to the labels foundation is asking for.
 /// Carries a short collection of Guids, no image or file payload crosses
 /// navigation.
 ///

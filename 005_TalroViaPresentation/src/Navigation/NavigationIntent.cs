@@ -7,7 +7,7 @@ namespace TalroVia.Presentation.Navigation;
 /// So a free Sales sentence that resolves to a report lands on that report with
 /// its period, scope and filters, and a dashboard tile lands on the same report
 /// with the same intent, because both built one
-/// <see cref="ReportIntent"/> by the one rule (Doc 04 §2.2 step 2).
+/// <see cref="ReportIntent"/> by the one rule.
 /// </summary>
 public readonly record struct NavigationRequest(
     NavigationDestination Destination,
@@ -73,7 +73,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     /// other order").</summary>
     public Guid? OrderUid { get; }
 
-    /// <summary>A Purchases page (Doc 08 §3.4, Doc 13 §12.3).</summary>
+    /// <summary>A Purchases page.</summary>
     public static bool IsPurchasesPage(NavigationDestination destination) =>
         destination is NavigationDestination.PurchasesSuppliers
             or NavigationDestination.PurchasesOrders or NavigationDestination.PurchasesReceipts
@@ -97,7 +97,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     public static PurchasesIntent NewOrder(Guid? supplierUid = null) =>
         new(PurchasesIntentKind.NewOrder, NavigationDestination.PurchasesOrders, supplierUid);
 
-    /// <summary>Open that order's detail by its UID (Doc 08 §3.4).</summary>
+    /// <summary>Open that order's detail by its UID.</summary>
     public static PurchasesIntent Order(Guid orderUid) =>
         new(PurchasesIntentKind.ShowOrder, NavigationDestination.PurchasesOrders, documentUid: orderUid);
 
@@ -112,7 +112,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
         new(PurchasesIntentKind.BillsToPay, NavigationDestination.PurchasesBills);
 
     /// <summary>New supplier receipt, supplier (and optionally its order) fixed
-    /// by a what-to-do (Doc 08 §6.4.1).</summary>
+    /// by a what-to-do.</summary>
     public static PurchasesIntent NewReceipt(Guid? supplierUid = null, Guid? orderUid = null) =>
         new(PurchasesIntentKind.NewReceipt, NavigationDestination.PurchasesReceipts, supplierUid, orderUid: orderUid);
 

@@ -100,7 +100,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
             or NavigationDestination.ProductsPriceLists;
 
     /// <summary>Products → a Doc 09 §5 page — a product register, the tag
-    /// register (§5.4) or a shelf. Carries no item.</summary>
+    /// register or a shelf. Carries no item.</summary>
     public static ProductsIntent Page(NavigationDestination page) =>
         IsProductsPage(page)
             ? new ProductsIntent(ProductsIntentKind.OpenPage, page)
@@ -131,7 +131,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
             importRecordUid: recordUid);
 
     /// <summary>A register worklist — Doc 09 §5.1's chips. Readiness's
-    /// "Review items", Dashboard's "Review model" and the §9.3 incomplete
+    /// "Review items", Dashboard's "Review model" and the incomplete
     /// filter all need to say WHICH worklist — the chip a label
     /// names (§9.3: "Incomplete products" means THAT chip), not a hard-coded
     /// default.</summary>
@@ -141,7 +141,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
 
     /// <summary>Open that product's own page carrying the History section (Doc 09
     /// §10.1). The route is the item's, never the general History page's — so it
-    /// carries no movement UID to resolve (Doc 12 §8.3.1).</summary>
+    /// carries no movement UID to resolve.</summary>
     public static ProductsIntent ProductHistory(Guid productUid) =>
         new(ProductsIntentKind.ShowProduct, NavigationDestination.ProductsProducts,
             productUid, showsHistory: true);
@@ -154,7 +154,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
     /// <summary><paramref name="groupUid"/> → group workspace, where that one
     /// item's group is at issue (Doc 13 §12.1 sixth row). Product context is
     /// kept; <paramref name="productUid"/> is optional — the empty all-
-    /// versions workspace (Doc 09 §5.5 step 3) carries none. A display intent
+    /// versions workspace carries none. A display intent
     /// (P17) — opens the group's own screen, never a maintenance screen opened
     /// over a non-Products page.</summary>
     public static ProductsIntent GroupPrices(Guid groupUid, Guid? productUid = null) =>

@@ -43,7 +43,7 @@ public static class PackEntry
         // taken from that.
         Unit root = productUnit ?? baseUnit;
         // The own choice counts in that root unit too (a kilogram, a dozen), so what is typed beside
-        // its name is read in it and only turned into base units when the row is posted (FUP-001).
+        // its name is read in it and only turned into base units when the row is posted.
         var ownNames = root.FactorToBase > 1 ? packs?.ProductNames : packs?.BaseNames;
         List<PackChoice> choices =
         [

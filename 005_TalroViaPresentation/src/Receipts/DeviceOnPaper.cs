@@ -9,7 +9,7 @@ using System.Linq;
 namespace TalroVia.Presentation.Receipts;
 
 /// <summary>
-/// Which parts of a sold unit's lifetime go on paper (§9.6.3c).
+/// Which parts of a sold unit's lifetime go on paper.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -47,8 +47,7 @@ internal readonly record struct DevicePaperOptions(
 }
 
 /// <summary>
-/// The identity, condition and lifetime of a physical device, aligned for a sales document
-/// (§9.6.3).
+/// The identity, condition and lifetime of a physical device, aligned for a sales document.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -61,7 +60,7 @@ internal static class DeviceOnPaper
 {
         /// <summary>
         /// The copy held against a snapshot line, from the adapter's map or from the snapshot
-        /// itself (§9.6.2).
+        /// itself.
         /// </summary>
         /// <remarks>
         /// <para>
@@ -91,7 +90,7 @@ internal static class DeviceOnPaper
                 ILocaliser localiser, IValueFormatter formatter)
                 => Codes(copy, line, localiser, formatter, DevicePaperOptions.Standard);
 
-        /// <summary>As above, with the per-facet on-paper switches applied (§9.6.3c).</summary>
+        /// <summary>As above, with the per-facet on-paper switches applied.</summary>
         internal static List<string> Codes(UnitFactsCopy copy, FinalisedReceiptLine line,
                 ILocaliser localiser, IValueFormatter formatter,
                 DevicePaperOptions options)
@@ -144,13 +143,13 @@ internal static class DeviceOnPaper
 
         /// <summary>
         /// The device lines of a snapshot line or of a stock print, codes then facts, then the
-        /// fault list where it is switched on (§9.6.3b).
+        /// fault list where it is switched on.
         /// </summary>
         internal static List<string> Lines(UnitFactsCopy copy, FinalisedReceiptLine line,
                 ILocaliser localiser, IValueFormatter formatter)
                 => Lines(copy, line, localiser, formatter, DevicePaperOptions.Standard);
 
-        /// <summary>As above, with the per-facet on-paper switches applied (§9.6.3c).</summary>
+        /// <summary>As above, with the per-facet on-paper switches applied.</summary>
         internal static List<string> Lines(UnitFactsCopy copy, FinalisedReceiptLine line,
                 ILocaliser localiser, IValueFormatter formatter,
                 DevicePaperOptions options)

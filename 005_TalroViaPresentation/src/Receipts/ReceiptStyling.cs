@@ -10,7 +10,7 @@ namespace TalroVia.Presentation.Receipts;
 /// <remarks>
 /// <para>
 /// This is a receipt-only concern: presentation code passes one through where
-/// it wants the receipt CORRECT (P0-11), and <c>DocumentWorkspace</c> consumes
+/// it wants the receipt CORRECT, and <c>DocumentWorkspace</c> consumes
 /// it. The customer direction is that these properties are receipt-only rather
 /// than changes to the screens' own rendering, so nothing here touches the
 /// table, the editor or the invoice worksheet.
@@ -58,7 +58,7 @@ public sealed record ReceiptStyling(ReceiptDesign Design,
     /// A lookup rather than data, exactly like <see cref="BatchExpiry"/>: the
     /// receipt carries the unit only as an identity, and only the thing holding
     /// the catalogue can name it. The unit is the FIRST segment of the
-    /// unit strip (P0-9): the unit is "one full piece" and the strip is "how many
+    /// unit strip: the unit is "one full piece" and the strip is "how many
     /// loose pieces are left", so the unit MUST precede the remainder for the
     /// two segments to mean what they each mean. <c>null</c> — the caller cannot
     /// name, or the identity is one it does not know — leaves the strip empty
@@ -101,7 +101,7 @@ public sealed record ReceiptStyling(ReceiptDesign Design,
     /// </remarks>
     public Func<Guid, IReadOnlyDictionary<int, SoldWarranty>>? WarrantyOf { get; init; }
 
-    /// <summary>W (W-10) — The unit's credential, looked up by the <c>PurchaseItem</c> it was received under. Only
+    /// <summary>W — The unit's credential, looked up by the <c>PurchaseItem</c> it was received under. Only
     /// consulted when the line's <c>UnitGuid</c> is <see cref="Guid.Empty"/> (no <c>SaleItem</c>).</summary>
     public Func<Guid, IReadOnlyDictionary<int, UnitFactsCopy>>? UnitFactsOf { get; init; }
 
@@ -125,14 +125,14 @@ public sealed record ReceiptStyling(ReceiptDesign Design,
     /// none — the spot-UV fallback (directed behaviour 6).</summary>
     public MonochromeBitmap? Name { get; init; }
 
-    /// <summary>Paints the barcode digits in their own face (WB-3) — or declines, and
+    /// <summary>Paints the barcode digits in their own face — or declines, and
     /// the digits are drawn as ever.</summary>
     /// <remarks>
     /// Receipt-only and optional: receipts, the session report and the legacy docket have
     /// no Urdu face, and the digits keep the IBM-derived face they always had. A bitmap,
     /// like every other decorated part of a receipt — the unit strip is a bitmap already,
     /// and Avalonia's PDF export does not carry WPF's Core Text fallback, so this is how
-    /// a mixed-skeleton barcode stays correct in the digital artefact as well (WB-3).
+    /// a mixed-skeleton barcode stays correct in the digital artefact as well.
     /// </remarks>
     public ReceiptTextPainter? TextPainter { get; init; }
 

@@ -14,10 +14,10 @@ public readonly record struct ReceiptComposition(
     string BusinessName, string BusinessReference, PrintPolicy Policy, Money Threshold,
     IValueFormatter Formats, DocumentLanguages Languages,
     MonochromeBitmap? Logo = null, bool ShowsBatch = false, bool SpellsTotal = false,
-    // The printed letterhead's second and third lines (SLY-258). Empty until the shop has filled them in,
+    // The printed letterhead's second and third lines. Empty until the shop has filled them in,
     // which the block's writer reads as "there is no such line", not as "there is a blank line there".
     string BusinessAddress = "", string BusinessPhone = "",
-    // How the layout is laid out (SLY-293). Null is the default skin: a call site that sets no styling
+    // How the layout is laid out. Null is the default skin: a call site that sets no styling
     // prints the same layout it always did.
     ReceiptStyling? Styling = null,
     // How many copies of the receipt print (AAA-1232).

@@ -126,7 +126,7 @@ public static class SalesText
 
     /// <summary>
     /// The name a rejected add wears in the cart's line, or <see langword="null"/> when
-    /// the line priced and stands on its own (POS-369 §7.4/§9.3).
+    /// the line priced and stands on its own.
     /// </summary>
     /// <remarks>
     /// Null rather than a "None" member because an accepted line carries nothing to say.
@@ -167,7 +167,7 @@ public static class SalesText
             "sale. A mode with none would look like a sale and be treated as one.")
     };
 
-    /// <summary>The guide group's heading key (POS-363 §7.2/§9.6).</summary>
+    /// <summary>The guide group's heading key.</summary>
     public static ResourceKey KeyFor(SalesCommandGroup group) => group switch
     {
         SalesCommandGroup.Selling => StringKeys.SalesGuideGroupSelling,
@@ -228,7 +228,7 @@ public static class SalesText
     /// for <c>Ctrl+Shift+D</c>, <c>["Delete"]</c> for a bare key.
     /// </summary>
     /// <remarks>
-    /// The structured form the guide's keycaps are built from (POS-376 §7.2/§9.1);
+    /// The structured form the guide's keycaps are built from;
     /// <see cref="Chord"/> is its joined legend, so the two can never disagree on what
     /// the keystroke means. Empty for an unbound action.
     ///

@@ -3,7 +3,7 @@ using TalroVia.Presentation.Status;
 namespace TalroVia.Presentation.Sales;
 
 /// <summary>
-/// One failure the sales surface owes its user (POS-363 §7.10/§7.13).
+/// One failure the sales surface owes its user.
 /// </summary>
 /// <param name="Kind">Which channel the failure travels on.</param>
 /// <param name="Text">Localised text, passed through to the status line as-is.</param>

@@ -7,7 +7,7 @@ namespace TalroVia.Presentation.Sales;
 /// §7.8).
 /// </summary>
 /// <remarks>
-/// Charging leads because it is the workflow's point (§7.11); "More" follows the
+/// Charging leads because it is the workflow's point; "More" follows the
 /// line actions, and new sale and clear end the list because they abandon the sale
 /// rather than continue it.
 /// </remarks>

@@ -2,7 +2,7 @@ namespace TalroVia.Presentation.Sales;
 
 /// <summary>
 /// What the sales entry field is receiving from the operator, as judged from its
-/// keystroke rate (POS-363 §9.5).
+/// keystroke rate.
 /// </summary>
 /// <remarks>
 /// A scanner emits the same characters as a keyboard and sends no mark announcing

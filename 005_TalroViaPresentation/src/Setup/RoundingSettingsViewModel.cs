@@ -158,7 +158,7 @@ public sealed partial class RoundingSettingsViewModel
             ? IsDirectionPending
             : IsStepPending;
 
-    /// <summary>Whether one of the panel's two settings has drifted from the shipped default — the reset arrow (§G2).</summary>
+    /// <summary>Whether one of the panel's two settings has drifted from the shipped default — the reset arrow.</summary>
     public bool DiffersFromShipped(string settingId) =>
         string.Equals(settingId, SettingsCatalog.DocumentRoundOffDirection.Id, StringComparison.Ordinal)
             ? !string.Equals(
@@ -350,7 +350,7 @@ public sealed partial class RoundingSettingsViewModel
 
     /// <summary>
     /// A step's display name: the formatter's own rendering of its size with the active
-    /// currency's marker, so a Libyan till reads in dinar and the two views cannot drift (§D3).
+    /// currency's marker, so a Libyan till reads in dinar and the two views cannot drift.
     /// </summary>
     private string StepName(decimal size)
     {

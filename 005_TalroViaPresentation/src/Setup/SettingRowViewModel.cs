@@ -83,7 +83,7 @@ public sealed class SettingRowViewModel : LocalisedViewModel
     /// <summary>Whether the row's applied value differs from the shipped default — the Changed pill (design v2 §F3/§C4).</summary>
     public bool IsChanged => differsFromShipped?.Invoke() ?? false;
 
-    /// <summary>Whether the row offers its reset arrow — a changed row with a reset, through confirmation (§F4).</summary>
+    /// <summary>Whether the row offers its reset arrow — a changed row with a reset, through confirmation.</summary>
     public bool CanReset => IsChanged && reset is not null;
 
     /// <summary>Transient highlight marking a landed navigation (PR5 design v2 §I2); the view animates it out.</summary>
@@ -100,7 +100,7 @@ public sealed class SettingRowViewModel : LocalisedViewModel
         }
     }
 
-    /// <summary>Reverts the row to the shipped default — the caller confirms first (§F4).</summary>
+    /// <summary>Reverts the row to the shipped default — the caller confirms first.</summary>
     public void Reset()
     {
         if (reset is null)
@@ -113,7 +113,7 @@ public sealed class SettingRowViewModel : LocalisedViewModel
         onEdited();
     }
 
-    /// <summary>Lights the highlight and asks the view to scroll this row into view (§I2).</summary>
+    /// <summary>Lights the highlight and asks the view to scroll this row into view.</summary>
     public void Highlight()
     {
         IsHighlighted = true;

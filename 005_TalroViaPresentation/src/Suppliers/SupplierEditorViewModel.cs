@@ -59,7 +59,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
     /// The supplier's own standing, asked from the coordinator the instant the card opens. It was known
     /// before only *after* the first save was refused — too late to shape a screen that a shop is
     /// already mid-sentence on. It says whether *this* terminal is the authoring one, whether someone
-    /// else is, or whether whoever writes is unknown right now (`in_tent_Complete.md` §8).
+    /// else is, or whether whoever writes is unknown right now.
     /// </summary>
     private TalroVia.Application.Network.CoordinatorStanding standing =
         TalroVia.Application.Network.CoordinatorStanding.Solo;
@@ -222,7 +222,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
     /// <summary>
     /// Asks the coordinator who currently holds ownership so the context note can name it and the save
     /// affordance can be fenced the moment the card opens — which was only possible after a save had
-    /// already been refused (`NetworkDependabilityStrategy.md` §8.4). Best effort: an unreadable
+    /// already been refused. Best effort: an unreadable
     /// answer leaves the shop alone rather than announcing an outage it has not experienced.
     /// </summary>
     public async Task RefreshStandingAsync(CancellationToken cancellationToken = default)
@@ -247,7 +247,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
 
     /// <summary>
     /// Called once by whoever listens: the window knows where its own button lives, this model
-    /// does not (`.claude/contexts/party-anatomy/context.md`).
+    /// does not.
     /// </summary>
     public void UsePartyLink(PartyLinkViewModel card)
     {

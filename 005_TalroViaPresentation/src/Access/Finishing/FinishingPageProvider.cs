@@ -1,4 +1,3 @@
-// IMPLEMENTS: REQUIREMENTS.md#REL-006, REQUIREMENTS.md#REL-008
 using Avalonia.Controls;
 using TalroVia.Application.Onboarding.Access;
 using TalroVia.Presentation.Help;

@@ -1,6 +1,3 @@
-// IMPLEMENTS: REQUIREMENTS.md#REL-006, REQUIREMENTS.md#REL-008
-// DESIGN: wireframes/active-access-finishing.md
-// DESIGN: wireframes/active-access-awaiting-activation.md
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;

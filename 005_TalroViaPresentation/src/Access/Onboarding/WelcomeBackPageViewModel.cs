@@ -1,4 +1,3 @@
-// IMPLEMENTS: REQUIREMENTS.md#REL-006, REQUIREMENTS.md#REL-007
 using System;
 using System.Collections.Generic;
 using FluentIcons.Common;

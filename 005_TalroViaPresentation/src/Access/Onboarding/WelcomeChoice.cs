@@ -1,4 +1,3 @@
-// IMPLEMENTS: REQUIREMENTS.md#REL-007
 using FluentIcons.Common;
 
 namespace TalroVia.Presentation.Access.Onboarding;

@@ -1,5 +1,3 @@
-// IMPLEMENTS: REQUIREMENTS.md#REL-006, REQUIREMENTS.md#REL-007
-// DESIGN: wireframes/active-access-welcome-telephone-unavailable.md
 using FluentIcons.Common;
 
 namespace TalroVia.Presentation.Access.Onboarding;

@@ -10,8 +10,8 @@ using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Features.Interchange;
 
-/// <summary>The product import page (FR-237): the import wizard, the recent product imports and, with the rights, the
-/// import history as a second tab. Leaving on purpose asks first; a step still running keeps the page (§3.8).</summary>
+/// <summary>The product import page: the import wizard, the recent product imports and, with the rights, the
+/// import history as a second tab. Leaving on purpose asks first; a step still running keeps the page.</summary>
 [EditionFeature(Feature.FullCatalog)]
 public sealed class ProductsImportPageViewModel : LocalisedViewModel, IPageLifecycle, IPageKeepGate, IDraftSource
 {

@@ -21,7 +21,7 @@ using TalroVia.Presentation.Setup;
 using TalroVia.Presentation.Views;
 
 /// <summary>
-/// The receipt design page (setup-start.md 4.6). A failed save puts nothing back as though it
+/// The receipt design page. A failed save puts nothing back as though it
 /// succeeded.
 /// </summary>
 [EditionFeature(Feature.ReceiptDesign)]
@@ -63,7 +63,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
 
     /// <summary>
     /// The drug licence row: offered only where the business holds the licence, so it is
-    /// rendered beside the ticked group rather than among it (setup-start.md f5).
+    /// rendered beside the ticked group rather than among it.
     /// </summary>
     public static SettingSpec DrugLicenceSpec { get; } = SpecOf(SettingsCatalog.ReceiptDesignDrugLicence);
 
@@ -175,43 +175,43 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         }
     }
 
-    /// <summary>The ticked row of the logo among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the logo among the ticked area.</summary>
     public ReceiptSectionRowViewModel LogoRow => this.sectionRows[0];
 
-    /// <summary>The ticked row of the name among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the name among the ticked area.</summary>
     public ReceiptSectionRowViewModel NameRow => this.sectionRows[1];
 
-    /// <summary>The ticked row of the address among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the address among the ticked area.</summary>
     public ReceiptSectionRowViewModel AddressRow => this.sectionRows[2];
 
-    /// <summary>The ticked row of the tax numbers among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the tax numbers among the ticked area.</summary>
     public ReceiptSectionRowViewModel TaxRow => this.sectionRows[3];
 
-    /// <summary>The ticked row of the details among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the details among the ticked area.</summary>
     public ReceiptSectionRowViewModel DetailsRow => this.sectionRows[4];
 
-    /// <summary>The ticked row of the items among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the items among the ticked area.</summary>
     public ReceiptSectionRowViewModel ItemsRow => this.sectionRows[5];
 
-    /// <summary>The ticked row of the totals among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the totals among the ticked area.</summary>
     public ReceiptSectionRowViewModel TotalsRow => this.sectionRows[6];
 
-    /// <summary>The ticked row of the payments among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the payments among the ticked area.</summary>
     public ReceiptSectionRowViewModel PaymentsRow => this.sectionRows[7];
 
-    /// <summary>The ticked row of the tax by rate among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the tax by rate among the ticked area.</summary>
     public ReceiptSectionRowViewModel TaxByRateRow => this.sectionRows[8];
 
-    /// <summary>The ticked row of the footer among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the footer among the ticked area.</summary>
     public ReceiptSectionRowViewModel FooterRow => this.sectionRows[9];
 
-    /// <summary>The ticked row of the code among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the code among the ticked area.</summary>
     public ReceiptSectionRowViewModel CodeRow => this.sectionRows[10];
 
-    /// <summary>The ticked row of the drug licence among the ticked area (setup-start.md 4.6).</summary>
+    /// <summary>The ticked row of the drug licence among the ticked area.</summary>
     public ReceiptSectionRowViewModel DrugLicenceRow => this.sectionRows[11];
 
-    /// <summary>What the preview takes from the layout above it (setup-start.md 5.9).</summary>
+    /// <summary>What the preview takes from the layout above it.</summary>
     public string PreviewNote => this.previewNote;
 
     /// <summary>The two papers the page designs.</summary>
@@ -247,14 +247,14 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     /// <summary>The footer's size rows are offered only on the standard and tax column styles.</summary>
     public bool FooterSizeEnabled => this.draft.Style is ReceiptStyle.Standard or ReceiptStyle.TaxColumn;
 
-    /// <summary>The bold-face name (setup-start.md 4.6).</summary>
+    /// <summary>The bold-face name.</summary>
     public bool NameBold
     {
         get => this.draft.NameBold;
         set => this.Edit((design) => design with { NameBold = value });
     }
 
-    /// <summary>The line under the business name (setup-start.md 4.6).</summary>
+    /// <summary>The line under the business name.</summary>
     public string NameLine
     {
         get => this.draft.NameLine;
@@ -266,10 +266,10 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
             }
         }
     }
-    /// <summary>The line under a business name (setup-start.md 4.6).</summary>
+    /// <summary>The line under a business name.</summary>
     public string NameNote { get; private set; } = string.Empty;
 
-    /// <summary>Whether the name is shown at all (setup-start.md 4.6).</summary>
+    /// <summary>Whether the name is shown at all.</summary>
     public bool ShowName
     {
         get => this.draft.ShowName;
@@ -284,10 +284,10 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         set => this.Edit((design) => design with { NameUrduOn = value });
     }
 
-    /// <summary>The line under an Urdu (setup-start.md 4.6).</summary>
+    /// <summary>The line under an Urdu.</summary>
     public string UrduNote { get; private set; } = string.Empty;
 
-    /// <summary>The Urdu line itself (setup-start.md 4.6).</summary>
+    /// <summary>The Urdu line itself.</summary>
     public string NameUrdu
     {
         get => this.draft.NameUrdu;
@@ -300,7 +300,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         }
     }
 
-    /// <summary>The SKU on each item (setup-start.md 4.6).</summary>
+    /// <summary>The SKU on each item.</summary>
     public bool ShowSku
     {
         get => this.draft.ShowSku;
@@ -314,7 +314,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         set => this.Edit((design) => design with { ShowBarcode = value });
     }
 
-    /// <summary>The IMEI, one of the device checks (setup-start.md 4.6).</summary>
+    /// <summary>The IMEI, one of the device checks.</summary>
     public bool ShowImei
     {
         get => this.draft.ShowImei;
@@ -363,14 +363,14 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         set => this.Edit((design) => design with { ShowWarranty = value });
     }
 
-    /// <summary>The batch name for the batch-tracked items (setup-start.md 4.6).</summary>
+    /// <summary>The batch name for the batch-tracked items.</summary>
     public bool ShowBatch
     {
         get => this.draft.ShowBatch;
         set => this.Edit((design) => design with { ShowBatch = value });
     }
 
-    /// <summary>Whether the second paper is the one shown (setup-start.md 4.6).</summary>
+    /// <summary>Whether the second paper is the one shown.</summary>
     public bool ShowKitchen
     {
         // The stored flag alone is not enough: without a panel behind the second paper the receipt
@@ -393,8 +393,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         }
     }
     /// <summary>
-    /// The pages switch by visibility, so neither page is rebuilt when the toggle is thrown
-    /// (receipt-and-drawer-settings.md 5.7).
+    /// The pages switch by visibility, so neither page is rebuilt when the toggle is thrown.
     /// </summary>
     public bool ShowReceipt
     {
@@ -402,13 +401,13 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         set => this.ShowKitchen = !value;
     }
 
-    /// <summary>The receipt paper's body (setup-start.md 4.6), while comparing it is not drawn.</summary>
+    /// <summary>The receipt paper's body, while comparing it is not drawn.</summary>
     public bool ShowDesign => !this.ShowKitchen && !this.comparing;
 
-    /// <summary>The comparison (setup-start.md 4.6).</summary>
+    /// <summary>The comparison.</summary>
     public bool ShowCompare => !this.ShowKitchen && this.comparing;
 
-    /// <summary>The right hand zones that change with the paper (receipt-and-drawer-settings.md 5.7).</summary>
+    /// <summary>The right hand zones that change with the paper.</summary>
     public bool ShowZones => !this.ShowCompare;
 
     /// <summary>Whether the second paper has a finished working model standing behind it.</summary>
@@ -427,7 +426,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
                 this.Notify(nameof(this.KitchenTicketPanel));
                 this.Notify(nameof(this.HasKitchenTicket));
 
-                // A paper that is not there cannot be switched on (setup-start.md 4.6).
+                // A paper that is not there cannot be switched on.
                 if (value is null)
                 {
                     // Clearing the panel also clears the stored flag, so a later panel does not
@@ -458,16 +457,16 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     /// <summary>Whether a sheet may be asked for now.</summary>
     public bool CanTestPrint => !this.testing && !this.IsBusy;
 
-    /// <summary>What the device said of the sheet (setup-start.md 4.6).</summary>
+    /// <summary>What the device said of the sheet.</summary>
     public string TestStatus => this.testStatus;
 
     /// <summary>Whether there is anything to say yet, which a <c>Visible</c> binding needs.</summary>
     public bool HasTestStatus => this.testStatus.Length > 0;
 
-    /// <summary>How the wording is styled (setup-start.md 5.5).</summary>
+    /// <summary>How the wording is styled.</summary>
     public InlineNoticeTone TestTone => this.testTone;
 
-    /// <summary>The visible chooser's choice of style (setup-start.md 4.6).</summary>
+    /// <summary>The visible chooser's choice of style.</summary>
     public ReceiptOptionChoice? SelectedStyle
     {
         get => this.selectedStyle;
@@ -485,7 +484,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
 
     /// <summary>
     /// The content the page is designing, neither the paper nor the printer nor the places the
-    /// receipt is not printed on (setup-start.md 4.6).
+    /// receipt is not printed on.
     /// </summary>
     public ReceiptOptionChoice? SelectedContent
     {
@@ -523,7 +522,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         }
     }
 
-    /// <summary>The paper's width (setup-start.md 4.6).</summary>
+    /// <summary>The paper's width.</summary>
     public ReceiptOptionChoice? SelectedWidth
     {
         get => this.selectedWidth;
@@ -544,7 +543,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         }
     }
 
-    /// <summary>The logo's size (setup-start.md 4.6).</summary>
+    /// <summary>The logo's size.</summary>
     public ReceiptOptionChoice? SelectedLogoSize
     {
         get => this.selectedLogoSize;
@@ -557,7 +556,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         }
     }
 
-    /// <summary>The logo's place (setup-start.md 4.6).</summary>
+    /// <summary>The logo's place.</summary>
     public ReceiptOptionChoice? SelectedLogoPosition
     {
         get => this.selectedLogoPosition;
@@ -576,7 +575,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     /// <summary>The place choices.</summary>
     public ObservableCollection<ReceiptOptionChoice> LogoPositions { get; } = [];
 
-    /// <summary>The name's size (setup-start.md 4.6).</summary>
+    /// <summary>The name's size.</summary>
     public ReceiptOptionChoice? SelectedNameSize
     {
         get => this.selectedNameSize;
@@ -594,7 +593,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     /// <summary>The size choices.</summary>
     public ObservableCollection<ReceiptOptionChoice> NameSizes { get; } = [];
 
-    /// <summary>What a name too long for its line does (setup-start.md 4.6).</summary>
+    /// <summary>What a name too long for its line does.</summary>
     public ReceiptOptionChoice? SelectedLongNames
     {
         get => this.selectedLongNames;
@@ -610,7 +609,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     /// <summary>The name choices.</summary>
     public ObservableCollection<ReceiptOptionChoice> LongNameChoices { get; } = [];
 
-    /// <summary>The position (setup-start.md 4.6).</summary>
+    /// <summary>The position.</summary>
     public ReceiptOptionChoice? SelectedAlignment
     {
         get => this.selectedAlignment;
@@ -643,7 +642,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     }
 
     /// <summary>
-    /// Whether the name's size is offered (setup-start.md 4.6).
+    /// Whether the name's size is offered.
     /// </summary>
     public bool NameSizeEnabled =>
         this.draft.Style is ReceiptStyle.Standard or ReceiptStyle.TaxColumn && this.draft.ShowName;
@@ -654,7 +653,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         or ReceiptStyle.Boxed
         or ReceiptStyle.TaxColumn;
 
-    /// <summary>What to draw the code from (setup-start.md 4.6).</summary>
+    /// <summary>What to draw the code from.</summary>
     public ReceiptOptionChoice? SelectedCodeKind
     {
         get => this.selectedCodeKind;
@@ -670,7 +669,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     /// <summary>The choices.</summary>
     public ObservableCollection<ReceiptOptionChoice> CodeKinds { get; } = [];
 
-    /// <summary>Where to put the number instead of a second code (setup-start.md 4.6).</summary>
+    /// <summary>Where to put the number instead of a second code.</summary>
     public ReceiptOptionChoice? SelectedCodePlace
     {
         get => this.selectedCodePlace;
@@ -688,7 +687,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
 
     /// <summary>
     /// Offered where the number may sit under the code and the style does not always put it
-    /// there (setup-start.md 4.6).
+    /// there.
     /// </summary>
     public bool CodeWithNumberEnabled =>
         ReceiptCodes.OffersWithNumber(this.draft.Style) && !ReceiptCodes.AlwaysWithNumber(this.draft.Style);
@@ -737,60 +736,60 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         : this.draft.TextFont == ReceiptTextFont.Printer ? "TextFontPrinterNote" : "TextFontPictureNote",
         string.Empty);
 
-    /// <summary>The cashier's name (setup-start.md 4.6).</summary>
+    /// <summary>The cashier's name.</summary>
     public bool ShowCashier
     {
         get => this.draft.ShowCashier;
         set => this.Edit((design) => design with { ShowCashier = value });
     }
 
-    /// <summary>The customer (setup-start.md 4.6).</summary>
+    /// <summary>The customer.</summary>
     public bool ShowCustomer
     {
         get => this.draft.ShowCustomer;
         set => this.Edit((design) => design with { ShowCustomer = value });
     }
 
-    /// <summary>Whether the details row is offered at all (setup-start.md 4.6).</summary>
+    /// <summary>Whether the details row is offered at all.</summary>
     public bool DetailsEnabled => this.draft.Style != ReceiptStyle.Minimal;
 
-    /// <summary>The line under the footer's size choices (setup-start.md 4.6).</summary>
+    /// <summary>The line under the footer's size choices.</summary>
     public string FooterSizeNote { get; private set; } = string.Empty;
 
-    /// <summary>The line under the items, the room a name has on the paper (setup-start.md 4.6).</summary>
+    /// <summary>The line under the items, the room a name has on the paper.</summary>
     public string ItemsNote { get; private set; } = string.Empty;
 
-    /// <summary>The line under a footer (setup-start.md 4.6).</summary>
+    /// <summary>The line under a footer.</summary>
     public string FooterNote { get; private set; } = string.Empty;
 
-    /// <summary>Whether the boxed style's note is shown (setup-start.md 4.6).</summary>
+    /// <summary>Whether the boxed style's note is shown.</summary>
     public bool ShowsBoxedNote => this.draft.Style == ReceiptStyle.Boxed;
 
     /// <summary>The support line printed at the foot of every receipt.</summary>
     public string LastLine => TelmeZoSupport.ReceiptLine;
 
-    /// <summary>The footer editor's lines (setup-start.md 4.6).</summary>
+    /// <summary>The footer editor's lines.</summary>
     public ObservableCollection<ReceiptTextEntryViewModel> FooterEntries { get; } = [];
 
-    /// <summary>Whether a line may be added at all (setup-start.md 4.6).</summary>
+    /// <summary>Whether a line may be added at all.</summary>
     public bool CanAddFooter => this.FooterEntries.Count < 6;
 
-    /// <summary>Whether the style carries Urdu at all (setup-start.md 4.6).</summary>
+    /// <summary>Whether the style carries Urdu at all.</summary>
     public bool UrduEnabled => this.draft.Style
         is ReceiptStyle.Standard
         or ReceiptStyle.Boxed
         or ReceiptStyle.TaxColumn;
 
-    /// <summary>The Urdu lines' editor (setup-start.md 4.6).</summary>
+    /// <summary>The Urdu lines' editor.</summary>
     public ObservableCollection<ReceiptTextEntryViewModel> UrduEntries { get; } = [];
 
-    /// <summary>Whether another Urdu line may be added (setup-start.md 4.6).</summary>
+    /// <summary>Whether another Urdu line may be added.</summary>
     public bool CanAddUrdu => this.UrduEnabled && this.UrduEntries.Count < 3;
 
-    /// <summary>Whether the Urdu footer is not offered on this style (setup-start.md 4.6).</summary>
+    /// <summary>Whether the Urdu footer is not offered on this style.</summary>
     public bool ShowsUrduNotHere => !this.UrduEnabled;
 
-    /// <summary>Whether Back to defaults has anything to undo (setup-start.md 4.6).</summary>
+    /// <summary>Whether Back to defaults has anything to undo.</summary>
     public bool ShowsDefaultsLink =>
         ReceiptDesignSettings.Changes(ReceiptDesign.DefaultsFor(this.draft.Style, this.draft.Content)
             with { NameUrdu = this.draft.NameUrdu }, this.draft).Count > 0;
@@ -803,7 +802,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     protected override int OtherEditCount =>
         ReceiptDesignSettings.Changes(this.saved, this.draft).Count + (this.secondPaper?.EditCount ?? 0);
 
-    /// <summary>Hands the page the second paper's panel (receipt-and-drawer-settings.md 5.7).</summary>
+    /// <summary>Hands the page the second paper's panel.</summary>
     public void AttachSecondPaper(IReceiptDesignPanel panel)
     {
         ArgumentNullException.ThrowIfNull(panel);
@@ -838,7 +837,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         this.Rebuild();
     }
 
-    /// <summary>What the device said, or what went wrong saying it (setup-start.md 4.6).</summary>
+    /// <summary>What the device said, or what went wrong saying it.</summary>
     public async Task TestPrintAsync(CancellationToken cancellationToken = default)
     {
         // A second request while one is in flight is dropped without a message rather than queued.
@@ -852,7 +851,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         this.Notify(nameof(this.CanTestPrint));
         try
         {
-            // The kitchen paper asks its own working model, on its own sheet (setup-start.md 4.6).
+            // The kitchen paper asks its own working model, on its own sheet.
             if (this.ShowKitchen && this.secondPaper is { } panel)
             {
                 await panel.TestPrintAsync(cancellationToken);
@@ -893,7 +892,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         }
     }
 
-    /// <summary>Switches to the compare view, or back (setup-start.md 4.6).</summary>
+    /// <summary>Switches to the compare view, or back.</summary>
     public void ToggleCompare()
     {
         this.comparing = !this.comparing;
@@ -906,7 +905,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         }
     }
 
-    /// <summary>Opens one section's options, closing the others (setup-start.md 4.6).</summary>
+    /// <summary>Opens one section's options, closing the others.</summary>
     public void ToggleOpen(ReceiptSectionRowViewModel row)
     {
         ArgumentNullException.ThrowIfNull(row);
@@ -1012,8 +1011,8 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
             onlyPermission = true;
         }
 
-        // The second paper is saved next, and its no is folded into the same one answer
-        // (receipt-and-drawer-settings.md 5.7). Nothing was made when nothing ran (5.9).
+        // The second paper is saved next, and its no is folded into the same one answer.
+        // Nothing was made when nothing ran.
         if (this.secondPaper is { EditCount: > 0 } panel)
         {
             // The second paper is saved only when it holds edits, so an untouched panel adds
@@ -1079,7 +1078,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
 
     /// <summary>
     /// Reads the saved design, the printer's width, the business and its licence, and the
-    /// second paper, then draws the page (setup-start.md 4.6).
+    /// second paper, then draws the page.
     /// </summary>
     public Task LoadAsync(CancellationToken cancellationToken = default)
     {
@@ -1118,7 +1117,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
                 // loaded.
                 this.loaded = true;
 
-                // A finished model stands behind a second paper none of it drew (setup-start.md 4.6).
+                // A finished model stands behind a second paper none of it drew.
                 if (saved.Second is { } second)
                 {
                     // The panel is attached before its view is set, so edit counting is hooked up
@@ -1162,7 +1161,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         this.Rebuild();
     }
 
-    /// <summary>Ticking a ticked area's box switches its sections (setup-start.md 4.6).</summary>
+    /// <summary>Ticking a ticked area's box switches its sections.</summary>
     private void OnTicked(ReceiptSectionRowViewModel row, bool isOn)
     {
         // RefreshRows sets the rows' ticks while loading is on, and without this guard those

@@ -10,7 +10,7 @@ using TalroVia.Core.Editions;
 using TalroVia.Presentation.Views;
 
 /// <summary>
-/// Every staff member's day on one screen (staffpay-today.md). It renders the day and, for the three
+/// Every staff member's day on one screen. It renders the day and, for the three
 /// deliberate things (clock one person in, clock one person out, type out a missing exit), forwards the
 /// gesture to the day's model.
 /// </summary>

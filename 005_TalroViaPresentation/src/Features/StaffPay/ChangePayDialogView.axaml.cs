@@ -7,7 +7,7 @@ using Avalonia.Threading;
 using TalroVia.Core.Editions;
 
 /// <summary>
-/// ویوِ فرمِ تغییرِ حقوق (VC-31): مرجع حقوق، کادر حقوقِ جدید (عدد انگلیسی با جداساز، پیشوند ریال)،
+/// ویوِ فرمِ تغییرِ حقوق: مرجع حقوق، کادر حقوقِ جدید (عدد انگلیسی با جداساز، پیشوند ریال)،
 /// تاریخِ اثر و جملهٔ تاثیر — دو زبانه و RTL. رنگ/فاصله/کلیدها از Theme.axaml.
 /// </summary>
 [EditionFeature(Feature.PayrollQuickWorkflows)]

@@ -26,7 +26,7 @@ namespace TalroVia.Presentation.Features.StaffPay;
 /// <summary>
 /// The pay tab on a person's page, staff and partner alike — the tab decides nothing, anyone with the editing permission
 /// may set any person's pay (`staff_pay_basis.sql` 11e0). It reads and decides nothing: every change goes through the
-/// guarded services, a refusal behind the page is announced and held (`ARCHITECTURE.md` §9.13), and leaving with a
+/// guarded services, a refusal behind the page is announced and held, and leaving with a
 /// draft in it asks before discarding — never silently, never in a failure notice. The dialogs that embed it pass no
 /// createDialog, so the change tool answers nothing there (11e0 «Where»).
 /// </summary>
@@ -79,7 +79,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     public InputField MultipleField { get; }
     public InputField OvertimeAmountField { get; }
 
-    // «Pays work on off days and holidays» — the people's, the same for staff and partner (`framework/tab2.md` §E). The
+    // «Pays work on off days and holidays» — the people's, the same for staff and partner. The
     // checkbox shows and carries the basis's default until touched; once touched the wish is offered on its own.
     private bool paysOffs;
     private bool paysOffsTouched;
@@ -90,7 +90,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     public string CardHow { get; private set; } = string.Empty;
 
-    /// <summary>«Monthly» / «Weekly» / «By the day» / «By the hour» / «Nothing» (`framework/tab2.md` §E1).</summary>
+    /// <summary>«Monthly» / «Weekly» / «By the day» / «By the hour» / «Nothing».</summary>
     public ObservableCollection<PayBasisChoice> BasisChoices { get; } = [];
 
     /// <summary>The rate's unit — month, week, day or hour — else empty.</summary>
@@ -114,7 +114,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     /// field is the same rule's.</summary>
     public IInputRule DateRule { get; }
 
-    /// <summary>The tab's time typing rule (`framework/calendar.md`).</summary>
+    /// <summary>The tab's time typing rule.</summary>
     public TimeRule TimeRule => timeRule;
 
     /// <summary>The sentence's money places, the amount label (`framework/format.md` → Money).</summary>
@@ -160,7 +160,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     public bool HasFromMessage => fromMessage.Length > 0;
 
-    /// <summary>The amount card shows while the basis is a rate (`framework/tab2.md` §E1 S2).</summary>
+    /// <summary>The amount card shows while the basis is a rate.</summary>
     public bool ShowsAmount => basis?.Kind is not null and not PayBasisKind.None;
 
     public Weekdays WeeklyOff
@@ -348,8 +348,8 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     private bool changeOpen;
 
-    /// <summary>The Apply and Cancel keys' names and the outside reading — the screen's one set
-    /// (`framework/dialogs.md`); Enter is Apply globally, the name is for reading this page aloud.</summary>
+    /// <summary>The Apply and Cancel keys' names and the outside reading — the screen's one set;
+    /// Enter is Apply globally, the name is for reading this page aloud.</summary>
     public string EscapeKey { get; private set; } = string.Empty;
     public string SaveKey { get; private set; } = string.Empty;
 
@@ -450,7 +450,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
         Resolve();
 
-        // The card IS this page's body — one «Working» card in every basis, the change made in its own window (`framework/tab2.md` §E).
+        // The card IS this page's body — one «Working» card in every basis, the change made in its own window.
         View = createView(this);
         changeView = createDialog?.Invoke(this);
     }
@@ -495,7 +495,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     public bool HasFailure => failure.Length > 0;
 
-    /// <summary>«&lt;name&gt; (view only)», the banner text (`framework/tab2.md` §E4).</summary>
+    /// <summary>«&lt;name&gt; (view only)», the banner text.</summary>
     public string ViewOnly { get; private set; } = string.Empty;
 
     /// <summary>Opens the tab on one person and shows what is set — the typed reading at its instants
@@ -672,7 +672,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     // ---- The basis draft.
 
     /// <summary>Validates before sending — the page has a Save (`framework/tab2.md` «The toolbar reaction column»); the
-    /// function refuses again server-side. A failure is announced behind the page, never blocking (`ARCHITECTURE.md` §9.13).</summary>
+    /// function refuses again server-side. A failure is announced behind the page, never blocking.</summary>
     public Task SaveAsync() => SaveCoreAsync(includeProfile: true);
 
     /// <summary>Saves the basis draft and, with <paramref name="includeProfile"/>, the profile draft — basis first, then
@@ -734,7 +734,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         }
 
         // The commands: both held drafts, one message each — a separate pair of buttons per basis is the anti-pattern
-        // (`framework/tab2.md` §4.2) — basis first, then the profile; a refusal on the profile leaves the gone basis set.
+        // — basis first, then the profile; a refusal on the profile leaves the gone basis set.
         busy = true;
         Notify(nameof(CanSave));
         var changed = false;
@@ -816,7 +816,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         }
     }
 
-    // ---- The profile draft: leave with unsaved edits asks first, never silently (`framework/tab2.md` §1.3).
+    // ---- The profile draft: leave with unsaved edits asks first, never silently.
 
     private ProfileDraft CaptureProfile() => new(weeklyOff, StandardField.Text, shiftText, overtimeOn, overtimeKind, MultipleField.Text, OvertimeAmountField.Text, paysOffs, paysOffsTouched);
 
@@ -1130,7 +1130,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         return true;
     }
 
-    // ---- The sentence (`ARCHITECTURE.md` §11.3): this month's pay is a rate times the work done, the worked example
+    // ---- The sentence: this month's pay is a rate times the work done, the worked example
     // checks itself, no invented numbers, the engine's offs-pay reading — PayExample / PayExampleTests.
 
     private void SayDraft()

@@ -6,8 +6,8 @@ using TalroVia.Core.Editions;
 
 /// <summary>
 /// The view model's data-derived choice lists for the creating tab, read
-/// from the catalog giving the tab its showing, not from a fixed catalog
-/// (ui.md §4.9, DESIGN.md §2.3). Each list is the bulk editing tab's own
+/// from the catalog giving the tab its showing, not from a fixed catalog.
+/// Each list is the bulk editing tab's own
 /// shape for the same field, so the tab offers the same choices without
 /// redefining any of them.
 /// </summary>

@@ -14,9 +14,9 @@ namespace TalroVia.Presentation.Features.Interchange.BulkCreate;
 /// Both lists exist in the living preview already (a <c>System.Collections.ObjectModel
 /// .ObservableCollection</c> holds them), so writing them is copying, never synchronising —
 /// the store does not touch the collection and the collection does not touch the store.
-/// Only what the operator asked for is kept: a per-row picker passed over (§4.3) is not
+/// Only what the operator asked for is kept: a per-row picker passed over is not
 /// something the operator decided, and a candidate is saved as what it says on screen — the
-/// rows that filled the spreadsheet's blanks (§6.6) were saved before they existed, and on
+/// rows that filled the spreadsheet's blanks were saved before they existed, and on
 /// their own carry nothing to make the answer committable.
 /// </remarks>
 [EditionFeature(Feature.BulkInterchange)]

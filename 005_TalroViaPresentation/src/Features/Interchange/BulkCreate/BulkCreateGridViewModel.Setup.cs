@@ -650,7 +650,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// <summary>Ticked where the access shows Medicine; otherwise empty.</summary>
     private string DefaultMedicine => access.ShowsMedicine ? DefaultTick : string.Empty;
 
-    /// <summary>"no" where a line's workflow does not allow later price changes (§10); empty elsewhere.</summary>
+    /// <summary>"no" where a line's workflow does not allow later price changes; empty elsewhere.</summary>
     private string DefaultPriceChange => access.PriceChangeAllowedByDefault
         ? string.Empty : DefaultNo;
 

@@ -25,8 +25,8 @@ using ColumnKind = TalroVia.Application.Interchange.BulkCreate.BulkCreateCellKin
 
 namespace TalroVia.Presentation.Features.Interchange.BulkCreate;
 
-/// <summary>The Bulk Create screen (§147) — the register's spreadsheet hung on a catalogue's categories,
-/// brands, units, rules-engine taxes and attribute names (§126). Carries
+/// <summary>The Bulk Create screen — the register's spreadsheet hung on a catalogue's categories,
+/// brands, units, rules-engine taxes and attribute names. Carries
 /// <see cref="IColumnChooserHost"/> and <see cref="IBulkCreateOptionsHost"/>.</summary>
 public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColumnChooserHost, IBulkCreateOptionsHost
 {
@@ -104,7 +104,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 }
             }
 
-            // The column in hand first: the dialog titles itself with it (§147.5).
+            // The column in hand first: the dialog titles itself with it.
             int first = found.FindIndex(target => target.Spec == primary);
             // Only a move is needed when the primary column sits further down the list. At index 0
             // it is already first. At -1 no row allowed an edit in the primary column, and the
@@ -146,10 +146,10 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             return sources;
         }
 
-        /// <summary>Which §123.6 column a spec's Change writes (and so which lock answers for it).</summary>
+        /// <summary>Which column a spec's Change writes (and so which lock answers for it).</summary>
         public BulkEditColumnKey KeyOf(int spec) => KeyOfColumn(qxn.specs[spec].Id);
 
-        /// <summary>No free additions to a Create file's lists (§147.5) — every entry is a catalogue
+        /// <summary>No free additions to a Create file's lists — every entry is a catalogue
         /// row and renders the catalogue's noun (category / brand / unit).</summary>
         public IEnumerable<BulkEditChoiceItem> ChoicesFor(int spec)
         {
@@ -258,7 +258,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         public void ApplyChange(List<BulkEditCellEdit> edits)
         {
             // Every edit runs through the grid's own commit pipeline — validation, logging, the undo
-            // snapshot and the repaint — with one undo record for the whole pass (§147.16.3).
+            // snapshot and the repaint — with one undo record for the whole pass.
             var writes = new List<(int Row, int Spec, string Text)>(edits.Count);
             foreach (var edit in edits)
             {
@@ -278,7 +278,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             qxn.notifier?.Info(qxn.localiser.Plural(BulkEditGridStringKeys.ChangeToast, count,
                 new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = qxn.formatter.Count(count) }));
 
-        /// <summary>A dialog value back in §147 cell form: machine-written decimals for Money (the
+        /// <summary>A dialog value back in cell form: machine-written decimals for Money (the
         /// same normalisation paste uses), the tick marks for Toggle, raw text otherwise.</summary>
         private static string TextOf(BulkEditValue value) => value.Kind switch
         {
@@ -380,7 +380,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         }
     }
 
-    /// <summary>The §147.10 chooser's callbacks belonging to THIS screen: which sheet headings wear
+    /// <summary>The chooser's callbacks belonging to THIS screen: which sheet headings wear
     /// the arrows, and how a list verb is written to its cell.</summary>
     private sealed class ChoiceHost : IChoiceListHost
     {
@@ -427,7 +427,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
     /// <summary>The adapter between the shared sheet canvas and this catalogue's rows
     /// (<see cref="ISheetSource"/>). Titles, badges, ticks and locks come from the model;
-    /// row creation is the model's Add-row path (§147.15).</summary>
+    /// row creation is the model's Add-row path.</summary>
     private sealed class BulkCreateSheetSource : ISheetSource
     {
         private readonly BulkCreateGridViewModel qxr;

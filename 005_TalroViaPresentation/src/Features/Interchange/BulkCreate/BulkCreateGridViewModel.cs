@@ -11,29 +11,28 @@ using TalroVia.Presentation.ViewModels;
 namespace TalroVia.Presentation.Features.Interchange.BulkCreate;
 
 /// <summary>
-/// Add Items — the bulk creation sheet (05_bulk-entry.md, "Add Items").
+/// Add Items — the bulk creation sheet.
 ///
 /// A blank COMPANY-built workbook: the countable catalogue columns followed by
-/// the trackable-stock columns the shop turns on screen by screen
-/// (06_the-organisation.md, "The four catalogue-feeding questions"). The most
+/// the trackable-stock columns the shop turns on screen by screen.
+/// The most
 /// designed sheet in the product — a shop manager fills a hundred or two
 /// hundred rows and saves them as items.
 ///
 /// This view model OWNS the BulkEdit GRID and the CORE and holds the per-row
-/// PLAIN data the CORE validates — a stateless model
-/// (01_technical-architecture.md §1/§6.2/§12): the grid is re-shown from this
+/// PLAIN data the CORE validates — a stateless model:
+/// the grid is re-shown from this
 /// model on every event, it owns no data. Everything span-about is the CORE's
 /// kernel — the two-space cell keys, the selection shape, the spanning
 /// fill/clear/paste batches, the undo ring and the column set.
 ///
 /// THE CELLS ARE DRAFTS — the people's words as wrote (12_terminology.md, the
 /// typed cell). The grid's cells and the adapter's are the same words, so a
-/// typed cell is never rebuilt here. The workbook is typed text end to end
-/// (05_bulk-entry.md, "TEXT is the medium; VALUE is the derived view"), so a
+/// typed cell is never rebuilt here. The workbook is typed text end to end,
+/// so a
 /// cell is its TEXT and a number is text too — the token's "percent" or
 /// "44,95" is a cell's text, and the savers resolve and refuse. Everything
-/// before it is DERIVED — the verdict, the lamps and the reason wording
-/// (12_terminology.md, "The verdict and the wording stay derived").
+/// before it is DERIVED — the verdict, the lamps and the reason wording.
 ///
 /// THE CHECK IS DONE IN MEMORY, AS YOU TYPE. The three catalogues' live
 /// readings — the category tree, the kinds, the units — are small enough to
@@ -60,15 +59,15 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 {
     /// <summary>The two catalogue columns added only on a bought-item shop —
     /// the same words the editor, the CORE and the wizard's enabled-field list
-    /// use (05_bulk-entry.md, "min_selling_price / mrp").</summary>
+    /// use.</summary>
     private const string MinPriceId = "min_selling_price";
     private const string MrpId = "mrp";
 
     /// <summary>How many generated-barcode probes one fill pass spends before
     /// it declares a space exhausted — clearly above the widest space a shop
-    /// could meet (05_bulk-entry.md, "Columns · the barcode block"), small
+    /// could meet, small
     /// enough that an all-conflicting probe reads the shop one bounded answer.
-    /// Generation touches no database (01_technical-architecture.md §14.1), so
+    /// Generation touches no database, so
     /// the guard's answer is the only thing deciding a candidate.</summary>
     private const int BarcodeAttempts = 200;
 
@@ -144,7 +143,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// before it has grown it past its founding shape — the difference the two
     /// columns after a grown block close is the difference between the 1-based
     /// DATA column a family block carries and the 0-based grid column the sheet
-    /// is read at (05_bulk-entry.md, "Families inside the same sheet"). -1 when
+    /// is read at. -1 when
     /// the column is past a rebuilt sheet's end.</summary>
     private int SpecOfSheetColumn(int column) => column < 0 ? 0 : column >= slots.Length ? -1 : slots[column];
 
@@ -188,17 +187,17 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// working indicator — no spinner (06_ui-guidelines.md forbids one).</summary>
     public bool IsChecking => isChecking;
 
-    /// <summary>The last check's grain refusal, or null when the grain holds
-    /// (04_data-architecture.md, "Defence in depth"): a manager past the
+    /// <summary>The last check's grain refusal, or null when the grain holds:
+    /// a manager past the
     /// sheet's navigation reads it beside the take's summary counts without
     /// trusting the sheet's overlay alone.</summary>
     public GuardVerdict? Refusal => refusal;
 
     /// <summary>Recounts the filled rows — after a paste, a fill, a clear or a
     /// trim, because the count is recomputed here rather than tracked. Every
-    /// caller has just changed the rows (01_technical-architecture.md §12), so
+    /// caller has just changed the rows, so
     /// it always means the grid was just told — the typed-new version rides
-    /// along to keep the IDirtyTracker seam (§5.3) paying off on a sheet whose
+    /// along to keep the IDirtyTracker seam paying off on a sheet whose
     /// value changes without a typed event.</summary>
     private void RecountFilled()
     {
@@ -213,11 +212,11 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// <summary>The check the CORE runs for the workbook as it stands — the
     /// shown groups' column names as the header, every non-blank row's
     /// populated cells by column id, with per-row family facts riding
-    /// alongside (05_bulk-entry.md, "Families inside the same sheet"), and the
+    /// alongside, and the
     /// drafts' OWN keys, so the verdicts the check answers with line up with
     /// the rows they came off. Namespace-qualified because
     /// <see cref="DeviceType.Phone"/> and the CORE's
-    /// family roles share one name (11_code-standards.md §14).</summary>
+    /// family roles share one name.</summary>
     /// <remarks>The family's GUARD VALUE is its FamilyKey, once whatever spread
     /// it is in matches it — a BRAND NEW family's is 0 until it has been
     /// saved, and the usual mistake is for a shop's second save to repeat the
@@ -282,8 +281,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     }
 
     /// <summary>Whether a row's family list at this place is those attributes'
-    /// OWN column to hand to the CORE, against the family's roleat THIS place
-    /// (05_bulk-entry.md, "Families inside the same sheet"): an attribute's
+    /// OWN column to hand to the CORE, against the family's roleat THIS place:
+    /// an attribute's
     /// relation role is the slot's on-office behaviour — a
     /// <see cref="BulkCreateFamilyRole.Locked"/> slot's words are provenance,
     /// not building instructions, and ride the shop pass instead.</summary>
@@ -312,18 +311,18 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             row.FamilyKey,
             row.IsHead,
             row.IsOption ? row.Coordinates : Array.Empty<BulkCreateCoordinate>(),
-            // A brand-new family the shop has not yet said were barcoded
-            // (05_bulk-entry.md, "Barcodes again"): the sheet's later fill
+            // A brand-new family the shop has not yet said were barcoded:
+            // the sheet's later fill
             // decides afterwards and the screen follows it like any other
             // shown fact; once it has been chosen the choice stands.
             !familySpecs.TryGetValue(row.FamilyKey, out var chosen) || chosen.GiveBarcodes);
 
     /// <summary>Runs the whole-sheet check right now, as one awaited pass, for a
     /// check STEP's own advance — the save path does not consult this, it
-    /// checks after the step already returned
-    /// (04_data-architecture.md, "Defence in depth").</summary>
+    /// checks after the step already returned.
+    /// </summary>
     /// <param name="refreshShop">Whether the shop-side half re-reads the
-    /// database right now (05_bulk-entry.md, "Stock on hand · Refresh") — the
+    /// database right now — the
     /// editor's own paste, undo and redo ride the SYNC path underneath this
     /// one instead, so a sheet whose plain columns all have saved words says
     /// so before anything reaches the check step.</param>
@@ -351,7 +350,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             // (01_technical-architecture.md §6.4: the save's own names are
             // the safety, the grid's overlay is the surface, not row
             // refusals), so a tripping grain — the category lock works
-            // whole-tree (07_the-catalogue.md) — lands as the sheet's own
+            // whole-tree — lands as the sheet's own
             // one overlay on every non-blank row, the Composer's rule.
             refusal = call.Verdict is GuardVerdict.Executed ? null : call.Verdict;
             // Refusal is raised before the rows are applied, so a listener can read the grain's
@@ -377,7 +376,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// <summary>Runs the SAME shop-side fetch the editor's
     /// <see cref="CheckNowAsync(bool, System.Threading.CancellationToken)"/>
     /// step's own refresh does, and returns the gate's ANSWER without
-    /// running the WHOLE-row check (01_technical-architecture.md §6): the
+    /// running the WHOLE-row check: the
     /// dialog's prime needs only ORDINARY, NO ROW'S OWN observation, and
     /// running the full check there wrote every STILL-BLANK row's fill
     /// forecast's one cached random token into the open grid underneath
@@ -388,8 +387,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// <remarks>Returns <see cref="GuardVerdict.Executed"/> when no refusal
     /// is recorded (the call itself throws on a cancelled fetch,
     /// propagating to the caller) — the editor's prime turns any refusal
-    /// into showing its own notice instead of the dialog
-    /// (05_bulk-entry.md, "Choosing barcodes for the families").</remarks>
+    /// into showing its own notice instead of the dialog.
+    /// </remarks>
     public async Task<GuardVerdict> PrimeShopAsync(System.Threading.CancellationToken cancellationToken)
     {
         var request = BuildCheckRequest(refreshShop: true);
@@ -728,8 +727,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             if (!BulkCreateColumns.IsSerialOn(row.Cells[PlaceOf["serial_capture"]]))
                 return (localiser.Text(BulkCreateStringKeys.RuleDeviceTypeNeedsSerial), BulkCreateRuleTone.Info);
             // A word matching no screenful is no saver's inference — the
-            // editor adapter's own naming three-step's fourth case
-            // (01_technical-architecture.md "editor-guided barcode input"),
+            // editor adapter's own naming three-step's fourth case,
             // before any bulk row could SAVE past it.
             var deviceWord = row.Cells[PlaceOf["device_type"]];
             if (deviceWord is { Length: > 0 } && DeviceTypeMeaning(deviceWord) is null)

@@ -10,7 +10,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 public sealed record BulkEditColumnSetChoice(string Id, string Title, bool Shipped);
 
 /// <summary>
-/// The shipped column sets (§10 IX4): each a list of P2's columns. A set only declares
+/// The shipped column sets: each a list of P2's columns. A set only declares
 /// its columns and how they show by default — <see cref="BulkEditGridViewModel"/>
 /// materialises it and does everything from there, the panel and the manual columns
 /// alike.
@@ -18,16 +18,16 @@ public sealed record BulkEditColumnSetChoice(string Id, string Title, bool Shipp
 [EditionFeature(Feature.BulkEditAndInterchange)]
 public static class BulkEditColumnSets
 {
-    /// <summary>Selling and cost price with the stock they value (Sheet.md §5.4).</summary>
+    /// <summary>Selling and cost price with the stock they value.</summary>
     public const string PricesAndStock = "prices_and_stock";
 
     /// <summary>Prices alone.</summary>
     public const string PricesOnly = "prices_only";
 
-    /// <summary>Sold and purchased in more than one unit (§26, §60.5).</summary>
+    /// <summary>Sold and purchased in more than one unit.</summary>
     public const string Packs = "packs";
 
-    /// <summary>Stock together with its reorder point (§63).</summary>
+    /// <summary>Stock together with its reorder point.</summary>
     public const string StockAndReorder = "stock_reorder";
 
     /// <summary>The supplier and its supply.</summary>
@@ -37,14 +37,14 @@ public static class BulkEditColumnSets
     public const string Medicine = "medicine";
 
     /// <summary>
-    /// The Full variant's set (§10 IX4): Name, Code, Category, the five variant columns,
+    /// The Full variant's set: Name, Code, Category, the five variant columns,
     /// Cost, Price, Stock. Under the standard edition the variant columns are absent and
-    /// the set resolves to standard's columns — no variant scheme to show (§79.5).
+    /// the set resolves to standard's columns — no variant scheme to show.
     /// </summary>
     public const string Everything = "everything";
 
     /// <summary>
-    /// The picker's last row: a new sheet whose shape the first paste fills (§73.3 amended).
+    /// The picker's last row: a new sheet whose shape the first paste fills.
     /// </summary>
     public const string FinishNew = "finish_new";
 

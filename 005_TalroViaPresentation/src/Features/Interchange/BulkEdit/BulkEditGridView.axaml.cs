@@ -32,7 +32,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 ///   here: §25, §79 and §82 forbid them outside the application's write routes.
 ///   A rule of the Enabled table here, or any second check of the same rule.
 ///   Rectangle arithmetic over data, filtering, or aggregation over the table.
-///   Persistence, number issue (§11.1) or counter lookup.
+///   Persistence, number issue or counter lookup.
 ///
 /// All of those are found from the sheet itself through its own events and are
 /// handed to the methods the tests already drive, which is what keeps the three

@@ -11,7 +11,7 @@ using TalroVia.Presentation.Views;
 namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 
 /// <summary>
-/// The screen's model (§13.8, §14): rows from the lens, cell state above the rows, and every
+/// The screen's model: rows from the lens, cell state above the rows, and every
 /// edit going through one door (<see cref="ApplyEdits"/>) so the grid, the copy and the undo
 /// agree.
 /// </summary>
@@ -61,8 +61,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     public bool IsDialogHostOpen => IsAnyDialogOpen || ColumnsPanel.IsOpen;
 
     // The columns panel is reference material — the grid stays in charge of the keyboard while
-    // it opens, so the row's input keeps landing in the grid rather than being captured
-    // (§16.40.4).
+    // it opens, so the row's input keeps landing in the grid rather than being captured.
     public ModalDialogPlacement DialogPlacement =>
         ColumnsPanel.IsOpen && !IsAnyDialogOpen ? ModalDialogPlacement.InlineEnd : ModalDialogPlacement.Centre;
 
@@ -75,7 +74,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         : PasteDialog.IsOpen ? PasteDialog.Title
         : ColumnsPanel.IsOpen ? ColumnsPanel.Words["title"] : string.Empty;
 
-    /// <summary>Esc's invoker (§7.2, §16.39.3): a dialog closes without writing, the columns
+    /// <summary>Esc's invoker: a dialog closes without writing, the columns
     /// panel shuts the same way — all three keep their working list, so the grid behind is
     /// unchanged.</summary>
     public void DismissDialog()
@@ -374,7 +373,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     internal BulkEditValue? LoadedValueOf(int r, int s) =>
         rows[r].Values.TryGetValue(specs[s].Key, out var v) ? v : EmptyOf(specs[s]);
 
-    /// <summary>Locked unless an edit would land (§14.8.7): a derived column, a column the
+    /// <summary>Locked unless an edit would land: a derived column, a column the
     /// user may not change, a row outside the lock, a cell the row itself locks, and a
     /// markup that is blocked. None of this is persisted.</summary>
     internal bool IsLocked(int r, int s)
@@ -389,7 +388,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
 
     /// <summary>
     /// The door every cell change goes through — paste, fill, clear, toggle, pick — so the
-    /// grid, the copy and the undo agree (§13.8.2, §13.8.9).
+    /// grid, the copy and the undo agree.
     /// </summary>
     internal BulkEditEditOutcome ApplyEdits(
         List<BulkEditCellEdit> requested, BulkEditEditOutcome outcome,
@@ -406,7 +405,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         // spreading and locking act on the edits that will really be written.
         requested = ResolveTypedCategories(requested);
         // The markup is the price taken as the division by the cost — the same number in two
-        // notations, so the division edits the price (§16.35.9, §16.38.6).
+        // notations, so the division edits the price.
         requested = PriceEditsForMarkup(requested);
         // Spec -2 marks a reason edit; reasons, the on-hand total and pack counts each take their
         // own path and never reach the lock check below.
@@ -422,8 +421,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
                 ApplyStockEdit(cell, outcome, boxes, moi);
                 continue;
             }
-            // A pack's number of packs is its own door too: no pack columns to land into
-            // (§16.35.9).
+            // A pack's number of packs is its own door too: no pack columns to land into.
             if (cell.Spec >= 0 && specs[cell.Spec].Key.Column == BulkEditColumn.PackStock)
             {
                 ApplyPackStockEdit(cell, outcome, boxes, box, moi);
@@ -474,12 +472,12 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             moi.Add(r);
         }
         // A sale price given to a loose row: the full packs follow. Full packs alone stand —
-        // a sale is set, never unset, by editing packs (§16.35.9).
+        // a sale is set, never unset, by editing packs.
         if (loosened.Count > 0)
             FillPackPrices(loosened, landed, box, moi);
         if (derivePackPrices)
             FollowComposed(landed, box, moi);
-        // Sizes renamed this batch: their crossing counts travel with them (§10.17.7, §13.8.9).
+        // Sizes renamed this batch: their crossing counts travel with them.
         var packRenamed = new HashSet<int>();
         foreach ((int R, int S) in landed)
             if (specs[S].Key.Column == BulkEditColumn.PackSize)
@@ -488,7 +486,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         {
             FollowPackStock(packRenamed, boxes, moi);
             // New full packs take the loose shelf price through the new crossings — in
-            // either direction (§16.35.9).
+            // either direction.
             if (derivePackPrices)
                 FillPackPricesForSize(landed, box, moi);
         }

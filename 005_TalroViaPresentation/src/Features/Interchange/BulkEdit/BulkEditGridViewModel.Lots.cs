@@ -22,7 +22,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnChooserHost
 {
     /// <summary>
-    /// A tax value entered as a number (BE-10): the tax group carrying that rate, or a provisional group for the rate where none does.
+    /// A tax value entered as a number: the tax group carrying that rate, or a provisional group for the rate where none does.
     /// A blank value is no group; a value that is not a rate is refused.
     /// </summary>
     BulkEditCellEdit ParseTax(int r, int s, string text)
@@ -37,7 +37,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             ?? BulkEditTaxRate.ProvisionalFor(rate)));
     }
 
-    /// <summary>The tax rates currently tried here that are provisional, each once, in order (BE-10).</summary>
+    /// <summary>The tax rates currently tried here that are provisional, each once, in order.</summary>
     public IReadOnlyList<decimal> ProvisionalTaxRates()
     {
         // The set removes rates repeated across rows, and sorting afterwards gives a stable
@@ -120,7 +120,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
 
     /// <summary>
     /// A new in-store EAN-13, checked against the barcodes already chosen, those being typed, and every barcode the catalogue already
-    /// holds (CON-16). Null if none is free after 200 tries.
+    /// holds. Null if none is free after 200 tries.
     /// </summary>
     internal string? NewBarcode(HashSet<string> chosen)
     {
@@ -140,7 +140,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         return null;
     }
 
-    /// <summary>The barcodes being typed right now, so a generated number cannot match one of them (SAL-269).</summary>
+    /// <summary>The barcodes being typed right now, so a generated number cannot match one of them.</summary>
     private HashSet<string> PendingBarcodes()
     {
         var pending = new HashSet<string>(StringComparer.Ordinal);
@@ -153,7 +153,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     }
 
     /// <summary>
-    /// Twelve digits — the in-store prefix, then random ones — followed by their EAN-13 check digit (SAL-195).
+    /// Twelve digits — the in-store prefix, then random ones — followed by their EAN-13 check digit.
     /// </summary>
     internal static string RandomEan13()
     {
@@ -168,10 +168,10 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     }
 
     // ------------------------------------------------------------------
-    // Lots (BE-11)
+    // Lots
     // ------------------------------------------------------------------
 
-    /// <summary>The panel showing one row's lots, made on first use (BE-11).</summary>
+    /// <summary>The panel showing one row's lots, made on first use.</summary>
     public BulkEditLotModel LotPopover => lotPopover ??= new(this);
 
     /// <summary>
@@ -209,10 +209,10 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             ["product"] = rows[r].Name, ["location"] = set?.LocationName ?? string.Empty,
         });
 
-    /// <summary>The reason the row's stock changes are recorded against, the first change's; the batch's default where the row has none (BE-16).</summary>
+    /// <summary>The reason the row's stock changes are recorded against, the first change's; the batch's default where the row has none.</summary>
     internal MovementReason StockReasonOf(int r) => stock[r] is { Count: > 0 } s ? s[0].Reason : StockReason;
 
-    /// <summary>Whether that reason was chosen rather than defaulted (BE-16).</summary>
+    /// <summary>Whether that reason was chosen rather than defaulted.</summary>
     internal bool StockReasonPickedOf(int r) => stock[r] is { Count: > 0 } s ? s[0].ReasonPicked : stockReasonPicked;
 
     internal string LotName(BulkEditLot lot) => lot.ExpiresOn is { } date
@@ -274,7 +274,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         });
     }
 
-    /// <summary>One batch's worth of lot changes on a row, recorded as one undoable step (BE-16); <paramref name="picked"/> false where the reason is not chosen and each change takes its own default.</summary>
+    /// <summary>One batch's worth of lot changes on a row, recorded as one undoable step; <paramref name="picked"/> false where the reason is not chosen and each change takes its own default.</summary>
     internal void SetLotStock(int r, IReadOnlyList<(BulkEditLot Lot, Quantity To)> changes, MovementReason reasonChosen, bool picked = true)
     {
         var step = new BulkEditUndoStep();
@@ -319,7 +319,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     // The grid's source
     // ------------------------------------------------------------------
 
-    /// <summary>What the sheet reads from this batch (BE-12, BE-14, BE-26). Every identifier is the <em>visible</em> row's.</summary>
+    /// <summary>What the sheet reads from this batch. Every identifier is the <em>visible</em> row's.</summary>
     sealed partial class BulkEditSheetSource(BulkEditGridViewModel owner) : ISheetSource
     {
         public event EventHandler? Invalidated;

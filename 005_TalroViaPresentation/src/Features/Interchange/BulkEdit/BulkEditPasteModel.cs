@@ -12,8 +12,8 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 public sealed record BulkEditPasteMapChoice(int Spec, string Title);
 
 /// <summary>
-/// One of a paste preview's source columns and its destination (§77). Changing the
-/// destination has the preview recompute per-row validity (§80).
+/// One of a paste preview's source columns and its destination. Changing the
+/// destination has the preview recompute per-row validity.
 /// </summary>
 [EditionFeature(Feature.BulkEditAndInterchange)]
 public sealed class BulkEditPasteColumn : INotifyPropertyChanged

@@ -7,7 +7,7 @@ namespace TalroVia.Presentation.Features.Interchange.Library;
 
 /// <summary>
 /// Reads a Library row's measured cells (Pack and Option rows alike) back
-/// out by their header-constant names (§7.3.1), and keeps a grid row's
+/// out by their header-constant names, and keeps a grid row's
 /// identity when its header is named rather than ordinal — the one row-cell
 /// encoding the Library's views all share.
 /// </summary>
@@ -25,7 +25,7 @@ public static class LibraryCellReader
 	/// <summary>
 	/// The packs a Library row's own cells carry, the exporter's deterministic
 	/// pack column trio walked across non-empty unit cells, first occurrences
-	/// only, Bought sense included (§7.3.1).
+	/// only, Bought sense included.
 	/// </summary>
 	public static IReadOnlyList<LibraryPackFacts> PacksOf(LibraryItemRows? cells, bool continuationRowsOnly = false)
 	{
@@ -66,7 +66,7 @@ public static class LibraryCellReader
 	}
 
 	/// <summary>
-	/// The facts the Group editor's option row (§8.5) displays for one
+	/// The facts the Group editor's option row displays for one
 	/// option: its naming cue derives from the variant key components — the
 	/// first of them is the option's own value name, the rest (Pack,
 	/// capacity) its cue, and never its name — with its own name its
@@ -76,7 +76,7 @@ public static class LibraryCellReader
 	{
 		ArgumentNullException.ThrowIfNull(option);
 
-		// The §3.11 variant key encoding — '=' joins a column to its value,
+		// The variant key encoding — '=' joins a column to its value,
 		// ';' ends one property — because the option's cue derives from its
 		// single grid row's key components: the first is its value name's,
 		// the rest (Pack, capacity) its cue, and never its name.
@@ -105,9 +105,9 @@ public static class LibraryCellReader
 		var cue = components.Count > 1 ? string.Join(" · ", components.Skip(1)) : string.Empty;
 
 		// Delete is offered exactly where the domain's option deletion would
-		// not refuse (§8.5) — inactive, an unreferenced variant — the Builder's
+		// not refuse — inactive, an unreferenced variant — the Builder's
 		// own eligibility rule; a disabled button is a pending fix, never a
-		// way to smuggle a refused deletion into the editor buffer (§8.5.4).
+		// way to smuggle a refused deletion into the editor buffer.
 		var deletable = !inShop && !option.Discontinued && option.State is LibraryItemState.InLibrary;
 
 		return new LibraryOptionFacts(option.Uid, name, cue, option.PriceHint, option.MrpHint, deletable);

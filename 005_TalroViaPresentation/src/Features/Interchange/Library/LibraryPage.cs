@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Features.Interchange.Library;
 
 /// <summary>
-/// One loaded page of the Library (§8.5) — the grid's page plus the per-item
+/// One loaded page of the Library — the grid's page plus the per-item
 /// <see cref="LibraryItemFacts"/> its cells were decided from: a pure
 /// composition root, nothing of its own.
 /// </summary>
