@@ -6,7 +6,7 @@ using TalroVia.Presentation.Localisation;
 namespace TalroVia.Presentation.Access.Onboarding;
 
 /// <summary>
-/// Phase 2, step 2: the screen's tiles. Chosen one at a time — a business has one kind — and the
+/// The business-type step: the screen's tiles. Chosen one at a time — a business has one kind — and the
 /// choice fills the next step's preview; continuing is refused until one is chosen
 /// (<c>DisabledReason</c>).
 /// </summary>
@@ -16,7 +16,7 @@ public sealed class BusinessTypePageViewModel : AccessPageViewModel
     private bool _refused;
     private IReadOnlyList<BusinessTypeTile> _tiles = System.Array.Empty<BusinessTypeTile>();
 
-    /// <summary>The P2 page over <paramref name="flow"/>.</summary>
+    /// <summary>The business-type page over <paramref name="flow"/>.</summary>
     /// <param name="flow">The core that owns the draft and the step order.</param>
     /// <param name="localiser">The UI localiser.</param>
     public BusinessTypePageViewModel(IAccessSetupFlow flow, ILocaliser localiser)

@@ -31,7 +31,7 @@ public static class BusinessTypePresetText
     /// <summary>The sentence the line prints in — chosen by its content, never positionally.</summary>
     public static ResourceKey KeyFor(PresetLine line)
     {
-        // Vocabulary rows: the same UX-UNC-049 sentence, punctuated to the count of what it names.
+        // Vocabulary rows: the same sentence, punctuated to the count of what it names.
         if (line.Kind == PresetLineKind.Vocabulary)
             return NamesOf(line).Length <= NamedInFull
                 ? AccessOnboardingStringKeys.TypePresetVocabulary
@@ -78,7 +78,7 @@ public static class BusinessTypePresetText
 
         // A line with no sentence fails loudly here, so the preview never shows a blank or wrongly
         // worded line.
-        throw Unknown(line); // UX-ICO-046
+        throw Unknown(line);
     }
 
     /// <summary>The placeholders <see cref="KeyFor"/>'s sentence needs, filled from the line's own value.</summary>

@@ -5,7 +5,7 @@ using Avalonia.Markup.Xaml;
 namespace TalroVia.Presentation.Access.Onboarding;
 
 /// <summary>
-/// P1 — where the shop is: the list of countries to choose from.
+/// The country page — where the shop is: the list of countries to choose from.
 /// </summary>
 public sealed partial class CountryPageView : UserControl
 {
