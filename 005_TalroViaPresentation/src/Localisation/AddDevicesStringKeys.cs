@@ -3,8 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys this task reads the page's words from [CLAUDE.md "Data-driven,
-/// parameterised"]: the finished card, the two entry rooms, their status lines,
+/// The keys this task reads the page's words from: the finished card, the two entry rooms, their status lines,
 /// the log lines, the bar, the supplier picker's empty line, and the locks' one
 /// row. Named here so the wording lives in one place and the checks find it.
 /// </summary>

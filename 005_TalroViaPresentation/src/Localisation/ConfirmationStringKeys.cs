@@ -1,8 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The confirmation family's locale contribution (confirmation-and-safeguards.md
-/// §8.2): the heading, the two buttons, and one named question per confirmation
+/// The confirmation family's locale contribution: the heading, the two buttons, and one named question per confirmation
 /// the room renders. Placeholders inside values are supplied at the call site.
 /// </summary>
 public static class ConfirmationStringKeys
@@ -47,8 +46,7 @@ public static class ConfirmationStringKeys
     public static readonly ResourceKey ResetLevelsQuestion = ResourceKey.For("confirm.reset-levels.question");
     public static readonly ResourceKey ResetLevelsConsequence = ResourceKey.For("confirm.reset-levels.consequence");
 
-    /// <summary>Screen Ã — archiving a payment method (confirmation-and-safeguards.md
-    /// §3.3). One question for both lists: the consequence is the same whether the
+    /// <summary>Screen Ã — archiving a payment method. One question for both lists: the consequence is the same whether the
     /// method was in the register or out of it.</summary>
     public static readonly ResourceKey ArchivePaymentMethodQuestion = ResourceKey.For("confirm.archive-payment-method.question");
     /// <summary>
@@ -70,8 +68,7 @@ public static class ConfirmationStringKeys
     /// "Cheque 2", the shape v1 teaches (Î¨.1).</summary>
     public static readonly ResourceKey HoldSaleNameDefault = ResourceKey.For("confirm.hold-sale.name-default");
 
-    /// <summary>Screen Ï‰ — one line out of the open sale (pricing-and-discounts.md
-    /// §8.4). Removal is the named per-line action; the checkout's function footer
+    /// <summary>Screen Ï‰ — one line out of the open sale. Removal is the named per-line action; the checkout's function footer
     /// has no line in it (Ï‰.1).</summary>
     public static readonly ResourceKey RemoveLineQuestion = ResourceKey.For("confirm.remove-line.question");
     /// <summary>
@@ -79,8 +76,7 @@ public static class ConfirmationStringKeys
     /// </summary>
     public static readonly ResourceKey RemoveLineConsequence = ResourceKey.For("confirm.remove-line.consequence");
 
-    /// <summary>Screen Îº — the recall list's footer action (order-hold-and-recall.md
-    /// §3.4). Bulk removal of parked orders, permission-gated, carrying the count
+    /// <summary>Screen Îº — the recall list's footer action. Bulk removal of parked orders, permission-gated, carrying the count
     /// of held orders and the full total.</summary>
     public static readonly ResourceKey ClearAllHeldOrdersQuestion = ResourceKey.For("confirm.clear-all-held-orders.question");
     /// <summary>

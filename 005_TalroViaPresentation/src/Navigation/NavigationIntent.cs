@@ -120,8 +120,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     public static PurchasesIntent Receipt(Guid receiptUid) =>
         new(PurchasesIntentKind.ShowReceipt, NavigationDestination.PurchasesReceipts, documentUid: receiptUid);
 
-    /// <summary>New supplier bill, entered from that supplier receipt (Doc 08
-    /// §6.4.1).</summary>
+    /// <summary>New supplier bill, entered from that supplier receipt.</summary>
     public static PurchasesIntent EnterBill(Guid receiptUid) =>
         new(PurchasesIntentKind.EnterBill, NavigationDestination.PurchasesBills, documentUid: receiptUid);
 
@@ -140,8 +139,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     public static PurchasesIntent Payment(Guid paymentUid) =>
         new(PurchasesIntentKind.ShowPayment, NavigationDestination.PurchasesPayments, documentUid: paymentUid);
 
-    /// <summary>New supplier return, bill optionally prefilled (Doc 08
-    /// §6.4.4).</summary>
+    /// <summary>New supplier return, bill optionally prefilled.</summary>
     public static PurchasesIntent NewReturn(Guid? billUid = null) =>
         new(PurchasesIntentKind.NewReturn, NavigationDestination.PurchasesReturns, documentUid: billUid);
 

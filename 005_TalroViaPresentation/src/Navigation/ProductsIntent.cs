@@ -139,15 +139,13 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
         new(ProductsIntentKind.FilterList, NavigationDestination.ProductsProducts,
             chip: chip);
 
-    /// <summary>Open that product's own page carrying the History section (Doc 09
-    /// §10.1). The route is the item's, never the general History page's — so it
+    /// <summary>Open that product's own page carrying the History section. The route is the item's, never the general History page's — so it
     /// carries no movement UID to resolve.</summary>
     public static ProductsIntent ProductHistory(Guid productUid) =>
         new(ProductsIntentKind.ShowProduct, NavigationDestination.ProductsProducts,
             productUid, showsHistory: true);
 
-    /// <summary>Products workspace → adder, with product-number focus (Doc 09
-    /// §3.3). The adder has no UID yet — it is being made.</summary>
+    /// <summary>Products workspace → adder, with product-number focus. The adder has no UID yet — it is being made.</summary>
     public static ProductsIntent NewProduct() =>
         new(ProductsIntentKind.NewProduct, NavigationDestination.ProductsProducts);
 
@@ -161,8 +159,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
         new(ProductsIntentKind.ShowGroupPrices, NavigationDestination.ProductsPriceLists,
             productUid: productUid, groupUid: groupUid);
 
-    /// <summary>Navigate to that product's own page for distribution (Doc 09
-    /// §10.1). The destination is «Products»'s; the intent also *opens* the
+    /// <summary>Navigate to that product's own page for distribution. The destination is «Products»'s; the intent also *opens* the
     /// distribution, because Doc 09 names two things and both are wanted.</summary>
     public static ProductsIntent DistributeStock(Guid productUid) =>
         new(ProductsIntentKind.ShowProduct, NavigationDestination.ProductsProducts,

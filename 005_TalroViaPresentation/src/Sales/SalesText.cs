@@ -273,8 +273,7 @@ public static class SalesText
 
     /// <summary>A cart total with its currency's points: <c>$ 4.45</c>.</summary>
     /// <remarks>
-    /// A pass-through to the one seam <see cref="IValueFormatter"/> owns (POS-442
-    /// §9.3), kept as the catalogue's named alias so the guide's rows read the same
+    /// A pass-through to the one seam <see cref="IValueFormatter"/> owns, kept as the catalogue's named alias so the guide's rows read the same
     /// as every other sales note.
     /// </remarks>
     public static string Amount(IValueFormatter formatter, Money amount)
@@ -285,8 +284,7 @@ public static class SalesText
 
     /// <summary>A quantity with its unit's points: <c>2.5 kg</c>, never a bare number.</summary>
     /// <remarks>
-    /// A pass-through to the one seam <see cref="IValueFormatter"/> owns (POS-442
-    /// §5.4).
+    /// A pass-through to the one seam <see cref="IValueFormatter"/> owns.
     /// </remarks>
     public static string QuantityWithUnit(IValueFormatter formatter, Quantity quantity)
     {

@@ -3,8 +3,7 @@ using TalroVia.Application.Sales;
 namespace TalroVia.Presentation.Sales;
 
 /// <summary>
-/// Which actions the resizable toolbar offers, in the order it shows them (POS-363
-/// §7.8).
+/// Which actions the resizable toolbar offers, in the order it shows them.
 /// </summary>
 /// <remarks>
 /// Charging leads because it is the workflow's point; "More" follows the

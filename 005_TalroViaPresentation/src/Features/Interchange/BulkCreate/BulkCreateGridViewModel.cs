@@ -220,8 +220,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// <remarks>The family's GUARD VALUE is its FamilyKey, once whatever spread
     /// it is in matches it — a BRAND NEW family's is 0 until it has been
     /// saved, and the usual mistake is for a shop's second save to repeat the
-    /// SAME word the first used (05_bulk-entry.md, "Families inside the same
-    /// sheet"), which names a family that exists; "a new family needs a new
+    /// SAME word the first used, which names a family that exists; "a new family needs a new
     /// name" is the decision-screen's own soft advisory for a word that does
     /// NOT match what is built, not a refusal, and never runs a second time
     /// once the row carries its key. ROLE is the slot's ON OFFICE BEHAVIOUR,
@@ -719,8 +718,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         }
         if (specs[spec].Id == "device_type")
         {
-            // The row SAYS the nature agnostic (05_bulk-entry.md, "Brand,
-            // model and trackability"): a shop that has not turned serial
+            // The row SAYS the nature agnostic: a shop that has not turned serial
             // capture off gets a ruled path (12_terminology.md — "with a
             // ruled path, never silent"), a serialised row gets the same
             // screen-true named refusal the shop's own mobile choice is.
