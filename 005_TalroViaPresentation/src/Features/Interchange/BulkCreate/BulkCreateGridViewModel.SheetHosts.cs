@@ -35,13 +35,13 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// per-catalogue lists, how a re-price's money is worked out, and the shared Change toast.</summary>
     private sealed partial class ChangeHost : IChangeSelectedHost
     {
-        private readonly BulkCreateGridViewModel qxn;
+        private readonly BulkCreateGridViewModel owner;
 
-        public ChangeHost(BulkCreateGridViewModel owner) => this.qxn = owner;
+        public ChangeHost(BulkCreateGridViewModel owner) => this.owner = owner;
 
-        public ILocaliser Localiser => qxn.localiser;
+        public ILocaliser Localiser => owner.localiser;
 
-        public IValueFormatter Formatter => qxn.formatter;
+        public IValueFormatter Formatter => owner.formatter;
 
         /// <summary>The same threshold as the bulk-edit grid: from this many cells on, the plan is worked out off the screen's thread.</summary>
         public int AsyncThreshold => 2000;
@@ -50,24 +50,24 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         {
             found = [];
             rowsSelected = 0;
-            SheetRange range = qxn.selection;
+            SheetRange range = owner.selection;
 
             // The column the user actually means: their selection's active column; off the grid
             // falls back to the left one. Derived values never take a Change.
-            int active = qxn.activeColumn >= range.Left && qxn.activeColumn <= range.Right
-                ? qxn.activeColumn : range.Left;
-            int primary = qxn.SpecOfSheetColumn(active);
+            int active = owner.activeColumn >= range.Left && owner.activeColumn <= range.Right
+                ? owner.activeColumn : range.Left;
+            int primary = owner.SpecOfSheetColumn(active);
             // With no spec or a derived one under the cursor, nothing is offered, even when other
             // selected columns could take a Change.
-            if (primary < 0 || qxn.specs[primary].Derived)
+            if (primary < 0 || owner.specs[primary].Derived)
             {
                 return false;
             }
 
-            var role = FamilyOf(qxn.specs[primary]);
+            var role = FamilyOf(owner.specs[primary]);
             for (int visible = range.Top; visible <= range.Bottom; visible++)
             {
-                int row = qxn.DataIndex(visible);
+                int row = owner.DataIndex(visible);
                 // A visible position with no data row behind it is neither counted nor targeted.
                 if (row < 0)
                 {
@@ -77,23 +77,23 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 // Blank rows still count as selected, so the dialog can report them, but they
                 // never receive a target.
                 rowsSelected++;
-                if (qxn.rows[row].IsBlank)
+                if (owner.rows[row].IsBlank)
                 {
                     continue;
                 }
 
                 for (int sheetColumn = range.Left; sheetColumn <= range.Right; sheetColumn++)
                 {
-                    int spec = qxn.SpecOfSheetColumn(sheetColumn);
+                    int spec = owner.SpecOfSheetColumn(sheetColumn);
                     // Each cell is checked against the row's own edit rules, so a mixed selection
                     // keeps only the cells this row permits.
-                    if (spec < 0 || qxn.specs[spec].Derived ||
-                        !qxn.MayEditPlace(qxn.rows[row], qxn.placeOfSpec[spec]))
+                    if (spec < 0 || owner.specs[spec].Derived ||
+                        !owner.MayEditPlace(owner.rows[row], owner.placeOfSpec[spec]))
                     {
                         continue;
                     }
 
-                    var theirs = FamilyOf(qxn.specs[spec]);
+                    var theirs = FamilyOf(owner.specs[spec]);
                     // Choice and barcode columns match only the same column id, so a Change never
                     // spreads a category into a brand or one barcode column into another. Every
                     // other kind carries an empty list, so it matches any column of the same kind.
@@ -121,8 +121,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         public ChangeColumnFacts Describe(int spec)
         {
-            BulkCreateColumn column = qxn.specs[spec];
-            string heading = qxn.ColumnTitle(column.Id);
+            BulkCreateColumn column = owner.specs[spec];
+            string heading = owner.ColumnTitle(column.Id);
             BulkEditChangeKind kind = KindOf(column);
             bool barcode = IsBarcode(column);
             bool price = column.Id is "price" or "box_price" or "carton_price" or "strip_price";
@@ -132,14 +132,14 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         public IReadOnlyList<BulkEditChangeOption> MoneySources(int excludingSpec)
         {
             var sources = new List<BulkEditChangeOption>();
-            for (int i = 0; i < qxn.specs.Count; i++)
+            for (int i = 0; i < owner.specs.Count; i++)
             {
-                BulkCreateColumn column = qxn.specs[i];
+                BulkCreateColumn column = owner.specs[i];
                 // The column being changed is left out, as are derived columns, so a re-price can
                 // never take itself or a computed value as its source.
                 if (column.Kind == ColumnKind.Amount && !column.Derived && i != excludingSpec)
                 {
-                    sources.Add(new BulkEditChangeOption(i, qxn.ColumnTitle(column.Id)));
+                    sources.Add(new BulkEditChangeOption(i, owner.ColumnTitle(column.Id)));
                 }
             }
 
@@ -147,39 +147,39 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         }
 
         /// <summary>Which column a spec's Change writes (and so which lock answers for it).</summary>
-        public BulkEditColumnKey KeyOf(int spec) => KeyOfColumn(qxn.specs[spec].Id);
+        public BulkEditColumnKey KeyOf(int spec) => KeyOfColumn(owner.specs[spec].Id);
 
         /// <summary>No free additions to a Create file's lists — every entry is a catalogue
         /// row and renders the catalogue's noun (category / brand / unit).</summary>
         public IEnumerable<BulkEditChoiceItem> ChoicesFor(int spec)
         {
             var listed = new ChoiceListContent();
-            qxn.BuildListItems(qxn.specs[spec].Id, listed);
+            owner.BuildListItems(owner.specs[spec].Id, listed);
             return listed.Items;
         }
 
         public BulkEditValue? ValueOfCell(int row, int spec)
         {
-            BulkCreateColumn column = qxn.specs[spec];
-            string text = qxn.EffectiveText(qxn.rows[row], qxn.placeOfSpec[spec]);
+            BulkCreateColumn column = owner.specs[spec];
+            string text = owner.EffectiveText(owner.rows[row], owner.placeOfSpec[spec]);
             return column.Kind switch
             {
-                ColumnKind.Amount => BulkEditValue.OfMoney(qxn.MoneyOf(text)),
-                ColumnKind.Tick => BulkEditValue.OfFlag(qxn.IsOn(column, text)),
+                ColumnKind.Amount => BulkEditValue.OfMoney(owner.MoneyOf(text)),
+                ColumnKind.Tick => BulkEditValue.OfFlag(owner.IsOn(column, text)),
                 _ => BulkEditValue.OfText(text),
             };
         }
 
         public BulkMoneyResult WorkOutMoney(int row, int spec, BulkMoneyRequest request)
         {
-            var data = qxn.rows[row];
+            var data = owner.rows[row];
             var values = EffectiveOf(data);
-            var rates = qxn.RatesOf(data);
+            var rates = owner.RatesOf(data);
             // The row facts are neutral: an empty name, a stocked product type and every flag
             // off. Only the pack list comes from this row, so money that depends on packs still
             // sees the row's box, carton and strip sizes.
             var facts = new BulkEditRowFacts(string.Empty, 0, ProductType.Stocked, false, false, false, false, false, false, null, PacksOf(data), 1, false, false);
-            var key = KeyOfColumn(qxn.specs[spec].Id);
+            var key = KeyOfColumn(owner.specs[spec].Id);
             var editRow = new BulkEditRow(Guid.Empty, null, 0,
                 data.Cells[BulkCreateGridViewModel.PlaceOf["name"]], null,
                 values,
@@ -191,13 +191,13 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
             // The money is worked out on a throwaway edit row built from the grid's effective
             // values, so nothing here writes to the sheet.
-            return BulkEditOperations.ApplyMoney(editRow, values, key, request, lookups, qxn.currency);
+            return BulkEditOperations.ApplyMoney(editRow, values, key, request, lookups, owner.currency);
         }
 
         public BulkEditValue ParseTyped(int row, int spec, string text) =>
             // The grid's own pure read: the shape-and-clamp normalisation (a "1.,2" price becomes
             // 1.20, §147.15.5); the catalogue's configured money format settles the number later.
-            BulkEditValue.OfText(BulkCreateCellText.Normalise(qxn.specs[spec].Kind, text, qxn.currency));
+            BulkEditValue.OfText(BulkCreateCellText.Normalise(owner.specs[spec].Kind, text, owner.currency));
 
         public string? NewBarcode(HashSet<string> chosen)
         {
@@ -205,7 +205,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             // Codes are compared ordinally after trimming, so surrounding spaces in a cell do not
             // hide a clash. Empty cells reserve nothing.
             var used = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var data in qxn.rows)
+            foreach (var data in owner.rows)
             {
                 foreach (string barcode in new[] { "barcode", "box_barcode", "carton_barcode", "strip_barcode" })
                 {
@@ -236,9 +236,9 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         public string NameOf(int row)
         {
-            string name = qxn.rows[row].Cells[BulkCreateGridViewModel.PlaceOf["name"]];
+            string name = owner.rows[row].Cells[BulkCreateGridViewModel.PlaceOf["name"]];
             // A nameless row is titled with its one-based number, so data row 0 shows as 1.
-            return name.Length > 0 ? name : qxn.localiser.Text(BulkCreateStringKeys.RowNumber, new Dictionary<string, string>(StringComparer.Ordinal) { ["number"] = qxn.formatter.Count(row + 1) });
+            return name.Length > 0 ? name : owner.localiser.Text(BulkCreateStringKeys.RowNumber, new Dictionary<string, string>(StringComparer.Ordinal) { ["number"] = owner.formatter.Count(row + 1) });
         }
 
         public string LoadedText(int row, int spec)
@@ -250,8 +250,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         public string PreviewText(int row, int spec, BulkEditValue value) => value.Kind switch
         {
-            BulkEditValueKind.Money => value.Money is { } money ? qxn.formatter.AmountPlain(money) : string.Empty,
-            BulkEditValueKind.Flag => qxn.localiser.Text((value.Flag ?? false) ? BulkEditGridStringKeys.ChangeOn : BulkEditGridStringKeys.ChangeOff),
+            BulkEditValueKind.Money => value.Money is { } money ? owner.formatter.AmountPlain(money) : string.Empty,
+            BulkEditValueKind.Flag => owner.localiser.Text((value.Flag ?? false) ? BulkEditGridStringKeys.ChangeOn : BulkEditGridStringKeys.ChangeOff),
             _ => value.Text ?? string.Empty,
         };
 
@@ -271,12 +271,12 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             }
 
             // All writes go through in one call, so the whole pass keeps a single undo record.
-            qxn.ApplyCellTexts(writes);
+            owner.ApplyCellTexts(writes);
         }
 
         public void ToastChange(int count) =>
-            qxn.notifier?.Info(qxn.localiser.Plural(BulkEditGridStringKeys.ChangeToast, count,
-                new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = qxn.formatter.Count(count) }));
+            owner.notifier?.Info(owner.localiser.Plural(BulkEditGridStringKeys.ChangeToast, count,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = owner.formatter.Count(count) }));
 
         /// <summary>A dialog value back in cell form: machine-written decimals for Money (the
         /// same normalisation paste uses), the tick marks for Toggle, raw text otherwise.</summary>
@@ -339,7 +339,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             var taxIn = BulkCreateColumns.Find("price_tax_inclusive");
             // The tax-inclusive flag is added only when it is on. A missing key stands for off,
             // matching how money entries are left out when a cell does not parse.
-            if (qxn.IsOn(taxIn, qxn.EffectiveText(data, BulkCreateGridViewModel.PlaceOf["price_tax_inclusive"])))
+            if (owner.IsOn(taxIn, owner.EffectiveText(data, BulkCreateGridViewModel.PlaceOf["price_tax_inclusive"])))
             {
                 values[new BulkEditColumnKey(BulkEditColumn.PriceIncludesTax)] = BulkEditValue.OfFlag(true);
             }
@@ -351,7 +351,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         {
             // A price cell that does not read as money adds no entry, so the calculation sees that
             // price as absent rather than zero.
-            if (qxn.MoneyOf(qxn.EffectiveText(data, BulkCreateGridViewModel.PlaceOf[id])) is { } money)
+            if (owner.MoneyOf(owner.EffectiveText(data, BulkCreateGridViewModel.PlaceOf[id])) is { } money)
             {
                 values[KeyOfColumn(id)] = BulkEditValue.OfMoney(money);
             }
@@ -368,14 +368,14 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         private void AddPack(List<BulkEditPackFact> packs, BulkCreateRow data, string unit, string sizeId, string priceId)
         {
-            string text = BulkCreateCellText.Normalise(ColumnKind.WholeNumber, qxn.SizeInPieces(data, sizeId), qxn.currency);
+            string text = BulkCreateCellText.Normalise(ColumnKind.WholeNumber, owner.SizeInPieces(data, sizeId), owner.currency);
             // NumberStyles.None rejects signs, spaces and group separators. A size that is empty,
             // zero or unparsable adds no pack. For example, "12" gives a pack of 12, while "0"
             // gives none.
             if (long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out long size) && size >= 1)
             {
                 packs.Add(new BulkEditPackFact(Guid.Empty, BulkEditPackPriceKey.QualifierOf(unit), unit, unit, size,
-                    true, qxn.MoneyOf(data.Cells[BulkCreateGridViewModel.PlaceOf[priceId]]), false));
+                    true, owner.MoneyOf(data.Cells[BulkCreateGridViewModel.PlaceOf[priceId]]), false));
             }
         }
     }
@@ -384,32 +384,32 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// the arrows, and how a list verb is written to its cell.</summary>
     private sealed class ChoiceHost : IChoiceListHost
     {
-        private readonly BulkCreateGridViewModel qxq;
+        private readonly BulkCreateGridViewModel owner;
 
-        public ChoiceHost(BulkCreateGridViewModel owner) => this.qxq = owner;
+        public ChoiceHost(BulkCreateGridViewModel owner) => this.owner = owner;
 
-        public ILocaliser Localiser => qxq.localiser;
+        public ILocaliser Localiser => owner.localiser;
 
-        public IValueFormatter Formatter => qxq.formatter;
+        public IValueFormatter Formatter => owner.formatter;
 
         public bool TryBuild(int row, int sheetColumn, ChoiceListContent content)
         {
             // A stale address (the grid rebuilt the visible range under it) opens nothing.
-            if (qxq.RowAt(row) is null || sheetColumn < 0 || sheetColumn >= qxq.slots.Length)
+            if (owner.RowAt(row) is null || sheetColumn < 0 || sheetColumn >= owner.slots.Length)
             {
                 return false;
             }
 
-            var column = qxq.specs[qxq.slots[sheetColumn]];
+            var column = owner.specs[owner.slots[sheetColumn]];
             // Derived columns, cells this row may not edit, and columns with no list all refuse
             // the chooser.
-            if (column.Derived || !qxq.MayEditPlace(qxq.RowAt(row), qxq.placeOfSpec[qxq.slots[sheetColumn]]) ||
-                !qxq.BuildListItems(column.Id, content))
+            if (column.Derived || !owner.MayEditPlace(owner.RowAt(row), owner.placeOfSpec[owner.slots[sheetColumn]]) ||
+                !owner.BuildListItems(column.Id, content))
             {
                 return false;
             }
 
-            content.ColumnTitle = qxq.ColumnTitle(column.Id);
+            content.ColumnTitle = owner.ColumnTitle(column.Id);
             return true;
         }
 
@@ -417,7 +417,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         /// A null text writes an empty cell.
         /// </summary>
         public void ChooseValue(int row, int sheetColumn, BulkEditValue value) =>
-            qxq.CommitText(row, sheetColumn, value.Text ?? string.Empty, null);
+            owner.CommitText(row, sheetColumn, value.Text ?? string.Empty, null);
 
         public void ChooseReason(int row, MovementReason reason)
         {
@@ -430,35 +430,35 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// row creation is the model's Add-row path.</summary>
     private sealed class BulkCreateSheetSource : ISheetSource
     {
-        private readonly BulkCreateGridViewModel qxr;
+        private readonly BulkCreateGridViewModel owner;
 
-        public BulkCreateSheetSource(BulkCreateGridViewModel owner) => this.qxr = owner;
+        public BulkCreateSheetSource(BulkCreateGridViewModel owner) => this.owner = owner;
 
-        public int RowCount => qxr.VisibleCount;
+        public int RowCount => owner.VisibleCount;
 
-        public IReadOnlyList<SheetColumn> Columns => qxr.sheetColumns;
+        public IReadOnlyList<SheetColumn> Columns => owner.sheetColumns;
 
-        public int FrozenColumns => qxr.frozenColumns;
+        public int FrozenColumns => owner.frozenColumns;
 
-        public string TitleHeader => qxr.localiser.Text(BulkEditGridStringKeys.GridTitleHeader);
+        public string TitleHeader => owner.localiser.Text(BulkEditGridStringKeys.GridTitleHeader);
 
-        public SheetRowKind RowKind(int row) => qxr.KindAt(row);
+        public SheetRowKind RowKind(int row) => owner.KindAt(row);
 
-        public string RowTitle(int row) => qxr.TitleAt(row);
+        public string RowTitle(int row) => owner.TitleAt(row);
 
-        public SheetBadge? RowBadge(int row) => qxr.BadgeAt(row);
+        public SheetBadge? RowBadge(int row) => owner.BadgeAt(row);
 
-        public bool RowTicked(int row) => qxr.IsTicked(row);
+        public bool RowTicked(int row) => owner.IsTicked(row);
 
-        public bool TitleLocked(int row) => qxr.TitleLockedAt(row);
+        public bool TitleLocked(int row) => owner.TitleLockedAt(row);
 
-        public bool TitleRefused(int row) => qxr.TitleRefusedAt(row);
+        public bool TitleRefused(int row) => owner.TitleRefusedAt(row);
 
-        public SheetCell Cell(int row, int column) => qxr.CellAt(row, column);
+        public SheetCell Cell(int row, int column) => owner.CellAt(row, column);
 
         public bool TitleCapitalisesWords => true;
 
-        public bool TryAddRow() => qxr.AddRowsAtEnd();
+        public bool TryAddRow() => owner.AddRowsAtEnd();
 
         public void RaiseInvalidated() => Invalidated?.Invoke(this, EventArgs.Empty);
 
