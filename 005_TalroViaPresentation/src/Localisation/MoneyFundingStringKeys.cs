@@ -4,7 +4,7 @@ using TalroVia.Application.Finance;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys of the SelriDor-008 funding routine: the one screen that puts cash INTO a named account or takes
+/// The keys of the funding routine: the one screen that puts cash INTO a named account or takes
 /// cash OUT of one as an owner draw, and the one refusal for every
 /// reason the engine names for one that did not happen.
 /// </summary>

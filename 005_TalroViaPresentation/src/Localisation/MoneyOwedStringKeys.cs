@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys of SelriDor-011: the two debts a busy shop cannot see as one
+/// The keys of the money-owed screens: the two debts a busy shop cannot see as one
 /// answer today and the pay-in and pay-out a householder is
 /// waiting for:
 /// what people owe the shop, what the shop owes, how long each has been
