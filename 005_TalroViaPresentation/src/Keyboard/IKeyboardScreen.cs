@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Keyboard;
 
 /// <summary>
-/// A screen's view model that names the page shortcuts it answers (ADR-0198 D6), so the key route
+/// A screen's view model that names the page shortcuts it answers, so the key route
 /// hands exactly those chords to the page.
 /// </summary>
 public interface IKeyboardScreen

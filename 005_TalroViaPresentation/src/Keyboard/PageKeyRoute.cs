@@ -20,7 +20,7 @@ namespace TalroVia.Presentation.Keyboard;
 public static class PageKeyRoute
 {
     /// <summary>
-    /// Marks a control as a key target (ADR-0198 D7). A declaration rather than a rule, set on
+    /// Marks a control as a key target. A declaration rather than a rule, set on
     /// the control itself and remembered so a page can tell whether it holds one.
     /// </summary>
     public static readonly AttachedProperty<bool> IsKeyTargetProperty =
@@ -33,7 +33,7 @@ public static class PageKeyRoute
         return element.GetValue(IsKeyTargetProperty);
     }
 
-    /// <summary>Marks a control for the press a keyboard shortcut renders (ADR-0198 D7).</summary>
+    /// <summary>Marks a control for the press a keyboard shortcut renders.</summary>
     public static void SetIsKeyTarget(Control element, bool value)
     {
         ArgumentNullException.ThrowIfNull(element);
@@ -97,17 +97,17 @@ public static class PageKeyRoute
         weak.TryGetTarget(out var target) && ReferenceEquals(target, element));
 
     /// <summary>Whether the person is aiming at a sheet or a menu: a page must hand its
-    /// shortcuts back to those, because its key handler still runs above them (ADR-0198 D1).</summary>
+    /// shortcuts back to those, because its key handler still runs above them.</summary>
     public static bool IsInsidePopup(Visual? visual) => visual is not null
         && (visual.FindAncestorOfType<OverlayPopupHost>(true) is not null
             || visual.FindAncestorOfType<PopupRoot>(true) is not null);
 
     /// <summary>
-    /// Whether the view model under a page-owned shortcut names that command (ADR-0198 D6).
+    /// Whether the view model under a page-owned shortcut names that command.
     /// A fallback for a model with no registration: the sales vocabulary names itself, and every
     /// other model must name each command it answers on <see cref="IKeyboardScreen.PageKeys"/>.
     /// Naming is the bar rather than matching the display chord, so rebinding a command moves
-    /// neither the answer nor the hint: the chord lives where the command is named (ADR-0147 D3).
+    /// neither the answer nor the hint: the chord lives where the command is named.
     /// </summary>
     private static bool Declares(object? model, KeyEventArgs e) => model switch
     {
@@ -118,7 +118,7 @@ public static class PageKeyRoute
 }
 
 /// <summary>
-/// The single vocabulary a keyboard screen declares on its view model (ADR-0198 D6). Before
+/// The single vocabulary a keyboard screen declares on its view model. Before
 /// this, each screen matched several chords in one branch and Sales gave the branch to the whole
 /// surface, so F3 added a bucket while F4 reached a drawer. Naming the commands hands every one
 /// of them to the page, so a collision becomes a visible claim in row four rather than a behaviour
@@ -185,13 +185,13 @@ public sealed class PageKeys
         Uses = [];
     }
 
-    /// <summary>The screen these keys belong to, named once (ADR-0147 D6).</summary>
+    /// <summary>The screen these keys belong to, named once.</summary>
     public string Screen { get; }
 
-    /// <summary>The commands the screen answers when its model accepts focus (ADR-0198 D6).</summary>
+    /// <summary>The commands the screen answers when its model accepts focus.</summary>
     public IReadOnlyList<SalesCommand> Uses { get; }
 
-    /// <summary>The profile the keys answer and label from (ADR-0147 D3).</summary>
+    /// <summary>The profile the keys answer and label from.</summary>
     public ShortcutMap Map => localiser?.Keyboard ?? ShortcutMap.Shipped;
 
     /// <summary>Whether a command is the one the person pressed.</summary>
@@ -202,7 +202,7 @@ public sealed class PageKeys
     }
 
     /// <summary>Whether a command is the chord in hand; the profile stores chords, not platform
-    /// gestures (ADR-0147 D3), which is what lets a grid read a key it tunnelled off a row (ADR-0198 D3).</summary>
+    /// gestures, which is what lets a grid read a key it tunnelled off a row.</summary>
     public bool Matches(SalesCommand command, Key key, KeyModifiers modifiers)
     {
         // An undeclared command throws rather than returning false, so a page that asks about a

@@ -672,8 +672,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey CatNoMatch = ResourceKey.For("label.designs.cat.no_match");
 
     // ---- Presentation's format names and purposes (spec §5.2.3's fixed set) ----------
-    // The ten built-ins' presentation-owned words (spec §5.2.3 "names and purposes come from
-    // Presentation resources"). The six plugin formats own theirs above/below.
+    // The ten built-ins' presentation-owned words. The six plugin formats own theirs above/below.
 
     public static readonly ResourceKey FormatClassicName = ResourceKey.For("label.format.classic.name");
     /// <summary>

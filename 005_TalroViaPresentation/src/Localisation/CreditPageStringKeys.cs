@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The English strings the add-by-hand credit pages (ADR-0013) show
+/// The English strings the add-by-hand credit pages show
 /// outside the table — the lead sentence of the record-payment form,
 /// each of its figures, the labels, the refusals and the confirmation.
 /// Keys in the <c>credit.*</c> namespace; each is
@@ -33,7 +33,7 @@ public static class CreditPageStringKeys
 
     public static readonly ResourceKey Note = ResourceKey.For("credit.field.note");
 
-    // ---- BalanceWords · the in-words balance reading (ADR-0024)
+    // ---- BalanceWords · the in-words balance reading
 
     /// <summary>The khata words while the customer owes the shop — <c>You get {0}</c>.</summary>
     public static readonly ResourceKey BalanceOwesYou = ResourceKey.For("credit.balance.owes-you");
@@ -100,7 +100,7 @@ public static class CreditPageStringKeys
     /// </summary>
     public static readonly ResourceKey PrintReceipt = ResourceKey.For("credit.receive.print-receipt");
 
-    // ---- the payment's printed proof · ReceiptPrinter (ADR-0014)
+    // ---- the payment's printed proof · ReceiptPrinter
     //      The standing sentence above it is BalanceWords' vocabulary.
 
     public static readonly ResourceKey ReceiptHeading = ResourceKey.For("credit.receipt.heading");
@@ -161,7 +161,7 @@ public static class CreditPageStringKeys
     public static readonly ResourceKey LimitSentenceOver = ResourceKey.For("credit.limit.sentence-over");
     public static readonly ResourceKey LimitSentenceHidden = ResourceKey.For("credit.limit.sentence-hidden");
 
-    /// <summary>The ceiling fits no rule — 0 or less — so it says so rather than apply one (ADR-0019).</summary>
+    /// <summary>The ceiling fits no rule — 0 or less — so it says so rather than apply one.</summary>
     public static readonly ResourceKey LimitSentenceZero = ResourceKey.For("credit.limit.sentence-zero");
 
     /// <summary>A khata with a Limit but no Limits toggle — standing owed, no ceiling applied.</summary>

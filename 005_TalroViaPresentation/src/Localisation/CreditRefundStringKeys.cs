@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The English strings the refund write actions share (ADR-0015) — the
+/// The English strings the refund write actions share — the
 /// input each of the three read screens opens on its own verb and their
 /// confirmations. Registered in the English pack the app boots with.
 /// </summary>
@@ -56,7 +56,7 @@ public static class CreditRefundStringKeys
     /// </summary>
     public static readonly ResourceKey Done = ResourceKey.For("credit.refund.done");
 
-    // ---- voiding a ledger entry from its caption (ADR-0015)
+    // ---- voiding a ledger entry from its caption
 
     public static readonly ResourceKey VoidTitle = ResourceKey.For("credit.refund.void.title");
     /// <summary>
@@ -66,11 +66,11 @@ public static class CreditRefundStringKeys
     public static readonly ResourceKey VoidSubtitle = ResourceKey.For("credit.refund.void.subtitle");
     public static readonly ResourceKey VoidConfirm = ResourceKey.For("credit.refund.void.confirm");
 
-    /// <summary>The credit note a refund occasion posts — one valued reason (ADR-0012).</summary>
+    /// <summary>The credit note a refund occasion posts — one valued reason.</summary>
     public static readonly ResourceKey EntryVoided = ResourceKey.For("credit.refund.void.entry");
 
     /// <summary>
-    /// Voiding a receipt is immediate and reversal-only — one sentence (ADR-0023).
+    /// Voiding a receipt is immediate and reversal-only — one sentence.
     /// </summary>
     public static readonly ResourceKey Voided = ResourceKey.For("credit.refund.void.done");
 

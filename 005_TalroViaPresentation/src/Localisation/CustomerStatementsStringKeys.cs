@@ -78,7 +78,7 @@ public static class CustomerStatementsStringKeys
     public static readonly ResourceKey BalanceYouOwe = ResourceKey.For("customer-statements.balance.you-owe");
     public static readonly ResourceKey BalanceSettled = ResourceKey.For("customer-statements.balance.settled");
 
-    // ---- sharing and the PDF — verbs that divide the OS (ADR-0005)
+    // ---- sharing and the PDF — verbs that divide the OS
 
     public static readonly ResourceKey Share = ResourceKey.For("customer-statements.share");
     /// <summary>
@@ -88,7 +88,7 @@ public static class CustomerStatementsStringKeys
     public static readonly ResourceKey SavePdf = ResourceKey.For("customer-statements.pdf");
     public static readonly ResourceKey KeyEnter = ResourceKey.For("customer-statements.key.enter");
 
-    // ---- the consequence-first gloss above each table (ADR-0010)
+    // ---- the consequence-first gloss above each table
 
     /// <summary>The period the figures below it cover, <c>{0}</c> and <c>{1}</c> stamped in words.</summary>
     public static readonly ResourceKey PeriodRange = ResourceKey.For("customer-statements.period.range");
@@ -192,7 +192,7 @@ public static class CustomerStatementsStringKeys
 
     /// <summary>
     /// The message that travels with the PDF — what it is, and where its
-    /// figures begin, spelt out once (ADR-0005).
+    /// figures begin, spelt out once.
     /// </summary>
     public static readonly ResourceKey ShareMessage = ResourceKey.For("customer-statements.share.message");
 

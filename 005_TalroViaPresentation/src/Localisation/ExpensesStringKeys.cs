@@ -139,7 +139,7 @@ public static class ExpensesStringKeys
 
     /// <summary>
     /// The posted bill's sentence — what left the till, and "Allow over it" when
-    /// that took it to the limit (ADR-0016).
+    /// that took it to the limit.
     /// </summary>
     public static readonly ResourceKey NoticeSaved = ResourceKey.For("money.expenses.notice.saved");
 

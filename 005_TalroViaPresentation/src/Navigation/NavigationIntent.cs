@@ -18,7 +18,7 @@ public readonly record struct NavigationRequest(
 /// alone is one target, one screen, not a record.
 ///
 /// <para>Built by the surface's route builders, read by the screen that can act
-/// on it — never type-tested (P22, Doc 12 §8.3.1). A new target without its own
+/// on it — never type-tested. A new target without its own
 /// builder silently opens the wrong page, so each keeps a factory that gives it
 /// its identifier — the same discipline as <see cref="ProductsIntent"/>.</para>
 /// </summary>
@@ -69,8 +69,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     /// destination alone is the whole of "open it".</summary>
     public Guid? DocumentUid { get; }
 
-    /// <summary>The order behind a prefilled receipt (Doc 08 §6.4.1 "Select
-    /// other order").</summary>
+    /// <summary>The order behind a prefilled receipt.</summary>
     public Guid? OrderUid { get; }
 
     /// <summary>A Purchases page.</summary>
@@ -93,7 +92,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
         new(PurchasesIntentKind.ShowSupplier, NavigationDestination.PurchasesSuppliers, supplierUid);
 
     /// <summary>New purchase order, supplier already chosen and the money
-    /// panel derived (Doc 08 §6.2.2 «Prefilled [Create PO]», §5.3).</summary>
+    /// panel derived.</summary>
     public static PurchasesIntent NewOrder(Guid? supplierUid = null) =>
         new(PurchasesIntentKind.NewOrder, NavigationDestination.PurchasesOrders, supplierUid);
 
@@ -101,13 +100,11 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     public static PurchasesIntent Order(Guid orderUid) =>
         new(PurchasesIntentKind.ShowOrder, NavigationDestination.PurchasesOrders, documentUid: orderUid);
 
-    /// <summary>Issued orders not yet on a supplier receipt (Doc 08 §6.2
-    /// «to-receive»).</summary>
+    /// <summary>Issued orders not yet on a supplier receipt.</summary>
     public static PurchasesIntent OrdersToReceive() =>
         new(PurchasesIntentKind.OrdersToReceive, NavigationDestination.PurchasesOrders);
 
-    /// <summary>Supplier bills not yet paid (Doc 08 §6.2
-    /// «to-pay»).</summary>
+    /// <summary>Supplier bills not yet paid.</summary>
     public static PurchasesIntent BillsToPay() =>
         new(PurchasesIntentKind.BillsToPay, NavigationDestination.PurchasesBills);
 
@@ -128,8 +125,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     public static PurchasesIntent Bill(Guid billUid) =>
         new(PurchasesIntentKind.ShowBill, NavigationDestination.PurchasesBills, documentUid: billUid);
 
-    /// <summary>Payments ▸ New payment — which supplier is being paid (Doc 08
-    /// §6.2.2 «Focus Pay»). The intent carries the bill it came from, if any —
+    /// <summary>Payments ▸ New payment — which supplier is being paid. The intent carries the bill it came from, if any —
     /// a bill-less supplier opens the plain form.</summary>
     public static PurchasesIntent Pay(Guid supplierUid, Guid? billUid = null) =>
         new(PurchasesIntentKind.Pay, NavigationDestination.PurchasesPayments, supplierUid, billUid);

@@ -8,7 +8,7 @@ namespace TalroVia.Presentation.Navigation;
 /// catalogue row lands on that filter, that item's detail.
 ///
 /// <para>Built by the surface's route builders, read by the screen that can act
-/// on the intent — and never type-tested (P22, Doc 12 §8.3.1). A new shape
+/// on the intent — and never type-tested. A new shape
 /// without its own builder is the error, so each kind keeps a factory that gives
 /// it its fields: a silently missing field would open the workspace somewhere the
 /// user did not ask for, and nothing would say so.</para>
@@ -122,10 +122,9 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
         new(ProductsIntentKind.FilterList, NavigationDestination.ProductsProducts,
             chip: ProductListChip.NoCategory, uncategorised: true);
 
-    /// <summary>The shared import register's «Added by import» chip (Doc 10 §6.3
-    /// step 7e «View added products») — scoped to the batch just completed. A
+    /// <summary>The shared import register's «Added by import» chip — scoped to the batch just completed. A
     /// DOWNSTREAM link from the import page: the import register stays a queue,
-    /// never a category of Readiness (WS6; P41, Doc 12 §3.4).</summary>
+    /// never a category of Readiness.</summary>
     public static ProductsIntent AddedByImport(Guid recordUid) =>
         new(ProductsIntentKind.FilterList, NavigationDestination.ProductsProducts,
             importRecordUid: recordUid);
@@ -153,7 +152,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
     /// item's group is at issue (Doc 13 §12.1 sixth row). Product context is
     /// kept; <paramref name="productUid"/> is optional — the empty all-
     /// versions workspace carries none. A display intent
-    /// (P17) — opens the group's own screen, never a maintenance screen opened
+    /// — opens the group's own screen, never a maintenance screen opened
     /// over a non-Products page.</summary>
     public static ProductsIntent GroupPrices(Guid groupUid, Guid? productUid = null) =>
         new(ProductsIntentKind.ShowGroupPrices, NavigationDestination.ProductsPriceLists,

@@ -2,13 +2,13 @@ using TalroVia.Application.Reporting;
 
 namespace TalroVia.Presentation.Navigation;
 
-/// <summary>Maps a report to the route it opens (ADR-0132 D5).</summary>
+/// <summary>Maps a report to the route it opens.</summary>
 /// <remarks>
 /// <para>
 /// A report whose route is not in the build, or which has no route, opens nothing.
 /// </para>
 /// <para>
-/// Inventory's two reports (ADR-0133 D6) open their own workspace.
+/// Inventory's two reports open their own workspace.
 /// </para>
 /// </remarks>
 public static class ReportRoutes

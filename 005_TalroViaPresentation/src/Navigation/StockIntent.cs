@@ -8,18 +8,18 @@ namespace TalroVia.Presentation.Navigation;
 /// <remarks>
 /// <para>
 /// <b>Why this is separate from the target.</b> <c>NavigationDestination.StockOnHand</c> is one
-/// destination among the Stock pages (ADR-0133 D1). Deriving the action from it would either
+/// destination among the Stock pages. Deriving the action from it would either
 /// collapse variants or create a fictional destination. An intent carries identity (a product, a
 /// document) that the Stock workspace consumes when it activates. <see cref="NavigationDestination"/>
 /// has no route parameters by construction, so the identity travels here instead.
 /// </para>
-/// <para><b>Where the two are held.</b> Only by <c>NavigationService</c> (ADR-0134 D5). A recipient's
-/// constructor never carries one, the <c>SalesIntent</c> rule (ADR-0128 bead sp-sh4) applied here.
-/// The Stock ring ratifies this shape (ADR-0151 D3) as the model the remaining workspaces inherit.</para>
+/// <para><b>Where the two are held.</b> Only by <c>NavigationService</c>. A recipient's
+/// constructor never carries one, the <c>SalesIntent</c> rule applied here.
+/// The Stock ring ratifies this shape as the model the remaining workspaces inherit.</para>
 /// <para>
 /// Every workspace keeps recovering its waiting work when its session announces, exactly as it does for
 /// anything external. This intent is what a caller <i>adds</i> to that: it selects, it never sets a
-/// filter, a query, or an implicit navigation result (ADR-0134 D5).
+/// filter, a query, or an implicit navigation result.
 /// </para>
 /// </remarks>
 public sealed record StockIntent
@@ -72,7 +72,7 @@ public sealed record StockIntent
     /// <summary>The adjustment, count, or transfer a document-scoped action is about.</summary>
     public Guid? DocumentUid { get; }
 
-    /// <summary>A write-off's governed reason kind (ADR-0134 D5).</summary>
+    /// <summary>A write-off's governed reason kind.</summary>
     public MovementReason? Reason { get; }
 
     /// <summary>Open one of the Stock outputs.</summary>
@@ -137,7 +137,7 @@ public sealed record StockIntent
     public static StockIntent Batch(Guid productUid, Guid batchUid)
         => new(StockIntentKind.TraceBatch, NavigationDestination.StockBatches, productUid, batchUid);
 
-    /// <summary>Trace one serial — its whole chain, not the unit alone (ADR-0116).</summary>
+    /// <summary>Trace one serial — its whole chain, not the unit alone.</summary>
     public static StockIntent Serial(Guid serialUid)
         => new(StockIntentKind.ShowSerial, NavigationDestination.ProductsDevices, serialUid: serialUid);
 
@@ -163,7 +163,7 @@ public sealed record StockIntent
     public static StockIntent Levels(Guid productUid)
         => new(StockIntentKind.SetLevels, NavigationDestination.StockReorder, productUid);
 
-    /// <summary>Whether a destination is one of the Stock outputs (ADR-0133 D1).</summary>
+    /// <summary>Whether a destination is one of the Stock outputs.</summary>
     public static bool IsStockPage(NavigationDestination destination)
         => destination is NavigationDestination.StockOnHand
             or NavigationDestination.StockAdjustments

@@ -14,11 +14,11 @@ namespace TalroVia.Presentation.Parties;
 public sealed record PartyLinkChoice(Guid Uid, string Name, string ActionLabel);
 
 /// <summary>The presentation model for the linked-party panel a customer page or a supplier page
-/// shows (ADR-0196 D4), the same on both because the same matching step joins them, so the value
-/// speaks it once and each page only shows it (ADR-0112).
+/// shows, the same on both because the same matching step joins them, so the value
+/// speaks it once and each page only shows it.
 ///
-/// It owns what the page should not hold (ADR-0164): the party shown, the link it resolved, the
-/// search, and the busy guard. Each read runs on a worker thread (ADR-0138).
+/// It owns what the page should not hold: the party shown, the link it resolved, the
+/// search, and the busy guard. Each read runs on a worker thread.
 /// </summary>
 public sealed class PartyLinkViewModel : LocalisedViewModel
 {
@@ -26,7 +26,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
     private const int FoundLimit = 8;
 
     /// <summary>How long a pause lasts before the search runs, so a query is named once a word is
-    /// whole rather than on every keystroke (ADR-0196 D4).</summary>
+    /// whole rather than on every keystroke.</summary>
     private const int SearchDelayMs = 200;
 
     private readonly PartyLinkSide side;
@@ -37,7 +37,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
 
     /// <summary>Opens the other page for a linked party, handed in by the page so this value never
     /// depends on which pages exist; the <c>ViewModel</c> gate re-checks the view permission either
-    /// way (ADR-0196 D1).</summary>
+    /// way.</summary>
     private readonly Func<Guid, bool> openOther;
 
     /// <summary>The party the page is showing, or nil when the page shows a new party.</summary>
@@ -46,11 +46,11 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
     /// <summary>The link the current party has, resolved on a worker thread.</summary>
     private PartyLinkView? link;
 
-    /// <summary>Whether the search box is open over an <i>unlinked</i> party (ADR-0196 D4).</summary>
+    /// <summary>Whether the search box is open over an <i>unlinked</i> party.</summary>
     private bool isChoosing;
 
-    /// <summary>Whether the current party is a supplier that sells to us, which keeps no link at all
-    /// (ADR-0158 F5): on a customer page the panel is then not shown.</summary>
+    /// <summary>Whether the current party is a supplier that sells to us, which keeps no link at all:
+    /// on a customer page the panel is then not shown.</summary>
     private bool isCustomerSeller;
 
     /// <summary>The pause on a keystroke not yet searched, so the next one can set it aside.</summary>
@@ -134,7 +134,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
     public IValueFormatter Formatter { get; }
 
     /// <summary>Whether the panel appears at all: a party is on the page, and the person may see the
-    /// other party too, because a link between the two is information about both (ADR-0196 D1/D4).</summary>
+    /// other party too, because a link between the two is information about both.</summary>
     public bool IsShown => current != Guid.Empty && CanSeeOther && !isCustomerSeller;
 
     /// <summary>Whether the party has no link — the state the picker opens in.</summary>
@@ -148,7 +148,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
     public bool HasBalance => BalanceText.Length > 0;
 
     /// <summary>Whether the person may change a link: both roles' edit codes, because the one key
-    /// moves a row of each (ADR-0196 D1/D3).</summary>
+    /// moves a row of each.</summary>
     public bool CanEdit => permissions.Has(Permissions.CustomerEdit)
         && permissions.Has(Permissions.SupplierEdit);
 
@@ -163,7 +163,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
     public bool IsChoosing => isChoosing && IsUnlinked && CanEdit;
 
     /// <summary>Whether the Open button may be offered, which is whenever there is a linked party;
-    /// the <c>ViewModel</c> gate is the enforcement (ADR-0196 D1).</summary>
+    /// the <c>ViewModel</c> gate is the enforcement.</summary>
     public bool CanOpenOther => IsLinked;
 
     /// <summary>Whether the party has a link — the page's condition for the readout state.</summary>
@@ -206,12 +206,12 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
     public bool HasFound => Found.Count > 0;
 
     /// <summary>Whether the person may see the other party too, because a link between the two is
-    /// information about both (ADR-0196 D1/D4).</summary>
+    /// information about both.</summary>
     private bool CanSeeOther => permissions.Has(
         side == PartyLinkSide.Customer ? Permissions.SupplierView : Permissions.CustomerView);
 
     /// <summary>Shows a party's link, or hides the panel when the person may not use it: the
-    /// detached resolution runs on a worker (ADR-0138), and a read that has been overtaken or whose
+    /// detached resolution runs on a worker, and a read that has been overtaken or whose
     /// page has gone writes nothing.</summary>
     public async Task ShowAsync(Guid uid)
     {
@@ -263,7 +263,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
         Refresh();
     }
 
-    /// <summary>Opens the search box over an unlinked party (ADR-0196 D4).</summary>
+    /// <summary>Opens the search box over an unlinked party.</summary>
     public void BeginLink()
     {
         if (!CanBeginLink) { return; }
@@ -283,7 +283,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
         Refresh();
     }
 
-    /// <summary>Links the current party to the chosen one, as the service gates it (ADR-0196 F2).
+    /// <summary>Links the current party to the chosen one, as the service gates it.
     /// The identity comes from <see cref="IActorSource"/>, and the panel reloads from the store
     /// rather than being set from the call.</summary>
     public async Task<bool> LinkAsync(PartyLinkChoice choice,
@@ -344,7 +344,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
         }
     }
 
-    /// <summary>Opens the linked party's own page; false leaves the panel at rest (ADR-0196 D1/D4).</summary>
+    /// <summary>Opens the linked party's own page; false leaves the panel at rest.</summary>
     public bool OpenOther() => link is { } view && openOther(view.OtherUid);
 
     protected override void Resolve()
@@ -403,7 +403,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
     }
 
     /// <summary>The other party's position, worded for the direction it runs in, or the settled
-    /// line when nothing is owed either way (ADR-0196 D4).</summary>
+    /// line when nothing is owed either way.</summary>
     private string BalanceSentence(LedgerBalance balance)
     {
         // A zero amount reads as settled whatever its direction, so no owed sentence is ever shown
@@ -420,7 +420,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
             new Dictionary<string, string>(StringComparer.Ordinal) { ["amount"] = Formatter.Amount(balance.Amount) });
     }
 
-    /// <summary>Searches once the person has paused, so only the settled query is named (ADR-0196 D4).</summary>
+    /// <summary>Searches once the person has paused, so only the settled query is named.</summary>
     private async Task SearchAfterPauseAsync()
     {
         CancelPending();

@@ -96,7 +96,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     /// <summary>The rate's unit — month, week, day or hour — else empty.</summary>
     public string AmountSuffix { get; private set; } = string.Empty;
 
-    /// <summary>The template's bold reading (`ARCHITECTURE.md` §11.5 «Binding the Words, not the window»).</summary>
+    /// <summary>The template's bold reading.</summary>
     public string Sentence { get; private set; } = string.Empty;
 
     public IReadOnlyList<string> WeekdayLabels { get; private set; } = [];
@@ -465,8 +465,8 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     public event EventHandler? PayChanged;
 
-    /// <summary>Becomes true when the read-back lands; a tab that is not available answers no and draws no place
-    /// (`ARCHITECTURE.md` §A8 «not reachable»).</summary>
+    /// <summary>Becomes true when the read-back lands; a tab that is not available answers no and draws no place.
+    /// </summary>
     public bool IsAvailable => available;
 
     public Control View { get; }
@@ -586,7 +586,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     /// <summary>The read-back load workflow: shown on a first open until it resolves; refusals, failures and the
     /// staleness discipline are the obligation's, and the saved verdict is re-derived against the permission
-    /// still held (`framework/security.md` §6, ADR-0094).</summary>
+    /// still held.</summary>
     private async Task ReadAsync(bool first)
     {
         // Each read takes a new generation number. Close and any later read move the counter on,
@@ -1191,7 +1191,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         return FixedSalarySentence(kind, amount);
     }
 
-    /// <summary>The worked example of a fixed salary (`ARCHITECTURE.md` §11.3 «The worked example») — month and week,
+    /// <summary>The worked example of a fixed salary — month and week,
     /// the engine's dividends and its own formatters; nothing when the profile cannot pay at all.</summary>
     private string FixedSalarySentence(PayBasisKind kind, Money salary)
     {

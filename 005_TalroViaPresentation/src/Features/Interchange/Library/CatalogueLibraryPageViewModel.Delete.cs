@@ -51,7 +51,7 @@ public sealed partial class CatalogueLibraryPageViewModel
     public string DeleteTitle => services.Localiser.Text(CatalogueLibraryPageStringKeys.DeleteTitle,
         new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = services.Formatter.Count(deleteCount) });
 
-    /// <summary>Per option only on a family row; silent where every chosen row is plain (ADR-0346).</summary>
+    /// <summary>Per option only on a family row; silent where every chosen row is plain.</summary>
     public string DeleteIntro => deleteOptions <= 0
         ? services.Localiser.Text(CatalogueLibraryPageStringKeys.DeleteIntro, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = services.Formatter.Count(deleteCount) })
         : services.Localiser.Text(CatalogueLibraryPageStringKeys.DeleteIntroOptions, new Dictionary<string, string>(StringComparer.Ordinal)

@@ -94,7 +94,7 @@ public sealed partial class CatalogueLibraryPageViewModel
         Notify(nameof(BarDetail));
     }
 
-    /// <summary>Forget the attempt key, so the next add is a new attempt (ADR-0375).</summary>
+    /// <summary>Forget the attempt key, so the next add is a new attempt.</summary>
     private void NewAttempt() => attemptKey = null;
 
     private void NotifyAdding()
@@ -166,7 +166,7 @@ public sealed partial class CatalogueLibraryPageViewModel
         addStopped = false;
         addProgress = default;
         addTotal = expected;
-        // The previous run's result is closed, so two results are never open at once (ADR-0205).
+        // The previous run's result is closed, so two results are never open at once.
         DismissResult();
         NotifyAdding();
 

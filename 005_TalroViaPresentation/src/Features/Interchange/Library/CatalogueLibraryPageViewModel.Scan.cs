@@ -13,7 +13,7 @@ public sealed partial class CatalogueLibraryPageViewModel
     /// <summary>What Select All covers: everything the filters match that this page can take.</summary>
     public int SelectableTotal => selectableTotal;
 
-    /// <summary>The table's tick-all control (ADR-0352).</summary>
+    /// <summary>The table's tick-all control.</summary>
     public ITableSelection RowSelection => rowSelection ??= new TableSelection(
         count: () => selectedProducts,
         canSelect: () => IsReady && !selecting && !IsAddRunning && !IsAnyDialogOpen,
@@ -25,7 +25,7 @@ public sealed partial class CatalogueLibraryPageViewModel
 
     public bool HasSelection => selection.Count > 0;
 
-    /// <summary>Whether the status line is showing, by either running job (ADR-0250).</summary>
+    /// <summary>Whether the status line is showing, by either running job.</summary>
     public bool ShowsBarStatus => selecting || IsAddRunning;
 
     public string BarLabel => selecting
@@ -132,7 +132,7 @@ public sealed partial class CatalogueLibraryPageViewModel
     }
 
     /// <summary>The next slice of the accumulated pick, oldest first.</summary>
-    /// <remarks>Oldest first is kept: this ordering is the contract a batch passes (ADR-0370).</remarks>
+    /// <remarks>Oldest first is kept: this ordering is the contract a batch passes.</remarks>
     private AddAllSelection[] NextBatch()
     {
         // At most 1000 picks, oldest first.
@@ -167,7 +167,7 @@ public sealed partial class CatalogueLibraryPageViewModel
             return;
         }
 
-        // A family row means everything this family holds (ADR-0248).
+        // A family row means everything this family holds.
         KeptPageRefresh.RunAsync(() => SelectFamilyRowAsync(row, lifetime.Token));
     }
 
@@ -223,7 +223,7 @@ public sealed partial class CatalogueLibraryPageViewModel
             held2.Ticked.Remove(variant.OptionUid);
             if (held2.Ticked.Count == 0)
             {
-                // No options left means no family line (ADR-0393).
+                // No options left means no family line.
                 selection.Remove(familyUid);
             }
         }
@@ -367,7 +367,7 @@ public sealed partial class CatalogueLibraryPageViewModel
         }
     }
 
-    /// <summary>Tick every row on this page that is not already ticked (ADR-0310).</summary>
+    /// <summary>Tick every row on this page that is not already ticked.</summary>
     public async Task SelectThisPageAsync(CancellationToken cancellationToken = default)
     {
         if (!IsReady || selecting || IsAnyDialogOpen || IsAddRunning)

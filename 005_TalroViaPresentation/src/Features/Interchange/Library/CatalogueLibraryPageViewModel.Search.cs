@@ -86,7 +86,7 @@ public sealed partial class CatalogueLibraryPageViewModel
         }
     }
 
-    /// <summary>Open or close a family folder, reading its options the first time it is opened (ADR-0248).</summary>
+    /// <summary>Open or close a family folder, reading its options the first time it is opened.</summary>
     /// <remarks>The options are read once and kept until the library is read again.</remarks>
     public async Task ToggleVariantsAsync(LibraryRowViewModel row, CancellationToken cancellationToken = default)
     {

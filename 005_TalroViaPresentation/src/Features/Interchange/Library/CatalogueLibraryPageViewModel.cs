@@ -15,7 +15,7 @@ using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Features.Interchange.Library;
 
-/// <summary>The Catalogue → Catalogue Library page (ADR-0246).</summary>
+/// <summary>The Catalogue → Catalogue Library page.</summary>
 /// <remarks>
 /// An empty library is said plainly in the content and never refuses to open. Adding products
 /// needs Add Product.
@@ -383,7 +383,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             if (!applying)
             {
                 FilterChanged();
-                // The price changes are read against the shown source too (ADR-0250).
+                // The price changes are read against the shown source too.
                 KeptPageRefresh.RunAsync(() => LoadChangesAsync(lifetime.Token));
             }
         }
@@ -648,7 +648,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             totalRows = result.Total;
             // Kept as the fallback count when the shown source is not in the sources list.
             allTotal = result.Total;
-            // How many of the matches could be added, kept for the caption of Add ALL matching (ADR-0074).
+            // How many of the matches could be added, kept for the caption of Add ALL matching.
             selectableTotal = result.Selectable;
             // Compared before the field is overwritten, so the chips are rebuilt only when the
             // in-shop count changed.
@@ -763,7 +763,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
         row.IsTicked = !row.IsTicked;
     }
 
-    /// <summary>The library page's own keys (ADR-0059, ADR-0246).</summary>
+    /// <summary>The library page's own keys.</summary>
     public bool HandleKey(Key key, KeyModifiers modifiers, bool otherTextFocused = false)
     {
         // Escape stops a running add before any other rule is checked, even while a dialog is
@@ -1174,7 +1174,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             addAllProductsAfter = existing + Math.Min(selectableTotal, 1000);
 
             // The same matches re-ticked is the same request, so the same key serves and an attempt
-            // that did not finish finishes rather than doubling (ADR-0375). A changed filter or a
+            // that did not finish finishes rather than doubling. A changed filter or a
             // changed source is another thing: a new key.
             var filter = FilterKey();
             if (!addAllKey.HasValue || !string.Equals(addAllKeyFilter, filter, StringComparison.Ordinal))
@@ -1360,7 +1360,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
         return string.Join(", ", names);
     }
 
-    // ------------------------------------------------------------------ scan (ADR-0256)
+    // ------------------------------------------------------------------ scan
 
     /// <summary>Take what the scanner typed, and use it the way the Shop uses a scan: the one product it names, tried at once.</summary>
     public async Task ScanAsync(CancellationToken cancellationToken = default)
@@ -1393,7 +1393,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             if (found is null || !(string.Equals(found.Item.Barcode, code, StringComparison.Ordinal)
                 || string.Equals(found.Item.Sku, code, StringComparison.OrdinalIgnoreCase) || found.Item.IsFamily))
             {
-                // Heard, and not taken: the same sound a box that cannot take a barcode makes (ADR-0379).
+                // Heard, and not taken: the same sound a box that cannot take a barcode makes.
                 services.Sound?.ReportIfScanned(ProductEntryOutcome.Unresolved);
                 services.Notifier.Warning(services.Localiser.Text(CatalogueLibraryPageStringKeys.ScanNotFound, new Dictionary<string, string>(StringComparer.Ordinal) { ["code"] = code }));
                 return;
