@@ -307,7 +307,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey CodeEan8 = ResourceKey.For("label.designs.code.ean8");
     public static readonly ResourceKey CodeCode128 = ResourceKey.For("label.designs.code.code128");
     public static readonly ResourceKey CodeQr = ResourceKey.For("label.designs.code.qr");
-    // Presentation's wording of the library's own reasons (spec §5.4 internal contract):
+    // Presentation's wording of the library's own reasons:
     public static readonly ResourceKey UnsuitablePaperTooSmall = ResourceKey.For("label.designs.unsuitable.paper_too_small");
     /// <summary>
     /// Each library reason has a matching Reason* key further down. The two groups are separate
@@ -330,7 +330,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// <summary>It stopped under this open — the same line the bulk launch says.</summary>
     public static readonly ResourceKey EditorStale = ResourceKey.For("label.designs.editor.stale");
 
-    // Presentation's main tick list (spec §5.6 — its words behind the library's flat keys): one
+    // Presentation's main tick list (its words behind the library's flat keys): one
     // line per placeable tick, the groups a shop can pick from, plain words (recorded O.2).
     // An add-in's own ticks are the plugin's to label and arrive badged (O.3), never here.
     public static readonly ResourceKey TicksHeading = ResourceKey.For("label.designs.ticks.heading");
@@ -524,7 +524,7 @@ public static class BarcodeLabelsDesignsStringKeys
 
     /// <summary>…then the reason the library keeps at Generate's gate has no line to show
     /// BEFORE that gate — an effect on no line simply won't print today, still a truthful
-    /// note, never a false claim (spec §5.16, §7's pin 8).</summary>
+    /// note, never a false claim.</summary>
     public static readonly ResourceKey NoteQrEmpty = ResourceKey.For("label.designs.notes.qr_empty");
 
     /// <summary>The left-out list's own three-word names, one per floor member (spec §5.13's
@@ -536,7 +536,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey LeftOutLine = ResourceKey.For("label.designs.leftout.line");
     public static readonly ResourceKey LeftOutBarcode = ResourceKey.For("label.designs.leftout.barcode");
 
-    // The library's own reasons, the rendering is Presentation's (§5.4 internal contract):
+    // The library's own reasons, the rendering is Presentation's:
     public static readonly ResourceKey ReasonNoRoom = ResourceKey.For("label.designs.reason.no_room");
     /// <summary>
     /// The no-value reason has no matching note key above.
@@ -565,7 +565,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey SavedRenamed = ResourceKey.For("label.designs.saved.renamed");
     public static readonly ResourceKey SavedCategories = ResourceKey.For("label.designs.saved.categories");
 
-    /// <summary>The one name-taken refusal wording, same rule as Print Jobs (spec §4.5 EXAMPLE 2).</summary>
+    /// <summary>The one name-taken refusal wording, same rule as Print Jobs.</summary>
     public static readonly ResourceKey RefusedNameMissing = ResourceKey.For("label.designs.refused.name_missing");
     /// <summary>
     /// This is the Designs-screen refusal for a taken name. AddNameTaken above is a distinct key
@@ -671,7 +671,7 @@ public static class BarcodeLabelsDesignsStringKeys
     public static readonly ResourceKey CatNone = ResourceKey.For("label.designs.cat.none");
     public static readonly ResourceKey CatNoMatch = ResourceKey.For("label.designs.cat.no_match");
 
-    // ---- Presentation's format names and purposes (spec §5.2.3's fixed set) ----------
+    // ---- Presentation's format names and purposes (a fixed set) ----------
     // The ten built-ins' presentation-owned words. The six plugin formats own theirs above/below.
 
     public static readonly ResourceKey FormatClassicName = ResourceKey.For("label.format.classic.name");

@@ -122,7 +122,7 @@ public static class BarcodeLabelsPrintStringKeys
 
     /// <summary>The category and supplier fields' placeholders — NOT the
     /// lifecycle KEYS of the same text, which are owned by the screens that hold
-    /// those live fields (per-screen-i18n-standard ROL-01: one role, one key).</summary>
+    /// those live fields (one role, one key).</summary>
     public static readonly ResourceKey ChooseCategory = ResourceKey.For("barcode-labels.print.choose-category");
     /// <summary>
     /// The supplier placeholder follows the same one-role, one-key rule as the category placeholder

@@ -227,7 +227,7 @@ public static class CategoriesPageStringKeys
     public static readonly ResourceKey BrandSaveAnother = ResourceKey.For("products.categories.brand.save_another");
     public static readonly ResourceKey BrandCancels = ResourceKey.For("products.categories.brand.cancels");
 
-    /// <summary>No Avalonia — usercontrols-language §8.4: "no hard-coded sentences".</summary>
+    /// <summary>No Avalonia — "no hard-coded sentences".</summary>
     public static IReadOnlyDictionary<string, ResourceKey> Labels { get; } = new Dictionary<string, ResourceKey>
     {
         ["find_placeholder"] = FindPlaceholder,

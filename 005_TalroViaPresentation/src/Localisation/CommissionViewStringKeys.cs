@@ -25,7 +25,7 @@ public static class CommissionViewStringKeys
     /// back-arrow with the words, not the back word alone, because drilling in put a head between
     /// the body and the page it came from and the body no longer covers the page. "Reports home"
     /// rather than "Reports": this line block's <c>Back</c> key is the selling back ladder's,
-    /// four languages of it, and keys are not renamed [EDITIONS.md "Meanings can diverge".].
+    /// four languages of it, and keys are not renamed.
     /// </summary>
     public static readonly ResourceKey Back = ResourceKey.For("salesperson.view.back");
 

@@ -55,8 +55,7 @@ public static class ConfirmationStringKeys
     public static readonly ResourceKey ArchivePaymentMethodConsequence = ResourceKey.For("confirm.archive-payment-method.consequence");
 
     /// <summary>The hold question generalises the clear question: park the current
-    /// sale, having given its cheque a name the cashier will recognise
-    /// (order-hold-and-recall.md §4, decision Δ⁴).</summary>
+    /// sale, having given its cheque a name the cashier will recognise.</summary>
     public static readonly ResourceKey HoldSaleQuestion = ResourceKey.For("confirm.hold-sale.question");
     /// <summary>
     /// The print label is a third key beside the usual pair, for the hold dialog's print option.

@@ -5,7 +5,7 @@ namespace TalroVia.Presentation.Localisation;
 /// <summary>
 /// The counter's words for one device being given — the warranty line under the
 /// name and its battery, the held-device Automation name, and the row's pick
-/// notices [§4.8.5: the word shown is the thing picked] — by key. Module 2.
+/// notices (the word shown is the thing picked) — by key. Module 2.
 /// </summary>
 [EditionFeature(Feature.DeviceInventory)]
 public static class CounterDeviceStringKeys

@@ -68,7 +68,7 @@ public static class CreditPageStringKeys
     /// </summary>
     public static readonly ResourceKey ReceiveSubmitAmount = ResourceKey.For("credit.receive.submit-amount");
 
-    /// <summary>The live preview's three positions ADR-0024 names — still owing, cleared, gone over.</summary>
+    /// <summary>The live preview's three positions — still owing, cleared, gone over.</summary>
     public static readonly ResourceKey PreviewStillOwes = ResourceKey.For("credit.receive.preview.still-owes");
     /// <summary>
     /// The summary above names three positions, but five keys follow. The last two are extra
@@ -132,7 +132,7 @@ public static class CreditPageStringKeys
     /// </summary>
     public static readonly ResourceKey LimitMode = ResourceKey.For("credit.limit.mode");
     public static readonly ResourceKey LimitModeHint = ResourceKey.For("credit.limit.mode-hint");
-    /// <summary>The segmented choice ADR-0019 completes the two-way toggle with.</summary>
+    /// <summary>The segmented choice that completes the two-way toggle.</summary>
     public static readonly ResourceKey LimitNone = ResourceKey.For("credit.limit.none");
     /// <summary>
     /// The amount label belongs with the "some" segment, where a ceiling figure is entered.

@@ -30,7 +30,7 @@ public static class CreditRefundStringKeys
     /// </summary>
     public static readonly ResourceKey SubmitAmount = ResourceKey.For("credit.refund.submit-amount");
 
-    /// <summary>The live preview ADR-0015 asks for — what after it will read as.</summary>
+    /// <summary>The live preview — what after it will read as.</summary>
     public static readonly ResourceKey PreviewLeft = ResourceKey.For("credit.refund.preview.left");
     /// <summary>
     /// This is the preview's wording for a refund that takes the credit to nothing, next to

@@ -3,8 +3,7 @@ namespace TalroVia.Presentation.Localisation;
 /// <summary>
 /// The customer-facing display family. Names
 /// for the lines and paths the checkout screen enumerates — the customer screen's
-/// structural view. The showpiece's arrival is a motion, not a string;
-/// PBIs/customer-display-presentation.md §3.3.
+/// structural view. The showpiece's arrival is a motion, not a string.
 /// </summary>
 public static class CustomerDisplayStringKeys
 {

@@ -350,7 +350,7 @@ public static class CustomerPageStringKeys
     /// <summary>The note under the reason box — who will read it, so the clerk writes that way.</summary>
     public static readonly ResourceKey VoidReason = ResourceKey.For("customers.page.void.reason");
 
-    /// <summary>The confirm — the spending colour sits lit while it waits (VOIDING.md's D2).</summary>
+    /// <summary>The confirm — the spending colour sits lit while it waits.</summary>
     public static readonly ResourceKey VoidConfirm = ResourceKey.For("customers.page.void.confirm");
 
     // ═══ The correction drawer (matrix C3) — one entry, bought-from side, a written

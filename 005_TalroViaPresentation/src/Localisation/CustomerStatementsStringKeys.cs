@@ -110,7 +110,7 @@ public static class CustomerStatementsStringKeys
     /// </summary>
     public static readonly ResourceKey FigureClosing = ResourceKey.For("customer-statements.figure.closing");
 
-    // ---- the reading and the sentence both speak ADR-0009
+    // ---- the reading and the sentence both speak
 
     public static readonly ResourceKey DirectionOwesYou = ResourceKey.For("customer-statements.direction.owes-you");
     /// <summary>
@@ -155,7 +155,7 @@ public static class CustomerStatementsStringKeys
     public static readonly ResourceKey SentenceYouOwe = ResourceKey.For("customer-statements.sentence.you-owe");
     public static readonly ResourceKey SentenceSettled = ResourceKey.For("customer-statements.sentence.settled");
 
-    /// <summary>"Kept on your account — can't be changed" (§7 immutability).</summary>
+    /// <summary>"Kept on your account — can't be changed".</summary>
     public static readonly ResourceKey Immutable = ResourceKey.For("customer-statements.immutable");
     /// <summary>
     /// This is the screen's note that not every row is shown. It is distinct from the expenses
@@ -243,7 +243,7 @@ public static class CustomerStatementsStringKeys
     public static readonly ResourceKey PaperSentenceShopOwes = ResourceKey.For("customer-statements.paper.sentence.shop-owes");
     public static readonly ResourceKey PaperSentenceSettled = ResourceKey.For("customer-statements.paper.sentence.settled");
 
-    /// <summary>"Figures as at {0}." — the moment the screen read them (KC-1-06).</summary>
+    /// <summary>"Figures as at {0}." — the moment the screen read them.</summary>
     public static readonly ResourceKey PaperFooter = ResourceKey.For("customer-statements.paper.footer");
     /// <summary>
     /// The paper's page and reference lines sit with the footer at the foot of the printed
@@ -275,7 +275,7 @@ public static class CustomerStatementsStringKeys
     public static readonly ResourceKey OtherStateVoided = ResourceKey.For("customer-statements.other.state.voided");
     public static readonly ResourceKey OtherStateCorrected = ResourceKey.For("customer-statements.other.state.corrected");
 
-    /// <summary>"{0} paid to bill {1}" — the clause ADR-0018 joins between the kinds it names.</summary>
+    /// <summary>"{0} paid to bill {1}" — the clause joined between the kinds it names.</summary>
     public static readonly ResourceKey OtherDetailPaid = ResourceKey.For("customer-statements.other.detail.paid");
 
     /// <summary>"purchase return — supplier's side" — a supplier posting filed on a customer receivable.</summary>

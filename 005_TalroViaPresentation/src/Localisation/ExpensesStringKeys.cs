@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The English strings the Expenses screens (MR-0001) show — the list's controls
+/// The English strings the Expenses screens show — the list's controls
 /// and tiles, its four empty reads and two notices, and the form's labels,
 /// placeholders, the over-the-limit invitation and its refusal sentences.
 ///
@@ -269,7 +269,7 @@ public static class ExpensesStringKeys
 
     /// <summary>
     /// The heading of the postings card when it holds a second account — what one of
-    /// the two pays for, what we still owe, whose cash and his own money (MR-0041).
+    /// the two pays for, what we still owe, whose cash and his own money.
     /// </summary>
     public static readonly ResourceKey DetailAside = ResourceKey.For("money.expenses.detail.aside");
 
@@ -324,7 +324,7 @@ public static class ExpensesStringKeys
     public static readonly ResourceKey VoidRefuseNotHere = ResourceKey.For("money.expenses.void.refuse_not_here");
     public static readonly ResourceKey VoidRefuseFailed = ResourceKey.For("money.expenses.void.refuse_failed");
 
-    // ---- The payslip panel's tail (ADR-0020, MR-0044) ---------------------------
+    // ---- The payslip panel's tail ---------------------------
 
     /// <summary>"+{0} more — the company's payslips list every hand paid" — under nine printed; the wire names the whole count and REP-0003 does not.</summary>
     public static readonly ResourceKey PayslipsMore = ResourceKey.For("money.expenses.payslips.more");

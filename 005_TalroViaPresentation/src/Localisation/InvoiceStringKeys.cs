@@ -11,7 +11,7 @@ public static class InvoiceStringKeys
 {
     // ── The form and its key fields ─────────────────────────────────────────
 
-    /// <remarks>90 §19.4: an ordinary bill is the default; the other three name themselves.</remarks>
+    /// <remarks>An ordinary bill is the default; the other three name themselves.</remarks>
     public static readonly ResourceKey Title = ResourceKey.For("invoice.title");
 
     /// <summary>
@@ -39,7 +39,7 @@ public static class InvoiceStringKeys
     public static readonly ResourceKey ColumnNumber =
         ResourceKey.For("invoice.column.number");
 
-    /// <remarks>90 §19.2(a): the unit, named in the column header only.</remarks>
+    /// <remarks>The unit, named in the column header only.</remarks>
     public static readonly ResourceKey ColumnQuantity =
         ResourceKey.For("invoice.column.quantity");
 
@@ -85,7 +85,7 @@ public static class InvoiceStringKeys
     /// </remarks>
     public static readonly ResourceKey CopySent = ResourceKey.For("invoice.outcome.copy_sent");
 
-    /// <remarks>90 §19.2(f): the screen says how to fix it.</remarks>
+    /// <remarks>The screen says how to fix it.</remarks>
     public static readonly ResourceKey NoPrinter =
         ResourceKey.For("invoice.outcome.no_printer");
 

@@ -69,7 +69,7 @@ public static class KeyboardStringKeys
     public static readonly ResourceKey CommandBulkCreateOptions = ResourceKey.For("keyboard.command.bulk_create_options");
 
     /// <remarks>
-    /// The ladder's two headings from §6.3 (i), and the fixed Escape key's entry.
+    /// The ladder's two headings, and the fixed Escape key's entry.
     /// </remarks>
     public static readonly ResourceKey GroupPage = ResourceKey.For("keyboard.group.page");
     /// <summary>
@@ -158,7 +158,7 @@ public static class KeyboardStringKeys
     /// </summary>
     public static readonly ResourceKey EditorUnusable = ResourceKey.For("keyboard.editor.unusable");
 
-    // ── 90 §19.4: the scope value's display words ───────────────────────────
+    // ── The scope value's display words ───────────────────────────
 
     public static readonly ResourceKey PlaceCounter = ResourceKey.For("keyboard.place.counter");
     /// <summary>

@@ -10,7 +10,7 @@ public static class KitchenStringKeys
 {
     // ── The chit's own words ─────────────────────────────────────
 
-    /// <remarks>90 §18.4: the ticket's caption.</remarks>
+    /// <remarks>The ticket's caption.</remarks>
     public static readonly ResourceKey TicketHeading = ResourceKey.For("kitchen.ticket.heading");
 
     /// <summary>

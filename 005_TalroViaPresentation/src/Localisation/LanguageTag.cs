@@ -57,7 +57,7 @@ public readonly struct LanguageTag : IEquatable<LanguageTag>
             "A default LanguageTag names no language. Create tags with LanguageTag.For.");
 
     /// <summary>Whether text in this language is written right-to-left.</summary>
-    /// <remarks>90 §19.7: derived from the tag, never a per-screen setting.</remarks>
+    /// <remarks>Derived from the tag, never a per-screen setting.</remarks>
     public bool IsRightToLeft =>
         string.Equals(_value, UrduCode, StringComparison.Ordinal);
 

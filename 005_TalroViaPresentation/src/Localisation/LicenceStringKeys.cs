@@ -6,7 +6,7 @@ namespace TalroVia.Presentation.Localisation;
 /// <summary>
 /// The appearance of <see cref="Edition"/>, and the licence page's words. A name reads the
 /// same wherever it is shown, so the words live here rather than in each screen.
-/// Key ids keep the original dotted names <{ ADR-0020 }>.
+/// Key ids keep the original dotted names.
 /// </summary>
 public static class LicenceStringKeys
 {

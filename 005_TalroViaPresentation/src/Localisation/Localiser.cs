@@ -9,7 +9,7 @@ namespace TalroVia.Presentation.Localisation;
 ///
 /// The fallback chain is two steps by design. Missing Urdu translations surface in English, so
 /// developers always know they are missing; the catalog-completeness test makes the English gap
-/// unreachable in shipped builds <{ ADR-0034, LOC-I18N-001 }>.
+/// unreachable in shipped builds.
 /// </summary>
 public sealed class Localiser : ILocaliser
 {

@@ -1,6 +1,6 @@
 namespace TalroVia.Presentation.Localisation;
 
-/// <summary>Every string key for the modal host <{ PDR-060 }> <{ UI-010 }>.</summary>
+/// <summary>Every string key for the modal host.</summary>
 public static class ModalStringKeys
 {
     /// <summary>The close (X) chrome's accessible name.</summary>

@@ -49,7 +49,7 @@ public static class MoneyOwedStringKeys
     public static readonly ResourceKey Terms = ResourceKey.For("money.owed.row.terms");
     public static readonly ResourceKey EmptyCustomers = ResourceKey.For("money.owed.empty.customers");
     public static readonly ResourceKey EmptySuppliers = ResourceKey.For("money.owed.empty.suppliers");
-    // FUN-FIN-011: the credit a person has paid in advance, which is not the
+    // The credit a person has paid in advance, which is not the
     // shop's money but is the shop's liability.
     public static readonly ResourceKey AdvanceCustomers = ResourceKey.For("money.owed.advance.customers");
     public static readonly ResourceKey AdvanceSuppliers = ResourceKey.For("money.owed.advance.suppliers");

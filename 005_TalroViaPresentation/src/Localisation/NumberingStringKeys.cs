@@ -340,7 +340,7 @@ public static class NumberingStringKeys
     public static readonly ResourceKey DocumentTypeAccountTransfer =
         ResourceKey.For("money.transfers.document-type");
 
-    // STF-01: staff documents are numbered streams now, so the setting
+    // Staff documents are numbered streams now, so the setting
     // screen names their type rather than calling them out of range.
     public static readonly ResourceKey DocumentTypePayslip =
         ResourceKey.For("staff.menu.document-type.payslip");

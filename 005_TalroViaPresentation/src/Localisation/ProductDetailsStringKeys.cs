@@ -58,7 +58,7 @@ public static class ProductDetailsStringKeys
     /// </summary>
     public static readonly ResourceKey Options = ResourceKey.For("products.details.options");
 
-    /// <summary>"Options set per option (each)" - a variable product's settled pattern, Slice 105 §13.15.</summary>
+    /// <summary>"Options set per option (each)" - a variable product's settled pattern.</summary>
     public static readonly ResourceKey OptionsStockEach = ResourceKey.For("products.details.options_stock_each");
     /// <summary>
     /// BarcodesInAll and BarcodesMore below refine this heading; "+{0} more" counts the barcodes

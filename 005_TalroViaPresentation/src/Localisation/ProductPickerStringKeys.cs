@@ -56,6 +56,6 @@ public static class ProductPickerStringKeys
     /// <summary>"+{0} more" - past the visible one-and-summary pair.</summary>
     public static readonly ResourceKey AddsMore = ResourceKey.For("component.product_picker.adds_more");
 
-    /// <summary>"On hand" - the place-scoped quantity line's own label - Slice 96 §13.7.</summary>
+    /// <summary>"On hand" - the place-scoped quantity line's own label.</summary>
     public static readonly ResourceKey OnHand = ResourceKey.For("component.product_picker.on_hand");
 }

@@ -121,10 +121,10 @@ public static class ProductsDashboardStringKeys
     /// <summary>"Find a product that sells" - the shop-wide sold tile's own verb.</summary>
     public static readonly ResourceKey OpenSold = ResourceKey.For("products.dashboard.open_sold");
 
-    /// <summary>"Open products" - a ranking row's own named-first verb - Slice 97 §13.12 H5.</summary>
+    /// <summary>"Open products" - a ranking row's own named-first verb.</summary>
     public static readonly ResourceKey OpenProduct = ResourceKey.For("products.dashboard.open_product");
 
-    /// <summary>"Open {0} for profit" - the detail modal's one-click fix - Slice 97 §13.12 H5.</summary>
+    /// <summary>"Open {0} for profit" - the detail modal's one-click fix.</summary>
     public static readonly ResourceKey OpenProductProfit = ResourceKey.For("products.dashboard.open_product_profit");
 
     // ---- The zero-products start --------------------------------------------
@@ -172,6 +172,6 @@ public static class ProductsDashboardStringKeys
     public static readonly ResourceKey Loading = ResourceKey.For("products.dashboard.loading");
     public static readonly ResourceKey Cancel = ResourceKey.For("products.dashboard.cancel");
 
-    /// <summary>"{0} sold" - an interactive control off a view must name WHY it's off - Slice 106 §13.16 H6.</summary>
+    /// <summary>"{0} sold" - an interactive control off a view must name WHY it's off.</summary>
     public static readonly ResourceKey Window = ResourceKey.For("products.dashboard.window");
 }

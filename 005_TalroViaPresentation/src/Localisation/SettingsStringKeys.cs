@@ -157,7 +157,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey LocationsHoldsStock = ResourceKey.For("settings.locations.holds-stock");
     public static readonly ResourceKey LocationsLastSellable = ResourceKey.For("settings.locations.last-sellable");
 
-    // CFG-PROD-097: editing and saving a location, the list's further columns and
+    // Editing and saving a location, the list's further columns and
     // the answers a save can get.
     public static readonly ResourceKey LocationsAddress = ResourceKey.For("settings.locations.address");
     public static readonly ResourceKey LocationsSave = ResourceKey.For("settings.locations.save");
@@ -192,7 +192,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey LocationKindQuarantine = ResourceKey.For("settings.locations.kind.quarantine");
     public static readonly ResourceKey LocationKindVirtual = ResourceKey.For("settings.locations.kind.virtual");
 
-    // The Shop tab's shop page (CFG-PROD-105 through CFG-PROD-107): receipt
+    // The Shop tab's shop page: receipt
     // identity, optional contact details and a logo, and the active branch's name and code.
     public static readonly ResourceKey ShopTitle = ResourceKey.For("settings.shop.title");
     public static readonly ResourceKey ShopIntro = ResourceKey.For("settings.shop.intro");
@@ -367,7 +367,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey PendingReasonSetAside = ResourceKey.For("settings.pending.reason.set-aside");
 
     // The country pick: its formats, whether the currency changes or is
-    // kept, and the answers the change can get (CFG-PROD-108 through CFG-PROD-115).
+    // kept, and the answers the change can get.
     public static readonly ResourceKey CountryChange = ResourceKey.For("settings.country.change");
     /// <summary>
     /// The country change is confirmed or cancelled before it applies; both buttons need their

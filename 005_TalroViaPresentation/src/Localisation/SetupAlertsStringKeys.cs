@@ -2,7 +2,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// Resource keys for the setup alerts: their settings rows, dashboard cards,
-/// counts, actions and confirm dialogs. CFG-UX-019.
+/// counts, actions and confirm dialogs.
 /// </summary>
 public static class SetupAlertsStringKeys
 {
@@ -17,12 +17,12 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey CardCounter = ResourceKey.For("setup.alerts.card.counter");
 
     /// <summary>
-    /// The seen keys build the CFG-PROD-118 sentence from parts, so the number and unit are placed
+    /// The seen keys build the sentence from parts, so the number and unit are placed
     /// in by the caller.
     /// </summary>
     public static readonly ResourceKey SeenHeading = ResourceKey.For("setup.alerts.seen.heading");
     public static readonly ResourceKey SeenHint = ResourceKey.For("setup.alerts.seen.hint");
-    /// <summary>Seen-alert wording, CFG-PROD-118: "Seen within the last {n} {unit}."</summary>
+    /// <summary>Seen-alert wording: "Seen within the last {n} {unit}."</summary>
     public static readonly ResourceKey SeenPrefix = ResourceKey.For("setup.alerts.seen.prefix");
     /// <summary>
     /// The unit is a separate key so the same sentence can speak of days or hours.
@@ -52,7 +52,7 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey HeldOrdersLabel = ResourceKey.For("setup.alerts.held_order_stale.label");
     public static readonly ResourceKey HeldOrdersHint = ResourceKey.For("setup.alerts.held_order_stale.hint");
 
-    // CFG-SET-140 through CFG-SET-142: a backup that is too old, a backup never set
+    // A backup that is too old, a backup never set
     // up, and a backup that failed.
     public static readonly ResourceKey StaleBackupLabel = ResourceKey.For("setup.alerts.stale_backup.label");
     public static readonly ResourceKey StaleBackupHint = ResourceKey.For("setup.alerts.stale_backup.hint");
@@ -61,17 +61,17 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey FailedBackupLabel = ResourceKey.For("setup.alerts.failed_backup.label");
     public static readonly ResourceKey FailedBackupHint = ResourceKey.For("setup.alerts.failed_backup.hint");
 
-    // CFG-SET-62: outbox work left pending for too long.
+    // Outbox work left pending for too long.
     public static readonly ResourceKey StalledWorkLabel = ResourceKey.For("setup.alerts.stalled_pending_work.label");
     public static readonly ResourceKey StalledWorkHint = ResourceKey.For("setup.alerts.stalled_pending_work.hint");
 
-    // CFG-SET-137 / CFG-SET-138: the batch register's two alerts.
+    // The batch register's two alerts.
     public static readonly ResourceKey ExpiringProductsLabel = ResourceKey.For("setup.alerts.expiring_products.label");
     public static readonly ResourceKey ExpiringProductsHint = ResourceKey.For("setup.alerts.expiring_products.hint");
     public static readonly ResourceKey ExpiredProductsLabel = ResourceKey.For("setup.alerts.expired_products.label");
     public static readonly ResourceKey ExpiredProductsHint = ResourceKey.For("setup.alerts.expired_products.hint");
 
-    // CFG-SET-143 through CFG-SET-145: devices still to complete and imported
+    // Devices still to complete and imported
     // products that were never stocked.
     public static readonly ResourceKey DevicesToCompleteLabel = ResourceKey.For("setup.alerts.devices_to_complete.label");
     public static readonly ResourceKey DevicesToCompleteHint = ResourceKey.For("setup.alerts.devices_to_complete.hint");
@@ -84,11 +84,11 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey CountToDo = ResourceKey.For("setup.alerts.count.to_do");
     public static readonly ResourceKey OpenDevices = ResourceKey.For("setup.alerts.open.devices");
 
-    // CFG-SET-63: due or overdue instalments still unpaid after the grace.
+    // Due or overdue instalments still unpaid after the grace.
     public static readonly ResourceKey CustomersOverdueLabel = ResourceKey.For("setup.alerts.overdue_customer_payments.label");
     public static readonly ResourceKey CustomersOverdueHint = ResourceKey.For("setup.alerts.overdue_customer_payments.hint");
 
-    // CFG-SET-64 / CFG-SET-120: the till alert.
+    // The till alert.
     public static readonly ResourceKey TillLabel = ResourceKey.For("setup.alerts.till.label");
     /// <summary>
     /// TillLater is the till alert's put-off choice, with its own wording apart from the label and
@@ -97,10 +97,10 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey TillLater = ResourceKey.For("setup.alerts.till.later");
     public static readonly ResourceKey TillHint = ResourceKey.For("setup.alerts.till.hint");
 
-    // CFG-SET-120: the till on another computer.
+    // The till on another computer.
     public static readonly ResourceKey ClientTill = ResourceKey.For("setup.alerts.client_till");
 
-    // CFG-SET-121: customer accounts below zero.
+    // Customer accounts below zero.
     public static readonly ResourceKey AccountBelowZeroLabel = ResourceKey.For("setup.alerts.account_below_zero.label");
     public static readonly ResourceKey AccountBelowZeroHint = ResourceKey.For("setup.alerts.account_below_zero.hint");
 
@@ -200,7 +200,7 @@ public static class SetupAlertsStringKeys
     /// Dialog titles are per alert; alerts without their own title use the shared confirm wording.
     /// </summary>
     public static readonly ResourceKey ConfirmTitleNegativeStock = ResourceKey.For("setup.alerts.confirm.title.negative_stock");
-    // CFG-SET-062: the stalled-work row's own heading and line.
+    // The stalled-work row's own heading and line.
     public static readonly ResourceKey ConfirmTitleStalledWork = ResourceKey.For("setup.alerts.confirm.title.stalled_pending_work");
     /// <summary>
     /// The line that says what turning the alert off stops.
@@ -208,7 +208,7 @@ public static class SetupAlertsStringKeys
     public static readonly ResourceKey ConfirmStops = ResourceKey.For("setup.alerts.confirm.stops");
     /// <summary>Condition lines a dialog adds when one holds.</summary>
     public static readonly ResourceKey ConfirmStillNegativeStock = ResourceKey.For("setup.alerts.confirm.still.negative_stock");
-    /// <summary>The backup alerts' dialog wording, CFG-SET-064.</summary>
+    /// <summary>The backup alerts' dialog wording.</summary>
     public static readonly ResourceKey ConfirmTitleStaleBackup = ResourceKey.For("setup.alerts.confirm.title.stale_backup");
     /// <summary>
     /// The backup alerts each have their own dialog title but share one condition line,

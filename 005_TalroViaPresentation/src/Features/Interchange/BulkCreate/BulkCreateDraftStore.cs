@@ -8,7 +8,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkCreate;
 
 /// <summary>
 /// The saved stage of a bulk-creation report: what was in the preview when the operator last
-/// let go of a keystroke (<c>docs/dragon-zero/talrovia.interchange-auto-match.md</c> §9.4).
+/// let go of a keystroke.
 /// </summary>
 /// <remarks>
 /// Both lists exist in the living preview already (a <c>System.Collections.ObjectModel
@@ -26,7 +26,7 @@ public sealed record BulkCreateDraft(
     List<BulkCreateDraftRow> Rows)
 {
     /// <summary>
-    /// <c>interchange-auto-match §5.15</c>: draft <c>v = 1</c> carried strings; the decided
+    /// Draft <c>v = 1</c> carried strings; the decided
     /// answer now crosses as a reference.
     /// </summary>
     public const int FamilyVersion = 2;

@@ -51,7 +51,7 @@ internal static class BulkCreateExistingText
 
     /// <summary>
     /// The same line from the row it was written from, where the fields are positional text
-    /// rather than columns (<c>talrovia.interchange-auto-match.md</c> §5.3). Fields beyond those
+    /// rather than columns. Fields beyond those
     /// the catalogue row carries read as absent — the price field does not have to be there.
     /// </summary>
     internal static string Details(

@@ -366,7 +366,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// <summary>Key hints — the build's working bindings (the owned step-3 behaviour).</summary>
     public string KeyHints { get; set; } = string.Empty;
 
-    // ---- the owned model's contract (§9 reuses the shared presentation, unchanged) ---
+    // ---- the owned model's contract (it reuses the shared presentation, unchanged) ---
 
     /// <summary>The sheet's columns, one for each shown column in order.</summary>
     private List<SheetColumn> sheetColumns = new();
@@ -629,7 +629,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         }
     }
 
-    /// <summary>The fixed starting values a new blank row takes (the design's live-calculation §1).</summary>
+    /// <summary>The fixed starting values a new blank row takes.</summary>
     private void ApplyDefaults(BulkCreateRow row)
     {
         row.Cells[PlaceOf["unit"]] = pieceUnit;

@@ -196,7 +196,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         public BulkEditValue ParseTyped(int row, int spec, string text) =>
             // The grid's own pure read: the shape-and-clamp normalisation (a "1.,2" price becomes
-            // 1.20, §147.15.5); the catalogue's configured money format settles the number later.
+            // 1.20); the catalogue's configured money format settles the number later.
             BulkEditValue.OfText(BulkCreateCellText.Normalise(owner.specs[spec].Kind, text, owner.currency));
 
         public string? NewBarcode(HashSet<string> chosen)

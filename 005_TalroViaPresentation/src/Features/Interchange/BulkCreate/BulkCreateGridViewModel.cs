@@ -26,7 +26,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkCreate;
 /// kernel — the two-space cell keys, the selection shape, the spanning
 /// fill/clear/paste batches, the undo ring and the column set.
 ///
-/// THE CELLS ARE DRAFTS — the people's words as wrote (12_terminology.md, the
+/// THE CELLS ARE DRAFTS — the people's words as wrote (the
 /// typed cell). The grid's cells and the adapter's are the same words, so a
 /// typed cell is never rebuilt here. The workbook is typed text end to end,
 /// so a
@@ -72,8 +72,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     private const int BarcodeAttempts = 200;
 
     private TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditChangeModel? changeDialog;
-    /// <summary>The pause between the last keystroke and the check — the note
-    /// in 05_bulk-entry.md, "Wrong values appear as text is being typed".</summary>
+    /// <summary>The pause between the last keystroke and the check.</summary>
     private const int PauseMilliseconds = 400;
     private TalroVia.Application.Interchange.BulkCreate.BulkCreateCheck? latest;
     private int filledCount;
@@ -108,8 +107,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     private const string DefaultTick = "yes";
     private const string DefaultNo = "no";
 
-    /// <summary>How many batches the two rings hold — the same depth on
-    /// 05_bulk-entry.md ("at least twenty batches").</summary>
+    /// <summary>How many batches the two rings hold ("at least twenty batches").</summary>
     private const int UndoLimit = 200;
 
     private EditStep? openStep;
@@ -184,7 +182,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     public TalroVia.Application.Interchange.BulkCreate.BulkCreateCheck? Latest => latest;
 
     /// <summary>Whether a check is in flight, so a view can show a small
-    /// working indicator — no spinner (06_ui-guidelines.md forbids one).</summary>
+    /// working indicator — no spinner.</summary>
     public bool IsChecking => isChecking;
 
     /// <summary>The last check's grain refusal, or null when the grain holds:

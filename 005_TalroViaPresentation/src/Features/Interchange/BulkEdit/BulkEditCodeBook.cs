@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 
 /// <summary>
-/// The process-wide catalogue of Full's codes (§12·5): code string (trimmed, ordinal,
+/// The process-wide catalogue of Full's codes: code string (trimmed, ordinal,
 /// ignore-case) → exactly one RETAINED item. Rebuilt only from the refresh's fresh snapshot
 /// (<see cref="BulkEditSheetController.CodeBook"/>), so it can be ahead of the open
 /// document by at most one refresh interval — the same staleness bound every figure carries.

@@ -29,7 +29,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 /// Not allowed in this file — if you are about to add one, stop
 ///   A price, cost, tax or stock figure that is computed here.
 ///   EditorCore, FormulaEvaluator, PricingResolution or ProductMaths called from
-///   here: §25, §79 and §82 forbid them outside the application's write routes.
+///   here: they are forbidden outside the application's write routes.
 ///   A rule of the Enabled table here, or any second check of the same rule.
 ///   Rectangle arithmetic over data, filtering, or aggregation over the table.
 ///   Persistence, number issue or counter lookup.
