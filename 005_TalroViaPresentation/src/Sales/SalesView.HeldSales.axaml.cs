@@ -77,7 +77,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         discard.Bind(AutomationProperties.NameProperty, new Binding("DiscardOneLabel"));
         discard.Bind(ToolTip.TipProperty, new Binding("DiscardOneLabel"));
 
-        var discardIcon = new SymbolIcon { Symbol = (Symbol)105 };
+        var discardIcon = new SymbolIcon { Symbol = Symbol.Delete };
         discard.Content = discardIcon;
         // Icon size follows the resource and updates if that resource changes.
         discardIcon.Bind(SymbolIcon.FontSizeProperty, discardIcon.GetResourceObservable("BrarivanIconControl"));

@@ -18,7 +18,7 @@ namespace TalroVia.Presentation.Sales
         /// Cast from a raw enum value, so the icon shown depends on how FluentIcons numbers its
         /// Symbol members and could change if that numbering changes.
         /// </summary>
-        private const Symbol ChoiceArrowSymbol = (Symbol)234;
+        private const Symbol ChoiceArrowSymbol = Symbol.Play;
 
         private Control CreateToolbarActionButton()
         {

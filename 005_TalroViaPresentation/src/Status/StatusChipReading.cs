@@ -21,5 +21,5 @@ public sealed record StatusChipReading(
     /// Text and Tooltip are empty.
     /// </summary>
     public static StatusChipReading Hidden { get; } =
-        new(false, (Symbol)666, string.Empty, string.Empty, StatusChipTone.Neutral);
+        new(false, Symbol.Circle, string.Empty, string.Empty, StatusChipTone.Neutral);
 }

@@ -63,7 +63,7 @@ public sealed class UpdateChipSource : IStatusChipSource
         // The chip names the offer in the ready card's own headline; update.chip words the installed copy.
         return new StatusChipReading(
             Visible: true,
-            Glyph: (Symbol)739,
+            Glyph: Symbol.ArrowUpload,
             Text: localiser.Text(UpdateStringKeys.ReadyTitle, vars),
             Tooltip: localiser.Text(UpdateStringKeys.ChipTip, vars),
             Tone: StatusChipTone.Neutral);

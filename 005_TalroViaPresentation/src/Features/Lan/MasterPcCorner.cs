@@ -23,7 +23,7 @@ public static class MasterPcCorner
         // built.
         return new CornerAction(
             localiser.Text(SignUpStringKeys.P1MasterPc),
-            (Symbol)106,
+            Symbol.Desktop,
             connect);
     }
 }

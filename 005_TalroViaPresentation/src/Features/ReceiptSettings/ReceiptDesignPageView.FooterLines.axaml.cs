@@ -15,7 +15,7 @@ namespace TalroVia.Presentation.Features.ReceiptSettings
     /// </summary>
     public sealed partial class ReceiptDesignPageView : UserControl
     {
-        private const Symbol RemoveFooterSymbol = (Symbol)112;
+        private const Symbol RemoveFooterSymbol = Symbol.Dismiss;
 
         /// <summary>
         /// One footer line row: the line's text, its hint, its alignment and a

@@ -55,7 +55,7 @@ public sealed partial class AttendanceTodayView : UserControl
 
             // Column 0 of the "Auto,*,Auto,Auto,Auto" grid; only the message column stretches, so
             // long names wrap instead of pushing the editor off screen.
-            var icon = new SymbolIcon { Symbol = (Symbol)314, VerticalAlignment = VerticalAlignment.Center };
+            var icon = new SymbolIcon { Symbol = Symbol.Warning, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(icon, 0);
             // Icon size follows the resource, so a theme change resizes it without rebuilding the
             // row.

@@ -70,7 +70,7 @@ public sealed partial class StaffAttendancePageView : UserControl
 
         SymbolIcon icon = new SymbolIcon
         {
-            Symbol = (Symbol)112,
+            Symbol = Symbol.Dismiss,
         };
         icon.Bind(SymbolIcon.FontSizeProperty, icon.GetResourceObservable("BrarivanIconInline"));
         remove.Content = icon;
