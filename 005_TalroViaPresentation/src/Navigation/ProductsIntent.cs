@@ -75,38 +75,38 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
     /// </summary>
     public Guid? GroupUid { get; }
 
-    /// <summary>The no-shelf row itself (Doc 09 §5.1 row 2).</summary>
+    /// <summary>The no-shelf row itself.</summary>
     public bool Uncategorised { get; }
 
     /// <summary>The shared import register's Added-by-import chip — completion's
     /// link, distinct from the shelf row.</summary>
     public Guid? ImportRecordUid { get; }
 
-    /// <summary>A product's own page carrying the Doc 09 §10.1 History section, not
+    /// <summary>A product's own page carrying the History section, not
     /// the default detail. One item, one route — so this is a flag, not a second
     /// product UID.</summary>
     public bool ShowsHistory { get; }
 
-    /// <summary>Doc 09 §10.1: open that product's detail and raise its
+    /// <summary>Open that product's detail and raise its
     /// distribution dialog — "Distribute stock" is an action on the item, not a
     /// second page.</summary>
     public bool OpensDistribution { get; }
 
     /// <summary>True for the Products pages an intent can act on — the product
-    /// register and its Doc 09 §5 sections, the price-group workspace among them.</summary>
+    /// register and its sections, the price-group workspace among them.</summary>
     public static bool IsProductsPage(NavigationDestination destination) =>
         destination
             is NavigationDestination.ProductsProducts or NavigationDestination.ProductsCategories
             or NavigationDestination.ProductsPriceLists;
 
-    /// <summary>Products → a Doc 09 §5 page — a product register, the tag
+    /// <summary>Products → a page — a product register, the tag
     /// register or a shelf. Carries no item.</summary>
     public static ProductsIntent Page(NavigationDestination page) =>
         IsProductsPage(page)
             ? new ProductsIntent(ProductsIntentKind.OpenPage, page)
             : throw new ArgumentOutOfRangeException(nameof(page), page, "Not a Products page.");
 
-    /// <summary>Products ▸ Products, scoped to one shelf (Doc 09 §5.1 drill-in).</summary>
+    /// <summary>Products ▸ Products, scoped to one shelf.</summary>
     public static ProductsIntent InCategory(Guid categoryUid) =>
         new(ProductsIntentKind.FilterList, NavigationDestination.ProductsProducts,
             categoryUid: categoryUid);

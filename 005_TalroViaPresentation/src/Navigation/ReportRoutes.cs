@@ -35,7 +35,7 @@ public static class ReportRoutes
             // Reports workspace
             ReportTarget.SalesSummary => NavigationDestination.ReportsSales,
 
-            // Money — ADR-0165
+            // Money
             ReportTarget.MoneyPosition => NavigationDestination.MoneyAccounts,
             ReportTarget.RegisterSessions => NavigationDestination.CashManagement,
 
@@ -52,7 +52,7 @@ public static class ReportRoutes
             ReportTarget.CustomerStatement => NavigationDestination.CustomerStatements,
             ReportTarget.SalesHistory => NavigationDestination.SalesHistory,
 
-            // Inventory (ADR-0133 D6 — its own workspace)
+            // Inventory (its own workspace)
             ReportTarget.Stock => NavigationDestination.StockOnHand,
             ReportTarget.Expiry => NavigationDestination.StockBatches,
             ReportTarget.DevicesToComplete => NavigationDestination.ProductsDevices,

@@ -60,7 +60,7 @@ public sealed record StockIntent
     /// <summary>The product a product-scoped action is about, if any.</summary>
     public Guid? ProductUid { get; }
 
-    /// <summary>The products an action named, one entry or many (Serials, ADR-0141).</summary>
+    /// <summary>The products an action named, one entry or many (Serials).</summary>
     public IReadOnlyList<Guid> ProductUids { get; }
 
     /// <summary>The batch a trace or a line is about, if any.</summary>

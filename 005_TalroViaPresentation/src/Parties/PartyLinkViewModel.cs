@@ -144,7 +144,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
     public string OtherName => link?.OtherName ?? string.Empty;
 
     /// <summary>Whether a balance sentence was produced, the bound signal that does not spread an
-    /// empty string around the layout (the ADR-0164 rule ADR-0181 settles for its screens).</summary>
+    /// empty string around the layout.</summary>
     public bool HasBalance => BalanceText.Length > 0;
 
     /// <summary>Whether the person may change a link: both roles' edit codes, because the one key

@@ -4,12 +4,12 @@ using TalroVia.Presentation.Localisation;
 namespace TalroVia.Presentation.Receipts;
 
 /// <summary>
-/// Words for a failed print (spec 06 C-005). A sale that printed is done; one that did not is a fact the cashier has to see without the slip
+/// Words for a failed print. A sale that printed is done; one that did not is a fact the cashier has to see without the slip
 /// becoming a modal (the sale is complete, the slip can be reprinted from its screen), so this is the line the workspace shows and nothing else.
 /// </summary>
 public static class PrintFailureText
 {
-    /// <summary>The business number the payment screen gives an order-to-kitchen ticket (spec 07 US-302).</summary>
+    /// <summary>The business number the payment screen gives an order-to-kitchen ticket.</summary>
     public const string KitchenNumberPrefix = "KOT ";
 
     /// <summary>The line for a document whose paper came out wrong (the reason is a device fact; the subject is a sale or a void).</summary>
@@ -39,7 +39,7 @@ public static class PrintFailureText
         });
     }
 
-    /// <summary>The first line for the print queue store failing to open under the print centre (spec 06 US-501, CF-18).</summary>
+    /// <summary>The first line for the print queue store failing to open under the print centre.</summary>
     public static string ForQueue(ILocaliser localiser, PrintFailureReason reason)
     {
         ArgumentNullException.ThrowIfNull(localiser);
@@ -50,7 +50,7 @@ public static class PrintFailureText
         });
     }
 
-    /// <summary>The line for an attempt made to kick the drawer when it failed (spec 06 C-005).</summary>
+    /// <summary>The line for an attempt made to kick the drawer when it failed.</summary>
     public static string ForDrawer(ILocaliser localiser, PrintFailureReason reason)
     {
         ArgumentNullException.ThrowIfNull(localiser);

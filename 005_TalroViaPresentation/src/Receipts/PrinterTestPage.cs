@@ -5,7 +5,7 @@ using TalroVia.Presentation.Localisation;
 namespace TalroVia.Presentation.Receipts;
 
 /// <summary>
-/// The built-in “prove this printer can talk to us” page (spec 06 §8.5, US-501): the exact characters, widths and codes to read back on the
+/// The built-in “prove this printer can talk to us” page: the exact characters, widths and codes to read back on the
 /// slip against a reference sheet, composed as <b>plain data</b> so the same page comes out of a USB printer and a network one.
 /// </summary>
 public static class PrinterTestPage

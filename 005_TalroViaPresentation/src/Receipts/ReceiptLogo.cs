@@ -5,7 +5,7 @@ using TalroVia.Application.Printing;
 namespace TalroVia.Presentation.Receipts;
 
 /// <summary>
-/// The office's logo, scaled and thresholded once for the printed bill (spec 06 §3.2; US-501).
+/// The office's logo, scaled and thresholded once for the printed bill.
 ///
 /// Screens scale on the way out (the receipt ScrollViewer); a printer does not — a bitmap wider than the paper is silently (or worse,
 /// garbage-ily) re-sampled by the firmware, and a slip that cuts the office’s name in half is worse than no logo at all.

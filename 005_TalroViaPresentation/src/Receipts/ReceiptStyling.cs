@@ -5,7 +5,7 @@ using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.Receipts;
 
-/// <summary>The sale-receipt styling that comes from the tenant's profile (<c>§11</c>).
+/// <summary>The sale-receipt styling that comes from the tenant's profile.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -7,7 +7,7 @@ namespace TalroVia.Presentation.Sales;
 
 /// <summary>
 /// What the bar's printing collaborator prints to: the business block, the print policy, the settled
-/// configuration values the receipt's rows are laid out in (the AAA-251 formatters), and the resource
+/// configuration values the receipt's rows are laid out in (the formatters), and the resource
 /// languages headings and lines are read in.
 /// </summary>
 public readonly record struct ReceiptComposition(
@@ -20,5 +20,5 @@ public readonly record struct ReceiptComposition(
     // How the layout is laid out. Null is the default skin: a call site that sets no styling
     // prints the same layout it always did.
     ReceiptStyling? Styling = null,
-    // How many copies of the receipt print (AAA-1232).
+    // How many copies of the receipt print.
     int Copies = 1);

@@ -50,7 +50,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     }
 
     /// <summary>"Open return" on a pending / fiscal-only orphan receipt row: close that tab and open
-    /// the same bill on the refund grid (valid register session only; Phase 9 / P3).</summary>
+    /// the same bill on the refund grid (valid register session only).</summary>
     private async void OnRefusedRowAction(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // The tab id travels in the button's Tag; a missing or non-string Tag makes the click a

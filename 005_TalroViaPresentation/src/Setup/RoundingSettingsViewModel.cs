@@ -112,7 +112,7 @@ public sealed partial class RoundingSettingsViewModel
         }
     }
 
-    /// <summary>Direction applies only while a step rounds — with "none" there is nothing to move (PR3 §D).</summary>
+    /// <summary>Direction applies only while a step rounds — with "none" there is nothing to move.</summary>
     public bool ShowsDirection => stepCurrent != NoneToken;
 
     public IReadOnlyList<(string Key, string Label, string Hint)> StepOptions
@@ -139,7 +139,7 @@ public sealed partial class RoundingSettingsViewModel
 
     /// <summary>
     /// How many of this panel's two settings this session has changed — each saves on its
-    /// own (PR5 §G), so the chrome folds this into its own count.
+    /// own, so the chrome folds this into its own count.
     /// </summary>
     public int PendingCount => (IsStepPending ? 1 : 0) + (IsDirectionPending ? 1 : 0);
 
@@ -152,7 +152,7 @@ public sealed partial class RoundingSettingsViewModel
     private bool IsDirectionPending =>
         !string.Equals(directionCurrent, directionSaved, StringComparison.Ordinal);
 
-    /// <summary>Whether one of the panel's two settings is stale — the per-row dot (PR5 §G).</summary>
+    /// <summary>Whether one of the panel's two settings is stale — the per-row dot.</summary>
     public bool IsPending(string settingId) =>
         string.Equals(settingId, SettingsCatalog.DocumentRoundOffDirection.Id, StringComparison.Ordinal)
             ? IsDirectionPending
@@ -167,7 +167,7 @@ public sealed partial class RoundingSettingsViewModel
                 StringComparison.Ordinal)
             : stepCurrent != NoneToken;
 
-    /// <summary>Reverts one of the panel's two settings to shipped — the row's reset arrow (PR5 §G2).</summary>
+    /// <summary>Reverts one of the panel's two settings to shipped — the row's reset arrow.</summary>
     public void ResetOne(string settingId)
     {
         if (string.Equals(settingId, SettingsCatalog.DocumentRoundOffDirection.Id, StringComparison.Ordinal))
@@ -184,12 +184,12 @@ public sealed partial class RoundingSettingsViewModel
     /// </summary>
     public void Discard()
     {
-        // Put back what is saved (PR5 §H).
+        // Put back what is saved.
         stepCurrent = stepSavedToken;
         directionCurrent = directionSaved;
     }
 
-    /// <summary>Rebuilds the step menu's set against the active currency's minor-unit exponent (PR3 §D).</summary>
+    /// <summary>Rebuilds the step menu's set against the active currency's minor-unit exponent.</summary>
     public void RefreshFormatter()
     {
         formatter = formatterNow();

@@ -6,7 +6,7 @@ namespace TalroVia.Presentation.Setup;
 
 /// <summary>
 /// One settings row's spec, driving its indicators — dirty dot, reset arrow and
-/// Changed pill (PR5 design v2 §C, §F).
+/// Changed pill.
 /// </summary>
 public sealed class SettingRowViewModel : LocalisedViewModel
 {
@@ -56,7 +56,7 @@ public sealed class SettingRowViewModel : LocalisedViewModel
     /// <summary>The setting's stable catalogue id.</summary>
     public string Id => Spec.Id;
 
-    /// <summary>The tab this row belongs to, for navigation (PR5 design v2 §I1).</summary>
+    /// <summary>The tab this row belongs to, for navigation.</summary>
     public string TabKey => Spec.TabKey;
 
     public string Label { get; private set; }
@@ -77,16 +77,16 @@ public sealed class SettingRowViewModel : LocalisedViewModel
 
     public bool ThisComputer => Spec.ThisComputer;
 
-    /// <summary>Whether this session has pending (saved:stale) change on this row — the amber dot (PR5 §F2).</summary>
+    /// <summary>Whether this session has pending (saved:stale) change on this row — the amber dot.</summary>
     public bool IsDirty => isDirty?.Invoke() ?? false;
 
-    /// <summary>Whether the row's applied value differs from the shipped default — the Changed pill (design v2 §F3/§C4).</summary>
+    /// <summary>Whether the row's applied value differs from the shipped default — the Changed pill.</summary>
     public bool IsChanged => differsFromShipped?.Invoke() ?? false;
 
     /// <summary>Whether the row offers its reset arrow — a changed row with a reset, through confirmation.</summary>
     public bool CanReset => IsChanged && reset is not null;
 
-    /// <summary>Transient highlight marking a landed navigation (PR5 design v2 §I2); the view animates it out.</summary>
+    /// <summary>Transient highlight marking a landed navigation; the view animates it out.</summary>
     public bool IsHighlighted
     {
         get => isHighlighted;

@@ -7,8 +7,7 @@ using TalroVia.Core.Editions;
 /// One row of the drawn suggestion list - name, brand, price, accessibility
 /// text, a per-row visit target, and the visibility/highlight flags, each
 /// carrying its own change notify. One instance exists per pool slot, made
-/// once and re-filled in place as suggestions move around (ui.md §4.9,
-/// UTIL-13 D-266), so redrawing the list allocates no new rows.
+/// once and re-filled in place as suggestions move around, so redrawing the list allocates no new rows.
 /// </summary>
 [EditionFeature(Feature.BulkImportGrid)]
 public sealed class BulkCreateSuggestionRow : INotifyPropertyChanged
