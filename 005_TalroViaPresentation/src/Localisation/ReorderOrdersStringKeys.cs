@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 /// <summary>
 /// The reorder page's order confirmation string keys — the headline each outcome
-/// shows and the "Open order" action on the success card (#238). Projection.Reorder
+/// shows and the "Open order" action on the success card. Projection.Reorder
 /// only; real text in <c>Resources/Strings/Strings.en.axaml</c>.
 /// </summary>
 [EditionFeature(Feature.Inventory)]
@@ -51,21 +51,21 @@ public static class ReorderOrdersStringKeys
     public static readonly ResourceKey ReasonUnknown = ResourceKey.For("reorder.orders.reason-unknown");
 
     /// <summary>
-    /// The reason given when a supplier would not take the order (#238): it said
+    /// The reason given when a supplier would not take the order: it said
     /// which supplier and why, and everything already opened stays opened.
     /// </summary>
     public static readonly ResourceKey ReasonRefused = ResourceKey.For("reorder.orders.reason-refused");
 
     /// <summary>
-    /// "Open order" — on the success card: the one line the supplier order owns
-    /// (#1309). Chip order through the desk's open seam, #764.
+    /// "Open order" — on the success card: the one line the supplier order owns.
+    /// Chip order through the desk's open seam.
     /// </summary>
     public static readonly ResourceKey Open = ResourceKey.For("reorder.orders.open");
 
     /// <summary>
     /// "Leave them here" — on the success card: every order stays open (its
     /// lines remain as evidence), and the page resets for the next batch of
-    /// lines (#764).
+    /// lines.
     /// </summary>
     public static readonly ResourceKey Dismiss = ResourceKey.For("reorder.orders.dismiss");
 }

@@ -3,27 +3,27 @@ namespace TalroVia.Presentation.Localisation;
 using TalroVia.Core.Editions;
 
 /// <summary>
-/// The reorder worklist's string keys (#250).
+/// The reorder worklist's string keys.
 /// Projection.Reorder only; real text in <c>Resources/Strings/Strings.en.axaml</c>.
 /// </summary>
 [EditionFeature(Feature.Inventory)]
 public static class ReorderPageStringKeys
 {
     /// <summary>
-    /// "Search" — the page search box's marker (#654, #1215). Its contents are
+    /// "Search" — the page search box's marker. Its contents are
     /// caller-owned product text the worklist filters the lines by, the one on
     /// the page.
     /// </summary>
     public static readonly ResourceKey Search = ResourceKey.For("reorder.page.search");
 
     /// <summary>
-    /// "Search by name" — the page search's watermark (#654, #1215), centred
+    /// "Search by name" — the page search's watermark, centred
     /// and dim inside the one lighter-grey field.
     /// </summary>
     public static readonly ResourceKey SearchName = ResourceKey.For("reorder.page.search-name");
 
     /// <summary>
-    /// "Clear" — the page search's accessible name (#654, #1311): the field's
+    /// "Clear" — the page search's accessible name: the field's
     /// ever-present x collapses to nothing once its text clears.
     /// </summary>
     public static readonly ResourceKey SearchClear = ResourceKey.For("reorder.page.search-clear");
@@ -36,13 +36,12 @@ public static class ReorderPageStringKeys
 
     /// <summary>
     /// "Print" — the page's print action: the same filtered lines the export
-    /// writes, as a printed PDF on the page's printing seam (#897).
+    /// writes, as a printed PDF on the page's printing seam.
     /// </summary>
     public static readonly ResourceKey Print = ResourceKey.For("reorder.page.print");
 
     /// <summary>
-    /// "Set levels" — the set-levels action that opens the batch panel (#636,
-    /// #238): one modal over the filtered rows where minimums and points are
+    /// "Set levels" — the set-levels action that opens the batch panel: one modal over the filtered rows where minimums and points are
     /// set in bulk, then saved in one step.
     /// </summary>
     public static readonly ResourceKey SetLevels = ResourceKey.For("reorder.page.set-levels");
@@ -98,7 +97,7 @@ public static class ReorderPageStringKeys
     /// <summary>"Supplier" — the supplier column's header.</summary>
     public static readonly ResourceKey ColumnSupplier = ResourceKey.For("reorder.column.supplier");
 
-    /// <summary>"SKU" — the SKU column's header, shown on wide screens only (#632).</summary>
+    /// <summary>"SKU" — the SKU column's header, shown on wide screens only.</summary>
     public static readonly ResourceKey ColumnSku = ResourceKey.For("reorder.column.sku");
 
     /// <summary>"Unit" — the unit column's header.</summary>
@@ -119,7 +118,7 @@ public static class ReorderPageStringKeys
     /// <summary>"No supplier" — a suggestion nobody can act on yet.</summary>
     public static readonly ResourceKey RowNoSupplier = ResourceKey.For("reorder.row.no-supplier");
 
-    /// <summary>"SKU:" — prefixes a product's barcode in its name cell (#237),
+    /// <summary>"SKU:" — prefixes a product's barcode in its name cell,
     /// rendered in the mono face, so the worklist carries no second column and the
     /// batch levels dialog stays unchanged.</summary>
     public static readonly ResourceKey RowNoSku = ResourceKey.For("reorder.row.no-sku");
@@ -127,7 +126,7 @@ public static class ReorderPageStringKeys
     /// <summary>
     /// "Reorder by {0}" — the quantity the page adds to refill. Every frontier
     /// shape — counted, weighed, by volume — stocks and purchases in one unit,
-    /// the packaging size above it (#243): a fractional bag on the page is
+    /// the packaging size above it: a fractional bag on the page is
     /// misleading, as the order screen would say in ITEMS — the same "word, not
     /// noun with offsets" rule the order screen's `decrement word` follows.
     /// </summary>
@@ -135,11 +134,11 @@ public static class ReorderPageStringKeys
 
     /// <summary>
     /// "Reorder to {0}" — the stock the page buys up to: above zero, so the shelf
-    /// that ran out is back on sale rather than exactly empty again (#249).
+    /// that ran out is back on sale rather than exactly empty again.
     /// </summary>
     public static readonly ResourceKey RowToReach = ResourceKey.For("reorder.row.to-reach");
 
-    /// <summary>The select provider's accessible name, rendered only on signed-in surfaces (#654).</summary>
+    /// <summary>The select provider's accessible name, rendered only on signed-in surfaces.</summary>
     public static readonly ResourceKey RowSelect = ResourceKey.For("reorder.row.select");
 
     /// <summary>"The lines you have refilled now, though some sold while they were away." — the export's caption line.</summary>
@@ -169,18 +168,18 @@ public static class ReorderPageStringKeys
     /// <summary>"You are not permitted to view this report." — shown in place of the worklist.</summary>
     public static readonly ResourceKey NotPermitted = ResourceKey.For("reorder.refused.view");
 
-    // ── Export (#251, #181) ────────────────────────────────────────────────
+    // ── Export ────────────────────────────────────────────────
 
     /// <summary>The headline a page export carries: "Stock to reorder".</summary>
     public static readonly ResourceKey ListTitle = ResourceKey.For("reorder.list.title");
 
-    /// <summary>Label before a page export's filter settings: "Filters: " (#248).</summary>
+    /// <summary>Label before a page export's filter settings: "Filters: ".</summary>
     public static readonly ResourceKey ExportFilters = ResourceKey.For("reorder.export.filters");
 
     /// <summary>The search filter's word, used inside the export's settings line: "Search: {0}".</summary>
     public static readonly ResourceKey ExportFiltersSearch = ResourceKey.For("reorder.export.filters-search");
 
-    /// <summary>"Saved {0}. Open it?" — a page export completed; the Files host opens it (#251).</summary>
+    /// <summary>"Saved {0}. Open it?" — a page export completed; the Files host opens it.</summary>
     public static readonly ResourceKey ExportDone = ResourceKey.For("reorder.export.done");
 
     /// <summary>"You are not permitted to export this report." — missing export.report capability.</summary>
@@ -189,16 +188,16 @@ public static class ReorderPageStringKeys
     /// <summary>"The file could not be written, so nothing was exported." — an IO failure when writing the export.</summary>
     public static readonly ResourceKey ExportFileFailed = ResourceKey.For("reorder.export.file-failed");
 
-    /// <summary>"{0} column(s) have no heading this file format can carry, and were left out." — the columns a reader would lose with their headings; replaces "You are not permitted to export this report." for the note (#886).</summary>
+    /// <summary>"{0} column(s) have no heading this file format can carry, and were left out." — the columns a reader would lose with their headings; replaces "You are not permitted to export this report." for the note.</summary>
     public static readonly ResourceKey ExportUnrepresentable = ResourceKey.For("reorder.export.unrepresentable");
 
-    /// <summary>"Save anyway" — keeps the export on the note's refusal, committing the export with the note's lines as its own outcome (#886).</summary>
+    /// <summary>"Save anyway" — keeps the export on the note's refusal, committing the export with the note's lines as its own outcome.</summary>
     public static readonly ResourceKey ExportSaveAnyway = ResourceKey.For("reorder.export.save-anyway");
 
-    /// <summary>The export panel's amended close: a single-word "Cancel" rather than the hand's "Not now", matching the shared card's family (#1316).</summary>
+    /// <summary>The export panel's amended close: a single-word "Cancel" rather than the hand's "Not now", matching the shared card's family.</summary>
     public static readonly ResourceKey Cancel = ResourceKey.For("reorder.cancel");
 
-    // -- Set-reorder-levels panel (#636, #238) ---------------------------
+    // -- Set-reorder-levels panel ---------------------------
 
     /// <summary>"Set reorder levels" — the batch panel's title.</summary>
     public static readonly ResourceKey LevelsTitle = ResourceKey.For("reorder.levels.title");
@@ -209,13 +208,13 @@ public static class ReorderPageStringKeys
     /// <summary>"These are the lines the filter shows. Anything you leave out stays as it is." — the standing lead-in.</summary>
     public static readonly ResourceKey LevelsLead = ResourceKey.For("reorder.levels.lead");
 
-    /// <summary>"Close" — the panel's tappable escape chrome and its key chip's name (#1309).</summary>
+    /// <summary>"Close" — the panel's tappable escape chrome and its key chip's name.</summary>
     public static readonly ResourceKey LevelsClose = ResourceKey.For("reorder.levels.close");
 
     /// <summary>"Add" — the controls' heading.</summary>
     public static readonly ResourceKey LevelsAdd = ResourceKey.For("reorder.levels.add");
 
-    /// <summary>"enter f. p" — the controls' placeholder, the archetype's word-not-noun hint (#1309).</summary>
+    /// <summary>"enter f. p" — the controls' placeholder, the archetype's word-not-noun hint.</summary>
     public static readonly ResourceKey LevelsAddPlaceholder = ResourceKey.For("reorder.levels.add-placeholder");
 
     /// <summary>"Add one" — the Add button's face.</summary>
@@ -254,7 +253,7 @@ public static class ReorderPageStringKeys
     /// <summary>"Enter a figure for at least one product first." — a nothing-entered refusal.</summary>
     public static readonly ResourceKey LevelsEmpty = ResourceKey.For("reorder.levels.empty");
 
-    /// <summary>"{0} done, and {1} not." — a save that half refused: the saved lines stand, the not-saved stay listed so the levels dialog is never both half-finished and lost (#238).</summary>
+    /// <summary>"{0} done, and {1} not." — a save that half refused: the saved lines stand, the not-saved stay listed so the levels dialog is never both half-finished and lost.</summary>
     public static readonly ResourceKey LevelsPartly = ResourceKey.For("reorder.levels.partly");
 
     /// <summary>"{0} done. Nothing else was changed." — every line ticked applied cleanly.</summary>

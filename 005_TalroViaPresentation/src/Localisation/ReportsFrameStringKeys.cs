@@ -3,9 +3,9 @@ namespace TalroVia.Presentation.Localisation;
 using TalroVia.Core.Editions;
 
 /// <summary>
-/// The report page's own chrome (#251): the `reports: header` half of the
+/// The report page's own chrome: the `reports: header` half of the
 /// archetype's filters, export panel and private-works and tabbing, plus the
-/// near-zero verdict glyphs (#253).
+/// near-zero verdict glyphs.
 /// Per-report text (prices, hours) stays with each report's columns.
 /// </summary>
 [EditionFeature(Feature.Reports)]
@@ -38,7 +38,7 @@ public static class ReportsFrameStringKeys
     /// <summary>"{0}: {1}" — a filter's bar name and its current choice ("Cashier: Any").</summary>
     public static readonly ResourceKey BarFilterNamed = ResourceKey.For("reports.frame.bar.filter_named");
 
-    /// <summary>"Applied filters" — the applied chip row group's name: it reads what the user applied, so AutomationID and accessibility expose the same words as the group's heading (#661).</summary>
+    /// <summary>"Applied filters" — the applied chip row group's name: it reads what the user applied, so AutomationID and accessibility expose the same words as the group's heading.</summary>
     public static readonly ResourceKey AppliedName = ResourceKey.For("reports.frame.applied.name");
 
     /// <summary>"Filtered by" — the applied-filters row's lead-in.</summary>
@@ -68,13 +68,13 @@ public static class ReportsFrameStringKeys
     /// <summary>"Cancel" — the panel's cancel action.</summary>
     public static readonly ResourceKey PanelCancel = ResourceKey.For("reports.frame.panel.cancel");
 
-    /// <summary>"Esc" — the key chip on the panel's Cancel chrome (#1302), also read as its accessible name instead of the act (which reads as "press Escape" when said aloud, which is not this chrome's claim).</summary>
+    /// <summary>"Esc" — the key chip on the panel's Cancel chrome, also read as its accessible name instead of the act (which reads as "press Escape" when said aloud, which is not this chrome's claim).</summary>
     public static readonly ResourceKey KeyEscape = ResourceKey.For("reports.frame.key.escape");
 
-    /// <summary>"Enter" — the key chip on the panel's Apply chrome (#1302), also read as its accessible name instead of the act (which reads as "press Enter" when said aloud, which is not this chrome's claim).</summary>
+    /// <summary>"Enter" — the key chip on the panel's Apply chrome, also read as its accessible name instead of the act (which reads as "press Enter" when said aloud, which is not this chrome's claim).</summary>
     public static readonly ResourceKey KeyEnter = ResourceKey.For("reports.frame.key.enter");
 
-    /// <summary>"{0} of {1} filters have a choice." — the panel's count line: "filters" counts what the user sees panel rows for, not what it applies, so a private filter row with no choice lands in neither count rather than in both (#661).</summary>
+    /// <summary>"{0} of {1} filters have a choice." — the panel's count line: "filters" counts what the user sees panel rows for, not what it applies, so a private filter row with no choice lands in neither count rather than in both.</summary>
     public static readonly ResourceKey PanelCountLine = ResourceKey.For("reports.frame.panel.count_line");
 
     /// <summary>"counting…" — the panel's count line while it still counts.</summary>
@@ -110,7 +110,7 @@ public static class ReportsFrameStringKeys
     /// <summary>"CSV" — the CSV format button.</summary>
     public static readonly ResourceKey ExportCsv = ResourceKey.For("reports.frame.export.csv");
 
-    /// <summary>"Columns" — the card's columns leg and its whole-or-present cycle button; composes "Columns, present" / "Columns, whole" with the shared toggle's state phrase (#1306), read as the same name the export's written record keeps.</summary>
+    /// <summary>"Columns" — the card's columns leg and its whole-or-present cycle button; composes "Columns, present" / "Columns, whole" with the shared toggle's state phrase, read as the same name the export's written record keeps.</summary>
     public static readonly ResourceKey ExportColumns = ResourceKey.For("reports.frame.export.columns");
 
     /// <summary>"present" — the columns cycle's present state word, passed to the shared toggle's name formats as {1}.</summary>
@@ -134,15 +134,15 @@ public static class ReportsFrameStringKeys
     /// <summary>"Save" — the card's save action.</summary>
     public static readonly ResourceKey ExportSave = ResourceKey.For("reports.frame.export.save");
 
-    /// <summary>"Cancel" — the card's cancel action, aliased to the shared `general` register's entry (#1316).</summary>
+    /// <summary>"Cancel" — the card's cancel action, aliased to the shared `general` register's entry.</summary>
     public static readonly ResourceKey ExportCancel = ResourceKey.For("reports.frame.export.cancel");
 
-    /// <summary>"Hover a bar for its figure." — the switchboard chart's teaching tip (#253).</summary>
+    /// <summary>"Hover a bar for its figure." — the switchboard chart's teaching tip.</summary>
     public static readonly ResourceKey ChartTip = ResourceKey.For("reports.frame.chart.tip");
 
-    /// <summary>"Biggest on {0}" — the chart's peak emphasis label; {0} is the busiest label plus the value, so the verdict never travels on colour alone (#253).</summary>
+    /// <summary>"Biggest on {0}" — the chart's peak emphasis label; {0} is the busiest label plus the value, so the verdict never travels on colour alone.</summary>
     public static readonly ResourceKey ChartPeak = ResourceKey.For("reports.frame.chart.peak");
 
-    /// <summary>"Quietest on {0}" — the chart's floor emphasis label, including the near-zero floor a fully seeded everyday hour always has (#253).</summary>
+    /// <summary>"Quietest on {0}" — the chart's floor emphasis label, including the near-zero floor a fully seeded everyday hour always has.</summary>
     public static readonly ResourceKey ChartQuiet = ResourceKey.For("reports.frame.chart.quiet");
 }

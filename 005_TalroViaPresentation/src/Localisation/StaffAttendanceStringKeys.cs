@@ -3,8 +3,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The Today screen (#679) — an organisation's day-to-day attendance: the two period tabs,
-/// and the day itself with its tiles, its table, and its pay panel (#736). Nested under
+/// The Today screen — an organisation's day-to-day attendance: the two period tabs,
+/// and the day itself with its tiles, its table, and its pay panel. Nested under
 /// <c>stf.attendance.</c>, like Liability and Advance.
 /// </summary>
 [EditionFeature(Feature.StaffAttendance)]
@@ -28,7 +28,7 @@ public static class StaffAttendanceStringKeys
     /// <summary>Shown when the register could not be reached at all.</summary>
     public static readonly ResourceKey Failed = ResourceKey.For("stf.attendance.failed");
 
-    /// <summary>Used for closing a window and for giving one up (#736), and by the Today screen.</summary>
+    /// <summary>Used for closing a window and for giving one up, and by the Today screen.</summary>
     public static readonly ResourceKey Close = ResourceKey.For("stf.attendance.close");
     /// <summary>
     /// Cancel is a separate key from Close, so the two can be worded apart. Both appear in Labels,

@@ -3,8 +3,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// A member's card, How he is paid (#735). The first tab of that card — nested
-/// under <c>stf.member.</c>, like the earnings tab's <c>stf.pay.member.</c> (#731).
+/// A member's card, How he is paid. The first tab of that card — nested
+/// under <c>stf.member.</c>, like the earnings tab's <c>stf.pay.member.</c>.
 /// </summary>
 [EditionFeature(Feature.StaffAttendance)]
 public static class StaffMemberPayStringKeys
