@@ -210,8 +210,7 @@ public static class DeviceBuyingStringKeys
 /// <summary>
 /// The devices, in — <see cref="TalroVia.Application.Features.Devices.Capture.DeviceCaptureViewModel"/>
 /// and <see cref="TalroVia.Application.Features.Devices.Capture.DeviceCaptureRow"/>, which render
-/// the table under a goods purchase and the form under a started sale
-/// (<c>memory/contracts/device-capture.md</c>).
+/// the table under a goods purchase and the form under a started sale.
 /// </summary>
 [EditionFeature(Feature.TradeIn)]
 public static class DeviceCaptureStringKeys
@@ -229,7 +228,7 @@ public static class DeviceCaptureStringKeys
 
     /// <summary>
     /// Under the condition field, in the goods table: it sets the line when the channel is the
-    /// only device on it, and starts that handset's own (<c>optional-device-condition.md</c>).
+    /// only device on it, and starts that handset's own.
     /// The form shows nothing here — there there is no line the typed value could set.
     /// </summary>
     public static readonly ResourceKey ConditionHint = ResourceKey.For("device.capture.condition_hint");
@@ -252,7 +251,7 @@ public static class DeviceCaptureStringKeys
 
     // ---- the strip of highlights (one per status) -----------------------------------
 
-    /// <summary>"{0} held" — {0} the count holding (<c>status-filter-multi.md</c>).</summary>
+    /// <summary>"{0} held" — {0} the count holding.</summary>
     public static readonly ResourceKey PillHeld = ResourceKey.For("device.capture.pill_held");
 
     /// <summary>"{0} gone" — {0} the count sold or written off.</summary>
@@ -271,8 +270,7 @@ public static class DeviceCaptureStringKeys
 
     /// <summary>
     /// The link whose filter is the held state: "8 held (your property)". <c>held</c> on its own
-    /// is the catalogue list's state filter, so this says <c>held_short</c>
-    /// (<c>status-filter-multi.md</c> §4.4).
+    /// is the catalogue list's state filter, so this says <c>held_short</c>.
     /// </summary>
     public static readonly ResourceKey Held = ResourceKey.For("device.capture.held");
     /// <summary>
@@ -376,7 +374,7 @@ public static class DeviceCaptureStringKeys
     /// <summary>An IMEI must stay an IMEI — the note of a serial field the product exempted.</summary>
     public static readonly ResourceKey ImeiHint = ResourceKey.For("device.capture.imei_hint");
 
-    /// <summary>A phone with a carrier code is usually that carrier's, locked (<c>device-locks.md</c>).</summary>
+    /// <summary>A phone with a carrier code is usually that carrier's, locked.</summary>
     public static readonly ResourceKey KnownLocked = ResourceKey.For("device.capture.known_locked");
 
     /// <summary>A sale makes a naming a sale turns away by name; a Done filled in elsewhere is met there.</summary>
@@ -396,7 +394,7 @@ public static class DeviceCaptureStringKeys
     /// <summary>
     /// Under a batch line's cost field, whichever window it is typed in: the per-unit model does
     /// not exist before the stock is put away, so none over there opens the window that computes
-    /// it after (<c>goods-lot-at-put-away.md</c>). A price window says it once over both.
+    /// it after. A price window says it once over both.
     /// </summary>
     public static readonly ResourceKey CostBatchHint = ResourceKey.For("device.capture.cost_batch_hint");
 
@@ -525,7 +523,7 @@ public static class DeviceConflictStringKeys
     /// <summary>Where the handset is when that is worth saying — "— with {0}" — {0} the supplier it went back to.</summary>
     public static readonly ResourceKey StateWithSupplier = ResourceKey.For("device.conflict.state_with_supplier");
 
-    /// <summary>"Bought back from {0} on {1}" — the whole of a sentence (<c>bought-back-stays.md</c>).</summary>
+    /// <summary>"Bought back from {0} on {1}" — the whole of a sentence.</summary>
     public static readonly ResourceKey StateReturnedToSupplier = ResourceKey.For("device.conflict.state_returned_to_supplier");
 }
 

@@ -70,7 +70,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     private DateOnly? fromDate;
     public InputField AmountField { get; }
 
-    // The profile draft — one «Working» card in every basis (`ARCHITECTURE.md` §11.2 StaffPay).
+    // The profile draft — one «Working» card in every basis.
     private Weekdays weeklyOff;
     private bool overtimeOn;
     private OvertimeKindChoice? overtimeKind;
@@ -110,14 +110,14 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     /// <summary>The table chrome: heading «Changes to the pay profile» (`columns.txt`).</summary>
     public TableChromeText TableChrome { get; private set; } = null!;
 
-    /// <summary>The page's date typing rule (`framework/calendar.md` §«The two typing rules») — the change tool's From
+    /// <summary>The page's date typing rule — the change tool's From
     /// field is the same rule's.</summary>
     public IInputRule DateRule { get; }
 
     /// <summary>The tab's time typing rule.</summary>
     public TimeRule TimeRule => timeRule;
 
-    /// <summary>The sentence's money places, the amount label (`framework/format.md` → Money).</summary>
+    /// <summary>The sentence's money places, the amount label.</summary>
     public MoneyAffix Affix { get; }
 
     /// <summary>One page of the history — `staff_pay_basis.sql` 11e0 H1: at most twenty-five shown, shift- and
@@ -236,7 +236,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     public bool HasShiftMessage => shiftMessage.Length > 0;
 
     /// <summary>«Works it — an hour rate is worked when it happens: work in days off and on holidays is the note's
-    /// multiple (`framework/tab2.md` §E5 o2).»</summary>
+    /// multiple.»</summary>
     public bool ShowsOvertime => basis?.Kind is PayBasisKind.Monthly or PayBasisKind.Weekly;
 
     public bool OvertimeOn
@@ -284,7 +284,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     public bool ShowsOvertimeAmount => overtimeOn && overtimeKind is { IsFixedAmount: true };
 
-    // A monthly shop answers «Pays work on off days and holidays» inside the nine (`framework/tab2.md` §E5 o2): the people's
+    // A monthly shop answers «Pays work on off days and holidays» inside the nine: the people's
     // field, and the basis's default until touched.
     public bool ShowsPaysOffs => basis?.Kind is PayBasisKind.Day or PayBasisKind.Hour;
 
@@ -671,7 +671,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     // ---- The basis draft.
 
-    /// <summary>Validates before sending — the page has a Save (`framework/tab2.md` «The toolbar reaction column»); the
+    /// <summary>Validates before sending — the page has a Save; the
     /// function refuses again server-side. A failure is announced behind the page, never blocking.</summary>
     public Task SaveAsync() => SaveCoreAsync(includeProfile: true);
 

@@ -357,8 +357,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             // where the sheet KNOWS the request fetched the shop's facts —
             // the editor's sync path never runs its own fetch, so the same
             // facts must read through the editor's ObservedSync slots to be
-            // shown at all (05_bulk-entry.md, "Price check and product rules",
-            // "No fake numbers").
+            // shown at all.
             if (call.Check is { } answer) Apply(answer);
             // The call is returned even when its verdict is a refusal. The caller decides what to
             // do with it.
@@ -377,8 +376,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// dialog's prime needs only ORDINARY, NO ROW'S OWN observation, and
     /// running the full check there wrote every STILL-BLANK row's fill
     /// forecast's one cached random token into the open grid underneath
-    /// the dialog that had not yet read it (05_bulk-entry.md, "Barcodes
-    /// again", "The notice") — the rows' own next live check re-draws
+    /// the dialog that had not yet read it — the rows' own next live check re-draws
     /// every forecast from this SAME snapshot's aggregate, so the skipped
     /// pass costs nothing once the dialog closes.</summary>
     /// <remarks>Returns <see cref="GuardVerdict.Executed"/> when no refusal
@@ -661,8 +659,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         }
         // Greyed by the pack ladder, so the cell explains itself rather than looking merely empty.
         if (LockedByLadder(row, specs[spec], placeOfSpec[spec])) return (localiser.Text(BulkCreateStringKeys.RulePackLadderGreyed), BulkCreateRuleTone.Info);
-        // Stock rows' own locks (05_bulk-entry.md, "Stock on hand · The
-        // choice", "Serial numbers have their own ruled path"): a field the
+        // Stock rows' own locks: a field the
         // manager's own "yes" found written on the shop shows WHY the cell
         // stands off instead of blank — "Has opening stock" for the bought
         // quantity, "Has bought stock" for the opening one, "Has serials"
