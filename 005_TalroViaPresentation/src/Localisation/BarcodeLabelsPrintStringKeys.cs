@@ -354,7 +354,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey SideFull = ResourceKey.For("barcode-labels.print.side-full");
 
     /// <summary>The unit noun on the refusal summary's one-per-stop finding row: one BOLD pile when any label
-    /// is oversized, one per FINDING otherwise (the MULTI rule, ADR 0364) — so "one gap for long labels" for one
+    /// is oversized, one per FINDING otherwise (the MULTI rule) — so "one gap for long labels" for one
     /// runway and "the biggest ones..." for the rest; both nouns are words of FORM.</summary>
     public static readonly ResourceKey OneLabel = ResourceKey.For("barcode-labels.print.one-label");
 
@@ -640,7 +640,7 @@ public static class BarcodeLabelsPrintStringKeys
 
     /// <summary>An authorised portal handoff that selected no barcode label work. The page is
     /// open immediately, but both headline and private-work controls are absent until one
-    /// substantive run exists (ADR 0054, 0242-7); then the action becomes Print again.</summary>
+    /// substantive run exists; then the action becomes Print again.</summary>
     public static readonly ResourceKey NothingToPrint = ResourceKey.For("barcode-labels.print.nothing-to-print");
     /// <summary>
     /// Shown once a substantive run exists, in place of the first print action.

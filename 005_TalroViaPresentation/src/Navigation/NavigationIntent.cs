@@ -14,7 +14,7 @@ public readonly record struct NavigationRequest(
     ReportIntent Intent);
 
 /// <summary>
-/// Doc 08 §6, gap C — a navigation may say WHICH document: the destination
+/// A navigation may say WHICH document: the destination
 /// alone is one target, one screen, not a record.
 ///
 /// <para>Built by the surface's route builders, read by the screen that can act
@@ -86,8 +86,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
             ? new PurchasesIntent(PurchasesIntentKind.OpenPage, page)
             : throw new ArgumentOutOfRangeException(nameof(page), page, "Not a Purchases page.");
 
-    /// <summary>Purchases → Suppliers showing that supplier's card (Doc 08
-    /// gap C).</summary>
+    /// <summary>Purchases → Suppliers showing that supplier's card.</summary>
     public static PurchasesIntent Supplier(Guid supplierUid) =>
         new(PurchasesIntentKind.ShowSupplier, NavigationDestination.PurchasesSuppliers, supplierUid);
 
@@ -113,7 +112,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     public static PurchasesIntent NewReceipt(Guid? supplierUid = null, Guid? orderUid = null) =>
         new(PurchasesIntentKind.NewReceipt, NavigationDestination.PurchasesReceipts, supplierUid, orderUid: orderUid);
 
-    /// <summary>Open supplier receipt detail by UID (Doc 08 §3.4 export path).</summary>
+    /// <summary>Open supplier receipt detail by UID.</summary>
     public static PurchasesIntent Receipt(Guid receiptUid) =>
         new(PurchasesIntentKind.ShowReceipt, NavigationDestination.PurchasesReceipts, documentUid: receiptUid);
 
@@ -130,8 +129,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     public static PurchasesIntent Pay(Guid supplierUid, Guid? billUid = null) =>
         new(PurchasesIntentKind.Pay, NavigationDestination.PurchasesPayments, supplierUid, billUid);
 
-    /// <summary>Open a payment's detail on the payments register (Doc 07
-    /// §5.3 #15 «View details»).</summary>
+    /// <summary>Open a payment's detail on the payments register.</summary>
     public static PurchasesIntent Payment(Guid paymentUid) =>
         new(PurchasesIntentKind.ShowPayment, NavigationDestination.PurchasesPayments, documentUid: paymentUid);
 

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Navigation;
 
 /// <summary>
-/// Doc 09 §3.1/§4.3, gap C — a navigation may say where within the Products
+/// A navigation may say where within the Products
 /// workspace to go, so no Products target is reduced to its workspace list and
 /// expects a second click. "New product" lands on the adder; the point of
 /// commercial decision lands on that group's prices; a register chip or a
@@ -116,8 +116,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
         new(ProductsIntentKind.FilterList, NavigationDestination.ProductsProducts,
             brandUid: brandUid);
 
-    /// <summary>The Products ▸ Products worklist's own no-shelf row (Doc 09 §5.1
-    /// row 2), with the no-category chip.</summary>
+    /// <summary>The Products ▸ Products worklist's own no-shelf row, with the no-category chip.</summary>
     public static ProductsIntent WithoutCategory() =>
         new(ProductsIntentKind.FilterList, NavigationDestination.ProductsProducts,
             chip: ProductListChip.NoCategory, uncategorised: true);
@@ -129,10 +128,10 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
         new(ProductsIntentKind.FilterList, NavigationDestination.ProductsProducts,
             importRecordUid: recordUid);
 
-    /// <summary>A register worklist — Doc 09 §5.1's chips. Readiness's
+    /// <summary>A register worklist — its chips. Readiness's
     /// "Review items", Dashboard's "Review model" and the incomplete
     /// filter all need to say WHICH worklist — the chip a label
-    /// names (§9.3: "Incomplete products" means THAT chip), not a hard-coded
+    /// names ("Incomplete products" means THAT chip), not a hard-coded
     /// default.</summary>
     public static ProductsIntent Worklist(ProductListChip chip) =>
         new(ProductsIntentKind.FilterList, NavigationDestination.ProductsProducts,
@@ -149,7 +148,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
         new(ProductsIntentKind.NewProduct, NavigationDestination.ProductsProducts);
 
     /// <summary><paramref name="groupUid"/> → group workspace, where that one
-    /// item's group is at issue (Doc 13 §12.1 sixth row). Product context is
+    /// item's group is at issue. Product context is
     /// kept; <paramref name="productUid"/> is optional — the empty all-
     /// versions workspace carries none. A display intent
     /// — opens the group's own screen, never a maintenance screen opened
@@ -164,8 +163,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
         new(ProductsIntentKind.ShowProduct, NavigationDestination.ProductsProducts,
             productUid, opensDistribution: true);
 
-    /// <summary>Products ▸ Products, showing that one item's detail (Doc 09 §5.6
-    /// heading 1, §10.1).</summary>
+    /// <summary>Products ▸ Products, showing that one item's detail.</summary>
     public static ProductsIntent Product(Guid productUid) =>
         new(ProductsIntentKind.ShowProduct, NavigationDestination.ProductsProducts,
             productUid);

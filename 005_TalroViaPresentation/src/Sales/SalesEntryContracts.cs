@@ -225,7 +225,7 @@ public static class SalesEntryRouter
 }
 
 /// <summary>
-/// A row of the POS-006 *More* container: the command it runs and the glyph it carries.
+/// A row of the *More* container: the command it runs and the glyph it carries.
 /// </summary>
 public readonly record struct MoreActionEntry(SalesCommand Command, Symbol Icon);
 

@@ -55,7 +55,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         return [.. rates.Order()];
     }
 
-    /// <summary>The markup a line works out from its cost and its effective price, to one decimal (SAL-178 S2); <c>null</c> without a positive cost and a price.</summary>
+    /// <summary>The markup a line works out from its cost and its effective price, to one decimal; <c>null</c> without a positive cost and a price.</summary>
     internal BulkEditValue? ComputedMarkup(int r)
     {
         var effective = EffectiveOf(r);
@@ -67,7 +67,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         return null;
     }
 
-    /// <summary>Whether a markup cannot move this line's price: there is no price or no cost column, or the price is locked (SAL-178 S2).</summary>
+    /// <summary>Whether a markup cannot move this line's price: there is no price or no cost column, or the price is locked.</summary>
     private bool MarkupIsBlocked(int r)
     {
         int priceS = SpecOf(BulkEditColumn.SalePrice), costS = SpecOf(BulkEditColumn.Cost);
@@ -75,7 +75,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     }
 
     /// <summary>
-    /// Turns each markup in the batch into the selling price it sets (SAL-178 S2). A markup the line already has is dropped, one that
+    /// Turns each markup in the batch into the selling price it sets. A markup the line already has is dropped, one that
     /// cannot set a price is refused, and one on a line whose price a markup cannot move is left out.
     /// </summary>
     private List<BulkEditCellEdit> PriceEditsForMarkup(List<BulkEditCellEdit> requested)
