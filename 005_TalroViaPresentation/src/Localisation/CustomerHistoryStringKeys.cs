@@ -216,7 +216,7 @@ public static class CustomerHistoryStringKeys
     // ═══ Two notices — DECISIONMATRIX.md: a common fact about the screen becomes
     //     one notice at the top, not a phrase repeated on every row ═══
 
-    /// <summary>The Bought-from tab is this operator's own book — the matrix §The Statement.</summary>
+    /// <summary>The Bought-from tab is this operator's own book.</summary>
     public static readonly ResourceKey NoticeOwnSales = ResourceKey.For("customer-history.notice.own-sales");
 
     /// <summary>The Devices tab met this operator's own catalogue along the way.</summary>

@@ -143,7 +143,7 @@ public static class CustomerPageStringKeys
     public static readonly ResourceKey ShopOrAddress = ResourceKey.For("customers.page.field.shop-or-address");
 
     /// <summary>"Was there an opening balance?" — three answers, never a pool the clerk
-    /// is told to leave untouched (000002.md The One Shape; rule 4).</summary>
+    /// is told to leave untouched.</summary>
     public static readonly ResourceKey OpeningQuestion = ResourceKey.For("customers.page.opening.question");
     public static readonly ResourceKey OpeningNothing = ResourceKey.For("customers.page.opening.nothing");
     public static readonly ResourceKey OpeningTheyOwe = ResourceKey.For("customers.page.opening.they-owe");
@@ -321,7 +321,7 @@ public static class CustomerPageStringKeys
     public static readonly ResourceKey CaptionOwesYou = ResourceKey.For("customers.page.account.caption.owes-you");
     public static readonly ResourceKey CaptionYouOwe = ResourceKey.For("customers.page.account.caption.you-owe");
 
-    // ═══ The account-entry captions — words and a colour together, never a sign alone (fev.md Visible ×2) ═══
+    // ═══ The account-entry captions — words and a colour together, never a sign alone ═══
 
     /// <summary>The MarkPaid entry's caption — the same words the Payments tab's
     /// reversed rows already carry (the wire's names never presented).</summary>

@@ -1,10 +1,10 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys of the products list's find-a-product picker - the composite component Slice 72
-/// makes out of the shared primitive (<c>ProductPicker</c>), so the list's one DESTRUCTIVE
-/// action, archiving, hides behind a deliberate gesture instead of sitting on every row
-/// (Slice 47 §31 H8, declined for twenty slices). The track placeholder and dropdown
+/// The keys of the products list's find-a-product picker - the composite component made
+/// out of the shared primitive (<c>ProductPicker</c>), so the list's one DESTRUCTIVE
+/// action, archiving, hides behind a deliberate gesture instead of sitting on every row.
+/// The track placeholder and dropdown
 /// entries ride <c>ProductSearchStringKeys.TrackN</c>, the search every surface shares.
 /// English stays the last-resort fallback, in the resource strings file.
 ///

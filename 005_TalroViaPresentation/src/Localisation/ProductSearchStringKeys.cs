@@ -21,10 +21,10 @@ public static class ProductSearchStringKeys
     /// </summary>
     public static readonly ResourceKey CommandSwitchMode = ResourceKey.For("sales.command.switch_search_mode");
 
-    /// <summary>"Everything" - the default mode, matching the loose text the folk's memory recalls from sales (INVARIANTS.md #10.2/#11.8).</summary>
+    /// <summary>"Everything" - the default mode, matching the loose text the folk's memory recalls from sales.</summary>
     public static readonly ResourceKey ModeEverything = ResourceKey.For("component.product_search.mode.everything");
 
-    /// <summary>"Barcode" - exact code only, never a substring, and literal: % and _ are ordinary characters (INVARIANTS.md #10.2).</summary>
+    /// <summary>"Barcode" - exact code only, never a substring, and literal: % and _ are ordinary characters.</summary>
     public static readonly ResourceKey ModeBarcode = ResourceKey.For("component.product_search.mode.barcode");
 
     /// <summary>"Title" - a name or title search, substring for substring.</summary>
@@ -33,7 +33,7 @@ public static class ProductSearchStringKeys
     /// <summary>"Name, barcode, SKU, remarks, category or tag" - the Everything hint, deliberately listing three of the six things the search reads so the folk sees why a slow product turns up by what it's called.</summary>
     public static readonly ResourceKey HintEverything = ResourceKey.For("component.product_search.hint.everything");
 
-    /// <summary>"Barcode - exact code only" - the Barcode hint (reservoir 320; converged to "only" by the Config Slice 7 wording slice).</summary>
+    /// <summary>"Barcode - exact code only" - the Barcode hint.</summary>
     public static readonly ResourceKey HintBarcode = ResourceKey.For("component.product_search.hint.barcode");
 
     /// <summary>"Title, substring" - the Title hint.</summary>

@@ -1,8 +1,8 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys of the products dashboard - <c>products.dashboard.*</c> Slice 46, restructured
-/// by Slice 96 §13.8 into the attention band and the sales leaderboard the auditing pass
+/// The keys of the products dashboard - <c>products.dashboard.*</c>, restructured
+/// into the attention band and the sales leaderboard the auditing pass
 /// reconciled. Every list key ends <c>..return_key</c> and a detail key
 /// <c>..return_key_owner</c> (the suite enforces it). English stays the last-resort
 /// fallback, in the resource strings file. The empty exception's existing keys -
@@ -94,7 +94,7 @@ public static class ProductsDashboardStringKeys
     /// </summary>
     public static readonly ResourceKey AttentionCaption = ResourceKey.For("products.dashboard.attention_caption");
 
-    /// <summary>"Needs details" - the incomplete tile's title (the old §13.10 right-reserving tile).</summary>
+    /// <summary>"Needs details" - the incomplete tile's title (the old right-reserving tile).</summary>
     public static readonly ResourceKey Incomplete = ResourceKey.For("products.dashboard.incomplete");
 
     /// <summary>"sell but can't be billed yet" - the incomplete tile's durable caption.</summary>
@@ -106,16 +106,16 @@ public static class ProductsDashboardStringKeys
     /// <summary>"can't scan at the till" - the missing-code tile's caption: they'll need looking up by name.</summary>
     public static readonly ResourceKey NoBarcodeSub = ResourceKey.For("products.dashboard.no_barcode_sub");
 
-    /// <summary>"No category" - the new shortcut tile's title, the occupancy's released can't-find defence (§13.10 H37 - the redistribution is itself a way to vanish).</summary>
+    /// <summary>"No category" - the new shortcut tile's title, the occupancy's released can't-find defence (the redistribution is itself a way to vanish).</summary>
     public static readonly ResourceKey NoCategory = ResourceKey.For("products.dashboard.no_category");
 
     /// <summary>"uncategorised - a filter and a future report won't see them" - the new shortcut tile's caption.</summary>
     public static readonly ResourceKey NoCategorySub = ResourceKey.For("products.dashboard.no_category_sub");
 
-    /// <summary>"Open list" - the detail modal's one door, filtered to the title. (No "drill through" - operators don't know the phrase; No Jargon, §13.10.)</summary>
+    /// <summary>"Open list" - the detail modal's one door, filtered to the title. (No "drill through" - operators don't know the phrase; No Jargon.)</summary>
     public static readonly ResourceKey OpenList = ResourceKey.For("products.dashboard.open_list");
 
-    /// <summary>"Find an active product" - the detail modal's verb for the shop-wide active tile (the old tile used the stock wording, announcing a different action - §13.10 H8).</summary>
+    /// <summary>"Find an active product" - the detail modal's verb for the shop-wide active tile (the old tile used the stock wording, announcing a different action).</summary>
     public static readonly ResourceKey OpenActive = ResourceKey.For("products.dashboard.open_active");
 
     /// <summary>"Find a product that sells" - the shop-wide sold tile's own verb.</summary>
@@ -143,23 +143,23 @@ public static class ProductsDashboardStringKeys
     /// <summary>"Set up categories" - the secondary one-use step, because grouping helps once a shop has some.</summary>
     public static readonly ResourceKey StartCategories = ResourceKey.For("products.dashboard.start_categories");
 
-    /// <summary>"Prefer to bring a file?" - {0} the ON-state bold suffix, the block's own data-drive door (the ordinary widget's trailing link never fires ON - Slice 96 §13.8 H19).</summary>
+    /// <summary>"Prefer to bring a file?" - {0} the ON-state bold suffix, the block's own data-drive door (the ordinary widget's trailing link never fires ON).</summary>
     public static readonly ResourceKey StartImport = ResourceKey.For("products.dashboard.start_import");
 
-    /// <summary>"DOES NOT SYNC ACROSS DEVICES" - the new tab's own biggest wall of empty, the land reaffirming the plan it shipped ("does not sync", Slice 46 §11 H11, H12), in the colour it keeps.</summary>
+    /// <summary>"DOES NOT SYNC ACROSS DEVICES" - the new tab's own biggest wall of empty, the land reaffirming the plan it shipped ("does not sync"), in the colour it keeps.</summary>
     public static readonly ResourceKey StartNote = ResourceKey.For("products.dashboard.start_note");
 
-    // ---- Footer notes (Slice 48 #8, trimmed S96 #13.8) ------------------------
-    /// <summary>"✓ Synced" - Slice 48 #8.</summary>
+    // ---- Footer notes ------------------------
+    /// <summary>"✓ Synced".</summary>
     public static readonly ResourceKey ProvenanceOk = ResourceKey.For("products.dashboard.provenance_ok");
 
-    /// <summary>"Some shown directly" - Slice 48 #8.</summary>
+    /// <summary>"Some shown directly".</summary>
     public static readonly ResourceKey ProvenanceDerived = ResourceKey.For("products.dashboard.provenance_derived");
 
-    /// <summary>"First time" - Slice 48 #8.</summary>
+    /// <summary>"First time".</summary>
     public static readonly ResourceKey ProvenanceSeeding = ResourceKey.For("products.dashboard.provenance_seeding");
 
-    /// <summary>"Out of date" - Slice 48 #8.</summary>
+    /// <summary>"Out of date".</summary>
     public static readonly ResourceKey ProvenanceBehind = ResourceKey.For("products.dashboard.provenance_behind");
 
     // ---- Faults --------------------------------------------------------------

@@ -40,7 +40,7 @@ public static class ProductsImportProblemStringKeys
     /// <summary>The forced lead's failure's English fix.</summary>
     public static readonly ResourceKey WriteParentFailedFix = ResourceKey.For("import.write.parent-failed.fix");
 
-    /// <summary>The mid-group write stop - UX Slice 100 §13.20 H4 - a FORCED notice, and next time the stop is for a going-missing file or a closing shop.</summary>
+    /// <summary>The mid-group write stop - a FORCED notice, and next time the stop is for a going-missing file or a closing shop.</summary>
     public static readonly ResourceKey WritePartlyCreated = ResourceKey.For("import.write.partly-created");
 
     /// <summary>The mid-group write stop's English fix.</summary>

@@ -43,8 +43,7 @@ public static class StoreCreditStringKeys
     /// <summary>"On a specific date" (C8).</summary>
     public static readonly ResourceKey ExpiryOnDate = ResourceKey.For("storecredit.expiry.date");
 
-    /// <summary>The void decision secretion notice (OCC/BATCH 253, Task 2-19 registry
-    /// SD-STORE-CREDIT-VOID-PROFESSIONAL-01, informative): the issuance stays; the
+    /// <summary>The void decision secretion notice: the issuance stays; the
     /// pinned specification has no void action.</summary>
     public static readonly ResourceKey VoidNeedsProfessional = ResourceKey.For("storecredit.void.needs_professional");
 
@@ -55,7 +54,7 @@ public static class StoreCreditStringKeys
     /// <summary>The date box's calendar affordance label (CALENDAR).</summary>
     public static readonly ResourceKey IssueCalendarLabel = ResourceKey.For("storecredit.issue.calendar");
     /// <summary>The panel's status line when a date is chosen - names the CHOSEN date,
-    /// never today + period (BATCH 259 LD-23).</summary>
+    /// never today + period.</summary>
     public static readonly ResourceKey IssueSummaryUntil = ResourceKey.For("storecredit.issue.summary_until");
     /// <summary>The panel's status line with no expiry date.</summary>
     public static readonly ResourceKey IssueSummaryNone = ResourceKey.For("storecredit.issue.summary_none");
@@ -91,8 +90,7 @@ public static class StoreCreditStringKeys
     public static readonly ResourceKey ShareMessageUntilAnonymous = ResourceKey.For("storecredit.share.message_until_anon");
     /// <summary>The share message without a date, no customer name.</summary>
     public static readonly ResourceKey ShareMessageNoneAnonymous = ResourceKey.For("storecredit.share.message_none_anon");
-    /// <summary>The completion panel's notice for a spendable credit with a dated expiry
-    /// (OCC/BATCH 253 §4.4).</summary>
+    /// <summary>The completion panel's notice for a spendable credit with a dated expiry.</summary>
     public static readonly ResourceKey CompletionUntil = ResourceKey.For("storecredit.completion.until");
     /// <summary>The same notice for a spendable credit without one.</summary>
     public static readonly ResourceKey CompletionNoExpiry = ResourceKey.For("storecredit.completion.no_expiry");
@@ -128,7 +126,7 @@ public static class StoreCreditStringKeys
     public static readonly ResourceKey VoucherIssuedTo = ResourceKey.For("storecredit.voucher.issued_to");
 
     /// <summary>The sentence's window frame - names the expiry as the end of the validity
-    /// window (OCC run 322; FIGMA STUB, Cat VIS-TEXT-01).</summary>
+    /// window.</summary>
     public static readonly ResourceKey VoucherValidUntil = ResourceKey.For("storecredit.voucher.valid_until");
     /// <summary>The no-expiry reading - the other side of the same frame
     /// ({validity} folds it like every expiry reading).</summary>
@@ -144,7 +142,7 @@ public static class StoreCreditStringKeys
     /// </summary>
     public static readonly ResourceKey VoucherNumber = ResourceKey.For("storecredit.voucher.number");
 
-    /// <summary>The scan figure's caption noun (OCC/BATCH 322 item 5.1, Cat VIS-TEXT-01)
+    /// <summary>The scan figure's caption noun
     /// - the paper answers the phone from the credit's own record without the
     /// sentence's customer resident.</summary>
     public static readonly ResourceKey VoucherQrCaption = ResourceKey.For("storecredit.voucher.qr_caption");
@@ -159,8 +157,7 @@ public static class StoreCreditStringKeys
     /// with no recorded expiry date (nothing lapse-marked to print).</summary>
     public static readonly ResourceKey VoucherTermsHeld = ResourceKey.For("storecredit.voucher.terms_held");
 
-    /// <summary>The voucher page's action row (OCC/BATCH 322 item 4; FIGMA STUB
-    /// Cat VIS-TEXT-01). Print renders the A5 certificate pages; PDF renders the
+    /// <summary>The voucher page's action row. Print renders the A5 certificate pages; PDF renders the
     /// A4 certificate document.</summary>
     public static readonly ResourceKey VoucherPrint = ResourceKey.For("storecredit.voucher.print");
     /// <summary>
@@ -175,14 +172,12 @@ public static class StoreCreditStringKeys
     public static readonly ResourceKey VoucherSaved = ResourceKey.For("storecredit.voucher.saved");
 
     /// <summary>A scan of a settled or closed credit's voucher shows the spent state and
-    /// refuses the sale (Task 1-18 item 3 amendment, BATCH 330) - the customer got
+    /// refuses the sale - the customer got
     /// their expected reaction. The holder-named paragraph itself folds the
-    /// secretion, no separate registry row (agent directive 7/0).</summary>
+    /// secretion, no separate registry row.</summary>
     public static readonly ResourceKey VoucherScanSpent = ResourceKey.For("storecredit.voucher.scan_spent");
 
-    /// <summary>A scan of a shop-code voucher for a DIFFERENT shop (OCC/BATCH 351/70,
-    /// 12-round cross-shop follow-up - registry PRODUCT-06-FOREIGN-VOUCHER-01,
-    /// informative: NEW SOURCE CASE, the spec mandates the distinct outcome with no
+    /// <summary>A scan of a shop-code voucher for a DIFFERENT shop (a new source case: the spec mandates the distinct outcome with no
     /// Reading or Actions; the frame carries both). The company fold of the
     /// credit's paragraph, but only the resolved code's answer secretes.</summary>
     public static readonly ResourceKey VoucherScanOtherShop = ResourceKey.For("storecredit.voucher.scan_other_shop");
