@@ -5,7 +5,7 @@ namespace TalroVia.Presentation.Localisation;
 /// <para>
 /// This is the shape a *legal* language takes in the product: a tag, and the name a person sees the
 /// language by. It exists so the register's language choice and the first-run wizard's first screen
-/// (spec 3.4 SW-1) present the same list in the same order, without one of them inventing the shape.
+/// present the same list in the same order, without one of them inventing the shape.
 /// </para>
 /// <para>
 /// The term for it is *language*. *Locale* belongs to the cultural formatting the Language page

@@ -2,7 +2,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The keys the measured-code call-and-response screen reads from the translation
-/// channel (spec/06-roles-and-security.md section 3.13). Every string on that
+/// channel. Every string on that
 /// screen is kept in one table; none is a literal in markup.
 /// </summary>
 public static class TelephoneStringKeys
@@ -61,7 +61,7 @@ public static class TelephoneStringKeys
     public static readonly ResourceKey CodeCopied = ResourceKey.For("access.phone.code_copied");
 
     /// <summary>
-    /// The refusal plain (spec/27 section 21.3): it never names the check, the
+    /// The refusal plain: it never names the check, the
     /// held value, the produced value, or a difference.
     /// </summary>
     public static readonly ResourceKey Wrong = ResourceKey.For("access.phone.wrong");
@@ -72,7 +72,7 @@ public static class TelephoneStringKeys
     /// </summary>
     public static readonly ResourceKey Incomplete = ResourceKey.For("access.phone.incomplete");
 
-    /// <summary>The burn's terminal message (spec/06 section 3).</summary>
+    /// <summary>The burn's terminal message.</summary>
     public static readonly ResourceKey Burned = ResourceKey.For("access.phone.burned");
 
     /// <summary>

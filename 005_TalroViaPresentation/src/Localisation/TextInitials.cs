@@ -12,8 +12,7 @@ public static class TextInitials
     /// <remarks>
     /// Taken a grapheme cluster at a time, so a combining mark stays with its
     /// base letter and a character outside the basic plane stays whole. A name
-    /// is displayed text and is never split by bytes (spec/21-localisation.md
-    /// section 2.12).
+    /// is displayed text and is never split by bytes.
     /// </remarks>
     public static string From(string? name)
     {

@@ -1,8 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys the time-of-day picker reads from the translation channel
-/// (spec/20-function-catalog.md F-UX-15, spec/02-pos-ux.md section 19.6).
+/// The keys the time-of-day picker reads from the translation channel.
 /// </summary>
 /// <remarks>
 /// Every word on the face and every word a screen reader says is one of these,
@@ -28,7 +27,7 @@ public static class TimePickerStringKeys
     /// <summary>The control that takes the machine's clock now, to the minute.</summary>
     public static readonly ResourceKey Now = ResourceKey.For("time-picker.now");
 
-    /// <summary>The control that takes the formed time (spec/02-pos-ux.md section 19.6).</summary>
+    /// <summary>The control that takes the formed time.</summary>
     public static readonly ResourceKey Done = ResourceKey.For("time-picker.done");
 
     /// <summary>

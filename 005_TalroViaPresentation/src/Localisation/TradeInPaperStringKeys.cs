@@ -2,8 +2,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The keys the two pieces of paper a trade-in documents itself with read from
-/// the one translation channel
-/// (spec/06-checkout-payments-and-receipts.md section 12.11, spec/20 F-SALE-8).
+/// the one translation channel.
 /// </summary>
 public static class TradeInPaperStringKeys
 {

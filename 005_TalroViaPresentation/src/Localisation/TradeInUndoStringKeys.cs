@@ -2,8 +2,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The keys the trade-in undo advice the four undo surfaces show read from the one
-/// translation channel (spec/20-function-catalog.md F-SALE-8, spec/02-pos-ux.md
-/// section 9.3).
+/// translation channel.
 /// </summary>
 public static class TradeInUndoStringKeys
 {

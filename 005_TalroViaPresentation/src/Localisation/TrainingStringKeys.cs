@@ -1,8 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys the training-mode sign-in surface reads from the translation channel
-/// (spec/20-function-catalog.md F-TRAIN, spec/38-training-mode.md).
+/// The keys the training-mode sign-in surface reads from the translation channel.
 /// </summary>
 public static class TrainingStringKeys
 {

@@ -1,6 +1,6 @@
 namespace TalroVia.Presentation.Localisation;
 
-/// <summary>Transfers' display strings on the translation channel; every build-authored English literal on the page and the note is here (spec/02-pos-ux.md section 19, spec/20-function-catalog.md F-INV-3).</summary>
+/// <summary>Transfers' display strings on the translation channel; every build-authored English literal on the page and the note is here.</summary>
 public static class TransferStringKeys
 {
     /// <summary>

@@ -1,8 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// What one locale currently translates and what it still owes
-/// (spec/21-localisation.md section 6).
+/// What one locale currently translates and what it still owes.
 /// </summary>
 /// <remarks>
 /// <para>

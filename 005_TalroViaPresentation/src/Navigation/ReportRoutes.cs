@@ -39,7 +39,7 @@ public static class ReportRoutes
             ReportTarget.MoneyPosition => NavigationDestination.MoneyAccounts,
             ReportTarget.RegisterSessions => NavigationDestination.CashManagement,
 
-            // Suppliers — root + sub-pages (Slice 201).
+            // Suppliers — root + sub-pages.
             ReportTarget.SupplierStatement => NavigationDestination.ReportsSuppliers,
             ReportTarget.PurchaseBill => NavigationDestination.PurchasesBills,
             ReportTarget.PurchaseOrder => NavigationDestination.PurchasesOrders,
@@ -62,10 +62,10 @@ public static class ReportRoutes
             ReportTarget.Expenses => NavigationDestination.MoneyExpenses,
             ReportTarget.Account => NavigationDestination.MoneyAccounts,
 
-            // Sale returns — root-level report (Slice 198)
+            // Sale returns — root-level report
             ReportTarget.ReturnsHistory => NavigationDestination.Returns,
 
-            // Settings → Backup (Slice 206)
+            // Settings → Backup
             ReportTarget.BackupHistory => NavigationDestination.SetupBackup,
 
             _ => NavigationDestination.None,

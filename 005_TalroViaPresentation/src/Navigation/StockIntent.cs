@@ -141,7 +141,7 @@ public sealed record StockIntent
     public static StockIntent Serial(Guid serialUid)
         => new(StockIntentKind.ShowSerial, NavigationDestination.ProductsDevices, serialUid: serialUid);
 
-    /// <summary>Open Serials with the product picker focused — the usual entry (Slice 147).</summary>
+    /// <summary>Open Serials with the product picker focused — the usual entry.</summary>
     public static StockIntent AddSerials(Guid productUid)
         => new(StockIntentKind.AddSerials, NavigationDestination.ProductsDevices, productUid);
 
@@ -159,7 +159,7 @@ public sealed record StockIntent
             : new StockIntent(StockIntentKind.AddSerials, NavigationDestination.ProductsDevices, productUids[0], productUids: productUids.ToArray());
     }
 
-    /// <summary>Edit one product's stocking thresholds (Slice 138).</summary>
+    /// <summary>Edit one product's stocking thresholds.</summary>
     public static StockIntent Levels(Guid productUid)
         => new(StockIntentKind.SetLevels, NavigationDestination.StockReorder, productUid);
 
