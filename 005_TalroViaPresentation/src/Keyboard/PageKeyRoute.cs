@@ -13,7 +13,7 @@ namespace TalroVia.Presentation.Keyboard;
 
 /// <summary>
 /// Page-key scope.
-/// ADR-0147 D6 named the shortcuts that belong to a page alone and said the page names the ones it
+/// Some shortcuts belong to a page alone, and the page names the ones it
 /// answers. This is the route those names travel: only the page under the pointer answers a
 /// page-owned shortcut, so the same key on two screens stops meaning two things.
 /// </summary>

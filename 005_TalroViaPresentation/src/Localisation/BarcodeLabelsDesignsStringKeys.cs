@@ -1,13 +1,12 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The wording behind the Barcode Labels → Designs screen, <c>Labels / Presentation /
-/// Designs</c> in <c>docs/presentation/BARCODE_LABELS_DESIGNS_PRESENTATION_SPEC.md</c> — its first
+/// The wording behind the Barcode Labels → Designs screen — its first
 /// chunk. The screen's own voice is gentler than the bulk launch's: “Find design”, “New design”,
 /// “Use for categories”, “design” rather than “book”, the opening “no” line every decline
 /// carries. The name-uniqueness answer is ONE refusal wherever it came from (a name already on a
 /// live design, in the name's case-insensitive form, whether somebody just typed it or the saved
-/// one collided with one made elsewhere — spec §2 / §5.3), and a stale open matches the bulk
+/// one collided with one made elsewhere), and a stale open matches the bulk
 /// launch's. “Archive” is a decision, so it asks; a new design and a saved default override are
 /// real decisions too, so they ask as well.
 ///
@@ -508,7 +507,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// Shown when nothing was left out.
     /// </summary>
     public static readonly ResourceKey NoteAllFit = ResourceKey.For("label.designs.notes.all_fit");
-    /// <summary>The picked model's line (PAGE_SETUP §4.5, this screen's own borrowing): "Use
+    /// <summary>The picked model's line (this screen's own borrowing from page setup): "Use
     /// bigger sheets for larger printing" — shown where an across × down picker is open.</summary>
     public static readonly ResourceKey NoteUseSku = ResourceKey.For("label.designs.notes.use_sku");
     /// <summary>Codes and QR only: the note's left half — the barcode part fits; "A short name
@@ -527,8 +526,8 @@ public static class BarcodeLabelsDesignsStringKeys
     /// note, never a false claim.</summary>
     public static readonly ResourceKey NoteQrEmpty = ResourceKey.For("label.designs.notes.qr_empty");
 
-    /// <summary>The left-out list's own three-word names, one per floor member (spec §5.13's
-    /// "Three words" — the no-barcode floor's, alongside the contract's own reasons).</summary>
+    /// <summary>The left-out list's own three-word names, one per floor member ("Three
+    /// words" — the no-barcode floor's, alongside the contract's own reasons).</summary>
     public static readonly ResourceKey LeftOutQr = ResourceKey.For("label.designs.leftout.qr");
     /// <summary>
     /// One left-out name each for QR, line and barcode. The key string for each names its item.
@@ -597,7 +596,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// The general failure refusal.
     /// </summary>
     public static readonly ResourceKey RefusedFailed = ResourceKey.For("label.designs.refused.failed");
-    /// <summary>The older-section copy refusal (spec §5.14 — silence is not a valid result, and
+    /// <summary>The older-section copy refusal (silence is not a valid result, and
     /// Designs is the only symptom case that has no other handling path from HERE).</summary>
     public static readonly ResourceKey RefusedOlder = ResourceKey.For("label.designs.refused.older");
 
@@ -621,7 +620,7 @@ public static class BarcodeLabelsDesignsStringKeys
     /// </summary>
     public static readonly ResourceKey RenameTitle = ResourceKey.For("label.designs.rename.title");
     // Find design's save-a-copy dialog's own reasons, and the new-design
-    // wizard's generated name shape (spec §5.4.1's Presentation-owned {size} —
+    // wizard's generated name shape (the Presentation-owned {size} —
     // the size itself is language-neutral ("90 × 60 mm" both).
     public static readonly ResourceKey DuplicateName = ResourceKey.For("label.designs.duplicate.name");
     /// <summary>{0} = the typed name, {1} = the number Find design already counted aside —

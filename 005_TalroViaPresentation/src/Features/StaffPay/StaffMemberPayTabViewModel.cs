@@ -59,7 +59,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     /// everything read-only (its Pay card rule).</summary>
     private bool canChange;
 
-    // Keys fixed between reads — a permitted retype after a failure is the same order (ARCHITECTURE.md §9.13, like
+    // Keys fixed between reads — a permitted retype after a failure is the same order (like
     // the start-day and stocktake requests). New on every read, so a repeat while the pair still stands is the «no»
     // saving nothing, not a replay.
     private Guid basisKey;
@@ -200,7 +200,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     public InputField ChangeAmountField { get; }
 
     /// <summary>«equals what the profile already holds, today: selecting the shops' value is no change, the notes mean
-    /// this one — `framework/period-notes.md` PN5»</summary>
+    /// this one»</summary>
     public bool ShowsStandardShops
     {
         get
@@ -490,7 +490,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     public bool IsRefused => refusal.Length > 0;
 
     /// <summary>The read could not show (failure tag stated): the card states and offers the retry, never a blank
-    /// that reads as nothing set (`ARCHITECTURE.md` §11.2 StaffPay, failure-honesty 11a0).</summary>
+    /// that reads as nothing set.</summary>
     public string Failure => failure;
 
     public bool HasFailure => failure.Length > 0;
@@ -499,9 +499,9 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     public string ViewOnly { get; private set; } = string.Empty;
 
     /// <summary>Opens the tab on one person and shows what is set — the typed reading at its instants
-    /// (`staff_pay_basis.sql` 11e0 H1, re-keyed by `staff-pay-people-params.sql` to the people's ledger); HOST
-    /// use, awaited on UI. A thrown read is shown, kept and reported (never silently empty — 7), through
-    /// the guarded service (`ARCHITECTURE.md` §8.2: no try/catch around the read, the non-throwing contract).</summary>
+    /// (re-keyed to the people's ledger); HOST
+    /// use, awaited on UI. A thrown read is shown, kept and reported (never silently empty), through
+    /// the guarded service (no try/catch around the read, the non-throwing contract).</summary>
     public async Task OpenAsync(Guid staffUid, string name)
     {
         this.staffUid = staffUid;
@@ -523,7 +523,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     public Task ConfirmDialogAsync() => ConfirmChangeAsync();
 
-    /// <summary><c>framework/tab2.md</c> «What neither open may lose» — no page, so nothing waits to be held.</summary>
+    /// <summary>«What neither open may lose» — no page, so nothing waits to be held.</summary>
     public Task<bool> TryBeginArchiveAsync() => Task.FromResult(false);
 
     public bool CloseDialog()
@@ -582,7 +582,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         }
     }
 
-    // ---- Load back the register's view (`ARCHITECTURE.md` §8.2, MVVM).
+    // ---- Load back the register's view (MVVM).
 
     /// <summary>The read-back load workflow: shown on a first open until it resolves; refusals, failures and the
     /// staleness discipline are the obligation's, and the saved verdict is re-derived against the permission

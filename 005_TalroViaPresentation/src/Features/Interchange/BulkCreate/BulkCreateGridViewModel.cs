@@ -344,7 +344,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             var call = await System.Threading.Tasks.Task.Run(() => check(request, cancellationToken), cancellationToken)
                 .ConfigureAwait(true);
             // The grain names a refusal — the SURFACE is the overlay below
-            // (01_technical-architecture.md §6.4: the save's own names are
+            // (the save's own names are
             // the safety, the grid's overlay is the surface, not row
             // refusals), so a tripping grain — the category lock works
             // whole-tree — lands as the sheet's own
@@ -450,7 +450,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             }
 
             // The grain names a refusal — the SURFACE is the overlay below
-            // (01_technical-architecture.md §6.4: the save's own names are
+            // (the save's own names are
             // the safety, the grid's overlay is the surface, not row
             // refusals), so a tripping grain lands as the sheet's own one
             // overlay on every non-blank row, the Composer's rule.
@@ -528,7 +528,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         cell => cell.Severity is BulkCreateCellSeverity.Error));
 
     /// <summary>Drops a verdict whose row has turned blank since the last check
-    /// — a row keeps its overlay until the check catches up (§6.2's
+    /// — a row keeps its overlay until the check catches up (the
     /// stale/current rule), so a row a paste just filled cannot wear the last
     /// version's blank, and a fill held above the blank rows cannot leave the
     /// rows it overlapped showing verdicts for rows that are no longer there.
@@ -567,8 +567,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         ? ColumnTitle(specs[slots[activeColumn]].Id) : localiser.Text(BulkEditGridStringKeys.GridTitleHeader);
 
     /// <summary>What the row or selection is (the grid's NameBox): one cell
-    /// names its row and a family row's block and quality (05_bulk-entry.md,
-    /// "What the row is", kept by the rebuild-note rule next to the numeric
+    /// names its row and a family row's block and quality ("What the row
+    /// is", kept by the rebuild-note rule next to the numeric
     /// label); a range says how large it is.</summary>
     public string ActiveRowTitle
     {
@@ -697,7 +697,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 System.Globalization.CultureInfo.InvariantCulture, out var strips))
         {
             // The unambiguous remainder of the screen's box arithmetic
-            // (05_bulk-entry.md, "Strip packs": "x 10 strips of 5 = 50
+            // ("Strip packs": "x 10 strips of 5 = 50
             // tablets"): read only as one — a typed multiply, or a DIVISION
             // leaving pieces this shop has no word for — so guessing cannot
             // be the lesson.
@@ -714,7 +714,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         if (specs[spec].Id == "device_type")
         {
             // The row SAYS the nature agnostic: a shop that has not turned serial
-            // capture off gets a ruled path (12_terminology.md — "with a
+            // capture off gets a ruled path ("with a
             // ruled path, never silent"), a serialised row gets the same
             // screen-true named refusal the shop's own mobile choice is.
             if (!BulkCreateColumns.IsSerialOn(row.Cells[PlaceOf["serial_capture"]]))

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Features.Interchange.BulkCreate;
 
 // Buying suppliers, the one list HYBRID reads out of the view model
-// (the buying header's Supplier column, INT-008 D-108)
+// (the buying header's Supplier column)
 using System.Collections.Generic;
 using TalroVia.Application.Interchange.BulkCreate;
 using TalroVia.Core.Editions;

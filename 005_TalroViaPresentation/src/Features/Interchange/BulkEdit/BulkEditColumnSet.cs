@@ -113,7 +113,7 @@ public static class BulkEditColumnSets
         ],
     };
 
-    /// <summary>The shipped set ids in picker order, Sheet.md's four finds first and
+    /// <summary>The shipped set ids in picker order, the sheet's four finds first and
     /// Everything last.</summary>
     public static IReadOnlyList<string> Shipped { get; } = new[]
     {
