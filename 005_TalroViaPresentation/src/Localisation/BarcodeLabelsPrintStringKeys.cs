@@ -52,7 +52,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey ColumnBatch = ResourceKey.For("barcode-labels.print.column-batch");
 
     /// <summary>A column heading naming what the COLUMN SET decides is shown — NOT the
-    /// column's own TIP, which functionality-tips FT-85 pairs with the CONTROL. "How many
+    /// column's own TIP, which the functionality tips pair with the CONTROL. "How many
     /// labels / how many of each."</summary>
     public static readonly ResourceKey ColumnCopies = ResourceKey.For("barcode-labels.print.column-copies");
     /// <summary>
@@ -80,8 +80,8 @@ public static class BarcodeLabelsPrintStringKeys
 
     /// <summary>Between the count and the keys hit — names the held list LIVE:
     /// a count of one reads as nothing already held once the click is
-    /// forgotten, and the silent REPLACE is functionality-tips
-    /// KNW-249-6.</summary>
+    /// forgotten, and the silent REPLACE is covered in the
+    /// functionality tips.</summary>
     public static readonly ResourceKey FootHeld = ResourceKey.For("barcode-labels.print.foot-held");
     /// <summary>
     /// The key-hint footer, kept apart from the counts before it.
@@ -112,7 +112,7 @@ public static class BarcodeLabelsPrintStringKeys
     /// <summary>Under the count line: each product OPEN — the ticket it is on
     /// and its name — dash, plus ever. Two things that would otherwise be
     /// two boxes, one heading; the mechanically NAMED expander is
-    /// functionality-tips FT-102.</summary>
+    /// in the functionality tips.</summary>
     public static readonly ResourceKey GoodsLine = ResourceKey.For("barcode-labels.print.goods-line");
     /// <summary>
     /// The heading keys that sit beside the goods heading.
@@ -205,7 +205,7 @@ public static class BarcodeLabelsPrintStringKeys
 
     /// <summary>The banner's actual-size note — same wording on items and on
     /// sheets, a label being the same whichever way the cashier came (their
-    /// own keys, ownership ROL-01).</summary>
+    /// own keys).</summary>
     public static readonly ResourceKey BannerNote = ResourceKey.For("barcode-labels.print.banner-note");
 
     /// <summary>The banner saying which offers the held prices carry — TWO winners
@@ -259,7 +259,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey PaperPlain = ResourceKey.For("barcode-labels.print.paper-plain");
     public static readonly ResourceKey PaperName = ResourceKey.For("barcode-labels.print.paper-name");
 
-    /// <summary>The row's LABEL — no colon, as FT-274 reads it: the label names what
+    /// <summary>The row's LABEL — no colon: the label names what
     /// the wrapping IS, and the choice that FOLLOWS it is the "Pack per" pop-up,
     /// opened on purpose rather than escaped from.</summary>
     public static readonly ResourceKey PackLabel = ResourceKey.For("barcode-labels.print.pack-label");
@@ -430,7 +430,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey PreviewNext = ResourceKey.For("barcode-labels.print.preview-next");
 
     /// <summary>Both names in the pair read from the MEASURED length and width — the width the
-    /// FORM's own (the stock is the only entity with two, ADR 0253-2; the word is warmer than
+    /// FORM's own (the stock is the only entity with two; the word is warmer than
     /// "face"). One canvas, three figures; "With code" left the name, leaving "True size" as a
     /// promise the frame beside it proves.</summary>
     public static readonly ResourceKey PreviewCaption = ResourceKey.For("barcode-labels.print.preview-caption");
@@ -484,8 +484,7 @@ public static class BarcodeLabelsPrintStringKeys
 
     /// <summary>A label's gap overlaps what its PAPER will actually print — any label
     /// may set a gap, but it only places the sheet where the paper has it. The print
-    /// window's finding belongs to the print command that would refuse (tips
-    /// KEY-21-D); the label designer's OWN mirrors are its keys, not these.</summary>
+    /// window's finding belongs to the print command that would refuse; the label designer's OWN mirrors are its keys, not these.</summary>
     public static readonly ResourceKey HoldPaperSmall = ResourceKey.For("barcode-labels.print.hold-paper-small");
 
     /// <summary>Nothing printable left after the gap — the whole label is blank.</summary>
@@ -536,7 +535,7 @@ public static class BarcodeLabelsPrintStringKeys
     public static readonly ResourceKey BestBeforeName = ResourceKey.For("barcode-labels.print.best-before-name");
 
     /// <summary>The weighted layout labels its run ("Packed on 13.06.26 . ...") — repacking
-    /// is the common case for a product the date changes (ADR 0269: the fixed-date run's open
+    /// is the common case for a product the date changes (the fixed-date run's open
     /// date double ends, "Use within" / "Repacked / Date on sticker").</summary>
     public static readonly ResourceKey PackedOnLine = ResourceKey.For("barcode-labels.print.packed-on-line");
 

@@ -4,9 +4,9 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>The mockup-preview page: a finished sheet opened out of its file — held
 /// and checked only, never printed — with its verdict in beside what actually
-/// happened. The machine words stay behind as each outcome's tooltip (KEY-21-D), and the
+/// happened. The machine words stay behind as each outcome's tooltip, and the
 /// save line names the FILE, so the window title never repeats the wording. Ownership:
-/// per-screen-i18n-standard §2 — the savers are the only writers of this page's words, so
+/// the savers are the only writers of this page's words, so
 /// their keys are the one place the words are written.</summary>
 [EditionFeature(Feature.BarcodeLabels)]
 public static class BarcodeLabelsSheetStringKeys
@@ -41,11 +41,11 @@ public static class BarcodeLabelsSheetStringKeys
     public static readonly ResourceKey Pending = ResourceKey.For("barcode-labels.sheet.pending");
     public static readonly ResourceKey PendingText = ResourceKey.For("barcode-labels.sheet.pending-text");
 
-    /// <summary>The print window's own honest refusal, surfaced in its open action (ADR 0253-5:
-    /// Print sheet IS open print-companion) — shield-only, never a modal.</summary>
+    /// <summary>The print window's own honest refusal, surfaced in its open action (Print
+    /// sheet IS open print-companion) — shield-only, never a modal.</summary>
     public static readonly ResourceKey OpenFailed = ResourceKey.For("barcode-labels.sheet.open-failed");
 
     /// <summary>The SHEET button's copy-the-path failure — shield-only, on that surface's own
-    /// timeout, never a modal (ADR 0253-5: a clipboard needs nothing about external software).</summary>
+    /// timeout, never a modal (a clipboard needs nothing about external software).</summary>
     public static readonly ResourceKey CopyFailed = ResourceKey.For("barcode-labels.sheet.copy-failed");
 }

@@ -61,12 +61,11 @@ public static class BarcodeLabelsWrapUpStringKeys
     /// <summary>The mockup sheet's own entry: the label sized on its printer, then the
     /// EXACT artwork the A4 path would hold, set in the page it would occupy — or the run's
     /// first page, when it holds several. An action, not a destination (its
-    /// "Preview" verb stays lightly suggestive, a chip pill, never navigable): INV-AF-02 is
+    /// "Preview" verb stays lightly suggestive, a chip pill, never navigable): it is
     /// the window's first answer to "will this get it out". So its fallbacks use the window's
     /// find vocabulary only — "find the window by the stock it prints it onto" — never the
     /// browser's settings/appearance topics: this answer has no settings, and leading with
-    /// "Appearance" carried the browse vocabulary's ghost into DE/IT/PT (ADR 0307-11, the
-    /// cross-language machine-translated-fallback audit, first-pass layer).</summary>
+    /// "Appearance" carried the browse vocabulary's ghost into DE/IT/PT.</summary>
     public static readonly ResourceKey SearchPrintTest = ResourceKey.For("barcode-labels.search.print_test.label");
     /// <summary>
     /// The remaining search triples follow the same label, text and synonyms pattern.
