@@ -16,8 +16,7 @@ public static class CommonStringKeys
     /// <summary>The reveal control's caption: names the FOLDER, not the file inside it.</summary>
     public static readonly ResourceKey OpenFolder = ResourceKey.For("common.open_folder");
 
-    /// <summary>Screen Áß£ — the unsaved-changes gate in confirmation-and-safeguards.md
-    /// §8.1. These keys belong to the shared room; the gate names the same three beats
+    /// <summary>The unsaved-changes gate. These keys belong to the shared room; the gate names the same three beats
     /// on every edited screen, so the surface and its host speak one vocabulary.</summary>
     public static readonly ResourceKey UnsavedChangesTitle = ResourceKey.For("common.unsaved_changes.title");
     /// <summary>

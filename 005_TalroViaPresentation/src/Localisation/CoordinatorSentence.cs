@@ -6,9 +6,8 @@ using TalroVia.Application.Network;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The sentence the trip gate shows for the coordinator's standing (screen γ
-/// of store-network.md §8.1). It is a screen-room function on purpose because
-/// it formats a date: under §9.3's boundary the room may run; the Application
+/// The sentence the trip gate shows for the coordinator's standing. It is a
+/// screen-room function on purpose because it formats a date: the room may run; the Application
 /// service that produced the standing may not.
 /// </summary>
 public static class CoordinatorSentence

@@ -2,8 +2,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The currency restart notice's heading, body and confirm
-/// (f-master-currency-restart-notice, 5 July 2026 — register-display-currency.md
-/// §13 (15): "a short, honest notice"). The body states the fact the masters
+/// ("a short, honest notice"). The body states the fact the masters
 /// surface never states twice — the money shown says what it means only once the
 /// app restarts — and the single action leaves.
 /// </summary>

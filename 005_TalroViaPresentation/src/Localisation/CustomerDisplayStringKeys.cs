@@ -118,13 +118,11 @@ public static class CustomerDisplayStringKeys
     /// </summary>
     public static readonly ResourceKey WhatsApp = ResourceKey.For("customer_display.whatsapp");
 
-    // Surface aftermath D6 — screen 3's total row names itself (ws-display-wave-
-    // surface-aftermath §B7): the cashier's received inputs could not name the
+    // Screen 3's total row names itself: the cashier's received inputs could not name the
     // owed figure, and a sentence on the money's screen is the surface's voice.
     public static readonly ResourceKey TotalWord = ResourceKey.For("customer_display.total");
 
-    /// <summary>Surface item (3) (ws-display-wave-next-slice-build §bñ): the
-    /// trade-in summary block's labels. Generic for many "अदला-बदली"; device-
+    /// <summary>The trade-in summary block's labels. Generic for many "अदला-बदली"; device-
     /// aware for one ("पुराना iPhone 13 जमा किया"); "₹ बकाया" the balance
     /// beat; "+N अन्य" the truncation tail; "IMEI:" the device-id label.</summary>
     public static readonly ResourceKey TradeInHeading = ResourceKey.For("customer_display.trade_in.heading");
@@ -137,17 +135,16 @@ public static class CustomerDisplayStringKeys
     public static readonly ResourceKey TradeInImei = ResourceKey.For("customer_display.trade_in.imei");
     public static readonly ResourceKey TradeInMore = ResourceKey.For("customer_display.trade_in.more");
 
-    /// <summary>"+N {new-device-qty} more trade-ins" — the banner's beat (surface
-    /// §B6, 12 July 2026). The repaint's overflow chip; the summary block answers
+    /// <summary>"+N {new-device-qty} more trade-ins" — the banner's beat. The repaint's overflow chip; the summary block answers
     /// the moment the last shows.</summary>
     public static readonly ResourceKey TradeInMoreTradeIns = ResourceKey.For("customer_display.trade_in.more_trade_ins");
 
-    /// <summary>Banner's money beat (surface §B6): "₹X to pay" / "₹X for you" /
+    /// <summary>Banner's money beat: "₹X to pay" / "₹X for you" /
     /// "₹X settled". The customer reads what happens to the bill, not the engine's
     /// signed split.</summary>
     public static readonly ResourceKey TradeInHowPaying = ResourceKey.For("customer_display.trade_in.how_paying");
 
-    /// <summary>Banner's sign reflex (surface §B6): "₹X (paying now)" — the
+    /// <summary>Banner's sign reflex: "₹X (paying now)" — the
     /// inline tag next to a trade with paise on the line.</summary>
     public static readonly ResourceKey TradeInPayingNowTag = ResourceKey.For("customer_display.trade_in.paying_now_tag");
 }

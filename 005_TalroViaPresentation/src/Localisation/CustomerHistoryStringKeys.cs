@@ -28,7 +28,7 @@ public static class CustomerHistoryStringKeys
     public static readonly ResourceKey TabsName = ResourceKey.For("customer-history.tabs.name");
 
     // ═══ Seeing the history — a reader who cannot reach the button also sees
-    //     a word on his way out (a11y.md: the action is not only the cursor) ═══
+    //     a word on his way out (the action is not only the cursor) ═══
 
     public static readonly ResourceKey SeeHistory = ResourceKey.For("customer-history.see-history");
 
@@ -213,7 +213,7 @@ public static class CustomerHistoryStringKeys
 
     public static readonly ResourceKey Loading = ResourceKey.For("customer-history.loading");
 
-    // ═══ Two notices — DECISIONMATRIX.md: a common fact about the screen becomes
+    // ═══ Two notices — a common fact about the screen becomes
     //     one notice at the top, not a phrase repeated on every row ═══
 
     /// <summary>The Bought-from tab is this operator's own book.</summary>
