@@ -28,8 +28,8 @@ public static class CustomerPageStringKeys
 
     public static readonly ResourceKey NewCustomer = ResourceKey.For("customers.page.new");
 
-    // ═══ The two sums across the top — count and amount always together (rule 11),
-    //     income and spending on two distinct colours (app.md — Receivables and Payables) ═══
+    // ═══ The two sums across the top — count and amount always together,
+    //     income and spending on two distinct colours (Receivables and Payables) ═══
 
     public static readonly ResourceKey TileOwedToYou = ResourceKey.For("customers.page.tile.owed-to-you");
     /// <summary>
@@ -57,8 +57,7 @@ public static class CustomerPageStringKeys
     /// </summary>
     public static readonly ResourceKey ChipsName = ResourceKey.For("customers.page.chips.name");
 
-    // ═══ The columns and the status — colour and sign AND word, never alone
-    //     (fev.md's Visible ×2, 000001.md's third isolated example) ═══
+    // ═══ The columns and the status — colour and sign AND word, never alone ═══
 
     public static readonly ResourceKey ColumnCustomer = ResourceKey.For("customers.page.column.customer");
     /// <summary>
@@ -95,7 +94,7 @@ public static class CustomerPageStringKeys
     public static readonly ResourceKey Loading = ResourceKey.For("customers.page.loading");
 
     // ═══ A failed read — the panel names it, the prose and the screen reader agree,
-    //     Cancel stays, a retry is one acknowledged button (matrix §Q6, error.go:51) ═══
+    //     Cancel stays, a retry is one acknowledged button ═══
 
     public static readonly ResourceKey Failed = ResourceKey.For("customers.page.failed");
     /// <summary>
@@ -167,7 +166,7 @@ public static class CustomerPageStringKeys
     /// the clerk's way, NTN and CNIC where the bookkeeping needs them.</summary>
     public static readonly ResourceKey MoreDetails = ResourceKey.For("customers.page.more-details");
 
-    // ═══ The duplicate guard — DECISIONMATRIX.md C1, VISION.md: a customer
+    // ═══ The duplicate guard — a customer
     //     field is a lock, never a fence; the clerk may still file his own ═══
 
     /// <summary>The opener that names the match — "A customer with this name is
@@ -221,8 +220,8 @@ public static class CustomerPageStringKeys
     /// <summary>The back pill that leads the header row — filter, account and return are one dialog.</summary>
     public static readonly ResourceKey AccountBack = ResourceKey.For("customers.page.account.back");
 
-    // The statement's places — words and a colour together, never a sign alone
-    // (000001.md, fev.md's Visible ×2): two sums and a words verdict over them.
+    // The statement's places — words and a colour together, never a sign alone:
+    // two sums and a words verdict over them.
     public static readonly ResourceKey AccountOwesYou = ResourceKey.For("customers.page.account.owes-you");
     /// <summary>
     /// The account screen's balance words are separate ids from the list's Row* keys, though they

@@ -3,8 +3,8 @@ using TalroVia.Presentation.Localisation;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys for the seller card's grounded first door (BUSINESS_RULES.md §Seller
-/// card): customer → supplier — make-supplier licences Purchase-invoice and
+/// The keys for the seller card's grounded first door: customer →
+/// supplier — make-supplier licences Purchase-invoice and
 /// Payment-to-supplier against this card's party, the product's own words, and
 /// every customer surface refuses the same ids afterwards.
 /// </summary>
@@ -42,11 +42,11 @@ public static class CustomerSellerStringKeys
     /// onto the same party who sold something for resale.</summary>
     public static readonly ResourceKey NameAsCustomer = ResourceKey.For("customer-seller.name-as-customer");
 
-    /// <summary>A named refusal the permission has not yet covered (catalog.md The
-    /// Gate) — Coded lead, translated Underneath line, button lit.</summary>
+    /// <summary>A named refusal the permission has not yet covered (the
+    /// gate) — Coded lead, translated Underneath line, button lit.</summary>
     public static readonly ResourceKey RefusedPermission = ResourceKey.For("customer-seller.refused.permission");
 
-    /// <summary>An unmapped denial (catalog.md The Gate) — only CUSTOMERS_WRITE is
+    /// <summary>An unmapped denial (the gate) — only CUSTOMERS_WRITE is
     /// granted, so PAYMENTS_WRITE here means the gate disagrees with the catalogue.</summary>
     public static readonly ResourceKey RefusedGeneric = ResourceKey.For("customer-seller.refused.generic");
 }

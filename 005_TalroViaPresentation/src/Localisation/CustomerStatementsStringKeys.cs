@@ -39,7 +39,7 @@ public static class CustomerStatementsStringKeys
 
     /// <summary>
     /// The invitation — what a statement covers, spelt out once before the
-    /// controls it refers to (ADR-0010, ChooserNotice).
+    /// controls it refers to.
     /// </summary>
     public static readonly ResourceKey ChooserNotice = ResourceKey.For("customer-statements.chooser.notice");
     /// <summary>
@@ -67,7 +67,7 @@ public static class CustomerStatementsStringKeys
     public static readonly ResourceKey Refused = ResourceKey.For("customer-statements.refused");
     public static readonly ResourceKey Failed = ResourceKey.For("customer-statements.failed");
 
-    // ---- the three figures · ADR-0009. The sign is never in a number; the
+    // ---- the three figures. The sign is never in a number; the
     //      reading below them names the visitor's position in words.
 
     public static readonly ResourceKey BalanceOwesYou = ResourceKey.For("customer-statements.balance.owes-you");
@@ -252,8 +252,7 @@ public static class CustomerStatementsStringKeys
     public static readonly ResourceKey PaperPage = ResourceKey.For("customer-statements.paper.page");
     public static readonly ResourceKey PaperReference = ResourceKey.For("customer-statements.paper.reference");
 
-    // ---- sales, returns and purchases — ledger postings, not khata lines;
-    //      KC-1-14 owns the named joins, ADR-0018 the statement detail behind
+    // ---- sales, returns and purchases — ledger postings, not khata lines
 
     public static readonly ResourceKey OtherSalePaid = ResourceKey.For("customer-statements.other.sale-paid");
     /// <summary>

@@ -326,7 +326,7 @@ public static class ExpensesStringKeys
 
     // ---- The payslip panel's tail ---------------------------
 
-    /// <summary>"+{0} more — the company's payslips list every hand paid" — under nine printed; the wire names the whole count and REP-0003 does not.</summary>
+    /// <summary>"+{0} more — the company's payslips list every hand paid" — under nine printed; the wire names the whole count and the report does not.</summary>
     public static readonly ResourceKey PayslipsMore = ResourceKey.For("money.expenses.payslips.more");
 
     /// <summary>
