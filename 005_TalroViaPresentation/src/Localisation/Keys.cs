@@ -146,7 +146,7 @@ public static class DeviceBuyingStringKeys
 
     // {0}: the notice. {1}: what would look busy.
     public static readonly ResourceKey Bought = ResourceKey.For("device.buy.bought");
-    // {0}: bought. {1}: owed. {2}: what would look busy. (See <c>row-counting-pair.md</c>.)
+    // {0}: bought. {1}: owed. {2}: what would look busy.
     public static readonly ResourceKey BoughtOwed = ResourceKey.For("device.buy.bought_owed");
     /// <summary>
     /// BoughtDuplicate has no format arguments listed. Bought and BoughtReplayed take the ones
@@ -170,7 +170,7 @@ public static class DeviceBuyingStringKeys
     public static readonly ResourceKey NcAdd = ResourceKey.For("device.buy.nc_add");
 
     // ---------- the nested window: an existing customer ------------------------------
-    // For a devices sale only; refused elsewhere. See memory/contracts/edit-customer-from-deal.md.
+    // For a devices sale only; refused elsewhere.
 
     public static readonly ResourceKey NcVName = ResourceKey.For("device.buy.nc_v_name");
     /// <summary>Another customer already has that phone.</summary>

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>Resolves a printer's caption words from the localiser — the one place the edition
-/// reads its display words into the plain set the print path carries (ADR 0216 §1: the caption
+/// reads its display words into the plain set the print path carries (the caption
 /// words are display words resolved at the point of presentation; the laser works from its
 /// best copy).</summary>
 [EditionFeature(Feature.BarcodeLabels)]

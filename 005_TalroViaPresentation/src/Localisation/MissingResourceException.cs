@@ -2,8 +2,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// Raised when a key is missing from every catalog and the policy says so, so a forgotten
-/// string fails at the screen in testing instead of appearing as silent raw text
-/// <{ ADR-0034, LOC-I18N-001, ARC-080 }>.
+/// string fails at the screen in testing instead of appearing as silent raw text.
 /// </summary>
 public sealed class MissingResourceException : Exception
 {

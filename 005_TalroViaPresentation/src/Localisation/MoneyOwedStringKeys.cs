@@ -22,7 +22,7 @@ public static class MoneyOwedStringKeys
     /// </summary>
     public static readonly ResourceKey TabsName = ResourceKey.For("money.owed.tabs.name");
 
-    // ADR 004: what the shop's past selling means for the question that
+    // What the shop's past selling means for the question that
     // still stands - what the shop owes. Sentences, not minus signs.
     public static readonly ResourceKey NetOwingMore = ResourceKey.For("money.owed.net.owing_more");
     public static readonly ResourceKey NetOwedMore = ResourceKey.For("money.owed.net.owed_more");

@@ -1,8 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys of the Final PRD Money view (SELRIDOR-024 to SELRIDOR-027, ADR
-/// 030): the Statement, the Money accounts listing, the shared account
+/// The keys of the Money view: the Statement, the Money accounts listing, the shared account
 /// picker, the shared change figure and the shared account-movements table. A
 /// view key sits with the subject it belongs to, so Money's live apart from
 /// the catalogue's and register's.

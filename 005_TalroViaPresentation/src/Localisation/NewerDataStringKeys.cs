@@ -2,7 +2,7 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The keys of the screen that stops this release before it touches data a newer
-/// release wrote (SELRIDOR-030, BR-FND-07, FUN-FND-007..010).
+/// release wrote.
 ///
 /// <para>
 /// This screen is seen precisely when every other route to its own words is closed,

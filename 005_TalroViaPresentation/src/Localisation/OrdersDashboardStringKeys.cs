@@ -6,7 +6,7 @@ namespace TalroVia.Presentation.Localisation;
 /// English, because their producers never had the locale catalog: Core's
 /// <c>money-dashboard-trust.v1</c> rendered labels that read exactly like catalog keys, and
 /// the <c>extractions-dashboard.v1</c> provenance text arrives through the generic Rust
-/// summary literal regardless. The full catalog wording is the owed §8 follow-up, at which
+/// summary literal regardless. The full catalog wording is an owed follow-up, at which
 /// point these columns move home with the rest. Display-only, matching the Closing and
 /// Day-Review keys in <c>OrdersStringKeys</c>. A second place encoding a tile or chart key
 /// mirrors it here literally, the same way <c>DashboardCopy</c>'s identifiers mirror the

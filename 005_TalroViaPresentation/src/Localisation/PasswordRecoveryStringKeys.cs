@@ -2,8 +2,8 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// Password recovery's surfaces: P12, the window-wide verification screen (Approved
-/// §1.3–§1.4, Core pw-recovery.v1 ui.p12.*), and P12b, the same window's input screen for
+/// Password recovery's surfaces: P12, the window-wide verification screen (Core
+/// pw-recovery.v1 ui.p12.*), and P12b, the same window's input screen for
 /// the custodian's own new password (ui.p12b.*). Mirrored literally because the recovery
 /// copy — unlike every other subsystem's — lives inside the UniFFI-safe projection envelope
 /// rather than as top-level payload fields. Words and layout follow the shared recovery
