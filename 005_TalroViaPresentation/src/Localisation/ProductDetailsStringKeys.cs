@@ -2,8 +2,8 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The keys of the "product details" pane on the product list and the inline add / edit
-/// form layout - <c>products.details.*</c> Slice 75, the pane is the lift the layout
-/// specs finish, and <c>forms.product.layout.*</c>, Slice 78, the form beneath it. The
+/// form layout - <c>products.details.*</c>, the pane is the lift the layout
+/// specs finish, and <c>forms.product.layout.*</c>, the form beneath it. The
 /// shared labels on each (<c>Name</c>, <c>Sku</c>, <c>Tags</c>, the <c>more_toggle</c>
 /// flip) ride <c>ProductStringKeys</c> and <c>ProductFormStringKeys</c>. English stays the
 /// last-resort fallback, in the resource strings file.
@@ -20,7 +20,7 @@ public static class ProductDetailsStringKeys
     public static readonly ResourceKey Show = ResourceKey.For("products.details.show");
     public static readonly ResourceKey OpenProduct = ResourceKey.For("products.details.open_product");
 
-    /// <summary>Tooltip announcing a double-click on the pane's own title opens the product - Slice 76.</summary>
+    /// <summary>Tooltip announcing a double-click on the pane's own title opens the product.</summary>
     public static readonly ResourceKey OpenHint = ResourceKey.For("products.details.open_hint");
     /// <summary>
     /// Empty, Refused and Missing are the pane's three non-content states, each with its own text.
@@ -179,7 +179,7 @@ public static class ProductDetailsStringKeys
     /// <summary>"Not PTA approved"</summary>
     public static readonly ResourceKey PtaNot = ResourceKey.For("products.details.pta_not");
 
-    // ---- The inventory worth line and the shortage strip - Slice 77 -----------
+    // ---- The inventory worth line and the shortage strip ----------------------
     public static readonly ResourceKey StockValue = ResourceKey.For("products.details.stock_value");
 
     /// <summary>"Cost {0}" - the shortage strip's acting-user footnote. The pane names the translated field, so one word stays.</summary>
@@ -188,10 +188,10 @@ public static class ProductDetailsStringKeys
     /// <summary>"Selling floor {0}" - the shortage strip's acting-user footnote.</summary>
     public static readonly ResourceKey MinPrice = ResourceKey.For("products.details.min_price");
 
-    /// <summary>"{0} TO SELL" - an item listed against its cost, announced in red - Slice 102.</summary>
+    /// <summary>"{0} TO SELL" - an item listed against its cost, announced in red.</summary>
     public static readonly ResourceKey CostNote = ResourceKey.For("products.details.cost_note");
 
-    /// <summary>"{0}d left" - the earliest-lot line's footnote, coloured on the lot's own status - Slice 102.</summary>
+    /// <summary>"{0}d left" - the earliest-lot line's footnote, coloured on the lot's own status.</summary>
     public static readonly ResourceKey LotDaysLeft = ResourceKey.For("products.details.lot_days_left");
 
     /// <summary>The " - " a line runs label and value together with.</summary>

@@ -1,8 +1,8 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The words the incomplete-products watch names a gap by - <c>devices.incomplete.gap_*</c>
-/// Slice 76, and the only keys the list names every one of its rows with, so none of them
+/// The words the incomplete-products watch names a gap by - <c>devices.incomplete.gap_*</c>,
+/// and the only keys the list names every one of its rows with, so none of them
 /// belongs to the word <c>devices.incomplete.*</c> was periodically to drop. Names the
 /// priced list's own gaps, its categories and its tax groups. The headline's words ride
 /// the <c>devices.incomplete.*</c> keys. English stays the last-resort fallback, in the

@@ -85,7 +85,7 @@ public static class ProductsImportProblemStringKeys
     /// <summary>
     /// The problem keys rendered through this map - the import error map's own
     /// discipline (import established pattern): the keys the domain writes whose text differs
-    /// from the key, a verification's the partition. (Slice 69 cleared the last two
+    /// from the key, a verification's the partition. (An earlier change cleared the last two
     /// the gap HE routed here from their own maps - the warnings' wording tests that
     /// carried them were twinned by the key's own in the same patch.)
     /// </summary>

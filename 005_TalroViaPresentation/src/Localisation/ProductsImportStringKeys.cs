@@ -22,7 +22,7 @@ public static class ProductsImportStringKeys
     /// <summary>"Leave the import?" - {0} is the file's name.</summary>
     public static readonly ResourceKey WizardLeaveName = ResourceKey.For("products.import.wizard.leave_name");
 
-    // ---- The checked file, Slice 86 ------------------------------------------
+    // ---- The checked file ---------------------------------------------------
     public static readonly ResourceKey GoodUnitsLead = ResourceKey.For("products.import.good.units_lead");
 
     /// <summary>"The products - until then, a pieces). {0} is the product's NAME the shopkeeper wrote."</summary>

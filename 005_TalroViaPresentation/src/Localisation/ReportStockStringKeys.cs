@@ -3,8 +3,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// Every word on the Stock sheet, by key. One element of the Stock report
-/// (MANUAL-POS §4.13.3–§4.13.5); the section is unreachable without module 9, and
+/// Every word on the Stock sheet, by key. One element of the Stock report;
+/// the section is unreachable without module 9, and
 /// the check says so.
 /// </summary>
 [EditionFeature(Feature.Inventory)]

@@ -222,8 +222,8 @@ public static class SetupNumberingStringKeys
     /// The words for one gap cause.
     ///
     /// A cause with no words here throws, because a gap with no
-    /// stated reason is read as an accusation, which is the entire reason CFG-NUM-007
-    /// makes the cause a rule and the product text.
+    /// stated reason is read as an accusation, which is the entire reason the numbering
+    /// rules make the cause a rule and the product text.
     /// </summary>
     public static ResourceKey Cause(NumberingGapCause cause) => cause switch
     {
