@@ -19,7 +19,7 @@ public static class WarrantyStringKeys
     /// <summary>"For {N} years beyond the store's own" - singular when {N} is 1.</summary>
     public static readonly ResourceKey CoverYears = ResourceKey.For("warranty.cover.years");
 
-    /// <summary>"The product's own" - the rule summary's cover clause when there is no cover term at all (SH-124, maps to <c>CoverAndLabour.Summary</c>'s <c>"carried"</c> branch).</summary>
+    /// <summary>"The product's own" - the rule summary's cover clause when there is no cover term at all (maps to <c>CoverAndLabour.Summary</c>'s <c>"carried"</c> branch).</summary>
     public static readonly ResourceKey CoverCarried = ResourceKey.For("warranty.cover.carried");
 
     /// <summary>"No variants yet" - the editor's emptiness example over {Noun}. {Noun} is the product kind's own plural word ("devices", "products" …) rather than always "variants".</summary>
@@ -145,6 +145,6 @@ public static class WarrantyStringKeys
     /// <summary>"Ends" - its own wording naming when the cover ends ("ends on 2027-05-23").</summary>
     public static readonly ResourceKey SummaryEndsOn = ResourceKey.For("warranty.given.ends_on");
 
-    /// <summary>SH-129's own asked-for phrase.</summary>
+    /// <summary>The summary's own asked-for phrase.</summary>
     public static readonly ResourceKey SummaryAskedTail = ResourceKey.For("warranty.given.asked_tail");
 }

@@ -158,7 +158,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
             productUid: productUid, groupUid: groupUid);
 
     /// <summary>Navigate to that product's own page for distribution. The destination is «Products»'s; the intent also *opens* the
-    /// distribution, because Doc 09 names two things and both are wanted.</summary>
+    /// distribution, because two things are named and both are wanted.</summary>
     public static ProductsIntent DistributeStock(Guid productUid) =>
         new(ProductsIntentKind.ShowProduct, NavigationDestination.ProductsProducts,
             productUid, opensDistribution: true);

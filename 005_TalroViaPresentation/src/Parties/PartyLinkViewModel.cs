@@ -87,8 +87,7 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
 
     /// <summary>The search field's caption, which names what a query matches on. The name is what a
     /// newly added party carries and what the party card's settings page edits, so the picker says
-    /// so rather than leaving it open that the query is another kind of name (ADR-0196 D4 settles
-    /// the surface's accessible names).</summary>
+    /// so rather than leaving it open that the query is another kind of name.</summary>
     public string SearchName { get; private set; } = string.Empty;
 
     /// <summary>The caption of the button that puts nothing in the query box again.</summary>

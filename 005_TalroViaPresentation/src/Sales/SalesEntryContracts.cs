@@ -201,8 +201,8 @@ public static class SalesEntryRouter
     /// Resolves an entry to the destination that may stand in for it.
     /// </summary>
     /// <remarks>
-    /// POS-004 decides <em>whether</em> a step may stand first; this decides <em>what</em> stands
-    /// when it may not. A returned destination is always one the role also passed POS-004's filter
+    /// The role filter decides <em>whether</em> a step may stand first; this decides <em>what</em> stands
+    /// when it may not. A returned destination is always one the role also passed that filter
     /// for, because <see cref="NavigationGenerator.LandingScreen"/> chooses from the same filter.
     /// </remarks>
     public static NavigationDestination Destination(SalesEntry entry, TalroVia.Application.Security.IPermissionSet permissions)
@@ -255,7 +255,7 @@ public static class SalesMoreActions
     /// The container's rows, in display order.
     /// </summary>
     /// <remarks>
-    /// POS-007 pairs every row with an action glyph; POS-005 carried none and so read as a column
+    /// Every row is paired with an action glyph; rows without one read as a column
     /// of near-identical lines.
     /// </remarks>
     public static IReadOnlyList<MoreActionEntry> Order { get; } =

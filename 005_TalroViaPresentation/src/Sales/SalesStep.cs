@@ -3,7 +3,7 @@ using TalroVia.Presentation.Containers;
 namespace TalroVia.Presentation.Sales;
 
 /// <summary>
-/// Names a Sales flow step's container request, so the flow builds the container POS-002 picks
+/// Names a Sales flow step's container request, so the flow builds the container the ladder picks
 /// for it rather than constructing one by hand at each site.
 /// </summary>
 public static class SalesStep
@@ -19,7 +19,7 @@ public static class SalesStep
     public static ContainerRequest Completion { get; } = new(NeedsTheScreenBehindIt: true, FieldCount: 0);
 
     /// <summary>
-    /// The tier POS-002 assigns <paramref name="step"/>.
+    /// The tier the container ladder assigns <paramref name="step"/>.
     /// </summary>
     public static ContainerTier TierFor(ContainerRequest step) =>
         ContainerLadder.TierFor(step);

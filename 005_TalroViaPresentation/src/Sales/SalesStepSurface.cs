@@ -8,7 +8,7 @@ namespace TalroVia.Presentation.Sales;
 /// step body.
 /// </summary>
 /// <remarks>
-/// Supplies the three pieces the POS-006 flow needs over the plain Border Personalization shipped:
+/// Supplies the three pieces the Sales flow needs over the plain Border Personalization shipped:
 /// a body that fills the step, a pinned footer, and own padding inside the step card.
 /// </remarks>
 public sealed class SalesStepSurface : ContentControl

@@ -80,7 +80,7 @@ public sealed partial class RoundingSettingsViewModel
     /// <summary>The window's chrome reacts to a choice being abandoned.</summary>
     public event EventHandler? Edited;
 
-    /// <summary>The step menu's selected key — <c>none</c> or a §E1 token.</summary>
+    /// <summary>The step menu's selected key — <c>none</c> or a step token.</summary>
     public string Step
     {
         get => stepCurrent;

@@ -497,7 +497,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
     /// The evidence is shown once and acted on never: Save is the way past it, because declining landed
     /// nowhere useful (the "Yes said" dead-end on 15/05) and re-running the suggestion lookup unprompted
     /// is the "nagging process" of the North Star — made worse by firing mid-keystroke while the operator
-    /// was still typing (`inherited_script_path_deepened.md` §LI-2 May-15). The question is asked once,
+    /// was still typing. The question is asked once,
     /// when the person has finished and would carry that name into every ledger, and only when there is
     /// something to show. Editing is never asked: an update is a correction to what is already there.
     /// </summary>
