@@ -1,18 +1,16 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys under <c>stock.*</c> - the shared path read by Slice 5's physical
-/// count, every receipt document and the paste preprocessor (SPINE REQUEST
-/// 553/729-732).
+/// The keys under <c>stock.*</c> - the shared path read by the physical
+/// count, every receipt document and the paste preprocessor.
 ///
-/// Every string here is licensed by the ADR-007 register (Task 1-17, OCC/BATCH 199):
+/// Every string here is licensed by the wording register:
 /// the tracking attribute labels, the paste guidance with both predicates. The
-/// guidance is promoted - Task 2-24's four simplifications are Specialized and
+/// guidance is promoted - the paste page's four simplifications are Specialized and
 /// Registered - so it is NOT FIGMA STUB and needs neither Working-None entry
-/// nor a coverage traceability row, unlike the packing slip's screen-only strings
-/// (BATCH 314b).
+/// nor a coverage traceability row, unlike the packing slip's screen-only strings.
 ///
-/// Plain English (OCC/BATCH 16, 37): the label is the one a person reads on a
+/// Plain English: the label is the one a person reads on a
 /// stored scale, an expiry date, a batch card - never the engineering word for
 /// the same attribute.
 /// </summary>
@@ -28,36 +26,36 @@ public static class StockStringKeys
     public static readonly ResourceKey TrackingSerial = ResourceKey.For("stock.tracking.serial");
 
     /// <summary>The paste page's description line - why the page asks its
-    /// confirmations, both branches on one sentence (ADR-007 §7.3, BATCH 199).</summary>
+    /// confirmations, both branches on one sentence.</summary>
     public static readonly ResourceKey PasteCheck = ResourceKey.For("stock.paste.check");
 
     /// <summary>The paste page's summary over the left column, with {total} and
-    /// {errors}. Simplification 4: the "copy a template and fix the rows"
-    /// column still waits on Task 2-25's credit-note and transfer specs.</summary>
+    /// {errors}. The "copy a template and fix the rows"
+    /// column still waits on the credit-note and transfer specs.</summary>
     public static readonly ResourceKey PasteSummary = ResourceKey.For("stock.paste.summary");
 
-    /// <summary>Simplification 1, ready state: "{product} - {n}", with {product},
+    /// <summary>The line simplification, ready state: "{product} - {n}", with {product},
     /// {quantity} and {count}.</summary>
     public static readonly ResourceKey PasteLineReady = ResourceKey.For("stock.paste.line_ready");
 
-    /// <summary>Simplification 1, repeated state: the same line's second
+    /// <summary>The line simplification, repeated state: the same line's second
     /// occurrence, with {product}, {quantity} and {count}.</summary>
     public static readonly ResourceKey PasteLineRepeated = ResourceKey.For("stock.paste.line_repeated");
 
-    /// <summary>The one primary action, with {rows} (simplification 2, do-less).
+    /// <summary>The one primary action, with {rows} (the do-less simplification).
     /// Always reachable: the preview accepts every non-empty paste, failures
     /// included; acceptance reports the per-row failures back (the
-    /// "fix errors, try again" loop of Task 1-17).</summary>
+    /// "fix errors, try again" loop).</summary>
     public static readonly ResourceKey PasteAccept = ResourceKey.For("stock.paste.accept");
 
     /// <summary>The date box's "open the calendar" button label.</summary>
     public static readonly ResourceKey DateOpenCalendar = ResourceKey.For("stock.date.open_calendar");
 
     /// <summary>The document editor's close question - the reason, the three
-    /// outcomes (BATCH 260 §7.3, Task 2-24 simplification 3; BATCH 161).</summary>
+    /// outcomes.</summary>
     public static readonly ResourceKey DocumentUnsaved = ResourceKey.For("stock.document.unsaved");
 
     /// <summary>The document editor's close question when there is nothing to save -
-    /// the referent and the outcomes (OCC/LAY 16/2).</summary>
+    /// the referent and the outcomes.</summary>
     public static readonly ResourceKey DocumentNothingToSave = ResourceKey.For("stock.document.nothing_to_save");
 }
