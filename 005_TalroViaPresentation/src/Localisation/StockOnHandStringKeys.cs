@@ -1,11 +1,10 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys under <c>stock.on_hand.*</c> - the stock on hand report (Task 1-17). Every
-/// shopfloor string is licensed by one of the ADR-007 registers; the two place names
-/// (OCC/BATCH 230) and the two export filter labels (OCC/BATCH 543) are among them.
-/// The MOVEMENTS keys are the per-product ledger slice (Task 5-44, BATCH 236); the file
-/// that holds them is BATCH 476's creation and stays Slice 5's to edit.
+/// The keys under <c>stock.on_hand.*</c> - the stock on hand report. Every
+/// shopfloor string is licensed by one of the wording registers; the two place names
+/// and the two export filter labels are among them.
+/// The MOVEMENTS keys are the per-product ledger slice.
 /// </summary>
 public static class StockOnHandStringKeys
 {
@@ -16,83 +15,80 @@ public static class StockOnHandStringKeys
 
     // --- search --------------------------------------------------------------
 
-    /// <summary>The search box's watermark - name or scanned code. (OCC/BATCH 199/528 -
-    /// the search everywhere register, plain prose: search-everywhere shortcuts name no
+    /// <summary>The search box's watermark - name or scanned code. (The
+    /// search everywhere register, plain prose: search-everywhere shortcuts name no
     /// key and the help overlay lists none. Follows <c>customer.picker.search.placeholder</c>
     /// word for word.)</summary>
     public static readonly ResourceKey SearchPlaceholder = ResourceKey.For("stock.on_hand.search.placeholder");
 
     /// <summary>The search box's accessibility name - the watermark does not speak.
-    /// (OCC/BATCH 253, Abilities 3.3.2 - names and labels. Follows
+    /// (Names and labels. Follows
     /// <c>customer.picker.search.name</c>.)</summary>
     public static readonly ResourceKey SearchName = ResourceKey.For("stock.on_hand.search.name");
 
-    /// <summary>The search box's clear button - also the control's AutomationProperties.Name.
-    /// (OCC/BATCH 203/528.)</summary>
+    /// <summary>The search box's clear button - also the control's AutomationProperties.Name.</summary>
     public static readonly ResourceKey SearchClear = ResourceKey.For("stock.on_hand.search.clear");
 
-    /// <summary>The clear button's keyboard shortcut - Escape clears the box.
-    /// (OCC/BATCH 201/528.)</summary>
+    /// <summary>The clear button's keyboard shortcut - Escape clears the box.</summary>
     public static readonly ResourceKey KeyEscape = ResourceKey.For("stock.on_hand.key.escape");
 
     // --- actions on a row ----------------------------------------------------
 
     /// <summary>A product row's single row action - the service-level default, count stock.
-    /// (OCC/BATCH 113/76, 224/76: the physical count is the spine's ADJUSTMENTS family,
-    /// spine owner Slice 5; the service answers nothing with a tracker. AMENDMENT
-    /// OCC/BATCH 310/76.)</summary>
+    /// (The physical count is the spine's ADJUSTMENTS family; the service answers nothing
+    /// with a tracker.)</summary>
     public static readonly ResourceKey CountStock = ResourceKey.For("stock.on_hand.count_stock");
 
     /// <summary>A below-reorder-point line's row action - adjust stock, opens the adjustment
-    /// prefilled with the line's variant and location. (OCC/BATCH 310/76.)</summary>
+    /// prefilled with the line's variant and location.</summary>
     public static readonly ResourceKey AdjustStock = ResourceKey.For("stock.on_hand.adjust_stock");
 
-    // --- the location picker (OCC/BATCH 210/47) ------------------------------
+    // --- the location picker -------------------------------------------------
 
-    /// <summary>The location picker's accessibility name. (OCC/BATCH 210/47.)</summary>
+    /// <summary>The location picker's accessibility name.</summary>
     public static readonly ResourceKey LocationName = ResourceKey.For("stock.on_hand.location.name");
 
-    /// <summary>The picker's "all locations" entry. (OCC/BATCH 210/47.)</summary>
+    /// <summary>The picker's "all locations" entry.</summary>
     public static readonly ResourceKey LocationAll = ResourceKey.For("stock.on_hand.location.all");
 
     // --- the four summary values ---------------------------------------------
 
     /// <summary>Tile 1's label - total stock value at cost, a header caption ONLY: never a
-    /// row, never a total. (OCC/BATCH 507/44 amendment.)</summary>
+    /// row, never a total.</summary>
     public static readonly ResourceKey TileValue = ResourceKey.For("stock.on_hand.tile.value");
 
-    /// <summary>Tile 1's value under the cost basis words. (OCC/BATCH 507/44 amendment.)</summary>
+    /// <summary>Tile 1's value under the cost basis words.</summary>
     public static readonly ResourceKey TileValueDetail = ResourceKey.For("stock.on_hand.tile.value_detail");
 
     /// <summary>Tile 2's label - products in stock.</summary>
     public static readonly ResourceKey TileInStock = ResourceKey.For("stock.on_hand.tile.in_stock");
 
-    /// <summary>Tile 2's value, with the out-of-stock run beside it. (OCC/BATCH 502/44.)</summary>
+    /// <summary>Tile 2's value, with the out-of-stock run beside it.</summary>
     public static readonly ResourceKey TileInStockDetail = ResourceKey.For("stock.on_hand.tile.in_stock_detail");
 
     /// <summary>Tile 3's label - at or below reorder point, the COUNT only (amendment).</summary>
     public static readonly ResourceKey TileReorder = ResourceKey.For("stock.on_hand.tile.reorder");
 
-    /// <summary>Tile 3's value. A placeholder-free fixed line. (OCC/BATCH 502/44.)</summary>
+    /// <summary>Tile 3's value. A placeholder-free fixed line.</summary>
     public static readonly ResourceKey TileReorderDetail = ResourceKey.For("stock.on_hand.tile.reorder_detail");
 
     /// <summary>Tile 4's label - expiring stock, the COUNT only (amendment).</summary>
     public static readonly ResourceKey TileExpiring = ResourceKey.For("stock.on_hand.tile.expiring");
 
-    /// <summary>Tile 4's value, with the window in days. (OCC/BATCH 502/44.)</summary>
+    /// <summary>Tile 4's value, with the window in days.</summary>
     public static readonly ResourceKey TileExpiringDetail = ResourceKey.For("stock.on_hand.tile.expiring_detail");
 
     // --- page state beside the cards: the books-gone cautionary tile ----------
-    // (FIGMA STUB, OCC/Task 1-17b BATCH 533/31: modelled on the catalogue's own parked
+    // (FIGMA STUB, modelled on the catalogue's own parked
     // messages, NOT the Sales DayOpen. A fifth summary card sat beside the four extra
     // columns; it is a page notification instead.)
 
     /// <summary>The page notification's title - the shop's stock books are gone.
-    /// (OCC/BATCH 533: FIGMA STUB, modelled on the catalogue's parked message.)</summary>
+    /// (FIGMA STUB, modelled on the catalogue's parked message.)</summary>
     public static readonly ResourceKey TileOut = ResourceKey.For("stock.on_hand.tile.out");
 
     /// <summary>The page notification's detail - the shop holds nothing, so the
-    /// valuation and every run figure are zero. (OCC/BATCH 533.)</summary>
+    /// valuation and every run figure are zero.</summary>
     public static readonly ResourceKey TileOutDetail = ResourceKey.For("stock.on_hand.tile.out_detail");
 
     /// <summary>The page notification's title - below the reorder point, on a shop that
@@ -106,8 +102,8 @@ public static class StockOnHandStringKeys
     // --- the filter chips ----------------------------------------------------
 
     /// <summary>The chips' row label - which slice of the stock is shown.
-    /// (OCC/BATCH 45/16 reuse of FilterChips.aria-label: the same chips pattern as
-    /// Sales Home, width rules riding on it (OCC/BATCH 51).)</summary>
+    /// (A reuse of FilterChips.aria-label: the same chips pattern as
+    /// Sales Home, width rules riding on it.)</summary>
     public static readonly ResourceKey Chips = ResourceKey.For("stock.on_hand.chips");
 
     /// <summary>The "all" chip - everything except withdrawn products.</summary>
@@ -130,10 +126,10 @@ public static class StockOnHandStringKeys
     /// <summary>The product column - the variant's display name.</summary>
     public static readonly ResourceKey ColumnProduct = ResourceKey.For("stock.on_hand.column.product");
 
-    /// <summary>The location column. (OCC/LAY finding 20.)</summary>
+    /// <summary>The location column.</summary>
     public static readonly ResourceKey ColumnLocation = ResourceKey.For("stock.on_hand.column.location");
 
-    /// <summary>The category column. (OCC/LAY finding 20.)</summary>
+    /// <summary>The category column.</summary>
     public static readonly ResourceKey ColumnCategory = ResourceKey.For("stock.on_hand.column.category");
 
     /// <summary>The on-hand column - carries the low/out overlay.</summary>
@@ -142,8 +138,8 @@ public static class StockOnHandStringKeys
     /// <summary>The reorder-at column.</summary>
     public static readonly ResourceKey ColumnReorderAt = ResourceKey.For("stock.on_hand.column.reorder_at");
 
-    /// <summary>The stock-value column - never a computed sum. (OCC/BATCH 507/65, 314f:
-    /// the old TOTAL COST column header is amended; DN-I18N-002 carries the Fără
+    /// <summary>The stock-value column - never a computed sum. (The
+    /// old TOTAL COST column header is amended; a design note carries the Fără
     /// diacritice reading.)</summary>
     public static readonly ResourceKey ColumnValue = ResourceKey.For("stock.on_hand.column.value");
 
@@ -152,13 +148,13 @@ public static class StockOnHandStringKeys
 
     // --- per-row status labels -----------------------------------------------
 
-    /// <summary>In stock. (OCC/BATCH 502/44.)</summary>
+    /// <summary>In stock.</summary>
     public static readonly ResourceKey StatusOk = ResourceKey.For("stock.on_hand.status.ok");
 
-    /// <summary>Low stock. (OCC/BATCH 502/44.)</summary>
+    /// <summary>Low stock.</summary>
     public static readonly ResourceKey StatusLow = ResourceKey.For("stock.on_hand.status.low");
 
-    /// <summary>Out of stock. (OCC/BATCH 502/44.)</summary>
+    /// <summary>Out of stock.</summary>
     public static readonly ResourceKey StatusOut = ResourceKey.For("stock.on_hand.status.out");
 
     /// <summary>Stock below zero - a negative balance, not out of stock.</summary>
@@ -177,8 +173,7 @@ public static class StockOnHandStringKeys
 
     // --- row count -----------------------------------------------------------
 
-    /// <summary>The always-on "Nothing" option and its accessibility name. (OCC/BATCH
-    /// 314b/102.)</summary>
+    /// <summary>The always-on "Nothing" option and its accessibility name.</summary>
     public static readonly ResourceKey Nothing = ResourceKey.For("stock.on_hand.nothing");
 
     /// <summary>Plural caption with {count} - the rows shown.</summary>
@@ -190,7 +185,7 @@ public static class StockOnHandStringKeys
     public static readonly ResourceKey EmptyFiltered = ResourceKey.For("stock.on_hand.empty.filtered");
 
     /// <summary>The empty-explanation context - a search narrowed the stock.
-    /// (OCC/BATCH 322/61: the panel now names WHICH filter caused the empty.)</summary>
+    /// (The panel now names WHICH filter caused the empty.)</summary>
     public static readonly ResourceKey FilterSearch = ResourceKey.For("stock.on_hand.filter.search");
 
     /// <summary>The empty-explanation context - no chips set (the tile empty states).</summary>
@@ -198,135 +193,131 @@ public static class StockOnHandStringKeys
 
     // --- on-page notices -----------------------------------------------------
 
-    /// <summary>A switch the second screen refused. (BATCH 140.)</summary>
+    /// <summary>A switch the second screen refused.</summary>
     public static readonly ResourceKey Refused = ResourceKey.For("stock.on_hand.refused");
 
-    /// <summary>A read that failed; Action carries "Try again". (BATCH 140.)</summary>
+    /// <summary>A read that failed; Action carries "Try again".</summary>
     public static readonly ResourceKey LoadFailed = ResourceKey.For("stock.on_hand.load_failed");
 
-    // --- empty shop (OCC/BATCH 315/148) --------------------------------------
-    // A teaching invitation, distinct from a working empty result (agent directive
-    // 315/59): the shop has no catalogue and no stock. Follows the catalogue's
-    // no-products language word for word; the action names the companion's own catalogue
-    // (OCC/BATCH 353/76). NOT per-key FIGMA STUB-wrapped: the whole page is the
+    // --- empty shop ----------------------------------------------------------
+    // A teaching invitation, distinct from a working empty result: the shop
+    // has no catalogue and no stock. Follows the catalogue's
+    // no-products language word for word; the action names the companion's own catalogue.
+    // NOT per-key FIGMA STUB-wrapped: the whole page is the
     // uncovered design family's.
 
-    /// <summary>The empty-shop invitation's heading. (OCC/BATCH 315 Move A.)</summary>
+    /// <summary>The empty-shop invitation's heading.</summary>
     public static readonly ResourceKey EmptyShopHeading = ResourceKey.For("stock.on_hand.empty_shop.heading");
 
     /// <summary>The empty-shop invitation's line - says what the page does, plainly.</summary>
     public static readonly ResourceKey EmptyShopText = ResourceKey.For("stock.on_hand.empty_shop.text");
 
     /// <summary>The invitation's action - routes to Products in the companion, where
-    /// product editing lives. (OCC/BATCH 315, 353/76.)</summary>
+    /// product editing lives.</summary>
     public static readonly ResourceKey EmptyShopAction = ResourceKey.For("stock.on_hand.empty_shop.action");
 
-    // --- no products to act on (OCC/BATCH 313/144) ---------------------------
+    // --- no products to act on -----------------------------------------------
     // The narrowed teacher: the shop HAS products, but none carries stock in this
     // location on a managed page - maintaining reorder points hands off to the companion,
-    // preserving the five-page boundary (313/45).
+    // preserving the five-page boundary.
 
-    /// <summary>The no-products teacher's heading. (OCC/BATCH 313).</summary>
+    /// <summary>The no-products teacher's heading.</summary>
     public static readonly ResourceKey NoProductsHeading = ResourceKey.For("stock.on_hand.no_products.heading");
 
-    /// <summary>The no-products teacher's line. (OCC/BATCH 313 rewrite.)</summary>
+    /// <summary>The no-products teacher's line.</summary>
     public static readonly ResourceKey NoProductsText = ResourceKey.For("stock.on_hand.no_products.text");
 
-    /// <summary>The no-products teacher's action - routes to the companion's Products.
-    /// (OCC/BATCH 313, 353/76.)</summary>
+    /// <summary>The no-products teacher's action - routes to the companion's Products.</summary>
     public static readonly ResourceKey NoProductsAction = ResourceKey.For("stock.on_hand.no_products.action");
 
-    // --- the below-zero lines tile (OCC/BATCH 505/45) ------------------------
+    // --- the below-zero lines tile -------------------------------------------
 
     /// <summary>The lead before the per-product lines on the below-zero page notification.
-    /// (FIGMA STUB, OCC/Task 1-17b BATCH 533/31.)</summary>
+    /// (FIGMA STUB.)</summary>
     public static readonly ResourceKey BelowNoticeLead = ResourceKey.For("stock.on_hand.below.notice_lead");
 
     /// <summary>The fixed closing line on the below-zero notification - the SELLING bridge,
-    /// which the three new status words now carry too (OCC/BATCH 527/44 AMENDMENT of
-    /// 92's "every width": 528/61 names the failure - the notification's width fell back
+    /// which the three new status words now carry too (an amendment of
+    /// "every width", naming the failure - the notification's width fell back
     /// to its running inline padding and pushed the badge off the right edge). A figure
     /// and a clear next step, nothing extra to explain on the screen.
-    /// (FIGMA STUB, OCC/Task 1-17b BATCH 533/44/76.)</summary>
+    /// (FIGMA STUB.)</summary>
     public static readonly ResourceKey BelowNoticeText = ResourceKey.For("stock.on_hand.below.notice_text");
 
     /// <summary>A band column's header - when it happened.</summary>
     public static readonly ResourceKey BelowColumnWhen = ResourceKey.For("stock.on_hand.below.column.when");
 
-    /// <summary>A band column's header - the reason it is there. (OCC/BATCH 314f/107.)</summary>
+    /// <summary>A band column's header - the reason it is there.</summary>
     public static readonly ResourceKey BelowColumnCause = ResourceKey.For("stock.on_hand.below.column.cause");
 
-    /// <summary>A band column's header - what it cost. (OCC/BATCH 314f/107.)</summary>
+    /// <summary>A band column's header - what it cost.</summary>
     public static readonly ResourceKey BelowColumnCost = ResourceKey.For("stock.on_hand.below.column.cost");
 
     /// <summary>A band line's row action - jumps to the Adjustments screen and loads
-    /// adds of the line's quantity. (OCC/BATCH 505/45: the ownership register answers Slice
-    /// 5, and the seeder's contract - the targeted product, 506/45 - is how a row's
+    /// adds of the line's quantity. (The ownership register answers the physical
+    /// count, and the seeder's contract - the targeted product - is how a row's
     /// destination is carried without an argument channel.)</summary>
     public static readonly ResourceKey BelowAdjust = ResourceKey.For("stock.on_hand.below.adjust");
 
-    /// <summary>The "N more below zero" caption past the band's cap.
-    /// (OCC/BATCH 505/45.)</summary>
+    /// <summary>The "N more below zero" caption past the band's cap.</summary>
     public static readonly ResourceKey BelowMore = ResourceKey.For("stock.on_hand.below.more");
 
     /// <summary>The occurred column's unknown-time reading.</summary>
     public static readonly ResourceKey BelowWhenUnknown = ResourceKey.For("stock.on_hand.below.when_unknown");
 
-    // --- the export (OCC/BATCH 536/89: export as a dialog) ------------------
+    // --- the export (export as a dialog) -------------------------------------
 
-    /// <summary>The export dialog's title. (OCC/BATCH 536/67/76.)</summary>
+    /// <summary>The export dialog's title.</summary>
     public static readonly ResourceKey ExportTitle = ResourceKey.For("stock.on_hand.export.title");
 
     /// <summary>The dialog's one body line - the filters that were on, or that nothing
     /// was filtered. A formatted key.</summary>
     public static readonly ResourceKey ExportFilters = ResourceKey.For("stock.on_hand.export.filters");
 
-    /// <summary>Completion feedback - says where the saved file is. (OCC/BATCH 363/76.)</summary>
+    /// <summary>Completion feedback - says where the saved file is.</summary>
     public static readonly ResourceKey ExportDone = ResourceKey.For("stock.on_hand.export.done");
 
     /// <summary>The screen's refusal headline for a report it should not hand over -
-    /// an empty report, the second screen's precondition. (OCC/BATCH 393/448.)</summary>
+    /// an empty report, the second screen's precondition.</summary>
     public static readonly ResourceKey ExportRefused = ResourceKey.For("stock.on_hand.export.refused");
 
-    /// <summary>The export's file failure. (OCC/BATCH 393/76.)</summary>
+    /// <summary>The export's file failure.</summary>
     public static readonly ResourceKey ExportFileFailed = ResourceKey.For("stock.on_hand.export.file_failed");
 
     /// <summary>The dialog's Unicode-fidelity line - names the characters the legacy
-    /// table cannot hold, so the user knows before the reads break.
-    /// (OCC/BATCH 541/98: FOLLOW-UP A/92.)</summary>
+    /// table cannot hold, so the user knows before the reads break.</summary>
     public static readonly ResourceKey ExportUnrepresentable = ResourceKey.For("stock.on_hand.export.unrepresentable");
 
     /// <summary>The dialog's second action - writes the file, shows the screen's own
-    /// completion and notice. (OCC/BATCH 541/98.)</summary>
+    /// completion and notice.</summary>
     public static readonly ResourceKey ExportSaveAnyway = ResourceKey.For("stock.on_hand.export.save_anyway");
 
-    /// <summary>The dialog's cancel action. (OCC/BATCH 541/98.)</summary>
+    /// <summary>The dialog's cancel action.</summary>
     public static readonly ResourceKey ExportCancel = ResourceKey.For("stock.on_hand.export.cancel");
 
-    // --- the per-product movement ledger (OCC/BATCH 560/85) -------------------
-    // BATCH 560: the slide-over is the ROW VERB - still a read-only ledger, and the
-    // page's three bare CTAs become one unfilled Adjust stock (560/85b). Toolbar Country
-    // finding 31: open_history / movement_hint / close are RETIRED.
+    // --- the per-product movement ledger -------------------------------------
+    // The slide-over is the ROW VERB - still a read-only ledger, and the
+    // page's three bare CTAs become one unfilled Adjust stock. The
+    // open_history / movement_hint / close keys are RETIRED.
 
     /// <summary>The movement ledger's title is the product name; this is the region's own
-    /// accessibility name (OCC/BATCH 476/107). Client-language Z: never named in RO.</summary>
+    /// accessibility name. Client-language Z: never named in RO.</summary>
     public static readonly ResourceKey OpenProduct = ResourceKey.For("stock.on_hand.movements.open_product");
 
     /// <summary>The ledger's NAVIGATION - the external link to the Adjustments page,
-    /// the write side of THIS page (OCC/BATCH 511/45 native-only, 532/77: the external
-    /// return of 511/57).</summary>
+    /// the write side of THIS page.</summary>
     public static readonly ResourceKey AdjustProduct = ResourceKey.For("stock.on_hand.movements.adjust");
 
     /// <summary>The reason column's LEAD WORD, so rows that carry no reason still begin
-    /// in a named word. FIGMA STUB (OCC/Task 1-17b BATCH 531/59: a repair the product
+    /// in a named word. FIGMA STUB (a repair the product
     /// asked for, never designed).</summary>
     public static readonly ResourceKey ReasonName = ResourceKey.For("stock.on_hand.movements.reason.name");
 
-    /// <summary>The reason filter's "all reasons" entry. (OCC/BATCH 476/107.)</summary>
+    /// <summary>The reason filter's "all reasons" entry.</summary>
     public static readonly ResourceKey ReasonAll = ResourceKey.For("stock.on_hand.movements.reason.all");
 
     /// <summary>The opening balance's READING - the date before the report starts.
-    /// (OCC/BATCH 510/44: the Period column fills under every history row,
+    /// (The Period column fills under every history row,
     /// including this one; the older card register is amended.)</summary>
     public static readonly ResourceKey TermOpening = ResourceKey.For("stock.on_hand.movements.term.opening");
 
@@ -345,46 +336,40 @@ public static class StockOnHandStringKeys
     /// <summary>The adjusted movements' reading.</summary>
     public static readonly ResourceKey TermAdjusted = ResourceKey.For("stock.on_hand.movements.term.adjusted");
 
-    /// <summary>The closing balance's READING - today. (OCC/BATCH 510/44.)</summary>
+    /// <summary>The closing balance's READING - today.</summary>
     public static readonly ResourceKey TermClosing = ResourceKey.For("stock.on_hand.movements.term.closing");
 
     /// <summary>The column headers - client-language / technical Z: FIGMA STUB
-    /// exactly as the table already ships every one of these in EN
-    /// (OCC/Task 1-17b BATCH 531/59).
+    /// exactly as the table already ships every one of these in EN.
     /// </summary>
     public static readonly ResourceKey ColumnWhen = ResourceKey.For("stock.on_hand.movements.column.when");
 
     /// <summary>The client-language vocabulary N registers: FIGMA STUB exactly as the
-    /// table already ships the column header in English
-    /// (OCC/Task 1-17b BATCH 531/59).</summary>
+    /// table already ships the column header in English.</summary>
     public static readonly ResourceKey ColumnReason = ResourceKey.For("stock.on_hand.movements.column.reason");
 
     /// <summary>Client-language / technical Z: FIGMA STUB family N -
-    /// the word the table already ships in Romanian (BATCH 531/59).</summary>
+    /// the word the table already ships in Romanian.</summary>
     public static readonly ResourceKey ColumnDocument = ResourceKey.For("stock.on_hand.movements.column.document");
 
-    /// <summary>Client-language / technical Z: FIGMA STUB family N
-    /// (BATCH 531/59).</summary>
+    /// <summary>Client-language / technical Z: FIGMA STUB family N.</summary>
     public static readonly ResourceKey ColumnBy = ResourceKey.For("stock.on_hand.movements.column.by");
 
-    /// <summary>Client-language / technical Z: FIGMA STUB family N
-    /// (BATCH 531/59).</summary>
+    /// <summary>Client-language / technical Z: FIGMA STUB family N.</summary>
     public static readonly ResourceKey ColumnChange = ResourceKey.For("stock.on_hand.movements.column.change");
 
-    /// <summary>Client-language / technical Z: FIGMA STUB family N
-    /// (BATCH 531/59).</summary>
+    /// <summary>Client-language / technical Z: FIGMA STUB family N.</summary>
     public static readonly ResourceKey ColumnBalance = ResourceKey.For("stock.on_hand.movements.column.balance");
 
-    /// <summary>Client-language / technical Z: FIGMA STUB family N
-    /// (BATCH 531/59).</summary>
+    /// <summary>Client-language / technical Z: FIGMA STUB family N.</summary>
     public static readonly ResourceKey ColumnNote = ResourceKey.For("stock.on_hand.movements.column.note");
 
-    /// <summary>No movements in the range. (OCC/BATCH 476/107.)</summary>
+    /// <summary>No movements in the range.</summary>
     public static readonly ResourceKey MovementsEmpty = ResourceKey.For("stock.on_hand.movements.empty");
 
     /// <summary>The ISSUE-NAMING addendum of the empty teacher - beside the earlier
-    /// movements the LEDGER KNOWS already lead here (OCC/BATCH 480/107). The add stays
-    /// out of the shared registers; family J3 (BATCH 539).</summary>
+    /// movements the LEDGER KNOWS already lead here. The add stays
+    /// out of the shared registers.</summary>
     public static readonly ResourceKey MovementsEmptyReason = ResourceKey.For("stock.on_hand.movements.empty_reason");
 
     // --- the row verb's not-found notice ------------------------------------
