@@ -112,7 +112,7 @@ public sealed class ProductsImportPageViewModel : LocalisedViewModel, IPageLifec
     /// </summary>
     public ProductImportFlowViewModel Flow { get; }
 
-    /// <summary>The import-history rows (FR-237e): the shared table of every import across every class; <c>null</c> without the rights.</summary>
+    /// <summary>The import-history rows: the shared table of every import across every class; <c>null</c> without the rights.</summary>
     public ImportHistoryViewModel? Records { get; }
 
     /// <summary>The selected chip, keyed <see cref="NewKey" /> or <see cref="HistoryKey" />.</summary>
@@ -226,7 +226,7 @@ public sealed class ProductsImportPageViewModel : LocalisedViewModel, IPageLifec
     /// <summary>Shows the section: a right that may see it and the landing only; mid-wizard the rows go with their files.</summary>
     public bool ShowsRecent => CanSeeRecent && Flow.IsLanding;
 
-    /// <summary>The saved product imports, at most <see cref="RecentShown" />, in the chosen order (FR-237a).</summary>
+    /// <summary>The saved product imports, at most <see cref="RecentShown" />, in the chosen order.</summary>
     public ObservableCollection<RecentImportRow> RecentRows { get; }
 
     /// <summary><c>true</c> exactly while newest-first is in force (the two order radios bind these two properties).</summary>

@@ -12,8 +12,8 @@ using System.Threading.Tasks;
 namespace TalroVia.Presentation.Features.SalespersonCommission;
 
 /// <summary>
-/// One person's salesperson setup as its own tab (Task 2.020), opened from the staff register to
-/// sit beside the card (Task 2.016). The toggle is who counts, the rate and the amount are what
+/// One person's salesperson setup as its own tab, opened from the staff register to
+/// sit beside the card. The toggle is who counts, the rate and the amount are what
 /// each rings up.
 /// </summary>
 /// <remarks>
@@ -128,7 +128,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
 
     public Control View { get; }
 
-    /// <summary>The panel's one save, drawn only where someone may change what is being changed (Task 2.020).</summary>
+    /// <summary>The panel's one save, drawn only where someone may change what is being changed.</summary>
     public bool ShowsActions => available && (CanChangeMark || CanChangeRate);
 
     /// <inheritdoc cref="IStaffPersonTab.ShowsCancel"/>
@@ -142,7 +142,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
     /// <summary>The one figure each person is paid from, drawn bare, filled only where the record has one.</summary>
     public InputField RateField { get; }
 
-    /// <summary>The one amount each sale earns instead of a rate, one money field ringing the shop's own currency (Task 2.017).</summary>
+    /// <summary>The one amount each sale earns instead of a rate, one money field ringing the shop's own currency.</summary>
     public InputField FlatField { get; }
 
     /// <summary>The shop's currency symbol shown beside the amount field.</summary>
@@ -167,7 +167,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
     /// <summary>Whether this till may change the rate and the amount: it needs the pay-setup permission and a person who is not archived.</summary>
     public bool CanChangeRate => services.Permissions.Has(Permissions.PaySetup) && person is { IsArchived: false };
 
-    /// <summary>Whether the rate is worth showing at all; holding the setup right counts as holding the viewing one (Task 2.017).</summary>
+    /// <summary>Whether the rate is worth showing at all; holding the setup right counts as holding the viewing one.</summary>
     public bool ShowsRate => services.Permissions.Has(Permissions.PayView) || services.Permissions.Has(Permissions.PaySetup);
 
     public bool ShowsMarkLocked => !CanChangeMark;
@@ -382,7 +382,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
                     refusal = said;
 
                     // The mark may already stand saved, so the record is read again while the
-                    // typed rate and amount and the refusal are kept (Task 2.024).
+                    // typed rate and amount and the refusal are kept.
                     if (changed)
                     {
                         // The re-read would overwrite the typed rate and amount with the saved
@@ -483,7 +483,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
         var terms = services.ShopTerms?.Invoke();
 
         // A person paid by amount has no rate, so the aside names the effective amount instead,
-        // their own or else the shop's (Task 2.017).
+        // their own or else the shop's.
         if (person.RateBp is null && (person.FlatE4 is not null || (terms?.DefaultIsAmount ?? false)))
         {
             // The person's own amount wins over the shop's default; 0 stands in only when neither
@@ -570,7 +570,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
         return true;
     }
 
-    /// <summary>The percent in the shop's own number format, with two decimals (Task 2.017).</summary>
+    /// <summary>The percent in the shop's own number format, with two decimals.</summary>
     private string RateText(int basisPoints) => services.Formatter.Number(basisPoints / BasisPointsPerPercent, 2);
 
     private string FirstName()
@@ -589,7 +589,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
         Notify(nameof(ShowsCancel));
     }
 
-    /// <summary>What a refused write says; nothing when it was applied (Task 2.024).</summary>
+    /// <summary>What a refused write says; nothing when it was applied.</summary>
     private string? Say(GuardedOutcome<SalespersonOutcome> written)
     {
         var outcome = SalespersonOutcome.Settle(written, staffUid);

@@ -6,7 +6,7 @@ using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Features.StaffPay;
 
-/// <summary>Loan Ledger - PRD 20.7: the one-time wizard that books each affiliate's opening
+/// <summary>Loan Ledger: the one-time wizard that books each affiliate's opening
 /// earned / paid / taken balance as an opening journal entry.</summary>
 [SuppressMessage("Design", "CA1001:Types that own disposable fields should be disposable",
     Justification = "Avalonia owns and releases the window's child controls.")]

@@ -10,7 +10,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 public sealed record BulkEditColumnSetChoice(string Id, string Title, bool Shipped);
 
 /// <summary>
-/// The shipped column sets: each a list of P2's columns. A set only declares
+/// The shipped column sets: each a list of the grid's columns. A set only declares
 /// its columns and how they show by default — <see cref="BulkEditGridViewModel"/>
 /// materialises it and does everything from there, the panel and the manual columns
 /// alike.
@@ -49,12 +49,12 @@ public static class BulkEditColumnSets
     public const string FinishNew = "finish_new";
 
     /// <summary>
-    /// How many "Pack n" columns the finish-first-paste set offers (round 6, R8).
+    /// How many "Pack n" columns the finish-first-paste set offers.
     /// </summary>
     public const int FinishPackColumns = 6;
 
     /// <summary>The picker title for <paramref name="id"/> — a resource key the view-model
-    /// resolves under the document culture at activation (IX13, round 6 finish 2).</summary>
+    /// resolves under the document culture at activation.</summary>
     public static ResourceKey TitleOf(string id) => id switch
     {
         PricesOnly => BulkEditGridStringKeys.ColumnsSetPricesOnly,

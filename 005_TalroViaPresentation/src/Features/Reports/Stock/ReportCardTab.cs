@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace TalroVia.Presentation.Features.Reports.Stock;
 
 /// <summary>
-/// Hosts one report card as a register tab (Task 2.031): the card draws itself, reads the
+/// Hosts one report card as a register tab: the card draws itself, reads the
 /// shared date duration the host's picker decides, and refreshes whenever the host opens it
 /// or the picker moves.
 /// </summary>
