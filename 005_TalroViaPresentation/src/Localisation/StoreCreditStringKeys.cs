@@ -2,13 +2,13 @@ namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
 /// The keys under <c>storecredit.*</c> - the expiry period's values, the void reason
-/// screen, the issue screen's credit block (BATCH 259: three dimensions with every
-/// Task 1-17 calendar control). Every string carries a client-language FIGMA STUB
-/// Coverage wrapper until Task 2-20's frames resolve the assigned static ids.
+/// screen, the issue screen's credit block (three dimensions with every
+/// calendar control). Every string carries a client-language FIGMA STUB
+/// Coverage wrapper until the design frames resolve the assigned static ids.
 /// </summary>
 public static class StoreCreditStringKeys
 {
-    /// <summary>Maps a credit's expiry kind to the register key naming it (BATCH 259).</summary>
+    /// <summary>Maps a credit's expiry kind to the register key naming it.</summary>
     public static ResourceKey ExpiryName(TalroVia.Application.Customers.StoreCreditExpiryKind kind)
     {
         // Each named period maps to its own key; any other value, including a kind added later
@@ -47,7 +47,7 @@ public static class StoreCreditStringKeys
     /// pinned specification has no void action.</summary>
     public static readonly ResourceKey VoidNeedsProfessional = ResourceKey.For("storecredit.void.needs_professional");
 
-    /// <summary>The expiry year card's preset row label (PRESETS) (BATCH 259).</summary>
+    /// <summary>The expiry year card's preset row label (PRESETS).</summary>
     public static readonly ResourceKey IssueExpiryLabel = ResourceKey.For("storecredit.issue.expiry");
     /// <summary>The specific-date option's label (SPECIFIC).</summary>
     public static readonly ResourceKey IssueDateLabel = ResourceKey.For("storecredit.issue.date");
@@ -59,8 +59,8 @@ public static class StoreCreditStringKeys
     /// <summary>The panel's status line with no expiry date.</summary>
     public static readonly ResourceKey IssueSummaryNone = ResourceKey.For("storecredit.issue.summary_none");
 
-    /// <summary>A spendable credit without a phone has its readings already (OCC/BATCH 253,
-    /// FINDING 3 - SPENDABLE_CREDIT_WITHOUT_PHONE, the 1-6 register): the open is
+    /// <summary>A spendable credit without a phone has its readings already
+    /// (SPENDABLE_CREDIT_WITHOUT_PHONE): the open is
     /// REFUSED at the screen, the pinned reading secreted, nothing fabricated. The
     /// credit's figure names the outray case and stays informative.</summary>
     public static readonly ResourceKey RowNeedsPhone = ResourceKey.For("storecredit.row.needs_phone");
@@ -74,19 +74,19 @@ public static class StoreCreditStringKeys
     /// up by this exact string in every catalogue.
     /// </summary>
     public static readonly ResourceKey RefusedNotOffered = ResourceKey.For("storecredit.refused.not_offered");
-    /// <summary>BATCH 468 goal 4 item A: the refusal when no usable expiry date is set.</summary>
+    /// <summary>The refusal when no usable expiry date is set.</summary>
     public static readonly ResourceKey RefusedExpiry = ResourceKey.For("storecredit.refused.expiry");
-    /// <summary>Why the completion notice placed no blame despite the mandatory phone
-    /// (OCC/BATCH 254, FINDING 1): the reading was already transferred to the voucher.</summary>
+    /// <summary>Why the completion notice placed no blame despite the mandatory phone:
+    /// the reading was already transferred to the voucher.</summary>
     public static readonly ResourceKey CompletionGiven = ResourceKey.For("storecredit.completion.given");
-    /// <summary>The same secretion without a customer name (OCC/BATCH 254, FINDING 2).</summary>
+    /// <summary>The same secretion without a customer name.</summary>
     public static readonly ResourceKey CompletionGivenAnonymous = ResourceKey.For("storecredit.completion.given_anon");
-    /// <summary>The issue summary line with a date, no customer name (BATCH 254 FINDING 2).</summary>
+    /// <summary>The issue summary line with a date, no customer name.</summary>
     public static readonly ResourceKey IssueSummaryUntilAnonymous = ResourceKey.For("storecredit.issue.summary_until_anon");
     /// <summary>The issue summary line without a date, no customer name.</summary>
     public static readonly ResourceKey IssueSummaryNoneAnonymous = ResourceKey.For("storecredit.issue.summary_none_anon");
-    /// <summary>The share message with a date, no customer name (BATCH 254 FINDING 2
-    /// carried to the message each share sends).</summary>
+    /// <summary>The share message with a date, no customer name (the same
+    /// rule carried to the message each share sends).</summary>
     public static readonly ResourceKey ShareMessageUntilAnonymous = ResourceKey.For("storecredit.share.message_until_anon");
     /// <summary>The share message without a date, no customer name.</summary>
     public static readonly ResourceKey ShareMessageNoneAnonymous = ResourceKey.For("storecredit.share.message_none_anon");
@@ -101,28 +101,25 @@ public static class StoreCreditStringKeys
     public static readonly ResourceKey ShareMessageNone = ResourceKey.For("storecredit.share.message_none");
 
     /// <summary>The voucher's one long paragraph - the licensed activation and
-    /// redemption definition specialised for this page (Task 1-5 Ex B-3 pilot,
-    /// OCC/BATCH 265). Client-language Z: FIGMA STUB until Task 2-20's frames.
+    /// redemption definition specialised for this page.
+    /// Client-language Z: FIGMA STUB until the design frames.
     /// </summary>
     public static readonly ResourceKey VoucherHeading = ResourceKey.For("storecredit.voucher.heading");
 
-    // --- The customer-facing voucher page (BATCH 330, Task 1-18 item 2.5) -- Z:
-    // FIGMA STUB until Task 2-20 resolves the frames -----------------------
+    // --- The customer-facing voucher page -- Z:
+    // FIGMA STUB until the design frames are resolved ----------------------
     /// <summary>The titled region's accessibility name - noncontent: this sentence IS
     /// the voucher's accessible contract, the email body, the PDF's content stream,
     /// and the scan page's primary line all carry it.</summary>
     public static readonly ResourceKey VoucherCaption = ResourceKey.For("storecredit.voucher.caption");
     /// <summary>The fixed PRODUCT lockup (product name, not doctrine) around the stored
-    /// shop name (F-2, PRODUCT-06 born-value standing). Manual lockup, noncontent
-    /// (agent directive 7/0).</summary>
+    /// shop name (born-value standing). Manual lockup, noncontent.</summary>
     public static readonly ResourceKey VoucherPoweredBy = ResourceKey.For("storecredit.voucher.powered_by");
-    /// <summary>The fixed support-contact heading (PRODUCT-06 manual lockup) - above
-    /// the sentence naming where the paper reader asks about the credit
-    /// (Task 1-18 item 2.5, BATCH 330).</summary>
+    /// <summary>The fixed support-contact heading (manual lockup) - above
+    /// the sentence naming where the paper reader asks about the credit.</summary>
     public static readonly ResourceKey VoucherSupport = ResourceKey.For("storecredit.voucher.support");
 
-    /// <summary>The issuance line's frame - the voucher speaks the holder, not the issuer
-    /// (agent directive 7/0 amendment, BATCH 320/22).</summary>
+    /// <summary>The issuance line's frame - the voucher speaks the holder, not the issuer.</summary>
     public static readonly ResourceKey VoucherIssuedTo = ResourceKey.For("storecredit.voucher.issued_to");
 
     /// <summary>The sentence's window frame - names the expiry as the end of the validity
@@ -132,11 +129,11 @@ public static class StoreCreditStringKeys
     /// ({validity} folds it like every expiry reading).</summary>
     public static readonly ResourceKey VoucherNoExpiry = ResourceKey.For("storecredit.voucher.no_expiry");
 
-    /// <summary>The dated meta-list's issued entry (PRODUCT-06 manual lockup - a structural
-    /// caption, noncontent; BATCH 330 item 2.5).</summary>
+    /// <summary>The dated meta-list's issued entry (manual lockup - a structural
+    /// caption, noncontent).</summary>
     public static readonly ResourceKey VoucherIssuedOn = ResourceKey.For("storecredit.voucher.issued_on");
     /// <summary>The dated meta-list's voucher-number entry - the shop's own scannable
-    /// identifier (BATCH 330 item 2.5).
+    /// identifier.
     /// Client-language Z: backlog - the product intent reads the
     /// word "code", but the doc-numbers evidence has no code-register rows to bind yet.
     /// </summary>
@@ -147,13 +144,12 @@ public static class StoreCreditStringKeys
     /// sentence's customer resident.</summary>
     public static readonly ResourceKey VoucherQrCaption = ResourceKey.For("storecredit.voucher.qr_caption");
 
-    /// <summary>The short terms line's summary and open notes (BATCH 330 item 2.5; F-15 /
-    /// P-6: terms summary and visible expiry language near print and share calls to
+    /// <summary>The short terms line's summary and open notes (terms
+    /// summary and visible expiry language near print and share calls to
     /// action). Client-language Z: backlog - the FIGMA STUB run surfaces the
     /// product wording once.</summary>
     public static readonly ResourceKey VoucherTermsShow = ResourceKey.For("storecredit.voucher.terms_show");
-    /// <summary>The held-value notes - two states share this note (OCC/BATCH 323 items
-    /// 4.1a/4.1b): a non-spendable credit (secretion fold) and an outstanding value
+    /// <summary>The held-value notes - two states share this note: a non-spendable credit (secretion fold) and an outstanding value
     /// with no recorded expiry date (nothing lapse-marked to print).</summary>
     public static readonly ResourceKey VoucherTermsHeld = ResourceKey.For("storecredit.voucher.terms_held");
 
@@ -189,21 +185,21 @@ public static class StoreCreditStringKeys
     public static readonly ResourceKey VoucherScanNotVerified = ResourceKey.For("storecredit.voucher.scan_not_verified");
 
     /// <summary>A read whose legacy envelope did not match any issued credit
-    /// (OCC/BATCH 351/70, round 15 - the page lost the notification landmark its
+    /// (the page lost the notification landmark its
     /// stub carried; the spec's honest Unknown Actions pair with None Pending:
     /// the sale moves on). Spec-faithful, no secretion row.</summary>
     public static readonly ResourceKey VoucherScanUnknown = ResourceKey.For("storecredit.voucher.scan_unknown");
 
-    /// <summary>The launch action's success line (OCC/BATCH 324 items 4.2/6.4) -
+    /// <summary>The launch action's success line -
     /// the paper left only when the mail client actually opened; nothing was sent,
     /// so the line says so.</summary>
     public static readonly ResourceKey ShareOpened = ResourceKey.For("storecredit.share.opened");
     /// <summary>The composer's refusal when the number has no usable destination shape
-    /// (OCC/BATCH 324 item 6.3 - Romanian phone guidance folded as Working-None).
-    /// Client-language Z: backlog - SMS-safe guidance, BATCH 324 "Remaining open".
+    /// (Romanian phone guidance folded as Working-None).
+    /// Client-language Z: backlog - SMS-safe guidance, still open.
     /// </summary>
     public static readonly ResourceKey ShareBadNumber = ResourceKey.For("storecredit.share.bad_number");
     /// <summary>The launch action's honest refusal - nothing configured or installed to
-    /// receive it (OCC/BATCH 324 item 4.2).</summary>
+    /// receive it.</summary>
     public static readonly ResourceKey ShareNotOpened = ResourceKey.For("storecredit.share.not_opened");
 }
