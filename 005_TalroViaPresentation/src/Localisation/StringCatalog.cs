@@ -14,7 +14,7 @@ namespace TalroVia.Presentation.Localisation;
 /// forms in a layout a translator can read. The parsed entries are held by key
 /// with ordinal comparison.
 ///
-/// The parse is a PRODUCT concern, not a test one (OCC/BATCH 130): the runtime loader
+/// The parse is a PRODUCT concern, not a test one: the runtime loader
 /// must read THE SAME catalogue the tests read, so a second JSON implementation
 /// elsewhere is maintenance debt the moment two answers disagree.
 /// </summary>
@@ -65,8 +65,7 @@ public sealed class StringCatalog
     /// <para>The document is read with <see cref="JsonDocument"/> deliberately,
     /// not by attribute binding: the catalogues are data with an ARBITRARY key
     /// set, and binding a Dictionary of a model type demands members the
-    /// catalogue does not have (<c>Dictionary&lt;string, StringResource&gt;</c>,
-    /// OCC/BATCH 94).</para>
+    /// catalogue does not have (<c>Dictionary&lt;string, StringResource&gt;</c>).</para>
     /// </summary>
     public static StringCatalog Parse(string json)
     {
@@ -104,7 +103,7 @@ public sealed class StringCatalog
     }
 
     /// <summary>
-    /// The RUNTIME reader (finding 15, OCC/BATCH 322/61): one forward pass over the
+    /// The RUNTIME reader: one forward pass over the
     /// UTF-8 bytes, pooling identical text strings across entries (the property
     /// names keep Ordinal equality). The authoring Parse above stays the schema
     /// authority the catalogue conformance tests read; these two must agree.

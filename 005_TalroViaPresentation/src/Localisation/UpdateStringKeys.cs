@@ -129,7 +129,7 @@ public static class UpdateStringKeys
 
     // The confirmation sheet every update must go through - a plain English
     // promise, three numbered steps, a reserved session consequence, and buttons
-    // worded around what the app is about to do (PRD line 8). Escape/Enter are
+    // worded around what the app is about to do. Escape/Enter are
     // words, never symbols.
 
     /// <summary>"TalroVia will close now" - the sheet's honest headline (PRD line 8).</summary>
@@ -160,7 +160,7 @@ public static class UpdateStringKeys
     /// <summary>"a sale is half-finished – {Product} does not take those live, ever."</summary>
     public static readonly ResourceKey SessionTick = ResourceKey.For("update.confirm.session_tick");
 
-    // The card's key hints read Escape and Enter - words, never the glyphs (PRD line 8).
+    // The card's key hints read Escape and Enter - words, never the glyphs.
     public static readonly ResourceKey KeyEscape = ResourceKey.For("update.key.escape");
     /// <summary>
     /// Enter is paired with KeyEscape above, and both are spelled as words rather than glyphs.
@@ -173,7 +173,7 @@ public static class UpdateStringKeys
     // The three things about to happen behind a progress bar - download, an
     // independent backup, close and restart - with button labels worded around
     // what is happening now, a Notes field for the lookup, and only what still
-    // needs an answer showing actions (PRD lines 5, 8).
+    // needs an answer showing actions.
 
     /// <summary>"Getting the update"</summary>
     public static readonly ResourceKey ProgressTitle = ResourceKey.For("update.progress.title");
@@ -207,7 +207,7 @@ public static class UpdateStringKeys
     /// <summary>"About {Minutes} minute so far"</summary>
     public static readonly ResourceKey CloseNow = ResourceKey.For("update.progress.close.now");
 
-    /// <summary>The fixed note common to both card treatments (PRD line 5).</summary>
+    /// <summary>The fixed note common to both card treatments.</summary>
     public static readonly ResourceKey NoteDownload = ResourceKey.For("update.progress.note_download");
     /// <summary>The fixed note once the copy is on the device.</summary>
     public static readonly ResourceKey NoteBackup = ResourceKey.For("update.progress.note_backup");
@@ -216,7 +216,7 @@ public static class UpdateStringKeys
 
     // The merged success/failure report - the same element in both states, a
     // numbered what-happened list, the backup path for the failure, and actions
-    // worded around what happens next (PRD lines 4, 8).
+    // worded around what happens next.
 
     /// <summary>"TalroVia v{Version}" - the report's own title, the same in both states.</summary>
     public static readonly ResourceKey ReportTitle = ResourceKey.For("update.report.title");
@@ -233,15 +233,15 @@ public static class UpdateStringKeys
     /// <summary>"seconds ago" - the other half of that line while there is no real check to compare against.</summary>
     public static readonly ResourceKey ReportCheckingSub = ResourceKey.For("update.report.checking_sub");
 
-    /// <summary>"Update undone" - the failure state's headline (PRD line 4).</summary>
+    /// <summary>"Update undone" - the failure state's headline.</summary>
     public static readonly ResourceKey ReportProblemTitle = ResourceKey.For("update.report.problem.title");
     /// <summary>"{Product} is put back exactly as it was – your copy taken before the update, the old version, and your data are all unchanged. Nothing half-applied remains, and you see what was undone."</summary>
     public static readonly  ResourceKey ReportProblemText = ResourceKey.For("update.report.problem.text");
 
-    /// <summary>"Not updated – server not reached" - the unreachable state's headline (PRD line 4).</summary>
+    /// <summary>"Not updated – server not reached" - the unreachable state's headline.</summary>
     public static readonly ResourceKey ReportUncheckedTitle = ResourceKey.For("update.report.unchecked.title");
 
-    /// <summary>"{Product} is untouched on the version running now: your data, your backups, and the counter itself are exactly as they were before this was tried" - the unreachable state's text (PRD line 4). {Phone} is the seller's support number.</summary>
+    /// <summary>"{Product} is untouched on the version running now: your data, your backups, and the counter itself are exactly as they were before this was tried" - the unreachable state's text. {Phone} is the seller's support number.</summary>
     public static readonly ResourceKey ReportUncheckedText = ResourceKey.For("update.report.unchecked.text");
 
     /// <summary>"No update to install" - the report's own honest answer when an automatic install finds nothing to do.</summary>
@@ -304,7 +304,7 @@ public static class UpdateStringKeys
     /// <summary>"No update applied" - the unreachable state's opening line.</summary>
     public static readonly ResourceKey LineUnchecked = ResourceKey.For("update.report.line.unchecked");
 
-    /// <summary>"your data and this version are the same as they were before the check" - the unreachable state's line (PRD line 4).</summary>
+    /// <summary>"your data and this version are the same as they were before the check" - the unreachable state's line.</summary>
     public static readonly ResourceKey LineUncheckedText = ResourceKey.For("update.report.line.unchecked_text");
 
     /// <summary>"An automatic check found nothing to install" - the not-installed state's line.</summary>

@@ -1,8 +1,8 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// Keys the Users section reaches outside its own area (PRD line 8's "say what
-/// you are doing and what it changes", shared): the "the changes you make
+/// Keys the Users section reaches outside its own area (the shared "say what
+/// you are doing and what it changes" rule): the "the changes you make
 /// here" note a sign-in change confirms through.
 /// </summary>
 public static class UsersStringKeys
@@ -20,7 +20,7 @@ public static class UsersStringKeys
     /// <summary>"{Name} can no longer sign into the counter until a password or
     /// PIN is set, which can be done here." - the confirmation's own line for
     /// the change that leaves someone with neither, told as the consequence it
-    /// is (PRD line 8) rather than as a rule being refused.</summary>
+    /// is rather than as a rule being refused.</summary>
     public static readonly ResourceKey SignInConsequence = ResourceKey.For("users.signin.consequence");
 
     /// <summary>"the areas they ticked" - `{Areas}` inside that same line, for a
@@ -29,14 +29,14 @@ public static class UsersStringKeys
     public static readonly ResourceKey SignInConsequenceAreas = ResourceKey.For("users.signin.consequence.areas");
 
     /// <summary>The confirmation's own line for a change of how someone signs
-    /// in, a whole sentence each rather than "with" pieced together or left off (PRD
-    /// line 8). {Name} and {Areas} are the same values the sentences above use.</summary>
+    /// in, a whole sentence each rather than "with" pieced together or left off.
+    /// {Name} and {Areas} are the same values the sentences above use.</summary>
     public static readonly ResourceKey SignsInWithBoth = ResourceKey.For("users.signs-in-with.both");
     /// <summary>"{Name} signs in with a password – with the areas they ticked."</summary>
     public static readonly ResourceKey SignsInWithPassword = ResourceKey.For("users.signs-in-with.password");
     /// <summary>"{Name} signs in with a PIN – with the areas they ticked."</summary>
     public static readonly ResourceKey SignsInWithPin = ResourceKey.For("users.signs-in-with.pin");
     /// <summary>"{Name} cannot sign in – with the areas they ticked." - a change
-    /// accepted for someone with nothing to sign in with (PRD line 8).</summary>
+    /// accepted for someone with nothing to sign in with.</summary>
     public static readonly ResourceKey SignsInWithNothing = ResourceKey.For("users.signs-in-with.nothing");
 }

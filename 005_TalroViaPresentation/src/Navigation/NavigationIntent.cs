@@ -54,7 +54,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     public PurchasesIntentKind Kind { get; }
 
     /// <summary>The page that must be showing for the intent to mean anything —
-    /// and what the surface checks before acting, P36.</summary>
+    /// and what the surface checks before acting.</summary>
     public NavigationDestination Target { get; }
     /// <summary>
     /// Filled by Supplier, NewOrder, NewReceipt and Pay; Pay always fills it, while NewOrder and

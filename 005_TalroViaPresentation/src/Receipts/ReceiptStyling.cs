@@ -78,7 +78,7 @@ public sealed record ReceiptStyling(ReceiptDesign Design,
     /// Keyed on the identity, not the item, deliberately: the unit is determined
     /// entirely by it and by nothing else another line could mean differently. Per
     /// ITEM the mixed-unit case printed one strip — the base unit's own — against
-    /// lines paid as cartons, which is the P0-9 claim defeated.
+    /// lines paid as cartons, which defeats the strip's claim.
     /// </para>
     /// <para>
     /// <c>null</c> from the delegate is a valid answer and the line prints without
