@@ -16,15 +16,13 @@ public static class CustomerDisplayStringKeys
     /// a line's own Discount column.</summary>
     public static readonly ResourceKey Discount = ResourceKey.For("customer_display.totals.discount");
 
-    /// <summary>Presentation D4 extension (f-display-mirror-extension, 27 June
-    /// 2026): the summary's overflow beat — "+ 2 more items" when the code's
+    /// <summary>The summary's overflow beat — "+ 2 more items" when the code's
     /// visible window is shorter than the sale. Counted, never silently cut.
     /// </summary>
     public static readonly ResourceKey MoreItems = ResourceKey.For("customer_display.more_items");
 
-    /// <summary>The confirmation beat firing on a line's first arrival
-    /// (f-scan-arrival-adornment, 24 June 2026; surface
-    /// presentation D3 … closed). One Hindi tab between the customer and the
+    /// <summary>The confirmation beat firing on a line's first arrival.
+    /// One Hindi tab between the customer and the
     /// cashier — the rule crosses the window boundary.</summary>
     public static readonly ResourceKey JustAdded = ResourceKey.For("customer_display.just_added");
 
@@ -76,7 +74,7 @@ public static class CustomerDisplayStringKeys
     public static readonly ResourceKey QuantityTimes = ResourceKey.For("customer_display.quantity_times");
     public static readonly ResourceKey Rate = ResourceKey.For("customer_display.rate");
 
-    // Presentation D5 (f-zoom-payment-state) — screen 3's two states: the owed
+    // Screen 3's two states: the owed
     // line whose label is the thing, and the change that is the payment's gift.
     public static readonly ResourceKey BalanceDue = ResourceKey.For("customer_display.balance_due");
     /// <summary>
@@ -108,8 +106,7 @@ public static class CustomerDisplayStringKeys
     public static readonly ResourceKey WarrantyMonths = ResourceKey.For("customer_display.warranty_months");
     public static readonly ResourceKey FactCoverTo = ResourceKey.For("customer_display.fact.cover_to");
 
-    // Presentation D6 (ws-display-pop31-routing-decision) — outgoing
-    // messaging's quiet corner. The attribution leads ("Powered by …") and the
+    // Outgoing messaging's quiet corner. The attribution leads ("Powered by …") and the
     // pill stands alone, answering with its own beat (structure is the
     // beat's — the surface's attribution convention).
     public static readonly ResourceKey PoweredBy = ResourceKey.For("customer_display.powered_by");

@@ -132,7 +132,7 @@ public static class UpdateStringKeys
     // worded around what the app is about to do. Escape/Enter are
     // words, never symbols.
 
-    /// <summary>"TalroVia will close now" - the sheet's honest headline (PRD line 8).</summary>
+    /// <summary>"TalroVia will close now" - the sheet's honest headline.</summary>
     public static readonly ResourceKey ConfirmTitle = ResourceKey.For("update.confirm.title");
 
     /// <summary>"{Product} will close once, briefly, and restart itself on the new version – {Minutes} minute altogether." - the sheet's first paragraph, always with this promise as its own sentence.</summary>
