@@ -187,7 +187,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
 
     /// <summary>
     /// Whether this device is the main computer — the platform's own
-    /// answer (TalroVia#646). The platform supplies it at construction
+    /// answer. The platform supplies it at construction
     /// because the presentation layer never reads a file. Null is treated
     /// as the main computer. Settable after construction so the platform
     /// can wire the probe after the model exists; follow with
@@ -196,19 +196,19 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     public Func<bool>? OnMainComputer { get; set; }
 
     /// <summary>
-    /// Menu screens the platform hides from the menu (TalroVia#773),
+    /// Menu screens the platform hides from the menu,
     /// read from the settings row at every rebuild so Sales hiding one
     /// removes its tile here too. Null hides nothing.
     /// </summary>
     public Func<IReadOnlySet<NavigationDestination>>? PagesHiddenFromMenu { get; set; }
 
     /// <summary>
-    /// The confirmation chirp for barcode readers (TalroVia#881), created
+    /// The confirmation chirp for barcode readers, created
     /// by the platform and disposed at exit. Null when it could not be.
     /// </summary>
     public ScanBeepListener? ScanBeep { get; set; }
 
-    /// <summary>The funds banner model, set by the platform once the enforcement pair is worth wiring (TalroVia#768).</summary>
+    /// <summary>The funds banner model, set by the platform once the enforcement pair is worth wiring.</summary>
     public FundsGuidanceViewModel? Funds { get; set; }
 
     /// <summary>
@@ -466,8 +466,8 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     }
 
     /// <summary>
-    /// How many of the machine's setup tasks still need doing
-    /// (TalroVia#1061), shown as the Settings badge.
+    /// How many of the machine's setup tasks still need doing,
+    /// shown as the Settings badge.
     /// </summary>
     public void UseSetupCount(Func<int> count)
     {
@@ -712,7 +712,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     }
 
     /// <summary>
-    /// A setup body's search slot (TalroVia#1046), in the form the view
+    /// A setup body's search slot, in the form the view
     /// host under this shell understands. The host renders it only while
     /// the Settings tile owns the screen (<see cref="HasSetupSearchSlot"/>).
     /// </summary>
@@ -728,8 +728,8 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     }
 
     /// <summary>
-    /// Whether the host shows <see cref="SetupSearchSlot"/> beside the title
-    /// (TalroVia#1046): only while the Settings tile owns the screen, so a
+    /// Whether the host shows <see cref="SetupSearchSlot"/> beside the title:
+    /// only while the Settings tile owns the screen, so a
     /// half-typed setup search never paints Inventory's header.
     /// </summary>
     public bool HasSetupSearchSlot =>
@@ -737,7 +737,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         ActiveCategory?.Tile.Destination == NavigationDestination.Settings;
 
     /// <summary>
-    /// The navigation guard (TalroVia#1036): answers whether a move to a
+    /// The navigation guard: answers whether a move to a
     /// destination may stand. Null lets every move stand.
     /// </summary>
     public Func<NavigationDestination, bool>? NavigationGuard { get; set; }
@@ -745,7 +745,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// <summary>The top-level destination currently shown.</summary>
     public NavigationCategoryViewModel? SelectedCategory
     {
-        // A screen held under another top level pins that level (TalroVia#649):
+        // A screen held under another top level pins that level:
         // selecting Employees (under People) selects People, whose rail is up.
         get => ActiveCategory;
         set
@@ -781,7 +781,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// <summary>
     /// The rail tile above the live screen, empty when the
     /// screen stands alone in the window: a screen held under another
-    /// level (TalroVia#649 — Employees under People) reads "People" over
+    /// level (Employees under People) reads "People" over
     /// its own title, while a top-level tile repeating its own name would
     /// read "Sales / Sales".
     /// </summary>
@@ -819,14 +819,14 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
 
     /// <summary>
     /// Like <see cref="NavigationRequested"/>, with the caller's
-    /// <see cref="ReportIntent"/> intact (TalroVia#758) so the screen can
+    /// <see cref="ReportIntent"/> intact so the screen can
     /// pre-configure its own filters instead of defaulting.
     /// </summary>
     public event EventHandler<NavigationRequest>? NavigationRequestedWithIntent;
 
     /// <summary>
     /// Opens the screen a screen <paramref name="intent"/> points at, passing
-    /// it along, and reports whether it did (TalroVia#758). Refuses an intent
+    /// it along, and reports whether it did. Refuses an intent
     /// that cannot open or has no screen, and while the shell is sales-only
     /// or chromeless.
     /// </summary>
@@ -854,17 +854,17 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     public IReadOnlyList<StatusElementViewModel> Status { get; private set; }
 
     /// <summary>
-    /// The caller's counted status chips (TalroVia#1027): the bar owns the
+    /// The caller's counted status chips: the bar owns the
     /// chip's machinery, the caller supplies the source, the order and
     /// the answer.
     /// </summary>
     public IReadOnlyList<StatusChipViewModel> Chips { get; private set; }
 
-    /// <summary>Raised when a chip is activated, so the caller reads the chips again (TalroVia#1031).</summary>
+    /// <summary>Raised when a chip is activated, so the caller reads the chips again.</summary>
     public event EventHandler? ChipsRefreshRequested;
 
     /// <summary>
-    /// Preferred. Adopts the caller's chip sources (TalroVia#1027),
+    /// Preferred. Adopts the caller's chip sources,
     /// replacing any earlier ones.
     /// </summary>
     public void UseStatusChips(IReadOnlyList<IStatusChipSource> sources)
@@ -889,7 +889,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
 
     /// <summary>
     /// Preferred. Delivers freshly read chip state keyed by the sources'
-    /// keys (TalroVia#1032); a chip without a reading is hidden.
+    /// keys; a chip without a reading is hidden.
     /// </summary>
     public void ApplyChipReadings(IReadOnlyDictionary<string, StatusChipReading> readings)
     {
@@ -907,7 +907,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         ChipsRefreshRequested?.Invoke(this, EventArgs.Empty);
 
     /// <summary>
-    /// The clock's reading (TalroVia#883), supplied by the host. Empty
+    /// The clock's reading, supplied by the host. Empty
     /// before the first reading.
     /// </summary>
     public void UpdateClock(string reading)
@@ -1073,8 +1073,8 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
 
     /// <summary>
     /// Whether a signed-in person is shown — the menu's Session features,
-    /// which only exist with a person to sign out and a screen to lock
-    /// (TalroVia#792). Off while signed out, while the lock screen covers
+    /// which only exist with a person to sign out and a screen to lock.
+    /// Off while signed out, while the lock screen covers
     /// the shell and while the shell is chromeless.
     /// </summary>
     public bool HasSessionActions => HasSessionIdentity && !IsLocked && !IsChromeless;
@@ -1091,7 +1091,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// <summary>The sign-out item's label.</summary>
     public string SignOutLabel { get; private set; } = string.Empty;
 
-    /// <summary>The profile item's label (TalroVia#840).</summary>
+    /// <summary>The profile item's label.</summary>
     public string ProfileLabel { get; private set; } = string.Empty;
 
     /// <summary>The help item's label.</summary>
@@ -1100,7 +1100,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// <summary>The shut-down item's label.</summary>
     public string ShutDownLabel { get; private set; } = string.Empty;
 
-    /// <summary>The operator asked to shut the workstation's application down (TalroVia#792).</summary>
+    /// <summary>The operator asked to shut the workstation's application down.</summary>
     public event EventHandler? ShutDownRequested;
 
     /// <summary>Preferred. Behind the menu item; raised only while session actions are available.</summary>
@@ -1112,7 +1112,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         }
     }
 
-    /// <summary>Opens the signed-in person's own profile (TalroVia#840).</summary>
+    /// <summary>Opens the signed-in person's own profile.</summary>
     public void OpenProfile()
     {
         if (HasSessionActions)
@@ -1123,7 +1123,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         }
     }
 
-    /// <summary>Opens the Help screen (TalroVia#1076).</summary>
+    /// <summary>Opens the Help screen.</summary>
     public void OpenHelp()
     {
         if (HasSessionActions)
@@ -1152,7 +1152,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     public event EventHandler? LockRequested;
 
     /// <summary>
-    /// The shortcut guide's model (TalroVia#314), or null while it is
+    /// The shortcut guide's model, or null while it is
     /// closed. Assigned and cleared only through <see cref="OpenGuide"/>
     /// and <see cref="CloseGuide"/>.
     /// </summary>
