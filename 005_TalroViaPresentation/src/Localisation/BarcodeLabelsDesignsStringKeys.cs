@@ -263,8 +263,8 @@ public static class BarcodeLabelsDesignsStringKeys
     /// <summary>The sample's WARRANTY tick — Presentation owns the literal; product
     /// level by design (the component's note), so Presentation's sample sheet, not its catalogue.</summary>
     public static readonly ResourceKey SampleWarrantyMain = ResourceKey.For("label.designs.sample.warranty.main");
-    // PRODUCTION track, purpose-not-plugin-level: THIS screen outpaced PRODUCTION-REVIEW 1
-    // finding 2's grant-derived substitute rules (the granted ticks' own ask, `Scheme`'s
+    // PRODUCTION track, purpose-not-plugin-level: THIS screen outpaced the production
+    // review's grant-derived substitute rules (the granted ticks' own ask, `Scheme`'s
     // `IPlacedTick.Rules.SubstituteKey`) — the sample preview now names its variant-purpose
     // stand-ins by purpose, the production preview's own fix, one slot per ask per tick the
     // garment-preset sample set is the FIRST designs-set sample that leans on this slot — the

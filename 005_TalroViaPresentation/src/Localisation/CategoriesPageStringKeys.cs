@@ -181,7 +181,7 @@ public static class CategoriesPageStringKeys
     public static readonly ResourceKey ArchiveTitle = ResourceKey.For("products.categories.archive.title");
     /// <summary>Lead and rest around the shared entity-name component marker. The lead is the
     /// ARCHIVED identity (category, then brand); the failure's reason inlines between them in the
-    /// surface's own emphasis weights (f-archives-refused-reason).</summary>
+    /// surface's own emphasis weights.</summary>
     public static readonly ResourceKey ArchiveRefusedLead = ResourceKey.For("products.categories.archive.refused_lead");
     /// <summary>
     /// The rest of the sentence after the entity-name marker. It is in Labels while the lead is

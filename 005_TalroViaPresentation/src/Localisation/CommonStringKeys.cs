@@ -11,7 +11,7 @@ public static class CommonStringKeys
     /// </summary>
     public static readonly ResourceKey CopyValue = ResourceKey.For("common.copy_value");
 
-    // f-folder-reveal (Lane B, 12 June 2026): "open the folder — the destination, not
+    // "Open the folder — the destination, not
     // the copy."
     /// <summary>The reveal control's caption: names the FOLDER, not the file inside it.</summary>
     public static readonly ResourceKey OpenFolder = ResourceKey.For("common.open_folder");

@@ -33,7 +33,7 @@ public static class CustomerDisplayStringKeys
     /// </summary>
     public static readonly ResourceKey ItemsCount = ResourceKey.For("customer_display.items_count");
 
-    // Presentation D4b (f-display-voice-and-captions) — the full-mirror line
+    // The full-mirror line
     // strip's column captions, fixed words in the customer's two tongues rather
     // than the operator's paths; and the line block's paragraph voice.
 
@@ -47,8 +47,7 @@ public static class CustomerDisplayStringKeys
 
     /// <summary>A line's own discount caption, with its basis in brackets:
     /// "Discount (5%)" / "छूट (5%)" — the column's money rendered beside what it
-    /// is a share of (f-display-discount-caption-on-basis; 21 July 2026's
-    /// cashier request). The door's existing voice for the same fact:
+    /// is a share of (a cashier request). The door's existing voice for the same fact:
     /// "Discount (5%)" at the mode strip.</summary>
     public static readonly ResourceKey DiscountLine = ResourceKey.For("customer_display.discount_line");
 
@@ -63,8 +62,8 @@ public static class CustomerDisplayStringKeys
     public static readonly ResourceKey ColTax = ResourceKey.For("customer_display.col.tax");
     public static readonly ResourceKey ColAmount = ResourceKey.For("customer_display.col.amount");
 
-    /// <summary>The zoom's arithmetic band, the backend's canonical vocabulary
-    /// (f-display-per-item-arithmetic): "2 × ₹40.00" and
+    /// <summary>The zoom's arithmetic band, the backend's canonical vocabulary:
+    /// "2 × ₹40.00" and
     /// "Rate: ₹40.00 / प्रति नग".</summary>
     public static readonly ResourceKey QuantityPrice = ResourceKey.For("customer_display.quantity_price");
     /// <summary>

@@ -6,7 +6,7 @@ namespace TalroVia.Presentation.Localisation;
 /// The English strings the Customer statements screen shows — its chooser,
 /// its three figures, the reading that names the figures in plain words, the
 /// consequence-first rows, its two refusals, its invitation to share, and
-/// the paper statement the share and the PDF both build (KC-1-03). Keys in
+/// the paper statement the share and the PDF both build. Keys in
 /// the <c>customer-statements.*</c> namespace; registered in
 /// the English pack the app boots with.
 ///

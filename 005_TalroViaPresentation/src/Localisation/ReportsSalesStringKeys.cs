@@ -206,6 +206,6 @@ public static class ReportsSalesStringKeys
     /// <summary>"Paid with" — a receipt understanding's settlement-methods column heading, written down rather than derived as the store's settlement methods at read time changed underneath it.</summary>
     public static readonly ResourceKey ColumnPaidWith = ResourceKey.For("reports.sales.column.paid-with");
 
-    /// <summary>"{0} sales" — one group's sale count as mixed display text, for rows whose count column carries no totals description (per-cashier, per-category, per-brand rows, #625): the page's own noun for a receipt, wherever these columns' sibling receipt counters say "Number of sales".</summary>
+    /// <summary>"{0} sales" — one group's sale count as mixed display text, for rows whose count column carries no totals description (per-cashier, per-category, per-brand rows): the page's own noun for a receipt, wherever these columns' sibling receipt counters say "Number of sales".</summary>
     public static readonly ResourceKey TotalSales = ResourceKey.For("reports.sales.total.sales");
 }

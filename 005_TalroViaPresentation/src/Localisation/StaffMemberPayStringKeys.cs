@@ -68,7 +68,7 @@ public static class StaffMemberPayStringKeys
     /// </summary>
     public static readonly ResourceKey SentenceTypeAmount = ResourceKey.For("stf.member.sentence.type_amount");
 
-    /// <summary>The sentence's two phrasings of the off day — #783.</summary>
+    /// <summary>The sentence's two phrasings of the off day.</summary>
     public static readonly ResourceKey OffsPaid = ResourceKey.For("stf.member.offs.paid");
     /// <summary>
     /// The pair is not in Labels. PaysOffsOn and PaysOffsOff further down are.

@@ -60,7 +60,7 @@ public sealed class StringCatalog
     /// <para>A string with no translator context -
     /// or with neither a literal nor a plural set - is not loaded at all. Both are
     /// invalid data by the register, and a catalogue that cannot be understood must
-    /// fail here, where the message says which key and why (THREAT-167).</para>
+    /// fail here, where the message says which key and why.</para>
     ///
     /// <para>The document is read with <see cref="JsonDocument"/> deliberately,
     /// not by attribute binding: the catalogues are data with an ARBITRARY key

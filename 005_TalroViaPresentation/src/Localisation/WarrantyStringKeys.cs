@@ -109,7 +109,7 @@ public static class WarrantyStringKeys
     /// <summary>"New device" - its own three row-kind wordings.</summary>
     public static readonly ResourceKey SummaryNewDevice = ResourceKey.For("warranty.given.device.new");
 
-    /// <summary>"Product" - now "Product" for a non-device entry; device_new survives as a fallback key for a caller that still passes it (v2 finding 4).</summary>
+    /// <summary>"Product" - now "Product" for a non-device entry; device_new survives as a fallback key for a caller that still passes it.</summary>
     public static readonly ResourceKey SummaryOpenDevice = ResourceKey.For("warranty.given.device.open");
 
     /// <summary>"Used device" - kept so the widget's own fallback still names a used device plainly if a caller ever reaches it (v2 findings 2+3).</summary>

@@ -7,7 +7,7 @@ namespace TalroVia.Presentation.ViewModels;
 /// Orders click-through: carries what an Insights tile was looking at onto the Live Orders tab, so the
 /// operator lands on real sale rows rather than the dashboard's register-close rollup. Deliberately a small value
 /// record here — the "orders" → Live Orders mapping and the search/window application live on MainWindow /
-/// OrdersListViewModel, which are Avalonia-bound and not unit-testable.　Insights クリック遷移（#767）
+/// OrdersListViewModel, which are Avalonia-bound and not unit-testable.
 /// </summary>
 /// <param name="Target">What the tile was looking at; <see cref="OrdersDrillTarget.Generic"/> for a plain
 /// "all orders…" hand-off.</param>

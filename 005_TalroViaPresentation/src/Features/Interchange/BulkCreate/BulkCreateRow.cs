@@ -29,7 +29,7 @@ internal sealed class BulkCreateRow
     // A bit per column place, set while that cell holds a filled value
     internal long Filled { get; set; }
 
-    // ALG-04b: Filled's undo half, cleared only by a deliberate clear-fill
+    // Filled's undo half, cleared only by a deliberate clear-fill
     internal long Cleared { get; set; }
 
     internal long Typed { get; set; }

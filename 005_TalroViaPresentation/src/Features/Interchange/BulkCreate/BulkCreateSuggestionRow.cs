@@ -63,7 +63,7 @@ public sealed class BulkCreateSuggestionRow : INotifyPropertyChanged
     }
 
     // Zeroes the row and raises only for what changed - a reset that
-    // always raised would rebuild every row's wrappers each time (UTIL-13b)
+    // always raised would rebuild every row's wrappers each time
     internal void Clear()
     {
         // A row already hidden and unhighlighted raises nothing, so clearing the idle pool slots
