@@ -185,7 +185,7 @@ public static class CustomerPageStringKeys
     /// <summary>The button that opens the match instead of filing a second record.</summary>
     public static readonly ResourceKey DuplicateOpen = ResourceKey.For("customers.page.duplicate.open");
 
-    /// <summary>The genuine-duplicate escape — never a second alarm (C1, transaction.go:1915).</summary>
+    /// <summary>The genuine-duplicate escape — never a second alarm.</summary>
     public static readonly ResourceKey DuplicateSaveAnyway = ResourceKey.For("customers.page.duplicate.save-anyway");
 
     /// <summary>The persistent inline handling line of the Rule 1 ruling — bold
@@ -295,11 +295,11 @@ public static class CustomerPageStringKeys
     public static readonly ResourceKey EditDetails = ResourceKey.For("customers.page.action.edit");
 
     /// <summary>Write a correction to this customer's account — a row's Fix and
-    /// the "Correct account" flow both open the same note (matrix E8, C3).</summary>
+    /// the "Correct account" flow both open the same note.</summary>
     public static readonly ResourceKey CorrectAccount = ResourceKey.For("customers.page.action.correct");
 
     // ═══ The statement's columns and direction captions — words, because the two sides
-    //     are not symmetric, a bill has two money values and a return has one (matrix E6) ═══
+    //     are not symmetric, a bill has two money values and a return has one ═══
 
     public static readonly ResourceKey ColumnDate = ResourceKey.For("customers.page.account.column.date");
     /// <summary>
@@ -352,8 +352,8 @@ public static class CustomerPageStringKeys
     /// <summary>The confirm — the spending colour sits lit while it waits.</summary>
     public static readonly ResourceKey VoidConfirm = ResourceKey.For("customers.page.void.confirm");
 
-    // ═══ The correction drawer (matrix C3) — one entry, bought-from side, a written
-    //     source the balance words but the macro never adds (property_test.go) ═══
+    // ═══ The correction drawer — one entry, bought-from side, a written
+    //     source the balance words but the macro never adds ═══
 
     public static readonly ResourceKey CorrectSubtitle = ResourceKey.For("customers.page.correct.subtitle");
     /// <summary>

@@ -435,7 +435,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "You pay for it" — the editor's cost box label. </summary>
     public static readonly ResourceKey EditorCostHint = ResourceKey.For("devices.editor.cost_hint");
 
-    /// <summary> "What your books say you gave for it" — the cost watermark on a trade-in, rest11 D11/20. </summary>
+    /// <summary> "What your books say you gave for it" — the cost watermark on a trade-in. </summary>
     public static readonly ResourceKey EditorCostTradeInHint = ResourceKey.For("devices.editor.cost_trade_in_hint");
 
     /// <summary> "What it cost you" — the cost watermark on a by-hand device. </summary>
@@ -483,7 +483,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "Last check: {0} ({1}) — {2}" — the editor's one-line testing note (rest14' four). </summary>
     public static readonly ResourceKey EditorLastTime = ResourceKey.For("devices.editor.last_time");
 
-    /// <summary> "This device has no condition." — the editor's refusal when the single-unit write reports the condition required — the in-row editor has no condition control (manage-46 B2). </summary>
+    /// <summary> "This device has no condition." — the editor's refusal when the single-unit write reports the condition required — the in-row editor has no condition control. </summary>
     public static readonly ResourceKey EditorConditionRequired = ResourceKey.For("devices.editor.condition_required");
 
     /// <summary> "Price is required." — the editor's refusal on a blank min field and checking on. </summary>

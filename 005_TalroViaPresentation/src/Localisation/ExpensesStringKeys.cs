@@ -20,7 +20,7 @@ namespace TalroVia.Presentation.Localisation;
 /// entry here, on the string-keys rule.
 ///
 /// <b>Attributing:</b> the interface is Expenses', so the menu row, the
-/// roster row, the screen and the form are Expenses (N0); the <c>Feature.Expenses</c>
+/// roster row, the screen and the form are Expenses; the <c>Feature.Expenses</c>
 /// on the class routes the region straight. Per-feature in spirit, shared
 /// in key space.
 /// </summary>

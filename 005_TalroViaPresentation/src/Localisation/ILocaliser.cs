@@ -9,12 +9,12 @@ namespace TalroVia.Presentation.Localisation;
 public interface ILocaliser
 {
     /// <summary>
-    /// The tag in force now (spec 1.3): nothing outside Strings recognises a named language.
+    /// The tag in force now: nothing outside Strings recognises a named language.
     /// </summary>
     LanguageTag Language { get; }
 
     /// <summary>
-    /// Whether the active language lays out right to left (spec 1.3, 7.6): asked of no other part
+    /// Whether the active language lays out right to left: asked of no other part
     /// of the product, and a strings-only language changes it.
     /// </summary>
     bool IsRightToLeft { get; }
@@ -38,9 +38,9 @@ public interface ILocaliser
     string Plural(ResourceKey key, int count, IReadOnlyDictionary<string, string>? arguments = null);
 
     /// <summary>
-    /// The bindings the host has for this person (phase-4 spec 9 Q8, resolved in phase 3): read,
+    /// The bindings the host has for this person: read,
     /// never written - every seam except the one that sets it reads it, and the shortcuts slice's
-    /// *reserved for the host* (spec 5.5) is honoured because the host stands here writing the map.
+    /// *reserved for the host* is honoured because the host stands here writing the map.
     /// </summary>
     ShortcutMap Keyboard => ShortcutMap.Shipped;
 }

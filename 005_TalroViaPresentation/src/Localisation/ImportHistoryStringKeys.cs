@@ -1,8 +1,8 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The bulk-entry history's words (phase-4-spec 3.3.1, Slice S18-1.5a): the tabs window, the list,
-/// the panel, the row's actions, the client line. Vocabulary frozen chunk-level (spec 1.4.3a):
+/// The bulk-entry history's words: the tabs window, the list,
+/// the panel, the row's actions, the client line. Vocabulary frozen chunk-level:
 /// *import*, *added*, *edited*, *skipped*, *unit*; never *adjustment* for the stock sense.
 /// </summary>
 public static class ImportHistoryStringKeys

@@ -1,8 +1,8 @@
 namespace TalroVia.Presentation.Localisation;
 
-/// <summary>What a language change carried (spec 5.4, 8.3).</summary>
+/// <summary>What a language change carried.</summary>
 /// <remarks>
-/// The *Previous* is the register's business (spec 3.9 Q2): the confirmation's sale row changes
+/// The *Previous* is the register's business: the confirmation's sale row changes
 /// direction when the script does, which is the whole point of changing direction without changing
 /// meaning.
 /// </remarks>

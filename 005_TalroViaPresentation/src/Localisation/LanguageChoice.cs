@@ -1,6 +1,6 @@
 namespace TalroVia.Presentation.Localisation;
 
-/// <summary>A language as it is offered to a person choosing one (spec 2.1 C2).</summary>
+/// <summary>A language as it is offered to a person choosing one.</summary>
 /// <remarks>
 /// <para>
 /// This is the shape a *legal* language takes in the product: a tag, and the name a person sees the
@@ -13,6 +13,6 @@ namespace TalroVia.Presentation.Localisation;
 /// forbid - and *culture* is the later implementation's word.
 /// </para>
 /// </remarks>
-/// <param name="Language">The tag the switch takes (spec 8.3).</param>
-/// <param name="Name">The language's own name, in that language (spec 8.3): *اردو*, not *Urdu*.</param>
+/// <param name="Language">The tag the switch takes.</param>
+/// <param name="Name">The language's own name, in that language: *اردو*, not *Urdu*.</param>
 public sealed record LanguageChoice(LanguageTag Language, string Name);

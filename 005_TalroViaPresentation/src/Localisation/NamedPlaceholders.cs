@@ -12,7 +12,7 @@ public static class NamedPlaceholders
     /// Substitutes <paramref name="arguments"/> into <paramref name="template"/>.
     /// A name the template does not use is ignored. A placeholder without a value
     /// fails with <see cref="FormatException"/>: a missing value would render as a
-    /// blank in the middle of a user's sentence, which LOC-I18N-008 forbids.
+    /// blank in the middle of a user's sentence, which must never happen.
     /// </summary>
     public static string Format(string template, IReadOnlyDictionary<string, string> arguments)
     {

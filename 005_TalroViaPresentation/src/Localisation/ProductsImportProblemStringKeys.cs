@@ -28,13 +28,13 @@ public static class ProductsImportProblemStringKeys
     /// <summary>The English fix for the generic last-resort key: "Check what this column is asking."</summary>
     public static readonly ResourceKey GenericFix = ResourceKey.For("import.cell.generic.fix");
 
-    /// <summary>The write-commit refusal - import import gap, S104 H8 - nine rows got the writer's own Problem texts.</summary>
+    /// <summary>The write-commit refusal - import gap - nine rows got the writer's own Problem texts.</summary>
     public static readonly ResourceKey WriteRefused = ResourceKey.For("import.write.refused");
 
     /// <summary>The write-commit refusal's English fix.</summary>
     public static readonly ResourceKey WriteRefusedFix = ResourceKey.For("import.write.refused.fix");
 
-    /// <summary>The forced lead's failure - import import gap, S104 H8 - one row, {0} rows' worth of cells below it.</summary>
+    /// <summary>The forced lead's failure - import gap - one row, {0} rows' worth of cells below it.</summary>
     public static readonly ResourceKey WriteParentFailed = ResourceKey.For("import.write.parent-failed");
 
     /// <summary>The forced lead's failure's English fix.</summary>
@@ -158,7 +158,7 @@ public static class ProductsImportProblemStringKeys
         "import.cell.opening-on-main-product",
         "import.cell.too-many-options",
         "import.cell.family-held-back",
-        // The forced-lead write stops - import import gap, S104 H8.
+        // The forced-lead write stops - import gap.
         "import.write.refused",
         "import.write.parent-failed",
         "import.write.partly-created",

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// Stable names of the catalogue strings this surface shows (I-019-05, subsection 5.6).
+/// Stable names of the catalogue strings this surface shows.
 /// </summary>
 public static class ReportsSuppliersStringKeys
 {

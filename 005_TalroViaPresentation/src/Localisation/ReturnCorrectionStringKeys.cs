@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// Catalogue keys for the return-correction confirmation and its outcomes (I-016-04).
+/// Catalogue keys for the return-correction confirmation and its outcomes.
 /// </summary>
 public static class ReturnCorrectionStringKeys
 {

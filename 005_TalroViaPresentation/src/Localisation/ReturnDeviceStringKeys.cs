@@ -75,7 +75,7 @@ public static class ReturnDeviceStringKeys
     /// <summary> "it goes back to stock." — the inventory intent in the matched cue's sentence. </summary>
     public static readonly ResourceKey GoesToInStock = ResourceKey.For("sales.return_flow.device.goes_to_in_stock");
 
-    /// <summary> "it is checked before it returns to stock." — the card-first intent: the shelf states carry the step, not its destination (rest 21 D13). </summary>
+    /// <summary> "it is checked before it returns to stock." — the card-first intent: the shelf states carry the step, not its destination. </summary>
     public static readonly ResourceKey GoesToCheck = ResourceKey.For("sales.return_flow.device.goes_to_check");
 
     /// <summary> "it is written off." — the sole-unit card-first intent. </summary>

@@ -26,21 +26,21 @@ public static class StoreCreditStringKeys
             _ => ExpiryNone,
         };
     }
-    /// <summary>The expiry pick list's "no expiry" choice (C1).</summary>
+    /// <summary>The expiry pick list's "no expiry" choice.</summary>
     public static readonly ResourceKey ExpiryNone = ResourceKey.For("storecredit.expiry.none");
-    /// <summary>"One week" (C2).</summary>
+    /// <summary>"One week".</summary>
     public static readonly ResourceKey ExpiryOneWeek = ResourceKey.For("storecredit.expiry.1w");
-    /// <summary>"Two weeks" (C3).</summary>
+    /// <summary>"Two weeks".</summary>
     public static readonly ResourceKey ExpiryTwoWeeks = ResourceKey.For("storecredit.expiry.2w");
-    /// <summary>"One month" (C4).</summary>
+    /// <summary>"One month".</summary>
     public static readonly ResourceKey ExpiryOneMonth = ResourceKey.For("storecredit.expiry.1m");
-    /// <summary>"Three months" (C5).</summary>
+    /// <summary>"Three months".</summary>
     public static readonly ResourceKey ExpiryThreeMonths = ResourceKey.For("storecredit.expiry.3m");
-    /// <summary>"Six months" (C6).</summary>
+    /// <summary>"Six months".</summary>
     public static readonly ResourceKey ExpirySixMonths = ResourceKey.For("storecredit.expiry.6m");
-    /// <summary>"One year" (C7).</summary>
+    /// <summary>"One year".</summary>
     public static readonly ResourceKey ExpiryOneYear = ResourceKey.For("storecredit.expiry.1y");
-    /// <summary>"On a specific date" (C8).</summary>
+    /// <summary>"On a specific date".</summary>
     public static readonly ResourceKey ExpiryOnDate = ResourceKey.For("storecredit.expiry.date");
 
     /// <summary>The void decision secretion notice: the issuance stays; the

@@ -4,7 +4,7 @@ using System.Text;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// How complete one target language is, seen against English - the report LOC-I18N-009's
+/// How complete one target language is, seen against English - the report the translation
 /// CI gate and the review process read.
 /// </summary>
 /// <remarks>

@@ -136,7 +136,7 @@ public static class WarrantyStringKeys
     /// <summary>"on "</summary>
     public static readonly ResourceKey SummaryStartsFromDate = ResourceKey.For("warranty.given.start.date");
 
-    /// <summary>"and still has" - its own wording joining a store cover's own clause beside a carried warranty ("{Store} and still has {Carried}"; BUG-I18N-016).</summary>
+    /// <summary>"and still has" - its own wording joining a store cover's own clause beside a carried warranty ("{Store} and still has {Carried}").</summary>
     public static readonly ResourceKey SummaryAlsoStillHas = ResourceKey.For("warranty.given.also_still_has");
 
     /// <summary>"only still has" - kept distinct from <see cref="SummaryAlsoStillHas"/> for a language that might want the two sentences to read differently.</summary>

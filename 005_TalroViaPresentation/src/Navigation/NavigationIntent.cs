@@ -3,7 +3,7 @@ using TalroVia.Application.Reporting;
 namespace TalroVia.Presentation.Navigation;
 
 /// <summary>
-/// WS5 — one navigation request: the destination plus, for reports, the intent.
+/// One navigation request: the destination plus, for reports, the intent.
 /// So a free Sales sentence that resolves to a report lands on that report with
 /// its period, scope and filters, and a dashboard tile lands on the same report
 /// with the same intent, because both built one

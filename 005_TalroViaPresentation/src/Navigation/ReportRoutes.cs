@@ -47,7 +47,7 @@ public static class ReportRoutes
             ReportTarget.PurchaseReturn => NavigationDestination.PurchasesReturns,
             ReportTarget.SupplierPayment => NavigationDestination.PurchasesPayments,
 
-            // Customers — credit + statements + sales history (S202).
+            // Customers — credit + statements + sales history.
             ReportTarget.Receivables => NavigationDestination.CustomerCredit,
             ReportTarget.CustomerStatement => NavigationDestination.CustomerStatements,
             ReportTarget.SalesHistory => NavigationDestination.SalesHistory,

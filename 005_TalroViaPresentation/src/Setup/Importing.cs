@@ -25,7 +25,7 @@ public interface IImportExportFiles
     Task<bool> SaveAsync(TableExportFormat format, string suggestedStem, byte[] bytes, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Produces an export artefact FIRST and only on success asks where to save it (U17 / KL).
+    /// Produces an export artefact FIRST and only on success asks where to save it.
     /// If generation fails (or is cancelled) NO save dialogue is raised — a failed export must
     /// not look as if its output was saved. Returns the name offered when a file was written;
     /// null when nothing was written (generation failed, or the user cancelled the save).
@@ -64,8 +64,8 @@ public interface IImportExportFiles
 /// the import and export dispatch tables (the composition cores wired to the registered data
 /// handlers), the table export, the import history read, the name resolver behind a
 /// file's "entered on" of the fields it fills, the data folder the tutorial sample workbook
-/// lives in (U18), the clock, and the guarded hand-off to the existing single-record product
-/// importer for its one-record shape (KL3).
+/// lives in, the clock, and the guarded hand-off to the existing single-record product
+/// importer for its one-record shape.
 /// </summary>
 [EditionFeature(Feature.ImportExport)]
 public sealed record ImportExportServices(
@@ -81,7 +81,7 @@ public sealed record ImportExportServices(
     Func<Guid, string> NameOf,
     Func<string> Folder,
     Func<DateTimeOffset> Now,
-    // The single-product importer may open only for an active, permitted operator (KL3) — the
+    // The single-product importer may open only for an active, permitted operator — the
     // same seat the product list's own import gate checks.
     Func<bool>? CanOpenProductImport = null,
     Action? OpenProductImport = null)

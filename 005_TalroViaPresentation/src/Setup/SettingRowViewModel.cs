@@ -125,7 +125,7 @@ public sealed class SettingRowViewModel : LocalisedViewModel
             HighlightDuration);
     }
 
-    /// <summary>Re-reads the three indicators after a shell-level change — controller kind, scope, review toggle (PR5 design v5, Package B).</summary>
+    /// <summary>Re-reads the three indicators after a shell-level change — controller kind, scope, review toggle.</summary>
     public void Reevaluate()
     {
         Notify(nameof(IsDirty));

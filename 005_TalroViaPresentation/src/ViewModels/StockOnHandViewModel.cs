@@ -133,7 +133,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
     public IValueFormatter Formatter { get; }
     public MoneyAffix Affix { get; }
 
-    /// <summary>The one phrasing of filter, export and empty-state that every grid agrees on (Q19).</summary>
+    /// <summary>The one phrasing of filter, export and empty-state that every grid agrees on.</summary>
     public TableChromeText TableChrome { get; private set; }
 
     public string Title { get; private set; } = string.Empty;

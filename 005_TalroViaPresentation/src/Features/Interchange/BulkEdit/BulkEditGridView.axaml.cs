@@ -67,7 +67,7 @@ public sealed partial class BulkEditGridView : UserControl
             FocusSheet();
     }
 
-    /// <summary>Focus the sheet — after an open or close that put it elsewhere (IV1 III9).</summary>
+    /// <summary>Focus the sheet — after an open or close that put it elsewhere.</summary>
     public void FocusSheet() =>
         Dispatcher.UIThread.Post(() => Sheet.Focus(), DispatcherPriority.Input);
 
