@@ -20,7 +20,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "—" (any) — the shared filter boxes' neutral entry. </summary>
     public static readonly ResourceKey FilterAny = ResourceKey.For("devices.filter.any");
 
-    /// <summary> "Entered by" — the list's fourth column (rest11 finish ruling). </summary>
+    /// <summary> "Entered by" — the list's fourth column. </summary>
     public static readonly ResourceKey ColumnCreatedBy = ResourceKey.For("devices.column.created_by");
 
     /// <summary> "select" — the bulk-select column's quiet caption. </summary>
@@ -41,7 +41,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "Filters" — the button that opens the popover. </summary>
     public static readonly ResourceKey FiltersButton = ResourceKey.For("devices.filters.button");
 
-    /// <summary> "Filters" — the popover's heading, for the same reason as analytics' Products (rest14 stage 5). </summary>
+    /// <summary> "Filters" — the popover's heading, for the same reason as analytics' Products. </summary>
     public static readonly ResourceKey FiltersName = ResourceKey.For("devices.filters.name");
 
     /// <summary> "updating…" — the chips column's backstop while the verdicts come in. </summary>
@@ -98,7 +98,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "price" — the strip's asking-price caption. </summary>
     public static readonly ResourceKey StripPrice = ResourceKey.For("devices.strip.price");
 
-    /// <summary> "cost" — the strip's cost caption (rest12 ruling 5). </summary>
+    /// <summary> "cost" — the strip's cost caption. </summary>
     public static readonly ResourceKey StripCost = ResourceKey.For("devices.strip.cost");
 
     /// <summary> "came in" — the strip's stocking caption. </summary>
@@ -195,16 +195,16 @@ public static class DeviceScreenStringKeys
     /// <summary> "Warranty" — fallback pass-fact label when reference data is missing. </summary>
     public static readonly ResourceKey PassportWarranty = ResourceKey.For("devices.passport.warranty");
 
-    /// <summary> "legacy cover" — the bare-owed-days reading named beside the number it has (rest14' eight). </summary>
+    /// <summary> "legacy cover" — the bare-owed-days reading named beside the number it has. </summary>
     public static readonly ResourceKey CoverLegacyName = ResourceKey.For("devices.cover.legacy_name");
 
     /// <summary> "{0} days" — the cover pane's savable reading. </summary>
     public static readonly ResourceKey CoverDays = ResourceKey.For("devices.cover.days");
 
-    /// <summary> "{0} months" — the same reading, widened (rest14' three). </summary>
+    /// <summary> "{0} months" — the same reading, widened. </summary>
     public static readonly ResourceKey CoverMonths = ResourceKey.For("devices.cover.months");
 
-    /// <summary> "{0} years" — the same reading, widest (rest14' three). </summary>
+    /// <summary> "{0} years" — the same reading, widest. </summary>
     public static readonly ResourceKey CoverYears = ResourceKey.For("devices.cover.years");
 
     /// <summary> "Until {0} — starts when the device is sold" — a sale-started period shown before any sale (keying 1e). </summary>
@@ -243,7 +243,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "Third time" — the round after second (design decision 147). </summary>
     public static readonly ResourceKey RoundThird = ResourceKey.For("devices.round.third");
 
-    /// <summary> "Time {0}" — a round's name beyond third (rest14' three). </summary>
+    /// <summary> "Time {0}" — a round's name beyond third. </summary>
     public static readonly ResourceKey RoundOther = ResourceKey.For("devices.round.other");
 
     /// <summary> "Bought" — a round stage with the buying receipt's date. </summary>
@@ -423,7 +423,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "Check" — the popover tile that opens the in-row composer (manage-24). </summary>
     public static readonly ResourceKey ActionCheck = ResourceKey.For("devices.action.check");
 
-    /// <summary> "Variant" — the card's variant box (rest14' stage 6). </summary>
+    /// <summary> "Variant" — the card's variant box. </summary>
     public static readonly ResourceKey EditorVariant = ResourceKey.For("devices.editor.variant");
 
     /// <summary> "Color, size, memory, storage — whatever the shop sorts by." — the variant box's watermark as the shop speaks it. </summary>
@@ -456,31 +456,31 @@ public static class DeviceScreenStringKeys
     /// <summary> "Price can wait" — the editor's deferred-price tickbox. </summary>
     public static readonly ResourceKey EditorPriceCanWait = ResourceKey.For("devices.editor.price_can_wait");
 
-    /// <summary> "Battery worn out or original?" — the card's battery dial watermark (rest14' field voice). </summary>
+    /// <summary> "Battery worn out or original?" — the card's battery dial watermark. </summary>
     public static readonly ResourceKey EditorBatteryHint = ResourceKey.For("devices.editor.battery_hint");
 
-    /// <summary> "PTA approved?" — the card's dial watermark (rest14' two). </summary>
+    /// <summary> "PTA approved?" — the card's dial watermark. </summary>
     public static readonly ResourceKey EditorPtaHint = ResourceKey.For("devices.editor.pta_hint");
 
-    /// <summary> "Locked?" — the card's dial watermark, network-aware (rest14' two, 2f13 A). </summary>
+    /// <summary> "Locked?" — the card's dial watermark, network-aware. </summary>
     public static readonly ResourceKey EditorCarrierHint = ResourceKey.For("devices.editor.carrier_hint");
 
-    /// <summary> "Unlocked?" — a laptop's card watermark (rest14' two). </summary>
+    /// <summary> "Unlocked?" — a laptop's card watermark. </summary>
     public static readonly ResourceKey EditorLocksHint = ResourceKey.For("devices.editor.locks_hint");
 
-    /// <summary> "Locked, unlocked?" — a laptop's dial watermark, two locks (rest14' two). </summary>
+    /// <summary> "Locked, unlocked?" — a laptop's dial watermark, two locks. </summary>
     public static readonly ResourceKey EditorLocksLaptopHint = ResourceKey.For("devices.editor.locks_laptop_hint");
 
-    /// <summary> "Scratches, cracks, battery?" — the card's other faults watermark (rest14' eight). </summary>
+    /// <summary> "Scratches, cracks, battery?" — the card's other faults watermark. </summary>
     public static readonly ResourceKey EditorFaultsPlaceholder = ResourceKey.For("devices.editor.faults_placeholder");
 
-    /// <summary> "Yes" — the save confirmation's device was checked (rest14' four). </summary>
+    /// <summary> "Yes" — the save confirmation's device was checked. </summary>
     public static readonly ResourceKey EditorLastYes = ResourceKey.For("devices.editor.last_yes");
 
-    /// <summary> "No" — the save confirmation's device was not checked (rest14' four). </summary>
+    /// <summary> "No" — the save confirmation's device was not checked. </summary>
     public static readonly ResourceKey EditorLastNo = ResourceKey.For("devices.editor.last_no");
 
-    /// <summary> "Last check: {0} ({1}) — {2}" — the editor's one-line testing note (rest14' four). </summary>
+    /// <summary> "Last check: {0} ({1}) — {2}" — the editor's one-line testing note. </summary>
     public static readonly ResourceKey EditorLastTime = ResourceKey.For("devices.editor.last_time");
 
     /// <summary> "This device has no condition." — the editor's refusal when the single-unit write reports the condition required — the in-row editor has no condition control. </summary>
@@ -489,7 +489,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "Price is required." — the editor's refusal on a blank min field and checking on. </summary>
     public static readonly ResourceKey EditorPriceRequired = ResourceKey.For("devices.editor.price_required");
 
-    /// <summary> "Close" — the card editor's button (rest13 ruling 6). </summary>
+    /// <summary> "Close" — the card editor's button. </summary>
     public static readonly ResourceKey EditorClose = ResourceKey.For("devices.editor.close");
 
     // ==== The check prompt ====
@@ -598,7 +598,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "{0} correction, {1} — cost corrected." — the outcome line for one device, doc then reference. </summary>
     public static readonly ResourceKey CostCorrected = ResourceKey.For("devices.cost.corrected");
 
-    /// <summary> "Devices" — the shell's left-rail entry, as Products names the catalogue's (rest11 19). </summary>
+    /// <summary> "Devices" — the shell's left-rail entry, as Products names the catalogue's. </summary>
     public static readonly ResourceKey DrawerName = ResourceKey.For("devices.drawer.name");
 
     /// <summary> "%" — the sub-line's kept-share suffix for list percent (2f-8). </summary>

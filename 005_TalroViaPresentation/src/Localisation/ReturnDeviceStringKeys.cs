@@ -9,7 +9,7 @@ namespace TalroVia.Presentation.Localisation;
 [EditionFeature(Feature.AdvancedInventory)]
 public static class ReturnDeviceStringKeys
 {
-    /// <summary> "Give the device's IMEI and serial number — either one." — the touched line's note as the flow stands (rest 20). </summary>
+    /// <summary> "Give the device's IMEI and serial number — either one." — the touched line's note as the flow stands. </summary>
     public static readonly ResourceKey LineNoteEither = ResourceKey.For("sales.return_flow.device.line_note_either");
 
     /// <summary> "IMEI" — the touched line's note when the business records no serial numbers. </summary>
@@ -21,7 +21,7 @@ public static class ReturnDeviceStringKeys
     /// <summary> "Required: the customer returns a unit of this kind." — the done action's disabled tip. </summary>
     public static readonly ResourceKey Required = ResourceKey.For("sales.return_flow.device.required");
 
-    /// <summary> "Give the IMEI or the serial number." — the verification box's watermark, both numbers on offer (rest 20). </summary>
+    /// <summary> "Give the IMEI or the serial number." — the verification box's watermark, both numbers on offer. </summary>
     public static readonly ResourceKey Placeholder = ResourceKey.For("sales.return_flow.device.placeholder");
 
     /// <summary> "✓ Matched" — the one header cue when the entered number is the sold unit's. </summary>
@@ -30,7 +30,7 @@ public static class ReturnDeviceStringKeys
     /// <summary> "✗ Not matched" — the header cue when it is not. </summary>
     public static readonly ResourceKey NotMatched = ResourceKey.For("sales.return_flow.device.not_matched");
 
-    /// <summary> "IMEI" — the severity labels' way of naming the unit's own number when it is one's first (rest 21 D7). </summary>
+    /// <summary> "IMEI" — the severity labels' way of naming the unit's own number when it is one's first. </summary>
     public static readonly ResourceKey CodeImei = ResourceKey.For("sales.return_flow.device.code_imei");
 
     /// <summary> "serial number" — the same, for the number's second chance. </summary>
