@@ -25,7 +25,7 @@ namespace TalroVia.Presentation.Features.StaffPay;
 
 /// <summary>
 /// The pay tab on a person's page, staff and partner alike — the tab decides nothing, anyone with the editing permission
-/// may set any person's pay (`staff_pay_basis.sql` 11e0). It reads and decides nothing: every change goes through the
+/// may set any person's pay. It reads and decides nothing: every change goes through the
 /// guarded services, a refusal behind the page is announced and held, and leaving with a
 /// draft in it asks before discarding — never silently, never in a failure notice. The dialogs that embed it pass no
 /// createDialog, so the change tool answers nothing there (11e0 «Where»).
@@ -104,7 +104,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     /// <summary>Full day names: the plural of a weekly-off shop, the day-off card, the order of what set it.</summary>
     public IReadOnlyList<string> WeekdayNames { get; private set; } = [];
 
-    /// <summary>Times multiplied / Fixed rate each — the choice's last word (`staff_pay_basis.sql` 11e0 K2).</summary>
+    /// <summary>Times multiplied / Fixed rate each — the choice's last word.</summary>
     public ObservableCollection<OvertimeKindChoice> OvertimeKinds { get; } = [];
 
     /// <summary>The table chrome: heading «Changes to the pay profile» (`columns.txt`).</summary>
@@ -120,7 +120,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     /// <summary>The sentence's money places, the amount label.</summary>
     public MoneyAffix Affix { get; }
 
-    /// <summary>One page of the history — `staff_pay_basis.sql` 11e0 H1: at most twenty-five shown, shift- and
+    /// <summary>One page of the history — at most twenty-five shown, shift- and
     /// productivity-tab paging reused. Touched on the loading thread only; every Replace notifies on it.</summary>
     public const int HistoryPageSize = 25;
 
@@ -309,10 +309,10 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     public string PaysOffsText =>
         Words.GetValueOrDefault(PaysOffs ? "pays_offs_on" : "pays_offs_off", string.Empty);
 
-    /// <summary>Newest first after every open — the tab's default (`staff_pay_basis.sql` 11e0 H1).</summary>
+    /// <summary>Newest first after every open — the tab's default.</summary>
     private bool historyNewestFirst = true;
 
-    /// <summary>The history this page offers, one page at a time (`staff_pay_basis.sql` 11e0 H1: at most twenty-five
+    /// <summary>The history this page offers, one page at a time (at most twenty-five
     /// shown, past them the next page). Iterating does not page the register.</summary>
     public ObservableCollection<PayHistoryRowViewModel> History => HistoryPaging.Page;
 
@@ -341,7 +341,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     public bool ShowsCurrentFrom => setup?.Current is not null;
 
-    // ---- The change tool (`staff_pay_basis.sql` 11e0 C1): the modal launched by the card's one Change... button.
+    // ---- The change tool: the modal launched by the card's one Change... button.
 
     private readonly Control? changeView;
     public string ChangeTitle { get; private set; } = string.Empty;
@@ -478,7 +478,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     public bool IsDirty => available && canChange && setup is not null && (BasisDirty() || ProfileDirty());
 
     /// <summary>While current the profile shows what is there and the change tool is the way to change it — the one
-    /// Change... button (`staff_pay_basis.sql` 11e0).</summary>
+    /// Change... button.</summary>
     public bool IsEditable => canChange;
     public bool ShowsViewOnly => available && !canChange;
 
@@ -759,7 +759,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
                 // Applied can be false on a permitted call when the service saw nothing new. The
                 // read-back still runs, and the notice then says nothing changed.
-                changed |= outcome.Result!.Applied; // a false «no» (`staff_pay_basis.sql` 11e0 P2): after → read
+                changed |= outcome.Result!.Applied; // a false «no»: after → read
             }
 
             if (profileRequest is not null)
@@ -858,8 +858,8 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
     }
 
     /// <summary>Carries the current rate into the change tool: its own its from-draft, the same permissions laws as the
-    /// tab (`staff_pay_basis.sql` 11e0 U2-U5). OPENING neither holds nor releases the page; cancel leaves it as it was
-    /// (`init.sql` 8web — changing is not giving up).</summary>
+    /// tab. OPENING neither holds nor releases the page; cancel leaves it as it was
+    /// (changing is not giving up).</summary>
     public void BeginChange()
     {
         // Does nothing without the editing permission or before the first successful read. The
@@ -888,11 +888,11 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         AmountFocusRequested?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>Put the day back into the page (`init.sql` 8web step 8 «now»; NULL means the default stands —
-    /// step 7) and clear what the tool showed; the rest is the radio's business, re-read first at the top.</summary>
+    /// <summary>Put the day back into the page («now»; NULL means the default stands)
+    /// and clear what the tool showed; the rest is the radio's business, re-read first at the top.</summary>
     private void PutPayBack()
     {
-        // Gone from before the render (`staff_pay_basis.sql` 11e0 U2): Nothing, the day, the field, no refusal.
+        // Gone from before the render: Nothing, the day, the field, no refusal.
         if (setup?.Current is not { } current)
         {
             return;
@@ -996,7 +996,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         return false;
     }
 
-    /// <summary>The working day gate: a whole minute, within the day (`staff_pay_basis.sql` W3).</summary>
+    /// <summary>The working day gate: a whole minute, within the day.</summary>
     private bool TryMinutes(InputField field, bool report, out int minutes)
     {
         minutes = 0;
@@ -1235,13 +1235,13 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     // ---- History.
 
-    /// <summary>The newest / oldest toggle on the history column — a view choice over the same rows (`staff_pay_basis.sql` 11e0 H1).</summary>
+    /// <summary>The newest / oldest toggle on the history column — a view choice over the same rows.</summary>
     public ListSortDirection HistorySortDirection => historyNewestFirst ? ListSortDirection.Descending : ListSortDirection.Ascending;
 
-    /// <summary>Flips the history to the clicked column's direction — newest first and oldest first are the two orders the tab offers (`staff_pay_basis.sql` 11e0 H1).</summary>
+    /// <summary>Flips the history to the clicked column's direction — newest first and oldest first are the two orders the tab offers.</summary>
     public void SortHistory(ListSortDirection direction)
     {
-        // The toggle's «Descending» is the history's newest-first — a view choice over the same rows (`payment.sql`).
+        // The toggle's «Descending» is the history's newest-first — a view choice over the same rows.
         // Ascending (the toggle's other face) is the oldest first; the translation keys keep their names.
         var newestFirst = direction == ListSortDirection.Descending;
         if (newestFirst == historyNewestFirst)
