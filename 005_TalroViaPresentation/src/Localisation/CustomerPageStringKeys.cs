@@ -188,7 +188,7 @@ public static class CustomerPageStringKeys
     /// <summary>The genuine-duplicate escape — never a second alarm.</summary>
     public static readonly ResourceKey DuplicateSaveAnyway = ResourceKey.For("customers.page.duplicate.save-anyway");
 
-    /// <summary>The persistent inline handling line of the Rule 1 ruling — bold
+    /// <summary>The persistent inline handling line of the personal-data ruling — bold
     /// "Personal data"; the long line at tooltip weight, visible at rest, plain Ambient.</summary>
     public static readonly ResourceKey PersonalDataLead = ResourceKey.For("customers.page.personal-data.lead");
     /// <summary>
@@ -196,7 +196,7 @@ public static class CustomerPageStringKeys
     /// </summary>
     public static readonly ResourceKey PersonalDataText = ResourceKey.For("customers.page.personal-data.text");
 
-    // ═══ Archive — the same grammar a list row's Archive speaks (matrix C, cards.go) ═══
+    // ═══ Archive — the same grammar a list row's Archive speaks ═══
 
     /// <summary>Archive the open card — its place on the caption line and in the context menu.</summary>
     public static readonly ResourceKey ArchiveCustomer = ResourceKey.For("customers.page.archive");
@@ -243,8 +243,8 @@ public static class CustomerPageStringKeys
     /// </summary>
     public static readonly ResourceKey AccountFailed = ResourceKey.For("customers.page.account.failed");
 
-    // ═══ The seven facts — Rule 12.2's bundle, carrying Rule 2's LIMIT / PAY badge.
-    //     Pills, an unsourced dot and a source-less whisper are banned (decisions.go):
+    // ═══ The seven facts — one bundle, carrying the LIMIT / PAY badge.
+    //     Pills, an unsourced dot and a source-less whisper are banned:
     //     a seller fact speaks its words, and the words carry the Ambient meaning. ═══
 
     /// <summary>"Credit limit" — the fact's own label, one shape with "Opening" and "Oldest unpaid".</summary>
@@ -337,7 +337,7 @@ public static class CustomerPageStringKeys
 
     // ═══ The drawer's two header names — one drawer in two modes; the colour is
     //     like the Correction drawer's income sign, a lane with a word under it
-    //     (VOID reads footype.go:2941's removedSignReason with this page's own
+    //     (VOID reads removedSignReason with this page's own
     //     wording — the reason the shopkeeper types, and that the record keeps). ═══
 
     /// <summary>The header a void pours under — the drug drawer's own name.</summary>

@@ -373,7 +373,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "Transfer" — tag for a finished stock transfer. </summary>
     public static readonly ResourceKey DocTransfer = ResourceKey.For("devices.doc.transfer");
 
-    /// <summary> "Issue" — the stock count-list's document-kind label, for an issue-bound count (save ruling 2). </summary>
+    /// <summary> "Issue" — the stock count-list's document-kind label, for an issue-bound count. </summary>
     public static readonly ResourceKey DocCount = ResourceKey.For("devices.doc.count");
 
     /// <summary> "Given back" — count loss with a return customer. </summary>
@@ -429,7 +429,7 @@ public static class DeviceScreenStringKeys
     /// <summary> "Color, size, memory, storage — whatever the shop sorts by." — the variant box's watermark as the shop speaks it. </summary>
     public static readonly ResourceKey EditorVariantHint = ResourceKey.For("devices.editor.variant_hint");
 
-    /// <summary> "Lowest price" — the advanced-stocking minimum sale price box (save ruling 3). </summary>
+    /// <summary> "Lowest price" — the advanced-stocking minimum sale price box. </summary>
     public static readonly ResourceKey EditorMinPrice = ResourceKey.For("devices.editor.min_price");
 
     /// <summary> "You pay for it" — the editor's cost box label. </summary>

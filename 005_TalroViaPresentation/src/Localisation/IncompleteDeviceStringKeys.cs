@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The keys of the Incomplete devices screen (.docs/data-management rest21) — its sentences,
+/// The keys of the Incomplete devices screen — its sentences,
 /// banners and column names — in the shared catalogue, beside the card screen's keys, so a
 /// translation turns the whole stocking surface together.
 /// </summary>

@@ -3,7 +3,7 @@ using TalroVia.Core.Input;
 
 namespace TalroVia.Presentation.Localisation;
 
-/// <summary>Turns a field-rule verdict's problem code into wording a person reads (phase-2 spec 8.3).</summary>
+/// <summary>Turns a field-rule verdict's problem code into wording a person reads.</summary>
 public static class InputMessages
 {
     /// <summary>
@@ -47,17 +47,16 @@ public static class InputMessages
     };
 
     /// <summary>
-    /// The finished message, in the active language, or <c>null</c> when the verdict is acceptable
-    /// (spec 8.3).
+    /// The finished message, in the active language, or <c>null</c> when the verdict is acceptable.
     /// </summary>
     /// <remarks>
     /// <para>
-    /// The problem carries its numbers (phase-2 spec 8.3), so the message is built from the verdict
+    /// The problem carries its numbers, so the message is built from the verdict
     /// and the limit the rule was given - never parsed out of the English.
     /// </para>
     /// <para>
     /// Without a formatter, a decimal limit is shown as the domain computed it: <c>0</c> stays
-    /// <c>0</c>, <c>5</c> stays <c>5</c> (phase-2 spec 5.9), with no culture and no grouping.
+    /// <c>0</c>, <c>5</c> stays <c>5</c>, with no culture and no grouping.
     /// </para>
     /// </remarks>
     /// <param name="formatNumber">How the screen that asked shows a decimal limit, when it has its own way.</param>

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The data screen's and file dialogs' strings (phase-4 spec 3.2, 3.4): the class names, the result
+/// The data screen's and file dialogs' strings: the class names, the result
 /// sentences, the sawmill's reasons. The dryness sentences are never minted - they reach through the
 /// chapter-2 keys so the wizard and the data screen speak in one voice -, and *recipe* is never an
 /// operator word (3.6).

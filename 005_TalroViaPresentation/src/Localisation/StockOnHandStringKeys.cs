@@ -66,13 +66,13 @@ public static class StockOnHandStringKeys
     /// <summary>Tile 2's value, with the out-of-stock run beside it.</summary>
     public static readonly ResourceKey TileInStockDetail = ResourceKey.For("stock.on_hand.tile.in_stock_detail");
 
-    /// <summary>Tile 3's label - at or below reorder point, the COUNT only (amendment).</summary>
+    /// <summary>Tile 3's label - at or below reorder point, the COUNT only.</summary>
     public static readonly ResourceKey TileReorder = ResourceKey.For("stock.on_hand.tile.reorder");
 
     /// <summary>Tile 3's value. A placeholder-free fixed line.</summary>
     public static readonly ResourceKey TileReorderDetail = ResourceKey.For("stock.on_hand.tile.reorder_detail");
 
-    /// <summary>Tile 4's label - expiring stock, the COUNT only (amendment).</summary>
+    /// <summary>Tile 4's label - expiring stock, the COUNT only.</summary>
     public static readonly ResourceKey TileExpiring = ResourceKey.For("stock.on_hand.tile.expiring");
 
     /// <summary>Tile 4's value, with the window in days.</summary>
