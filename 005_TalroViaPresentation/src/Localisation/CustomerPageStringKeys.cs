@@ -138,7 +138,7 @@ public static class CustomerPageStringKeys
     /// </summary>
     public static readonly ResourceKey EnterKey = ResourceKey.For("customers.page.key.enter");
 
-    /// <summary>The one marked required — name is asked and only asked (rule 12.3).</summary>
+    /// <summary>The one marked required — name is asked and only asked.</summary>
     public static readonly ResourceKey ShopOrAddress = ResourceKey.For("customers.page.field.shop-or-address");
 
     /// <summary>"Was there an opening balance?" — three answers, never a pool the clerk
@@ -162,7 +162,7 @@ public static class CustomerPageStringKeys
     /// card's spare line takes, so the drawer speaks with the card's voice.</summary>
     public static readonly ResourceKey OpeningRefusedLead = ResourceKey.For("customers.page.opening.refused.lead");
 
-    /// <summary>The more-details disclosure (rule 12.3) — email and notes out of
+    /// <summary>The more-details disclosure — email and notes out of
     /// the clerk's way, NTN and CNIC where the bookkeeping needs them.</summary>
     public static readonly ResourceKey MoreDetails = ResourceKey.For("customers.page.more-details");
 
@@ -275,7 +275,7 @@ public static class CustomerPageStringKeys
     public static readonly ResourceKey FactPaidOn = ResourceKey.For("customers.page.fact.paid-on");
     public static readonly ResourceKey FactNone = ResourceKey.For("customers.page.fact.none");
 
-    // ═══ The four actions — "Sell to customer" is dropped (Rule 12.8: not an exit) ═══
+    // ═══ The four actions — "Sell to customer" is dropped (not an exit) ═══
 
     public static readonly ResourceKey ReceiveMoney = ResourceKey.For("customers.page.action.receive-money");
     /// <summary>
@@ -326,7 +326,7 @@ public static class CustomerPageStringKeys
     /// reversed rows already carry (the wire's names never presented).</summary>
     public static readonly ResourceKey EntryPaymentVoided = ResourceKey.For("customers.page.account.entry.payment-voided");
 
-    /// <summary>The statement's closing fact for a screen that held every row (rule 6).</summary>
+    /// <summary>The statement's closing fact for a screen that held every row.</summary>
     public static readonly ResourceKey AccountFootnote = ResourceKey.For("customers.page.account.footnote");
 
     /// <summary>The statement's closing fact when the newest 250 are all the history.</summary>

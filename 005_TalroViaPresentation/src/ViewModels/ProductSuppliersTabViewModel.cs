@@ -347,8 +347,8 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    /// Adds the picker&apos;s pick with a blank code and agreed cost (Loc
-    /// Rule 2: the selected pick&apos;s name, never the typed text).
+    /// Adds the picker&apos;s pick with a blank code and agreed cost (the
+    /// selected pick&apos;s name, never the typed text).
     /// </summary>
     public void AddChosen()
     {
