@@ -160,7 +160,7 @@ public static class CustomersStringKeys
     /// </summary>
     public static readonly ResourceKey GenerateCode = ResourceKey.For("customers.field.generate-code");
     /// <summary>
-    /// A personal-data copy the retention sweep has taken (PL01 s.21 / c.30). A fact about the
+    /// A personal-data copy the retention sweep has taken. A fact about the
     /// record, so it reads in the same place as the balance disclosure: on the open customer.
     /// </summary>
     public static readonly ResourceKey PersonalDataGone = ResourceKey.For("customers.personal-data.gone");
