@@ -8,7 +8,7 @@ namespace TalroVia.Domain.Payments;
 /// a bank deposit.
 /// </summary>
 /// <remarks>
-/// A pure record (design decision 10): nothing here touches storage, so every fact of the domain
+/// A pure record: nothing here touches storage, so every fact of the domain
 /// rule is a plain assertion. The session question asked of these is always the same sum —
 /// over every movement of a session, <see cref="Effect"/> — and the expected closing cash is that
 /// sum plus the sales' cash minus refunded cash.

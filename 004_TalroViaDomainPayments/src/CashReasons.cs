@@ -12,7 +12,7 @@ namespace TalroVia.Domain.Payments;
 /// An entry may carry an ERD posting account — <c>"Opening float top-up=1900"</c> — after the
 /// name. Parsing still reads only the name, so every shell that compares a reason for text goes on
 /// comparing the whole of the reason that was offered; the compound sale's split-phase account
-/// resolution (design decision 1) reads the figure and nothing else
+/// resolution reads the figure and nothing else
 /// reads it. <c>"="</c> as the separator rather than <c>":"</c>: account codes are digits today,
 /// but not by rule; an <c>=</c> cannot occur in one.
 ///

@@ -32,8 +32,7 @@ public sealed record StockMovementRequest(
     // already prices the sink PROPORTIONAL to stock on hand at the rung, and that
     // apportionment IS the seller's rule while there is no other law — but stock that has
     // leapt since the sale has been assessed at its cheaper current cost, so the proportion
-    // reaches for stock that never bore the hit and the books break (the same failure
-    // STORE_FIFO_LOT_COGS_AND_SPLICE_INVENTORY_G17 caught by hand in the RFC-3122 fixture).
+    // reaches for stock that never bore the hit and the books break.
     // When an operator who HOLDS override_pricing keys the sink, they are asserting the
     // value; this carries THAT assertion on the receipt that walks this ledger, with the
     // eventual reautha attaching on top per INV_OPERATOR_OVERRIDE_ENFORCEMENT_V01 OR-R4/OR-R8.

@@ -4,7 +4,7 @@ namespace TalroVia.Domain.Catalog;
 /// GTIN digit-form helpers: equivalence and zero-padding between the four ratified GTIN
 /// forms — GTIN-8, GTIN-12 (UPC-A), GTIN-13 (EAN-13), GTIN-14 (ITF-14) — all of which
 /// validate under <see cref="BarcodeGenerator.IsValidGtin"/>. Surfaced for the discount
-/// qualification sweep (CIA Item 4, 12.05.2026, architect decision): "7640143500307"
+/// qualification sweep: "7640143500307"
 /// should be able to match "07640143500307", and vice versa.
 /// </summary>
 /// <remarks>

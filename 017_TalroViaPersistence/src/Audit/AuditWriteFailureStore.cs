@@ -87,7 +87,7 @@ public sealed class AuditWriteFailureStore
         }, cancellationToken);
 
     /// <summary>Reads the unacknowledged failures, oldest first, at most <paramref name="limit"/>. This is what the
-    /// administrator alert surface (task 15) reads back when the recording instant was offline: "raise an alert;
+    /// administrator alert surface reads back when the recording instant was offline: "raise an alert;
     /// <i>or</i> queue for at-next-online administrator notification" — and because the record is
     /// durable, the alert still happens.</summary>
     /// <param name="limit">The maximum number of failures to return.</param>
