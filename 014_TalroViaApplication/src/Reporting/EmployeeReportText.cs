@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The message keys the worker reports are written under (Chapter 13).
+/// The message keys the worker reports are written under.
 ///
 /// Sibling of the sales report keys. These live in Application rather than WinForms because the reports do.
 /// The strings it names — column headings, tile captions, the names of operations and of outcomes — are

@@ -51,7 +51,7 @@ public sealed record ReportDefinition
     public ReportFamily Family { get; init; }
 
     /// <summary>The permission that lets a caller work this report's result, and
-    /// see this report in the library at all (BR7).</summary>
+    /// see this report in the library at all.</summary>
     public PermissionKey View { get; init; }
 
     /// <summary>
@@ -62,23 +62,23 @@ public sealed record ReportDefinition
     public string NameKey { get; init; }
     public string DescriptionKey { get; init; }
 
-    /// <summary>The filters this report honours and renders (BR19).</summary>
+    /// <summary>The filters this report honours and renders.</summary>
     public ReportDimensions Honours { get; init; }
 
     /// <summary>
-    /// The operation this report runs (BR16). It is a type rather than a name so
+    /// The operation this report runs. It is a type rather than a name so
     /// that the catalogue cannot point at something that is not there.
     /// </summary>
     public Type OperationType { get; init; }
 
     /// <summary>
-    /// Where the one qualifying interaction (BR17) lands, or nothing.
+    /// Where the one qualifying interaction lands, or nothing.
     /// </summary>
     public ReportId? DrillTo { get; init; }
 
     /// <summary>
     /// "This report has no drill." Required where there is none, so that a report
-    /// cannot be registered without a declaration of it (BR17).
+    /// cannot be registered without a declaration of it.
     /// </summary>
     public bool DeclaresNoDrill { get; init; }
 
@@ -114,7 +114,7 @@ public sealed record ReportDefinition
 
     /// <summary>
     /// A second permission the report requires besides <see cref="View"/>, or
-    /// nothing (BR7).
+    /// nothing.
     /// </summary>
     public PermissionKey? AlsoRequires { get; init; }
 

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// What a save did (Chapter 13).
+/// What a save did.
 ///
 /// A pair rather than just a path so the shell can tell a dialog the shopkeeper dismissed —
 /// which merely means nothing was written — from an export that asked to write and could not.

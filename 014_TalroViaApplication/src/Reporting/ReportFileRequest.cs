@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// What a save needs to decide where the file should start (Chapter 13).
+/// What a save needs to decide where the file should start.
 ///
 /// <see cref="Folder"/> is passed rather than assumed because it is shell state, not report state:
 /// the desktop app's "ReportFolder" decides it, and the policy in Application should not know

@@ -13,7 +13,7 @@ public readonly record struct ReportRunRequest(ReportFilter Filter, int RowLimit
     public ReportRange? CompareWith { get; init; }
 
     /// <summary>
-    /// The one subject a drill-through (BR17) narrows to; null when the report is
+    /// The one subject a drill-through narrows to; null when the report is
     /// requested fresh.
     /// </summary>
     public string? Subject { get; init; }

@@ -11,7 +11,7 @@ namespace TalroVia.Application.Reporting;
 /// This originates nothing, so there is no Outcome to carry on the record. <c>BlockedWhileLocked</c>
 /// stays, so a worker cannot read while the store is locked.
 ///
-/// Print is not an operation any more (Chapter 13). This class builds <see cref="EmployeeReportSuite"/>,
+/// Print is not an operation any more. This class builds <see cref="EmployeeReportSuite"/>,
 /// and the suite is recomputed from the pinned request rather than carried across.
 ///
 /// Every read is recorded as a <see cref="SensitiveReadKind.StaffPerformance"/> row. Its reason is the report
@@ -114,7 +114,7 @@ public sealed class ViewEmployeeReportOperation
                 Reason = IdOf(request.Report)
                     + FormattableString.Invariant($" {request.Range.From:yyyy-MM-dd}..{request.Range.To:yyyy-MM-dd}"),
             },
-            // Recomputed from what was pinned, never handed across (Chapter 13).
+            // Recomputed from what was pinned, never handed across.
             () => reports.Read(pinnedRequest));
 
         // Stamped after Record so the store cannot override it: null for managers, the cashier's

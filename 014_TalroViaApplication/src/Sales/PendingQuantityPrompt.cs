@@ -12,7 +12,7 @@ namespace TalroVia.Application.Sales;
 public sealed record PendingQuantityPrompt(string Description, Unit Unit, Money UnitPrice, string UnitAbbreviation)
 {
     /// <summary>
-    /// True when the question counts whole items on a plain add (plan 10, section 3.3) rather than
+    /// True when the question counts whole items on a plain add rather than
     /// measuring a loose quantity.
     /// </summary>
     public bool IsCount { get; init; }

@@ -603,7 +603,7 @@ public sealed partial class ProductEntryRouter
 
     /// <summary>
     /// Re-ties one restored device line to its own stock, by the code the line carries. Quiet on a miss —
-    /// the caller settles the line by what it already knows (plan 10, section 8.9.3).
+    /// the caller settles the line by what it already knows.
     /// </summary>
     public bool AddRestoredDevice(string code)
     {
@@ -615,7 +615,7 @@ public sealed partial class ProductEntryRouter
             return false;
         }
 
-        // No duplicate-scan arming: a restored unit is not a gun reading (plan 10, section 8.9.3).
+        // No duplicate-scan arming: a restored unit is not a gun reading.
         ProductEntryOutcome? outcome = null;
         // The code is trimmed, and no scan memory is set, so a later gun scan of the same code is
         // not read as a duplicate press.
@@ -724,13 +724,13 @@ public sealed partial class ProductEntryRouter
         if (scanned.Verdict != SerialScanVerdict.Found)
         {
             // The prompt stays open on a sold box or one out for repair, so the cashier can see what was
-            // shown and go for another — the basket would refuse it now and at sale (plan 2, section 6.5).
+            // shown and go for another — the basket would refuse it now and at sale.
             return RefuseDevice(scanned, typed);
         }
 
         Serial unit = scanned.Serial!;
 
-        // A second IMEI must be one of the unit's own codes (plan 2, section 4.2).
+        // A second IMEI must be one of the unit's own codes.
         if (second.Length > 0 && !unit.Codes.Any(each =>
             string.Equals(each.Code, DeviceCodes.Canonical(each.Kind, second), StringComparison.Ordinal)))
         {
@@ -889,7 +889,7 @@ public sealed partial class ProductEntryRouter
         return ProductEntryOutcome.Unresolved;
     }
 
-    /// <summary>A device in hand that this shop cannot sell until it is priced (plan 11, section 9.3).</summary>
+    /// <summary>A device in hand that this shop cannot sell until it is priced.</summary>
     private static bool NeedsPrice(Serial unit, Product product) =>
         DeviceCompleteness.NeedsPrice(unit.BoughtFromCustomer, unit.SellingPrice, product.RetailPrice);
 
@@ -924,7 +924,7 @@ public sealed partial class ProductEntryRouter
         return imeis.FindIndex(each => string.Equals(each.Code, folded, StringComparison.Ordinal)) + 1;
     }
 
-    /// <summary>Whether the typed text has the shape of a device code — a valid code of its kind, or a run of 14 to 16 digits (plan 10, section 8.5).</summary>
+    /// <summary>Whether the typed text has the shape of a device code — a valid code of its kind, or a run of 14 to 16 digits.</summary>
     private static bool LooksLikeDeviceCode(string typed)
     {
         if (typed.Length == 0)

@@ -15,7 +15,7 @@ public sealed partial class ProductEntryRouter
         this.counterStock = counterStock;
     }
 
-    /// <summary>The variant group's own screen entry — one click on the parent opens the chooser, never a picker first (plan 10, section 8.10).</summary>
+    /// <summary>The variant group's own screen entry — one click on the parent opens the chooser, never a picker first.</summary>
     private ProductEntryOutcome OfferVariants(Product parent, string? scannedCode, decimal multiplier, bool quantityGiven)
     {
         // A parent with no sellable variants is refused before anything is held.

@@ -27,7 +27,7 @@ namespace TalroVia.Application.Sales;
 /// <remarks>Resolution is exact-only — the router never guesses between two matches.</remarks>
 public sealed partial class ProductEntryRouter : IProductEntry
 {
-    /// <summary>How close together two identical scans count as the same press of the gun rather than a deliberate second (plan 2, section 2).</summary>
+    /// <summary>How close together two identical scans count as the same press of the gun rather than a deliberate second.</summary>
     private const long DuplicateScanWindowMs = 300;
 
     private BatchAdministration? batches;
@@ -484,7 +484,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return SearchResults.Count > 0 ? ProductEntryOutcome.SearchOpened : ProductEntryOutcome.Unresolved;
     }
 
-    /// <summary>The Enter answer for code-shaped input that has no exact SKU behind it -- a GTIN resolved inside its own form, or the several it could be (plan 10, section 4.1). Null when the input is not a GTIN form at all.</summary>
+    /// <summary>The Enter answer for code-shaped input that has no exact SKU behind it -- a GTIN resolved inside its own form, or the several it could be. Null when the input is not a GTIN form at all.</summary>
     private ProductEntryOutcome? TryGtinForms(UserActor actor, string code, decimal multiplier, bool quantityGiven)
     {
         // Text that is not a GTIN form returns null, so the caller tries the next stage.
@@ -701,7 +701,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
 
         if (lookup.Pack is { } pack)
         {
-            // A pack code is taken as found — one box of this many root units (plan 6, section 9).
+            // A pack code is taken as found — one box of this many root units.
             return Commit(actor, barcoded, PackPricing(barcoded, pack, own, multiplier), code, true, multiplier);
         }
 
@@ -841,7 +841,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
             return ProductEntryOutcome.AwaitingInput;
         }
 
-        // A uses-variant-quantities product asking "how many?" on every plain 1-count add (plan 10, section 3.3).
+        // A uses-variant-quantities product asking "how many?" on every plain 1-count add.
         if (AsksCountOnAdd(product, pricing, askedFor, multiplier, unit))
         {
             held = new HeldResolution(product, request, scannedCode, multiplier, askedFor);
@@ -1186,7 +1186,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
     /// <summary>The lots on hand for the cashier to pick; absent when there is no pick to make.</summary>
     public PendingBatchChoice? PendingBatch { get; private set; }
 
-    /// <summary>The manual-quantity capture for a weigh/measure product, armed when entry leaves the quantity to the cashier (plan 10, section 2).</summary>
+    /// <summary>The manual-quantity capture for a weigh/measure product, armed when entry leaves the quantity to the cashier.</summary>
     public PendingQuantityPrompt? PendingQuantity { get; private set; }
 
     /// <summary>The variant group's chooser waiting on a pick, when there is one.</summary>
@@ -1251,7 +1251,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return lastOutcome = PickSerialFromCapture(code, secondImei);
     }
 
-    /// <summary>The cashier's chosen quantity against the held line — only the quantity is taken from the new pricing (plan 10, section 3.1).</summary>
+    /// <summary>The cashier's chosen quantity against the held line — only the quantity is taken from the new pricing.</summary>
     private ProductEntryOutcome PickQuantity(decimal quantity)
     {
         if (held is not { } resolution || PendingQuantity is not { } prompt)
@@ -1301,7 +1301,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return Complete(actor, request, resolution.Code);
     }
 
-    /// <summary>True when nothing has given the quantity yet and the product's unit asks for it on add (plan 10, section 2).</summary>
+    /// <summary>True when nothing has given the quantity yet and the product's unit asks for it on add.</summary>
     private bool NeedsQuantity(Product product, LinePricing pricing, bool askedFor) =>
         !askedFor
         && pricing.Verdict == LinePricingVerdict.Priced
@@ -1397,7 +1397,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
             serials!.ListForSale.InvokeAsync(actors.BeginActionAs(), new SerialListQuery(product.Uid, sellFromLocation())));
         if (settled.Verdict == GuardVerdict.Executed)
         {
-            // The fallback a unit with no price of its own carries — the same price the screen showed (plan 11, section 9.3).
+            // The fallback a unit with no price of its own carries — the same price the screen showed.
             LinePricing normal = PriceFor(product, 1m);
             // A product price that does not resolve leaves a unit with no price of its own showing
             // none.
@@ -1463,8 +1463,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         string? scannedCode,
         ref ProductEntryOutcome? outcome)
     {
-        // A second read of the same box inside the duplicate window is one answer, not a refusal
-        // (plan 2, section 2).
+        // A second read of the same box inside the duplicate window is one answer, not a refusal.
         bool repeated = scannedCode is not null && WithinDuplicateWindow(scannedCode);
         Product? product = held?.Product;
         held = null;
@@ -1985,7 +1984,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
             return new ReturnPricingResolution(LinePricingVerdict.NoPriceSet, null, priced, Guid.Empty, 0);
         }
 
-        // A family sells no price of its own (plan 5, section 3) and no group rate prices it.
+        // A family sells no price of its own and no group rate prices it.
         if (products.HasVariants(product.Uid))
         {
             return new ReturnPricingResolution(LinePricingVerdict.NoSellableVariant, null, priced, Guid.Empty, 0);

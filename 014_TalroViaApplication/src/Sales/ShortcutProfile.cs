@@ -5,8 +5,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The one shortcut list every surface reads (plan 18.1): pointer affordances, the
-/// shortcut guide, and - from PR 2 - the global dispatcher.
+/// The one shortcut list every surface reads: pointer affordances, the
+/// shortcut guide, and the global dispatcher.
 ///
 /// <para>Binding touch (a new shipped command binds the same PR; the retrofit is done):</para>
 /// <list type="bullet">
@@ -25,7 +25,7 @@ namespace TalroVia.Application.Sales;
 /// </summary>
 public static class ShortcutProfile
 {
-    /// <summary>Every shipped binding: the single default and nothing else (plan 18.11/A14).</summary>
+    /// <summary>Every shipped binding: the single default and nothing else.</summary>
     public static IReadOnlyList<ShortcutBinding> Shipped => ShippedBindings;
 
     /// <summary>The binding for a key chord in the counter or everywhere scope, or null.</summary>
@@ -33,7 +33,7 @@ public static class ShortcutProfile
         ByChord.TryGetValue(chord, out var found) ? found : null;
 
     /// <summary>
-    /// May this chord be bound to the command (plan 18.11)? Escape, Enter alone and Alt+F4 are refused.
+    /// May this chord be bound to the command? Escape, Enter alone and Alt+F4 are refused.
     /// A command whose shipped binding sits outside the counter under another chord takes the new chord
     /// only as a function key or with Ctrl or Alt; every other chord is usable.
     /// </summary>
@@ -87,7 +87,7 @@ public static class ShortcutProfile
 
     /// <summary>
     /// Every chord two shipped commands share where their places meet: a staff re-point or a page open
-    /// must point at a reading that fires nothing it did not say (plan 18.11). Reserved keys - F1, F12
+    /// must point at a reading that fires nothing it did not say. Reserved keys - F1, F12
     /// and Alt+F4 - are never blank, so a re-point can never take one.
     /// </summary>
     public static IReadOnlyList<ShortcutConflict> Conflicts(IReadOnlyList<ShortcutBinding> bindings)
@@ -170,7 +170,7 @@ public static class ShortcutProfile
             Bind(SalesCommand.UndoLastAction, ShortcutChord.Ctrl(ShortcutKey.Z), SalesCommandGroup.Selling, sellReview),
             Bind(SalesCommand.StartReturn, ShortcutChord.Ctrl(ShortcutKey.R), SalesCommandGroup.Selling, Named("sales.return")),
             Bind(SalesCommand.ReturnWithoutReceipt, ShortcutChord.CtrlAlt(ShortcutKey.R), SalesCommandGroup.Selling, Named("sales.return")),
-            // End pays, and plain Enter stays the numpad commit a click lands on (plan 18.11 findings).
+            // End pays, and plain Enter stays the numpad commit a click lands on.
             Bind(SalesCommand.OpenPayment, ShortcutChord.Of(ShortcutKey.End), SalesCommandGroup.Payment, sellReview),
             Bind(SalesCommand.ReprintLastReceipt, ShortcutChord.CtrlShift(ShortcutKey.R), SalesCommandGroup.Payment, Named("sales.reprint")),
         };
@@ -190,7 +190,7 @@ public static class ShortcutProfile
             Bind(SalesCommand.OpenSuppliers, ShortcutChord.Alt(ShortcutKey.S), SalesCommandGroup.Navigation, Named("supplier.view")),
             Bind(SalesCommand.OpenAccounting, ShortcutChord.Alt(ShortcutKey.A), SalesCommandGroup.Navigation, Named("finance.view")),
             Bind(SalesCommand.OpenSettings, ShortcutChord.CtrlAlt(ShortcutKey.S), SalesCommandGroup.Navigation, Permissions.SettingsManage),
-            // Reserved (18.11/A14 last paragraph): F1 is the guide key wherever focus sits, and
+            // Reserved: F1 is the guide key wherever focus sits, and
             // Alt+F4 is the platform's close (the desktop host disables it in a cashier window; a
             // service-room window lets it close the window, never the app - its logged-in exemption).
             Bind(SalesCommand.ShortcutGuide, ShortcutChord.Of(ShortcutKey.F1), SalesCommandGroup.Anywhere, null, ShortcutScope.Everywhere),
@@ -205,7 +205,7 @@ public static class ShortcutProfile
             Bind(SalesCommand.ZoomOut, ShortcutChord.Ctrl(ShortcutKey.Minus), SalesCommandGroup.Anywhere, null, ShortcutScope.Window),
             Bind(SalesCommand.ZoomReset, ShortcutChord.Ctrl(ShortcutKey.Zero), SalesCommandGroup.Anywhere, null, ShortcutScope.Window),
 
-            // === Page keys: the ledger's shared eleven (18.11/A14, built in 18.12 PR 2a) ===
+            // === Page keys: the ledger's shared eleven ===
             // Ctrl+F, Ctrl+N and Ctrl+S are shared by every page that binds them, so each is
             // carried by every page's own entry; everything else belongs to one screen id.
             Bind(SalesCommand.PageFind, ShortcutChord.Ctrl(ShortcutKey.F), SalesCommandGroup.Page, null, ShortcutScope.Page),
@@ -238,10 +238,10 @@ public static class ShortcutProfile
             Bind(SalesCommand.VariantsFillDown, ShortcutChord.Ctrl(ShortcutKey.D), SalesCommandGroup.Page, null, ShortcutScope.Page, "products"),
             Bind(SalesCommand.LabelsDuplicate, ShortcutChord.CtrlShift(ShortcutKey.D), SalesCommandGroup.Page, null, ShortcutScope.Page, "labels"),
             Bind(SalesCommand.LabelsRename, ShortcutChord.Of(ShortcutKey.F2), SalesCommandGroup.Page, null, ShortcutScope.Page, "labels"),
-            // Plan 19.18: Ctrl+Shift+K checks every connection, kitchen double included.
+            // Ctrl+Shift+K checks every connection, kitchen double included.
             Bind(SalesCommand.DeviceCheck, ShortcutChord.CtrlShift(ShortcutKey.K), SalesCommandGroup.Page, null, ShortcutScope.Page, "devices"),
             Bind(SalesCommand.BulkEditMenus, ShortcutChord.Ctrl(ShortcutKey.M), SalesCommandGroup.Page, null, ShortcutScope.Page, "bulk-edit"),
-            // Plan 19.15's laid-down taskbook: fill-down the block, copy the cell, paste the copy,
+            // The laid-down taskbook: fill-down the block, copy the cell, paste the copy,
             // undo and redo (laid down with the edit model), and jump to the next refusal - the
             // DevExpress model, chords as built taken from a spreadsheet's own muscle memory.
             Bind(SalesCommand.BulkEditFillDown, ShortcutChord.Ctrl(ShortcutKey.D), SalesCommandGroup.Page, null, ShortcutScope.Page, "bulk-edit"),
