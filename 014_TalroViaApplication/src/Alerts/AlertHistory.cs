@@ -19,7 +19,7 @@ public readonly record struct AlertSourceRead(int Count, IReadOnlyList<AlertItem
 [EditionFeature(Feature.StockAlerts)]
 public readonly record struct AlertEpisodeWrite(string AlertId, Guid SubjectUid, int Count);
 
-/// <summary>One materialised log row (DOC 17.4 -- the log table). Kind = what happened
+/// <summary>One materialised log row (the log table). Kind = what happened
 /// (<see cref="AlertHistoryKind"/>); AlertId/Subject = what; At = when; SeenBy = by whom
 /// (null = system/no-one).</summary>
 [EditionFeature(Feature.StockAlerts)]

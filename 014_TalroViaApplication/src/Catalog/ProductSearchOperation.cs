@@ -450,7 +450,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
             PriceRowsUnderGroup(hits, page, request.Group);
         }
 
-        // Section 28: expose the level tree the register went through to
+        // Expose the level tree the register went through to
         // find this product — every sellable pack level this box or its
         // parents carry stands in for it, priced by that pack,
         // carrying its own words so the row belongs to its term. A level

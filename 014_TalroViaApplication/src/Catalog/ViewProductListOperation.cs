@@ -65,7 +65,7 @@ public sealed class ViewProductListOperation : GuardedOperation<ProductListReque
         ArgumentNullException.ThrowIfNull(request);
 
         // Later hits on a page already assembled read the retained screen and
-        // open neither stream (decisions 0188, 0386).
+        // open neither stream.
         if (request.Basis is { } basis)
         {
             // A retained basis skips both reads entirely, so a page built this way reflects the

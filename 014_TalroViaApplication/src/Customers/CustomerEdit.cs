@@ -23,16 +23,16 @@ public sealed record CustomerEdit
     /// <summary>The optional second telephone number.</summary>
     public string SecondPhone { get; init; } = string.Empty;
 
-    /// <summary>The optional e-mail address — contact information only, no identity rule applies (R2).</summary>
+    /// <summary>The optional e-mail address — contact information only, no identity rule applies.</summary>
     public string Email { get; init; } = string.Empty;
 
-    /// <summary>The identity card number being set — verified under the branch rule (R3).</summary>
+    /// <summary>The identity card number being set — verified under the branch rule.</summary>
     public string Cnic { get; init; } = string.Empty;
 
-    /// <summary>The tax registration being set — verified under the branch rule (R3).</summary>
+    /// <summary>The tax registration being set — verified under the branch rule.</summary>
     public string Ntn { get; init; } = string.Empty;
 
-    /// <summary>The optional delivery address (R6).</summary>
+    /// <summary>The optional delivery address.</summary>
     public string AddressLine { get; init; } = string.Empty;
 
     /// <summary>The optional delivery area.</summary>

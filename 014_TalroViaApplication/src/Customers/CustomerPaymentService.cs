@@ -49,7 +49,7 @@ public readonly record struct CustomerPayment(
 
 /// <summary>
 /// The customer CLAIMS-PAYMENT lane: a receipt toward the oldest chronological credit
-/// (<c>TEST-RAMP.md</c> 13.4 — not globally older than any invoice, which would wrongly starve
+/// (not globally older than any invoice, which would wrongly starve
 /// newer debt) — a money event FROM the customer's perspective,
 /// amount positive and DIRECTION carried. Receiving one never
 /// touches a drawer: that journal is credited at SETTLEMENT, on its own switch.

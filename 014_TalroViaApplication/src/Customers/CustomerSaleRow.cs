@@ -15,7 +15,7 @@ namespace TalroVia.Application.Customers;
 public sealed record CustomerSaleRow(SaleListRow Row, CustomerSaleFacts Facts);
 
 /// <summary>
-/// One page of the Sales tab, plus the two provenance facts USERS.md demands of
+/// One page of the Sales tab, plus the two provenance facts required of
 /// a history the holder may see in narrower form than it asked for:
 ///
 /// <list type="bullet">

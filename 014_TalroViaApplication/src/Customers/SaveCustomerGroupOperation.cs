@@ -78,7 +78,7 @@ public sealed class SaveCustomerGroupOperation : GuardedOperation<CustomerGroup,
             return new CustomerOutcome(CustomerVerdict.CreditLimitOutOfRange, request.Uid, null);
         }
 
-        // The optional credit limit inherits to every member the store has no own limit for (R5) —
+        // The optional credit limit inherits to every member the store has no own limit for —
         // setting it or changing it is the same arrangement widening the per-customer limit is, so
         // the same `customer.edit_credit` grant gates it
         if (request.CreditLimitScaledUnits != existing?.CreditLimitScaledUnits

@@ -13,7 +13,7 @@ namespace TalroVia.Application.Customers;
 /// span decision and NO permission decision of its own: the list underneath is ONE guarded
 /// operation that spans on <see cref="ReturnListQuery.BranchesForHistoryAsync"/>, withholds the
 /// financial fields when the caller is not self-fiscal (<c>FullView = false</c> — the return's
-/// refund VALUE is the data ASX-AUDIT-1 classes financial), and counts only still-visible
+/// refund VALUE is data classed as financial), and counts only still-visible
 /// originals. So a window of 200 can genuinely read short of <c>TotalMatches</c> here exactly as
 /// it does on the return log. Read-only and guarded on <c>order:view</c> like every other cashier
 /// surface shown on the Customers module — no profile-mutating and no money-moving permission.

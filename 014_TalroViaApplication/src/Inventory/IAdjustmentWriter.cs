@@ -26,7 +26,7 @@ public interface IAdjustmentWriter
         Guid actorUid, Guid? registerUid, AdjustmentVoidRequest request, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Appends a batch of serials to a device product's already-posted opening-remainder or correction adjustment ON EVERY COMPUTER THAT HOLDS IT OFFLINE — Current_Stock itself trails the document, so a second register's unsynced posting is exactly the case this exists for and the conflict resolver cannot replay a shelf quantity. NOT a new stock-changing activity (S2): every name this lands under already exists, and no product/batch line is added or edited; only Serial rows are inserted under those SAME lines. Never negative: a bundle already answered returns the stored answer exactly; a conflicting bundle is refused; a serial held by some other unit of this variant turns the WHOLE bundle back.
+    /// Appends a batch of serials to a device product's already-posted opening-remainder or correction adjustment ON EVERY COMPUTER THAT HOLDS IT OFFLINE — Current_Stock itself trails the document, so a second register's unsynced posting is exactly the case this exists for and the conflict resolver cannot replay a shelf quantity. NOT a new stock-changing activity: every name this lands under already exists, and no product/batch line is added or edited; only Serial rows are inserted under those SAME lines. Never negative: a bundle already answered returns the stored answer exactly; a conflicting bundle is refused; a serial held by some other unit of this variant turns the WHOLE bundle back.
     /// </summary>
     Task<SerialIntakeWrite> RegisterSerialsAsync(
         Guid actorUid, Guid? registerUid, SerialIntakePlan plan, CancellationToken cancellationToken = default);

@@ -1,13 +1,13 @@
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The product-facing counterpart to the Account-facing display queries (POLISH
-/// ITEM 3): the inventory report's <c>ProductLabel</c>, which replaced rendering
+/// The product-facing counterpart to the Account-facing display queries:
+/// the inventory report's <c>ProductLabel</c>, which replaced rendering
 /// the counterparty Uid verbatim as a product name — the report's own
 /// self-contradiction, "Stock by product — by what name?".
 ///
 /// Kept <i>beside</i> <see cref="IAccountNameQuery"/>, not folded into it, for
-/// the reason ITEM 3 names: a folding would rescue none of the three
+/// this reason: a folding would rescue none of the three
 /// implementations and would force the six display queries' fixtures to grow a
 /// dimension they have no reason to own. An empty name is not an error — a
 /// product renamed but not yet re-read is still renderable product context,
@@ -24,8 +24,8 @@ public interface IProductNameQuery
     string NameOf(Guid productUid);
 
     /// <summary>
-    /// The product's category and that category's display name (POLISH
-    /// ITEM 4) — the report's CATEGORY column, and the divider a by-category
+    /// The product's category and that category's display name
+    /// — the report's CATEGORY column, and the divider a by-category
     /// group prints above its section, sharing one key so its totals
     /// reconcile against the by-product view. The name is
     /// empty when the category was deleted or renamed away by backup replay,
@@ -57,7 +57,7 @@ public interface IProductNameQuery
 
     /// <summary>
     /// The products stocked at the location — the pickable set a location view
-    /// offers (FIX-c6bdf74 fix pass 5A ITEM 1); the same set as
+    /// offers; the same set as
     /// <see cref="StockedAt"/>.
     /// </summary>
     IReadOnlyList<Guid> InStockAt(Guid locationUid) => StockedAt(locationUid);

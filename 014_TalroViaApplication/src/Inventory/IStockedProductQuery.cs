@@ -20,14 +20,14 @@ namespace TalroVia.Application.Inventory;
 ///   on a consumable was recorded without its expiry.</description>
 /// </item>
 /// <item>
-///   <term><c>IBarcodeLookup.FindProductType</c> (FIX-reconcile-a081b0c ITEM 4)</term>
+///   <term><c>IBarcodeLookup.FindProductType</c></term>
 ///   <description>Asks only "what type is this?" — no batch/expiry flags, so a
 ///   receipt keyed by Uid still had to be dropped for consignment capture
 ///   (AddByUidAsync now reaches this shape; this is the future migration
 ///   target).</description>
 /// </item>
 /// <item>
-///   <term>The bulk legacy fallback (a081b0c ITEM 1)</term>
+///   <term>The bulk legacy fallback</term>
 ///   <description>Only sees legacy products, so every one of them is a
 ///   <c>Simple</c> stub — the consignment gap reappears as soon as the SP read
 ///   misses.</description>
@@ -46,8 +46,8 @@ public interface IStockedProductQuery
     StockedProduct? Find(Guid productUid);
 
     /// <summary>
-    /// Bulk lookup, mapped back to the requested uids (FIX-reconcile-a081b0c
-    /// ITEM 1) so a caller asking about ten products in one screen refresh makes
+    /// Bulk lookup, mapped back to the requested uids
+    /// so a caller asking about ten products in one screen refresh makes
     /// one request, not ten.
     /// </summary>
     IReadOnlyDictionary<Guid, StockedProduct> FindMany(

@@ -7,7 +7,7 @@ namespace TalroVia.Application.Network;
 /// network, and joining it when a code is entered.
 ///
 /// The rest of the system calls the master PC a coordinator, and inside pairing
-/// PROTOCOL.md says those words are not interchangeable: the coordinator holds
+/// the protocol says those words are not interchangeable: the coordinator holds
 /// the shared key, and the peer, us, that was not the coordinator.
 /// </summary>
 [EditionFeature(Feature.LanSync)]

@@ -7,7 +7,7 @@ namespace TalroVia.Application.Network;
 ///
 /// Display name only, and deliberately not in the signed surface: what it
 /// places, what numbers it issues, what it declares about itself and who it is.
-/// A name can be the same as another computer's, and <c>PROTOCOL.md</c> says
+/// A name can be the same as another computer's, and the protocol says
 /// that is tolerated, which is possible only because nothing routes on it and
 /// nothing should be able to.
 /// </summary>

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Network;
 
 /// <summary>
-/// The message types PROTOCOL.md defines. Three, and deliberately no
+/// The message types the pairing protocol defines. Three, and deliberately no
 /// acknowledgement: a lost message on the pairing port loses only discovery
 /// speed, and pairing may resend or not send at all.
 /// </summary>

@@ -5,8 +5,8 @@ namespace TalroVia.Application.Network;
 /// <summary>
 /// What has gone wrong, in the words the screen uses.
 ///
-/// These are the three conditions the issue names and that
-/// <c>HEALTH.md</c> already words. They are deliberately not the finer
+/// These are the three conditions the health checks
+/// already word. They are deliberately not the finer
 /// distinctions the facts pass keeps: that pass must tell a lost mount apart
 /// from a lost master PC, because one is refused and the other may become
 /// local, and the screen does not need to.

@@ -90,7 +90,7 @@ public sealed class SellerList
     /// worth, duplicates by phone or name included by design.
     ///
     /// <para>
-    /// DATA.md A.4 BOUND: the supplier list takes <paramref name="bound"/> as the
+    /// Bounds: the supplier list takes <paramref name="bound"/> as the
     /// projection ceiling; the customer list takes the same figure as its limit; the link map is
     /// deliberately whole because it bounds <i>itself</i> - a party has at most one live link per
     /// side at a time - and is skipped entirely when the answer cannot need it.

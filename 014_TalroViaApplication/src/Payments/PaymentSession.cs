@@ -350,7 +350,7 @@ public sealed partial class PaymentSession
                 nameof(entry));
         }
 
-        // Every device is one record (R1) and is found by its code, so a device the
+        // Every device is one record and is found by its code, so a device the
         // caller did not name has no code to look itself up by.
         if (entry.Device is null || entry.Device.Codes is not { Count: > 0 })
         {
@@ -372,7 +372,7 @@ public sealed partial class PaymentSession
         }
 
         // A device is sold once and traded in once, both operations naming its own
-        // master record (R1), so a second trade-in of it would write the record twice and count
+        // master record, so a second trade-in of it would write the record twice and count
         // its takeaway into the else-branch's cost once for each. Before anything else prices
         // the sale, for the reason the bands get the same treatment.
         if (tradeIns.Where((_, position) => position != replacing).Any(held => SharesACode(held, entry)))

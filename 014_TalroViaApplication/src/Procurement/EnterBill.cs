@@ -5,7 +5,7 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Procurement;
 
-/// <summary>Enter a supplier bill against one or more receipts (chapter 7.20).</summary>
+/// <summary>Enter a supplier bill against one or more receipts.</summary>
 /// <param name="ClientKey">
 /// The client's own reference for the request. The bill number the store shows on screen is not
 /// that reference; it is assigned below from the document sequence. (<c>ClientKey</c> is kept as

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Procurement;
 
 /// <summary>
 /// What a product shows of its suppliers. Nothing here is a choice of one - choosing among suppliers
-/// is the purchase basket's work (batch 33), which reads its prices somewhere this application
+/// is the purchase basket's work, which reads its prices somewhere this application
 /// boundary cannot disclose, so that a product form does not grow into a basket with no
 /// authorisation of its own.
 /// </summary>

@@ -99,7 +99,7 @@ public sealed class ApproverVerification : IApproverVerification
             ApprovalMethod.Password
                 => IdentifyByPasswordAsync(credential.Username, credential.Secret, cancellationToken),
 
-            // U-027 / D-028 gate A (S9) — refused until the
+            // Refused until the
             // hardware proof capabilities exist.
             _ => RefuseUnsupportedAsync(cancellationToken),
         };
@@ -171,7 +171,7 @@ public sealed class ApproverVerification : IApproverVerification
         if (!user.HasAppAccess)
         {
             // Device-only — can open the till, cannot approve anything
-            // (U-018). The same honest refusal as unknown, no signal.
+            // The same honest refusal as unknown, no signal.
             await AuditAsync(AuditAction.LoginFailed, actorUid: null, attempted: username, cancellationToken)
                 .ConfigureAwait(false);
             return null;
@@ -189,7 +189,7 @@ public sealed class ApproverVerification : IApproverVerification
             // A wrong secret counts against the attempted account — it
             // walks the same lockout ladder a password login does, so an
             // approval cannot be tried online past the login lockout's
-            // protection (U-029).
+            // protection.
             await RecordFailureAsync(user, username, cancellationToken).ConfigureAwait(false);
             return null;
         }
@@ -223,7 +223,7 @@ public sealed class ApproverVerification : IApproverVerification
         if (failure.IsLockedAt(now, policy))
         {
             // The same locked state a login would refuse under — an
-            // approval must not sidestep the login lockout (U-029).
+            // approval must not sidestep the login lockout.
             await AuditAsync(AuditAction.LoginFailed, user.Uid, user.Username.Display, cancellationToken)
                 .ConfigureAwait(false);
             return null;
@@ -234,7 +234,7 @@ public sealed class ApproverVerification : IApproverVerification
         if (user.Status != UserStatus.Active || !user.HasAppAccess)
         {
             // Device-only (HasAppAccess is false) or not Active — not an
-            // identifiable approver either way (U-009/U-018). The failure
+            // identifiable approver either way. The failure
             // counter is untouched: a genuine wrong secret already counted.
             await AuditAsync(AuditAction.LoginFailed, user.Uid, user.Username.Display, cancellationToken)
                 .ConfigureAwait(false);

@@ -37,7 +37,7 @@ public sealed class PermittedRow
     public IReadOnlyList<KeyValuePair<string, object?>> Values { get; }
 
     /// <summary>
-    /// Whether the column is present at all — the distinction the absence rule exists to make (C20.5).
+    /// Whether the column is present at all — the distinction the absence rule exists to make.
     /// </summary>
     public bool Contains(string field)
     {

@@ -2,6 +2,6 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.StaffPay;
 
-/// <summary>Salaries &amp; Wages, and the undated arithmetic beside it (v2060).</summary>
+/// <summary>Salaries &amp; Wages, and the undated arithmetic beside it.</summary>
 [EditionFeature(Feature.StaffPay)]
 public readonly record struct StaffOwedRequest;

@@ -8,7 +8,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// M16.8 - Salaries &amp; Wages (v2037). The money a sales team costs in a period, read
+/// Salaries &amp; Wages. The money a sales team costs in a period, read
 /// where it was spent: paid out on a payslip is a wage, paid out any other way is an
 /// expense. Read-only - it neither writes nor holds a lock, and it never displaces a
 /// closed day, because the Owner's Final PIN must never be needed just to read a

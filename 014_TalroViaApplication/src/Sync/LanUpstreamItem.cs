@@ -7,7 +7,7 @@ using TalroVia.Core.Sync;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// One upstream queue entry, by reference (D10): the coordinate, the entity kind, and the
+/// One upstream queue entry, by reference: the coordinate, the entity kind, and the
 /// document it belongs to.
 /// </summary>
 public readonly record struct LanUpstreamItem(

@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// The link table between a supplier's bill and the goods receipts it prices (<c>PUR-STK-001c</c>).
+/// The link table between a supplier's bill and the goods receipts it prices.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -4,7 +4,7 @@ using TalroVia.Domain.Tax;
 namespace TalroVia.Application.Tax;
 
 /// <summary>
-/// Seeds the shipped tax groups into an installation that did not have them (S2).
+/// Seeds the shipped tax groups into an installation that did not have them.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -153,7 +153,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 		}
 	}
 
-	/// <summary>The boot hook (D16): arms the first timer build after
+	/// <summary>The boot hook: arms the first timer build after
 	/// <see cref="FirstBuildDelay"/>.</summary>
 	public void Start()
 	{
@@ -175,8 +175,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 		}
 	}
 
-	/// <summary>Builds the catalogue synchronously on the caller's thread
-	/// (D16).</summary>
+	/// <summary>Builds the catalogue synchronously on the caller's thread.</summary>
 	public void RebuildNow()
 	{
 		// Runs outside the gate and does not set building, so it may overlap a timer build;
@@ -242,7 +241,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 		PromotionsChanged();
 	}
 
-	/// <summary>The single-flight timer callback, on the pool thread (D16).
+	/// <summary>The single-flight timer callback, on the pool thread.
 	/// Bails silently when another build is running — that build re-arms
 	/// the debounce on its way out.
 	/// </summary>

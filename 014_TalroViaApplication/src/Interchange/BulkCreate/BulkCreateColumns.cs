@@ -55,8 +55,8 @@ namespace TalroVia.Application.Interchange.BulkCreate
         public static BulkCreateColumn? Find(string id) => id is not null && ById.TryGetValue(id, out var column) ? column : null;
 
         /// <summary>
-        /// The role a cell of <paramref name="columnId"/> plays across its item's rows (Plans 3.7
-        /// family paste). The per-unit codes and quantities are <see cref="BulkCreateFamilyRole.OptionOwn"/>
+        /// The role a cell of <paramref name="columnId"/> plays across its item's rows in a
+        /// family paste. The per-unit codes and quantities are <see cref="BulkCreateFamilyRole.OptionOwn"/>
         /// (each unit of a family carries its own), the head's sku names the family; a pack column is
         /// <see cref="BulkCreateFamilyRole.Locked"/>, every other column <see cref="BulkCreateFamilyRole.FamilyOwn"/>;
         /// a unit's own money and reorder values seed the item's other units
@@ -137,7 +137,7 @@ namespace TalroVia.Application.Interchange.BulkCreate
 
         /// <summary>
         /// Whether the serial-capture cell reads as yes — the workbook shows a tick as the word "yes",
-        /// while a person or another system may type "true"/"1"/a tick glyph (Plans 3.7 Task 3).
+        /// while a person or another system may type "true"/"1"/a tick glyph.
         /// </summary>
         public static bool IsSerialOn(string cell) => BulkCreateCellText.IsYes(cell);
 

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 /// <summary>
 /// One page of the brochure catalogue shown to the shopkeeper while they build a sheet: filtered, sorted by name, and carrying the counts the filters
-/// draw. The catalogue holds on the order of 150,000 products (spec019), so nothing here may load the whole set into memory: the client pages through
+/// draw. The catalogue holds on the order of 150,000 products, so nothing here may load the whole set into memory: the client pages through
 /// and refines server-side for every filter and sort.
 /// </summary>
 /// <param name="Query">Free text, folded and split on whitespace as an item search is, and matched against the name, manufacturer, brand, model and
