@@ -18,7 +18,7 @@ public readonly record struct ReceivablesAgeingRequest(ReceivablesView View, str
     /// <summary>Restrict the report to one customer group.</summary>
     public Guid? GroupUid { get; init; }
 
-    /// <summary>Age one customer's khata as it stood at a fixed moment — see <see cref="ReceivablesAgeing.AsAtBoundMicroseconds"/> (AUDIT-D2.11).</summary>
+    /// <summary>Age one customer's khata as it stood at a fixed moment — see <see cref="ReceivablesAgeing.AsAtBoundMicroseconds"/>.</summary>
     public long? AsAtBoundMicroseconds { get; init; }
 
     /// <summary>How the breakdown is ordered — <see cref="ReceivablesSort.Debt"/> when absent. Only the list view honours it.</summary>

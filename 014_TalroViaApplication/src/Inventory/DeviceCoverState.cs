@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// Where the cover stands now, as AT shows it (mig 017, 公 6). Decided HERE,
+/// Where the cover stands now, as AT shows it (mig 017). Decided HERE,
 /// once, so the corner, the Warranty tab and the CSV export cannot name it
 /// four slightly different ways between them.
 /// </summary>

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The kind of business document a device entry belongs to (mig 017, 公 6) —
+/// The kind of business document a device entry belongs to (mig 017) —
 /// one value per writer, not one shared string a later reader has to parse
 /// back out. Sits beside, rather than replacing, the free-text DocumentType/
 /// DocumentLabel names the earlier writers already put there: naming the kind

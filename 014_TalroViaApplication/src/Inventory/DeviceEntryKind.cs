@@ -3,9 +3,9 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The kind of event a device ledger entry records (mig 017, 公 6) — one
+/// The kind of event a device ledger entry records (mig 017) — one
 /// value per movement kind, not one shared. Mirrored number-for-number on
-/// DeviceMovementKind (格掲示板 2026-08-04 02:30 #2): the database CHECK allows
+/// DeviceMovementKind: the database CHECK allows
 /// 1..17; <c>RemovedByCorrection</c> is the hole left where the withdrawn
 /// Corgi advisory once sat — its number is never reused and the name stays,
 /// as reserved, because a database from the interim could have a row in it.
@@ -38,6 +38,6 @@ public enum DeviceEntryKind
     BackFromSupplier = 16,
     CostCorrected = 17,
 
-    /// <summary>A withdrawal correcting an issue (公 28) — a receipt someone deleted took its rows with it, and the count and the unit that should have reversed them were never touched, so a person voids the document instead. Never mistaken for a sale's own voiding.</summary>
+    /// <summary>A withdrawal correcting an issue — a receipt someone deleted took its rows with it, and the count and the unit that should have reversed them were never touched, so a person voids the document instead. Never mistaken for a sale's own voiding.</summary>
     ReturnVoided = 18
 }

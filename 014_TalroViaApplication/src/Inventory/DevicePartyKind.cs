@@ -4,7 +4,7 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// Who a device was bought from or sold to, ordered by how much we trust the
-/// answer (mig 017, 公 18). A historical name lives on the document line and is
+/// answer (mig 017). A historical name lives on the document line and is
 /// never treated as fact on its own — AT shows which kind of record it is
 /// reading and falls back down this list, never up it. None is what an older
 /// mirror returns before its companion migration has run here, and what a

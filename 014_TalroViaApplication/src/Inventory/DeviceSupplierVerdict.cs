@@ -13,10 +13,10 @@ public enum DeviceSupplierVerdict
     /// </summary>
     UnknownSerial,
 
-    /// <summary>Only a unit in stock, or already with the supplier being brought back, can be sent (日報 2026-08-11 59。未修復) — see <c>DeviceSupplierActivity.SendVerdict</c>, which now owns this refusal before the document is keyed.</summary>
+    /// <summary>Only a unit in stock, or already with the supplier being brought back, can be sent — see <c>DeviceSupplierActivity.SendVerdict</c>, which now owns this refusal before the document is keyed.</summary>
     NotInStateToSend,
 
-    /// <summary>The unit is already with a supplier — adding a second destination is the next record's own question (日報 57.2), and naming a second supplier on the same line cannot keep the first one's figures beside it.</summary>
+    /// <summary>The unit is already with a supplier — adding a second destination is the next record's own question, and naming a second supplier on the same line cannot keep the first one's figures beside it.</summary>
     AlreadyWithSupplier,
 
     /// <summary>Nothing is with a supplier, for this device, against this supplier.</summary>

@@ -7,7 +7,7 @@ namespace TalroVia.Application.Inventory;
 /// the name of a cause rather than a completed verdict: the three outcomes a
 /// cover section can be worked out as are individual-unit facts the movement
 /// table already holds, and the activity below owns the one decision that
-/// turns into a movement (公 24.3). None is the case where there is nothing
+/// turns into a movement. None is the case where there is nothing
 /// to say, so a caller can test validity and cause in one expression.
 /// </summary>
 [EditionFeature(Feature.DeviceHistory)]
@@ -29,7 +29,7 @@ public enum DeviceWarrantyProblem
     /// </summary>
     AlreadyEnded,
 
-    /// <summary>The length is outside the range the product form's own data model allows, for the length the cover actually started with (公 24 B2).</summary>
+    /// <summary>The length is outside the range the product form's own data model allows, for the length the cover actually started with.</summary>
     BeyondLength,
 
     /// <summary>The start date is after today. Data-model-defined for the same reason <c>BeyondLength</c> is: a cover that has not started has no expiry yet, and every other cause this column names blocks a work decision on that basis.</summary>

@@ -6,7 +6,7 @@ namespace TalroVia.Application.Inventory;
 /// How one RECEIVE or ADJUST row's device fate ended, once it has been
 /// applied or refused. Immediate rather than staged, and deliberately the
 /// same shape as the trade-in application's own write result
-/// (<c>TradeInDeviceWriteResult</c>): 公 31's refuse-the-document rule for
+/// (<c>TradeInDeviceWriteResult</c>): the refuse-the-document rule for
 /// device writes needs the preview to be right, and a preview whose
 /// after-state is never read back against the database once the whole
 /// document has begun would say written for a unit the next device in the

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Inventory;
 /// <summary>The adjustments an editing screen and the adjustment list read — own positions of the undo and void rules, superseded documents included, text in the reading language.</summary>
 public interface IAdjustmentHistory
 {
-    /// <summary>The head of every adjustment chain (直10 I2) — re-keyed and voided originals included — newest first, up to <paramref name="limit"/>. Each row is one chain's own record, never a fragment, and the read names no product: it lists documents, not the lines inside them — the detail is one item's own history (AddressBook.cs MakeTiles' idiom, 直10 X2).</summary>
+    /// <summary>The head of every adjustment chain — re-keyed and voided originals included — newest first, up to <paramref name="limit"/>. Each row is one chain's own record, never a fragment, and the read names no product: it lists documents, not the lines inside them — the detail is one item's own history (AddressBook.cs MakeTiles' idiom).</summary>
     IReadOnlyList<AdjustmentDocumentView> Recent(Guid locationUid, int limit);
     /// <summary>
     /// Returns null when no adjustment has that uid.

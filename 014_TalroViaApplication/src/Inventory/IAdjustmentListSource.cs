@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The places to read adjustments over (直10 X2, 直19): one <see cref="Page"/> answer fat enough that the screen's count and its rows come off the same database read, never re-queried between the two.
+/// The places to read adjustments over: one <see cref="Page"/> answer fat enough that the screen's count and its rows come off the same database read, never re-queried between the two.
 /// </summary>
 public interface IAdjustmentListSource
 {

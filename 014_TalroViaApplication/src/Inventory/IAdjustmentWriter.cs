@@ -1,10 +1,10 @@
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The one way to change a shop's stock by hand (薄 7.3). An <c>Outcome.Applied</c> means the
+/// The one way to change a shop's stock by hand. An <c>Outcome.Applied</c> means the
 /// change happened and is on the books; anything else means nothing changed at all.
 /// Losses, damage, cash returns and everything outside this boundary are their own activities
-/// and their own registers (薄 28, 公 5.6) — they do not come through here.
+/// and their own registers — they do not come through here.
 /// </summary>
 public interface IAdjustmentWriter
 {

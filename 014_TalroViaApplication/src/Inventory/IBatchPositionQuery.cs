@@ -12,7 +12,7 @@ namespace TalroVia.Application.Inventory;
 /// </summary>
 public interface IBatchPositionQuery
 {
-    /// <summary>What one box currently holds at one location, held stock only; nothing when that box never stood there. The expiry review's return and discount lines (公 33 A2a/A2b) read the stock to move from here rather than from the box's whole position, which on a box could be selling again would move stock the return never had. Not address-scoped, for the same reason posting a serial line is not: resolving through SERIAL semantics would let a device branch escape the caller's own main-warehouse limit.</summary>
+    /// <summary>What one box currently holds at one location, held stock only; nothing when that box never stood there. The expiry review's return and discount lines read the stock to move from here rather than from the box's whole position, which on a box could be selling again would move stock the return never had. Not address-scoped, for the same reason posting a serial line is not: resolving through SERIAL semantics would let a device branch escape the caller's own main-warehouse limit.</summary>
     Quantity At(Guid batchUid, Guid locationUid, Unit baseUnit);
 
     /// <summary>Every box of a product that stands at one location at all — deliberately NOT narrowed to boxes still holding stock, unlike <see cref="At"/> for a single box: the lifecycle decision needs to see a box emptied there too, and that the product would otherwise fall back to ungoverned holding.</summary>
@@ -24,7 +24,7 @@ public interface IBatchPositionQuery
     /// resellable expired discount-only, returnable expired behind those — AND already
     /// narrowed to the boxes someone may still actually take unaided, so the screen that
     /// offers the next one and the sale that verifies the one named never disagree about
-    /// which boxes are there at all (公 36.8). A box this asks to carry past its own expiry
+    /// which boxes are there at all. A box this asks to carry past its own expiry
     /// comes back Overridable rather than absent: it has an order value and can still be
     /// named outright, it just is not offered automatically. A box's own expiry is nullable
     /// — "no box chosen" is the CALLER's branch, never a row here. <paramref name="businessDay"/>
@@ -32,7 +32,7 @@ public interface IBatchPositionQuery
     /// `near_expiry_window` days is discounted at once rather than kept at full price until
     /// its expiry day, while `expiry_return_window` still applies before that window opens.
     /// Non-positive horizons disable the corresponding lifecycle rule entirely — an
-    /// unconfigured shop keeps the pre-公36 lifecycle, where every box is sellable up to
+    /// unconfigured shop keeps the earlier lifecycle, where every box is sellable up to
     /// the day it actually passes.
     /// </summary>
     IReadOnlyList<BatchChoice> FefoAt(Guid productUid, Guid locationUid, Unit baseUnit,

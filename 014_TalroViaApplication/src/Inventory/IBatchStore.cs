@@ -12,7 +12,7 @@ public interface IBatchStore
     /// </summary>
     Batch? Find(Guid uid);
 
-    /// <summary>Case- and space-blind, and not archived-filtered — kept as its own method rather than a `query.Name` filter, so this one reason cannot possibly drift onto a code path that listed differently (公 24).</summary>
+    /// <summary>Case- and space-blind, and not archived-filtered — kept as its own method rather than a `query.Name` filter, so this one reason cannot possibly drift onto a code path that listed differently.</summary>
     Batch? FindByNumber(Guid productUid, string batchNo);
 
     /// <summary>

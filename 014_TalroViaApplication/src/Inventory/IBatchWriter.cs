@@ -3,7 +3,7 @@ using TalroVia.Domain.Inventory;
 
 namespace TalroVia.Application.Inventory;
 
-/// <summary>How a posted receipt brings a batch onto the shelf — the document understands the product and its batches; this layer never does (公 24).</summary>
+/// <summary>How a posted receipt brings a batch onto the shelf — the document understands the product and its batches; this layer never does.</summary>
 [EditionFeature(Feature.MedicineBatch)]
 public interface IBatchWriter : IBatchStore
 {

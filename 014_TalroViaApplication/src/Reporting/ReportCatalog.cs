@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// Every report the application ships (H9, H12). Each entry is a contract twin of a report
+/// Every report the application ships. Each entry is a contract twin of a report
 /// operation already guarded by the effects matrix, not a permission grant of its own.
 /// </summary>
 [EditionFeature(Feature.Reports)]

@@ -28,7 +28,7 @@ public readonly record struct ReportRunRequest(ReportFilter Filter, int RowLimit
 
 /// <summary>
 /// The host's text, handed to the operation and nowhere else inside it
-/// (BR16 — the core names no display string).
+/// (the core names no display string).
 /// </summary>
 [EditionFeature(Feature.AdvancedReporting)]
 public readonly record struct ReportText(

@@ -262,7 +262,7 @@ public static class ShortcutProfile
         return bindings.Where(binding => EditionFeatures.Has(FeatureOf(binding.Command))).ToArray();
     }
 
-    /// <summary>The feature a command's keys ride: editions without the feature carry none of its keys (plan 29).</summary>
+    /// <summary>The feature a command's keys ride: editions without the feature carry none of its keys.</summary>
     public static Feature? FeatureOf(SalesCommand command) => command switch
     {
         SalesCommand.PrintUnpaidBill or SalesCommand.SendUnpaidBillJpg => Feature.PendingBills,

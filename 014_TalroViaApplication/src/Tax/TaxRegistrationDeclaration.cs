@@ -3,7 +3,7 @@ using TalroVia.Application.Settings;
 namespace TalroVia.Application.Tax;
 
 /// <summary>
-/// The shop's answer to the tax-registration onboarding question (S2.1), kept across restarts.
+/// The shop's answer to the tax-registration onboarding question, kept across restarts.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -2,7 +2,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Interchange.Products;
 
-/// <summary>One name per column the import knows — shared by the reader (五 CSV.cs, BULK.cs), the
+/// <summary>One name per column the import knows — shared by the reader, the
 /// validator and every upsert/projector, so a misspelled column cannot drift out of sync at
 /// one of those sites while still compiling. The Kind/Group type names ride on ProductImportColumn
 /// and ProductImportColumnGroup themselves, so they say the same thing at every site already.</summary>

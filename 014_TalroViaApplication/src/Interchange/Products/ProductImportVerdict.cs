@@ -15,7 +15,7 @@ public enum ProductImportVerdict
     Done = 2,
 
     /// <summary>
-    /// The FILE could not be read into rows at all (格 9.1) — unreadable, or a header that
+    /// The FILE could not be read into rows at all — unreadable, or a header that
     /// names a column the import does not know. No shop was read: nothing was validated and
     /// nothing will be saved, because there is no set of rows to judge. Distinct from
     /// RefusedRowsNotReady, which IS about the shop: the file was fine, the rows were not.
@@ -25,8 +25,8 @@ public enum ProductImportVerdict
     /// <summary>
     /// Rows were parsed, but every one of them carries an Error — the shop has nothing this
     /// file can improve. AllOrNothing turns this away by policy anyway, but Fix-with-defaults
-    /// is NOT "has a non-Error PreviewReport": once 誤8 lets a default lift FixableProblem/
-    /// PathProblem (UnavailableReason does NOT block save — 誤5 is the other shape), a file
+    /// is NOT "has a non-Error PreviewReport": once a default can lift FixableProblem/
+    /// PathProblem (UnavailableReason does NOT block save — that is the other shape), a file
     /// whose every Error was unfixable would still look "fixable" and the Fix button could
     /// only waste a visit to the user's file system. This is that case, named, so the page
     /// never has to guess it from a count.
@@ -45,7 +45,7 @@ public enum ProductImportVerdict
     /// <summary>
     /// Save was pressed again while an import from another computer for this shop was
     /// already running. Nothing ran; the user is told to wait, not that the file is wrong.
-    /// Same reserve as AddressBookImportVerdict (宙 5.27), for the same reason.
+    /// Same reserve as AddressBookImportVerdict, for the same reason.
     /// </summary>
     AlreadyRunning = 7,
 
@@ -57,8 +57,8 @@ public enum ProductImportVerdict
     SummaryReady = 8,
 
     /// <summary>
-    /// A file that WITHDRAWS opening stock on a family product (誤53.3) or on a product this
-    /// import itself just created (CC9.2) is not saved on the spot, naming what it would move.
+    /// A file that WITHDRAWS opening stock on a family product or on a product this
+    /// import itself just created is not saved on the spot, naming what it would move.
     /// Nothing was written, so this is the closest thing this enumeration has to a Cancelled the
     /// user chose - except the choice is not available from where they are standing.
     /// </summary>
