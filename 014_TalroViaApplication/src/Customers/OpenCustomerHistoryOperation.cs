@@ -53,7 +53,7 @@ public sealed class OpenCustomerHistoryOperation(
     /// offers a tab whose call would then come back refused.
     ///
     /// <para>The optional branches are checked before their permission is read:
-    /// an edition that does not sell a feature admits nobody to it (USERS.md §5.7).</para>
+    /// an edition that does not sell a feature admits nobody to it.</para>
     /// </summary>
     public static CustomerHistoryTabs TabsFor(IPermissionSet held)
     {

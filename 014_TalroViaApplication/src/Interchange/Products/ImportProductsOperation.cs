@@ -336,7 +336,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
     {
         var permissions = actor.Permissions;
         var edit = permissions.Has(Permissions.ProductEdit);
-        // The executor honours the actor's own permissions on the chosen edition (§18.15.5), so the
+        // The executor honours the actor's own permissions on the chosen edition, so the
         // plan's notes and the written rows cannot disagree about what this clerk's account allows:
         // `product.view_cost` remains a consent to SHOW purchase price, while a sanctioned
         // `InternalOnly` adjustment may import without it.
