@@ -35,10 +35,10 @@ public sealed record StockMovementRequest(
     // reaches for stock that never bore the hit and the books break.
     // When an operator who HOLDS override_pricing keys the sink, they are asserting the
     // value; this carries THAT assertion on the receipt that walks this ledger, with the
-    // eventual reautha attaching on top per INV_OPERATOR_OVERRIDE_ENFORCEMENT_V01 OR-R4/OR-R8.
+    // eventual reautha attaching on top.
     // The derived basis has no improper branch (cash_default), so the value can only be
     // refused by the financial-allocation law (return_sink_exceeds_financial_loss), which
-    // is the one place it may conflict (reg:VC14, state:VS9).
+    // is the one place it may conflict.
     Money? ExactReceiptValue = null)
 {
     /// <summary>

@@ -11,9 +11,9 @@ namespace TalroVia.Domain.Catalog;
 /// <c>v1_1_00__phase_4_discrete.sql:10-16,4059-4061</c>) carries the minimum from the design,
 /// adapted: <c>Uid</c> → <c>v_brand.id_brand</c>; <c>Name</c> → <c>value_brand_label</c> (English);
 /// <c>NameUrdu</c> → <c>value_brand_label_secondary</c> (the <c>_secondary</c> locale convention
-/// <c>v_imex_product_description</c> uses; rendered alongside the English name per
-/// FR-1.1.17/NFR-C7); <c>IsArchived</c> → <c>value_brand_archived</c> (archived, not deleted, once
-/// it is on a product — FR-4.1.7).
+/// <c>v_imex_product_description</c> uses; rendered alongside the English
+/// name); <c>IsArchived</c> → <c>value_brand_archived</c> (archived, not deleted, once
+/// it is on a product).
 /// <para><b>Deliberately deferred from the design's column inventory:</b> description and country —
 /// the research's brand record lists both, but the design's table simply never gained them
 /// (<c>v_manufacturer</c>: name + website only), so carrying them needs a new migration (no junction

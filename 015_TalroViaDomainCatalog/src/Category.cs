@@ -12,8 +12,8 @@ namespace TalroVia.Domain.Catalog;
 /// enabled, weight) with a many-to-many to products via the <c>v_product_category</c> junction. At
 /// v1.1 the minimum from the design is carried across, adapted: <c>Uid</c> →
 /// <c>v_category.id_category</c>; <c>Name</c> → <c>value_label</c> (English); <c>NameUrdu</c> →
-/// <c>value_label_secondary</c> (the Urdu name, rendered alongside the English name per
-/// FR-1.1.17); <c>ParentUid</c> → <c>category_parent</c> (nullable — top level); <c>Colour</c> →
+/// <c>value_label_secondary</c> (the Urdu name, rendered alongside the English
+/// name); <c>ParentUid</c> → <c>category_parent</c> (nullable — top level); <c>Colour</c> →
 /// the <c>v_category.colour</c> the <c>v1_2_02__categories.sql</c> migration adds; <c>DisplayOrder</c>
 /// → <c>value_category_ordinal</c>; <c>DefaultTaxGroupUid</c> → <c>id_tax_group_default</c>; and
 /// <c>IsArchived</c> → <c>value_category_archived</c> — a category with products assigned cannot be
@@ -22,7 +22,7 @@ namespace TalroVia.Domain.Catalog;
 /// (multi-category memberships) — ships with the variant and category-maintenance slice,
 /// and its own bund for links — and the POS tile-grid view, which is a PO-delivery concern (the
 /// <c>UIPaths</c> comment: "the POS tile-grid view is a PO-delivery concern"). <c>v_category</c> has
-/// no <c>value_barcode</c> column in the design: the category <i>barcode prefix</i> FR-4.1.1 asks
+/// no <c>value_barcode</c> column in the design: the category <i>barcode prefix</i> the design asks
 /// for needs its own column or junction before it ships.</para></remarks>
 /// <param name="Uid">The design's <c>id_category</c>.</param>
 /// <param name="Name">The design's <c>value_label</c> — the English name. Required.</param>

@@ -1,7 +1,7 @@
 namespace TalroVia.Domain.Catalog;
 
 /// <summary>
-/// The strip and carton ladder arithmetic (NEW-PURCHASE-PRODUCT-FOLLOWUPS, MATH-7):
+/// The strip and carton ladder arithmetic:
 /// one unit holds a whole count of another (a strip of 10 pieces, a carton of 12
 /// boxes), and the level's factor is exactly that count times the factor of the
 /// unit it is composed from.

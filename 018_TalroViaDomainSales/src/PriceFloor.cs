@@ -4,7 +4,7 @@ using TalroVia.Core.Quantities;
 namespace TalroVia.Domain.Sales;
 
 /// <summary>
-/// The lower limit a line's charge is held to (CS-4-VALIDATE): the minimum unit price over the
+/// The lower limit a line's charge is held to: the minimum unit price over the
 /// line's quantity, with an operator's approval of a lower figure carried alongside.
 /// </summary>
 public readonly partial record struct PriceFloor : IEquatable<PriceFloor>

@@ -356,7 +356,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     /// <summary>
     /// Assemble a customer's live view: the directory-linked account (the party for a linked account and its structural
-    /// domain key for an unlinked one, the same key the unlinked credit sale wrote under, S-I04), over the writer-free
+    /// domain key for an unlinked one, the same key the unlinked credit sale wrote under), over the writer-free
     /// balance query — Receive Money publishes an account change fresh, and every surface holds one account dictionary.
     /// </summary>
     CustomerAccountViewModel ComposeCustomerAccount()

@@ -271,7 +271,7 @@ public sealed partial class ApplicationHost : IDisposable
             return outcome.Verdict == GuardVerdict.Executed ? outcome.Result ?? [] : null;
         }
 
-        /// <summary>Orders waiting + late from the ONE order screen's own count (F265 — the two screens
+        /// <summary>Orders waiting + late from the ONE order screen's own count (the two screens
         /// were counted apart) and the newest receipt with its supplier. The screens hold the ground
         /// truth; this does not recount it.</summary>
         public async Task<SupplierShopFacts?> ShopFactsAsync(UserActor who, DateOnly today, CancellationToken cancellationToken)

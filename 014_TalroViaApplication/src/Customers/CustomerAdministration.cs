@@ -6,7 +6,7 @@ using TalroVia.Domain.Customers;
 
 namespace TalroVia.Application.Customers;
 
-/// <summary>Role 10 — the authenticated composition behind the customer screens (design R1/R8).</summary>
+/// <summary>The authenticated composition behind the customer screens.</summary>
 public sealed class CustomerAdministration
 {
     /// <summary>Composes the five customer operations and the code-generation pair.</summary>

@@ -6,7 +6,7 @@ using TalroVia.Domain.Finance;
 
 namespace TalroVia.Application.Finance;
 
-/// <summary>One recorded expense and the balance of its account. CRM10.</summary>
+/// <summary>One recorded expense and the balance of its account.</summary>
 [EditionFeature(Feature.ExpenseTracking)]
 public sealed record ExpenseDetailView(ExpenseRecord? Expense, Money? AccountBalance);
 

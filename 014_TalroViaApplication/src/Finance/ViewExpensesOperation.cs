@@ -5,7 +5,7 @@ using TalroVia.Domain.Finance;
 
 namespace TalroVia.Application.Finance;
 
-/// <summary>One page of recorded expenses for a date range. CRM10.</summary>
+/// <summary>One page of recorded expenses for a date range.</summary>
 [EditionFeature(Feature.ExpenseTracking)]
 public readonly record struct ExpenseListRequest(DateOnly From, DateOnly To, string Term, int Limit);
 
@@ -13,7 +13,7 @@ public readonly record struct ExpenseListRequest(DateOnly From, DateOnly To, str
 [EditionFeature(Feature.ExpenseTracking)]
 public sealed record ExpenseListView(IReadOnlyList<ExpenseRecord> Rows, bool Truncated, ExpenseTotals Totals);
 
-/// <summary>Lists the expenses a branch recorded. CRM10.</summary>
+/// <summary>Lists the expenses a branch recorded.</summary>
 [EditionFeature(Feature.ExpenseTracking)]
 public sealed class ViewExpensesOperation
     : GuardedOperation<ExpenseListRequest, ExpenseListView>

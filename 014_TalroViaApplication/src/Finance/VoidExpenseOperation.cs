@@ -6,7 +6,7 @@ using TalroVia.Domain.Finance;
 
 namespace TalroVia.Application.Finance;
 
-/// <summary>Void an expense, naming the reason. CRM10.</summary>
+/// <summary>Void an expense, naming the reason.</summary>
 [EditionFeature(Feature.ExpenseTracking)]
 public sealed record VoidExpense(Guid ExpenseUid, string Reason);
 

@@ -130,7 +130,7 @@ public sealed record ReportDefinition
         return has(View) && (AlsoRequires is not { } also || has(also));
     }
 
-    /// <summary>Refuses the catalogue declarations that break a named rule. BR2.</summary>
+    /// <summary>Refuses the catalogue declarations that break a named rule.</summary>
     public void Validate()
     {
         // Checked first so the later messages can name the report by its id.
@@ -171,7 +171,7 @@ public sealed record ReportDefinition
                 $"rather than its family's key (FEAT-RPT-006 §4.5), or narrow a reader without it to their own row (FEAT-RPT-017).");
         }
 
-        // BR7 — at most one exception, and only that one.
+        // At most one exception, and only that one.
         if (View != PermissionFor(Family) && View != Permissions.ReportViewStaffPerformance)
         {
             throw new InvalidOperationException(

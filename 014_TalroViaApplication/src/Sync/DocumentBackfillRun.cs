@@ -23,10 +23,10 @@ namespace TalroVia.Application.Sync;
 /// NOT the chunk's first DELIVERED operation: backfill exists precisely because
 /// the stream applied operations whose documents never arrived, so anchoring the
 /// cursor on deliveries UNDER it skipped those coordinates and conflated "cursor
-/// has covered the range" with "stream is caught up" (doc-level code review). Stream-contiguous-prefix seeding means a locally held
+/// has covered the range" with "stream is caught up". Stream-contiguous-prefix seeding means a locally held
 /// LATER operation can never terminate the replay.
 /// This record is also the replay identity: the request is a pure function of
-/// <c>(NextSeq, ThroughSeq)</c>, so a sender answers a retry identically (<c>T9</c>).
+/// <c>(NextSeq, ThroughSeq)</c>, so a sender answers a retry identically.
 /// </para>
 /// <para>
 /// <c>NextSeq</c> only moves past <c>ThroughSeq</c> when every range coordinate was

@@ -332,7 +332,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 			}
 			if (wanted)
 			{
-				// Re-arm the debounce here, timer callback path (D16: on the
+				// Re-arm the debounce here, timer callback path (on the
 				// pool side). Dispose may already have cleared the timer, in
 				// which case there is nothing left to re-arm.
 				var t = timer;

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Interchange.BulkCreate;
 
-/// <summary>Suggests the starter review queue from a reviewed import source. CRM09.</summary>
+/// <summary>Suggests the starter review queue from a reviewed import source.</summary>
 [EditionFeature(Feature.BulkProductCreateFromLibrary)]
 public sealed class SuggestBulkCreateFromLibraryOperation
     : GuardedOperation<BulkCreateSuggestRequest, BulkCreateSuggestResult>

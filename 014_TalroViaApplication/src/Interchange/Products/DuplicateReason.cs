@@ -24,7 +24,7 @@ public enum DuplicateReason
 
     /// <summary>
     /// A variant key that sent no SKU, and whose parent the shop already has — filed under it.
-    /// Distinct from CC10 (no parent on file, ConstraintBreach): that one is structurally wrong
+    /// Distinct from the no-parent-on-file case (ConstraintBreach): that one is structurally wrong
     /// and aborts; this one answers a question and is reported.
     /// </summary>
     ParentAlreadyHere = 7

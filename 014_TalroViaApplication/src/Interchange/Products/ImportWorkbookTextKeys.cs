@@ -20,7 +20,7 @@ public static class ImportWorkbookTextKeys
 
     /// <summary>
     /// The four sheets that were empty and carried no instructions at all have stayed empty since the
-    /// import was built — only the product sheet had its cells, even though CC13 already carries their
+    /// import was built — only the product sheet had its cells, even though the workbook already carries their
     /// headers and sample rows. These give them the sheets the team planned: where a value comes from,
     /// whether a column may be left out, and what has to be true of another column.
     /// </summary>

@@ -40,7 +40,7 @@ internal sealed class RowBuilder
     internal RowBuilder? Owner { get; set; }
 
     /// <summary>True when a continuation had no parent in its file, or its parent failed,
-    /// or it named an unknown product code against an absent owner (mapping decision M6).</summary>
+    /// or it named an unknown product code against an absent owner.</summary>
     internal bool IsOrphan { get; set; }
 
     /// <summary>
@@ -65,7 +65,7 @@ internal sealed class RowBuilder
     internal bool IsParent { get; set; }
 
     /// <summary>True when this parent row's own product code duplicates the catalog —
-    /// mapping decision M5: its variants then attach to that catalog product.</summary>
+    /// its variants then attach to that catalog product.</summary>
     internal bool ParentIsDuplicate { get; set; }
 
     /// <summary>After grouping links a variant to its parent: the parent row whose new
