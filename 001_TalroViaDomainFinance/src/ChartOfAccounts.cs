@@ -7,7 +7,7 @@ namespace TalroVia.Domain.Finance;
 /// <para>
 /// The codes, kinds, normal sides and statement sections below are the documents' word for word;
 /// nothing here is chosen, and a label key here could not be missing without a test in the
-/// localization slice breaking. Keep it that way: the chart is where every statement figure is
+/// localization suite breaking. Keep it that way: the chart is where every statement figure is
 /// filed, so an account that drifted from the documents would file the whole period wrong.
 /// </para>
 /// <para>

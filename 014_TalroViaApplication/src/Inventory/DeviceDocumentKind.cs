@@ -26,9 +26,9 @@ public enum DeviceDocumentKind
     PurchaseReturn = 5,
     Adjustment = 6,
 
-    /// <summary>A transfer document — this epic's Transfer table, mig 009, New(6).</summary>
+    /// <summary>A transfer document — the Transfer table, mig 009, New(6).</summary>
     Transfer = 7,
 
-    /// <summary>A stock count document — this epic's Count table, mig 016, New(18).</summary>
+    /// <summary>A stock count document — the Count table, mig 016, New(18).</summary>
     Count = 8
 }

@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Network;
 
 /// <summary>
-/// Admission control for pairing-recovery nudges (port 8 review, Finding 1).
+/// Admission control for pairing-recovery nudges.
 ///
 /// WHY here, not inside the sender: the unit exists so the bound is provable
 /// without a socket — the same reason <see cref="MasterLicenceCheck"/> owns the
@@ -47,8 +47,8 @@ public sealed class NudgeAdmission
     public const int GlobalBurst = 40;
 
     /// <summary>
-    /// The most distinct sources the table tracks at once (port 8 review,
-    /// Finding 1). Both receivers serve an attacker-chosen address in every
+    /// The most distinct sources the table tracks at once.
+    /// Both receivers serve an attacker-chosen address in every
     /// datagram — port 4's listener keys the last <i>unauthenticated</i> one —
     /// so an unbounded table is the flood's memory and CPU all over again. Past
     /// this bound a <i>new</i> source must displace an idle one; if none is

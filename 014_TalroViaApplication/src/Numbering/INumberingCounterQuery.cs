@@ -14,7 +14,7 @@ namespace TalroVia.Application.Numbering;
 /// <para><b>The seed belongs to the coordinator, not to every register.</b> The
 /// id namespace is branch-wide, so each computer keeping its own copy points the
 /// interval the confirm card names at results no register here can have. Nothing
-/// in this slice fills the seed at all: it needs the master PC's counters, whose
+/// here fills the seed at all: it needs the master PC's counters, whose
 /// synchronisation belongs to the networked counters.
 /// </para>
 /// </summary>

@@ -9,7 +9,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// A guarded read that renders a financial report: the pattern for every
-/// statement the reporting slice answers with.
+/// statement the reporting module answers with.
 ///
 /// <para>What the base keeps together is what every one of them needed and
 /// stated separately: the document permission and the audited refusal

@@ -49,7 +49,7 @@ public sealed class FinalisationRules
     /// <summary>
     /// Determines whether each finalized line TRACKS STOCK — the input to the
     /// no-physical-dispatch kinds. <see langword="null"/> keeps the
-    /// conservative early-slice behaviour (every line stocked) used by the focused
+    /// conservative earlier behaviour (every line stocked) used by the focused
     /// unit tests.
     /// </summary>
     public IProductAvailability? ProductAvailability { get; }

@@ -234,7 +234,7 @@ namespace TalroVia.Application.Interchange.BulkCreate
             // the item's codes, its own bare unit barcode first
             Make("barcode", "barcode", BulkCreateColumnGroup.Codes, BulkCreateCellKind.Code, 150),
 
-            // the shop-made stacks boxes and cartons get stickers for (BACKLOG idea 90-360)
+            // the shop-made stacks boxes and cartons get stickers for
             Make("box_size", "pack_factor", BulkCreateColumnGroup.Packs, BulkCreateCellKind.WholeNumber, 100, BulkCreateNeed.Packs, BoxUnit, BulkCreatePackPart.Size),
             Make("box_price", "pack_sell_price", BulkCreateColumnGroup.Packs, BulkCreateCellKind.Amount, 110, BulkCreateNeed.Packs, BoxUnit, BulkCreatePackPart.Price),
             Make("box_barcode", "pack_barcode", BulkCreateColumnGroup.Packs, BulkCreateCellKind.Code, 150, BulkCreateNeed.Packs, BoxUnit, BulkCreatePackPart.Barcode),
