@@ -45,7 +45,7 @@ public static class GtinForms
     {
         if (code is null || !IsGtin(code))
         {
-            // ISO lengths 8/12/13/14 (review-holefix B4 — the 1.1.15 widening).
+            // ISO lengths 8/12/13/14.
             return [];
         }
 

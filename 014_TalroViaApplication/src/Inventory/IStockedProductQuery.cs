@@ -14,7 +14,7 @@ namespace TalroVia.Application.Inventory;
 /// <list type="table">
 /// <listheader><term>Predecessor</term><description>The gap it leaves open</description></listheader>
 /// <item>
-///   <term><c>IProductTypeLookup</c> (FIX-1c7f9cd)</term>
+///   <term><c>IProductTypeLookup</c></term>
 ///   <description>Left a <c>Consumable</c> product's movements without the
 ///   consignment fields for BOTH batch and expiry — an expiry capture or sale
 ///   on a consumable was recorded without its expiry.</description>

@@ -27,7 +27,7 @@ public readonly record struct SerialQuery(Guid ProductUid, bool IncludeSold = tr
 ///
 /// <para>Code is searched within a product, not across products: a code is the product's
 /// observed label, and the same number can legitimately appear on two different products
-/// (IMEI reuse, Decision Register Known Gap). Searching across products would be a business
+/// (IMEI reuse, a known gap). Searching across products would be a business
 /// rule this capability has no authority to apply.</para>
 /// </remarks>
 public interface ISerialStore

@@ -13,7 +13,7 @@ namespace TalroVia.Application.Sync;
 /// mistook local holdings for sender history, so after any routine relay of B's
 /// sales, opening backfill asked A to re-serve every sale B had applied, and A
 /// correctly refused <c>document_unknown</c> for each -- leaving the stream in
-/// perpetual PartialReceived (Architecture audit).  <c>NextSeq</c> is the cursor,
+/// perpetual PartialReceived.  <c>NextSeq</c> is the cursor,
 /// advanced only past operations each new document is known to reference -- so a
 /// replay cannot skip a document merely because the layer already holds its operation.
 /// </para>

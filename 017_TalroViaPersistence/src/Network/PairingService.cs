@@ -22,7 +22,7 @@ namespace TalroVia.Persistence.Network;
 
 /// <summary>
 /// The branch coordinator's roster half: admitting a new device into the
-/// branch's own authority (SEC-PAIR). Offering mints the in-memory code and a
+/// branch's own authority. Offering mints the in-memory code and a
 /// durable session; redeeming recomputes it, checks the session, mints the
 /// device's branch-signed certificate, registers it under its own sequence
 /// ordinal, grants the block that device's rows need and counts the grant where
