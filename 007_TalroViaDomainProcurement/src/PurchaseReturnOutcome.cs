@@ -5,7 +5,7 @@ namespace TalroVia.Domain.Procurement;
 
 /// <summary>
 /// The settled result of one return attempt. <see cref="Applied"/> is the single
-/// <b>applied/refused</b> predicate every caller uses (FC 1.22) — whether stock
+/// <b>applied/refused</b> predicate every caller uses — whether stock
 /// and the supplier balance were reversed.
 /// </summary>
 public readonly record struct PurchaseReturnOutcome(

@@ -15,7 +15,7 @@ namespace TalroVia.Domain.Inventory;
 /// <para>
 /// <b><c>Codes</c> is not the unit's codes.</b> This is the copy <em>written on the
 /// line</em>, kept so a later edit of the unit cannot quietly rewrite a sales document
-/// that was printed yesterday. The unit remains the single holder (invariant 1).
+/// that was printed yesterday. The unit remains the single holder.
 /// </para>
 /// </remarks>
 public sealed record UnitFactsCopy(
@@ -85,7 +85,7 @@ public sealed record UnitFactsCopy(
 
     /// <summary>
     /// Takes the copy from what the seller typed, keeping the <c>PTA</c> answer only while
-    /// the country asks for it (invariant 11).
+    /// the country asks for it.
     /// </summary>
     /// <remarks>
     /// An answer the country does not ask for is copied as <em>absence</em>, never as

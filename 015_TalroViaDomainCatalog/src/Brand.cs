@@ -18,7 +18,7 @@ namespace TalroVia.Domain.Catalog;
 /// the research's brand record lists both, but the design's table simply never gained them
 /// (<c>v_manufacturer</c>: name + website only), so carrying them needs a new migration (no junction
 /// half — brand is single-valued, "one brand may own several products"). Retention and
-/// origin-marking (Customs-style) ride with the discrete-config slice (bund 20260524022), which adds
+/// origin-marking (Customs-style) ride with the discrete configuration, which adds
 /// the <c>holding_brand_config</c> singleton.</para></remarks>
 /// <param name="Uid">The design's <c>id_brand</c>.</param>
 /// <param name="Name">The design's <c>value_brand_label</c> — the English name. Required.</param>

@@ -34,7 +34,7 @@ namespace TalroVia.Application.Inventory;
 /// </param>
 /// <param name="WarrantyMonths">
 /// How long the warranty a serial bought should run, in calendar months
-/// (maintenance 16) — nullable rather than "0 means unset", because a
+/// — nullable rather than "0 means unset", because a
 /// zero-month warranty is itself a real statement and the two must not
 /// collide. The per-serial overload may override it; a null there inherits
 /// this.

@@ -5,7 +5,7 @@ using TalroVia.Core.Auditing;
 namespace TalroVia.Application.Parties;
 
 /// <summary>
-/// The reclassification of a customer-seller's seller-membership bit (ledger 4428):
+/// The reclassification of a customer-seller's seller-membership bit:
 /// an ordinary <see cref="Domain.Procurement.Supplier"/> write under <c>supplier-create</c>, guarded like every
 /// coordinator command and recorded domain-natively. It reuses the existing
 /// supplier write entirely — nothing here is a new code path — and it is the one place the
@@ -33,7 +33,7 @@ public sealed class MakeSupplierOperation : GuardedOperation<Guid, MakeSupplierO
 	protected override PermissionKey RequiredPermission => Permissions.SupplierCreate;
 
 	/// <summary>
-	/// CoordinatorOnly — the ST-3(f) UI-anchored rule: an ST-3(f) manual Supplier
+	/// CoordinatorOnly — the UI-anchored rule: a manual Supplier
 	/// create already exists under <c>supplier-create</c>, so the reclassification lives in
 	/// the same coordinator, anchored on the customer detail.
 	/// </summary>

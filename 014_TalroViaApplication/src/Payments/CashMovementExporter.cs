@@ -16,7 +16,7 @@ namespace TalroVia.Application.Payments;
 /// <remarks>
 /// The column set is deliberately narrower than a business report: the trail carries who counted
 /// and in which session, never customer contact details, so nothing needs redacting and nothing
-/// can be withheld for lack of a permission a manager already holds (Document 09).
+/// can be withheld for lack of a permission a manager already holds.
 /// </remarks>
 public sealed class ExportCashMovementsOperation : GuardedOperation<CashMovementExportRequest, CashMovementExport>
 {
@@ -29,7 +29,7 @@ public sealed class ExportCashMovementsOperation : GuardedOperation<CashMovement
 
     public static IReadOnlyList<string> Columns => CashMovementExporter.Columns;
 
-    /// <summary>A neutral, dated file name (Document 09: the date and the period agree).</summary>
+    /// <summary>A neutral, dated file name (the date and the period agree).</summary>
     public static string FileNameFor(DateOnly first, DateOnly last) =>
         first == last
             ? FormattableString.Invariant($"talrovia-cash-{first:yyyyMMdd}.csv")
@@ -127,7 +127,7 @@ internal sealed class CashMovementExporter
         }
 
         // A write that fails leaves nothing behind to spread: the file did not exist and nothing
-        // was read or shared (Document 09), so the audit below must not claim otherwise.
+        // was read or shared, so the audit below must not claim otherwise.
         try
         {
             // The whole body is built in memory before this call, so a failed read leaves no
@@ -146,7 +146,7 @@ internal sealed class CashMovementExporter
         }
 
         // Only the filter and the row count are summarised — never the rows themselves
-        // (Document 09: a cash movement's note and a customer's id may be sensitive).
+        // (a cash movement's note and a customer's id may be sensitive).
         await audit.WriteAsync(new AuditEvent
         {
             Action = AuditAction.DataExported,
@@ -163,7 +163,7 @@ internal sealed class CashMovementExporter
         return new CashMovementExport(found.Count, request.Path, Refused: false);
     }
 
-    /// <summary>The dimensions a manager named, never the rows (Document 09).</summary>
+    /// <summary>The dimensions a manager named, never the rows.</summary>
     private static string Describe(CashMovementFilter filter, int rows) =>
         FormattableString.Invariant($"cash_movements rows={rows} register={Uid(filter.RegisterUid)} from={Instant(filter.FromUtc)} to={Instant(filter.ToUtcExclusive)}");
 
@@ -176,7 +176,7 @@ internal sealed class CashMovementExporter
     private static string Instant(DateTimeOffset? instant) => instant is { } value ? value.ToString("O", CultureInfo.InvariantCulture) : "-";
 }
 
-/// <summary>What a cash-movement export names to write (Document 09 export naming).</summary>
+/// <summary>What a cash-movement export names to write.</summary>
 public readonly record struct CashMovementExportRequest(CashMovementFilter Filter, string Path);
 
 /// <summary>What write produced.</summary>

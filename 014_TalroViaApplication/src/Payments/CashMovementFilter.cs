@@ -31,7 +31,7 @@ public readonly record struct CashMovementFilter(
     /// <summary>The movements whose business day falls between two business dates.</summary>
     /// <remarks>
     /// Bounded on the business day, never on local midnight: a movement logged at 23:40 stays on
-    /// the day it was counted even once UTC has rolled over (Document 08 "business dates").
+    /// the day it was counted even once UTC has rolled over.
     /// </remarks>
     public static CashMovementFilter Between(BusinessDayCalendar calendar, DateOnly first, DateOnly last, int limit)
     {

@@ -2,7 +2,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.StaffPay;
 
-/// <summary>The kind of a daily attendance value, and what it counts for (FEAT_010–US_002)</summary>
+/// <summary>The kind of a daily attendance value, and what it counts for</summary>
 [EditionFeature(Feature.StaffAttendance)]
 public enum AttendanceDayKind
 {
@@ -37,7 +37,7 @@ public enum AttendanceDayKind
     Holiday = 7
 }
 
-/// <summary>Whether a day's value was entered by hand or recorded at the site's own device (FEAT_010–US_002)</summary>
+/// <summary>Whether a day's value was entered by hand or recorded at the site's own device</summary>
 [EditionFeature(Feature.StaffAttendance)]
 public enum AttendanceSource
 {

@@ -2,7 +2,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.StaffPay;
 
-/// <summary>Stores attendance marks and punches (FEAT_010–US_002)</summary>
+/// <summary>Stores attendance marks and punches</summary>
 [EditionFeature(Feature.StaffAttendance)]
 public interface IAttendanceStore
 {

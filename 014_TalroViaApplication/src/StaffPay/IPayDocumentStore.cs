@@ -94,7 +94,7 @@ public interface IPayProfileStore
     ProfileWriteResult AppendProfile(ProfileWrite write);
 }
 
-/// <summary>Whether a staff-pay report was produced (FEAT_010–US_004)</summary>
+/// <summary>Whether a staff-pay report was produced</summary>
 [EditionFeature(Feature.StaffAttendance)]
 public enum StaffPayReportVerdict
 {

@@ -91,7 +91,7 @@ namespace TalroVia.Application.Interchange.BulkCreate
                 // An unknown id finds no column, so the null-coalescing yields false and the
                 // column counts as FamilyOwn rather than Locked.
                 default:
-                    // a pack column lives on its pack, not on its unit (idea 90-360.1)
+                    // a pack column lives on its pack, not on its unit
                     return Find(columnId)?.IsPack ?? false ? BulkCreateFamilyRole.Locked : BulkCreateFamilyRole.FamilyOwn;
             }
         }
@@ -162,8 +162,8 @@ namespace TalroVia.Application.Interchange.BulkCreate
 
         /// <summary>
         /// The columns working stock, its thresholds,
-        /// the batch lines and the batch-tracked choice take — the columns a non-stocked row sends blank
-        /// (idea 250-320, record 1.7), pack stock included (idea 90-360.1).
+        /// the batch lines and the batch-tracked choice take — the columns a non-stocked row sends blank,
+        /// pack stock included.
         /// A service divides by nothing; a non-stocked good has no physical units or packs to count.
         /// Costing, pricing and the barcode a service prints are untouched.
         /// </summary>
