@@ -64,7 +64,7 @@ namespace TalroVia.Application.Inventory;
 /// flag's one job — making a picker grey the row — has no writer rejecting it.
 /// </param>
 /// <param name="DeviceType">
-/// Which kind of IMEI-carrying device this is (maintenance 17,
+/// Which kind of IMEI-carrying device this is (stored as
 /// <c>products.device_type</c>) — <see cref="DeviceType.None"/> for every
 /// product that sells no IMEI, which is every product there was before this
 /// shipped. IMPORTANT: this never changes what <see cref="IuidPolicy"/>
