@@ -31,7 +31,7 @@ public static class AdjustmentReasons
     /// </summary>
     private static readonly MovementReason[] Allowed = SelectableReasons.Concat(new[]
     {
-        // F4-S4: the correction the old full-screen audit entered, made from the tile.
+        // The correction the old full-screen audit entered, made from the tile.
         MovementReason.CountAdjustment,
         // A plain adjustment may correct a purchase document; a new one may not (Permits…).
         MovementReason.PurchaseReceipt,

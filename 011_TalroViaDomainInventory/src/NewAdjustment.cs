@@ -8,7 +8,7 @@ namespace TalroVia.Domain.Inventory;
 /// <param name="ApprovedBy">
 /// The standing completer's uid — stamped as the document's approver and carried into every
 /// movement. It never gates the write: only <see cref="MovementReason.LossOrTheft" /> is gated, and
-/// that is <b>F4-S4</b>'s second-person step, settled above this boundary. Today nothing supplies
+/// that is the second-person step, settled above this boundary. Today nothing supplies
 /// it, so adjustments post without an approver and the reports say so
 /// ("จ่าย์/ผ่ายะ— ยังไม่ระบุ") rather than inventing one — that is a state, not a failure.
 /// </param>

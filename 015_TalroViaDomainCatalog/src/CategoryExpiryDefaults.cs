@@ -19,7 +19,7 @@ namespace TalroVia.Domain.Catalog;
 /// product, return days from the store) produced a meaningless merge, and a product did not
 /// know the tracked default shape. (The <c>value_category_expiry_track_days &lt;= 0</c>
 /// disable-tracking sentinel is deferred — no writer; tracked as an open question.)</para>
-/// <para><b>Sentinel conventions preserved (architect handoff P-2), at the record boundary:</b>
+/// <para><b>Sentinel conventions preserved, at the record boundary:</b>
 /// <list type="bullet">
 /// <item><c>ReturnDays</c>/<c>DiscountDays</c>: a non-positive tenant value means
 /// <i>disabled</i> (never <i>expire on the day</i> — the SQL <c>&gt; 0</c> guards at
