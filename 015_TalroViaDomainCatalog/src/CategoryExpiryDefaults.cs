@@ -11,8 +11,8 @@ namespace TalroVia.Domain.Catalog;
 /// category → parent category → tenant policy; a category that says nothing for a field simply
 /// lets the rung above hold the value (<see cref="EffectiveExpiryDefaults.Resolve"/>) — rejected
 /// alternative: a separate assignment-exists "tracked" state, which would need a re-derivation
-/// rule whenever the last variant leaves (tertiary review).</para>
-/// <para><b>Inheritance is all-or-nothing per rung, once tracked</b> (review-holefix, pinned
+/// rule whenever the last variant leaves.</para>
+/// <para><b>Inheritance is all-or-nothing per rung, once tracked</b> (pinned
 /// usage mistake): when the resolved <see cref="ExpiryTracked"/> is <c>true</c>, every
 /// <c>null</c> sibling below it is <c>0</c> override-nothing
 /// (<see cref="EffectiveExpiryDefaults.Resolve"/>) — partial inheritance (tracked from the
@@ -23,11 +23,10 @@ namespace TalroVia.Domain.Catalog;
 /// <list type="bullet">
 /// <item><c>ReturnDays</c>/<c>DiscountDays</c>: a non-positive tenant value means
 /// <i>disabled</i> (never <i>expire on the day</i> — the SQL <c>&gt; 0</c> guards at
-/// <c>v1.0.30__product.sql:399-400,537-538</c>, holefix'd by v1.1.13), so a stored <c>0</c>
+/// <c>v1.0.30__product.sql:399-400,537-538</c>), so a stored <c>0</c>
 /// INHERITS rather than overriding (the architect's boundary rule:
 /// record <c>null</c> or non-positive ⇒ inherit). The ladder's compared integer lives in
-/// <see cref="EffectiveExpiryDefaults"/> and NEVER decides disabled-ness (review-holefix,
-/// BUG B).</item>
+/// <see cref="EffectiveExpiryDefaults"/> and NEVER decides disabled-ness.</item>
 /// <item><c>OnExpiry Hold = null</c>: the product column <c>value_product_expiry_action</c>
 /// is <b>nullable</b> — <c>NULL</c> (pre-existing or set by <c>EnsureBatchForItem</c>) means
 /// the base expired-stock default, which for still-expiry flows is
