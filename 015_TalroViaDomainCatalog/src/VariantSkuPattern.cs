@@ -30,7 +30,7 @@ public static class VariantSkuPattern
 
     /// <summary>The fixed separator between the member codes when {CODES} is a single composed
     /// segment (an apparel row's SKU is {PARENT}-{CODES}; a colour-only leg keeps the parent's
-    /// bare SKU — review-slice, the "hyphen before a missing code" note). The pattern's own
+    /// bare SKU, with no hyphen before a missing code). The pattern's own
     /// separator characters stay literal, so a custom convention can keep hyphens instead.</summary>
     private const string CodeSeparator = "-";
 
