@@ -59,7 +59,7 @@ public static class AdjustmentReasons
 
     /// <summary>
     /// Reasons that always need a second person, whatever the amount. Loss and theft is the one
-    /// the ticket names; everything else is decided against the amount.
+    /// such reason; everything else is decided against the amount.
     /// </summary>
     public static bool AlwaysNeedsSecondPerson(MovementReason reason) =>
         reason == MovementReason.LossOrTheft;

@@ -3,7 +3,7 @@ namespace TalroVia.Application.Numbering;
 /// <summary>
 /// One reason a series will not hold, in the order the card names them.
 /// <see cref="TalroVia.Core.Numbering.NumberingPolicy"/> holds these as plain
-/// English; this maps them onto protection numbers 5-9 of the issue, so the
+/// English; this maps them onto protection numbers 5-9, so the
 /// card can say what it forbids rather than reading an engine string aloud.
 /// </summary>
 public enum NumberingSeriesFault

@@ -8,7 +8,7 @@ namespace TalroVia.Application.Onboarding;
 ///
 /// <para>
 /// <b>Why two rows, because there is no atomic compare-and-swap to lean on.</b>
-/// The audited-write pattern the issue names
+/// The audited-write pattern
 /// (<c>AuditedSynchronisableEntityWriter</c>, "compare active → archived for
 /// half-archive recovery") is mandatory for <i>synchronisable entities</i> - a
 /// settings row is not one, and SQLite settings today have no compare-and-swap

@@ -8,7 +8,7 @@ namespace TalroVia.Application.Payments;
 /// A page of cash movements for the older tills card: the signed-in register's own (cash.view),
 /// or — with register.view_others — any till's.
 /// </summary>
-/// <remarks>The card predates this story; adding branch-wide reach to it without a permission would silently widen access.</remarks>
+/// <remarks>The card predates this operation; adding branch-wide reach to it without a permission would silently widen access.</remarks>
 public sealed class ViewCashMovementsOperation : GuardedOperation<CashMovementFilter, CashMovementPage>
 {
     private readonly ICashMovementStore movements;
