@@ -102,7 +102,7 @@ public sealed record BarcodeTemplate(
 
         // With ValueDecimals 3, raw digits 01250 give 1.25; decimal keeps that exact, where
         // floating point could not.
-        var value = (decimal)rawValue / Pow10(ValueDecimals);
+        var value = rawValue / Pow10(ValueDecimals);
         return new EmbeddedBarcodeReading(BarcodeDecodeVerdict.Decoded, itemCode, value, EmbeddedKind);
     }
 

@@ -388,7 +388,7 @@ public static class CartCalculator
         // The factor a group discount leaves of a figure; none where there is no percentage,
         // the line is excepted from discounts, or it is priced off the customer group.
         decimal? groupDivisorDecimal = groupPercentage > 0L && !line.DiscountProhibited && !groupPrice
-            ? decimal.One - (decimal)groupPercentage / GroupPercentageDivisor
+            ? decimal.One - groupPercentage / GroupPercentageDivisor
             : null;
 
         var group = Money.Zero(currency);

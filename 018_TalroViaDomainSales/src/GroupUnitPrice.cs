@@ -61,7 +61,7 @@ public static class GroupUnitPrice
         var resolvedFrom = price.RoundLineTotal(mode).Value;
         // Example: 10.00 at 75 000 ppm is 10.00 x 0.925 = 9.25, then rounded with the same mode.
         var resolved = resolvedFrom
-            .Multiply(decimal.One - (decimal)scaledPercentage / 1_000_000m, mode)
+            .Multiply(decimal.One - scaledPercentage / 1_000_000m, mode)
             .RoundLineTotal(mode).Value;
 
         // The floor is rounded in the same mode as the price so the two compare on the same scale.

@@ -77,7 +77,7 @@ public readonly record struct ManualDiscount : IEquatable<ManualDiscount>
         }
 
         // 42% (420000) leaves 1 - 0.42 = 0.58 of the extension, rounded once by the given mode.
-        var remaining = decimal.One - ((decimal)ScaledPercentage / PercentageDivisor);
+        var remaining = decimal.One - (ScaledPercentage / PercentageDivisor);
         return extension.Multiply(remaining, mode);
     }
 

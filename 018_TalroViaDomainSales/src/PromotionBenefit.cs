@@ -31,7 +31,7 @@ public static class PromotionBenefit
         // A percentage scales the whole extension; an amount is taken per product unit, e.g. Rs 5
         // off over 2.5 units removes Rs 12.50.
         var benefit = promotion.Kind == PromotionKind.Percentage
-            ? extension.Multiply(decimal.One - (decimal)promotion.ScaledPercentage / PercentageDivisor, mode)
+            ? extension.Multiply(decimal.One - promotion.ScaledPercentage / PercentageDivisor, mode)
             : extension - promotion.AmountPerUnit.Multiply(productUnits, mode);
 
         var floor = Money.Zero(extension.Currency);

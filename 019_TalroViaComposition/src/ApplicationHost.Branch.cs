@@ -74,7 +74,7 @@ public sealed partial class ApplicationHost
             }
 
             // The serial is wrapped for isolation before it is placed into the localised sentence.
-            var sentence = ((ILocaliser)InterfaceLanguages).Text(
+            var sentence = InterfaceLanguages.Text(
                 rebound ? CounterDeviceStringKeys.VariantMovedRebound : CounterDeviceStringKeys.VariantMovedRemoved,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
@@ -228,8 +228,8 @@ public sealed partial class ApplicationHost
             location.KeyringFolder,
             clock,
             Diagnostics,
-            () => ((ILocaliser)InterfaceLanguages).Text(Presentation.Localisation.SetupNetworkStringKeys.DefaultMasterName),
-            () => ((ILocaliser)InterfaceLanguages).Text(Presentation.Localisation.SetupNetworkStringKeys.DefaultClientName));
+            () => InterfaceLanguages.Text(Presentation.Localisation.SetupNetworkStringKeys.DefaultMasterName),
+            () => InterfaceLanguages.Text(Presentation.Localisation.SetupNetworkStringKeys.DefaultClientName));
     }
 
     /// <summary>
@@ -583,7 +583,7 @@ public sealed partial class ApplicationHost
             NegativeStockPolicyNow, SerialRecords);
         DispatchTransfer = new DispatchTransferOperation(
             TransferWriter, Locations, StockedProducts, ids, audit,
-            () => ((ILocaliser)InterfaceLanguages).Text(TransferStringKeys.InTransitLocation),
+            () => InterfaceLanguages.Text(TransferStringKeys.InTransitLocation),
             BranchUid, RegisterUid);
         ReceiveTransfer = new ReceiveTransferOperation(TransferWriter, Transfers, audit, BranchUid, RegisterUid);
         ViewTransfers = new ViewTransfersOperation(Transfers, audit, BranchUid, RegisterUid);
@@ -593,7 +593,7 @@ public sealed partial class ApplicationHost
         ApproveTransfer = new ApproveTransferOperation(TransferWriter, Transfers, audit, BranchUid, RegisterUid);
         DispatchPreparedTransfer = new DispatchPreparedTransferOperation(
             TransferWriter, Transfers, Locations, StockedProducts, BatchRecords, ids, audit,
-            () => ((ILocaliser)InterfaceLanguages).Text(TransferStringKeys.InTransitLocation),
+            () => InterfaceLanguages.Text(TransferStringKeys.InTransitLocation),
             BranchUid, RegisterUid);
         TransferApprovalRuleSet = new SqliteTransferApprovalRuleStore(writer, clock, ids, BaseCurrency);
         TransferSummaries = new ViewTransferSummaryOperation(

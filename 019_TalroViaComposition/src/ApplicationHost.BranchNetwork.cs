@@ -424,7 +424,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         // The unknown reachability is computed first so every refusal path returns the same shape.
-        var unknown = TalroVia.Application.Network.FirewallReachability.Evaluate((TalroVia.Application.Network.FirewallInspection?)null, Environment.ProcessPath);
+        var unknown = TalroVia.Application.Network.FirewallReachability.Evaluate(null, Environment.ProcessPath);
         if (!Permissions.UserUid.HasValue)
         {
             return new TalroVia.Application.Network.FirewallRepairOutcome(TalroVia.Application.Network.FirewallRepairVerdict.NotAllowed, unknown);

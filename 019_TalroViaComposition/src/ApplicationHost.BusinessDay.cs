@@ -352,7 +352,7 @@ public sealed partial class ApplicationHost : IDisposable
     private DateTimeOffset OccurredSystemNow() => clock.SystemUtc;
 
     /// <summary>The interface language's code.</summary>
-    private string InvariantEffective() => ((ILocaliser)InterfaceLanguages).Language.Value;
+    private string InvariantEffective() => InterfaceLanguages.Language.Value;
 
     /// <summary>Whether another running instance holds the per-installation lock (the default reads the installation's lock file; a test replaces it on <see cref="AnotherInstanceProbe"/>).</summary>
     private bool AnotherInstanceHoldsTheLock()

@@ -128,7 +128,7 @@ public sealed partial class ApplicationHost : IDisposable
          var currentScreen = platformScreens.ScreenFromWindow(owner);
          var preferred = customerFacingScreenEnabled && customerDisplayScope is { } preferredScopeContext
             ? CustomerDisplayMonitors.Find(screens, Settings.Effective(SettingsCatalog.SalesDisplayMonitorId, preferredScopeContext).Value, MonitorModelOf)
-            : (Avalonia.Platform.Screen?)null;
+            : null;
          var target = CustomerDisplayPlacement.SnapTarget(customerFacingScreenEnabled, monitors, customerFacingFacts, currentScreen is null ? null : ScreenFacts.Of(currentScreen), preferred is null ? null : ScreenFacts.Of(preferred));
          // No snap is wanted, so both flags reset and a later conflict may snap again.
          if (target is null)

@@ -82,7 +82,7 @@ public sealed partial class ApplicationHost : IDisposable
             new StatementOutput(Scheduler, () => MainWindow()),
             Notifier,
             WeekStartsOn);
-        var viewModel = new CustomerStatementsViewModel((ILocaliser)InterfaceLanguages, FormatterNow(), sources);
+        var viewModel = new CustomerStatementsViewModel(InterfaceLanguages, FormatterNow(), sources);
         // History is offered only when the shell can navigate there and the feature is available,
         // so the link never leads to a closed destination.
         if (ComposeShell().CanNavigateTo(NavigationDestination.CustomerList) && CanOfferCustomerHistory())
@@ -199,7 +199,7 @@ public sealed partial class ApplicationHost : IDisposable
         var printedBusinessName = PrintedBusinessNameOf(profile);
         // The training band text is set only during a training session; otherwise it is null.
         return new StatementShop(printedBusinessName, lines, InvoiceImageRenderer.DecodeLogo(profile?.Logo ?? ReadOnlyMemory<byte>.Empty),
-            IsTrainingSession ? ((ILocaliser)InterfaceLanguages).Text(TalroVia.Presentation.Localisation.TrainingStringKeys.ReceiptBand) : null);
+            IsTrainingSession ? InterfaceLanguages.Text(TalroVia.Presentation.Localisation.TrainingStringKeys.ReceiptBand) : null);
     }
 
     // ------------------------------------------------------------------

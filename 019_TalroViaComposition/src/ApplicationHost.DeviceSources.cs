@@ -147,7 +147,7 @@ public sealed partial class ApplicationHost : IDisposable
                 // A supplier reaches its customer master through the link map; a customer party is
                 // its own master.
                 Guid? masterUid = party.IsSupplier
-                    ? (customers.TryGetValue(party.PartyUid, out Guid linked) ? linked : (Guid?)null)
+                    ? (customers.TryGetValue(party.PartyUid, out Guid linked) ? linked : null)
                     : party.PartyUid;
                 // A supplier with no linked customer, or a master that no longer exists, gets no
                 // entry, so callers must allow for missing keys.
@@ -221,7 +221,7 @@ public sealed partial class ApplicationHost : IDisposable
                     ShortName(main.Name, variant.Name),
                     variant.RetailPrice,
                     variant.MinSellingPrice,
-                    seesCost ? variant.CostPrice : (Money?)null,
+                    seesCost ? variant.CostPrice : null,
                     host.Products.Find(variant.Uid)?.WarrantyCovers ?? Array.Empty<WarrantyCover>(),
                     variant.DeviceType,
                     host.DevicePriceCeilingFor(variant)))
@@ -234,7 +234,7 @@ public sealed partial class ApplicationHost : IDisposable
                 variants,
                 PickedVariantUid: chosen.ParentUid is null ? null : chosen.Uid,
                 MinPrice: main.MinSellingPrice,
-                Cost: seesCost ? main.CostPrice : (Money?)null,
+                Cost: seesCost ? main.CostPrice : null,
                 Covers: main.WarrantyCovers ?? Array.Empty<WarrantyCover>(),
                 Ceiling: host.DevicePriceCeilingFor(main));
         }

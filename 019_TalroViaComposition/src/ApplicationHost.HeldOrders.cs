@@ -190,7 +190,7 @@ public sealed partial class ApplicationHost : IDisposable
         if (!options.AllowMoneyBack && (options.StoreCreditName.Length <= 0 || !options.AllowStoreCredit))
         {
             flow.NoReceipt?.ShowNotice(
-                ((ILocaliser)this.InterfaceLanguages).Text(NoReceiptStringKeys.SettleOnlyExchange), true);
+                InterfaceLanguages.Text(NoReceiptStringKeys.SettleOnlyExchange), true);
             return;
         }
 

@@ -406,7 +406,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             flow.SearchNow();
             flow.ShowNotice(
-                ((ILocaliser)InterfaceLanguages).Text(NoReceiptStringKeys.NotOfferedTitle), true);
+                InterfaceLanguages.Text(NoReceiptStringKeys.NotOfferedTitle), true);
         }
     }
 

@@ -184,13 +184,13 @@ public sealed partial class ApplicationHost : IDisposable
         // The approval request may withhold the amount from this user; the prompt then uses the
         // hidden-difference text in place of a figure.
         var difference = approval.ProposedAmount is { } amount
-            ? ((ILocaliser)InterfaceLanguages).Text(
+            ? InterfaceLanguages.Text(
                 StockCountStringKeys.ApprovalDifference,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["value"] = SalesText.Amount(FormatterNow(), amount)
                 })
-            : ((ILocaliser)InterfaceLanguages).Text(StockCountStringKeys.ApprovalDifferenceHidden);
+            : InterfaceLanguages.Text(StockCountStringKeys.ApprovalDifferenceHidden);
         approval = approval with
         {
             PromptValues = new Dictionary<string, string>(StringComparer.Ordinal)

@@ -117,7 +117,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>A base-unit quantity as a plain number: the stored value
     /// is scaled by a million.</summary>
     private static string BaseQuantityText(long scaled) =>
-        ((decimal)scaled / 1_000_000m)
+        (scaled / 1_000_000m)
             .ToString("0.######", CultureInfo.InvariantCulture);
 
     /// <summary>The numbers behind the request, for the manager who did not

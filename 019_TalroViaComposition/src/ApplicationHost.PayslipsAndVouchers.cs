@@ -353,7 +353,7 @@ public sealed partial class ApplicationHost : IDisposable
         };
         // The expired-wording key is chosen only when some credit has lapsed, and the plural form
         // follows the customer count.
-        return ((ILocaliser)this.InterfaceLanguages).Plural(
+        return InterfaceLanguages.Plural(
             report.ExpiredInTotal.ScaledUnits > 0
                 ? MoneyStoreCreditStringKeys.LiabilityExpired
                 : MoneyStoreCreditStringKeys.Liability,
@@ -546,15 +546,15 @@ public sealed partial class ApplicationHost : IDisposable
         // Any outcome other than done or no printer is reported as a print failure.
         return outcome.Outcome switch
         {
-            CompletionDocumentOutcome.Done => ((ILocaliser)this.InterfaceLanguages).Text(
+            CompletionDocumentOutcome.Done => InterfaceLanguages.Text(
                 StoreCreditVouchersStringKeys.Printed,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["printer"] = outcome.TargetName,
                 }),
-            CompletionDocumentOutcome.NoPrinter => ((ILocaliser)this.InterfaceLanguages).Text(
+            CompletionDocumentOutcome.NoPrinter => InterfaceLanguages.Text(
                 StoreCreditVouchersStringKeys.NoPrinter),
-            _ => ((ILocaliser)this.InterfaceLanguages).Text(StoreCreditVouchersStringKeys.PrintFailed),
+            _ => InterfaceLanguages.Text(StoreCreditVouchersStringKeys.PrintFailed),
         };
     }
 }

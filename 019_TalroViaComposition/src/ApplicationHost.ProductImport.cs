@@ -218,7 +218,7 @@ public sealed partial class ApplicationHost : IDisposable
             }
             return string.IsNullOrEmpty(folder)
                 ? null
-                : (long?)new DriveInfo(Path.GetPathRoot(folder) ?? folder).AvailableFreeSpace;
+                : new DriveInfo(Path.GetPathRoot(folder) ?? folder).AvailableFreeSpace;
         }
         catch (Exception exception) when (exception is IOException
             or UnauthorizedAccessException or ArgumentException)

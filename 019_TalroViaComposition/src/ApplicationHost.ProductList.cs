@@ -49,7 +49,7 @@ public sealed partial class ApplicationHost : IDisposable
             {
                 // The listing runs as the signed-in actor.
                 var listed = await Task.Run(
-                    () => ((GuardedOperation<LibrarySearchRequest, IReadOnlyList<LibraryItem>>)SelectLibraryMatches).InvokeAsync(Permissions.BeginActionAs(), request, token),
+                    () => SelectLibraryMatches.InvokeAsync(Permissions.BeginActionAs(), request, token),
                     token);
                 // Only the verdict and result are carried back to the page; the call wraps them
                 // for the library services.
@@ -61,13 +61,13 @@ public sealed partial class ApplicationHost : IDisposable
             {
                 // Unlike the listing, adding and removing run on the calling context rather than
                 // through Task.Run.
-                var added = await ((GuardedOperation<AddAllFromLibraryRequest, AddFromLibraryOutcome>)AddAllFromLibrary).InvokeAsync(
+                var added = await AddAllFromLibrary.InvokeAsync(
                     Permissions.BeginActionAs(), request, token);
                 return new LibraryCall<AddFromLibraryOutcome>(added.Verdict, added.Result);
             },
             DeleteItems: async (request, token) =>
             {
-                var outcome = await ((GuardedOperation<DeleteLibraryItemsRequest, DeleteLibraryItemsOutcome>)DeleteLibraryItems).InvokeAsync(
+                var outcome = await DeleteLibraryItems.InvokeAsync(
                     Permissions.BeginActionAs(), request, token);
                 return new LibraryCall<DeleteLibraryItemsOutcome>(outcome.Verdict, outcome.Result);
             },
@@ -312,7 +312,7 @@ public sealed partial class ApplicationHost : IDisposable
                                 _ => ProductGroupPriceReason.Retail,
                             },
                         group.DiscountScaledPercentage == 0 ? null
-                            : (decimal)group.DiscountScaledPercentage / 1_000000m);
+                            : group.DiscountScaledPercentage / 1_000000m);
                 }))
                 .ToList();
         });

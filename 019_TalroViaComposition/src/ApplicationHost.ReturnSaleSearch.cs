@@ -29,7 +29,7 @@ public sealed partial class ApplicationHost : IDisposable
         // searching.
         if (query.Length == 0)
         {
-            var recent = await ((GuardedOperation<SaleSearch, SaleSearchResult>)SaleSearch).InvokeAsync(
+            var recent = await SaleSearch.InvokeAsync(
                 actor,
                 new SaleSearch("", null, null, null, null, null, null, null, 5, "", SaleTextFields.None, 0, SaleSortColumn.Date, true, null, null, null, null),
                 CancellationToken.None).ConfigureAwait(true);
@@ -81,7 +81,7 @@ public sealed partial class ApplicationHost : IDisposable
             _ => SaleTextFields.Number | SaleTextFields.Customer | SaleTextFields.Product | SaleTextFields.Sku,
         };
 
-        var outcome = await ((GuardedOperation<SaleSearch, SaleSearchResult>)SaleSearch).InvokeAsync(
+        var outcome = await SaleSearch.InvokeAsync(
             actor,
             new SaleSearch("", null, null, null, null, null, null, null, 10, query, fields, 0, SaleSortColumn.Date, true, null, null, null, null),
             CancellationToken.None).ConfigureAwait(true);
@@ -99,7 +99,7 @@ public sealed partial class ApplicationHost : IDisposable
             // In receipt mode an empty receipt-number search is retried against customer name and
             // contact, because a customer mode search is not reached later when the mode is
             // Receipt.
-            outcome = await ((GuardedOperation<SaleSearch, SaleSearchResult>)SaleSearch).InvokeAsync(
+            outcome = await SaleSearch.InvokeAsync(
                 actor,
                 new SaleSearch("", null, null, null, null, null, null, null, 10, query, SaleTextFields.Customer, 0, SaleSortColumn.Date, true, null, null, null, null),
                 CancellationToken.None).ConfigureAwait(true);
@@ -150,7 +150,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         if (mode != ReturnFindMode.Title)
         {
-            var products = await ((GuardedOperation<ProductSearchRequest, ProductSearchResult>)ProductSearch).InvokeAsync(
+            var products = await ProductSearch.InvokeAsync(
                 actor,
                 new ProductSearchRequest(query, false, 1, ProductSearchMode.Barcode, false, default(CustomerGroupDiscount), ProductSearchScope.All, null, false, false, null, null),
                 CancellationToken.None).ConfigureAwait(true);
@@ -179,7 +179,7 @@ public sealed partial class ApplicationHost : IDisposable
         // chosen for the mode, so a receipt mode retry still searches receipt fields only.
         if (mode != ReturnFindMode.Title && RepeatedScanCode.TryCollapse(query, out var collapsed))
         {
-            var collapsedOutcome = await ((GuardedOperation<SaleSearch, SaleSearchResult>)SaleSearch).InvokeAsync(
+            var collapsedOutcome = await SaleSearch.InvokeAsync(
                 actor,
                 new SaleSearch("", null, null, null, null, null, null, null, 10, collapsed, fields, 0, SaleSortColumn.Date, true, null, null, null, null),
                 CancellationToken.None).ConfigureAwait(true);

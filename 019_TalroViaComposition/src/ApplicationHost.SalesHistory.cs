@@ -249,8 +249,8 @@ public sealed partial class ApplicationHost : IDisposable
             if (!cart.IsEmpty || correctionInProgress is null) return;
             correctionInProgress = null;
             // A finished sale empties the cart off the UI thread; the screen is only touched on it.
-            if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) screen.SetCorrection((string?)null);
-            else Avalonia.Threading.Dispatcher.UIThread.Post(() => screen.SetCorrection((string?)null));
+            if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) screen.SetCorrection(null);
+            else Avalonia.Threading.Dispatcher.UIThread.Post(() => screen.SetCorrection(null));
         };
     }
 

@@ -243,7 +243,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         if (needsPin)
         {
-            shell?.RaiseAlert(new(((ILocaliser)InterfaceLanguages).Text(SignInStringKeys.SetPinPrompt), StatusAlertSeverity.Information));
+            shell?.RaiseAlert(new(InterfaceLanguages.Text(SignInStringKeys.SetPinPrompt), StatusAlertSeverity.Information));
         }
 
         // Shown last, after every service has started and the shell holds the new session.
@@ -312,7 +312,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         var cart = new SalesCart(
             BaseCurrency,
-            ((ILocaliser)InterfaceLanguages).Text(StringKeys.SalesCustomerWalkin),
+            InterfaceLanguages.Text(StringKeys.SalesCustomerWalkin),
             RememberStockAdvisor(new StockOnHandCartAdvisor(StockOnHand, BatchPositions, SellableLocationOrNone)),
             default(RoundingMode),
             roundOff.Policy,

@@ -514,13 +514,13 @@ public sealed partial class ApplicationHost
         // With no candidate, the generic refusal is used, since there is no holder to name.
         if (candidates.Count == 0)
         {
-            return ((ILocaliser)InterfaceLanguages).Text(CustomersStringKeys.RefusedDuplicatePhone);
+            return InterfaceLanguages.Text(CustomersStringKeys.RefusedDuplicatePhone);
         }
         Customer existing = candidates[0].Existing;
         string holder = existing.Name.Trim().Length > 0
             ? existing.Name.Trim()
             : existing.PrimaryPhone?.Typed ?? existing.Code;
-        return ((ILocaliser)InterfaceLanguages).Text(
+        return InterfaceLanguages.Text(
             CustomersStringKeys.RefusedDuplicatePhoneHeldBy,
             new Dictionary<string, string>(StringComparer.Ordinal) { ["holder"] = holder });
     }

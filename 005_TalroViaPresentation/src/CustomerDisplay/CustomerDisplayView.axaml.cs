@@ -197,43 +197,43 @@ public sealed partial class CustomerDisplayView : UserControl
         Set(resources, "CdColTax", inputs.ColTax);
         Set(resources, "CdColAmount", inputs.ColAmount);
         // Thickness resources (scale with the gap: spacing shrinks/grows with type)...
-        resources[(object)"CdPadMain"] = new Thickness(gap);
-        resources[(object)"CdPadCell"] = new Thickness(gap * 0.7, 0);
-        resources[(object)"CdPadCard"] = new Thickness(gap * 0.75, gap * 0.6);
-        resources[(object)"CdPadBox"] = new Thickness(gap * 0.7, gap * 0.5);
-        resources[(object)"CdPadStrip"] = new Thickness(gap, 0);
-        resources[(object)"CdPadMini"] = new Thickness(gap * 0.75, gap * 0.35);
-        resources[(object)"CdPadHero"] = new Thickness(gap * 1.1);
-        resources[(object)"CdPadTender"] = new Thickness(gap * 0.8, gap * 0.7);
-        resources[(object)"CdPadHead"] = new Thickness(gap * 0.75, gap * 0.2, gap * 0.75, gap * 0.3);
+        resources["CdPadMain"] = new Thickness(gap);
+        resources["CdPadCell"] = new Thickness(gap * 0.7, 0);
+        resources["CdPadCard"] = new Thickness(gap * 0.75, gap * 0.6);
+        resources["CdPadBox"] = new Thickness(gap * 0.7, gap * 0.5);
+        resources["CdPadStrip"] = new Thickness(gap, 0);
+        resources["CdPadMini"] = new Thickness(gap * 0.75, gap * 0.35);
+        resources["CdPadHero"] = new Thickness(gap * 1.1);
+        resources["CdPadTender"] = new Thickness(gap * 0.8, gap * 0.7);
+        resources["CdPadHead"] = new Thickness(gap * 0.75, gap * 0.2, gap * 0.75, gap * 0.3);
         // ... CornerRadius resources (styles pull these by key).
-        resources[(object)"CdRadius"] = new CornerRadius(m.Radius);
+        resources["CdRadius"] = new CornerRadius(m.Radius);
         // 999 exceeds half the height of any of these boxes, so the ends render fully round
         // whatever the scale.
-        resources[(object)"CdPill"] = new CornerRadius(999);
-        resources[(object)"CdRadiusHero"] = new CornerRadius(m.Radius * 1.5);
+        resources["CdPill"] = new CornerRadius(999);
+        resources["CdRadiusHero"] = new CornerRadius(m.Radius * 1.5);
         // The extra 6 is a fixed amount that does not scale with m.Radius.
-        resources[(object)"CdRadiusHeroRing"] = new CornerRadius(m.Radius * 1.5 + 6);
+        resources["CdRadiusHeroRing"] = new CornerRadius(m.Radius * 1.5 + 6);
         // ... asymmetric / positional padding resources.
-        resources[(object)"CdPadChange"] = new Thickness(gap * 2.4, gap * 0.7, gap * 2.4, gap * 0.8);
-        resources[(object)"CdPadFig"] = new Thickness(gap * 0.9, gap * 0.4);
-        resources[(object)"CdPadFigExact"] = new Thickness(gap * 1.3, gap * 0.6);
-        resources[(object)"CdThanksMargin"] = new Thickness(0, gap * 0.5, 0, gap * 0.7);
-        resources[(object)"CdThanksMid"] = new Thickness(0, 0, 0, gap * 1.2);
-        resources[(object)"CdThanksPad"] = new Thickness(0, m.Hero * 0.24, 0, 0);
-        resources[(object)"CdSaleMargin"] = new Thickness(0, gap * 0.2, 0, 0);
-        resources[(object)"CdFigStart"] = new Thickness(gap * 0.6, 0, 0, 0);
-        resources[(object)"CdFigTop"] = new Thickness(0, gap * 0.3, 0, 0);
-        resources[(object)"CdFigTopExact"] = new Thickness(0, gap * 0.9, 0, 0);
+        resources["CdPadChange"] = new Thickness(gap * 2.4, gap * 0.7, gap * 2.4, gap * 0.8);
+        resources["CdPadFig"] = new Thickness(gap * 0.9, gap * 0.4);
+        resources["CdPadFigExact"] = new Thickness(gap * 1.3, gap * 0.6);
+        resources["CdThanksMargin"] = new Thickness(0, gap * 0.5, 0, gap * 0.7);
+        resources["CdThanksMid"] = new Thickness(0, 0, 0, gap * 1.2);
+        resources["CdThanksPad"] = new Thickness(0, m.Hero * 0.24, 0, 0);
+        resources["CdSaleMargin"] = new Thickness(0, gap * 0.2, 0, 0);
+        resources["CdFigStart"] = new Thickness(gap * 0.6, 0, 0, 0);
+        resources["CdFigTop"] = new Thickness(0, gap * 0.3, 0, 0);
+        resources["CdFigTopExact"] = new Thickness(0, gap * 0.9, 0, 0);
         // A negative margin grows the ring outward past its parent, by 11% of Hero here and 24% in
         // CdRing2.
-        resources[(object)"CdRing1"] = new Thickness(-m.Hero * 0.11);
-        resources[(object)"CdRing2"] = new Thickness(-m.Hero * 0.24);
+        resources["CdRing1"] = new Thickness(-m.Hero * 0.11);
+        resources["CdRing2"] = new Thickness(-m.Hero * 0.24);
         // The dictionary is swapped whole rather than edited in place, so bound properties see one
         // resource change instead of one per key.
         Resources = resources;
     }
 
     private static void Set(ResourceDictionary resources, string key, double value)
-        => resources[(object)key] = value;
+        => resources[key] = value;
 }

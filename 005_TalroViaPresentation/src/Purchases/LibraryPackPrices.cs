@@ -67,7 +67,7 @@ public sealed class LibraryPackPricesBlock
         {
             // A pack's own hint wins; otherwise the own unit's hint scales by the pack size, e.g.
             // 2.50 per unit in a pack of 12 gives 30.00.
-            var hint = pack.PriceHint ?? (item.PriceHint is { } own ? (decimal?)(own * pack.Factor) : null);
+            var hint = pack.PriceHint ?? (item.PriceHint is { } own ? own * pack.Factor : null);
             rows.Add(new LibraryPackPriceRow(localiser, formatter, pack.UnitCode, pack.Name, pack.Factor, hint, typed));
         }
         Rows = rows;

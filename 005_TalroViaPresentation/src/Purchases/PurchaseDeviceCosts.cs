@@ -40,7 +40,7 @@ internal static class PurchaseDeviceCosts {
 		foreach (var line in family) {
 			// Units on a line priced at the document cost get a null cost, so they follow later
 			// changes to the document cost.
-			var cost = Same(line.EffectiveCost, documentCost) ? (Money?) null : line.EffectiveCost;
+			var cost = Same(line.EffectiveCost, documentCost) ? null : line.EffectiveCost;
 			foreach (var device in line.Devices) {
 				devices.Add(device);
 				costs.Add(cost);

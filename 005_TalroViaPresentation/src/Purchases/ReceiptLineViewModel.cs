@@ -802,7 +802,7 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
                 ? paid.Divide(count)
                 : choice is { IsOwn: true, RootFactor: > 1 } && order is { Pack.IsPack: false, LineTotal: { } total }
                     ? PackEntry.CostPerOwnUnit(total, order.Ordered, choice.RootFactor)
-                    : (Money?)null;
+                    : null;
 
     private void RaisePack()
     {

@@ -941,7 +941,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
         var searcher = services.Actors.BeginActionAs();
         // The search runs through its guard as the cashier. A refused right comes back as a
         // verdict and is reported into the box, not thrown.
-        var search = await Task.Run(() => ((GuardedOperation<ProductSearchRequest, ProductSearchResult>)services.Search).InvokeAsync(
+        var search = await Task.Run(() => services.Search.InvokeAsync(
                 searcher,
                 new ProductSearchRequest(
                     text,

@@ -359,7 +359,7 @@ public static class InvoiceComposer
             rows.Add(new InvoiceTotal(
                 localiser.Text(PrintingStringKeys.LabelGroupDiscount, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
-                    ["percent"] = formatter.Percent((decimal)document.GroupDiscountScaledPercentage / 1_000_000m),
+                    ["percent"] = formatter.Percent(document.GroupDiscountScaledPercentage / 1_000_000m),
                 }),
                 SalesText.Amount(formatter, group), InvoiceTotalKind.Ordinary));
         }

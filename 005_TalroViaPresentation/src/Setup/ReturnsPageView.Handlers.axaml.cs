@@ -61,7 +61,7 @@ public sealed partial class ReturnsPageView : UserControl
         var box = isReasons ? NewReason : NewSupplierReason;
         // Enter is left unhandled when nothing can be added or when it comes from elsewhere in the
         // row, so it keeps routing to other handlers.
-        if (!editor.CanAdd || (source != box && !((Avalonia.Visual)box).IsVisualAncestorOf(source)))
+        if (!editor.CanAdd || (source != box && !box.IsVisualAncestorOf(source)))
         {
             return;
         }

@@ -201,6 +201,6 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
         {
             var tabs = SupplierHost.GetVisualDescendants().OfType<TabControl>().FirstOrDefault();
             if (tabs is null) return;
-            (tabs.ContainerFromIndex(Math.Max(0, tabs.SelectedIndex)) ?? (Control)tabs).Focus();
+            (tabs.ContainerFromIndex(Math.Max(0, tabs.SelectedIndex)) ?? tabs).Focus();
         }, DispatcherPriority.Loaded);
 }

@@ -265,7 +265,7 @@ public sealed partial class CountAccuracyCardViewModel : LocalisedViewModel, IRe
                 ReportsStringKeys.AccuracyLegacyExcluded,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
-                    ["count"] = Formatter.Count((long)report.ExcludedLegacyCounts),
+                    ["count"] = Formatter.Count(report.ExcludedLegacyCounts),
                 })
             : string.Empty;
         AccuracyTruncatedNotice = report.IsTruncated
@@ -273,8 +273,8 @@ public sealed partial class CountAccuracyCardViewModel : LocalisedViewModel, IRe
                 ReportsStringKeys.AccuracyTruncated,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
-                    ["shown"] = Formatter.Count((long)report.Rows.Count),
-                    ["matched"] = Formatter.Count((long)report.MatchedGroups),
+                    ["shown"] = Formatter.Count(report.Rows.Count),
+                    ["matched"] = Formatter.Count(report.MatchedGroups),
                 })
             : string.Empty;
 
@@ -282,8 +282,8 @@ public sealed partial class CountAccuracyCardViewModel : LocalisedViewModel, IRe
         {
             AccuracyRows.Add(new CountAccuracyRowViewModel(
                 NameOf(report.Grouping, group),
-                Formatter.Count((long)group.Counts),
-                Formatter.Number((decimal)group.ShrinkageScaledUnits / 1_000_000m, 6),
+                Formatter.Count(group.Counts),
+                Formatter.Number(group.ShrinkageScaledUnits / 1_000_000m, 6),
                 group.ShrinkageValue is { } value ? Formatter.Amount(value) : string.Empty,
                 Formatter.Percent(group.ShrinkageRate)));
         }

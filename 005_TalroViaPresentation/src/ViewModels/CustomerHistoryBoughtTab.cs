@@ -102,7 +102,7 @@ public sealed class CustomerHistoryBoughtTab : CustomerHistoryTab
         {
             var lines = new List<CustomerHistoryRow>();
             lines.AddRange(bill.Lines.Select(line => Item(document.Uid, line)));
-            return (IReadOnlyList<CustomerHistoryRow>)lines;
+            return lines;
         };
     }
 

@@ -713,7 +713,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
     {
         // The share is the ratio of scaled units rounded to two places, e.g. 450 of 1200 gives
         // 0.375, shown as 0.38; a zero whole gives 0.
-        decimal ratio = whole.IsZero ? 0m : (decimal)part.ScaledUnits / (decimal)whole.ScaledUnits;
+        decimal ratio = whole.IsZero ? 0m : part.ScaledUnits / (decimal)whole.ScaledUnits;
         return services.Formatter.Percent(decimal.Round(ratio, 2, MidpointRounding.AwayFromZero));
     }
 

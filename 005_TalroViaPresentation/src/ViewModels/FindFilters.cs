@@ -71,7 +71,7 @@ internal static partial class FindFilters
             // Rows with no pack, no variants and no parent stand alone; a family head keys on its
             // own id, a member on its parent's.
             var heading = hit.Pack is null && !hit.HasVariants && hit.ParentUid is null
-                ? (Guid?)null
+                ? null
                 : hit.HasVariants ? hit.Uid : hit.ParentUid;
             // A heading with no family in the answer falls through to the ordinary checks.
             if (heading is { } head && byHeading.TryGetValue(head, out var byFacts))

@@ -875,7 +875,7 @@ public sealed partial class OrdersDashboardViewModel
             // with no text.
             var (delta, tone) = reached && HasComparison
                 ? Delta(curve.Current[hour], before)
-                : (null as string, ChartFooterTone.Flat);
+                : (null, ChartFooterTone.Flat);
             // Without a comparison the hour and its amount stand alone; an hour still to
             // come names the current period and gives only the comparison's figure.
             var summary = !HasComparison
@@ -1000,7 +1000,7 @@ public sealed partial class OrdersDashboardViewModel
             // Today's still-open day and a day with no counterpart show no delta, so a partial day
             // is never graded against a whole one.
             var (change, tone) = partial || previous.Count <= index
-                ? (null as string, ChartFooterTone.Flat)
+                ? (null, ChartFooterTone.Flat)
                 : Delta(current[index], previous[index]);
 
             var text = label is not null && its is not null

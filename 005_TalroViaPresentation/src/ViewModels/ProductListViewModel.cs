@@ -417,7 +417,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         // A one-row page is enough here. IncludeMatchingUids brings the ids of every product the
         // filters match, not just the page.
         ProductListRequest request = Request(0, 1) with { IncludeMatchingUids = true };
-        GuardedOutcome<ProductListPage> result = await Task.Run(() => ((GuardedOperation<ProductListRequest, ProductListPage>)list).InvokeAsync(who, request, cancellationToken), cancellationToken).ConfigureAwait(true);
+        GuardedOutcome<ProductListPage> result = await Task.Run(() => list.InvokeAsync(who, request, cancellationToken), cancellationToken).ConfigureAwait(true);
         // An empty match set sends nothing to bulk edit.
         if (result is { Verdict: GuardVerdict.Executed, Result.MatchingUids: { Count: > 0 } matching })
         {
@@ -502,7 +502,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             ProductListRequest request = Request(0, 1) with { IncludeMatchingUids = true };
 
             result = await Task.Run(
-                        () => ((GuardedOperation<ProductListRequest, ProductListPage>)list).InvokeAsync(who, request, cancellationToken),
+                        () => list.InvokeAsync(who, request, cancellationToken),
                         cancellationToken)
                 .ConfigureAwait(true);
         }
@@ -813,7 +813,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         ProductTidyServices? tidyAsked = worklist == ProductWorklist.NeverStocked && CanArchive ? tidy : null;
         (GuardedOutcome<ProductListPage> read, IReadOnlyDictionary<Guid, Avalonia.Media.Imaging.Bitmap> pictureSet, PackStockView levels, IReadOnlyDictionary<Guid, ProductHighlight> found, IReadOnlyDictionary<Guid, ProductTidyDecision> reasons) = await Task.Run(async () =>
         {
-            GuardedOutcome<ProductListPage> work = await ((GuardedOperation<ProductListRequest, ProductListPage>)list).InvokeAsync(who, request, cancellationToken).ConfigureAwait(false);
+            GuardedOutcome<ProductListPage> work = await list.InvokeAsync(who, request, cancellationToken).ConfigureAwait(false);
 
             IReadOnlyDictionary<Guid, Avalonia.Media.Imaging.Bitmap> pictureBitmaps = NoPictures;
             if (work is { Verdict: GuardVerdict.Executed, Result: { } page })
@@ -949,7 +949,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
 
         // The find asks only for products in stock, and it reads at most SearchLimit hits before
         // the list narrows further.
-        GuardedOutcome<ProductSearchResult> found = await Task.Run(() => ((GuardedOperation<ProductSearchRequest, ProductSearchResult>)search).InvokeAsync(who, new ProductSearchRequest(term, Limit: SearchLimit, Scope: ProductSearchScope.StockTracked), cancellationToken), cancellationToken).ConfigureAwait(true);
+        GuardedOutcome<ProductSearchResult> found = await Task.Run(() => search.InvokeAsync(who, new ProductSearchRequest(term, Limit: SearchLimit, Scope: ProductSearchScope.StockTracked), cancellationToken), cancellationToken).ConfigureAwait(true);
         // Another search began while this find was reading, so its hits would be ranked for a term
         // no longer in the box.
         if (mine != searchVersion)
@@ -1077,7 +1077,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             // Pages of 200 rows are read until the total is covered or ExportCap is reached. For
             // example, 450 matching rows take 3 reads, and at the cap 100 reads return 20,000
             // rows.
-            GuardedOutcome<ProductListPage> read = await ((GuardedOperation<ProductListRequest, ProductListPage>)list).InvokeAsync(who, Request(page, 200) with { Show = ProductListShow.AllRows }, cancellationToken).ConfigureAwait(true);
+            GuardedOutcome<ProductListPage> read = await list.InvokeAsync(who, Request(page, 200) with { Show = ProductListShow.AllRows }, cancellationToken).ConfigureAwait(true);
             if (read is not { Verdict: GuardVerdict.Executed, Result: { } shown })
             {
                 // One failed page refuses the whole export rather than writing a partial file.

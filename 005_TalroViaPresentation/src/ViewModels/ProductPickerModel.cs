@@ -525,7 +525,7 @@ public sealed class ProductPickerModel : INotifyPropertyChanged
     /// </summary>
     public void Request(ProductPickRow row)
     {
-        ArgumentNullException.ThrowIfNull((object)row, "row");
+        ArgumentNullException.ThrowIfNull(row, "row");
         if (row.IsHeader)
         {
             return;

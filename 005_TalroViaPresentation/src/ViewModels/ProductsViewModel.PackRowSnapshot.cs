@@ -37,7 +37,7 @@ public sealed partial class ProductsViewModel
 
             return new PackRowSnapshot(
                 row.RowId,
-                row.Saved?.Uid ?? (uids.TryGetValue(row.RowId, out Guid saved) ? (Guid?)saved : null),
+                row.Saved?.Uid ?? (uids.TryGetValue(row.RowId, out Guid saved) ? saved : null),
                 row.UnitCode,
                 row.PriceText,
                 row.IsSold,

@@ -57,7 +57,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         var group = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["group"] = parts.CustomerGroup?.GroupName ?? string.Empty,
-            ["percent"] = formatter.Percent((decimal)(parts.CustomerGroup?.ScaledPercentage ?? 0) / 1_000_000m),
+            ["percent"] = formatter.Percent((parts.CustomerGroup?.ScaledPercentage ?? 0) / 1_000_000m),
         };
 
         // The order of this list is the order the ladder shows on screen, from subtotal down to

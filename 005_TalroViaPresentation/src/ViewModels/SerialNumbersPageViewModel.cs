@@ -190,7 +190,7 @@ public sealed partial class SerialNumbersPageViewModel : LocalisedViewModel, IKe
             // afterwards then leaves this chip in place.
             searchScopeSaved = false;
             var incomplete = value.Key == KeyIncomplete;
-            var next = incomplete ? (SerialState?)null : StateOf(value.Key);
+            var next = incomplete ? null : StateOf(value.Key);
             // A chip that maps to the state and flag already in use changes nothing, so no fetch
             // happens. One case is "All" while a search has already set state to null.
             if (next == state && incomplete == incompleteOnly) return;

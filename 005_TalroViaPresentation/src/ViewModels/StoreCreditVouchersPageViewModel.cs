@@ -1107,7 +1107,7 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
         var before = detail.Voucher;
         // Resend the instant already there when the date has not moved; a
         // chosen date becomes the end of that day.
-        DateTimeOffset? before2 = before.ExpiresAtUtc; DateOnly? beforeDay = before2 is { } at ? services.LastDayOf(at) : (DateOnly?)null;
+        DateTimeOffset? before2 = before.ExpiresAtUtc; DateOnly? beforeDay = before2 is { } at ? services.LastDayOf(at) : null;
         // If the chosen day equals the day the voucher already ends on, the stored instant is sent
         // back untouched, so an edit to the holder or the note does not shift the expiry time. A
         // new day is turned into its end instant by EndsAfter, and no day means no expiry.

@@ -19,7 +19,7 @@ namespace TalroVia.Presentation.Views
             // Template priority lets a local value set on the panel override this orientation and
             // spacing.
             result.SetValue(StackPanel.OrientationProperty, Orientation.Vertical, BindingPriority.Template);
-            result.SetValue(StackPanel.SpacingProperty, (double)8, BindingPriority.Template);
+            result.SetValue(StackPanel.SpacingProperty, 8, BindingPriority.Template);
             return result;
         }
     }

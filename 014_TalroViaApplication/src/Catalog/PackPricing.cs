@@ -32,7 +32,7 @@ public static class PackPricing
             return null;
 
         // Rounded half to even. A floor of 1.25 per unit at factor 3 gives 3.75.
-        return floor.Multiply((decimal)factor, RoundingMode.ToNearestEven);
+        return floor.Multiply(factor, RoundingMode.ToNearestEven);
     }
 
     /// <summary>

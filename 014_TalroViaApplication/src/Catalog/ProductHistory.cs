@@ -183,7 +183,7 @@ public sealed class ViewProductHistoryOperation : GuardedOperation<ProductHistor
         // Quantities are scaled by one million, so 2,500,000 scaled units reads as 2.5 units sold.
         // Revenue is the gross total, while profit and margin use the net.
         var performance = new ProductPerformance(
-            (decimal)unitsScaled / 1_000_000m,
+            unitsScaled / 1_000_000m,
             Money.FromScaledUnits(grossScaled, currency),
             profit,
             margin,

@@ -74,7 +74,7 @@ public sealed class OpenStockCountOperation
         CountScope scope = request.Scope ?? (request.ProductUids.Count > 0
             ? new CountScope(CountScopeKind.Products, Guid.Empty) : CountScope.Location);
         IReadOnlyList<Guid> requested = scope.Kind == CountScopeKind.Products
-            ? (IReadOnlyList<Guid>)request.ProductUids
+            ? request.ProductUids
             : names.InScope(scope, request.LocationUid);
         // Refuses before any product lookup, so an empty scope never reaches the store or the
         // audit log.

@@ -167,7 +167,7 @@ public static class MasterIdentityWire
             foreach (var location in directory.Locations) WriteLocation(stream, location);
         }
 
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(stream.Length, (long)MaximumPayload);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(stream.Length, MaximumPayload);
         return stream.ToArray();
     }
 

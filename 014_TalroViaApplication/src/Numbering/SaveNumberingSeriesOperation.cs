@@ -29,7 +29,7 @@ public sealed class SaveNumberingSeriesOperation : GuardedOperation<SaveNumberin
         IAuditWriter audit,
         Guid branchUid,
         Guid? registerUid)
-        : base(audit, branchUid, registerUid, (BranchRoleSource?)null)
+        : base(audit, branchUid, registerUid, null)
     {
         this.series = series;
         this.branches = branches;

@@ -48,7 +48,7 @@ internal sealed class RecipeContext
         };
         // When Reading equals InnerHeight, this is 10000/13, which is 769, so it is clamped up to
         // 1000. The factor rises above 1000, up to 1600, only when the width limits Reading.
-        var announcable = (int)Math.Clamp((long)InnerHeight * 10000L / (Reading * 13L), 1000L, 1600L);
+        var announcable = (int)Math.Clamp(InnerHeight * 10000L / (Reading * 13L), 1000L, 1600L);
         // For example, Large text with the factor at 1600 gives 1200 × 1600 / 1000 = 1920.
         MaximumScaleThousandths = TextFactorThousandths * announcable / ThousandthsOne;
         // For example, an inner height of 40000 gives a gap of 800. The gap is always between 300
@@ -108,14 +108,14 @@ internal sealed class RecipeContext
     /// The page counts as wide enough when its inner width is at least 1.15 times its inner height.
     /// </summary>
     public bool IsWideEnoughForQrBeside =>
-        (long)InnerWidth * 100L >= (long)InnerHeight * 115L;
+        InnerWidth * 100L >= InnerHeight * 115L;
 
     /// <summary>
     /// Text beside a barcode needs a width of at least 1.75 times the height, and at least 60000 in
     /// absolute width.
     /// </summary>
     public bool IsWideEnoughForSplit =>
-        (long)InnerWidth * 100L >= (long)InnerHeight * 175L && InnerWidth >= 60000;
+        InnerWidth * 100L >= InnerHeight * 175L && InnerWidth >= 60000;
 
     public bool HasLogo => Input.Values.Logo is not null;
 
@@ -222,7 +222,7 @@ internal sealed class RecipeContext
 
     /// <summary>Where a line of text's baseline sits, from the top of its own space.</summary>
     public int Ascent(int pointSizeHundredths, bool bold) =>
-        (int)((long)LineHeight(pointSizeHundredths, bold) * 1079L / 1330);
+        (int)(LineHeight(pointSizeHundredths, bold) * 1079L / 1330);
 
     public TextFit Fit(string text, int width, int height, int pointSizeHundredths, bool bold, int minimumPointSizeHundredths)
     {
@@ -287,7 +287,7 @@ internal sealed class RecipeContext
         unground = (unground + 250000000L) / 500000000L * 50L;
 
         // Bounds are given in whole points, so they are converted to hundredths.
-        return (int)Math.Clamp(unground, (long)lower * 100L, (long)upper * 100L);
+        return (int)Math.Clamp(unground, lower * 100L, upper * 100L);
     }
 
     /// <summary>

@@ -11,5 +11,5 @@ public enum PurchaseMoneyIntegrityVerdict : int
     /// <summary>
     /// Takes its value from the shared reason, so the two stay equal.
     /// </summary>
-    BookedMoneyDisagrees = (int)InvariantViolationReason.BookedMoneyDisagrees,
+    BookedMoneyDisagrees = InvariantViolationReason.BookedMoneyDisagrees,
 }

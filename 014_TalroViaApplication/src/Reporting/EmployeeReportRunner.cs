@@ -154,7 +154,7 @@ public sealed class EmployeeReportRunner(ViewEmployeeReportOperation reports, bo
         // Register columns and the per-register cells in SalesCells come from this same list. That
         // keeps every row as wide as the header. With the split off, the list is empty and neither
         // side adds anything.
-        var registers = splitByComputer ? suite.Registers : (IReadOnlyList<StaffRegister>)[];
+        var registers = splitByComputer ? suite.Registers : [];
         var columns = new List<ReportColumn> { new(text.Of("reports.staff.column.person"), ReportCellKind.Text) };
         // An unnamed register gets a fallback heading, so no column is left without a title.
         columns.AddRange(registers.Select(r => new ReportColumn(r.Name.Length > 0 ? r.Name : text.Of("reports.staff.column.unnamed-computer"), ReportCellKind.Money)));

@@ -116,7 +116,7 @@ public readonly record struct SalesGroupRow(
     public Money? NetCost => Cost is { } cost
         ? ReturnedTaxable is null
             ? cost
-            : ReturnedCost is { } returnedCost ? cost - returnedCost : (Money?)null
+            : ReturnedCost is { } returnedCost ? cost - returnedCost : null
         : null;
 
     /// <summary>
@@ -162,7 +162,7 @@ public readonly record struct SalesGroupRow(
     /// </summary>
     public decimal? MarginPercent =>
         GrossProfit is { } profit && Taxable.ScaledUnits != 0
-            ? (decimal)profit.ScaledUnits * 100m / Taxable.ScaledUnits
+            ? profit.ScaledUnits * 100m / Taxable.ScaledUnits
             : null;
 
     /// <summary>What a transaction in this group came to on average.</summary>

@@ -49,7 +49,7 @@ public static class ReturnWindow
         ArgumentNullException.ThrowIfNull(settings);
         // The lambda reads the setting on every call. Clamping keeps the value within 0..365
         // before the int cast, so 500 becomes 365 and -5 becomes 0 (disabled).
-        return () => (int)Math.Clamp(settings.Effective<long>(Settings.SettingsCatalog.ReturnsWindowDays, in context).Value, 0L, (long)MaximumDays);
+        return () => (int)Math.Clamp(settings.Effective<long>(Settings.SettingsCatalog.ReturnsWindowDays, in context).Value, 0L, MaximumDays);
     }
 }
 

@@ -38,7 +38,7 @@ public static class SaleCorrectionLines
             var priceIsTaxInclusive = false;
             // Shelf amount for the line in scaled units, e.g. a scaled unit price of 25000 times
             // quantity 2 gives 50000.
-            var gross = (decimal)unitPrice.ScaledUnits * quantity.ToDecimal();
+            var gross = unitPrice.ScaledUnits * quantity.ToDecimal();
             // With no tax rates the price stays net, because net and net plus tax would be the
             // same distance from the shelf amount.
             if (rates.Count > 0)

@@ -100,7 +100,7 @@ public sealed class ViewPayListOperation : PayReadOperation<PayListRequest, PayL
             // Loans are only looked up when the loan balance is not zero. Otherwise the row
             // carries an empty list.
             var loans = balance.Loan.IsZero
-                ? (IReadOnlyList<LoanStanding>)Array.Empty<LoanStanding>()
+                ? Array.Empty<LoanStanding>()
                 : ledger.OutstandingLoans(user.Uid);
 
             // Outside a slice a role can see nothing of, with no payment on one of its
@@ -304,7 +304,7 @@ public sealed class ViewPayEstimateOperation : PayReadOperation<PayEstimateReque
         // Who changed each corrected day is only looked up when there are corrections. Each one is
         // keyed by its start date.
         var changers = plan.Corrections.Count == 0
-            ? (IReadOnlyDictionary<DateOnly, DayChange>)new Dictionary<DateOnly, DayChange>()
+            ? new Dictionary<DateOnly, DayChange>()
             : ledger.DayChanges(plan.Person.Uid, [.. plan.Corrections.Select(line => line.From)]);
 
         // The advance notes are only fetched when an advance is actually being recovered in this

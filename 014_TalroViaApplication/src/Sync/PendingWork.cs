@@ -30,7 +30,7 @@ public sealed record PendingWorkSummary(IReadOnlyList<PendingWorkLine> Lines)
     /// <b>Occurred</b>, not due.
     /// </remarks>
     public long? OldestOccurredAtUtc =>
-        Lines.Count == 0 ? (long?)null : Lines.Min(static line => line.OldestOccurredAtUtc);
+        Lines.Count == 0 ? null : Lines.Min(static line => line.OldestOccurredAtUtc);
 
     /// <summary>Whether the oldest outstanding item is older than <paramref name="threshold"/>.</summary>
     public bool IsStalledAt(DateTimeOffset now, TimeSpan threshold) =>

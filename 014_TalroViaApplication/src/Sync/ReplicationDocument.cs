@@ -386,7 +386,7 @@ public static class DocumentWire
 
             // A kind this build does not carry is reported as such rather than
             // as unreadable bytes.
-            if (!ReplicationWireKinds.Carries((byte)kind))
+            if (!ReplicationWireKinds.Carries(kind))
             {
                 refusal = ReplicationRefusal.UnknownDocumentKind;
                 return false;

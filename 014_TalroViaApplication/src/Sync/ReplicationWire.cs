@@ -280,7 +280,7 @@ public static class ReplicationWire
 
     public static bool TryDecodeRefusal(ReadOnlySpan<byte> source, out ReplicationRefusal refusal)
     {
-        refusal = (ReplicationRefusal)0;
+        refusal = 0;
         if (source.Length != 1) return false;
         // Only codes 1 through 7 are accepted, so a successful decode never yields 0, the value
         // left in refusal on failure.
@@ -318,7 +318,7 @@ public static class ReplicationWire
         if (deviceOrdinal < 1 || epoch < 1 || seq < 1) return false;
         // Only kinds listed in ReplicationWireKinds are accepted, so the enum cast further down
         // never receives an unlisted byte.
-        if (!ReplicationWireKinds.Carries((byte)source[20])) return false;
+        if (!ReplicationWireKinds.Carries(source[20])) return false;
 
         var entityUid = Uuid7Storage.FromBytes(source.Slice(21, 16));
         var micros = BinaryPrimitives.ReadInt64BigEndian(source.Slice(37, 8));

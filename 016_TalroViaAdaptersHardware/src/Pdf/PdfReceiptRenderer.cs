@@ -188,7 +188,7 @@ public static class PdfReceiptRenderer
         return PdfDocumentWriter.Assemble(
             new[]
             {
-                ("<< /Type /Catalog /Pages 2 0 R >>", (byte[]?)null),
+                ("<< /Type /Catalog /Pages 2 0 R >>", null),
                 ("<< /Type /Pages /Kids [3 0 R] /Count 1 >>", null),
                 (string.Create(CultureInfo.InvariantCulture, $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {Number(pageWidth)} {Number(pageHeight)}] /Resources << /Font << /F1 5 0 R /F2 6 0 R >>{imageResources} >> /Contents 4 0 R >>"), null),
                 (string.Create(CultureInfo.InvariantCulture, $"<< /Length {body.Length} >>"), body),

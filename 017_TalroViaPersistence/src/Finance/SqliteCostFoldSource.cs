@@ -123,7 +123,7 @@ public static class SqliteCostFoldSource
                     ? baseUnitsPerSaleUnit > 1
                         ? Money.FromScaledUnits(cost, currency).Divide(baseUnitsPerSaleUnit, RoundingMode.HalfEven)
                         : Money.FromScaledUnits(cost, currency)
-                    : (Money?)null);
+                    : null);
 
         // The four parameters bind by number: ?1 is the day bound, ?2 and ?3 pick the sale
         // cost-of-goods rows for the already-costed test, and ?4 keeps reason-4 rows of any source
@@ -208,7 +208,7 @@ public static class SqliteCostFoldSource
         raw.sqlite3_column_int(statement, 6),
         raw.sqlite3_column_int(statement, 7),
         raw.sqlite3_column_type(statement, 8) == raw.SQLITE_NULL
-            ? (Guid?)null
+            ? null
             : ReadUid(statement, 8),
         raw.sqlite3_column_int(statement, 9) == 1,
         raw.sqlite3_column_int(statement, 10) == 1,

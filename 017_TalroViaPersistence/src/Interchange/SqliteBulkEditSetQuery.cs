@@ -624,7 +624,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
             if (column == BulkEditColumn.GroupPrice)
             {
                 // One column per customer group.
-                columns.AddRange(((IReadOnlyList<BulkEditChoice>)facts.CustomerGroups).Select(group =>
+                columns.AddRange(facts.CustomerGroups.Select(group =>
                     Spec(new BulkEditColumnKey(column, group.Uid), column, mayEdit, group.Title)));
                 continue;
             }

@@ -904,7 +904,7 @@ public sealed class SqliteStockCountStore : IStockCountStore
                 raw.sqlite3_column_text(statement, 1).utf8_to_string(),
                 raw.sqlite3_column_text(statement, 2).utf8_to_string(),
                 raw.sqlite3_column_type(statement, 3) == raw.SQLITE_NULL
-                    ? (Quantity?)null
+                    ? null
                     : Quantity.FromScaledUnits(
                         raw.sqlite3_column_int64(statement, 3),
                         Unit.CreateBase(

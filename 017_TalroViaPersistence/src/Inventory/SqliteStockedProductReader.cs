@@ -189,7 +189,7 @@ public sealed class SqliteStockedProductReader : IStockedProductQuery
         // apart from one that costs nothing.
         Money? cost = found.Cost is { } rawScaled
             ? Money.FromScaledUnits(rawScaled, currency)
-            : (Money?)null;
+            : null;
         return new StockedProduct(
             found.Type,
             unit.BaseUnit,

@@ -309,7 +309,7 @@ public static class PartialOperationRepair
             EntityType = (int)AuditEntityType.Operation,
             EntityUid = entityUid,
             ActorUid = actor.ActorUid,
-            BeforeValue = [(byte)OpenState],
+            BeforeValue = [OpenState],
             AfterValue = [(byte)after],
             BranchUid = actor.BranchUid,
             DeviceOrdinal = actor.DeviceOrdinal,

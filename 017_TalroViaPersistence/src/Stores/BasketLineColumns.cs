@@ -168,7 +168,7 @@ internal static class BasketLineColumns
         // SecurityRowStamp.BindUid and read back with Uuid7Storage.FromBytes, so both must agree
         // on the byte layout.
         Guid? serial = raw.sqlite3_column_type(statement, firstColumn) == SQLITE_NULL
-            ? (Guid?)null
+            ? null
             : Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, firstColumn));
 
         string serialNo = raw.sqlite3_column_text(statement, firstColumn + 1).utf8_to_string();

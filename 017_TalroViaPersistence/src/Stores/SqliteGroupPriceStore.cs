@@ -161,7 +161,7 @@ public sealed class SqliteGroupPriceStore : IGroupPriceStore
         return writer.Read(connection =>
         {
             // The empty uid names no group: no percentage and no set prices, only the products.
-            var percentage = groupUid == Guid.Empty ? (long?)0L : CatalogRead.One(connection,
+            var percentage = groupUid == Guid.Empty ? 0L : CatalogRead.One(connection,
                 "SELECT coalesce(discount_pct_e4, 0) FROM customer_group WHERE uid = ?1;",
                 statement => SecurityRowStamp.BindUid(statement, 1, groupUid),
                 statement => (long?)sqlite3_column_int64(statement, 0));

@@ -154,7 +154,7 @@ public sealed class SqliteOperationStore : IOperationStore
         var (state, resultUid) = resolution switch
         {
             CompletedOperation completed => (OperationState.Completed, (Guid?)completed.ResultUid),
-            AbandonedOperation => (OperationState.Abandoned, (Guid?)null),
+            AbandonedOperation => (OperationState.Abandoned, null),
             _ => throw new ArgumentOutOfRangeException(
                 nameof(resolution), resolution.GetType().Name, "No stored state is defined for this resolution type.")
         };

@@ -89,7 +89,7 @@ public sealed class SqlitePromotionProductFinder : IPromotionProductFinder
 
             // DescribeAsync skips the Sellable filter and asks for no stock figure. StockOnHand
             // comes back null here, never 0.
-            return (IReadOnlyList<PromotionProductRow>)[.. Finish(connection, rows, window, false).OrderBy(row => row.Name, StringComparer.CurrentCultureIgnoreCase)];
+            return [.. Finish(connection, rows, window, false).OrderBy(row => row.Name, StringComparer.CurrentCultureIgnoreCase)];
         }, cancellationToken);
     }
 

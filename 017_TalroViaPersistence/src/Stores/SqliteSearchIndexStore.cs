@@ -145,7 +145,7 @@ public sealed class SqliteSearchIndexStore : ISearchIndexStore
                 // prepared statement is never left open on the shared connection.
                 raw.sqlite3_finalize(statement);
             }
-            return ((IReadOnlyList<SearchCandidate>)candidates, truncated);
+            return (candidates, truncated);
         });
     }
 

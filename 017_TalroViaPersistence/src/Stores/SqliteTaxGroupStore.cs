@@ -45,7 +45,7 @@ public sealed class SqliteTaxGroupStore : ITaxGroupStore
         var members = CatalogRead.Many(connection, "SELECT group_uid, component_uid FROM tax_group_component ORDER BY group_uid, ordinal;", null,
                 statement => (Group: Uuid7Storage.FromBytes(sqlite3_column_blob(statement, 0)), Component: Uuid7Storage.FromBytes(sqlite3_column_blob(statement, 1))))
             .ToLookup(member => member.Group, member => member.Component);
-        return (IReadOnlyList<TaxGroup>)CatalogRead.Many(connection,
+        return CatalogRead.Many(connection,
             FormattableString.Invariant($"SELECT {GroupColumns} FROM tax_group ORDER BY is_archived, name COLLATE NOCASE, uid;"), null,
             statement => ReadGroup(statement, uid => [.. members[uid].Where(components.ContainsKey).Select(component => components[component])]));
     });

@@ -250,7 +250,7 @@ internal static class LotArrival
             SQLitePCL.raw.sqlite3_bind_blob(statement, 1, product);
             SQLitePCL.raw.sqlite3_bind_text(statement, 2, number);
             return !TalroVia.Persistence.Engine.SqliteCall.Step(statement, connection.Handle)
-                ? ((byte[] uid, long? expiresOn)?)null
+                ? null
                 : (SQLitePCL.raw.sqlite3_column_blob(statement, 0).ToArray(),
                    SQLitePCL.raw.sqlite3_column_type(statement, 1) == SQLitePCL.raw.SQLITE_NULL
                        ? null

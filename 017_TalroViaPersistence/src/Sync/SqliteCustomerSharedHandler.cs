@@ -230,7 +230,7 @@ public sealed class SqliteCustomerSharedHandler : ISharedEntityHandler
                 var writer = new SharedRowCodec.Writer();
                 writer.Write(RootGroup);
                 SharedTableRows.Encode(statement, Group.Columns.Count, writer);
-                return ((Guid, byte[]))(SharedTableRows.ReadUid(statement, 0), writer.ToArray());
+                return (SharedTableRows.ReadUid(statement, 0), writer.ToArray());
             });
         entries.AddRange(group);
 

@@ -252,7 +252,7 @@ public sealed class SqliteMoneyDirectorySharedHandler : ISharedEntityHandler
             statement =>
             {
                 var writer = new SharedRowCodec.Writer();
-                writer.Write((long?)RootCategory);
+                writer.Write(RootCategory);
                 SharedTableRows.Encode(statement, Category.Columns.Count, writer);
                 return (SharedTableRows.ReadUid(statement, 0), writer.ToArray());
             }).ToList();
@@ -263,7 +263,7 @@ public sealed class SqliteMoneyDirectorySharedHandler : ISharedEntityHandler
             statement =>
             {
                 var writer = new SharedRowCodec.Writer();
-                writer.Write((long?)RootAccount);
+                writer.Write(RootAccount);
                 SharedTableRows.Encode(statement, Account.Columns.Count, writer);
                 return (SharedTableRows.ReadUid(statement, 0), writer.ToArray());
             }));

@@ -149,7 +149,7 @@ public readonly record struct MoneyDefaultScale(decimal Magnitude, int MinorUnit
 
         // The magnitude is relative to the reference 1 000. With 10 000 units and magnitude 110,
         // this gives 10 000 × 110 / 1 000 = 1 100 four-decimal units.
-        var minorUnits = (decimal)referenceScaledUnits * Magnitude / CurrencyMoneyDefaults.ReferenceMagnitude;
+        var minorUnits = referenceScaledUnits * Magnitude / CurrencyMoneyDefaults.ReferenceMagnitude;
         var minorUnitInScaledUnits = MinorUnitInScaledUnits(MinorUnits);
         // Rounded to whole minor units of this currency. At 0 minor units, 1 100 / 10 000 = 0.11
         // rounds to 0. At 2 minor units, 1 100 / 100 = 11.

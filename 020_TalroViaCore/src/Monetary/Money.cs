@@ -110,7 +110,7 @@ public readonly struct Money : IEquatable<Money>, IComparable<Money>, IComparabl
     /// <exception cref="OverflowException">The product does not fit a scale-4 Int64.</exception>
     /// <exception cref="ArithmeticException"><paramref name="mode"/> is <see cref="RoundingMode.None"/> and the product needs rounding.</exception>
     public Money Multiply(decimal factor, RoundingMode mode = default) =>
-        new(ToScaled((decimal)_scaledUnits * factor, mode), _currency);
+        new(ToScaled(_scaledUnits * factor, mode), _currency);
 
     /// <summary>
     /// The amount divided by <paramref name="divisor"/>, brought back to the money scale by
@@ -120,7 +120,7 @@ public readonly struct Money : IEquatable<Money>, IComparable<Money>, IComparabl
     /// <exception cref="OverflowException">The quotient does not fit a scale-4 Int64.</exception>
     /// <exception cref="ArithmeticException"><paramref name="mode"/> is <see cref="RoundingMode.None"/> and the quotient needs rounding.</exception>
     public Money Divide(decimal divisor, RoundingMode mode = default) =>
-        new(ToScaled((decimal)_scaledUnits / divisor, mode), _currency);
+        new(ToScaled(_scaledUnits / divisor, mode), _currency);
 
     /// <summary>
     /// The amount times <paramref name="factor"/>, rounded up to a whole minor unit of the currency:
@@ -130,7 +130,7 @@ public readonly struct Money : IEquatable<Money>, IComparable<Money>, IComparabl
     public Money TimesCeilingToCurrencyMinor(decimal factor)
     {
         var unit = MinorUnitInScaledUnits();
-        var minorUnits = decimal.Ceiling((decimal)_scaledUnits * factor / unit);
+        var minorUnits = decimal.Ceiling(_scaledUnits * factor / unit);
         return new Money(checked((long)minorUnits * unit), _currency);
     }
 

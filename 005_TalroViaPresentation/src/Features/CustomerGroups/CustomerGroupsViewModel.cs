@@ -1891,13 +1891,13 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         ? localiser.Text(CustomerGroupsStringKeys.DiscountNone)
         : localiser.Text(
             CustomerGroupsStringKeys.DiscountPercent,
-            Args(("percent", formatter.Percent((decimal)scaledPercentage / 1_000_000m))));
+            Args(("percent", formatter.Percent(scaledPercentage / 1_000_000m))));
 
     private string GetsText(long scaledPercentage) => scaledPercentage == 0
         ? localiser.Text(CustomerGroupsStringKeys.ChangeGetsNone)
         : localiser.Text(
             CustomerGroupsStringKeys.ChangeGetsPercent,
-            Args(("percent", formatter.Percent((decimal)scaledPercentage / 1_000_000m))));
+            Args(("percent", formatter.Percent(scaledPercentage / 1_000_000m))));
 
     private Dictionary<string, string> CountArg(int count) => Args(("count", formatter.Count(count)));
 

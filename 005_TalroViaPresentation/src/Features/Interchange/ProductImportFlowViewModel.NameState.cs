@@ -325,7 +325,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 					toProducts = routing.ToProducts;
 					toLibrary = routing.ToLibrary;
 					if (routing.LibraryLines.Count > 0)
-						exclude = excluded is { Count: > 0 } ? new HashSet<int>(excluded.Concat(routing.LibraryLines)) : (IReadOnlySet<int>)routing.LibraryLines; // a fresh set of both for this one read, so the exclusions the step holds are never changed
+						exclude = excluded is { Count: > 0 } ? new HashSet<int>(excluded.Concat(routing.LibraryLines)) : routing.LibraryLines; // a fresh set of both for this one read, so the exclusions the step holds are never changed
 				}
 				return summarise(who, rows, exclude, CancellationToken.None);
 			}).ConfigureAwait(true);

@@ -520,5 +520,5 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     public bool OpenHardwareSetup() => services.OpenHardwareSetup?.Invoke() == true;
 
     public void Apply(BarcodeLabelsIntent intent)
-        => Apply(intent, (LabelRunPromotionLines)null, (IReadOnlyList<LabelRunSourceLine>)null);
+        => Apply(intent, null, null);
 }

@@ -1065,7 +1065,7 @@ public sealed partial class DesignsPageViewModel : LocalisedViewModel
             SetMode(DesignsMode.Format);
             // When this is reached from the editor, its current format is passed as the starting
             // choice. A new design starts with none.
-            await Formats.BeginAsync(paper, device, fromEditor ? Editor.Format : (LabelFormat?)null)
+            await Formats.BeginAsync(paper, device, fromEditor ? Editor.Format : null)
                 .ConfigureAwait(true);
             Notify(nameof(CanNext));
             Notify(nameof(NextDisabledReason));

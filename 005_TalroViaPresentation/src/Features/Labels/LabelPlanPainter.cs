@@ -38,7 +38,7 @@ public static partial class LabelPlanPainter
         ArgumentNullException.ThrowIfNull(plan);
         // A missing or non-positive dpi counts as 96, giving a scale of 1. At 203 dpi, for
         // example, one dot is about 0.47 units.
-        return 96.0 / (plan.DotsPerInch > 0 ? (double)plan.DotsPerInch : 96);
+        return 96.0 / (plan.DotsPerInch > 0 ? plan.DotsPerInch : 96);
     }
 
     /// <summary>

@@ -1498,14 +1498,14 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
             tile.GroupUid,
             new PriceListScope
             {
-                Categories = (IReadOnlySet<Guid>)new HashSet<Guid>(ticked),
+                Categories = new HashSet<Guid>(ticked),
                 IncludeUncategorised = includeUncategorised,
                 Search = searched,
                 SearchMatches = searched.Length == 0 ? null : searchMatches,
                 Brand = selectedBrand?.Uid,
                 OnlyInStock = onlyInStock,
                 IncludeArchived = includeArchived,
-                LeftOut = (IReadOnlySet<Guid>)new HashSet<Guid>(leftOut)
+                LeftOut = new HashSet<Guid>(leftOut)
             },
             byCategory,
             new PriceListWords(

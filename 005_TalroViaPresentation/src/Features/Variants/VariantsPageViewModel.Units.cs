@@ -169,7 +169,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
     public int UnitTotalRows => unitsShown.Count;
 
     /// <summary>How many pages that is; zero rows is one page, not none.</summary>
-    public int UnitPageCount => Math.Max(1, (UnitTotalRows + (int)PageSize - 1) / (int)PageSize);
+    public int UnitPageCount => Math.Max(1, (UnitTotalRows + PageSize - 1) / PageSize);
 
     /// <summary>
     /// Whether the add/edit panel is on screen.
@@ -512,7 +512,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         unitPageIndex = Math.Clamp(unitPageIndex, 0, Math.Max(0, UnitPageCount - 1));
         // Only the rows of this page are swapped in at once: page 1 of 11 per page shows rows 11
         // to 21.
-        UnitRows.ReplaceAll(unitsShown.Skip(unitPageIndex * (int)PageSize).Take((int)PageSize).Select(ToRow));
+        UnitRows.ReplaceAll(unitsShown.Skip(unitPageIndex * PageSize).Take(PageSize).Select(ToRow));
         UnitEmptyText = unitsShown.Count > 0 ? string.Empty : term.Length > 0
             ? localiser.Text(VariantsPageStringKeys.UnitEmptySearch, Args(("term", term)))
             : localiser.Text(VariantsPageStringKeys.UnitEmpty);

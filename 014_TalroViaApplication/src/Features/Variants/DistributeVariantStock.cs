@@ -183,7 +183,7 @@ public sealed class DistributeVariantStockOperation
         var written = await distributor.DistributeToVariantsAsync(
             actor.UserUid,
             OwnRegisterUid == Guid.Empty
-                ? (Guid?)null
+                ? null
                 : OwnRegisterUid,
             distribution,
             cancellationToken

@@ -113,7 +113,7 @@ namespace TalroVia.Application.Interchange.BulkCreate
                         product.Name,
                         product.Sku,
                         product.RetailPrice?.ToDecimal(),
-                        stock.TryGetValue(product.Uid, out var count) ? (decimal?)count.Available.ToDecimal() : null,
+                        stock.TryGetValue(product.Uid, out var count) ? count.Available.ToDecimal() : null,
                         product.IsVariant));
                 }
             }

@@ -158,7 +158,7 @@ public static class BulkEditOperations
         // One plus the sum of the rates, as fractions of their fixed scale.
         decimal raise = 1;
         foreach (var rate in rates)
-            raise += (decimal)rate.ScaledRate / TaxRate.ScaleFactor;
+            raise += rate.ScaledRate / TaxRate.ScaleFactor;
 
         // A closed-form first guess: MRP divided by one plus the rates, floored to the smallest
         // unit. For example, 118.00 at 18% gives 100.00. The loops below only correct the drift

@@ -75,7 +75,7 @@ public static class BulkEditTaxRate
             return false;
 
         // 1825 reads back as 18.25.
-        percent = (decimal)paise / 100m;
+        percent = paise / 100m;
         return true;
     }
 

@@ -212,14 +212,14 @@ public static class ImportPictureTiming
         var meanBytes = samples.Average(sample => (decimal)sample.Bytes);
         var meanSeconds = samples.Average(sample => Seconds(sample.Elapsed));
         var spread = samples.Sum(sample =>
-            ((decimal)sample.Bytes - meanBytes) * ((decimal)sample.Bytes - meanBytes));
+            (sample.Bytes - meanBytes) * (sample.Bytes - meanBytes));
         var slope = 0m;
         // When every sample has the same size the spread is zero and the slope stays zero. Each
         // file is then charged the mean sample time.
         if (spread > 0)
         {
             slope = samples.Sum(sample =>
-                ((decimal)sample.Bytes - meanBytes) * (Seconds(sample.Elapsed) - meanSeconds)) / spread;
+                (sample.Bytes - meanBytes) * (Seconds(sample.Elapsed) - meanSeconds)) / spread;
         }
         // A negative slope, where bigger files timed faster, is flattened to zero, so the charge
         // for a file never falls as its size grows.

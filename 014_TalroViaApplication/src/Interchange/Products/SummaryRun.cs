@@ -171,7 +171,7 @@ internal sealed class SummaryRun(
         {
             // A null row is treated as an empty one, so the blank check skips it rather than
             // failing.
-            var raw = sheetRows[index] ?? (IReadOnlyList<string>)Array.Empty<string>();
+            var raw = sheetRows[index] ?? Array.Empty<string>();
             if (PlanRun.IsBlank(raw))
             {
                 continue;

@@ -921,7 +921,7 @@ internal static class StockSteps
                 Money.FromScaledUnits(row.Cost, currency),
                 row.Day,
                 facts.Fallback,
-                row.Corrects is null ? (Guid?)null : Uuid7Storage.FromBytes(row.Corrects),
+                row.Corrects is null ? null : Uuid7Storage.FromBytes(row.Corrects),
                 true,
                 (CostBasis)row.Basis);
 

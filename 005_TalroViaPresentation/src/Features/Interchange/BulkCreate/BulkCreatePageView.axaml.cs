@@ -112,7 +112,7 @@ public sealed partial class BulkCreatePageView : UserControl
 		// A supplier error brings the retry notice or the purchase card into view and focuses the supplier.
 		model.PurchaseAttentionRequested += (_, _) =>
 		{
-			(model.ShowsRetryPanel ? retryNotice as Control : purchaseCard as Control)?.BringIntoView();
+			(model.ShowsRetryPanel ? retryNotice : purchaseCard as Control)?.BringIntoView();
 			// The supplier is focused even when the retry notice was brought into view, because
 			// the card is the only view that holds the supplier field.
 			purchaseCard?.FocusSupplier();

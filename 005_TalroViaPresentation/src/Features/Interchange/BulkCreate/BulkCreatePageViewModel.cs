@@ -143,7 +143,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         if (optionsPanel is not null)
         {
             optionsPanel.PropertyChanged += OnOptionsPanelChanged;
-            ((IBulkCreateOptionsHost)Grid).OptionsRequested += OnOptionsRequested;
+            Grid.OptionsRequested += OnOptionsRequested;
         }
 
         Grid.Changed += OnGridChanged;
@@ -445,7 +445,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         Purchase.Dispose();
         if (optionsPanel is not null)
         {
-            ((IBulkCreateOptionsHost)Grid).OptionsRequested -= OnOptionsRequested;
+            Grid.OptionsRequested -= OnOptionsRequested;
             optionsPanel.PropertyChanged -= OnOptionsPanelChanged;
         }
     }
@@ -713,7 +713,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                 // typed.
                 CommitEditRequested?.Invoke(this, EventArgs.Empty);
             }
-            ((IBulkCreateOptionsHost)Grid).RequestOptions();
+            Grid.RequestOptions();
             return BulkEditKeyResult.Handled;
         }
 

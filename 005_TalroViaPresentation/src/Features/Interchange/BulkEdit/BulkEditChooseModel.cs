@@ -1070,7 +1070,7 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
         var mine = Interlocked.Increment(ref importGeneration);
         var search = importSearch.Trim();
         // An empty kinds list means every kind, the same as the "all" choice.
-        var kinds = (IReadOnlyList<ImportRecordKind>?)importKind?.Kinds
+        var kinds = importKind?.Kinds
             ?? Array.Empty<ImportRecordKind>();
         var (rows, note, total) = await Task.Run(async () =>
         {

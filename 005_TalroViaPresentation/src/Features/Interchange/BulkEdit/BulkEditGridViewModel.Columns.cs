@@ -50,10 +50,10 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             {
                 var composed = ComposedCountValue(r, sourceSpec);
                 return composed is not null && BulkEditPackStock.CountOf(composed) is { } pieces && pieces > 0
-                    ? (decimal)pieces
+                    ? pieces
                     : null;
             }
-            return BulkEditPackStock.CountOf(value) is { } count && count > 0 ? (decimal)count : null;
+            return BulkEditPackStock.CountOf(value) is { } count && count > 0 ? count : null;
         }
         // Only positive amounts are usable. Zero or a negative price yields null, so a formula
         // never builds on a missing or negative base.

@@ -170,7 +170,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
                     if (entry.Verdict.Kind == BulkEditVerdictKind.Refused)
                     {
                         pending.Add(new BulkEditRefusal(rows[r].ProductUid,
-                            onHandSpec < 0 ? (BulkEditColumnKey?)null : specs[onHandSpec].Key, entry.Verdict.Reason ?? BulkEditRefusalReason.NotEditable, null, null, entry.Reason));
+                            onHandSpec < 0 ? null : specs[onHandSpec].Key, entry.Verdict.Reason ?? BulkEditRefusalReason.NotEditable, null, null, entry.Reason));
                     }
                 }
             }

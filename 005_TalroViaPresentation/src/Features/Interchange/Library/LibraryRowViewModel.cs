@@ -87,7 +87,7 @@ public sealed class LibraryRowViewModel : INotifyPropertyChanged
         // With no MRP hint the result stays null and MrpText is empty. With no pack, the hint is
         // shown unscaled. Example: hint 12.50 with a sell pack of factor 10 shows 125.00.
         decimal? mrp = baseMrp is { } mrpHint && mrpPack is { } mrpMultiplier
-            ? mrpHint * (decimal)mrpMultiplier.Factor
+            ? mrpHint * mrpMultiplier.Factor
             : found.Item.MrpHint;
         MrpText = Formatted(mrp, formatter, currency);
 
