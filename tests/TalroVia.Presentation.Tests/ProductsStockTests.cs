@@ -1415,6 +1415,26 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_transfer_awaiting_approval_names_who_asked_for_it()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockTransfer, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "TRF-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        Guid product = await shop.AddProductAsync("Shan Biryani Masala 50g");
+        Guid floor = shop.Host.Locations.ListOf(shop.Host.BranchUid).Single().Uid, store = Guid.NewGuid();
+        shop.Host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = store, BranchUid = shop.Host.BranchUid, Name = "Back store" });
+        var asked = await shop.Host.CreateTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewTransferDocument(store, floor, TransferOrigin.Destination, null, null,
+            [new TransferLineRequest(product, Quantity.FromDecimal(4m, shop.Host.StockedProducts.Find(product)!.Value.BaseUnit))]));
+        Assert.Equal(TransferStatus.Requested, shop.Host.Transfers!.Find(asked.Result.TransferUid).Status);
+        var page = Assert.IsType<TransfersPageViewModel>(shop.Open<TransfersPageView>(NavigationDestination.StockTransfers).DataContext);
+        await StartTests.Until(() => page.Rows.Any(row => row.Uid == asked.Result.TransferUid));
+        Assert.StartsWith("Asked by ", page.Rows.Single(row => row.Uid == asked.Result.TransferUid).Who);
+    }
+
+    [AvaloniaFact]
     public async Task Escape_on_the_leave_question_of_a_transfer_closes_the_question_and_keeps_the_transfer_open()
     {
         using Shop shop = await OpenShopAsync();

@@ -669,7 +669,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
             TransferStatus.Received => Named(TransferStringKeys.WhoReceived, transfer.ReceivedByUid),
             TransferStatus.InTransit or TransferStatus.PartiallyReceived =>
                 Named(TransferStringKeys.WhoSent, transfer.DispatchedByUid),
-            TransferStatus.Requested =>
+            TransferStatus.Approved =>
                 Named(TransferStringKeys.WhoApproved, transfer.ApproverUid),
             _ => Named(TransferStringKeys.WhoAsked, transfer.RequestedByUid),
         };
