@@ -735,6 +735,25 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_product_listed_on_the_weighed_design_without_a_weight_gets_no_weighed_label()
+    {
+        using Shop shop = await OpenShopAsync();
+        var uid = await shop.AddProductAsync("Cheddar");
+        var host = shop.Host;
+        var weighed = TalroVia.Application.Printing.ShippedLabelDesigns.ForWeighed()[0];
+        host.LabelDesigns.Save(weighed);
+        var factory = new TalroVia.Presentation.Receipts.LabelRunRequestFactory(
+            new TalroVia.Presentation.Receipts.LabelSubjectBuilder(_ => "", _ => "", _ => "8964000123457", _ => [], _ => null, _ => null,
+                "Corner Mart", "", dots => new TalroVia.Application.Printing.MonochromeBitmap(1, 1, [0])),
+            new TalroVia.Presentation.Receipts.LabelDesignResolver(host.LabelDesigns, host.LabelCustomStocks, host.LabelDesignAssignments,
+                host.LabelTemplates, host.LabelTemplateAssignments).Snapshot(weighed.Uid),
+            host.Products.Find, host.BatchRecords.Find);
+        var request = Assert.Single(factory.Create([new TalroVia.Presentation.Receipts.LabelRunSourceLine(uid, 1)]));
+        Assert.Equal(TalroVia.Application.Printing.LabelFormat.WeighedItem, request.Design.Design?.Format);
+        Assert.Null(request.Subject.Weighed);
+    }
+
+    [AvaloniaFact]
     public async Task Choosing_all_active_products_opens_them_to_edit_many()
     {
         using Shop shop = await OpenShopAsync();

@@ -55,7 +55,7 @@ public sealed class LabelRunRequestFactory
         // The weighed input only reaches the subject for a weighed-label format; for any other
         // format it is dropped even when given. Size attribute and name mode come from the
         // design's choices, defaulting to normal naming without a design.
-        var subject = subjects.Build(product, batch, null, level is null ? null : subjects.Refresh(product, level), promotion, device, run.Design?.Choices.SizeAttributeUid, nameMode: run.Design?.Choices.NameMode ?? LabelNameMode.FullName, weighed: run.Design?.Format == LabelFormat.WeighedItem ? weighed.GetValueOrDefault() : null);
+        var subject = subjects.Build(product, batch, null, level is null ? null : subjects.Refresh(product, level), promotion, device, run.Design?.Choices.SizeAttributeUid, nameMode: run.Design?.Choices.NameMode ?? LabelNameMode.FullName, weighed: run.Design?.Format == LabelFormat.WeighedItem ? weighed : null);
         return new DesignedLabelRequest(subject, run, copies);
     }
 
