@@ -1612,6 +1612,21 @@ public sealed class ProductsStockTests
         await page.OpenGroupAsync(group);
         await StartTests.Until(() => page.Rows.Any(row => row.ProductUid == product && row.Source.SetPrice == Money.FromDecimal(90m, shop.Host.BaseCurrency)));
     }
+
+    [AvaloniaFact]
+    public async Task A_price_list_opens_on_the_page_put_back_in_its_window()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Tea 950g");
+        var saved = await shop.Host.CustomerAdmin.SaveGroup.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Domain.Customers.CustomerGroup(Guid.Empty, "Trade counter", string.Empty, null));
+        var view = shop.Open<TalroVia.Presentation.Features.PriceLists.PriceListsPageView>(NavigationDestination.ProductsPriceLists);
+        var page = Assert.IsType<TalroVia.Presentation.Features.PriceLists.PriceListsPageViewModel>(view.DataContext);
+        shop.Window.Content = null;
+        shop.Window.Content = view;
+        Dispatcher.UIThread.RunJobs();
+        await page.OpenGroupAsync(saved.Result.Uid);
+        await StartTests.Until(() => page.Rows.Any(row => row.ProductUid == product), () => page.GridRefusal + "|" + page.Notice);
+    }
     [AvaloniaFact]
     public async Task A_saved_products_suppliers_tab_loads_and_saves_its_preferred_supplier()
     {

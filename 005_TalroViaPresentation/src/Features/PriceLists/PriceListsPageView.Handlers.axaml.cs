@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 
 using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
@@ -32,24 +33,26 @@ public sealed partial class PriceListsPageView : UserControl
         AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Bubble);
         model.RowFocusRequested += OnRowFocusRequested;
 
-        // The load runs only on the first attach; a later re-attach does not load again.
+        // The load runs only on the first attach; a later re-attach does not load again, but hooks
+        // the focus handler dropped on detach.
         AttachedToVisualTree += (_, _) =>
         {
             if (attached)
             {
+                model.RowFocusRequested += OnRowFocusRequested;
                 return;
             }
 
             attached = true;
             Observe(model.LoadAsync());
         };
-        // Detaching unhooks the focus handler and disposes the model, so the view owns the model's
-        // lifetime.
+        // Detaching unhooks the focus handler; the model is disposed once the view leaves the tree
+        // without a re-attach in the same pass, so the view owns the model's lifetime.
         DetachedFromVisualTree += (_, _) =>
         {
             model.RowFocusRequested -= OnRowFocusRequested;
 
-            model.Dispose();
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => { if (!this.IsAttachedToVisualTree()) model.Dispose(); });
         };
     }
 
