@@ -2324,6 +2324,19 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_promotion_saved_as_a_draft_on_the_page_put_back_in_its_window_shows_its_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (view, page) = await NewPromotionAsync(shop, "Eid Sweets Week", amount: false);
+        page.ValueText = "12";
+        shop.Window.Content = null;
+        shop.Window.Content = view;
+        Dispatcher.UIThread.RunJobs();
+        await page.SaveDraftAsync();
+        Assert.True(page.HasDetail);
+    }
+
+    [AvaloniaFact]
     public async Task An_amount_off_of_zero_is_refused_in_words_about_an_amount()
     {
         using Shop shop = await OpenShopAsync();

@@ -2,6 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Views;
@@ -47,8 +49,9 @@ public sealed partial class PromotionsPageView : UserControl
             PromotionsPageViewModel.Observe(model.LoadAsync());
         };
 
-        // Leaving the page disposes the model.
-        DetachedFromVisualTree += (_, _) => model.Dispose();
+        // Leaving the page, without a re-attach in the same pass, disposes the model.
+        DetachedFromVisualTree += (_, _) =>
+            Dispatcher.UIThread.Post(() => { if (!this.IsAttachedToVisualTree()) model.Dispose(); });
     }
 
     private void OnNew(object sender, RoutedEventArgs e) => model.StartNew();

@@ -7,6 +7,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Views;
@@ -50,9 +52,10 @@ public sealed partial class PromotionsPageView : UserControl
             // blocking the attach event.
             PromotionsPageViewModel.Observe(model.LoadAsync());
         };
-        // Every detach disposes the model. The view holds no other reference to it, so it is not
-        // rebuilt on a later attach.
-        DetachedFromVisualTree += (_, _) => model.Dispose();
+        // A detach without a re-attach in the same pass disposes the model. The view holds no other
+        // reference to it, so it is not rebuilt on a later attach.
+        DetachedFromVisualTree += (_, _) =>
+            Dispatcher.UIThread.Post(() => { if (!this.IsAttachedToVisualTree()) model.Dispose(); });
     }
 
     private void OnRowInvoked(object sender, BrarivanTableItemInvokedEventArgs e)
