@@ -544,6 +544,26 @@ public sealed class CustomersScreenTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task Ctrl_Enter_in_the_promotion_finder_runs_the_finder()
+    {
+        var (page, _, close) = await PromotionFinderAsync();
+        try
+        {
+            var finder = Shown<Views.SearchField>(page).Single(box => box.Name == "FinderBox");
+            bool committed = false;
+            finder.TextCommitted += (_, _) => committed = true;
+            finder.FocusInput();
+            Avalonia.Headless.HeadlessWindowExtensions.KeyPress((Avalonia.Controls.Window)Avalonia.Controls.TopLevel.GetTopLevel(page)!,
+                Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.Enter, null);
+            Assert.True(committed);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
     /// <summary>Customers, an account, Void on a payment: a typed reason enables "Void payment", which voids it.</summary>
     [AvaloniaFact]
     public async Task A_typed_reason_enables_void_payment_and_the_payment_is_voided()

@@ -183,13 +183,6 @@ public sealed partial class PromotionsPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e))
-        {
-            e.Handled = true;
-            AdvanceOrActivate();
-            return;
-        }
-
         // Saving a draft by key only works on Review. Otherwise the key falls through to the
         // Escape check.
         if (model.PageKeys.Matches(SalesCommand.PageSave, e)
