@@ -154,10 +154,11 @@ public sealed partial class AttendanceTodayView : UserControl
         // flash onto that row and marks it.
         if (e.Key == Key.Space)
         {
-            // The flash runs before the mark so it shows while the command is awaited.
+            // Marked handled before the await, while the key is still routing. The flash runs
+            // before the mark so it shows while the command is awaited.
+            e.Handled = true;
             GlowSelectedRow();
             await mark.ExecuteAsync(null);
-            e.Handled = true;
         }
     }
 
