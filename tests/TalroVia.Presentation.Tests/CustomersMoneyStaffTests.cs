@@ -853,6 +853,28 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(Shows(commission.ColEarned));
     }
 
+    /// <summary>Staff, the commission tab opened again for another person whose read fails: the first person's rate is
+    /// neither shown nor changeable.</summary>
+    [AvaloniaFact]
+    public async Task A_commission_tab_whose_read_fails_for_the_next_person_keeps_nothing_of_the_last()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid first = Guid.NewGuid();
+        var tab = new TalroVia.Presentation.Features.SalespersonCommission.StaffCommissionTabViewModel(
+            new TalroVia.Presentation.Features.SalespersonCommission.StaffCommissionServices(
+                uid => uid == first ? new(true, 500, false) : throw new InvalidOperationException("read failed"),
+                null!, null!, () => shop.Host.Permissions.BeginActionAs(), shop.Host.Permissions, shop.Host.InterfaceLanguages,
+                new TalroVia.Core.Formatting.ValueFormatter(TalroVia.Core.Formatting.FormatProfile.Default, TalroVia.Core.Time.BusinessTimeZone.Resolve("UTC")),
+                () => true, () => 500),
+            _ => new Border());
+        await tab.OpenAsync(first, "Imran Ali");
+        Assert.NotEmpty(tab.RateField.Text);
+        await tab.OpenAsync(Guid.NewGuid(), "Bilal Shah");
+        Assert.True(tab.HasFailure);
+        Assert.Empty(tab.RateField.Text);
+        Assert.False(tab.CanChangeRate);
+    }
+
     /// <summary>A customer made a seller, bought from on credit: ten at 425, a bill of 4,250 owed them.</summary>
     private static async Task<(Guid Customer, Guid Seller)> CustomerSellerOwedAsync(Shop shop)
     {

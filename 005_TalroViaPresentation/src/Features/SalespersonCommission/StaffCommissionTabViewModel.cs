@@ -231,6 +231,9 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
         if (failed)
         {
             failure = services.Localiser.Text(SalespersonCommissionStringKeys.StaffFailed);
+            // No record stands after a failed read, so nothing read earlier is shown or saved.
+            person = null;
+            TakeBaseline();
             // A failed read still offers the tab so the failure text can be seen.
             SetAvailable(true);
             return;
