@@ -780,9 +780,9 @@ public sealed partial class ApplicationHost
         AttachCounterVariants(counterStock);
         AttachCounterSerials();
         // The till's lots: which batch to sell, and the expiry and FEFO overrides a pick may need.
-        ProductEntry.UseBatches(Batches, new OverrideExpiryOperation(audit, BranchUid, RegisterUid,
+        ProductEntry.UseBatches(Batches, new OverrideExpiryOperation(audit, BranchUid, RegisterUid, approverChecks,
                 () => Settings.Effective(SettingsCatalog.ExpiryOverrideReasonRequired, new SettingScopeContext(BranchUid, RegisterUid, null)).Value),
-            new OverrideFefoOperation(audit, BranchUid, RegisterUid), BusinessCalendar());
+            new OverrideFefoOperation(audit, BranchUid, RegisterUid, approverChecks), BusinessCalendar());
         ShortcutOverrides = new SqliteShortcutOverrideStore(writer, clock, confidence, deviceOrdinal);
         // The shop's own keys from the start: the window answers them on every page, not only once the till is composed.
         keyboard.Adopt(ShortcutOverlay.EffectiveFor(Guid.Empty, ShortcutOverrides.All()));

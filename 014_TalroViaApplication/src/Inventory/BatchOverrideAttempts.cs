@@ -45,14 +45,18 @@ public readonly record struct ExpiredSaleAttempt(
 public sealed class OverrideExpiryOperation : GuardedOperation<ExpiredSaleAttempt, BatchOverrideVerdict>
 {
     private readonly Func<bool> reasonRequired;
+    private readonly ApprovalAttestation approvals;
 
     public OverrideExpiryOperation(
         IAuditWriter audit,
         Guid branchUid,
         Guid? registerUid,
+        ApprovalAttestation approvals,
         Func<bool>? reasonRequired = null)
         : base(audit, branchUid, registerUid, branchRole: null)
     {
+        ArgumentNullException.ThrowIfNull(approvals);
+        this.approvals = approvals;
         this.reasonRequired = reasonRequired ?? (() => true);
     }
 
@@ -68,7 +72,11 @@ public sealed class OverrideExpiryOperation : GuardedOperation<ExpiredSaleAttemp
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(actor);
-        if (!actor.Permissions.Has(Permissions.SalesOverrideExpiry) && request.ApprovedBy is null)
+        // The approver must be someone else who holds the override permission.
+        if (!actor.Permissions.Has(Permissions.SalesOverrideExpiry)
+            && (request.ApprovedBy is not { } approver
+                || approvals.Check(actor, approver, ApprovableOperation.BatchOverride, Permissions.SalesOverrideExpiry, 0)
+                    != ApprovalAttestationVerdict.Honoured))
         {
             await AuditAsync(
                     actor,

@@ -104,12 +104,17 @@ public static class FefoSuggestion
 [EditionFeature(Feature.FefoGate)]
 public sealed class OverrideFefoOperation : GuardedOperation<FefoOverrideAttempt, BatchOverrideVerdict>
 {
+    private readonly ApprovalAttestation approvals;
+
     public OverrideFefoOperation(
         IAuditWriter audit,
         Guid branchUid,
-        Guid? registerUid)
+        Guid? registerUid,
+        ApprovalAttestation approvals)
         : base(audit, branchUid, registerUid, branchRole: null)
     {
+        ArgumentNullException.ThrowIfNull(approvals);
+        this.approvals = approvals;
     }
 
     protected override PermissionKey RequiredPermission => Permissions.SalesCreate;
@@ -124,7 +129,11 @@ public sealed class OverrideFefoOperation : GuardedOperation<FefoOverrideAttempt
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(actor);
-        if (!actor.Permissions.Has(Permissions.SalesOverrideFefo) && request.ApprovedBy is null)
+        // The approver must be someone else who holds the override permission.
+        if (!actor.Permissions.Has(Permissions.SalesOverrideFefo)
+            && (request.ApprovedBy is not { } approver
+                || approvals.Check(actor, approver, ApprovableOperation.BatchOverride, Permissions.SalesOverrideFefo, 0)
+                    != ApprovalAttestationVerdict.Honoured))
         {
             await AuditAsync(
                     actor,
