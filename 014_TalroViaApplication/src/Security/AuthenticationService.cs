@@ -201,6 +201,23 @@ public sealed class AuthenticationService : IAuthenticationService
             return new AuthenticationOutcome(AuthenticationVerdict.PasswordRequired, default, default, default, null, null);
         }
 
+        // A PIN that identifies no one counts against the account holding the session, on the same
+        // lockout a wrong password walks, so other users' PINs cannot be tried without limit.
+        var holder = this.users.Find(this.Session.PrincipalUid.GetValueOrDefault());
+        var holderLockout = holder is null ? LockoutState.None : this.failures.Read(holder.Uid);
+        var holderPolicy = this.policies.Read();
+
+        if (holder is not null && holderLockout.IsLockedAt(this.clock.Effective, holderPolicy))
+        {
+            await this.AuditAsync(AuditAction.Lockout, holder.Uid, holder.Username.Display, cancellationToken).ConfigureAwait(false);
+
+            return new AuthenticationOutcome(
+                AuthenticationVerdict.Locked,
+                default, default,
+                holderLockout.LockedUntilEffectiveUtc,
+                null, holderPolicy.LockoutWindow);
+        }
+
         // The PIN salt is per branch, not per user, so the same PIN gives the same verifier for
         // every user in the branch. That is what lets a PIN be looked up by its verifier alone.
         var saltOutcome = this.credentials.PinSalt(this.branchUid);
@@ -237,6 +254,11 @@ public sealed class AuthenticationService : IAuthenticationService
         {
             // No match, SEVERAL matches, and a match on a credential of an account that is itself no
             // longer active are all answered alike: the POS knows nothing about any of them.
+            if (holder is not null)
+            {
+                return await this.RecordFailureAsync(holder, holder.Username.Display, holderPolicy, this.clock.Effective, cancellationToken).ConfigureAwait(false);
+            }
+
             await this.AuditAsync(AuditAction.LoginFailed, default, default, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(AuthenticationVerdict.InvalidCredentials, default, default, default, null, null);
@@ -254,8 +276,8 @@ public sealed class AuthenticationService : IAuthenticationService
         }
 
         var now = this.clock.Effective;
-        // Lockout is checked only after the PIN has already matched, so a wrong PIN never reaches
-        // any account's failure counter on this path.
+        // The matched account's own lockout is checked only after the PIN has matched; a wrong PIN
+        // counts against the session's holder above.
         var lockout = this.failures.Read(user.Uid);
         var policy = this.policies.Read();
 
