@@ -405,6 +405,16 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
                 return new ReturnOutcome(ReturnVerdict.RefundNeedsApproval, null, default, receipt, plannedCash);
             }
         }
+        else if (planned.ScaledUnits > 0)
+        {
+            // As on the window path, a named approver counts only when someone else holds the
+            // refund approval with a limit that covers the cash.
+            var attested = returnWindow?.Approvals.Check(actor, request.ApprovedBy!.Value, ApprovableOperation.Refund, PermissionKey.For("approve.refund"), plannedCash.ScaledUnits);
+            if (attested != ApprovalAttestationVerdict.Honoured)
+            {
+                return new ReturnOutcome(attested == ApprovalAttestationVerdict.SelfApproval ? ReturnVerdict.ApproverIsRequester : ReturnVerdict.ApproverNotEntitled, null, default, receipt);
+            }
+        }
 
         var created = ids.NewId();
         var at = clock.Effective;

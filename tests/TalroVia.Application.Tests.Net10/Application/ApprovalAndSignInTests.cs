@@ -1,9 +1,20 @@
+using TalroVia.Application.Customers;
+using TalroVia.Application.Finance;
 using TalroVia.Application.Inventory;
+using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Application.Tests.Persistence;
 using TalroVia.Core.Auditing;
+using TalroVia.Core.Identity;
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Numbering;
+using TalroVia.Core.Quantities;
+using TalroVia.Core.Time;
 using TalroVia.Core.Security;
 using TalroVia.Domain.Inventory;
+using TalroVia.Domain.Customers;
+using TalroVia.Domain.Payments;
+using TalroVia.Domain.Sales;
 using TalroVia.Domain.Security;
 
 namespace TalroVia.Application.Tests.Application;
@@ -32,6 +43,66 @@ public sealed class ApprovalAndSignInTests
 
         Assert.Equal(BatchOverrideVerdict.NeedsApproval, (await fefo.InvokeAsync(actor, attempt)).Result);
         Assert.Equal(BatchOverrideVerdict.Recorded, (await fefo.InvokeAsync(actor, attempt with { ApprovedBy = manager })).Result);
+    }
+
+    /// <summary>One walk-in sale of two items paid in cash, with nothing returned from it yet.</summary>
+    private sealed class OneSale(SaleHistoryDocument sale) : IReturnStore, IReturnDocumentWriter, ISaleHistoryStore, IPartyLedgerStore, IStockedProductQuery, IStockLedgerQuery
+    {
+        public SaleHistoryDocument? Find(Guid uid) => uid == sale.Summary.Uid ? sale : null;
+        public long ReturnedScaledUnits(Guid saleLineUid) => 0;
+        public IReadOnlyDictionary<Guid, long> RefundedByMethod(Guid saleUid) => new Dictionary<Guid, long>();
+        public VoidRecord VoidOf(Guid saleUid) => null!;
+        public IReadOnlyList<StockLedgerEntry> Read(StockLedgerQuery query) => [];
+        public Task<ReturnDocument> WriteAsync(ReturnDocument document, IReadOnlyList<ReturnSettlement> settlement, IReadOnlyList<ReturnRestock> restock,
+            ReturnWriteContext context, CancellationToken cancellationToken = default) => Task.FromResult(document);
+        ReturnDocument? IReturnStore.Find(Guid uid) => throw new NotSupportedException();
+        public IReadOnlyList<ReturnDocument> ForSale(Guid saleUid) => throw new NotSupportedException();
+        public IReadOnlyList<ReturnSettlement> SettlementOf(Guid returnUid) => throw new NotSupportedException();
+        public SaleHistoryDocument? FindByNumber(string businessNumber) => throw new NotSupportedException();
+        public SaleSummary? Last(Guid? userUid = null) => throw new NotSupportedException();
+        public IReadOnlyList<SaleSummary> Search(SaleSearch search) => throw new NotSupportedException();
+        public SalePage SearchPage(SaleSearch search) => throw new NotSupportedException();
+        public SaleDetail? Detail(Guid uid) => throw new NotSupportedException();
+        public TalroVia.Application.Printing.FinalisedDocumentReceipt Receipt(Guid uid) => throw new NotSupportedException();
+        public void Append(PartyLedgerEntry entry) => throw new NotSupportedException();
+        public void Append(PartyLedgerEntry entry, LedgerJournal journal, IReadOnlyList<Guid> postingUids, NumberedDocumentType sourceType, DateOnly businessDay) =>
+            throw new NotSupportedException();
+        public bool AppendReversal(PartyLedgerEntry reversal, NumberedDocumentType postedUnder, DateOnly businessDay, Func<Guid> newId) => throw new NotSupportedException();
+        public (IReadOnlyList<PartyLedgerEntry> Entries, bool HasMore) Read(KhataQuery query, PartyKind kind = default) => throw new NotSupportedException();
+        public Money NetBefore(Guid partyUid, DateTimeOffset? before, PartyKind kind = default) => throw new NotSupportedException();
+        public LedgerBalance BalanceOf(Guid partyUid, PartyKind kind = default) => throw new NotSupportedException();
+        public IReadOnlyList<(Guid PartyUid, LedgerBalance Balance)> OutstandingBalances(int limit, PartyKind kind = default) => throw new NotSupportedException();
+        public Money OutstandingTotal(PartyKind kind = default) => throw new NotSupportedException();
+        StockedProduct? IStockedProductQuery.Find(Guid productUid) => throw new NotSupportedException();
+        public StockValuation OpeningBefore(Guid productUid, Guid locationUid, DateOnly beforeBusinessDay, Unit baseUnit) => throw new NotSupportedException();
+        public Quantity MovementBetween(Guid productUid, Guid locationUid, Guid? batchUid, DateTimeOffset after, DateTimeOffset until, Unit baseUnit) =>
+            throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task A_cash_refund_goes_through_only_with_an_approver_who_holds_the_refund_approval()
+    {
+        Money Rs(decimal amount) => Money.FromDecimal(amount, Currency.Pkr);
+        Unit each = Unit.CreateBase("EA", 0);
+        RefundMethod cash = new(Guid.NewGuid(), "Cash", PaymentBehaviourClass.Cash);
+        SaleHistoryLine line = new(Guid.NewGuid(), 1, OtherItems.ProductUid, "Basket", "", Quantity.FromDecimal(2m, each), Rs(450m), Rs(0m), Rs(900m), Rs(0m), Rs(900m));
+        SaleHistoryDocument sale = new(new SaleSummary(Guid.NewGuid(), "INV-000001", new DateOnly(2026, 12, 1), DateTimeOffset.UtcNow, Rs(900m),
+            Guid.Empty, "Walk-in", Guid.NewGuid(), Guid.Empty, 1, 1), [line], [new SaleHistoryPayment(1, cash.Uid, "Cash", Rs(900m), Rs(900m), Rs(0m), Rs(0m))]);
+        Guid cashier = Guid.NewGuid(), manager = Guid.NewGuid();
+        ApprovalAttestation approvals = new(uid => uid == manager ? Holding(PermissionKey.For("approve.refund")) : EffectivePermissionSet.None,
+            operation => ApprovalPolicies.For(operation));
+        OneSale shop = new(sale);
+        TestClock clock = new();
+        TakeReturnOperation take = new(shop, shop, shop, shop, shop, shop, _ => Rs(0m), () => Guid.Empty, () => (Guid.Empty, null!),
+            () => BusinessDayCalendar.Create(BusinessTimeZone.Resolve("UTC"), TimeOnly.MinValue), () => cash, () => [cash], () => "Changed mind",
+            () => Guid.Empty, new Uuid7Generator(clock, clock), clock, new NoAudit(), () => new DateOnly(2026, 12, 2), () => Guid.NewGuid(),
+            Guid.NewGuid(), null, Currency.Pkr, () => null, new FixedRefundPolicySource(RefundPolicy.Default), null, 0,
+            new ReturnWindowDependencies(() => 0, approvals));
+        UserActor actor = new(cashier, Holding(Permissions.SalesReturn));
+        NewReturn request = new(sale.Summary.Uid, [new ReturnedLine(line.Uid, Quantity.FromDecimal(1m, each))], "Changed mind", "", cashier);
+
+        Assert.Equal(ReturnVerdict.ApproverIsRequester, (await take.InvokeAsync(actor, request)).Result.Verdict);
+        Assert.Equal(ReturnVerdict.Recorded, (await take.InvokeAsync(actor, request with { ApprovedBy = manager })).Result.Verdict);
     }
 
     private sealed class OneUser(User user) : IUserStore
