@@ -195,19 +195,29 @@ public sealed class PairingService
         // different proof even with the right code.
         var expected = PairingProtocol.Proof(code, claim.BranchUid, claim.DeviceUid,
             claim.DevicePublicKey, serverCertificateHash);
-        var verdict = PairingStateMachine.Evaluate(session, claim.BranchUid, clock.SystemUtc, claim.Proof, expected);
-        var advanced = PairingStateMachine.Advance(session, verdict, claim.DeviceUid);
+        var verdict = PairingVerdict.Granted;
+        var advanced = session;
 
+        // The claim is judged and a refusal written in one write transaction, on the session as
+        // stored then, so claims made at the same time each see the attempts counted before them.
         // A refusal still writes the advanced session, so failed attempts are counted durably. The
         // code is dropped from memory only once the session is cancelled or locked, so a wrong
         // guess leaves the code usable until then.
+        await writer.Submit(connection =>
+        {
+            var store = new PairingSessionStore(connection);
+            var current = store.Read(session.Uid) ?? session;
+            verdict = PairingStateMachine.Evaluate(current, claim.BranchUid, clock.SystemUtc, claim.Proof, expected);
+            advanced = PairingStateMachine.Advance(current, verdict, claim.DeviceUid);
+            if (verdict != PairingVerdict.Granted)
+            {
+                store.Update(advanced);
+            }
+
+            return 0;
+        }, cancellationToken).ConfigureAwait(false);
         if (verdict != PairingVerdict.Granted)
         {
-            await writer.Submit(connection =>
-            {
-                new PairingSessionStore(connection).Update(advanced);
-                return 0;
-            }, cancellationToken).ConfigureAwait(false);
             if (advanced.State is PairingState.Closed)
             {
                 live.TryRemove(session.Uid, out _);

@@ -1,7 +1,9 @@
+using TalroVia.Application.Network;
 using TalroVia.Application.Numbering;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
+using TalroVia.Core.Diagnostics;
 using TalroVia.Core.Numbering;
 using TalroVia.Domain.Payments;
 using TalroVia.Core.Monetary;
@@ -13,6 +15,8 @@ using TalroVia.Domain.Finance;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Procurement;
 using TalroVia.Persistence.Inventory;
+using TalroVia.Persistence.Keyring;
+using TalroVia.Persistence.Network;
 using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Procurement;
 using TalroVia.Persistence.Startup;
@@ -39,6 +43,33 @@ public sealed class StoreRoundTripTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    private sealed class NoAudit : TalroVia.Core.Auditing.IAuditWriter
+    {
+        public void Enqueue(TalroVia.Core.Auditing.AuditEvent auditEvent) { }
+
+        public Task WriteAsync(TalroVia.Core.Auditing.AuditEvent auditEvent, CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public Task Wrong_pairing_codes_claimed_at_once_are_judged_no_more_than_the_five_attempts_allow() => InFreshStore("pairing", async launch =>
+    {
+        TestClock clock = new();
+        Uuid7Generator ids = new(clock, clock);
+        Guid branch = Guid.NewGuid();
+        BranchAuthorityKeyStore keys = new(launch.Location!.KeyringFolder, new DpapiDeviceKeyring(launch.Location.KeyringFolder));
+        await new BranchAuthorityIssuer(launch.Writer!, keys, clock, () => TimeConfidence.Trusted, ids, launch.DeviceOrdinal, NullLog.Instance)
+            .EnsureIssuedAsync(branch);
+        PairingService pairing = new(launch.Writer!, keys, clock, () => TimeConfidence.Trusted, ids, launch.DeviceOrdinal,
+            new NoAudit(), Guid.NewGuid(), "1.0.0", NullLog.Instance);
+        Assert.NotNull(await pairing.OfferAsync(branch));
+
+        PairingOutcome[] outcomes = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => pairing.RedeemAsync(
+            new PairingClaim(branch, Guid.NewGuid(), "Till 2", new byte[65], new byte[32]), new byte[32])));
+
+        // The rest are refused as too many attempts, or as not offered once the code is dropped.
+        Assert.Equal(5, outcomes.Count(outcome => outcome.Verdict == PairingVerdict.RefusedCodeWrong));
+    });
 
     [Fact]
     public Task A_setting_written_reads_back() => InFreshStore("setting", launch =>
