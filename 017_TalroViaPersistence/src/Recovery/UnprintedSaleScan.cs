@@ -42,12 +42,14 @@ public static class UnprintedSaleScan
     /// <summary>The maximum unprinted sales one scan reports.</summary>
     public const int Limit = 50;
 
-    // Sales at or after the anchor with no print job at all, in occurrence
-    // order; one row past the bound tells the caller the page is truncated.
+    // Finalised sales (status 0) at or after the anchor with no print job at
+    // all, in occurrence order; one row past the bound tells the caller the
+    // page is truncated.
     private const string Sql =
         "SELECT uid, business_number, occurred_at_utc\n" +
         "FROM sale\n" +
         "WHERE occurred_at_utc >= ?1\n" +
+        "  AND status = 0\n" +
         "  AND NOT EXISTS (SELECT 1 FROM print_job WHERE print_job.document_uid = sale.uid)\n" +
         "ORDER BY occurred_at_utc\n" +
         "LIMIT ?2;";

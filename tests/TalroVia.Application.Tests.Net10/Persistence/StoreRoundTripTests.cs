@@ -19,6 +19,7 @@ using TalroVia.Persistence.Keyring;
 using TalroVia.Persistence.Network;
 using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Procurement;
+using TalroVia.Persistence.Recovery;
 using TalroVia.Persistence.Startup;
 using TalroVia.Persistence.Stores;
 
@@ -188,6 +189,24 @@ public sealed class StoreRoundTripTests
 
         Assert.Equal((payout.Uid, payout.Amount), (cash.Find(payout.Uid).Uid, cash.Find(payout.Uid).Amount));
         Assert.Equal(Money.FromDecimal(-500m, Currency.Pkr), cash.NetFor(session, Currency.Pkr));
+    });
+
+    [Fact]
+    public Task The_unprinted_sale_scan_reports_only_finalised_sales() => InFreshStore("unprinted", async launch =>
+    {
+        SQLitePCL.raw.sqlite3_open(launch.Location!.DatastorePath, out SQLitePCL.sqlite3 db);
+        // A finalised sale (status 0) and a sale in another status, both after the anchor and never printed.
+        Assert.Equal(0, SQLitePCL.raw.sqlite3_exec(db, """
+            INSERT INTO sale (uid, business_number, status, occurred_at_utc) VALUES
+              (randomblob(16), 'INV-000001', 0, 1767225600000000),
+              (randomblob(16), 'INV-000002', 1, 1767225660000000);
+            """));
+        SQLitePCL.raw.sqlite3_close(db);
+
+        UnprintedSaleScanResult scanned = await launch.Writer!.Submit(connection =>
+            UnprintedSaleScan.Read(connection, new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero)));
+
+        Assert.Equal("INV-000001", Assert.Single(scanned.Sales).BusinessNumber);
     });
 
     [Fact]
