@@ -35,7 +35,7 @@ public static class AdjustmentValuation
             ?? product.Value.DefaultPurchaseCostPerBaseUnit;
     }
 
-    /// The adjustment's summation, skipping service products. ABSOLUTE (`Math.Abs` on the whole sum): this is the VALUE of the
+    /// The adjustment's summation, skipping service and non-stocked products. ABSOLUTE (`Math.Abs` on the whole sum): this is the VALUE of the
     /// document's stock effect, unsigned, whatever that effect's SIGN happens to be.
     public static long ValueScaledUnits(
         IStockedProductQuery products,
@@ -53,9 +53,9 @@ public static class AdjustmentValuation
         {
             var product = products.Find(line.ProductUid);
 
-            // Unknown products and service types add nothing. So do products with no cost anywhere
-            // in the chain.
-            if (product is not null && product.Value.Type is not (ProductType.Service or ProductType.Service))
+            // Unknown products, services and non-stocked products add nothing. So do products with
+            // no cost anywhere in the chain.
+            if (product is not null && product.Value.Type is not (ProductType.Service or ProductType.NonStocked))
             {
                 var unitCost = UnitCostOf(products, positions, line.ProductUid, request.LocationUid);
 

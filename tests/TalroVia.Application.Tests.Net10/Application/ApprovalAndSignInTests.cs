@@ -11,6 +11,7 @@ using TalroVia.Core.Numbering;
 using TalroVia.Core.Quantities;
 using TalroVia.Core.Time;
 using TalroVia.Core.Security;
+using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Payments;
@@ -43,6 +44,50 @@ public sealed class ApprovalAndSignInTests
 
         Assert.Equal(BatchOverrideVerdict.NeedsApproval, (await fefo.InvokeAsync(actor, attempt)).Result);
         Assert.Equal(BatchOverrideVerdict.Recorded, (await fefo.InvokeAsync(actor, attempt with { ApprovedBy = manager })).Result);
+    }
+
+    /// <summary>Products with nothing on hand, and a writer that applies every adjustment.</summary>
+    private sealed class Shelf(IReadOnlyDictionary<Guid, StockedProduct> products) : IAdjustmentWriter, IStockedProductQuery, IStockPositionQuery
+    {
+        public StockedProduct? Find(Guid productUid) => products.TryGetValue(productUid, out StockedProduct product) ? product : null;
+        public StockValuation At(Guid productUid, Guid locationUid, Unit baseUnit) => default;
+        public Task<AdjustmentOutcome> ApplyAsync(Guid actorUid, Guid? registerUid, NewAdjustment request, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new AdjustmentOutcome(AdjustmentVerdict.Applied, Guid.NewGuid(), "ADJ-1", request.Lines.Count));
+        public Task<AdjustmentOutcome> VoidAsync(Guid actorUid, Guid? registerUid, AdjustmentVoidRequest request, CancellationToken cancellationToken = default) =>
+            throw new NotSupportedException();
+        public Task<SerialIntakeWrite> RegisterSerialsAsync(Guid actorUid, Guid? registerUid, SerialIntakePlan plan, CancellationToken cancellationToken = default) =>
+            throw new NotSupportedException();
+        public SerialIntakeWrite FindIntake(Guid clientKey) => throw new NotSupportedException();
+        public IReadOnlyList<LocationStock> AcrossLocations(Guid productUid, Unit baseUnit) => throw new NotSupportedException();
+        public IReadOnlyDictionary<Guid, IReadOnlyList<LocationStock>> AcrossLocationsMany(IReadOnlyList<ProductBaseUnit> products) => throw new NotSupportedException();
+        public Money ShopStockValue() => throw new NotSupportedException();
+        public bool HoldsStock(Guid productUid) => throw new NotSupportedException();
+        public bool LocationHoldsStock(Guid locationUid) => throw new NotSupportedException();
+        public IReadOnlyDictionary<Guid, int> ProductsHeldByLocation() => throw new NotSupportedException();
+    }
+
+    private static readonly Unit Each = Unit.CreateBase("EA", 0);
+
+    private static NewAdjustment Writing(MovementReason reason, Guid product, Guid? approvedBy = null) =>
+        new(Guid.NewGuid(), reason, "", [new AdjustmentLineRequest(product, Quantity.FromDecimal(-2m, Each))], approvedBy);
+
+    [Fact]
+    public async Task A_stock_adjustment_is_valued_on_its_stocked_lines_only()
+    {
+        Money cost = Money.FromDecimal(50m, Currency.Pkr);
+        Guid soap = Guid.NewGuid(), bags = Guid.NewGuid();
+        Shelf shelf = new(new Dictionary<Guid, StockedProduct>
+        {
+            [soap] = new(ProductType.Stocked, Each, cost),
+            [bags] = new(ProductType.NonStocked, Each, cost),
+        });
+        CreateAdjustmentOperation create = new(shelf, shelf, shelf, new NoAudit(),
+            new(_ => EffectivePermissionSet.None, operation => ApprovalPolicies.For(operation)), Currency.Pkr, Guid.NewGuid(), null);
+        UserActor actor = new(Guid.NewGuid(), EffectivePermissionSet.Of([KeyValuePair.Create(Permissions.InventoryAdjust, PermissionLimit.UpTo(0))]));
+
+        // A clerk with no adjusting limit needs approval for Rs 100 of stock, but a non-stocked line moves no stock.
+        Assert.Equal(GuardVerdict.ApprovalRequired, (await create.InvokeAsync(actor, Writing(MovementReason.Damage, soap))).Verdict);
+        Assert.Equal(GuardVerdict.Executed, (await create.InvokeAsync(actor, Writing(MovementReason.Damage, bags))).Verdict);
     }
 
     /// <summary>One walk-in sale of two items paid in cash, with nothing returned from it yet.</summary>
