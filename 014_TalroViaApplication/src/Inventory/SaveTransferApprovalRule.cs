@@ -97,9 +97,13 @@ public sealed class SaveTransferApprovalRuleOperation : GuardedOperation<SaveTra
             return new TransferApprovalRuleOutcome(TransferApprovalRuleVerdict.RefusedUnknownLocation);
         }
 
+        // The rules are read before the save so a rule it replaces can be audited as the before-value.
+        var before = rules.List();
+
         // The store stamps the rule with the acting coordinator's uid taken from the guarded
         // actor, not from anything in the request.
         var saved = rules.Save(new TransferApprovalRule(request.Uid, request.SourceLocationUid, request.DestinationLocationUid, request.Mode, request.MinimumValue), actor.UserUid);
+        var replaced = before.FirstOrDefault(each => each.Uid == saved.Uid);
 
         // The audit row is written only after the save returns, so a refused or failed save leaves
         // no audit entry claiming a change.
@@ -111,7 +115,8 @@ public sealed class SaveTransferApprovalRuleOperation : GuardedOperation<SaveTra
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
             RegisterUid = registerUid,
-            AfterValue = AuditValue.FromText(FormattableString.Invariant($"from={Describe(request.SourceLocationUid)} to={Describe(request.DestinationLocationUid)} mode={request.Mode} min={request.MinimumValue?.ScaledUnits.ToString(CultureInfo.InvariantCulture) ?? "none"}")),
+            BeforeValue = replaced is null ? AuditValue.Absent : AuditValue.FromText(Describe(replaced)),
+            AfterValue = AuditValue.FromText(Describe(saved)),
         }, cancellationToken).ConfigureAwait(false);
 
         // The uid returned by the store is reported, which may differ from the requested one when
@@ -139,6 +144,10 @@ public sealed class SaveTransferApprovalRuleOperation : GuardedOperation<SaveTra
     /// "N" gives 32 hex digits without dashes.
     /// </summary>
     private static string Describe(Guid locationUid) => locationUid == Guid.Empty ? "any" : locationUid.ToString("N");
+
+    /// <summary>One rule's settings as the audit text records them, for the rule before and after a save.</summary>
+    private static string Describe(TransferApprovalRule rule) =>
+        FormattableString.Invariant($"from={Describe(rule.SourceLocationUid)} to={Describe(rule.DestinationLocationUid)} mode={rule.Mode} min={rule.MinimumValue?.ScaledUnits.ToString(CultureInfo.InvariantCulture) ?? "none"}");
 }
 
 /// <summary>Removes one transfer-approval rule. Edition-gated and coordinator-only.</summary>

@@ -1,3 +1,4 @@
+using TalroVia.Application.Inventory;
 using TalroVia.Application.Network;
 using TalroVia.Application.Numbering;
 using TalroVia.Application.Procurement;
@@ -51,6 +52,36 @@ public sealed class StoreRoundTripTests
 
         public Task WriteAsync(TalroVia.Core.Auditing.AuditEvent auditEvent, CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
+
+    private sealed class KeptAudit : TalroVia.Core.Auditing.IAuditWriter
+    {
+        public List<TalroVia.Core.Auditing.AuditEvent> Events { get; } = [];
+
+        public void Enqueue(TalroVia.Core.Auditing.AuditEvent auditEvent) => Events.Add(auditEvent);
+
+        public Task WriteAsync(TalroVia.Core.Auditing.AuditEvent auditEvent, CancellationToken cancellationToken = default)
+        {
+            Events.Add(auditEvent);
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public Task A_transfer_approval_rule_saved_over_is_audited_with_the_rule_it_replaced() => InFreshStore("approval-rule", async launch =>
+    {
+        TestClock clock = new();
+        KeptAudit audit = new();
+        SaveTransferApprovalRuleOperation save = new(new SqliteTransferApprovalRuleStore(launch.Writer!, clock, new Uuid7Generator(clock, clock), Currency.Pkr),
+            new SqliteLocationStore(launch.Writer!, clock, () => TimeConfidence.Trusted, launch.DeviceOrdinal), audit, Guid.NewGuid(), null);
+        UserActor owner = new(Guid.NewGuid(), EffectivePermissionSet.Of([KeyValuePair.Create(PermissionKey.For("location.manage"), PermissionLimit.Unbounded)]));
+
+        await save.InvokeAsync(owner, new SaveTransferApprovalRule(Guid.Empty, Guid.Empty, Guid.Empty, ApprovalMode.AlwaysRequire, null));
+        await save.InvokeAsync(owner, new SaveTransferApprovalRule(Guid.Empty, Guid.Empty, Guid.Empty, ApprovalMode.AlwaysAllow, null));
+
+        Assert.Equal(TalroVia.Core.Auditing.AuditValue.Absent, audit.Events[0].BeforeValue);
+        Assert.Equal(TalroVia.Core.Auditing.AuditValue.FromText("from=any to=any mode=AlwaysRequire min=none"), audit.Events[1].BeforeValue);
+        Assert.Equal(TalroVia.Core.Auditing.AuditValue.FromText("from=any to=any mode=AlwaysAllow min=none"), audit.Events[1].AfterValue);
+    });
 
     [Fact]
     public Task Wrong_pairing_codes_claimed_at_once_are_judged_no_more_than_the_five_attempts_allow() => InFreshStore("pairing", async launch =>
