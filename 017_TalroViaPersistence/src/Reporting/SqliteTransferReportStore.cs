@@ -156,8 +156,8 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
 
         // The loss is booked as a negative quantity correction against the transfer. Read apart,
         // as a distinct transfer loss reason, so a transfer with more than one line written off
-        // still counts once.
-        Dictionary<Guid, long> lossScaledUnitsByTransfer = LossesByTransfer(connection, request);
+        // still counts once; each written-off line is valued at its own unit cost.
+        Dictionary<Guid, (long ScaledUnits, decimal Value)> lossesByTransfer = LossesByTransfer(connection, request);
 
         var rows = new Dictionary<(Guid Source, Guid Destination), Accumulator>();
         var countedTransfers = new HashSet<Guid>();
@@ -173,7 +173,7 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
             accumulator.DispatchedScaledUnits += line.DispatchedScaledUnits;
             accumulator.Value += ValueOf(line.DispatchedScaledUnits, line.UnitCostScaledUnits);
             // A transfer with no loss correction in the range has no entry and writes off nothing.
-            long writtenOff = lossScaledUnitsByTransfer.TryGetValue(line.TransferUid, out long lost) ? lost : 0L;
+            (long writtenOff, decimal writtenOffValue) = lossesByTransfer.TryGetValue(line.TransferUid, out var lost) ? lost : (0L, 0m);
             accumulator.ReceivedScaledUnits += line.ReceivedScaledUnits;
             // The shortfall is taken per line from dispatched minus received, so a line still on
             // the road with nothing received counts in full here even before any loss is booked.
@@ -184,7 +184,7 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
                 // The written-off quantity is taken off what was received and added to the
                 // shortfall, once per transfer.
                 accumulator.ReceivedScaledUnits -= writtenOff;
-                accumulator.ShortfallValue += ValueOf(writtenOff, line.UnitCostScaledUnits);
+                accumulator.ShortfallValue += writtenOffValue;
                 // Transfers, Completed and TransitDays move only once per transfer, however many
                 // lines it has.
                 accumulator.Transfers++;
@@ -216,17 +216,23 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
             .ThenBy(route => route.SourceLocationUid)];
     }
 
-    private static Dictionary<Guid, long> LossesByTransfer(
+    private Dictionary<Guid, (long ScaledUnits, decimal Value)> LossesByTransfer(
         DatastoreConnection connection, TransferSummaryRequest request)
     {
-        IReadOnlyList<(Guid Uid, long ScaledUnits)> lost = CatalogRead.Many(connection,
+        // Each loss takes the unit cost of the transfer line it wrote off: the line of the same
+        // product, batch and unit.
+        IReadOnlyList<(Guid Uid, long ScaledUnits, long UnitCostScaledUnits)> lost = CatalogRead.Many(connection,
             $"""
-            SELECT l.source_uid, -sum(l.qty_delta_e6)
+            SELECT l.source_uid, -sum(l.qty_delta_e6),
+                   (SELECT coalesce(t.unit_cost_e4, 0) FROM transfer_line t
+                    WHERE t.document_uid = l.source_uid AND t.product_uid = l.product_uid
+                      AND t.batch_uid IS l.batch_uid AND t.serial_uid IS l.serial_uid
+                    ORDER BY t.line_no LIMIT 1) AS line_unit_cost_e4
             FROM stock_ledger l
             JOIN transfer_document d ON d.uid = l.source_uid
             WHERE l.reason = {TransferLossReason}
               AND d.dispatched_business_day BETWEEN ?1 AND ?2
-            GROUP BY l.source_uid;
+            GROUP BY l.source_uid, line_unit_cost_e4;
             """,
             statement =>
             {
@@ -235,12 +241,14 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
             },
             statement => (
                 Uid: Uuid7Storage.FromBytes(SQLitePCL.raw.sqlite3_column_blob(statement, 0)),
-                ScaledUnits: SQLitePCL.raw.sqlite3_column_int64(statement, 1)));
+                ScaledUnits: SQLitePCL.raw.sqlite3_column_int64(statement, 1),
+                UnitCostScaledUnits: SQLitePCL.raw.sqlite3_column_int64(statement, 2)));
 
-        var byTransfer = new Dictionary<Guid, long>();
-        foreach ((Guid uid, long scaledUnits) in lost)
+        var byTransfer = new Dictionary<Guid, (long ScaledUnits, decimal Value)>();
+        foreach ((Guid uid, long scaledUnits, long unitCostScaledUnits) in lost)
         {
-            byTransfer[uid] = scaledUnits;
+            byTransfer.TryGetValue(uid, out var sum);
+            byTransfer[uid] = (sum.ScaledUnits + scaledUnits, sum.Value + ValueOf(scaledUnits, unitCostScaledUnits));
         }
 
         return byTransfer;

@@ -84,6 +84,36 @@ public sealed class StoreRoundTripTests
     });
 
     [Fact]
+    public Task A_transfer_written_off_on_two_lines_values_each_loss_at_its_own_lines_cost() => InFreshStore("transfer-loss", launch =>
+    {
+        // One transfer of two products costing 100 and 10, both arrived in full, then 1 and 2 written off.
+        string path = launch.Writer!.Read(connection => connection.Path);
+        SQLitePCL.raw.sqlite3_open(path, out SQLitePCL.sqlite3 database);
+        try
+        {
+            Assert.Equal(SQLitePCL.raw.SQLITE_OK, SQLitePCL.raw.sqlite3_exec(database, """
+                INSERT INTO transfer_document (uid, source_location_uid, destination_location_uid, status, dispatched_business_day, dispatched_at_utc, received_at_utc)
+                VALUES (X'0000000000000000000000000000000D', X'0000000000000000000000000000000A', X'0000000000000000000000000000000B', 3, 740000, 0, 86400);
+                INSERT INTO transfer_line (uid, document_uid, line_no, product_uid, dispatched_qty_e6, received_qty_e6, unit_cost_e4) VALUES
+                  (X'00000000000000000000000000000011', X'0000000000000000000000000000000D', 1, X'00000000000000000000000000000001', 10000000, 10000000, 1000000),
+                  (X'00000000000000000000000000000012', X'0000000000000000000000000000000D', 2, X'00000000000000000000000000000002', 10000000, 10000000, 100000);
+                INSERT INTO stock_ledger (uid, product_uid, qty_delta_e6, reason, source_uid) VALUES
+                  (X'00000000000000000000000000000021', X'00000000000000000000000000000001', -1000000, 9, X'0000000000000000000000000000000D'),
+                  (X'00000000000000000000000000000022', X'00000000000000000000000000000002', -2000000, 9, X'0000000000000000000000000000000D');
+                """));
+        }
+        finally
+        {
+            SQLitePCL.raw.sqlite3_close(database);
+        }
+
+        DateOnly day = DateOnly.FromDayNumber(740000);
+        var route = Assert.Single(new TalroVia.Persistence.Reporting.SqliteTransferReportStore(launch.Writer!, Currency.Pkr)
+            .Read(new TalroVia.Application.Reporting.TransferSummaryRequest(new TalroVia.Application.Reporting.ReportRange(day, day), day)).ByRoute);
+        Assert.Equal((17_000_000L, Money.FromDecimal(120m, Currency.Pkr)), (route.ReceivedScaledUnits, route.ShortfallValue));
+    });
+
+    [Fact]
     public Task Wrong_pairing_codes_claimed_at_once_are_judged_no_more_than_the_five_attempts_allow() => InFreshStore("pairing", async launch =>
     {
         TestClock clock = new();
