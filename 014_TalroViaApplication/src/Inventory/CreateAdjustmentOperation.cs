@@ -87,11 +87,11 @@ public sealed class CreateAdjustmentOperation : GuardedOperation<NewAdjustment, 
         // When an approver is named, they are always attested, including for small adjustments.
         if (request.ApprovedBy is { } approverUid)
         {
-            // Second-person reasons are attested as ReturnWithoutReceipt, and all other reasons as
+            // Second-person reasons are attested as StockLoss, and all other reasons as
             // StockAdjustment. The operation passed decides which rule the approver is held
             // to.
             var operation = AdjustmentReasons.AlwaysNeedsSecondPerson(request.Reason)
-                ? ApprovableOperation.ReturnWithoutReceipt
+                ? ApprovableOperation.StockLoss
                 : ApprovableOperation.StockAdjustment;
 
             // Any verdict other than Honoured is reported as RefusedApproverNotEntitled,

@@ -90,6 +90,26 @@ public sealed class ApprovalAndSignInTests
         Assert.Equal(GuardVerdict.Executed, (await create.InvokeAsync(actor, Writing(MovementReason.Damage, bags))).Verdict);
     }
 
+    [Fact]
+    public async Task A_loss_or_theft_adjustment_holds_its_approver_to_the_stock_loss_rule()
+    {
+        Guid soap = Guid.NewGuid(), clerk = Guid.NewGuid(), manager = Guid.NewGuid();
+        Shelf shelf = new(new Dictionary<Guid, StockedProduct> { [soap] = new(ProductType.Stocked, Each, null) });
+        List<ApprovableOperation> asked = [];
+        ApprovalAttestation approvals = new(uid => uid == manager ? Holding(Permissions.ApproveStockAdjustment) : EffectivePermissionSet.None, operation =>
+        {
+            asked.Add(operation);
+            return ApprovalPolicies.For(operation);
+        });
+        CreateAdjustmentOperation create = new(shelf, shelf, shelf, new NoAudit(), approvals, Currency.Pkr, Guid.NewGuid(), null);
+        UserActor actor = new(clerk, Holding(Permissions.InventoryAdjust));
+
+        Assert.Equal(AdjustmentVerdict.RefusedApproverNotEntitled,
+            (await create.InvokeAsync(actor, Writing(MovementReason.LossOrTheft, soap, clerk))).Result.Verdict);
+        Assert.Equal([ApprovableOperation.StockLoss], asked);
+        Assert.Equal(AdjustmentVerdict.Applied, (await create.InvokeAsync(actor, Writing(MovementReason.LossOrTheft, soap, manager))).Result.Verdict);
+    }
+
     /// <summary>One walk-in sale of two items paid in cash, with nothing returned from it yet.</summary>
     private sealed class OneSale(SaleHistoryDocument sale) : IReturnStore, IReturnDocumentWriter, ISaleHistoryStore, IPartyLedgerStore, IStockedProductQuery, IStockLedgerQuery
     {
