@@ -146,8 +146,8 @@ internal sealed class BulkEditCurrent
                 return BulkEditValue.OfText(product.StorageConditions);
             case BulkEditColumn.Medicine:
                 // Either stored flag marks the product as a medicine here, while Apply sets only
-                // IsMedicine, so clearing this column leaves CarriesMedicineDetails as it was and
-                // the column can still read as set.
+                // IsMedicine, so the rules refuse clearing this column, by false or blank, while
+                // medicine details stand.
                 return BulkEditValue.OfFlag(product.IsMedicine || product.CarriesMedicineDetails);
             case BulkEditColumn.BatchTracked:
                 return BulkEditValue.OfFlag(product.BatchTracked);

@@ -1,6 +1,7 @@
 using TalroVia.Application.Interchange.BulkEdit;
 using TalroVia.Application.Updates;
 using TalroVia.Core.Monetary;
+using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Application.Tests.Application;
 
@@ -31,5 +32,27 @@ public sealed class UpdateAndBulkEditRuleTests
         Money price = Money.FromDecimal((decimal)amount, Currency.Pkr);
         Assert.Equal(Money.FromDecimal((decimal)expected, Currency.Pkr),
             price.RoundForBulkPrice(rounding, direction, RoundingMode.HalfAwayFromZero));
+    }
+
+    [Theory]
+    [InlineData(false, true)]
+    [InlineData(null, true)]
+    [InlineData(null, false)]
+    public void Bulk_edit_refuses_clearing_the_medicine_flag_while_medicine_details_stand(bool? flag, bool detailsShown)
+    {
+        var medicine = new BulkEditColumnKey(BulkEditColumn.Medicine);
+        var cleared = new BulkEditValue { Kind = BulkEditValueKind.Flag, Flag = flag };
+        var effective = new Dictionary<BulkEditColumnKey, BulkEditValue> { [medicine] = cleared };
+        if (detailsShown)
+        {
+            effective[new BulkEditColumnKey(BulkEditColumn.GenericName)] = BulkEditValue.OfText("Paracetamol");
+        }
+        var facts = new BulkEditRowFacts("piece", 0, ProductType.Stocked, false, false, false, false, false, false, null,
+            MedicineDetailsNotShown: !detailsShown, IsMedicine: true);
+        var row = new BulkEditRow(Guid.NewGuid(), null, 0, "Panadol", "", effective, new Dictionary<BulkEditColumnKey, BulkEditLockReason>(), facts);
+        var lookups = new BulkEditLookups([], [], [], [], [], [], [], [], [], new Dictionary<string, Guid>(), new Dictionary<Guid, IReadOnlyList<TaxRate>>());
+
+        Assert.Equal(BulkEditVerdict.Refused(BulkEditRefusalReason.MedicineDetailsPresent),
+            BulkEditRules.Check(row, effective, medicine, cleared, lookups));
     }
 }

@@ -402,11 +402,12 @@ public static class BulkEditRules
     }
 
     /// <summary>
-    /// Refuses a false while medicine details, shown or not, stand behind it.
+    /// Refuses a false or a blank, which clears the flag just the same, while medicine details,
+    /// shown or not, stand behind it.
     /// </summary>
     private static BulkEditVerdict CheckMedicine(BulkEditRow row,
         IReadOnlyDictionary<BulkEditColumnKey, BulkEditValue> effective, BulkEditValue value) =>
-        value.Flag == false && (row.Facts.MedicineDetailsNotShown || CarriesMedicineDetails(effective))
+        value.Flag != true && (row.Facts.MedicineDetailsNotShown || CarriesMedicineDetails(effective))
             ? BulkEditVerdict.Refused(BulkEditRefusalReason.MedicineDetailsPresent)
             : CheckMedicineAndSerial(row, effective);
 
