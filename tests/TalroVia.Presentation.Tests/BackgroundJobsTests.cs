@@ -245,6 +245,24 @@ public sealed class BackgroundJobsTests
         await Task.Delay(500);
     }
 
+    private sealed class NoProducts : TalroVia.Application.Catalog.Search.ISearchCatalogueSource
+    {
+        public IReadOnlyList<TalroVia.Application.Catalog.Search.SearchTermRow> ReadNameTerms() => [];
+        public IReadOnlyList<TalroVia.Application.Catalog.Search.ProductSearchState> ReadProductStates() => [];
+        public IReadOnlyDictionary<Guid, int> ReadPopularity(int days) => new Dictionary<Guid, int>();
+    }
+
+    [Fact]
+    public void A_search_term_edit_after_start_leaves_the_catalogue_behind_until_the_rebuild_lands()
+    {
+        TalroVia.Application.Catalog.Search.SearchTermsChanged changed = new();
+        using TalroVia.Application.Catalog.Search.SearchCatalogueHost catalogue = new(new NoProducts(), changed, TimeProvider.System, NullLog.Instance);
+        catalogue.Start();
+        changed.Raise();
+        Assert.True(catalogue.IsBehind);
+        Assert.True(SpinWait.SpinUntil(() => !catalogue.IsBehind && catalogue.Current is not null, TimeSpan.FromSeconds(10)));
+    }
+
     /// <summary>Runs <paramref name="work"/> over a prepared host on a fresh folder, and clears the folder after.</summary>
     private static async Task OnFreshHostAsync(Func<ApplicationHost, string, Task> work)
     {

@@ -185,6 +185,7 @@ public sealed class SearchCatalogueHost : ISearchCatalogueHost, IDisposable
 			{
 				if (disposed || !started) return;
 				var now = time.GetTimestamp();
+				requestNumber++;
 				lastChangeAt = now;
 				if (!wanted)
 				{
@@ -193,6 +194,7 @@ public sealed class SearchCatalogueHost : ISearchCatalogueHost, IDisposable
 				}
 				// A build in flight always ends with a re-check, and debt means a rebuild is running or owed.
 				if (!building && !behind) timer?.Change(DueAt(now), Timeout.InfiniteTimeSpan);
+				behind = true;
 			}
 		}
 		catch (Exception exception) { Report("signal_failed", exception, -1, -1); }
