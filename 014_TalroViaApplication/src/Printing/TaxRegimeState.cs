@@ -19,7 +19,7 @@ public enum TaxRegimeState
     /// The value a database whose locations predate a regime setting carries, so no regime arrives
     /// from migration.
     /// </summary>
-    None = 1,
+    None = 0,
 
     /// <summary>
     /// FBR digital invoicing.

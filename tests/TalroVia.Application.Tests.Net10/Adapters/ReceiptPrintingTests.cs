@@ -46,4 +46,12 @@ public sealed class ReceiptPrintingTests
             File.Delete(output);
         }
     }
+
+    [Fact]
+    public void A_receipt_whose_tax_regime_was_never_set_carries_the_shop_s_own_code()
+    {
+        ReceiptQr? qr = ReceiptQrSlot.Resolve(default, null, "SP1.local");
+        Assert.Equal(ReceiptQrKind.SelfVerifiable, qr?.Kind);
+        Assert.False(ReceiptQrSlot.RequiresPendingNotice(default));
+    }
 }
