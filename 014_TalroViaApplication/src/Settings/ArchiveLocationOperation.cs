@@ -86,7 +86,7 @@ public sealed class ArchiveLocationOperation : GuardedOperation<(Guid Uid, bool 
         locations.Update(updated);
 
         // The audit records the state change as text, for example "active" then "archived".
-        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Branch, request.Uid,
+        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Location, request.Uid,
             AuditValue.FromText(before.IsArchived ? "archived" : "active"),
             AuditValue.FromText(updated.IsArchived ? "archived" : "active"),
             cancellationToken).ConfigureAwait(false);

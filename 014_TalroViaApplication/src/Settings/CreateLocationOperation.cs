@@ -71,7 +71,7 @@ public sealed class CreateLocationOperation : GuardedOperation<NewLocation, Busi
         // before value and the trimmed name as the after value.
         locations.Add(location);
 
-        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Branch,
+        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Location,
             location.Uid, AuditValue.Absent, AuditValue.FromText(location.Name),
             cancellationToken).ConfigureAwait(false);
         return new BusinessConfigOutcome(BusinessConfigVerdict.Applied, location.Uid);

@@ -105,7 +105,7 @@ public sealed class UpdateLocationOperation : GuardedOperation<EditLocation, Bus
         // Describe formats with the invariant culture, giving text such as
         // "name=Front;code=F1;kind=…;sellable=1;address=…". Before and after values are comparable
         // field by field.
-        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Branch, before.Uid,
+        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Location, before.Uid,
             AuditValue.FromText(Describe(before)), AuditValue.FromText(Describe(updated)),
             cancellationToken).ConfigureAwait(false);
         return new BusinessConfigOutcome(BusinessConfigVerdict.Applied, before.Uid);

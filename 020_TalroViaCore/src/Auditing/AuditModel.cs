@@ -468,6 +468,8 @@ public enum AuditEntityType
     /// One bulk-create run, audited apart from an ordinary file import (<see cref="ImportRecord"/>).
     /// </summary>
     BulkCreateRun = 92,
+    /// <summary>A stock location of a branch.</summary>
+    Location = 93,
 }
 
 /// <summary>

@@ -143,6 +143,37 @@ public sealed class StoreRoundTripTests
         Assert.Contains(new StoredSetting(SettingsCatalog.TwelveHourClock.Id, SettingScope.Business, Guid.Empty, SettingValue.FromFlag(true)), settings.ReadAll());
     });
 
+    private sealed class AuditLog : TalroVia.Core.Auditing.IAuditWriter
+    {
+        public List<TalroVia.Core.Auditing.AuditEvent> Written { get; } = [];
+
+        public void Enqueue(TalroVia.Core.Auditing.AuditEvent auditEvent) => Written.Add(auditEvent);
+
+        public Task WriteAsync(TalroVia.Core.Auditing.AuditEvent auditEvent, CancellationToken cancellationToken = default)
+        {
+            Written.Add(auditEvent);
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public Task A_location_edit_is_saved_and_audited_under_the_location() => InFreshStore("location", async launch =>
+    {
+        SqliteLocationStore locations = new(launch.Writer!, new TestClock(), () => TimeConfidence.Trusted, launch.DeviceOrdinal);
+        Location shop = new() { Uid = Guid.NewGuid(), BranchUid = launch.SystemBranchUid, Name = "Front", Code = "F1" };
+        locations.Add(shop);
+        AuditLog audit = new();
+        UserActor owner = new(Guid.NewGuid(), EffectivePermissionSet.Of([KeyValuePair.Create(PermissionKey.For("location.manage"), PermissionLimit.Unbounded)]));
+
+        var outcome = await new UpdateLocationOperation(locations, audit, launch.SystemBranchUid, null)
+            .InvokeAsync(owner, new EditLocation { Uid = shop.Uid, Name = "Front Shop", Code = "F1" });
+
+        Assert.Equal(BusinessConfigVerdict.Applied, outcome.Result.Verdict);
+        Assert.Equal("Front Shop", locations.Find(shop.Uid).Name);
+        var written = Assert.Single(audit.Written, entry => entry.EntityUid == shop.Uid);
+        Assert.Equal(TalroVia.Core.Auditing.AuditEntityType.Location, written.EntityType);
+    });
+
     [Fact]
     public Task An_expense_category_added_reads_back_by_uid_and_code() => InFreshStore("expense", launch =>
     {
