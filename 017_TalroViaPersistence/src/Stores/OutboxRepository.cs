@@ -75,9 +75,9 @@ public sealed class OutboxRepository
     }
 
     /// <summary>
-    /// Pending items in seq order, up to maximumItems.
+    /// Pending items in seq order, up to maximumItems, after skipping the first skip of them.
     /// </summary>
-    public IReadOnlyList<OutboxItem> ReadPending(int maximumItems)
+    public IReadOnlyList<OutboxItem> ReadPending(int maximumItems, int skip = 0)
     {
         if (maximumItems <= 0)
         {
@@ -97,11 +97,12 @@ public sealed class OutboxRepository
                 $"""
                 SELECT uid, seq, kind, payload, attempts, state, device_ordinal, occurred_at_utc
                 FROM outbox WHERE state = {(int)OutboxState.Pending}
-                ORDER BY seq LIMIT {maximumItems};
+                ORDER BY seq LIMIT {maximumItems} OFFSET ?1;
                 """));
 
         try
         {
+            raw.sqlite3_bind_int(select, 1, skip);
             while (SqliteCall.Step(select, connection.Handle))
             {
                 items.Add(new OutboxItem(

@@ -85,33 +85,41 @@ public sealed class SqliteUpstreamSettlement
         var discharged = 0;
         var outstanding = 0;
         LanUpstreamItem decoded = default;
-        // Only one pass of up to PassSize pending rows is examined per call. A longer backlog is
-        // settled across later calls.
-        foreach (var item in outbox.ReadPending(PassSize))
+        // Pending rows are read PassSize at a time until a pass comes back short. Each pass skips
+        // the rows earlier passes left pending, so a backlog behind them is still settled.
+        IReadOnlyList<OutboxItem> pass;
+        var examined = 0;
+        do
         {
-            if (item.Kind != OutboxKind.LanUpstream)
+            pass = outbox.ReadPending(PassSize, examined - discharged);
+            examined += pass.Count;
+            foreach (var item in pass)
             {
-                continue;
-            }
+                if (item.Kind != OutboxKind.LanUpstream)
+                {
+                    continue;
+                }
 
-            if (!LanUpstreamItem.TryDecode(item.Payload, out decoded))
-            {
-                // A payload that won't decode is counted as outstanding and left in the outbox,
-                // never removed.
-                outstanding++;
-                continue;
-            }
+                if (!LanUpstreamItem.TryDecode(item.Payload, out decoded))
+                {
+                    // A payload that won't decode is counted as outstanding and left in the outbox,
+                    // never removed.
+                    outstanding++;
+                    continue;
+                }
 
-            if (UpstreamDischarge.IsDischarged(decoded.Coordinate, self_, acknowledged))
-            {
-                outbox.MarkDone(item.Uid);
-                discharged++;
-            }
-            else
-            {
-                outstanding++;
+                if (UpstreamDischarge.IsDischarged(decoded.Coordinate, self_, acknowledged))
+                {
+                    outbox.MarkDone(item.Uid);
+                    discharged++;
+                }
+                else
+                {
+                    outstanding++;
+                }
             }
         }
+        while (pass.Count == PassSize);
 
         return new UpstreamDischargeOutcome(
             peer is null ? 0 : acknowledgedThrough,

@@ -145,6 +145,32 @@ public sealed class ReplicationTests
     }
 
     [Fact]
+    public async Task An_acknowledged_upstream_row_behind_a_full_pass_of_other_pending_rows_is_discharged()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "talrovia-settle-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using LaunchResult a = await LaunchAsync(root);
+            UpstreamDischargeOutcome settled = await a.Writer!.Submit(c =>
+            {
+                DeviceRecord self = new DeviceRegistry(c).ReadSelf()!;
+                OutboxRepository outbox = new(c);
+                for (int i = 0; i < SqliteUpstreamSettlement.PassSize; i++)
+                    outbox.Enqueue(Ids.NewId(), OutboxKind.Backup, [1], self.Ordinal, 1);
+                outbox.Enqueue(Ids.NewId(), OutboxKind.LanUpstream, LanUpstreamItem.Encode(new LanUpstreamItem(
+                    new TalroVia.Core.Sync.OplogCoordinate(self.Ordinal, self.InstallEpoch, 1), TalroVia.Core.Sync.OplogEntityKind.Sale, Guid.NewGuid())), self.Ordinal, 1);
+                return new SqliteUpstreamSettlement(c).Settle(BranchRole.Coordinator, null, 0, 1);
+            });
+
+            Assert.Equal((1, 0), (settled.Discharged, settled.Outstanding));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
     public void A_duplicate_answering_from_a_new_address_is_reported_once_the_old_addresses_went_quiet()
     {
         Guid branch = Guid.NewGuid();
