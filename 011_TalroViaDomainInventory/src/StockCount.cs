@@ -75,9 +75,10 @@ public sealed record StockCountLine(
 
     /// <summary>The inventory delta the finished count writes for this line, in base units: for a counted line
     /// <see cref="DifferenceFor"/> minus the movement already reflected in inventory. An uncounted line that kept its stock
-    /// has nothing applied; an uncounted line treated as zero applies exactly the correction that stock needs toward zero.</summary>
+    /// has nothing applied; an uncounted line treated as zero applies exactly the correction that stock needs toward zero,
+    /// the movement included.</summary>
     public Quantity AppliedDeltaFor(bool uncountedToZero, Quantity movementInWindow) =>
-        this.Counted is null
+        this.Counted is null && !uncountedToZero
             ? this.DifferenceFor(uncountedToZero)
             : this.DifferenceFor(uncountedToZero) - movementInWindow.ToBase();
 

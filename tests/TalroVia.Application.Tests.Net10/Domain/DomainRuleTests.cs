@@ -47,6 +47,17 @@ public sealed class DomainRuleTests
     }
 
     [Fact]
+    public void An_uncounted_line_a_count_takes_to_zero_also_takes_away_what_came_in_while_it_was_open()
+    {
+        Unit each = Unit.CreateBase("EA", 0);
+        StockCountLine tea = new(Guid.NewGuid(), Guid.NewGuid(), "Tapal Danedar 190g", Quantity.FromDecimal(10m, each), null, null,
+            DateTimeOffset.UnixEpoch, null);
+
+        Assert.Equal(-12m, tea.AppliedDeltaFor(true, Quantity.FromDecimal(2m, each)).ToDecimal());
+        Assert.True(tea.AppliedDeltaFor(false, Quantity.FromDecimal(2m, each)).IsZero);
+    }
+
+    [Fact]
     public void A_purchase_order_reads_received_only_when_every_line_is_covered()
     {
         Assert.Equal(PurchaseOrderStatus.PartReceived, PurchaseOrderStatuses.AfterReceipts([(10, 4), (5, 5)]));
