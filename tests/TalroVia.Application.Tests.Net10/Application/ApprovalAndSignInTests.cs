@@ -1,4 +1,5 @@
 using TalroVia.Application.Customers;
+using TalroVia.Application.Features.Variants;
 using TalroVia.Application.Finance;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Sales;
@@ -108,6 +109,19 @@ public sealed class ApprovalAndSignInTests
             (await create.InvokeAsync(actor, Writing(MovementReason.LossOrTheft, soap, clerk))).Result.Verdict);
         Assert.Equal([ApprovableOperation.StockLoss], asked);
         Assert.Equal(AdjustmentVerdict.Applied, (await create.InvokeAsync(actor, Writing(MovementReason.LossOrTheft, soap, manager))).Result.Verdict);
+    }
+
+    [Fact]
+    public void Taking_a_products_stock_out_leaves_an_available_unit_that_cannot_be_moved()
+    {
+        Guid movable = Guid.NewGuid();
+        ParentStockBreakdown stock = new(Guid.NewGuid(), "Zentel Z9", Each, Each, false, true,
+            [new(Guid.NewGuid(), "Shop floor", Quantity.Zero(Each), [],
+                [new(movable, "ZT9A0001", SerialState.InStock, true), new(Guid.NewGuid(), "ZT9A0002", SerialState.InStock, false)])], []);
+
+        AdjustmentLineRequest line = Assert.Single(Assert.Single(AdjustMainStockOut.Build(stock, MovementReason.Damage, null, Guid.NewGuid())).Lines);
+        Assert.Equal([movable], line.SerialUids!);
+        Assert.Equal(-1m, line.Delta.ToDecimal());
     }
 
     /// <summary>One walk-in sale of two items paid in cash, with nothing returned from it yet.</summary>

@@ -74,10 +74,10 @@ public sealed class AdjustMainStockOut
                     Quantity.Zero(stock.BaseUnit) - lot.Quantity, BatchUid: lot.BatchUid));
             }
 
-            // Only units in the InStock state are counted. CanMove is never read here, so an
-            // available unit goes into the line whatever that flag says. Three available serials
-            // make one line of -3 that carries those three serial ids.
-            var units = place.Units.Where(unit => unit.State is SerialState.InStock).Select(unit => unit.SerialUid).ToArray();
+            // Only units in the InStock state that can be moved are counted; a unit that cannot be
+            // taken off the shelf stays. Three such serials make one line of -3 that carries those
+            // three serial ids.
+            var units = place.Units.Where(unit => unit.State is SerialState.InStock && unit.CanMove).Select(unit => unit.SerialUid).ToArray();
             if (units.Length > 0)
             {
                 lines.Add(new AdjustmentLineRequest(stock.ProductUid,
