@@ -940,6 +940,38 @@ public sealed class NavigationTests
         }
     }
 
+    /// <summary>A prepared line carrying one phone's unit, sent at two pieces, is refused rather than moving two pieces under one unit.</summary>
+    [AvaloniaFact]
+    public async Task A_prepared_serialised_line_sent_at_more_than_one_piece_is_refused()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid, room = Guid.NewGuid();
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = room, BranchUid = host.BranchUid, Name = "Back storeroom" });
+            Guid phone = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Zentel Z9 128GB",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(54000m, host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode })).Result.ProductUid;
+            await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(Guid.NewGuid(), floor,
+                [.. new[] { "ZT9A0001", "ZT9A0002" }.Select(code => new TalroVia.Application.Inventory.DeviceIntakeRow(phone, [new TalroVia.Domain.Inventory.DeviceCode(code, TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)]))],
+                Reason: TalroVia.Domain.Inventory.MovementReason.OpeningStock));
+            var piece = host.StockedProducts.Find(phone)!.Value.BaseUnit;
+            var draft = await host.CreateTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewTransferDocument(floor, room,
+                TalroVia.Domain.Inventory.TransferOrigin.Source, null, null, [new TalroVia.Domain.Inventory.TransferLineRequest(phone, TalroVia.Core.Quantities.Quantity.FromDecimal(1m, piece), null, [host.SerialRecords.FindByCode("ZT9A0001")!.Uid])]));
+            var line = Assert.Single(host.Transfers!.Find(draft.Result.TransferUid)!.Lines);
+            var sent = await host.DispatchPreparedTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.PreparedDispatch(
+                new TalroVia.Domain.Inventory.DispatchPreparedTransfer(draft.Result.TransferUid, [new(line.Uid, TalroVia.Core.Quantities.Quantity.FromDecimal(2m, piece))]), null, null));
+            Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.RefusedSerial, sent.Result.Verdict);
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>A refurbished tablet's intake row offers no battery or cycles boxes: a tablet's type holds only its cover dates.</summary>
     [AvaloniaFact]
     public async Task A_refurbished_tablets_intake_row_offers_no_battery_boxes()

@@ -643,6 +643,9 @@ public sealed class StockTransferService : ITransferWriter
                 return new(TransferVerdict.RefusedNoLines, Guid.Empty, "", TransferStatus.InTransit, 0);
             if (products.Find(original.ProductUid) is not { } product)
                 return new(TransferVerdict.RefusedUnknownProduct, Guid.Empty, "", TransferStatus.InTransit, 0);
+            // A serialised line moves its one unit as exactly one base unit of the product.
+            if (original.SerialUid is not null && each.Dispatched.ToBase().ToDecimal() != 1)
+                return new(TransferVerdict.RefusedSerial, default, "", TransferStatus.InTransit, 0, original.ProductUid);
             measured[original.ProductUid] = product;
             var (issue, produce) = StockMovementRequest.TransferPair(
                 original.ProductUid, transfer.SourceLocationUid, inTransitLocationUid,
