@@ -96,7 +96,10 @@ public sealed partial class ApplicationHost : IDisposable
             {
                 Dispatcher.UIThread.Post(() =>
                 {
-                    if (screen.EvaluateAutoLock(0L, Lock.IsLocked) == InactivityVerdict.Lock)
+                    // Five minutes, the idle lock's default; zero would turn the lock off. Only the
+                    // counter notes activity, so time spent on another page counts as activity.
+                    if (shell is { IsSalesActive: false }) screen.NoteActivity();
+                    if (screen.EvaluateAutoLock(5L, Lock.IsLocked) == InactivityVerdict.Lock)
                     {
                         LockTerminalAsync();
                     }

@@ -1862,6 +1862,33 @@ public sealed class SalesCounterTests
         }
     }
 
+    /// <summary>A till left untouched for six minutes locks itself on the idle watch's tick, five minutes being the idle lock's default.</summary>
+    [AvaloniaFact]
+    public async Task A_till_left_idle_past_five_minutes_locks_itself()
+    {
+        CashManagementTests.LaterTime time = new();
+        var (folder, launch, host) = await StartTests.LaunchAsync(time: time);
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.Customers);
+            shell.NavigateTo(NavigationDestination.Sales);
+            Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+            Assert.False(shell.IsLocked);
+            time.Ahead = TimeSpan.FromMinutes(6);
+            await StartTests.Until(() => shell.IsLocked);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     [AvaloniaFact]
     public async Task A_product_sold_by_the_kilogram_asks_how_much_and_Escape_leaves_the_cart_as_it_was()
     {

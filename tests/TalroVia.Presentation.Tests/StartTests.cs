@@ -71,10 +71,11 @@ public sealed class StartTests
         host.Permissions.SignIn(signedIn.UserUid!.Value);
     }
 
-    internal static async Task<(string Folder, LaunchResult Launch, ApplicationHost Host)> LaunchAsync(string? folder = null)
+    internal static async Task<(string Folder, LaunchResult Launch, ApplicationHost Host)> LaunchAsync(string? folder = null,
+        TalroVia.Core.Capabilities.IMonotonicTime? time = null)
     {
         folder ??= Path.Combine(Path.GetTempPath(), "talrovia-start-" + Guid.NewGuid().ToString("N"));
-        SystemMonotonicTime monotonic = new();
+        TalroVia.Core.Capabilities.IMonotonicTime monotonic = time ?? new SystemMonotonicTime();
         SystemClock clock = new(monotonic, SystemIdentity.PlausibilityFloor);
         Uuid7Generator ids = new(clock, new SystemRandom());
         BackgroundScheduler scheduler = new(monotonic);
