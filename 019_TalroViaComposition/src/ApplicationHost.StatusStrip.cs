@@ -479,8 +479,9 @@ public sealed partial class ApplicationHost : IDisposable
         var fault = this.writer.Health.Fault;
         var disk = this.LatestDiskSpace;
 
-        // A faulted head is cleared only by a successful write probe, and only while the disk is not fully blocked.
-        if (fault is not (StoreFault.None or StoreFault.Busy)
+        // A full disk or a read-only store is cleared only by a successful write probe, and only while the disk is not
+        // fully blocked. The probe reads no data, so an unreadable or corrupt store waits for the operator's retry.
+        if (fault is StoreFault.DiskFull or StoreFault.ReadOnly
             && disk.Level != DiskSpaceLevel.Exhausted
             && this.writer.ProbeWriteAsync(default).GetAwaiter().GetResult())
         {

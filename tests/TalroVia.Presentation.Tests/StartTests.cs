@@ -10,6 +10,7 @@ using TalroVia.Core.Diagnostics;
 using TalroVia.Core.Identity;
 using TalroVia.Domain.Security;
 using TalroVia.Persistence.Device;
+using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Location;
 using TalroVia.Persistence.Migrations;
 using TalroVia.Persistence.Startup;
@@ -72,7 +73,8 @@ public sealed class StartTests
     }
 
     internal static async Task<(string Folder, LaunchResult Launch, ApplicationHost Host)> LaunchAsync(string? folder = null,
-        TalroVia.Core.Capabilities.IMonotonicTime? time = null)
+        TalroVia.Core.Capabilities.IMonotonicTime? time = null,
+        Action<DatastoreWriter>? keepWriter = null)
     {
         folder ??= Path.Combine(Path.GetTempPath(), "talrovia-start-" + Guid.NewGuid().ToString("N"));
         TalroVia.Core.Capabilities.IMonotonicTime monotonic = time ?? new SystemMonotonicTime();
@@ -95,6 +97,7 @@ public sealed class StartTests
             SystemBranchUid = SystemIdentity.UnconfiguredBranchUid,
         }).RunAsync();
         Assert.True(launch.Started);
+        keepWriter?.Invoke(launch.Writer!);
         return (folder, launch, ApplicationHost.Bind(clock, monotonic, ids, scheduler, launch, new LaunchAlertSink(), log: NullLog.Instance));
     }
 
@@ -119,6 +122,33 @@ public sealed class StartTests
             Assert.Same(shell, host.ComposeShell());
             Assert.False(shell.CanNavigateTo(NavigationDestination.Sales));
             window.Close();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_corrupt_store_keeps_its_red_database_chip_when_the_status_strip_reads_it()
+    {
+        DatastoreWriter? writer = null;
+        var (folder, launch, bound) = await LaunchAsync(keepWriter: kept => writer = kept);
+        try
+        {
+            using ApplicationHost host = bound;
+            host.Prepare();
+            await SeedShopAsync(host);
+            // A write that meets a damaged page, as the engine reports it.
+            await Assert.ThrowsAsync<SqliteOperationException>(() => writer!.Submit(
+                _ => throw new SqliteOperationException("step", 11, 11, "database disk image is malformed")));
+
+            host.ComposeStartupScreen(_ => { });
+            StatusChipViewModel chip = host.ComposeShell().Chips.Single(each => each.Key == "database");
+            await Until(() => chip.IsVisible, () => writer!.Health.Fault.ToString());
+            Assert.True(chip.IsProblem);
+            Assert.Equal(StoreFault.Corrupt, writer!.Health.Fault);
         }
         finally
         {
