@@ -25,6 +25,29 @@ public sealed class ControlLooksTests
     }
 
     [AvaloniaFact]
+    public void A_document_layout_narrower_than_its_stack_width_puts_the_lines_below_the_details()
+    {
+        Border details = new(), lines = new();
+        var layout = new DocumentLayout
+        {
+            Template = new Avalonia.Controls.Templates.FuncControlTemplate<DocumentLayout>((_, scope) =>
+            {
+                Grid body = new() { Children = { details, lines } };
+                scope.Register("PART_Body", body);
+                scope.Register("PART_Details", details);
+                scope.Register("PART_Lines", lines);
+                return body;
+            }),
+        };
+        Window window = new() { Width = 600, Height = 600, Content = layout };
+        window.Show();
+        window.UpdateLayout();
+        Assert.True(layout.IsStacked);
+        Assert.Equal((0, 1), (Grid.GetColumn(lines), Grid.GetRow(lines)));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void A_picker_list_is_drawn_on_an_opaque_card()
     {
         var panel = new PickerListPanel();

@@ -23,8 +23,8 @@ public sealed class DocumentLayout : TemplatedControl
     public static readonly StyledProperty<double> StackBelowProperty =
         AvaloniaProperty.Register<DocumentLayout, double>(nameof(StackBelow), 900);
     /// <summary>
-    /// IsStacked is read-only: its getter returns the private field, and no shown code raises a
-    /// change for it.
+    /// IsStacked is read-only: its getter returns the private field, which the measure pass sets
+    /// from the width on offer.
     /// </summary>
     public static readonly DirectProperty<DocumentLayout, bool> IsStackedProperty =
         AvaloniaProperty.RegisterDirect<DocumentLayout, bool>(nameof(IsStacked), layout => layout.isStacked);
@@ -57,6 +57,18 @@ public sealed class DocumentLayout : TemplatedControl
         // The template can be applied more than once, so the grid is rebuilt from the current flag
         // each time new parts are found.
         Arrange(isStacked);
+    }
+
+    protected override Size MeasureOverride(Size availableSize)
+    {
+        // The grid is rearranged before it is measured, and only when the width crosses StackBelow.
+        var stacked = availableSize.Width < StackBelow;
+        if (stacked != isStacked)
+        {
+            SetAndRaise(IsStackedProperty, ref isStacked, stacked);
+            Arrange(stacked);
+        }
+        return base.MeasureOverride(availableSize);
     }
 
     private void Arrange(bool stacked)
