@@ -175,6 +175,35 @@ public sealed class SalesCounterTests
         }
     }
     [AvaloniaFact]
+    public async Task The_return_flows_match_list_scrolls_to_the_selected_sale()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.IsReturnFlowOpen);
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            await flow.PendingWork;
+            flow.ShowMatches([.. Enumerable.Range(1, 40).Select(number => new SaleSummary(Guid.NewGuid(), $"INV-{number:000000}",
+                new DateOnly(2026, 3, 1), DateTimeOffset.UtcNow, Money.FromDecimal(100m, Currency.Pkr), Guid.Empty, "Walk-in", Guid.Empty, Guid.Empty, 1, 1))], false, string.Empty);
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            flow.SelectedMatchIndex = 39;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            ScrollViewer matches = view.GetVisualDescendants().OfType<ScrollViewer>().Single(each => each.Name == "MatchScroller");
+            // The last sale's row is brought up into the list's viewport.
+            RecordRow last = matches.GetVisualDescendants().OfType<RecordRow>().Single(each => Equals(each.Tag, flow.Receipts[39].Uid));
+            double top = Avalonia.VisualExtensions.TranslatePoint(last, default, matches)!.Value.Y;
+            Assert.True(matches.Offset.Y > 0 && top >= 0 && top + last.Bounds.Height <= matches.Viewport.Height + 0.5);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_typed_invoice_discount_is_taken_off_and_a_cash_sale_ends_on_its_completion_until_New_sale()
     {
         var (view, screen, window, close) = await OpenCounterAsync();

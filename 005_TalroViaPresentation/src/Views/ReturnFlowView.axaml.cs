@@ -106,26 +106,24 @@ private void KeepHighlightInView()
             }
 
             // The highlighted line's row is the container of the focused line in the line list.
-            if (this.FindControl<ItemsControl>("LineList")?.ContainerFromIndex(flow.FocusedLineIndex) is not { } row)
-            {
-                return;
-            }
+            var row = this.FindControl<ItemsControl>("LineList")?.ContainerFromIndex(flow.FocusedLineIndex);
 
             var lineScroller = this.FindControl<ScrollViewer>("LineScroller");
             // A zero height means the row has not been measured yet, and scrolling to it would
             // jump to the top.
-            if (lineScroller is not null && row.Bounds.Height > 0)
+            if (row is not null && lineScroller is not null && row.Bounds.Height > 0)
             {
                 KeepVisible(lineScroller, row);
             }
 
             // The match list is scrolled only when it is visible and its content is taller than
-            // the viewport.
+            // the viewport, to the row of the selected match.
             if (this.FindControl<ScrollViewer>("MatchScroller") is { } matches
                 && matches.IsVisible
-                && matches.Extent.Height > matches.Viewport.Height)
+                && matches.Extent.Height > matches.Viewport.Height
+                && this.FindControl<ItemsControl>("MatchList")?.ContainerFromIndex(flow.SelectedMatchIndex) is { } match)
             {
-                KeepVisible(matches, row);
+                KeepVisible(matches, match);
             }
         }, DispatcherPriority.Background);
     }
