@@ -1163,6 +1163,27 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task The_recent_imports_stop_saying_loading_when_the_history_cannot_be_read()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.ProductsImportView>(NavigationDestination.ProductsImport);
+        var page = Assert.IsType<TalroVia.Presentation.Features.Interchange.ProductsImportPageViewModel>(view.DataContext);
+        await StartTests.Until(() => !page.IsRecentLoading);
+        string store = shop.Host.Location.DatastorePath;
+        File.Move(store, store + ".away");
+        try
+        {
+            await Assert.ThrowsAnyAsync<Exception>(page.LoadRecentAsync);
+        }
+        finally
+        {
+            File.Move(store + ".away", store);
+        }
+
+        Assert.False(view.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == page.RecentLoadingText).IsVisible);
+    }
+
+    [AvaloniaFact]
     public async Task The_import_history_says_no_stock_entered_only_of_the_import_that_entered_none()
     {
         using Shop shop = await OpenShopAsync();

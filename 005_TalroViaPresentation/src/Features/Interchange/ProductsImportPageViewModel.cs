@@ -390,9 +390,9 @@ public sealed class ProductsImportPageViewModel : LocalisedViewModel, IPageLifec
             // Cleared even when the reading throws, so the loading text never stays up;
             // recentLoaded stays false then and the empty text is not shown.
             recentLoading = false;
+            Notify(nameof(IsRecentLoading));
         }
 
-        Notify(nameof(IsRecentLoading));
         Notify(nameof(HasRecentRows));
         Notify(nameof(ShowRecentEmpty));
     }
