@@ -278,6 +278,32 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_pack_archived_by_a_save_whose_added_pack_is_refused_is_not_marked_for_archiving_again()
+    {
+        using Shop shop = await OpenShopAsync();
+        new UnitSeeder(shop.Host.Units).Seed([TalroVia.Domain.Catalog.ShippedUnits.ByCode("box")!, TalroVia.Domain.Catalog.ShippedUnits.ByCode("carton")!]);
+        Guid tea = await shop.AddProductAsync("Tapal Danedar 95g");
+        var box = new TalroVia.Domain.Catalog.PackLevel(Guid.NewGuid(), tea, "box", 6, Money.FromDecimal(560m, shop.Host.BaseCurrency), null, true, true, false, false, false, 1);
+        shop.Host.PackLevels.Save([box]);
+        var (view, page) = await EditAsync(shop, tea);
+        page.RemovePack(Assert.Single(page.PackRows));
+        Press(view, page.AddPackLabel);
+        var carton = Assert.Single(page.PackRows, row => row.IsStaged);
+        carton.UnitOption = carton.UnitOptions.Single(option => Equals(option.Key, "carton"));
+        (carton.HoldsText, carton.PriceText) = ("24", "2200");
+        // Another computer adds a carton meanwhile, so this one's carton is refused after the box is archived.
+        shop.Host.PackLevels.Save([new TalroVia.Domain.Catalog.PackLevel(Guid.NewGuid(), tea, "carton", 24,
+            Money.FromDecimal(2200m, shop.Host.BaseCurrency), null, true, true, false, false, false, 2)]);
+        bool saved = false;
+        page.Changed += (_, _) => saved = true;
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => saved, () => page.Status);
+        Assert.True(shop.Host.PackLevels.ForProduct(tea, includeArchived: true).Single(level => level.Uid == box.Uid).IsArchived);
+        Assert.Contains(page.PackRows, row => row.HasSaveError);
+        Assert.DoesNotContain(page.PackRows, row => row.IsMarkedArchived);
+    }
+
+    [AvaloniaFact]
     public async Task A_save_with_a_pack_holding_one_is_refused_and_its_summary_line_leads_to_the_pack()
     {
         using Shop shop = await OpenShopAsync();

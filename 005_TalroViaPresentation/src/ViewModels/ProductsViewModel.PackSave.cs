@@ -133,7 +133,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         // a row's key names its saved pack or the pack its addition creates
         var uids = new Dictionary<Guid, Guid>();
         var written = new HashSet<Guid>();
-        // Only the restore, addition and change loop fills this set.
+        // The archive loop and the restore, addition and change loop fill this set.
         var workDone = new HashSet<Guid>();
         foreach (PackRowViewModel each in rows.Where(each => each.IsSaved))
         {
@@ -167,6 +167,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             }
 
             Counted(row);
+            workDone.Add(row.RowId);
         }
 
         // restores, additions and changes, a held pack after the row it waits on
@@ -237,7 +238,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
                 }
             }
 
-            // A row joins the done set only here, after every call it needed was accepted, so
+            // A row joins the done set only after every call it needed was accepted, so
             // Leftovers hands back any row this loop never reached.
             workDone.Add(row.RowId);
         }
