@@ -875,6 +875,33 @@ public sealed class CustomersMoneyStaffTests
         Assert.False(tab.CanChangeRate);
     }
 
+    /// <summary>Staff, the commission tab opened for another person while a save is still writing the mark: the rate is
+    /// written to the person whose changes were saved, not to the one opened after.</summary>
+    [AvaloniaFact]
+    public async Task A_commission_save_still_writing_when_the_tab_opens_another_person_writes_to_the_first()
+    {
+        using Shop shop = await SignedInAsync();
+        await shop.Host.SettingsAdministration.General.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.SalespersonCommission.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+        var keeper = await shop.Host.UserAdministration.CreateUserAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewUser { Username = "tariq", DisplayName = "Tariq Mehmood" }, "keeper-pass-7".AsMemory());
+        var members = (StaffMembersPageViewModel)shop.Open(NavigationDestination.StaffMembers).DataContext!;
+        await members.LoadAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        Assert.True(await members.OpenPersonAsync(owner));
+        await StartTests.Until(() => members.Tabs.Any(tab => tab is TalroVia.Presentation.Features.SalespersonCommission.StaffCommissionTabViewModel));
+        var commissionTab = members.Tabs.OfType<TalroVia.Presentation.Features.SalespersonCommission.StaffCommissionTabViewModel>().Single();
+        commissionTab.IsSalesperson = true;
+        commissionTab.RateField.Text = "5";
+        Task saving = commissionTab.SaveAsync();
+        Task opening = commissionTab.OpenAsync(keeper.UserUid!.Value, "Tariq Mehmood");
+        await saving;
+        await opening;
+        Assert.Equal(500, shop.Host.Users.Find(owner)!.CommissionRateBp);
+        Assert.Null(shop.Host.Users.Find(keeper.UserUid.Value)!.CommissionRateBp);
+    }
+
     /// <summary>A customer made a seller, bought from on credit: ten at 425, a bill of 4,250 owed them.</summary>
     private static async Task<(Guid Customer, Guid Seller)> CustomerSellerOwedAsync(Shop shop)
     {

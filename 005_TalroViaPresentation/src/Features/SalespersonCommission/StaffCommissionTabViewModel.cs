@@ -342,9 +342,10 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
 
         // The mark is written only where this till may change it and it differs from the saved record.
         bool markChanged = CanChangeMark && MarkDirty(saved);
-        // Captured before the awaits so the value written is the one showing when save was
-        // pressed.
+        // Captured before the awaits so the value written, and the person it is written to, are the
+        // ones showing when save was pressed.
         bool wantsMark = markCurrent;
+        Guid who = staffUid;
         busy = true;
         Notify(nameof(CanSave));
 
@@ -356,7 +357,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
             {
                 var marked = await Task.Run(() => services.SetMark.InvokeAsync(
                         actor,
-                        new SalespersonMarkChange(staffUid, wantsMark),
+                        new SalespersonMarkChange(who, wantsMark),
                         System.Threading.CancellationToken.None))
                     .ConfigureAwait(true);
 
@@ -376,7 +377,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
             {
                 var written = await Task.Run(() => services.SetRate.InvokeAsync(
                         actor,
-                        new CommissionRateChange(staffUid, rateWanted, flatWanted, services.Formatter.Profile.Currency.DecimalPlaces),
+                        new CommissionRateChange(who, rateWanted, flatWanted, services.Formatter.Profile.Currency.DecimalPlaces),
                         System.Threading.CancellationToken.None))
                     .ConfigureAwait(true);
 
