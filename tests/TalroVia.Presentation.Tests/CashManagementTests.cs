@@ -72,6 +72,43 @@ public sealed class CashManagementTests
         }
     }
 
+    /// <summary>The till closed and its Z report printed, then opened and closed again: the later session's first Z report
+    /// is not marked a duplicate.</summary>
+    [AvaloniaFact]
+    public async Task The_first_z_report_of_a_later_session_is_not_printed_as_a_duplicate()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.CashManagement);
+            var till = Assert.IsType<CashManagementViewModel>(shown[^1].DataContext);
+            string printed = Path.Combine(host.Location.Folder, "receipts", "Z report (till closed).pdf");
+            for (int session = 0; session < 2; session++)
+            {
+                till.FloatAmount = "2000";
+                Assert.Equal(RegisterSessionVerdict.Applied, await till.OpenAsync());
+                till.CountAmount = "2000";
+                Assert.Equal(RegisterSessionVerdict.Applied, await till.CloseAsync());
+                till.PrintReport();
+                await host.DrainPrintQueueAsync(TestContext.Current.CancellationToken);
+                Assert.DoesNotContain("DUPLICATE", File.ReadAllText(printed));
+                File.Delete(printed);
+            }
+
+            window.Close();
+        }
+        finally
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     [AvaloniaFact]
     public async Task A_delivery_of_an_expiry_only_product_with_no_batch_number_is_held_in_a_lot_with_its_expiry_that_the_till_sells()
     {

@@ -650,6 +650,8 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         await RefreshAsync(cancellationToken).ConfigureAwait(true);
         // A refused report leaves nothing to print — the close still went through.
         lastReport = final.Verdict == GuardVerdict.Executed ? final.Result : null;
+        // This session's final report has not been printed yet.
+        zPrinted = false;
 
         // A variance of zero scaled units is a square close. Anything else names the counted
         // amount and the spoken variance, for example counted 95.00 against 100.00 expected.
