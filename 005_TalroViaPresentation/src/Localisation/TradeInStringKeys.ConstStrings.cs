@@ -243,11 +243,14 @@ public static partial class TradeInStringKeys {
     /// <summary>Names whether the matched value came from the customer's checkout.</summary>
     /// <param name="localiser">The localiser to resolve through; must not be null.</param>
     /// <param name="fromSale">Whether the value is the value printed on their sale.</param>
+    /// <param name="value">The value the wizard matched, named by the general matched line.</param>
     /// <returns>The line.</returns>
-    public static string OfMatchedFrom(ILocaliser localiser, bool fromSale) {
+    public static string OfMatchedFrom(ILocaliser localiser, bool fromSale, string value) {
         // When fromSale is false this shows BridgeMatched, the general matched line, rather than a
-        // separate "not from sale" line.
+        // separate "not from sale" line; it names the value through its placeholder.
         ArgumentNullException.ThrowIfNull(localiser);
-        return localiser.Text(fromSale ? BridgeMatchedFromSale : BridgeMatched);
+        return fromSale
+            ? localiser.Text(BridgeMatchedFromSale)
+            : Format(localiser, BridgeMatched, new Dictionary<string, string> { ["value"] = value });
     }
 }
