@@ -2272,6 +2272,23 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task Picking_the_batch_on_an_adjustment_line_clears_the_refusal_that_asked_for_it()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        Guid cheese = await AddCheeseAsync(shop), lot = Guid.NewGuid();
+        ((IBatchWriter)shop.Host.BatchRecords).Add(new Batch(lot, cheese, "HC-101", null, new DateOnly(2027, 3, 15), null, null, null, null, BatchState.Active));
+        var editor = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext).BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(cheese));
+        line.QuantityText = "1";
+        Assert.Equal(AdjustmentPostResult.Refused, await editor.PostAsync());
+        Assert.True(editor.HasRefusal);
+        line.SelectedBatch = line.Batches.Single(option => option.Uid == lot);
+        Assert.False(editor.HasRefusal, editor.Refusal);
+    }
+
+    [AvaloniaFact]
     public async Task A_transfer_past_what_its_batch_holds_is_refused_with_what_the_batch_holds()
     {
         using Shop shop = await OpenShopAsync();

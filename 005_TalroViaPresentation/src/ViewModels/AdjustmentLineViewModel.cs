@@ -384,6 +384,7 @@ public sealed class AdjustmentLineViewModel : LocalisedViewModel
             selectedBatch = value;
             ClearRefusal();
             Refresh();
+            changed();
         }
     }
 
