@@ -32,7 +32,7 @@ public sealed record LabelLevel(Guid PackUid, string UnitCode, long Factor, Mone
                           ?? string.Empty;
 
         // The checks run in this order, so only the first problem is reported: an archived level
-        // says Archived even if it also lacks a price or barcode.
+        // says Withdrawn even if it also lacks a price or barcode.
         var problem = level.IsArchived ? LabelLevelProblem.Withdrawn
             : !level.IsSold ? LabelLevelProblem.NotSold
             : level.SellPrice is null ? LabelLevelProblem.NoPrice
